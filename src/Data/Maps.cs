@@ -13,7 +13,7 @@ namespace Bretaheim.Data
         /// Of a block, the room filling it.
         public int Room => Raw & 0xf;
         /// An open cell with bit 3 of its low nibble set.
-        public bool CeilingHole => Kind == DungeonCellKind.Open && (Raw & 0x8) != 0;
+        public bool CeilingHole => Kind == DungeonCellKind.Hallway && (Raw & 0x8) != 0;
         public override string ToString() => string.Format("{0}:{1}", Kind, Variant);
     }
 

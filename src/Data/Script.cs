@@ -4,8 +4,6 @@ using System.Text;
 
 namespace Bretaheim.Data;
 
-public enum BeatKind { Wait, Key, Ask }
-
 // One scripted beat: a timed wait, a key press or a typed answer.
 public class Beat
 {

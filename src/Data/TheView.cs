@@ -185,7 +185,7 @@ namespace Bretaheim.Data
                         // any op 4 that is 0,0.
                         if (op == 4) { lx = vo(1); ly = vo(2); p += 2; }
                         Poke(lx, ly, op == 4 ? GateTile : Grass);
-                        e = new() { Kind = op == 4 ? ViewEventKind.Open : ViewEventKind.Close, X = lx, Y = ly, Frames = 17 };
+                        e = new() { Kind = op == 4 ? ViewEventKind.GateOpens : ViewEventKind.GateCloses, X = lx, Y = ly, Frames = 17 };
                         break;
                     case 6: // load another scene
                         // Masked to 0..3 so SceneTile stays inside the four 128-byte scene blocks.
@@ -196,7 +196,7 @@ namespace Bretaheim.Data
                     case 7: case 8:
                         {
                             var n = vo(1) & 15;
-                            e = new() { Kind = op == 7 ? ViewEventKind.Appear : ViewEventKind.Disperse, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n], Frames = 32 };
+                            e = new() { Kind = op == 7 ? ViewEventKind.DissolveIn : ViewEventKind.DissolveOut, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n], Frames = 32 };
                             p += 1;
                         }
                         break;

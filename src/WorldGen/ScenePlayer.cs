@@ -59,7 +59,7 @@ public static class ScenePlayer
                 var screen = beat.Kind == BeatKind.Picture ? beat.Picture : view.Render(tiles, Font);
                 switch (beat.Kind)
                 {
-                    case BeatKind.Text:
+                    case BeatKind.Wait:
                         if (beat.Endless)
                         {
                             if (mode != 3)

@@ -1,6 +1,5 @@
 using Bretaheim.Data;
 
-using UnityEngine;
 
 
 

@@ -8,6 +8,6 @@ namespace Bretaheim.WorldGen.Core
         /// <summary>
         /// The kinds are numbered from 0 by position, with Energy first.
         /// </summary>
-        Energy, Sleep, Poison, Fire, Electric,
+        Energy, Sleep, Poison, Fire, Electric, None,
     }
 }

@@ -14,7 +14,7 @@ namespace Bretaheim.WorldGen.Core
         /// </summary>
         public const int Size = 32;
 
-        public Location Location;
+        public Data.Location Location;
         public string Kind;
         public float Tile = 2.0f;
         public float Storey = 4.0f;

@@ -36,7 +36,7 @@ namespace Bretaheim.WorldGen.Core
 
         // Trees, crops, water and open ground are outdoors.
         public bool IsOutdoor => Kind == TileKind.Tree || Kind == TileKind.FruitTree || Kind == TileKind.Crop
-            || Kind == TileKind.Water || (Kind == TileKind.Ground && (Paint == Paint.Grass || Paint == Paint.Dirt || Paint == Paint.Cultivated));
+            || Kind == TileKind.Water || (Kind == TileKind.Ground && (Paint == Paint.None || Paint == Paint.Dirt || Paint == Paint.Cultivated));
         public bool IsOpening => Kind == TileKind.Window || Kind == TileKind.Door || Kind == TileKind.Arch;
     }
 

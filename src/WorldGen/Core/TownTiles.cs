@@ -16,7 +16,7 @@ public class TownTiles {
     public TileRule this[int tile] { get { return rules[tile & 255]; } }
 
     // Where a player respawns: (location, z, x, y), when the file names one.
-    public (int, int, int, int)? Respawn;
+    public (int Settlement, int Kind, int Cx, int Cy)? Respawn;
 
     // Wall sets by name: a prefab per building part.
     public readonly Dictionary<string, TownStyle> Styles = new Dictionary<string, TownStyle>();
@@ -220,7 +220,7 @@ public class TownTiles {
             Yaw = (float)num("yaw", 0), SX = 1, SY = 1, SZ = 1,
             Place = Str(o, "place") == "stand" ? PartPlace.Stand
                 : Str(o, "place") == "top" ? PartPlace.Top
-                : Str(o, "place") == "pivot" ? PartPlace.Pivot : PartPlace.Grid,
+                : Str(o, "place") == "pivot" ? PartPlace.Pivot : PartPlace.Centre,
             Look = Str(o, "look"), Item = Str(o, "item"),
             Tilt = (float)num("tilt", 0), Spin = (float)num("spin", 0), Roll = (float)num("roll", 0),
         };

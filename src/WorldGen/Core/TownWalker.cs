@@ -115,7 +115,7 @@ public class TownWalker {
                 int cell = csy * N + csx;
                 int z = schedule.Z[place];
                 if (Floor == z && TownPath.Walkable(plan, z, cell) && !(crowd?.Taken(z, cell, this) ?? false)) {
-                    var way = TownPath.Find(plan, Floor, Cell, z, cell);
+                    List<(int floor, int cell)> way = TownPath.Find(plan, Floor, Cell, z, cell);
                     // The whole detour must stay on the post's floor and within the same square
                     // around the post, so a wander never strays through other rooms.
                     if (way != null && Within(way) && way.TrueForAll(
@@ -149,7 +149,7 @@ public class TownWalker {
         settled = true;
         // a seat or bed on this tile
         if (plan.Seats.TryGetValue((Floor, cell), out var seat)) {
-            Pose = seat.Bed ? Pose.Byddan : Pose.Sittan;
+            Pose = seat.Bed ? Pose.Lie : Pose.Sit;
             RestX = seat.X; RestY = seat.Y; RestZ = seat.Z; RestYaw = seat.Yaw;
             HeadingX = (float)Math.Sin(seat.Yaw * Math.PI / 180);
             HeadingZ = (float)Math.Cos(seat.Yaw * Math.PI / 180);

@@ -22,7 +22,7 @@ namespace Bretaheim.WorldGen.Core
         static readonly string[] Trades = { "Armourer", "Barkeep", "Ostler", "Shipwright", "Herbalist",
                                             "Guildmaster", "Healer", "Innkeeper" };
 
-        public static string Label(U5Data data, Location loc, SettlementNpc npc)
+        public static string Label(U5Data data, Data.Location loc, SettlementNpc npc)
         {
             // A data name always wins over any title.
             var name = data.NpcName(loc, npc);
