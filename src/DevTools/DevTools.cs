@@ -36,7 +36,7 @@ namespace Bretaheim.DevTools
             // none stored, and a missing component prints as empty rather than failing.
             return $"{Utils.GetPrefabName(go.name)} at ({go.transform.position.x:0}, {go.transform.position.z:0}) y {go.transform.position.y - sea:0.00} from the sea, "
                  + $"upright {go.transform.up.y:0.00}, health {(zdo == null ? (float?)null : zdo.GetFloat(ZDOVars.s_health, wear != null ? wear.m_health : 0f))}/{(wear == null ? (float?)null : wear.m_health)}, "
-                 + $"owner \"{zdo?.GetString(VesselsCore.OwnerNameKey, "")}\", skiffs {zdo?.GetInt(VesselsCore.SkiffsKey, 0)}, pirate {zdo?.GetBool(PiratesBase.PirateKey, false)}";
+                 + $"owner \"{zdo?.GetString(Vessels.OwnerNameKey, "")}\", skiffs {zdo?.GetInt(Vessels.SkiffsKey, 0)}, pirate {zdo?.GetBool(Vessels.PirateKey, false)}";
         }
 
         /// <summary>
@@ -218,6 +218,9 @@ namespace Bretaheim.DevTools
     {
         static void Log(string s) { Plugin.Log.LogInfo("underworld self-test: " + s); }
 
+        /// <summary>Whether the creature was spawned into the dungeon room of this tag (dungeon * 16 + room + 1).</summary>
+        public static bool Tagged(Character c, int tag) => c != null && c.GetComponent<ZNetView>()?.GetZDO()?.GetInt(Dungeons.RoomTag, 0) == tag;
+
         public static IEnumerator Run(Func<Vector3, IEnumerator> generate)
         {
             var under = Britannia.Under;
@@ -257,12 +260,12 @@ namespace Bretaheim.DevTools
                                           .OrderBy(v => (v.transform.position - far.Value).sqrMagnitude).FirstOrDefault();
                 if (w != null)
                 {
-                    var p = new Vector3(far.Value.x, 30f, far.Value.z);
+                    var q = new Vector3(far.Value.x, 30f, far.Value.z);
                     // The water surface is sampled at y 30, the Underworld's level. A surface of
                     // 25 or less means it dropped to the normal world's level past the edge.
-                    float surface = w.GetWaterSurface(p, 1);
-                    Log($"water surface at {p} ({Utils.LengthXZ(p):0} m out, volume at {w.transform.position}): {surface:0.0}, "
-                      + $"ground {ZoneSystem.instance.GetGroundHeight(p):0.0}" + (surface > 25f ? "" : " - FAIL dropped at the world's edge"));
+                    float surface = w.GetWaterSurface(q, 1);
+                    Log($"water surface at {q} ({Utils.LengthXZ(q):0} m out, volume at {w.transform.position}): {surface:0.0}, "
+                      + $"ground {ZoneSystem.instance.GetGroundHeight(q):0.0}" + (surface > 25f ? "" : " - FAIL dropped at the world's edge"));
                 }
                 else Log("FAIL no water volume by the far lake");
             }

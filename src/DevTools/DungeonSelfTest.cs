@@ -73,7 +73,7 @@ namespace Bretaheim.DevTools
             // It keeps the level built over eight seconds, so the room's monsters have time to
             // spawn and come to rest.
             for (int i = 0; i < 8; i++) { DungeonRunner.EnsureBuilt(d, level2); yield return new WaitForSeconds(1.0f); }
-            var fighters = Character.GetAllCharacters().Where(ch => UnderworldTest.Tagged(ch, tag)).ToList();
+            var fighters = Character.GetAllCharacters().Where(ch => UnderworldSelfTest.Tagged(ch, tag)).ToList();
             float floorY = Dungeons.LevelY(level2);
             Log($"room {room} (level {level2}, cell {cell}): {fighters.Count} monsters: " +
                 string.Join(", ", fighters.Select(m => $"{m.m_name} y {m.transform.position.y - floorY:0.0}")) +

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Bretaheim.WorldGen;
 using Bretaheim.WorldGen.Core;
-using Bretaheim.WorldGen.Furnishings;
+using static Bretaheim.WorldGen.Furnishings;
 using Component = UnityEngine.Component;
 using Mathf = UnityEngine.Mathf;
 using Physics = UnityEngine.Physics;

@@ -15,7 +15,7 @@ namespace Bretaheim.DevTools
         {
             // Blackthorn's palace is the Lakeland settlement; if it is absent the whole story test
             // ends here.
-            var palace = Settlements.Get((int)Settlements.Id.Lakeland);
+            var palace = Settlements.Get(BlackthornCapture.Palace);
             if (palace == null) { Log("Blackthorn's palace is not built"); yield break; }
             yield return generate(palace.Origin);
 
@@ -33,7 +33,7 @@ namespace Bretaheim.DevTools
             Log($"cell (10,7,-1) at {it - palace.Origin} from the palace's origin: floor {(floor ? $"{f.collider.name} {it.y - f.point.y:0.00} m below" : "none")},"
                 + $" ceiling {(ceiling ? $"{c.collider.name} {c.distance + 0.5f:0.0} m up" : "none")}");
             var people = Character.GetAllCharacters().Select(TownsfolkPatches.NpcOf)
-                .Where(n => n != null && n.Location == Settlements.Id.Lakeland).ToList();
+                .Where(n => n != null && n.Location == BlackthornCapture.Palace).ToList();
             Log($"palace people: {people.Count}, guards {people.Count(n => n.IsGuard)},"
                 + $" Blackthorn {people.Count(n => n.CreatureType == CreatureType.Blackthorn)}");
 
@@ -82,7 +82,7 @@ namespace Bretaheim.DevTools
             // counted again.
             yield return new WaitForSeconds(7f);
             int left = Character.GetAllCharacters().Select(TownsfolkPatches.NpcOf)
-                .Count(n => n != null && n.Location == Settlements.Id.Lakeland
+                .Count(n => n != null && n.Location == BlackthornCapture.Palace
                     && n.CreatureType == CreatureType.Blackthorn);
             Log($"freed on {Endgame.FreedOn}: Blackthorn " + (left == 0 ? "gone into exile" : "still there"));
             // Removes the key again so the test does not leave the world in a freed state.

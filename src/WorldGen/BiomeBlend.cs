@@ -39,7 +39,7 @@ namespace Bretaheim.WorldGen
         {
             // Without an active Britannia world vanilla answers as usual.
             if (Britannia.Active == null) return true;
-            __result = Britannia.ShapeAt(point.x, point.z).Biome(point.x, point.z);
+            __result = (Heightmap.Biome)Britannia.ShapeAt(point.x, point.z).Biome(point.x, point.z);
             return false;
         }
 
@@ -65,7 +65,7 @@ namespace Bretaheim.WorldGen
             var raw = new Color[g * g];
             for (int z = 0; z < g; z++)
                 for (int x = 0; x < g; x++)
-                    raw[z * g + x] = Heightmap.GetBiomeColor(shape.Biome(origin.x + (x - Radius) * Step, origin.z + (z - Radius) * Step));
+                    raw[z * g + x] = Heightmap.GetBiomeColor((Heightmap.Biome)shape.Biome(origin.x + (x - Radius) * Step, origin.z + (z - Radius) * Step));
 
             // Blurring rows and then columns gives the same 5 × 5 box as blurring both at once, at
             // 10 samples per point instead of 25.

@@ -16,6 +16,7 @@ namespace Bretaheim.WorldGen
         private const string WantedKey = "u5_wanted";
         private const string HostileKey = "u5_hostile";
         private const string JailRpc = "U5_Jail";
+        public const int None = 0;                  // no mark: neither wanted nor hostile
         public const int JailLocation = 4;          // Yew
         public const int JailX = 25, JailY = 4;
         private const int SArrest = 10210, SComeQuietly = 10238, SStruck = 10267;

@@ -529,7 +529,7 @@ public class DungeonFountain : MonoBehaviour, Hoverable, Interactable
 				hero.Message(MessageHud.MessageType.Center, sign + "\n" + Ovl.CStr(30510).Trim(), 0, null);
 				break;
 			case 2:
-				Dungeons.Hurt(hero, 0, serpent: true, plague: false);
+				Dungeons.Hurt(hero, 0, poison: true, fire: false);
 				hero.Message(MessageHud.MessageType.Center, sign + "\n" + Ovl.CStr(30520).Trim(), 0, null);
 				break;
 			default:
@@ -537,7 +537,7 @@ public class DungeonFountain : MonoBehaviour, Hoverable, Interactable
 				int harm = new System.Random().Next(0, 8);
 				if (harm > 0)
 				{
-					Dungeons.Hurt(hero, harm, serpent: false, plague: false);
+					Dungeons.Hurt(hero, harm, poison: false, fire: false);
 				}
 				hero.Message(MessageHud.MessageType.Center, sign + "\n" + Ovl.CStr(30532).Trim(), 0, null);
 				break;

@@ -412,10 +412,10 @@ public static class Furnishings
             Plugin.Log.LogInfo($"Grave at {at}: {find}");
             switch (find)
             {
-                case FurnishingRules.Dig.Empty:
+                case FurnishingRules.Dig.Dirt:
                     Furnishings.Tell(p, "Naught but earth.");
                     break;
-                case FurnishingRules.Dig.Bones:
+                case FurnishingRules.Dig.Risen:
                 case FurnishingRules.Dig.Body:
                     Drop("BoneFragments", Furnishings.random.Next(2, 5), at);
                     if (find == FurnishingRules.Dig.Body)

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Bretaheim.Data;
-using Bretaheim.Story;
 using Bretaheim.WorldGen;
 using Bretaheim.WorldGen.Core;
 using HarmonyLib;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bretaheim.Data;
-using Bretaheim.Story;
 using Bretaheim.WorldGen;
 using Bretaheim.WorldGen.Core;
 using UnityEngine;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Bretaheim.Data;
-using Bretaheim.Story;
 using Bretaheim.WorldGen.Core;
-using Bretaheim.World;
 using HarmonyLib;
 using UnityEngine;
 
@@ -49,7 +47,7 @@ namespace Bretaheim.WorldGen
                 // still keeps its marker entry until then.
                 if (p.Underworld) continue; // underworld places get no marker
                 if (p.Location > 0 && Settlements.IsBuilt(p.Location)) continue; // the place is in the world now
-                if ((p.Kind == "shrine" || p.Kind == "codex") && Story.Shrines.Data != null) continue; // the shrine is in the world now
+                if ((p.Kind == "shrine" || p.Kind == "codex") && Shrines.Data != null) continue; // the shrine is in the world now
                 Vector2s id = ZoneSystem.GetZone(Britannia.TileCentre(p.TileX, p.TileY));
                 if (!byZone.TryGetValue(id, out List<Poi> at)) byZone[id] = at = new List<Poi>();
                 at.Add(p);

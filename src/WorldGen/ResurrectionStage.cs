@@ -70,7 +70,7 @@ public static class ResurrectionStage
 
             made.Add(Stage.Glow(court + Vector3.up * 3f, new Color(0.7f, 0.7f, 0.8f), 1.2f, 8f));
             made.Add(Stage.Spot(court + Vector3.up * 3.5f + CameraOffset.normalized * 3f,
-                                court + Vector3.up, new Color(0.9f, 0.9f, 1f), emission: 4f, radius: 10f, angle: 45f));
+                                court + Vector3.up, new Color(0.9f, 0.9f, 1f), intensity: 4f, range: 10f, angle: 45f));
 
             (int text, float wait)[] questions =
             {
@@ -108,7 +108,7 @@ public static class ResurrectionStage
 
                 made.Add(Stage.Spot(where + Vector3.up * 3.6f + CameraOffset.normalized * 2.5f,
                                     where + Vector3.up * ValkyrieHover, new Color(0.85f, 0.88f, 1f),
-                                    emission: 6f, radius: 9f, angle: 45f));
+                                    intensity: 6f, range: 9f, angle: 45f));
                 made.Add(Stage.Glow(where + Vector3.up * ValkyrieHover,
                                     lost ? new Color(0.75f, 0.3f, 0.9f) : new Color(0.45f, 0.5f, 1f), 0.8f, 2.5f));
                 yield return new WaitForSeconds(0.8f);

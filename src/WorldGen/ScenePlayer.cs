@@ -111,7 +111,7 @@ public static class ScenePlayer
                     {
                         mode = 2;
                         char keyed = '\0';
-                        UltimaScreenPanel.Show(screen, title + "      Y or N", onKey: c => keyed = c, accept: "YN");
+                        UltimaScreenPanel.Show(screen, title + "      Y or N", onAnswer: c => keyed = c, keys: "YN");
                         while (keyed == '\0' && UltimaScreenPanel.IsOpen && Player.m_localPlayer != null)
                             yield return null;
                         yesNo?.Invoke(keyed == 'Y');

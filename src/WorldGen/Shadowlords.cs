@@ -272,7 +272,7 @@ namespace Bretaheim.WorldGen
             return b.Origin + new Vector3(px, py + 0.3f, pz);
         }
 
-        public static Character Spawn(int i, int location, Vector3 at, bool summoned)
+        public static Character Spawn(int i, int location, Vector3 at, bool called = false)
         {
             Character c = UltimaCreatures.Spawn(CreatureType, at, false);
             if (c == null)
@@ -286,11 +286,11 @@ namespace Bretaheim.WorldGen
             // Index + 1 is stored so that 0, the default for an unset key, means "not a
             // Shadowlord".
             zdo.Set(IndexKey, i + 1);
-            zdo.Set(SummonedKey, summoned);
+            zdo.Set(SummonedKey, called);
             // The components are added only if the prefab lacks them, so they are never doubled.
             if (c.GetComponent<ResidentMonster>() == null) c.gameObject.AddComponent<ResidentMonster>();
             if (c.GetComponent<Shadowlord>() == null) c.gameObject.AddComponent<Shadowlord>();
-            Plugin.Log.LogInfo($"Shadowlord {Name(i)} {(summoned ? "summoned" : "appears")} in {Plugin.U5.Location(location).Name} at {at}");
+            Plugin.Log.LogInfo($"Shadowlord {Name(i)} {(called ? "summoned" : "appears")} in {Plugin.U5.Location(location).Name} at {at}");
             return c;
         }
 

@@ -262,7 +262,7 @@ namespace Bretaheim.WorldGen
         }
 
         /// <summary>A short-lived effect shown on every client.</summary>
-        public static void Fx(string prefab, Vector3 at, float seconds)
+        public static void Fx(string prefab, Vector3 at, float seconds = 3f)
         {
             // Target 0 routes the effect to every client, this one included.
             if (ZRoutedRpc.instance != null)

@@ -195,7 +195,7 @@ namespace Bretaheim.WorldGen
                 choices.Add(($"Heal ({heal} gp)", () => Heal(heal, false)));
                 choices.Add(($"Cure ({cure} gp)", () => Heal(cure, true)));
             }
-            if (shop.Trade == ShopTrade.Blacksmith) choices.Add(("Sell", Sell));
+            if (shop.Trade == ShopTrade.Armoury) choices.Add(("Sell", Sell));
             if (shop.Trade == ShopTrade.Inn) choices.Add(($"Rest ({shops.InnPrice(shop, Intelligence)} gp)", Rest));
             TransportChoices(who, shop, choices);
             choices.Add(("Bye", () => Close()));
@@ -635,7 +635,7 @@ namespace Bretaheim.WorldGen
                 }
                 // The docks' words are used only for a vessel at the docks or a skiff. Every other
                 // sale uses its own words.
-                Show(sale == VesselSale.HereNow || sale == VesselSale.Skiff ? shops.SoldAtDocks(shop, hour) : shops.SaleWords(shop, sale, hour));
+                Show(sale == VesselSale.Frigate || sale == VesselSale.Skiff ? shops.SoldAtDocks(shop, hour) : shops.SaleWords(shop, sale, hour));
                 Show(shops.AnythingElse(shop, hour));
                 YesNo(ShopButtons, () => Close());
             }, () => { Show("No"); ShopButtons(); });

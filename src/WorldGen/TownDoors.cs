@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using UltimaItems;
+using static Bretaheim.WorldGen.UltimaItems;
 using UnityEngine;
 
 namespace Bretaheim.WorldGen

@@ -201,7 +201,7 @@ namespace Bretaheim.WorldGen
         }
 
         // A chest at `at` filled from the loot table of `quality`.
-        public static GameObject SpawnChest(Vector3 at, Quaternion rot, int quality, bool trapped)
+        public static GameObject SpawnChest(Vector3 at, Quaternion rot, int quality, bool trapped = false)
         {
             var prefab = ZNetScene.instance?.GetPrefab(ChestPrefab);
             if (prefab == null) return null;

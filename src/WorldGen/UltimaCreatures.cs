@@ -236,7 +236,7 @@ namespace Bretaheim.WorldGen
             return false;
         }
 
-        public static Character Spawn(int type, Vector3 at, bool wild, string bodyPrefab = null)
+        public static Character Spawn(int type, Vector3 at, bool wild = false, string bodyPrefab = null)
         {
             (string Prefab, float Scale)? body = Body(type);
             GameObject prefab = bodyPrefab != null ? ZNetScene.instance.GetPrefab(bodyPrefab)

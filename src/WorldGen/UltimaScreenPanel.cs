@@ -57,7 +57,7 @@ namespace Bretaheim.WorldGen
         /// Open the panel with the Ultima picture, a button for each answering letter (also answered by
         /// its key), and the Next and Skip buttons where given.
         /// </summary>
-        public static bool Show(Screen screen, string hintText, Action next, Action skip, string answers = "", Action<char> letter = null)
+        public static bool Show(Screen screen, string hintText, Action onKey = null, Action onCancel = null, string keys = "", Action<char> onAnswer = null)
         {
             if (!Build()) return false;
 
@@ -65,12 +65,12 @@ namespace Bretaheim.WorldGen
             hint.text = hintText ?? "";
             onTyped = null;
             field.gameObject.SetActive(false);
-            onNext = next;
-            onSkip = skip;
-            onLetter = letter;
+            onNext = onKey;
+            onSkip = onCancel;
+            onLetter = onAnswer;
             // Upper-cased so keys and Press compare against one case, while Keys converts back to
             // lower case for the key codes.
-            letters = (answers ?? "").ToUpperInvariant();
+            letters = (keys ?? "").ToUpperInvariant();
 
             // Earlier buttons are destroyed on every Show, so answer sets never pile up.
             foreach (GameObject b in buttons) UnityEngine.Object.Destroy(b);
@@ -81,8 +81,8 @@ namespace Bretaheim.WorldGen
             // Copied to k so each button's lambda keeps its own letter instead of the loop
             // variable.
             foreach (char c in letters) { char k = c; names.Add((k.ToString(), () => Letter(k))); }
-            if (next != null) names.Add(("Next", () => Next()));
-            if (skip != null) names.Add(("Skip", () => Skip()));
+            if (onKey != null) names.Add(("Next", () => Next()));
+            if (onCancel != null) names.Add(("Skip", () => Skip()));
             for (int i = 0; i < names.Count; i++)
             {
                 var (name, click) = names[i];

@@ -252,7 +252,7 @@ public static class Vessels
     }
 
     /// <summary>Put a Valheim vessel into the water, owned; frigates carry skiffs on their deck.</summary>
-    public static GameObject Spawn(bool frigate, Vector3 at, float yaw, long owner, string ownerName, int skiffs)
+    public static GameObject Spawn(bool frigate, Vector3 at, float yaw, long owner = 0, string ownerName = null, int skiffs = 0)
     {
         var prefab = ZNetScene.instance?.GetPrefab(frigate ? FrigatePrefab : SkiffPrefab);
         if (prefab == null) return null;

@@ -105,7 +105,7 @@ namespace Bretaheim.WorldGen
         private static bool GetBiome_Prefix(float wx, float wy, ref Heightmap.Biome __result)
         {
             if (Britannia.Active == null) return true;
-            __result = Britannia.ShapeAt(wx, wy).Biome(wx, wy);
+            __result = (Heightmap.Biome)Britannia.ShapeAt(wx, wy).Biome(wx, wy);
             return false;
         }
 

@@ -80,7 +80,7 @@ namespace Bretaheim.WorldGen
                 s.m_fullAdrenalineSE = null; s.m_maxAdrenaline = 0f;
             }
             // Only Normal items pick up a worn effect, keyed by the item id from status.json.
-            if (def.Kind == ItemKind.Normal && worn.TryGetValue(def.Id, out var wornEffect))
+            if (def.Kind == ItemKind.Equipment && worn.TryGetValue(def.Id, out var wornEffect))
                 s.m_equipStatusEffect = wornEffect;
             switch (def.Name)
             {
@@ -103,7 +103,7 @@ namespace Bretaheim.WorldGen
             }
             // Ids 42 and 44 hold for Normal items only; anything else maps to -1, which matches no
             // case.
-            switch (def.Id >= 0 && def.Kind == ItemKind.Normal ? def.Id : -1)
+            switch (def.Id >= 0 && def.Kind == ItemKind.Equipment ? def.Id : -1)
             {
                 // Trim drops the leading space when the item had no description before.
                 case 42: s.m_description = (s.m_description + " Worn, no monster sees thee. It may vanish as a fight begins.").Trim(); break;

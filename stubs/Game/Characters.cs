@@ -1,0 +1,626 @@
+// Stand-in for the game's creatures (Character, Humanoid, Player, their AI, status effects, skills, hits,
+// equipment looks): health, names, factions, inventories and effects as plain fields; the methods the
+// plug-in calls or patches with simple bodies (a hit takes health, death removes the creature).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public static class StringExtensionMethods
+{
+    /// <summary>A hash of the text that is the same on every run and machine.</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int h1 = 5381, h2 = h1;
+            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
+            {
+                h1 = ((h1 << 5) + h1) ^ str[i];
+                if (i == str.Length - 1 || str[i + 1] == '\0')
+                {
+                    break;
+                }
+
+                h2 = ((h2 << 5) + h2) ^ str[i + 1];
+            }
+
+            return h1 + h2 * 1566083941;
+        }
+    }
+}
+
+public class Character : MonoBehaviour
+{
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public string m_group = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public float m_health = 10f;
+    public float m_walkSpeed = 1f;
+    public float m_speed = 4f;
+    public float m_runSpeed = 7f;
+    public bool m_aiSkipTarget;
+    public Action m_onDeath;
+    public EffectList m_deathEffects = new EffectList();
+    public Transform m_eye;
+    protected ZNetView m_nview;
+    protected HitData m_lastHit;
+    protected Collider m_lastGroundCollider;
+    protected float m_slippage;
+    private float health = -1f, maxHealth = -1f;
+    private int level = 1;
+    private bool tamed, dead, flying;
+    private readonly SEMan seman;
+    private Vector3 moveDir, lookDir;
+
+    public Character() => seman = new SEMan(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_characters.Add(this);
+        SetupMaxHealth();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void SetupMaxHealth() => SetMaxHealth(m_health * level);
+
+    public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public SEMan GetSEMan() => seman;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public Faction GetFaction() => m_faction;
+    public bool IsPlayer() => this is Player;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
+    public float GetRadius() => 0.5f;
+    public float GetHealth() => health < 0f ? GetMaxHealth() : health;
+    public void SetHealth(float value) => health = Mathf.Clamp(value, 0f, GetMaxHealth());
+    public float GetMaxHealth() => maxHealth < 0f ? m_health : maxHealth;
+    public virtual void SetMaxHealth(float value) => maxHealth = value;
+    public void SetLevel(int value) => level = value;
+    public int GetLevel() => level;
+    public void Heal(float hp, bool showText = true) => SetHealth(GetHealth() + hp);
+    public bool IsTamed() => tamed;
+    public void SetTamed(bool value) => tamed = value;
+    public bool IsFlying() => flying;
+    public void Land() => flying = false;
+    public bool InWater() => transform.position.y < 30f;
+    public bool IsSwimming() => InWater() && transform.position.y < 28.5f;
+    public virtual bool IsAttached() => false;
+    public void SetMoveDir(Vector3 dir) => moveDir = dir;
+    public void SetLookDir(Vector3 dir) => lookDir = dir;
+    public void SetWalk(bool walk) { }
+    public void SetRun(bool run) { }
+    public void Stagger(Vector3 forceDirection) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsDead() => dead;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => RPC_Damage(0L, hit);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        m_lastHit = hit;
+        SetHealth(GetHealth() - hit.GetTotalDamage());
+        CheckDeath();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckDeath()
+    {
+        if (!dead && GetHealth() <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void OnDeath()
+    {
+        dead = true;
+        m_deathEffects.Create(transform.position, transform.rotation);
+        m_onDeath?.Invoke();
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual string GetHoverText() => m_name;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual string GetHoverName() => m_name;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ApplySlide(float dt) => m_slippage = 0f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private float GetSlideAngle() => 50f;
+}
+
+public class Humanoid : Character
+{
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public ItemDrop m_unarmedWeapon;
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    private ItemDrop.ItemData rightItem;
+    private bool attacking;
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => rightItem ?? m_unarmedWeapon?.m_itemData;
+    public bool InAttack() => attacking;
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        attacking = GetCurrentWeapon() != null;
+        return attacking;
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        item.m_equipped = true;
+        if (item.IsWeapon())
+        {
+            rightItem = item;
+        }
+
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        item.m_equipped = false;
+        if (rightItem == item)
+        {
+            rightItem = null;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            (inventory ?? m_inventory).RemoveOneItem(item);
+        }
+        else if (item.IsEquipable())
+        {
+            if (item.m_equipped)
+            {
+                UnequipItem(item);
+            }
+            else
+            {
+                EquipItem(item);
+            }
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (!inventory.RemoveItem(item, amount))
+        {
+            return false;
+        }
+
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward, transform.rotation);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropInvalidItems() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt) => item.m_durability = Mathf.Max(0f, item.m_durability - dt);
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public SoftReferenceableAssets.SoftReference<GameObject> m_valkyrie;
+    private readonly Dictionary<string, string> uniques = new Dictionary<string, string>();
+    private string playerName = "Stranger";
+    private long playerId;
+    private float stamina = 100f;
+    private bool sleeping, teleporting, inBed;
+    private Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
+    private int m_modelIndex;
+    private IDoodadController doodad;
+    private Transform attachPoint;
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    public static Player GetClosestPlayer(Vector3 point, float maxRange) =>
+        s_players.Where(p => Vector3.Distance(p.transform.position, point) < maxRange)
+            .OrderBy(p => Vector3.Distance(p.transform.position, point)).FirstOrDefault();
+
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) =>
+        players.AddRange(s_players.Where(p => Vector3.Distance(p.transform.position, point) < range));
+
+    public static bool IsPlayerInRange(Vector3 point, float range) =>
+        s_players.Any(p => Vector3.Distance(p.transform.position, point) < range);
+
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this)
+        {
+            m_localPlayer = null;
+        }
+    }
+
+    public string GetPlayerName() => playerName;
+    public long GetPlayerID() => playerId;
+    public int GetPlayerModel() => m_modelIndex;
+    public Vector3 GetHairColor() => m_hairColor;
+    public bool TryGetUniqueKeyValue(string key, out string value) => uniques.TryGetValue(key, out value);
+    public float GetMaxStamina() => 100f;
+    public void AddStamina(float v) => stamina = Mathf.Min(GetMaxStamina(), stamina + v);
+    public bool IsSleeping() => sleeping;
+    public bool InBed() => inBed;
+    public bool InInterior() => transform.position.y > 3000f;
+    public bool IsTeleporting() => teleporting;
+    public bool IsRiding() => doodad is Sadle;
+    public bool IsAttachedToShip() => attachPoint != null && attachPoint.GetComponentInParent<Ship>() != null;
+    public Ship GetControlledShip() => doodad as Ship;
+    public IDoodadController GetDoodadController() => doodad;
+    public void StartDoodadControl(IDoodadController shipControl) => doodad = shipControl;
+    public void StopDoodadControl() => doodad = null;
+    public override bool IsAttached() => attachPoint != null;
+
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
+        string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        this.attachPoint = attachPoint;
+        inBed = isBed;
+    }
+
+    public void AttachStop()
+    {
+        attachPoint = null;
+        inBed = false;
+    }
+
+    /// <summary>Moves the player at once (the game moves a distant teleport after loading the area).</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer)
+        {
+            MessageHud.instance?.ShowMessage(type, msg, amount, icon);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void SetMaxHealth(float health) => SetMaxHealth(health, true);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMaxHealth(float health, bool flashBar) => base.SetMaxHealth(health);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetSleeping(bool sleep) => sleeping = sleep;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned(bool spawnValkyrie) => teleporting = false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_UseStamina(long sender, float v) => stamina = Mathf.Max(0f, stamina - v);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateTombStone() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void OnDeath()
+    {
+        CreateTombStone();
+        base.OnDeath();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void EdgeOfWorldKill(float dt) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetBodyArmor() => m_inventory.GetEquippedItems().Sum(i => i.m_shared.m_armor);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages) => item.m_shared.m_food > 0f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetInventorySize() { }
+
+    /// <summary>The recipes of the database this player can craft (here: all of them).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetAvailableRecipes(ref List<Recipe> available) => available.AddRange(ObjectDB.instance?.m_recipes ?? new List<Recipe>());
+}
+
+public class BaseAI : MonoBehaviour
+{
+    protected Character m_targetCreature;
+    private bool huntPlayer;
+
+    private bool alerted;
+
+    public static bool IsEnemy(Character a, Character b) => a.GetFaction() != b.GetFaction();
+    public bool IsAlerted() => alerted;
+    public Character GetTargetCreature() => m_targetCreature;
+    public void SetHuntPlayer(bool hunt) => huntPlayer = hunt;
+    public void StopMoving() => GetComponent<Character>()?.SetMoveDir(Vector3.zero);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < 30f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void Flee(float dt, Vector3 from) => GetComponent<Character>()?.SetMoveDir((transform.position - from).normalized);
+}
+
+public class MonsterAI : BaseAI
+{
+    public float m_viewRange = 50f;
+    public float m_hearRange = 9999f;
+    public float m_alertRange = 9999f;
+    public float m_randomMoveRange = 32f;
+    public float m_fleeIfLowHealth;
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected bool UpdateAI(float dt) => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        canHearTarget = CanHearTarget(m_targetCreature);
+        canSeeTarget = CanSeeTarget(m_targetCreature);
+    }
+}
+
+public class Tameable : MonoBehaviour
+{
+    public Sadle m_saddle;
+    public bool m_startsTamed;
+    public List<string> m_randomStartingName = new List<string>();
+}
+
+public class Ragdoll : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Vector3 velocity, float hue, float saturation, float value, EffectList dropItems) { }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public bool m_isPlayer;
+    public Player m_playerComponent;
+    private readonly Dictionary<string, int> items = new Dictionary<string, int>();
+    private int model;
+    private Vector3 skin, hair;
+
+    public int GetModelIndex() => model;
+    public void SetModel(int index) => model = index;
+    public void SetSkinColor(Vector3 color) => skin = color;
+    public void SetHairColor(Vector3 color) => hair = color;
+    public void SetHairItem(int hash) => items["hair"] = hash;
+    public void SetBeardItem(int hash) => items["beard"] = hash;
+    public void SetHelmetItem(int hash) => items["helmet"] = hash;
+    public void SetChestItem(int hash) => items["chest"] = hash;
+    public void SetLegItem(int hash) => items["legs"] = hash;
+    public void SetShoulderItem(int hash, int variant, int itemLevel) => items["shoulder"] = hash;
+    public void SetLeftItem(int hash, int variant, int itemLevel) => items["left"] = hash;
+    public void SetRightItem(int hash, int itemLevel) => items["right"] = hash;
+}
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+    public static int GetHash(string name) => name.GetStableHashCode();
+    public void SetBool(int hash, bool value) => bools[hash] = value;
+}
+
+public class Talker : MonoBehaviour
+{
+    public enum Type { Whisper, Normal, Shout, Ping }
+}
+
+public class Sadle : MonoBehaviour, IDoodadController
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool UpdateRiding(float dt) => true;
+}
+
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, ElementalMagic = 9 }
+
+    private readonly Dictionary<SkillType, float> levels = new Dictionary<SkillType, float>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RaiseSkill(SkillType skillType, float factor = 1f) =>
+        levels[skillType] = Mathf.Min(100f, GetSkillLevel(skillType) + factor);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetSkillLevel(SkillType skillType) => levels.TryGetValue(skillType, out float l) ? l : 0f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDeath()
+    {
+        foreach (var k in levels.Keys.ToList())
+        {
+            levels[k] *= 0.95f;
+        }
+    }
+}
+
+public class SEMan
+{
+    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
+    public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
+    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
+    public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
+    public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
+    public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
+    public static readonly int s_statusEffectSoftDeath = "SoftDeath".GetStableHashCode();
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+
+    private readonly Character character;
+    private readonly List<StatusEffect> effects = new List<StatusEffect>();
+
+    public SEMan(Character character) => this.character = character;
+
+    public bool HaveStatusEffect(int nameHash) => effects.Any(e => e.NameHash() == nameHash);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = 0) =>
+        ObjectDB.instance?.GetStatusEffect(nameHash) is StatusEffect se ? AddStatusEffect(se, resetTime, itemLevel, skillLevel, worldLevel) : null;
+
+    /// <summary>A copy of the effect, set up on this creature (the one already there if it has it).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = 0)
+    {
+        var had = effects.FirstOrDefault(e => e.NameHash() == statusEffect.NameHash());
+        if (had != null)
+        {
+            return had;
+        }
+
+        var copy = UnityEngine.Object.Instantiate(statusEffect);
+        copy.name = statusEffect.name;
+        copy.Setup(character);
+        effects.Add(copy);
+        return copy;
+    }
+
+    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
+    {
+        var e = effects.FirstOrDefault(s => s.NameHash() == nameHash);
+        if (e == null)
+        {
+            return false;
+        }
+
+        e.Stop();
+        effects.Remove(e);
+        return true;
+    }
+}
+
+public class StatusEffect : ScriptableObject
+{
+    public string m_name = "";
+    public string m_tooltip = "";
+    public Sprite m_icon;
+    public float m_ttl;
+    public string m_startMessage = "";
+    public string m_stopMessage = "";
+    public EffectList m_startEffects = new EffectList();
+    public EffectList m_stopEffects = new EffectList();
+    public Character m_character;
+
+    public int NameHash() => name.GetStableHashCode();
+
+    public virtual void Setup(Character character)
+    {
+        m_character = character;
+        m_startEffects.Create(character.transform.position, character.transform.rotation, character.transform);
+    }
+
+    public virtual void Stop() => m_stopEffects.Create(m_character.transform.position, m_character.transform.rotation);
+}
+
+public class SE_Stats : StatusEffect
+{
+    public float m_speedModifier;
+}
+
+public class HitData
+{
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret }
+
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+    }
+
+    public DamageTypes m_damage;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public bool m_dodgeable = true;
+    public bool m_blockable = true;
+    public bool m_ranged;
+    public float m_staggerMultiplier = 1f;
+    public short m_toolTier;
+    public Skills.SkillType m_skill;
+    public HitType m_hitType;
+    private Character attacker;
+
+    public Character GetAttacker() => attacker;
+    public void SetAttacker(Character character) => attacker = character;
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+}
+
+namespace SoftReferenceableAssets
+{
+    /// <summary>An asset loaded on demand (held here from the start).</summary>
+    public struct SoftReference<T> where T : UnityEngine.Object
+    {
+        private int loads;
+        public T Asset { get; set; }
+        public string Name => Asset?.name ?? "";
+        public void Load() => loads++;
+        public void Release() => loads--;
+    }
+}

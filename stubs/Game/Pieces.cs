@@ -1,0 +1,580 @@
+// Stand-in for the game's placed things and their interfaces (Interactable, Hoverable, TextReceiver,
+// IDestructible, IDoodadController; Piece, PieceTable, WearNTear, Door, Container, Bed, Chair, Fireplace,
+// CraftingStation, CookingStation, Fermenter, Smelter, ItemStand, Sign, Pickable, Plant, Destructible, rocks
+// and trees, Trader, Ship, Turret, Projectile, portals, drops): fields the plug-in reads and sets, and the
+// methods it calls or patches, with simple bodies (doors open and close, damage takes health).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
+public interface TextReceiver
+{
+    string GetText();
+    void SetText(string text);
+}
+
+public interface IDestructible
+{
+    void Damage(HitData hit);
+    DestructibleType GetDestructibleType();
+}
+
+public interface IDoodadController
+{
+}
+
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+
+public class Piece : MonoBehaviour
+{
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+
+    public string m_name = "";
+    public PieceCategory m_category;
+    public bool m_canBeRemoved = true;
+}
+
+public class PieceTable : MonoBehaviour
+{
+    public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost) { }
+}
+
+/// <summary>A built piece's health and its looks as it wears.</summary>
+public class WearNTear : MonoBehaviour, IDestructible
+{
+    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble }
+
+    public float m_health = 100f;
+    public MaterialType m_materialType;
+    public bool m_noRoofWear = true;
+    public bool m_noSupportWear = true;
+    public GameObject m_new, m_worn, m_broken, m_wet;
+    public EffectList m_destroyedEffect = new EffectList();
+    public Action m_onDestroyed;
+    private float health = -1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => health = m_health;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) => ApplyDamage(hit.GetTotalDamage());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ApplyDamage(float damage)
+    {
+        health -= damage;
+        if (health <= 0f)
+        {
+            Remove();
+        }
+
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Remove()
+    {
+        m_destroyedEffect.Create(transform.position, transform.rotation);
+        m_onDestroyed?.Invoke();
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+    public float GetHealthPercentage() => Mathf.Clamp01((health < 0f ? m_health : health) / m_health);
+}
+
+public class Door : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "door";
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
+    public EffectList m_lockedEffects = new EffectList();
+
+    /// <summary>Opens a closed door away from the user, or closes an open one (the state in the ZDO).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        var zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (hold || zdo == null)
+        {
+            return false;
+        }
+
+        int state = zdo.GetInt(ZDOVars.s_state);
+        bool forward = Vector3.Dot(transform.forward, character.transform.position - transform.position) < 0f;
+        zdo.Set(ZDOVars.s_state, state != 0 ? 0 : forward ? 1 : -1);
+        (state != 0 ? m_closeEffects : m_openEffects).Create(transform.position, transform.rotation);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+
+    public string GetHoverName() => m_name;
+}
+
+public class Container : MonoBehaviour, Hoverable, Interactable
+{
+    public enum PrivacySetting { Private, Group, Public }
+
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    public bool m_autoDestroyEmpty;
+    public DropTable m_defaultItems = new DropTable();
+    private Inventory m_inventory;
+    private bool inUse;
+
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, null, m_width, m_height);
+    public bool IsInUse() => inUse;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+
+        inUse = true;
+        InventoryGui.instance?.Show(this);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+
+    public string GetHoverName() => m_name;
+}
+
+/// <summary>What a container or creature drops: the listed items.</summary>
+public class DropTable
+{
+    public List<GameObject> m_drops = new List<GameObject>();
+}
+
+public class Bed : MonoBehaviour, Hoverable, Interactable
+{
+    public Transform m_spawnPoint;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat || !(human is Player p))
+        {
+            return false;
+        }
+
+        p.AttachStart(m_spawnPoint != null ? m_spawnPoint : transform, gameObject, true, true, false, "attach_bed", Vector3.up * 0.5f);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(GetHoverName());
+
+    public string GetHoverName() => "$piece_bed";
+}
+
+public class Chair : MonoBehaviour
+{
+    public Transform m_attachPoint;
+}
+
+public class Fireplace : MonoBehaviour, Hoverable, Interactable
+{
+    public float m_maxFuel = 10f;
+    public float m_secPerFuel = 3f;
+    public bool m_infiniteFuel;
+    public bool m_disableCoverCheck;
+    public float m_coverCheckOffset = 0.5f;
+    public float m_checkTerrainOffset = 0.2f;
+    public GameObject m_enabledObject;
+    public GameObject m_smokeSpawner;
+
+    public bool IsBurning() => m_infiniteFuel || (GetComponent<ZNetView>()?.GetZDO()?.GetFloat("fuel") ?? 0f) > 0f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize("$piece_fire");
+
+    public string GetHoverName() => "$piece_fire";
+}
+
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player))
+        {
+            return false;
+        }
+
+        InventoryGui.instance?.Show(null);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+
+    public string GetHoverName() => m_name;
+}
+
+public class CookingStation : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+public class Fermenter : MonoBehaviour
+{
+    public string m_name = "$piece_fermenter";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverName() => m_name;
+}
+
+public class Smelter : MonoBehaviour
+{
+}
+
+/// <summary>A stand that shows the item put on it.</summary>
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
+{
+    public enum OrientationType { Horizontal, Vertical }
+
+    public Transform m_attachOther;
+    public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
+    public OrientationType m_orientationType;
+    public bool m_canBeRemoved = true;
+    public string m_name = "$piece_itemstand";
+
+    /// <summary>What of an item prefab is shown on a stand: its "attach" child, else the whole item.</summary>
+    public static GameObject GetAttachPrefab(GameObject item) => item.transform.Find("attach")?.gameObject ?? item;
+
+    public static GameObject GetAttachGameObject(GameObject prefab) => prefab;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+
+    public string GetHoverName() => m_name;
+}
+
+public class Sign : MonoBehaviour
+{
+    public TMP_Text m_textWidget;
+}
+
+public class Pickable : MonoBehaviour
+{
+    public GameObject m_itemPrefab;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || m_itemPrefab == null || !(character is Player p))
+        {
+            return false;
+        }
+
+        p.GetInventory().AddItem(m_itemPrefab, 1);
+        ZNetScene.instance?.Destroy(gameObject);
+        return true;
+    }
+}
+
+public class Plant : MonoBehaviour
+{
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+}
+
+public class Destructible : MonoBehaviour, IDestructible
+{
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+    public float m_health = 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f)
+        {
+            ZNetScene.instance?.Destroy(gameObject);
+        }
+    }
+
+    public DestructibleType GetDestructibleType() => m_destructibleType;
+}
+
+public class MineRock : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { }
+}
+
+public class MineRock5 : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { }
+}
+
+public class TreeBase : MonoBehaviour
+{
+    public float m_health = 100f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { }
+}
+
+public class TreeLog : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) { }
+}
+
+public class Trader : MonoBehaviour
+{
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 1;
+        public string m_name = "";
+        public string m_tooltip = "";
+        public string m_requiredGlobalKey = "";
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
+        public EffectList m_buyPlayerEffects = new EffectList();
+    }
+
+    public string m_name = "";
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnBought(TradeItem item) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSold() { }
+}
+
+public class Ship : MonoBehaviour, IDoodadController
+{
+    private static readonly List<Ship> ships = new List<Ship>();
+    private readonly List<Player> players = new List<Player>();
+
+    public static Ship GetLocalShip() => ships.FirstOrDefault(s => Player.m_localPlayer != null && s.IsPlayerInBoat(Player.m_localPlayer));
+    public bool IsPlayerInBoat(Player player) => players.Contains(player);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() => ships.Add(this);
+
+    private void OnDestroy() => ships.Remove(this);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CustomFixedUpdate(float fixedDeltaTime) => ApplyEdgeForce(fixedDeltaTime);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ApplyEdgeForce(float dt) { }
+}
+
+public class ShipControlls : MonoBehaviour, Hoverable, Interactable
+{
+    public Ship m_ship;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || !(character is Player p) || m_ship == null)
+        {
+            return false;
+        }
+
+        p.StartDoodadControl(m_ship);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize("$piece_ship_sail");
+
+    public string GetHoverName() => "$piece_ship";
+}
+
+public class Turret : MonoBehaviour, Hoverable, Interactable
+{
+    public class AmmoType
+    {
+        public ItemDrop m_ammo;
+        public GameObject m_visual;
+    }
+
+    public GameObject m_eye;
+    public ItemDrop m_defaultAmmo;
+    public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
+    public int m_maxAmmo = 10;
+    public float m_viewDistance = 10f;
+    public float m_horizontalAngle = 25f;
+    public bool m_targetPlayers = true;
+    public bool m_targetTamed = true;
+    private float cooldown;
+
+    public bool IsCoolingDown() => cooldown > 0f;
+
+    /// <summary>Fires the default ammo's projectile along the turret's facing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShootProjectile()
+    {
+        var shot = m_defaultAmmo != null ? Instantiate(m_defaultAmmo.gameObject, transform.position + transform.forward, transform.rotation) : null;
+        cooldown = 2f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateTarget(float dt) => cooldown = Mathf.Max(0f, cooldown - dt);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => Localization.instance.Localize("$piece_turret");
+
+    public string GetHoverName() => "$piece_turret";
+}
+
+public class Projectile : MonoBehaviour
+{
+    public float m_aoe;
+    public float m_gravity;
+    public float m_ttl = 4f;
+    public bool m_respawnItemOnHit = true;
+    public ItemDrop.ItemData m_spawnItem;
+    public GameObject m_spawnOnHit;
+    public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
+    public EffectList m_hitEffects = new EffectList();
+    private Character owner;
+    private Vector3 velocity;
+    private HitData hitData;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        this.owner = owner;
+        this.velocity = velocity;
+        this.hitData = hitData;
+    }
+}
+
+public class CircleProjector : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+}
+
+/// <summary>A portal between two points.</summary>
+public class TeleportWorld : MonoBehaviour
+{
+    public EffectFade m_target_found;
+    public MeshRenderer m_model;
+    public Color m_colorTargetfound = Color.cyan;
+}
+
+public class EffectFade : MonoBehaviour
+{
+    public void SetActive(bool active) => gameObject.SetActive(active);
+}
+
+public class HoverText : MonoBehaviour
+{
+    public string m_text = "";
+}
+
+/// <summary>Areas with an effect (heat, fire, ...) around a point.</summary>
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16 }
+
+    private static readonly List<EffectArea> areas = new List<EffectArea>();
+    public Type m_type;
+
+    private void Awake() => areas.Add(this);
+    private void OnDestroy() => areas.Remove(this);
+    public static List<EffectArea> GetAllAreas() => areas;
+}
+
+public class Procreation : MonoBehaviour
+{
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    public class Drop
+    {
+        public GameObject m_prefab;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+}

@@ -1,0 +1,344 @@
+// Stand-in for the game's screens and input (Terminal and its console commands, Hud, Menu, InventoryGui and its
+// grid, StoreGui, SkillsDialog, DamageText, MessageHud, Chat, TextInput, EnemyHud, Localization, ZInput, Utils,
+// AudioMan): console commands are registered and run by name with their output kept in lines; messages,
+// texts and requests are kept in fields; no keys are ever pressed.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Terminal : MonoBehaviour
+{
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public Terminal Context;
+    }
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleCommand
+    {
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command;
+            Description = description;
+            Action = action;
+            commands[command.ToLowerInvariant()] = this;
+        }
+
+        public string Command { get; }
+        public string Description { get; }
+        public ConsoleEvent Action { get; }
+    }
+
+    public static bool m_cheat;
+    private static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    public List<string> m_chatBuffer = new List<string>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void InitTerminal() { }
+
+    public void AddString(string text) => m_chatBuffer.Add(text);
+
+    /// <summary>Runs the command named by the first word, with the words as its arguments.</summary>
+    public void TryRunCommand(string text)
+    {
+        string[] words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0 && commands.TryGetValue(words[0].ToLowerInvariant(), out var c))
+        {
+            c.Action(new ConsoleEventArgs { Args = words, Context = this });
+        }
+        else
+        {
+            AddString("Unknown command " + text);
+        }
+    }
+}
+
+/// <summary>The console: a terminal toggled with F5.</summary>
+public class Console : Terminal
+{
+    public static Console instance;
+    private bool visible;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.visible;
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public bool m_userHidden;
+    public TMP_Text m_healthText;
+    public TMP_Text m_eitrText;
+    public Animator m_eitrAnimator;
+    public RectTransform m_eitrBarRoot;
+    public GuiBar m_eitrBarSlow;
+    public GuiBar m_eitrBarFast;
+
+    private void Awake() => instance = this;
+
+    public void SetEitrBarSize(float size) => m_eitrBarRoot.sizeDelta = new Vector2(size, m_eitrBarRoot.sizeDelta.y);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateHealth(Player player) => m_healthText.text = Mathf.CeilToInt(player.GetHealth()).ToString();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateEitr(Player player, float dt) { }
+}
+
+public class GuiBar : MonoBehaviour
+{
+    private float value;
+    public void SetValue(float v) => value = v;
+}
+
+public class UITooltip : MonoBehaviour
+{
+    private string topic = "", text = "";
+    private RectTransform anchor;
+
+    public void Set(string topic, string text, RectTransform anchor = null)
+    {
+        this.topic = topic;
+        this.text = text;
+        this.anchor = anchor;
+    }
+}
+
+public class Menu : MonoBehaviour
+{
+    public static bool IsVisible() => false;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { }
+}
+
+/// <summary>One slot of an inventory grid on screen.</summary>
+public class InventoryElement : MonoBehaviour
+{
+    public Vector2i Position;
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    public float m_elementSpace = 70f;
+    public RectTransform m_gridRoot;
+    private List<InventoryElement> m_elements = new List<InventoryElement>();
+    private Vector2i m_selected;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        int count = inventory.GetWidth() * inventory.GetHeight();
+        while (m_elements.Count < count)
+        {
+            var pos = new Vector2i(m_elements.Count % inventory.GetWidth(), m_elements.Count / inventory.GetWidth());
+            var go = new GameObject("Element", typeof(RectTransform));
+            go.transform.SetParent(m_gridRoot, false);
+            ((RectTransform)go.transform).anchoredPosition = new Vector2(pos.x * m_elementSpace, -pos.y * m_elementSpace);
+            var element = go.AddComponent<InventoryElement>();
+            element.Position = pos;
+            m_elements.Add(element);
+        }
+    }
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public InventoryGrid m_playerGrid;
+    public RectTransform m_player;
+    public RectTransform m_crafting;
+    private bool visible;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.visible;
+    public void Hide() => visible = false;
+    public void SetInventorySize(int rows) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show(Container container, int activeGroup = 1) => visible = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoCrafting(Player player) { }
+}
+
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    public Button m_buyButton;
+    public Button m_sellButton;
+    private Trader trader;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.trader != null;
+    public void Hide() => trader = null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show(Trader trader) => this.trader = trader;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BuySelectedItem() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanAfford(Trader.TradeItem item) => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private ItemDrop.ItemData GetSellableItem() => null;
+}
+
+public class SkillsDialog : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
+    public RectTransform m_listRoot;
+    public float m_spacing = 80f;
+    public RectTransform m_tooltipAnchor;
+    public TMP_Text m_totalSkillText;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Player player) { }
+}
+
+public class DamageText : MonoBehaviour
+{
+    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) { }
+}
+
+public class EnemyHud : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TestShow(Character c, bool isVisible) => isVisible;
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    public readonly List<string> m_messages = new List<string>();
+
+    private void Awake() => instance = this;
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool notifyRemote = false, bool localize = true) =>
+        m_messages.Add(text);
+
+    public void MessageAll(MessageType type, string text) => ShowMessage(type, text);
+}
+
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    private readonly Dictionary<GameObject, string> npcTexts = new Dictionary<GameObject, string>();
+
+    private void Awake() => instance = this;
+
+    public bool HasFocus() => false;
+
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large) =>
+        npcTexts[talker] = text;
+
+    public void ClearNpcText(GameObject talker) => npcTexts.Remove(talker);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SendText(Talker.Type type, string text) { }
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private TextReceiver receiver;
+    private string topic = "";
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.receiver != null;
+
+    public void RequestText(TextReceiver sender, string topic, int charLimit)
+    {
+        receiver = sender;
+        this.topic = topic;
+    }
+
+    public void Hide() => receiver = null;
+
+    /// <summary>Hands the typed text to whoever asked for it.</summary>
+    private void setText(string text)
+    {
+        receiver?.SetText(text);
+        receiver = null;
+    }
+}
+
+public class Localization
+{
+    public static Localization instance { get; } = new Localization();
+
+    /// <summary>The text (no $tokens are translated here), followed by its words.</summary>
+    public string Localize(string text, params string[] words) => words.Length == 0 ? text : text + " " + string.Join(" ", words);
+}
+
+/// <summary>Keys and buttons (none are held here).</summary>
+public static class ZInput
+{
+    public static Vector3 pointerPosition => Vector3.zero;
+    public static bool IsGamepadActive() => false;
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
+    public static bool GetButtonDown(string name) => false;
+    public static bool GetMouseButtonDown(int button) => false;
+    public static float GetMouseScrollWheel() => 0f;
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return clone >= 0 ? name.Substring(0, clone) : name;
+    }
+
+    public static Transform FindChild(Transform aParent, string aName)
+    {
+        foreach (Transform child in aParent)
+        {
+            if (child.name == aName)
+            {
+                return child;
+            }
+
+            var found = FindChild(child, aName);
+            if (found != null)
+            {
+                return found;
+            }
+        }
+
+        return null;
+    }
+
+    public static Camera GetMainCamera() => GameCamera.instance?.GetComponent<Camera>();
+    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
+}
+
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
+
+    private void Awake() => instance = this;
+}

@@ -1,0 +1,659 @@
+// Stand-in for the game's world (World, WorldGenerator, ZoneSystem, Heightmap and its builder, clutter,
+// spawners, weather, water, minimap, Game, camera, player profile and controls): the fields the plug-in
+// reads and sets and the methods it calls or patches, with simple bodies. Ground height comes from the
+// world generator's biome height, as in the game.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public struct Vector2i
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+}
+
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public short x, y;
+
+    public Vector2s(int x, int y)
+    {
+        this.x = (short)x;
+        this.y = (short)y;
+    }
+
+    public bool Equals(Vector2s other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2s v && Equals(v);
+    public override int GetHashCode() => x << 16 ^ y;
+    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
+    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
+    public override string ToString() => $"({x},{y})";
+}
+
+public class World
+{
+    public string m_name = "";
+    public string m_seedName = "";
+    public int m_seed;
+    public bool m_menu;
+
+    public World(string name, string seedName)
+    {
+        m_name = name;
+        m_seedName = seedName;
+        m_seed = seedName.GetStableHashCode();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static string GenerateSeed()
+    {
+        const string chars = "abcdefghijklmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ023456789";
+        return new string(Enumerable.Range(0, 10).Select(_ => chars[UnityEngine.Random.Range(0, chars.Length)]).ToArray());
+    }
+}
+
+/// <summary>The game's terrain: a biome and a height for every point of the world.</summary>
+public class WorldGenerator
+{
+    private static WorldGenerator m_instance;
+    private readonly World world;
+    private List<Vector2> m_lakes = new List<Vector2>();
+
+    private WorldGenerator(World world) => this.world = world;
+
+    internal static WorldGenerator instance => m_instance;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void Initialize(World world)
+    {
+        m_instance = new WorldGenerator(world);
+        m_instance.Pregenerate();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Pregenerate()
+    {
+        m_lakes = new List<Vector2>();
+        var rng = new System.Random(world.m_seed);
+        for (int i = 0; i < 16; i++)
+        {
+            m_lakes.Add(new Vector2(rng.Next(-10000, 10000), rng.Next(-10000, 10000)));
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        float d = new Vector2(wx, wy).magnitude;
+        return d > 10000f ? Heightmap.Biome.Ocean : d > 6000f ? Heightmap.Biome.Plains : d > 3000f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false, bool noMountainHeight = false)
+    {
+        mask = Color.black;
+        return biome == Heightmap.Biome.Ocean ? 20f : 30f + Mathf.PerlinNoise(wx * 0.01f, wy * 0.01f) * 10f;
+    }
+
+    internal float GetHeight(float wx, float wy) => GetBiomeHeight(GetBiome(wx, wy), wx, wy, out _);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float GetForestFactor(Vector3 pos) => Mathf.PerlinNoise(pos.x * 0.01f, pos.z * 0.01f) * 1.5f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsAshlands(float x, float y) => y < -12000f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsDeepnorth(float x, float y) => y > 12000f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float GetAshlandsOceanGradient(float x, float y) => Mathf.Clamp01((-y - 12000f) / 500f);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static double DeepNorthWaveFade(float x, float y) => Mathf.Clamp01((y - 12000f) / 500f);
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public enum SpawnMode { Full, Client, Ghost }
+
+    /// <summary>A round area kept free of vegetation.</summary>
+    public class ClearArea
+    {
+        public Vector3 m_center;
+        public float m_radius;
+
+        public ClearArea(Vector3 p, float r)
+        {
+            m_center = p;
+            m_radius = r;
+        }
+    }
+
+    public class ZoneLocation
+    {
+        public string m_prefabName = "";
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
+        public bool m_iconAlways;
+        public bool m_iconPlaced;
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public const float c_ZoneSize = 64f;
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+    private readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
+    private readonly HashSet<Vector2s> generated = new HashSet<Vector2s>();
+    private readonly HashSet<string> globalKeys = new HashSet<string>();
+
+    public static Vector2s GetZone(Vector3 point) =>
+        new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2) / c_ZoneSize));
+
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    private void Awake() => instance = this;
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance?.GetHeight(p.x, p.z) ?? m_waterLevel;
+
+    public float GetSolidHeight(Vector3 p) => GetGroundHeight(p);
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return WorldGenerator.instance != null;
+    }
+
+    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
+    public bool IsZoneLoaded(Vector2s zone) => generated.Contains(zone);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool IsZoneGenerated(Vector2s zoneID) => generated.Contains(zoneID);
+
+    public bool GetGlobalKey(string name) => globalKeys.Any(k => k == name || k.StartsWith(name + " "));
+
+    public bool GetGlobalKey(string name, out string value)
+    {
+        var key = globalKeys.FirstOrDefault(k => k == name || k.StartsWith(name + " "));
+        value = key == null || key == name ? "" : key.Substring(name.Length + 1);
+        return key != null;
+    }
+
+    public void SetGlobalKey(string name)
+    {
+        globalKeys.RemoveWhere(k => k == name.Split(' ')[0] || k.StartsWith(name.Split(' ')[0] + " "));
+        globalKeys.Add(name);
+    }
+
+    public void RemoveGlobalKey(string name) => globalKeys.RemoveWhere(k => k == name || k.StartsWith(name + " "));
+
+    public bool FindLocations(string name, ref List<LocationInstance> locations)
+    {
+        locations.AddRange(m_locationInstances.Values.Where(l => l.m_location.m_prefabName == name));
+        return locations.Count > 0;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated) =>
+        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
+    {
+        yield break;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    /// <summary>Makes the zone with its locations, the first time it is needed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateLocalZones(Vector3 refPoint)
+    {
+        var zone = GetZone(refPoint);
+        if (generated.Add(zone))
+        {
+            var clear = new List<ClearArea>();
+            PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas,
+        SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        if (m_locationInstances.TryGetValue(zoneID, out var li) && !li.m_placed && li.m_location.m_prefab.Asset != null)
+        {
+            spawnedObjects.Add(Instantiate(li.m_location.m_prefab.Asset, li.m_position, Quaternion.identity));
+            li.m_placed = true;
+            m_locationInstances[zoneID] = li;
+        }
+    }
+}
+
+public class Heightmap : MonoBehaviour
+{
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, Ocean = 256, Mistlands = 512 }
+
+    public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
+    public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
+    public static Color m_paintMaskPaved = new Color(0f, 0f, 1f, 1f);
+    private Mesh m_renderMesh;
+    private int m_width = 32;
+    private float m_scale = 1f;
+    private bool m_isDistantLod;
+
+    public bool IsDistantLod => m_isDistantLod;
+
+    /// <summary>The colour a biome is painted with (its splat weights).</summary>
+    public static Color GetBiomeColor(Biome biome) => biome switch
+    {
+        Biome.Swamp => new Color(1f, 0f, 0f, 0f),
+        Biome.Mountain => new Color(0f, 1f, 0f, 0f),
+        Biome.BlackForest => new Color(0f, 0f, 1f, 0f),
+        Biome.Plains => new Color(0f, 0f, 0f, 1f),
+        Biome.AshLands => new Color(1f, 0f, 0f, 1f),
+        Biome.Mistlands => new Color(0f, 0f, 1f, 1f),
+        _ => new Color(0f, 0f, 0f, 0f),
+    };
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) =>
+        WorldGenerator.instance?.GetBiome(point.x, point.z, oceanLevel, waterAlwaysOcean) ?? Biome.None;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RebuildRenderMesh()
+    {
+        m_renderMesh ??= new Mesh { name = "heightmap" };
+        int n = m_width + 1;
+        var verts = new List<Vector3>();
+        for (int z = 0; z < n; z++)
+        {
+            for (int x = 0; x < n; x++)
+            {
+                var p = transform.position + new Vector3((x - m_width / 2f) * m_scale, 0f, (z - m_width / 2f) * m_scale);
+                verts.Add(new Vector3(p.x, WorldGenerator.instance?.GetHeight(p.x, p.z) ?? 0f, p.z) - transform.position);
+            }
+        }
+
+        m_renderMesh.SetVertices(verts);
+    }
+}
+
+/// <summary>Builds terrain data for areas on a thread, keeping at most 16 finished areas.</summary>
+public class HeightmapBuilder
+{
+    public class HMBuildData
+    {
+        public Vector3 m_center;
+        public int m_width;
+        public float m_scale;
+        public bool m_distantLod;
+        public WorldGenerator m_worldGen;
+
+        public HMBuildData(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
+        {
+            m_center = center;
+            m_width = width;
+            m_scale = scale;
+            m_distantLod = distantLod;
+            m_worldGen = worldGen;
+        }
+
+        public bool IsEqual(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen) =>
+            m_center == center && m_width == width && m_scale == scale && m_distantLod == distantLod && m_worldGen == worldGen;
+    }
+
+    private readonly object m_lock = new object();
+    private readonly List<HMBuildData> m_toBuild = new List<HMBuildData>();
+    private readonly List<HMBuildData> m_ready = new List<HMBuildData>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RequestTerrainSync(Vector3 center, int width, float scale, bool distantLod, WorldGenerator worldGen)
+    {
+        lock (m_lock)
+        {
+            if (!m_toBuild.Any(b => b.IsEqual(center, width, scale, distantLod, worldGen)))
+            {
+                m_toBuild.Add(new HMBuildData(center, width, scale, distantLod, worldGen));
+            }
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void BuildThread()
+    {
+        lock (m_lock)
+        {
+            while (m_toBuild.Count > 0 && m_ready.Count < 16)
+            {
+                m_ready.Add(m_toBuild[0]);
+                m_toBuild.RemoveAt(0);
+            }
+        }
+    }
+}
+
+public class TerrainOp : MonoBehaviour
+{
+    public class Settings
+    {
+        public bool m_level;
+        public bool m_raise;
+        public bool m_smooth;
+    }
+
+    public Settings m_settings = new Settings();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+}
+
+public class ClutterSystem : MonoBehaviour
+{
+    public class Clutter
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public float m_minAlt, m_maxAlt = 1000f;
+        public bool m_snapToWater;
+        public float m_minOceanDepth, m_maxOceanDepth;
+        public float m_minVegetation, m_maxVegetation;
+        public bool m_onCleared, m_onUncleared = true;
+        public float m_maxTilt = 90f;
+        public bool m_inForest;
+        public float m_forestTresholdMin, m_forestTresholdMax = 1f;
+    }
+
+    public static ClutterSystem instance;
+    public List<Clutter> m_clutter = new List<Clutter>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => instance = this;
+}
+
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        if (critter.m_prefab != null)
+        {
+            Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+        }
+    }
+}
+
+public class RandEventSystem : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRandomEvent(float dt) { }
+}
+
+/// <summary>One kind of weather: light, fog, wind and what it does to the player.</summary>
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_default, m_isWet, m_isFreezing, m_isFreezingAtNight, m_isCold, m_isColdAtNight, m_alwaysDark;
+    public Color m_ambColorNight, m_ambColorDay;
+    public Color m_fogColorNight, m_fogColorMorning, m_fogColorDay, m_fogColorEvening;
+    public Color m_fogColorSunNight, m_fogColorSunMorning, m_fogColorSunDay, m_fogColorSunEvening;
+    public float m_fogDensityNight, m_fogDensityMorning, m_fogDensityDay, m_fogDensityEvening;
+    public Color m_sunColorNight, m_sunColorMorning, m_sunColorDay, m_sunColorEvening;
+    public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
+    public float m_windMin, m_windMax = 1f;
+    public GameObject m_envObject;
+    public GameObject[] m_psystems = new GameObject[0];
+    public float m_rainCloudAlpha;
+    public float m_snowBuildup;
+    public float m_cloudOpacityNight, m_cloudOpacityMorning, m_cloudOpacityDay, m_cloudOpacityEvening;
+    public Gradient m_auroraColors;
+    public float m_auroraIntensityNight, m_auroraIntensityMorning, m_auroraIntensityDay, m_auroraIntensityEvening;
+
+    public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1200;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    private string m_forceEnv = "";
+    private float debugWindAngle = -1f, debugWindIntensity;
+    private Vector3 windDir;
+    private float windIntensity;
+
+    private void Awake() => instance = this;
+
+    private static float DayFraction => instance == null ? 0.5f : instance.m_debugTimeOfDay ? instance.m_debugTime
+        : (float)(ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec / instance.m_dayLengthSec);
+    public static bool IsNight() => DayFraction < 0.25f || DayFraction > 0.75f;
+    public static bool IsAfternoon() => DayFraction > 0.5f && DayFraction <= 0.75f;
+    public int GetDay() => (int)(ZNet.instance.GetTimeSeconds() / m_dayLengthSec);
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    public bool IsTimeSkipping() => false;
+    public void SetForceEnvironment(string env) => m_forceEnv = env;
+    public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
+
+    public void SetDebugWind(float angle, float intensity)
+    {
+        debugWindAngle = angle;
+        debugWindIntensity = intensity;
+    }
+
+    public void ResetDebugWind() => debugWindAngle = -1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetEnvironmentOverride() => m_forceEnv;
+
+    /// <summary>The wind of the moment: past 10500 m from the centre it blows hard toward the middle.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateWind(long timeSec, float dt)
+    {
+        var p = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+        float d = new Vector2(p.x, p.z).magnitude;
+        if (debugWindAngle >= 0f)
+        {
+            windDir = new Vector3(Mathf.Sin(debugWindAngle * Mathf.Deg2Rad), 0f, Mathf.Cos(debugWindAngle * Mathf.Deg2Rad));
+            windIntensity = debugWindIntensity;
+        }
+        else if (d > 10500f)
+        {
+            windDir = new Vector3(-p.x / d, 0f, -p.z / d);
+            windIntensity = 1f;
+        }
+        else
+        {
+            float a = timeSec % 3600 / 3600f * Mathf.PI * 2;
+            windDir = new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a));
+            windIntensity = 0.5f;
+        }
+    }
+}
+
+public class WaterVolume : MonoBehaviour
+{
+    private float m_forceDepth = -10000f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
+    {
+        float level = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+        return m_forceDepth >= 0f ? transform.position.y + m_forceDepth : Utils.LengthXZ(point) > 10500f ? level - 100f : level;
+    }
+}
+
+public enum LiquidType { Water, Tar, All = 10 }
+
+public static class Floating
+{
+    /// <summary>The surface of the liquid at a point, or -10000 where there is none.</summary>
+    /// <summary>The water surface at a point, from the nearest water volume (kept in previousAndOut).</summary>
+    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
+    {
+        previousAndOut ??= UnityEngine.Object.FindObjectsByType<WaterVolume>(FindObjectsSortMode.None)
+            .OrderBy(w => (w.transform.position - p).sqrMagnitude).FirstOrDefault();
+        return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : -10000f;
+    }
+
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) =>
+        type == LiquidType.Tar ? -10000f : ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
+}
+
+public class Minimap : MonoBehaviour
+{
+    public enum MapMode { None, Small, Large }
+
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+    }
+
+    public static Minimap instance;
+    public float m_pixelSize = 64f;
+    public int m_textureSize = 256;
+    private string m_cachedMinimapMetaPath = "";
+    private readonly List<PinData> m_pins = new List<PinData>();
+    private MapMode mode = MapMode.Small;
+
+    private void Awake() => instance = this;
+
+    public static bool IsOpen() => instance != null && instance.mode == MapMode.Large;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMapMode(MapMode mode) => this.mode = mode;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TryLoadMinimapTextureData(int worldSeed) => System.IO.File.Exists(m_cachedMinimapMetaPath);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void GenerateWorldMap() { }
+}
+
+/// <summary>Who wrote a pin, on which platform.</summary>
+public struct PlatformUserID
+{
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static float m_durabilityRate = 1f;
+    public string m_StartLocation = "StartTemple";
+    public float m_respawnLoadDuration = 8f;
+
+    private void Awake() => instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ShowIntro() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Player SpawnPlayer(Vector3 spawnPoint, bool spawnValkyrie)
+    {
+        var p = new GameObject("Player").AddComponent<Player>();
+        p.transform.position = spawnPoint;
+        Player.m_localPlayer = p;
+        p.OnSpawned(spawnValkyrie);
+        return p;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
+    {
+        usedLogoutPoint = false;
+        point = Vector3.zero;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSleeping() { }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    private float shake;
+
+    private void Awake() => instance = this;
+
+    public static bool InFreeFly() => false;
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous = false)
+    {
+        if (Vector3.Distance(point, transform.position) < range)
+        {
+            shake = Mathf.Max(shake, strength);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void LateUpdate() => shake = Mathf.Max(0f, shake - Time.deltaTime);
+}
+
+public class PlayerProfile
+{
+    private Vector3 logoutPoint;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetLogoutPoint(Vector3 point) => logoutPoint = point;
+}
+
+public class PlayerController : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TakeInput() => true;
+}
+
+public class CinematicsManager : MonoBehaviour
+{
+    public enum Settings { OnWorldSave }
+
+    public delegate void VideoCompleteAction();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool Play(Settings firstWithSetting, VideoCompleteAction onComplete)
+    {
+        onComplete?.Invoke();
+        return true;
+    }
+}
