@@ -1,0 +1,533 @@
+// Stands for the player's own copy of the game's data files, which can't be had here. Writes a small
+// made-up game-data folder: every file the plug-in's loader needs, in the layouts that the parsers in
+// src/Data read (addresses copied from there as plain numbers), holding a few places, townsfolk who talk,
+// signs, one dungeon, shops and a starting game.
+// Usage: dotnet run --project stubs/GameData -- <folder>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace GameData
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1) { Console.Error.WriteLine("usage: GameData <folder>"); return 1; }
+            Write(args[0]);
+            Console.WriteLine("game data written to " + args[0]);
+            return 0;
+        }
+
+        // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors
+        // and ladders of settlements and dungeon rooms, and the giant rat that waits in those rooms.
+        const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 12, Peaks = 13,
+            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F,
+            Door = 0xB8, LadderUp = 0xC8, LadderDown = 0xC9, Void = 0xFF, Rat = 144;
+
+        static readonly Dictionary<int, string> TileNames = new()
+        {
+            [Deep] = "deep water", [Water] = "water", [Shallows] = "shallows", [Swamp] = "swamp", [Grass] = "grassland",
+            [Scrub] = "scrub", [Forest] = "forest", [Hills] = "hills", [Peaks] = "mountains", [Hut] = "hut", [Keep] = "keep",
+            [Town] = "towne", [Castle] = "castle", [Dungeon] = "dungeon entrance", [Cave] = "cave floor", [Floor] = "floor",
+            [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
+            [Void] = "darkness",
+        };
+
+        // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
+        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles, 25-32 keeps, 33-40 dungeons.
+        static readonly (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ)[] Places =
+        {
+            (1, "EASTMARCH", 170, 140, Town, 0, 0),
+            (2, "HARROWGATE", 128, 120, Town, 0, 1),
+            (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
+            (17, null, 128, 104, Castle, -1, 1),
+            (25, "STONEWATCH", 84, 96, Keep, 0, 0),
+            (33, "DEEPMAW", 166, 112, Dungeon, 0, 0),
+        };
+
+        // Location, slot, type, dialog (129 and up keep a shop, 255 guards), schedule as stored (AI, X, Y, Z of three
+        // places, then four switch hours), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
+        static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
+        {
+            (2, 1, 0x58, 1, new byte[] { 0, 1, 0, 24, 15, 24, 6, 8, 24, 0, 0, 0, 21, 7, 17, 19 },
+                "Mira|a cheerful baker dusted with flour|Good day, \u0081!|I bake the bread of Harrowgate.|Fare thee well.|" +
+                "brea|Fresh from the oven! \u0091|flou|It comes from the mill by the river.|" +
+                "\u0090\u0091Wilt thou buy a loaf?|Another time, then.|yes|Thou shalt not regret it!|no|As thou wilt.|\u0090\u009f"),
+            (2, 2, 0x64, 255, new byte[] { 2, 2, 2, 15, 15, 16, 28, 20, 3, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (2, 3, 0x60, 129, new byte[] { 0, 0, 0, 8, 6, 26, 8, 24, 26, 0, 0, 0, 22, 8, 18, 20 }, null),
+            (2, 4, 0x5C, 2, new byte[] { 0, 1, 0, 8, 8, 26, 8, 15, 22, 1, 0, 0, 20, 9, 16, 18 },
+                "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
+                "reco|Births, deaths and the price of grain.|ladd|My rooms are up the ladder."),
+            (1, 1, 0x54, 3, new byte[] { 0, 2, 0, 6, 15, 24, 6, 26, 24, 0, 0, 0, 21, 6, 18, 20 },
+                "Garrick|a weathered fisherman|Hail, stranger.|I fish the eastern shoals.|Good winds to thee.|" +
+                "shoa|The fish run thick at dawn.|fish|Trout and pike, mostly."),
+            (1, 2, 0x5C, 133, new byte[] { 0, 0, 0, 26, 24, 26, 8, 6, 8, 0, 0, 0, 20, 8, 17, 19 }, null),
+            (13, 1, 0x68, 1, new byte[] { 0, 1, 1, 6, 8, 8, 6, 16, 16, 0, 0, 0, 21, 6, 12, 18 },
+                "Fen|an old hermit in a patched cloak|Welcome to my hut, \u0081.|I tend the herbs of the wood.|Go gently.|" +
+                "herb|The wood gives what we need.|wood|Keep to the paths after dark."),
+            (17, 1, 0x70, 1, new byte[] { 0, 0, 1, 8, 6, 15, 8, 8, 20, 1, 1, 0, 22, 8, 17, 20 },
+                "Aldwin|a stern steward in a blue tabard|Welcome to the castle, \u0081.|I keep the keys of this hall.|" +
+                "The guards will see thee out.|keys|None pass the gate without leave.|hall|The throne room is above."),
+            (17, 2, 0x64, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (25, 1, 0x64, 1, new byte[] { 0, 1, 0, 6, 15, 24, 6, 16, 6, 0, 0, 0, 22, 6, 18, 20 },
+                "Rusk|a scarred captain of the watch|Halt! State thy business.|I command this keep.|Move along.|" +
+                "keep|Stonewatch has never fallen.|watc|We watch the western pass."),
+        };
+
+        // Location (its group), floor, position and text.
+        static readonly (int Loc, int Z, int X, int Y, string Text)[] Signs =
+        {
+            (0, 0, 128, 124, "Harrowgate lies north"),
+            (2, 0, 14, 31, "Welcome to Harrowgate"),
+            (2, 0, 12, 25, "The Iron Anvil"),
+            (17, 1, 8, 4, "The Throne Room"),
+        };
+
+        const string Items = "Leather Cap,Iron Helm,Spangenhelm,Great Helm,Buckler,Round Shield,Kite Shield,Tower Shield," +
+            "Quilted Coat,Leather Jerkin,Ring Mail,Scale Mail,Chain Mail,Plate Mail,Mirror Plate,Ash Staff,Dagger,Sling," +
+            "Club,Mace,Short Axe,Short Sword,Spear,Hand Axe,Long Sword,Halberd,Short Bow,Arrows,Crossbow,Quarrels,Long Bow," +
+            "Maul,War Axe,Flail,Glaive,Great Sword,Throwing Knife,Whip,Pike,Rune Blade,Iron Ring,Silver Ring,Gold Ring," +
+            "Bone Amulet,Jade Amulet,Silver Chain,Ruby Pendant,Spyglass";
+        const string Spells = "In Lor,Grav Por,An Zu,An Nox,Mani,An Ylem,An Sanct,An Xen Corp,Rel Hur,In Wis,Kal Xen," +
+            "In Xen Mani,Vas Lor,Vas Flam,In Flam Grav,In Nox Grav,In Zu Grav,In Por,An Grav,In Sanct,In Sanct Grav,Uus Por," +
+            "Des Por,Wis Quas,In Bet Xen,An Ex Por,In Ex Por,Vas Mani,In Zu,Rel Tym,In Vas Por Ylem,Quas An Wis,In An," +
+            "Wis An Ylem,An Xen Ex,Rel Xen Bet,Sanct Lor,Xen Corp,In Quas Xen,In Quas Wis,In Nox Hur,In Quas Corp," +
+            "In Mani Corp,Kal Xen Corp,In Vas Grav Corp,In Flam Hur,Vas Rel Por,An Tym";
+
+        // Fixed strings of the overlay: the hours, shop and armoury lines, and the talk prompts.
+        static readonly (int At, string Text)[] Fixed =
+        {
+            (30758, "morning"), (30766, "afternoon"), (30776, "evening"), (30812, " says $."),
+            (32792, "Welcome to #!\n"), (32822, "$ says: \""),
+            (0x93C2, "My name is "), (0x93D0, "Watch thy language!"), (0x9408, "Thine interest?"), (0x941A, "Bye."),
+            (0x9420, "I cannot help thee with that."), (0x9440, "Thou dost say: "), (0x94C4, "You see "), (0x94CE, "I am called "),
+        };
+
+        public static void Write(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            void F(string name, byte[] data) => File.WriteAllBytes(Path.Combine(folder, name), data);
+            byte[] world = new byte[65536], under = new byte[65536], chunkMap = new byte[256], mapStart = new byte[32];
+            for (int i = 0; i < 65536; i++) { world[i] = Terrain(i % 256, i / 256); under[i] = Underground(i % 256, i / 256); }
+            foreach (var p in Places) world[p.Y * 256 + p.X] = p.Tile;
+            F("BRIT.DAT", Blocks(world, chunkMap));
+            F("UNDER.DAT", Blocks(under, null));
+            string[] kinds = { "TOWNE", "DWELLING", "CASTLE", "KEEP" };
+            for (int f = 0; f < 4; f++)
+            {
+                F(kinds[f] + ".DAT", Settlement(f, mapStart));
+                F(kinds[f] + ".NPC", Npcs(f));
+                F(kinds[f] + ".TLK", Talk(f));
+            }
+            F("DATA.OVL", Overlay(mapStart, chunkMap, out var shoppe));
+            F("SHOPPE.DAT", shoppe);
+            F("DUNGEON.DAT", Dungeons());
+            F("DUNGEON.CBT", Combat(16, Wall, Floor, LowWall, Rat));
+            F("BRIT.CBT", Combat(8, Forest, Grass, Scrub, 0));
+            F("LOOK2.DAT", Look());
+            F("SIGNS.DAT", SignFile());
+            F("INIT.GAM", Init());
+            F("TILES.16", Lzw(TileImages()));
+        }
+
+        static (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ) Place(int n) => Places.FirstOrDefault(p => p.N == n);
+
+        static bool Near(int x, int y, int cx, int cy, int r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
+
+        // One island in the middle of the sea, with hills, a forest and a swamp.
+        static byte Terrain(int x, int y)
+        {
+            double dx = x - 128, dy = y - 128, a = Math.Atan2(dy, dx), r = Math.Sqrt(dx * dx + dy * dy);
+            double shore = 84 + 10 * Math.Sin(3 * a) + 5 * Math.Cos(7 * a);
+            if (r > shore + 6) return Deep;
+            if (r > shore + 2) return Water;
+            if (r > shore) return Shallows;
+            if (Near(x, y, 160, 100, 6)) return Peaks;
+            if (Near(x, y, 160, 100, 14)) return Hills;
+            if (Near(x, y, 96, 150, 20)) return Forest;
+            if (Near(x, y, 150, 170, 8)) return Swamp;
+            return (x * 7 + y * 3) % 17 == 0 ? Scrub : Grass;
+        }
+
+        // Rock with winding caves and underground lakes.
+        static byte Underground(int x, int y)
+        {
+            double v = Math.Sin(x * 0.11) + Math.Cos(y * 0.13) + 0.5 * Math.Sin((x + y) * 0.07);
+            return v > 1.6 ? Water : v > 0.4 ? Cave : Hills;
+        }
+
+        // The map cut into 16x16 blocks, row by row. With a chunk map, blocks of deep water alone are left out
+        // and marked 255.
+        static byte[] Blocks(byte[] map, byte[] chunkMap)
+        {
+            var blocks = new List<byte>();
+            for (int c = 0; c < 256; c++)
+            {
+                var block = new byte[256];
+                for (int k = 0; k < 256; k++) block[k] = map[(c / 16 * 16 + k / 16) * 256 + c % 16 * 16 + k % 16];
+                if (chunkMap != null)
+                {
+                    if (block.All(t => t == Deep)) { chunkMap[c] = 255; continue; }
+                    chunkMap[c] = (byte)(blocks.Count / 256);
+                }
+                blocks.AddRange(block);
+            }
+            return blocks.ToArray();
+        }
+
+        // Sixteen maps of 32x32: each of the file's eight places takes its floors in turn, the rest are spare.
+        static byte[] Settlement(int file, byte[] mapStart)
+        {
+            var d = new byte[16 * 1024];
+            int map = 0;
+            for (int slot = 0; slot < 8; slot++)
+            {
+                var p = Place(file * 8 + slot + 1);
+                mapStart[file * 8 + slot] = (byte)(map - p.MinZ);
+                for (int z = p.MinZ; z <= p.MaxZ; z++) FloorMap(z, p.MinZ, p.MaxZ, slot).CopyTo(d, 1024 * map++);
+            }
+            while (map < 16) FloorMap(0, 0, 0, map).CopyTo(d, 1024 * map++);
+            return d;
+        }
+
+        // A walled square with two crossing streets, gates where they meet the wall and a house in each
+        // quarter, its door towards the north-south street. Floors above and below hold the north-west house
+        // alone; the ladder between floors z and z+1 stands at (4 + 2 (z - lowest), 6).
+        static byte[] FloorMap(int z, int minZ, int maxZ, int seed)
+        {
+            var m = new byte[1024];
+            for (int y = 0; y < 32; y++)
+                for (int x = 0; x < 32; x++)
+                {
+                    int hx = x % 18 - 2, hy = y % 18 - 2;
+                    bool house = hx >= 0 && hx <= 9 && hy >= 0 && hy <= 9, wall = house && (hx % 9 == 0 || hy % 9 == 0);
+                    bool street = x == 15 || x == 16 || y == 15 || y == 16, edge = x % 31 == 0 || y % 31 == 0;
+                    m[y * 32 + x] = z != 0 ? (house && x < 16 && y < 16 ? (wall ? Wall : Floor) : Void)
+                        : house ? (wall ? (hy == 5 && hx == (x < 16 ? 9 : 0) ? Door : Wall) : Floor)
+                        : edge ? (street ? Floor : Wall)
+                        : street ? Floor : (x * 7 + y * 5 + seed) % 23 == 0 ? Forest : Grass;
+                }
+            if (z < maxZ) m[6 * 32 + 4 + 2 * (z - minZ)] = LadderUp;
+            if (z > minZ) m[6 * 32 + 2 + 2 * (z - minZ)] = LadderDown;
+            return m;
+        }
+
+        // Eight blocks of 576 bytes, one per place: 32 schedules of 16 bytes, 32 types, 32 dialog numbers.
+        static byte[] Npcs(int file)
+        {
+            var d = new byte[8 * 576];
+            foreach (var f in Folk.Where(f => (f.Loc - 1) / 8 == file))
+            {
+                int block = (f.Loc - 1) % 8 * 576;
+                f.Plan.CopyTo(d, block + 16 * f.Slot);
+                d[block + 512 + f.Slot] = f.Type;
+                d[block + 544 + f.Slot] = f.Dialog;
+            }
+            return d;
+        }
+
+        // A count, then (dialog number, offset) pairs, then the scripts: NUL-ended strings whose text has the
+        // high bit set and whose codes from 0x81 to 0x9f stand as they are.
+        static byte[] Talk(int file)
+        {
+            var talk = Folk.Where(f => (f.Loc - 1) / 8 == file && f.Talk != null).ToList();
+            var head = new List<byte> { (byte)talk.Count, (byte)(talk.Count >> 8) };
+            var body = new List<byte>();
+            foreach (var f in talk)
+            {
+                int at = 2 + 4 * talk.Count + body.Count;
+                head.AddRange(new[] { f.Dialog, (byte)0, (byte)at, (byte)(at >> 8) });
+                foreach (var s in f.Talk.Split('|'))
+                {
+                    body.AddRange(s.Select(c => c == '\n' ? (byte)0x8D : c >= 0x80 ? (byte)c : (byte)(c | 0x80)));
+                    body.Add(0);
+                }
+            }
+            return head.Concat(body).ToArray();
+        }
+
+        // A byte image addressed the way the game's code addresses it: index = address + lead.
+        class Image
+        {
+            public readonly byte[] Data;
+            public int Pool;
+            private readonly int lead;
+            public Image(int size, int lead, int pool = 0) { Data = new byte[size]; this.lead = lead; Pool = pool; }
+            public void B(int at, int v) => Data[at + lead] = (byte)v;
+            public void W(int at, int v) { B(at, v); B(at + 1, v >> 8); }
+            public void Put(int at, string s) => Encoding.ASCII.GetBytes(s).CopyTo(Data, at + lead);
+            // Adds a NUL-ended string to the string area and gives its address.
+            public int Str(string s) { int at = Pool; Put(at, s); Pool += s.Length + 1; return at; }
+            // A table of pointers to the comma-separated strings; an empty one gets a null pointer.
+            public void Ptrs(int table, string list)
+            {
+                var names = list.Split(',');
+                for (int i = 0; i < names.Length; i++) W(table + 2 * i, names[i].Length == 0 ? 0 : Str(names[i]));
+            }
+        }
+
+        // DATA.OVL: a 16-byte lead, then the data group up to where its initialised part ends (0xa524), the
+        // strings in the name area from 0x42 and the tables at their addresses. SHOPPE.DAT holds the shop lines.
+        static byte[] Overlay(byte[] mapStart, byte[] chunkMap, out byte[] shoppe)
+        {
+            var o = new Image(16 + 0xa524, 16, 0x42);
+            o.Ptrs(0x17f6, Items);
+            o.Ptrs(0x1962, Items);
+            o.Ptrs(0x19e2, Spells);
+            o.Ptrs(0x1916, string.Join(",", Spells.Split(',').Where((s, i) => i % 6 == 0)));
+            o.Ptrs(0x19c2, "Blue,Yellow,Red,Green,Orange,Purple,Black,White");
+            o.Ptrs(0x19d2, "Sulphur Ash,Ginseng,Garlic,Spider Silk,Blood Moss,Black Pearl,Nightshade,Mandrake Root");
+            o.Ptrs(0x1bfc, "AN,BET,CORP,DES,EX,FLAM,GRAV,HUR,IN,,KAL,LOR,MANI,NOX,,POR,QUAS,REL,SANCT,TYM,UUS,VAS,WIS,XEN,YLEM,ZU");
+            o.Ptrs(0x1f4e, "Honesty,Compassion,Valor,Justice,Sacrifice,Honor,Spirituality,Humility,aum,ves,tor,lan,dur,sei,ohm,nul");
+            o.Ptrs(0x4502, "VETHRA,SKOLL,UMBRIN,KAEL,DORVAS,ITHIL,MORN,ZARAK");
+            o.Ptrs(0x1e3a, string.Join(",", Enumerable.Range(1, 40).Select(n => Place(n).Name)));
+            // The talk's built-in words: name, job (twice), bye (twice); the other tongues' words are left empty.
+            o.Ptrs(0x4aa8, "name,job,work,bye,thank");
+            int none = o.Str("");
+            for (int i = 5; i < 34; i++) o.W(0x4aa8 + 2 * i, none);
+            for (int i = 0; i < 48; i++)
+            {
+                o.B(0x15fc + i, i >= 15 && i < 40 ? 2 + (i - 15) / 2 : 0);
+                o.B(0x1634 + i, i < 15 ? 1 + i / 2 : 0);
+                o.B(0x1664 + i, i == 17 || i == 26 || i == 28 || i == 30 ? 5 : i == 36 ? 3 : i >= 15 && i < 40 ? 1 : 0);
+                o.W(0x3a82 + 2 * i, i == 47 ? 0 : 10 * (i + 2));
+                o.B(0x1c90 + i, new[] { 15, 1, 10, 14 }[i % 4]);
+                o.B(0x1cc0 + i, 0x80 >> i % 8 | 0x80 >> (i / 8 + 3) % 8);
+            }
+            foreach (var p in Places) { o.B(0x1e8a + p.N - 1, p.X); o.B(0x1eb2 + p.N - 1, p.Y); }
+            for (int i = 0; i < 32; i++) o.B(0x1e1a + i, mapStart[i]);
+            for (int i = 0; i < 256; i++) o.B(0x3876 + i, chunkMap[i]);
+            for (int d = 0; d < 28; d++) { o.B(0x1eda + 2 * d, '0' + d * 8 / 28); o.B(0x1edb + 2 * d, '0' + d * 16 / 28 % 8); }
+            // An armoury (trade 0) at Harrowgate and a reagent shop (trade 4) at Eastmarch.
+            o.B(0x23ca, 2);
+            o.B(0x23ca + 16 * 4, 1);
+            o.W(0x21ca, o.Str("The Iron Anvil"));
+            o.W(0x22ca, o.Str("Orrin"));
+            o.W(0x21ca + 32 * 4, o.Str("Fen Herbs"));
+            o.W(0x22ca + 32 * 4, o.Str("Sabeth"));
+            new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
+            for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
+            o.Ptrs(15686, "What wilt thou have?,Look around!");
+            foreach (var (at, text) in Fixed) o.Put(at, text);
+            if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
+            // Every trade's greetings, farewells and thanks, and the armoury's offers, point at the shop lines.
+            string[] lines = { "Good @! Welcome to #.\"", "Another time, then.\"", "Thank thee kindly!\"", "This & costs but % gold." };
+            var shop = new List<byte>();
+            var off = new int[lines.Length];
+            for (int i = 0; i < lines.Length; i++) { off[i] = shop.Count; shop.AddRange(Encoding.ASCII.GetBytes(lines[i])); shop.Add(0); }
+            for (int k = 0; k < 32; k++) { o.W(15146 + 2 * k, off[0]); o.W(15210 + 2 * k, off[1]); o.W(15274 + 2 * k, off[2]); }
+            for (int k = 0; k < 8; k++) o.W(15550 + 2 * k, off[3]);
+            shoppe = shop.ToArray();
+            return o.Data;
+        }
+
+        // Eight dungeons of eight 8x8 levels, a cell's kind in its high nibble. Only the first is dug: pillars on
+        // the even cells, a ladder up at (1, 1) of its first level, from each level a ladder down to the next,
+        // two rooms, a chest, a door, a fountain and a trap.
+        static byte[] Dungeons()
+        {
+            var d = Enumerable.Repeat((byte)0xB0, 4096).ToArray();
+            int Link(int level) => 1 + 2 * ((level + 1) % 4);
+            for (int level = 0; level < 8; level++)
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 8; x++)
+                    {
+                        int c = x % 2 == 0 && y % 2 == 0 ? 0xB0 : 0x00;
+                        if (x == 5 && y == 1) c = 0xF0 | level;
+                        if (x == 7 && y == 3) c = 0xF0 | level + 8;
+                        if (x == 3 && y == 3) c = 0x40;
+                        if (x == 1 && y == 3) c = 0xE0;
+                        if (x == 7 && y == 7) c = 0x50;
+                        if (x == 3 && y == 7) c = 0x60;
+                        if (level == 0 ? x == 1 && y == 1 : x == Link(level - 1) && y == 5) c = 0x10;
+                        if (level < 7 && x == Link(level) && y == 5) c = 0x20;
+                        d[(level * 8 + y) * 8 + x] = (byte)c;
+                    }
+            return d;
+        }
+
+        // Rooms of 11x11 tiles in rows of 32 bytes; the bytes after each row's tiles hold the party's places for
+        // each way in (rows 1-4), the monsters' tiles and places (rows 5-7). Every other room has four pillars.
+        static byte[] Combat(int count, byte wall, byte floor, byte prop, byte monster)
+        {
+            var f = new byte[count * 352];
+            for (int i = 0; i < count; i++)
+            {
+                int o = i * 352;
+                for (int y = 0; y < 11; y++)
+                    for (int x = 0; x < 11; x++)
+                        f[o + y * 32 + x] = (x % 10 == 0 || y % 10 == 0) && x != 5 && y != 5 ? wall
+                            : i % 2 == 1 && x % 4 == 3 && y % 4 == 3 ? prop : floor;
+                for (int d = 0; d < 4; d++)
+                    for (int k = 0; k < 6; k++)
+                    {
+                        // Two rows of three by the south gap, turned a quarter for each way in.
+                        int px = 4 + k % 3, py = 9 - k / 3;
+                        for (int t = 0; t < d; t++) (px, py) = (10 - py, px);
+                        f[o + (1 + d) * 32 + 11 + k] = (byte)px;
+                        f[o + (1 + d) * 32 + 17 + k] = (byte)py;
+                    }
+                for (int k = 0; monster != 0 && k <= i % 3; k++)
+                {
+                    f[o + 5 * 32 + 11 + k] = monster;
+                    f[o + 6 * 32 + 11 + k] = (byte)(3 + 2 * k);
+                    f[o + 7 * 32 + 11 + k] = 2;
+                }
+            }
+            return f;
+        }
+
+        // 512 offsets, then the names; tiles without a name of their own share a plain one.
+        static byte[] Look()
+        {
+            var d = new List<byte>(new byte[1024]);
+            var at = new Dictionary<string, int>();
+            for (int t = 0; t < 512; t++)
+            {
+                string n = TileNames.TryGetValue(t, out var s) ? s : t < 256 ? "nothing special" : t < 320 ? "a townsperson" : "a creature";
+                if (!at.TryGetValue(n, out int o)) { at[n] = o = d.Count; d.AddRange(Encoding.ASCII.GetBytes(n)); d.Add(0); }
+                d[2 * t] = (byte)o;
+                d[2 * t + 1] = (byte)(o >> 8);
+            }
+            return d.ToArray();
+        }
+
+        // 33 offsets, one per group (0 the world, then the settlements by number), then each group's signs:
+        // location, floor, x, y and a NUL-ended text. A group without signs points at the end of the file.
+        static byte[] SignFile()
+        {
+            var d = new List<byte>(new byte[66]);
+            var at = Enumerable.Repeat(-1, 33).ToArray();
+            foreach (var s in Signs.OrderBy(s => s.Loc))
+            {
+                if (at[s.Loc] < 0) at[s.Loc] = d.Count;
+                d.AddRange(new[] { (byte)s.Loc, (byte)s.Z, (byte)s.X, (byte)s.Y });
+                d.AddRange(Encoding.ASCII.GetBytes(s.Text));
+                d.Add(0);
+            }
+            for (int g = 0; g < 33; g++)
+            {
+                int o = at[g] < 0 ? d.Count : at[g];
+                d[2 * g] = (byte)o;
+                d[2 * g + 1] = (byte)(o >> 8);
+            }
+            return d.ToArray();
+        }
+
+        // INIT.GAM: the save image, addressed as the game's data group from 0x55a6; 4192 bytes.
+        static byte[] Init()
+        {
+            var g = new Image(0x1060, -0x55a6);
+            const int avatar = 0x55a8;
+            g.Put(avatar, "Avatar");
+            g.B(avatar + 0x0A, 'A');
+            g.B(avatar + 0x0B, 'G');
+            new byte[] { 15, 14, 16, 16 }.CopyTo(g.Data, avatar - 0x55a6 + 0x0C);
+            g.W(avatar + 0x10, 45);
+            g.W(avatar + 0x12, 45);
+            g.W(avatar + 0x14, 120);
+            g.B(avatar + 0x16, 2);
+            new byte[] { 1, 9, 16, 4, 0xFF, 0xFF }.CopyTo(g.Data, avatar - 0x55a6 + 0x19);
+            g.W(0x57a8, 180);
+            g.W(0x57aa, 125);
+            g.B(0x57ac, 3);
+            g.B(0x57ad, 1);
+            g.B(0x57ae, 4);
+            foreach (int i in new[] { 1, 4, 9, 16 }) g.B(0x57c0 + i, 1);
+            g.B(0x57f0, 3);
+            g.B(0x57f0 + 4, 2);
+            g.B(0x5820 + 1, 1);
+            g.B(0x5828, 2);
+            for (int i = 0; i < 8; i++)
+            {
+                // The moonstones lie buried (location 0) in a row, the last one in the underworld.
+                g.B(0x5830 + i, 96 + 8 * i);
+                g.B(0x5838 + i, 136);
+                g.B(0x5848 + i, i == 7 ? 0xFF : 0);
+                g.B(0x5850 + i, i + 1);
+            }
+            g.B(0x585b, 1);
+            g.W(0x5874, 141);
+            g.B(0x587d, 6);
+            g.B(0x587e, 17);
+            g.B(0x587f, 7);
+            g.B(0x5881, 40);
+            g.B(0x5885, 2);
+            g.B(0x5886, 5);
+            g.B(0x5888, 50);
+            g.B(0x5893, 13);
+            g.B(0x5896, 15);
+            g.B(0x5897, 27);
+            new byte[] { 1, 2, 0x80 }.CopyTo(g.Data, 0x58c8 - 0x55a6);
+            g.B(0x58d0, 1);
+            return g.Data;
+        }
+
+        // 512 tiles of 16x16 pixels, two to a byte, the left one in the high nibble: a checker of the tile's
+        // colour and its twin in the other half of the palette.
+        static byte[] TileImages()
+        {
+            var raw = new byte[512 * 128];
+            for (int t = 0; t < 512; t++)
+                for (int p = 0; p < 256; p++)
+                {
+                    int c = Colour(t), v = ((p % 16 ^ p / 16) & 4) == 0 ? c : c ^ 8;
+                    raw[t * 128 + p / 2] |= (byte)(p % 2 == 0 ? v << 4 : v);
+                }
+            return raw;
+        }
+
+        static int Colour(int t) => t switch
+        {
+            <= Shallows or (>= 0x60 and <= 0x6F) => 1,
+            < Hills => 2,
+            < Hut => 7,
+            < 32 => 4,
+            Floor or Door => 6,
+            >= LowWall and <= Wall => 8,
+            LadderUp or LadderDown => 14,
+            Void => 0,
+            >= 256 => 12 + t / 320,
+            _ => t % 16,
+        };
+
+        // LZW as the game's files hold it: the length as a little-endian int, then codes of 9 to 12 bits, least
+        // significant bit first, 256 clearing the table and 257 ending the stream.
+        static byte[] Lzw(byte[] data)
+        {
+            var o = new List<byte>(BitConverter.GetBytes(data.Length));
+            var table = new Dictionary<int, int>();
+            int bits = 9, seen = 0, next = 258, held = 0, w = -1;
+            long bag = 0;
+            void Put(int code)
+            {
+                bag |= (long)code << held;
+                for (held += bits; held >= 8; held -= 8, bag >>= 8) o.Add((byte)bag);
+            }
+            // The reader adds an entry for each code after the first since a clear and widens the codes when
+            // the table fills a power of two; the writer counts alike.
+            void Emit(int code)
+            {
+                Put(code);
+                if (seen++ > 0 && 257 + seen == 1 << bits && bits < 12) bits++;
+            }
+            foreach (byte c in data)
+            {
+                if (w < 0) { w = c; continue; }
+                if (table.TryGetValue(w << 8 | c, out int code)) { w = code; continue; }
+                Emit(w);
+                if (next < 4096) table[w << 8 | c] = next++;
+                else { Put(256); table.Clear(); bits = 9; seen = 0; next = 258; }
+                w = c;
+            }
+            if (w >= 0) Emit(w);
+            Put(257);
+            if (held > 0) o.Add((byte)bag);
+            return o.ToArray();
+        }
+    }
+}
