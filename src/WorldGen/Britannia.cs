@@ -102,7 +102,7 @@ namespace Bretaheim.WorldGen
                     // The terrain tables come from a file that does not depend on the seed, so
                     // they are parsed once and reused.
                     terrain = terrain ?? TerrainTable.Parse(json);
-                    underTerrain = underTerrain ?? TerrainTable.Parse(json, underground: true);
+                    underTerrain = underTerrain ?? TerrainTable.Parse(json, underworld: true);
                     cached = new BritanniaShape(Plugin.U5.Britannia, terrain, world.m_seed, tile);
                     cachedUnder = Continents.UnderworldShape(Plugin.U5.Underworld, underTerrain, world.m_seed, tile);
                     cachedSeed = world.m_seed;
