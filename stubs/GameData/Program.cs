@@ -23,7 +23,7 @@ namespace GameData
 
         // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors
         // and ladders of settlements and dungeon rooms, and the giant rat that waits in those rooms.
-        const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 12, Peaks = 13,
+        const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
             Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F,
             Door = 0xB8, LadderUp = 0xC8, LadderDown = 0xC9, Void = 0xFF, Rat = 144;
 
@@ -157,7 +157,7 @@ namespace GameData
         static byte Underground(int x, int y)
         {
             double v = Math.Sin(x * 0.11) + Math.Cos(y * 0.13) + 0.5 * Math.Sin((x + y) * 0.07);
-            return v > 1.6 ? Water : v > 0.4 ? Cave : Hills;
+            return v > 1.6 ? Water : v > 0.4 ? Cave : Peaks;
         }
 
         // The map cut into 16x16 blocks, row by row. With a chunk map, blocks of deep water alone are left out
