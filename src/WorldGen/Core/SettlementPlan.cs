@@ -50,8 +50,8 @@ namespace Bretaheim.WorldGen.Core
         /// <summary>Which storey a narrow passage sits on, so the wider body of a corridor is not walkable above it.</summary>
         public readonly Dictionary<int, bool[]> Squeeze = new Dictionary<int, bool[]>();
 
-        /// <summary>Steps within a storey, stair cell to landing cell.</summary>
-        public readonly List<(int Level, int From, int To)> Links = new List<(int, int, int)>();
+        /// <summary>Ways between storeys, one way each: from a level's cell up or down a ladder or stairs to the same cell on another level.</summary>
+        public readonly List<(int Level, int Cell, int ToLevel)> Links = new List<(int, int, int)>();
 
         public readonly Dictionary<(int Level, int Cell), Seat> Seats = new Dictionary<(int, int), Seat>();
         public readonly Dictionary<(int Level, int Cell), (float X, float Y, float Z)> Stands = new Dictionary<(int, int), (float, float, float)>();
