@@ -22,10 +22,12 @@ namespace GameData
         }
 
         // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors
-        // and ladders of settlements and dungeon rooms, and the giant rat that waits in those rooms.
+        // and ladders of settlements and dungeon rooms, their furniture and locked door, and the giant rat that waits
+        // in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
             Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F,
-            Door = 0xB8, LadderUp = 0xC8, LadderDown = 0xC9, Void = 0xFF, Rat = 144;
+            Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Door = 0xB8, Locked = 0xB9, LadderUp = 0xC8,
+            LadderDown = 0xC9, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -33,7 +35,7 @@ namespace GameData
             [Scrub] = "scrub", [Forest] = "forest", [Hills] = "hills", [Peaks] = "mountains", [Hut] = "hut", [Keep] = "keep",
             [Town] = "towne", [Castle] = "castle", [Dungeon] = "dungeon entrance", [Cave] = "cave floor", [Floor] = "floor",
             [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
-            [Void] = "darkness",
+            [Void] = "darkness", [Table] = "table", [Chair] = "chair", [BedHead] = "bed", [BedFoot] = "bed", [Locked] = "locked door",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
@@ -62,6 +64,7 @@ namespace GameData
             (2, 4, 0x5C, 2, new byte[] { 0, 1, 0, 8, 8, 26, 8, 15, 22, 1, 0, 0, 20, 9, 16, 18 },
                 "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
                 "reco|Births, deaths and the price of grain.|ladd|My rooms are up the ladder."),
+            (2, 5, 0x6C, 136, new byte[] { 0, 0, 0, 27, 22, 27, 27, 25, 27, 0, 0, 0, 1, 7, 12, 13 }, null),
             (1, 1, 0x54, 3, new byte[] { 0, 2, 0, 6, 15, 24, 6, 26, 24, 0, 0, 0, 21, 6, 18, 20 },
                 "Garrick|a weathered fisherman|Hail, stranger.|I fish the eastern shoals.|Good winds to thee.|" +
                 "shoa|The fish run thick at dawn.|fish|Trout and pike, mostly."),
@@ -77,6 +80,15 @@ namespace GameData
                 "Rusk|a scarred captain of the watch|Halt! State thy business.|I command this keep.|Move along.|" +
                 "keep|Stonewatch has never fallen.|watc|We watch the western pass."),
         };
+
+        // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
+        // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
+        // its north end with a door of its own, and a table with two chairs in the room below.
+        static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
+        {
+            (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),
+            (2, 0, 28, 21, BedHead), (2, 0, 28, 22, BedFoot), (2, 0, 23, 26, Table), (2, 0, 22, 26, Chair), (2, 0, 24, 26, Chair),
+        }.Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).ToArray();
 
         // Location (its group), floor, position and text.
         static readonly (int Loc, int Z, int X, int Y, string Text)[] Signs =
@@ -97,6 +109,12 @@ namespace GameData
             "Des Por,Wis Quas,In Bet Xen,An Ex Por,In Ex Por,Vas Mani,In Zu,Rel Tym,In Vas Por Ylem,Quas An Wis,In An," +
             "Wis An Ylem,An Xen Ex,Rel Xen Bet,Sanct Lor,Xen Corp,In Quas Xen,In Quas Wis,In Nox Hur,In Quas Corp," +
             "In Mani Corp,Kal Xen Corp,In Vas Grav Corp,In Flam Hur,Vas Rel Por,An Tym";
+
+        // The 48 creature types: townsfolk, then the monsters (the giant rat is type 20); the plurals add an s.
+        const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Guard,Hermit,Urchin,Steward," +
+            "Beggar,Minstrel,Ranger,Kraken,Sea Serpent,Eel,Shark,Giant Rat,Bat,Spider,Snake,Jackal,Slime,Bandit,Gremlin,Wisp," +
+            "Harpy,Goblin,Ghoul,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Golem,Ogre,Wyvern,Troll,Ettin,Daemon,Revenant,Hydra," +
+            "Dragon,Shadow Lord";
 
         // Fixed strings of the overlay: the hours, shop and armoury lines, and the talk prompts.
         static readonly (int At, string Text)[] Fixed =
@@ -188,7 +206,12 @@ namespace GameData
             {
                 var p = Place(file * 8 + slot + 1);
                 mapStart[file * 8 + slot] = (byte)(map - p.MinZ);
-                for (int z = p.MinZ; z <= p.MaxZ; z++) FloorMap(z, p.MinZ, p.MaxZ, slot).CopyTo(d, 1024 * map++);
+                for (int z = p.MinZ; z <= p.MaxZ; z++)
+                {
+                    var m = FloorMap(z, p.MinZ, p.MaxZ, slot);
+                    foreach (var c in Cells.Where(c => c.Loc == p.N && c.Z == z)) m[c.Y * 32 + c.X] = c.Tile;
+                    m.CopyTo(d, 1024 * map++);
+                }
             }
             while (map < 16) FloorMap(0, 0, 0, map).CopyTo(d, 1024 * map++);
             return d;
@@ -285,6 +308,8 @@ namespace GameData
             o.Ptrs(0x1f4e, "Honesty,Compassion,Valor,Justice,Sacrifice,Honor,Spirituality,Humility,aum,ves,tor,lan,dur,sei,ohm,nul");
             o.Ptrs(0x4502, "VETHRA,SKOLL,UMBRIN,KAEL,DORVAS,ITHIL,MORN,ZARAK");
             o.Ptrs(0x1e3a, string.Join(",", Enumerable.Range(1, 40).Select(n => Place(n).Name)));
+            o.Ptrs(0x1856, Creatures);
+            o.Ptrs(0x18b6, string.Join(",", Creatures.Split(',').Select(n => n + "s")));
             // The talk's built-in words: name, job (twice), bye (twice); the other tongues' words are left empty.
             o.Ptrs(0x4aa8, "name,job,work,bye,thank");
             int none = o.Str("");
@@ -297,18 +322,31 @@ namespace GameData
                 o.W(0x3a82 + 2 * i, i == 47 ? 0 : 10 * (i + 2));
                 o.B(0x1c90 + i, new[] { 15, 1, 10, 14 }[i % 4]);
                 o.B(0x1cc0 + i, 0x80 >> i % 8 | 0x80 >> (i / 8 + 3) % 8);
+                // Creatures: dexterity, skill, armour, damage, hit points, group size and treasure grow with the type;
+                // the flags mark thieves (2), the poisonous (4) and the undead (32).
+                int tier = i < 16 ? 1 : (i - 12) / 4;
+                new[] { 10 + 2 * tier, 8 + 3 * tier, 2 * tier, 4 * tier, 20 * tier + i % 4 * 5, i < 16 ? 1 : 1 + i % 4, 10 * tier }
+                    .Select(v => (byte)v).ToArray().CopyTo(o.Data, 16 + 0x13bd + 8 * i);
+                o.W(0x153c + 2 * i, i == 26 || i == 27 ? 2 : i == 22 || i == 23 ? 4 : i == 31 || i >= 33 && i <= 35 || i == 44 ? 32 : 0);
             }
             foreach (var p in Places) { o.B(0x1e8a + p.N - 1, p.X); o.B(0x1eb2 + p.N - 1, p.Y); }
             for (int i = 0; i < 32; i++) o.B(0x1e1a + i, mapStart[i]);
             for (int i = 0; i < 256; i++) o.B(0x3876 + i, chunkMap[i]);
             for (int d = 0; d < 28; d++) { o.B(0x1eda + 2 * d, '0' + d * 8 / 28); o.B(0x1edb + 2 * d, '0' + d * 16 / 28 % 8); }
-            // An armoury (trade 0) at Harrowgate and a reagent shop (trade 4) at Eastmarch.
+            // An armoury (trade 0) and an inn (trade 7) at Harrowgate and a reagent shop (trade 4) at Eastmarch; the
+            // inn's rate, and its bed at (28, 21).
             o.B(0x23ca, 2);
             o.B(0x23ca + 16 * 4, 1);
+            o.B(0x23ca + 16 * 7, 2);
             o.W(0x21ca, o.Str("The Iron Anvil"));
             o.W(0x22ca, o.Str("Orrin"));
             o.W(0x21ca + 32 * 4, o.Str("Fen Herbs"));
             o.W(0x22ca + 32 * 4, o.Str("Sabeth"));
+            o.W(0x21ca + 32 * 7, o.Str("The Sleeping Hound"));
+            o.W(0x22ca + 32 * 7, o.Str("Bram"));
+            o.B(19838, 10);
+            o.B(20090, 28);
+            o.B(20096, 21);
             new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
             o.Ptrs(15686, "What wilt thou have?,Look around!");

@@ -41,7 +41,7 @@ public class DumpTests : IClassFixture<GameDataFolder>
     {
         var l = Lines("monsters");
         Assert.Equal(50, l.Length);
-        Assert.EndsWith(System.BitConverter.ToString(data.Ovl.MonsterStats(47)) + " 0x0000", l[48]);
+        Assert.Equal("20 Giant Rat        Giant Rats        0E-0E-04-08-28-01-14-00 0x0000", l[21]);
     }
 
     [Fact]

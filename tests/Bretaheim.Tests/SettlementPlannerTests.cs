@@ -7,10 +7,8 @@ using Xunit;
 
 public class SettlementPlannerTests : IClassFixture<GameDataFolder>
 {
-    // Tiles of the shipped rules: the made-up maps' wall, floor, door, ladders and nothing; a locked door, a
-    // table, a chair facing north, a bed's head and foot; the stairs.
-    private const byte Wall = 0x4F, Floor = 0x44, Door = 0xB8, Up = 0xC8, Down = 0xC9, Nothing = 0xFF,
-        Locked = 0xB9, Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Stairs = 0xC7;
+    // Tiles of the shipped rules: the made-up maps' wall, floor, door, locked door, ladders and nothing; the stairs.
+    private const byte Wall = 0x4F, Floor = 0x44, Door = 0xB8, Locked = 0xB9, Up = 0xC8, Down = 0xC9, Nothing = 0xFF, Stairs = 0xC7;
     private static string Mapping(string f) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", f));
     private readonly U5Data data;
     private readonly TownTiles tiles = TownTiles.Parse(Mapping("town_tiles.json"));
@@ -21,7 +19,7 @@ public class SettlementPlannerTests : IClassFixture<GameDataFolder>
     private static int At(int x, int y) => y * 32 + x;
 
     [Fact]
-    public void ATownHasItsWallsDoorsSignedWordsAndAWayUpItsLadder()
+    public void ATownHasItsWallsDoorsSignedWordsAWayUpItsLadderItsLockSeatsAndInnRoom()
     {
         var town = data.FindLocation("harrow");
         var floor = data.Maps.Floor(town, 0);
@@ -30,7 +28,7 @@ public class SettlementPlannerTests : IClassFixture<GameDataFolder>
         int wall = Array.IndexOf(floor, Wall);
         Assert.Contains(plan.Pieces, p => p.Prefab == "stone_wall_2x1" && plan.CellAt(p.X, p.Z) == wall);
         Assert.False(plan.Walk[0][wall]);
-        Assert.Equal(floor.Count(t => t == Door), plan.Pieces.Count(p => p.Prefab == "wood_door"));
+        Assert.Equal(floor.Count(t => t == Door || t == Locked), plan.Pieces.Count(p => p.Prefab == "wood_door"));
         Assert.True(plan.Walk[0][Array.IndexOf(floor, Door)]);
         // The sign's words, on its wall at (14, 31), and the other's on a post in the grass.
         var sign = plan.Pieces.Single(p => p.Text == "Welcome to Harrowgate");
@@ -42,34 +40,30 @@ public class SettlementPlannerTests : IClassFixture<GameDataFolder>
         Assert.Contains((0, At(4, 6)), way);
         Assert.Contains((1, At(4, 6)), way);
         Assert.Equal(plan.LevelY(1) + 0.2f, plan.Pieces.Single(p => p.Prefab == "u5_ladder_up").ClimbY);
-        // No inn, no locked door in the made-up town.
-        Assert.Empty(plan.InnRooms);
-        Assert.DoesNotContain(plan.Pieces, p => p.Lock != null);
+
+        // The north-east house's locked door at (20, 7); shut in by it alone, the house reads as a jail cell.
+        var door = plan.Pieces.Single(p => p.Lock != null);
+        Assert.Equal(("key", At(20, 7)), (door.Lock, plan.CellAt(door.X, door.Z)));
+        Assert.True(plan.Cells[0][At(24, 6)]);
+        Assert.False(plan.Cells[0][At(20, 7)]);
+        // Its chair turns to the table east of it; a bed is one seat for its head and foot.
+        Assert.Equal(90f, plan.Seats[(0, At(25, 6))].Yaw);
+        Assert.False(plan.Seats[(0, At(25, 6))].Bed);
+        Assert.True(plan.Seats[(0, At(28, 3))].Bed);
+        Assert.Equal(plan.Seats[(0, At(28, 3))], plan.Seats[(0, At(28, 4))]);
+        // The innkeeper's bed at (28, 21): the inn's room is the walled bedroom round it, 8 by 2.
+        Assert.Equal(16, plan.InnRooms[0].Count(b => b));
+        Assert.True(plan.InnRooms[0][At(21, 21)]);
     }
 
     [Fact]
-    public void OneLevelGetsItsLockedDoorSeatsAndJailAndNothingWhereNothingIs()
+    public void OneLevelBuildsNothingWhereNothingIsAndARoofOnlyWhenAsked()
     {
         var map = Enumerable.Repeat(Nothing, 1024).ToArray();
         for (int x = 10; x <= 16; x++) for (int y = 10; y <= 14; y++)
             map[At(x, y)] = x == 10 || x == 16 || y == 10 || y == 14 ? Wall : Floor;
-        map[At(13, 14)] = Locked;
-        map[At(12, 12)] = Table;
-        map[At(11, 12)] = Chair;
-        map[At(15, 11)] = BedHead;
-        map[At(15, 12)] = BedFoot;
         var plan = Planner().PlanMap(map, "dwelling", VBiome.Meadows, false);
 
-        var door = plan.Pieces.Single(p => p.Prefab == "wood_door");
-        Assert.Equal(("key", At(13, 14)), (door.Lock, plan.CellAt(door.X, door.Z)));
-        // The chair turns to the table east of it; the bed is one seat for its head and foot.
-        Assert.Equal(90f, plan.Seats[(0, At(11, 12))].Yaw);
-        Assert.False(plan.Seats[(0, At(11, 12))].Bed);
-        Assert.True(plan.Seats[(0, At(15, 11))].Bed);
-        Assert.Equal(plan.Seats[(0, At(15, 11))], plan.Seats[(0, At(15, 12))]);
-        // Shut in by a locked door alone: a jail cell.
-        Assert.True(plan.Cells[0][At(13, 12)]);
-        Assert.False(plan.Cells[0][At(13, 14)]);
         Assert.DoesNotContain(plan.Pieces, p => p.Prefab.Contains("roof"));
         Assert.All(plan.Pieces, p => Assert.NotEqual(Nothing, map[plan.CellAt(p.X, p.Z)]));
         Assert.False(plan.Walk[0][At(0, 0)]);
