@@ -372,6 +372,9 @@ public class Player : Humanoid
     public bool CanEat(ItemDrop.ItemData item, bool showMessages) => item.m_shared.m_food > 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool TryPlacePiece(Piece piece) => piece != null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetInventorySize() { }
 
     /// <summary>The recipes of the database this player can craft (here: all of them).</summary>
