@@ -290,7 +290,6 @@ public class ObjectDB : MonoBehaviour
 
 public class Recipe : ScriptableObject
 {
-    public ItemDrop m_item;
 }
 
 /// <summary>Effects played at a spot: a copy of each enabled prefab.</summary>

@@ -94,14 +94,9 @@ public static class ZDOVars
 /// <summary>How far around a point objects are simulated.</summary>
 public struct SimulationDistance
 {
-    public SimulationDistance(int activeArea, int distantArea, bool includeDistant)
-    {
-        ActiveArea = activeArea;
-        DistantArea = distantArea;
-    }
+    public SimulationDistance(int activeArea, int distantArea, bool includeDistant) => ActiveArea = activeArea;
 
     public int ActiveArea { get; }
-    public int DistantArea { get; }
 }
 
 public class ZDOMan
@@ -214,9 +209,6 @@ public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
-    public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 }
 
 /// <summary>A network object: its ZDO (made on Awake unless creation is held back), its remote calls.</summary>

@@ -548,7 +548,6 @@ public class EffectFade : MonoBehaviour
 
 public class HoverText : MonoBehaviour
 {
-    public string m_text = "";
 }
 
 /// <summary>Areas with an effect (heat, fire, ...) around a point.</summary>

@@ -529,9 +529,6 @@ public class Minimap : MonoBehaviour
         public string m_name = "";
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
     }
 
     public static Minimap instance;
@@ -550,7 +547,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name };
         m_pins.Add(pin);
         return pin;
     }

@@ -266,7 +266,6 @@ namespace UnityEngine
         private LOD[] lods = new LOD[0];
         public float size { get; set; } = 1f;
         public LOD[] GetLODs() => lods;
-        public void SetLODs(LOD[] value) => lods = value;
     }
 
     public class Texture : Object

@@ -54,7 +54,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -69,7 +68,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action<T0>> listeners = new List<Action<T0>>();
         public void AddListener(Action<T0> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke(T0 arg)
         {
@@ -130,7 +128,6 @@ namespace UnityEngine.UI
 
     public class Selectable : Behaviour
     {
-        public bool interactable { get; set; } = true;
         public void Select() { }
     }
 
@@ -141,11 +138,6 @@ namespace UnityEngine.UI
         }
 
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
-    }
-
-    public class Toggle : Selectable
-    {
-        public bool isOn { get; set; }
     }
 
     public class InputField : Selectable
@@ -169,7 +161,6 @@ namespace UnityEngine.UI
     public class Shadow : Behaviour
     {
         public Color effectColor { get; set; } = Color.black;
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
 
     public class Outline : Shadow
@@ -195,7 +186,6 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public float preferredHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
     }
 
     public class VerticalLayoutGroup : Behaviour
