@@ -15,7 +15,7 @@ namespace Jotunn
 
 namespace Jotunn.Configs
 {
-    /// <summary>Settings of a custom item (none are read by the plug-in yet).</summary>
+    /// <summary>Settings of a custom item (the plug-in imports the namespace and sets none).</summary>
     public class ItemConfig
     {
     }
