@@ -160,9 +160,10 @@ namespace UnityEngine
         public bool isPlaying { get; private set; } = true;
 
         // A copy gets its own modules.
-        internal override object CloneShallow()
+        internal override void CopyFieldsTo(Component copy)
         {
-            var c = (ParticleSystem)base.CloneShallow();
+            base.CopyFieldsTo(copy);
+            var c = (ParticleSystem)copy;
             c.main = (MainModule)main.MemberwiseCloneOf();
             c.emission = (EmissionModule)emission.MemberwiseCloneOf();
             c.shape = (ShapeModule)shape.MemberwiseCloneOf();
@@ -170,7 +171,6 @@ namespace UnityEngine
             c.colorOverLifetime = (ColorOverLifetimeModule)colorOverLifetime.MemberwiseCloneOf();
             c.sizeOverLifetime = (SizeOverLifetimeModule)sizeOverLifetime.MemberwiseCloneOf();
             c.trails = (TrailModule)trails.MemberwiseCloneOf();
-            return c;
         }
 
         public void Play() => isPlaying = true;
