@@ -155,6 +155,8 @@ public class ZNet : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    private void Update() => netTime += Time.deltaTime;
+
     public bool IsServer() => true;
     public bool IsDedicated() => false;
     public double GetTimeSeconds() => netTime;
@@ -163,6 +165,7 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => self;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer> { self };
     public void SetReferencePosition(Vector3 pos) => self.m_refPos = pos;
+    public Vector3 GetReferencePosition() => self.m_refPos;
 
     public List<ZDO> GetAllCharacterZDOS() =>
         Character.GetAllCharacters().Select(c => c.GetComponent<ZNetView>()?.GetZDO()).Where(z => z != null).ToList();
@@ -294,7 +297,7 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p.name.GetStableHashCode() == hash);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && instances.TryGetValue(zdo, out var v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance.GetZDO(id))?.gameObject;
-    public bool IsAreaReady(Vector3 point) => true;
+    public bool IsAreaReady(Vector3 point) => ZoneSystem.instance == null || ZoneSystem.instance.IsZoneLoaded(point);
 
     /// <summary>Destroys a network object and its ZDO.</summary>
     public void Destroy(GameObject go)

@@ -39,8 +39,10 @@ public class Terminal : MonoBehaviour
     private static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public List<string> m_chatBuffer = new List<string>();
 
+    /// <summary>Registers the game's own commands (here: devcommands, which switches the cheats on and off).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal() { }
+    public static void InitTerminal() =>
+        new ConsoleCommand("devcommands", "toggle cheats", args => args.Context.AddString("Dev commands: " + (m_cheat = !m_cheat)));
 
     public void AddString(string text) => m_chatBuffer.Add(text);
 

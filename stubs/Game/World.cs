@@ -152,6 +152,8 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
+    public int m_activeArea = 2;
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     private readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly HashSet<Vector2s> generated = new HashSet<Vector2s>();
     private readonly HashSet<string> globalKeys = new HashSet<string>();
@@ -162,6 +164,27 @@ public class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     private void Awake() => instance = this;
+
+    /// <summary>The server places the world's locations when it starts.</summary>
+    private void Start()
+    {
+        if (ZNet.instance != null && ZNet.instance.IsServer())
+        {
+            GenerateLocations();
+        }
+    }
+
+    /// <summary>Runs each location's placement to its end.</summary>
+    public void GenerateLocations()
+    {
+        foreach (var location in m_locations)
+        {
+            var routine = GenerateLocationsTimeSliced(location, Stopwatch.StartNew(), new ZPackage());
+            while (routine.MoveNext())
+            {
+            }
+        }
+    }
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance?.GetHeight(p.x, p.z) ?? m_waterLevel;
 
@@ -209,21 +232,46 @@ public class ZoneSystem : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
     {
-        yield break;
+        // One of each location, at the first dry zone centre on a walk out from the middle of the world.
+        for (int ring = 0; ring < 150; ring++)
+        {
+            for (int i = 0; i < Math.Max(1, ring * 8); i++)
+            {
+                float a = i * Mathf.PI * 2 / Math.Max(1, ring * 8);
+                var p = GetZonePos(GetZone(new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * ring * c_ZoneSize));
+                p.y = GetGroundHeight(p);
+                if (p.y > m_waterLevel && !m_locationInstances.ContainsKey(GetZone(p)))
+                {
+                    RegisterLocation(location, p, false);
+                    yield break;
+                }
+            }
+
+            yield return null;
+        }
     }
 
+    /// <summary>Keeps the zones around the local player (or the reference point) made.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update() =>
+        CreateLocalZones(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetReferencePosition());
 
-    /// <summary>Makes the zone with its locations, the first time it is needed.</summary>
+    /// <summary>Makes the zones of the active area around the point with their locations, the first time they are needed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateLocalZones(Vector3 refPoint)
     {
-        var zone = GetZone(refPoint);
-        if (generated.Add(zone))
+        var centre = GetZone(refPoint);
+        for (int dy = -m_activeArea; dy <= m_activeArea; dy++)
         {
-            var clear = new List<ClearArea>();
-            PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
+            for (int dx = -m_activeArea; dx <= m_activeArea; dx++)
+            {
+                var zone = new Vector2s(centre.x + dx, centre.y + dy);
+                if (generated.Add(zone))
+                {
+                    var clear = new List<ClearArea>();
+                    PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
+                }
+            }
         }
     }
 
@@ -575,11 +623,24 @@ public class Game : MonoBehaviour
     public static float m_durabilityRate = 1f;
     public string m_StartLocation = "StartTemple";
     public float m_respawnLoadDuration = 8f;
+    private bool m_respawnAfterDeath;
+    private float m_respawnWait;
 
     private void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    /// <summary>Until the local player is there: finds the spawn point and, once its area is loaded, spawns the player.</summary>
+    private void Update()
+    {
+        if (Player.m_localPlayer == null && FindSpawnPoint(out var point, out _, Time.deltaTime))
+        {
+            SpawnPlayer(point, true);
+        }
+
+        UpdateSleeping();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowIntro() { }
@@ -587,19 +648,21 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private Player SpawnPlayer(Vector3 spawnPoint, bool spawnValkyrie)
     {
-        var p = new GameObject("Player").AddComponent<Player>();
-        p.transform.position = spawnPoint;
+        var p = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = p;
         p.OnSpawned(spawnValkyrie);
         return p;
     }
 
+    /// <summary>A new character starts at the start location; the point is used once the zones around it are loaded.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
         usedLogoutPoint = false;
-        point = Vector3.zero;
-        return true;
+        var found = new List<ZoneSystem.LocationInstance>();
+        point = ZoneSystem.instance.FindLocations(m_StartLocation, ref found) ? found[0].m_position : Vector3.zero;
+        ZNet.instance.SetReferencePosition(point);
+        return ZNetScene.instance.IsAreaReady(point);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -29,6 +29,7 @@ namespace Jotunn.Managers
                 {
                     container = new GameObject("Prefabs");
                     container.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(container);
                 }
 
                 return container.transform;

@@ -492,11 +492,11 @@ namespace UnityEngine
     }
 
     // Time without a frame loop: wall-clock seconds since start, one frame.
+    /// <summary>The frame clock: moved on by each frame of the PlayerLoop.</summary>
     public static class Time
     {
-        private static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        public static float time => (float)clock.Elapsed.TotalSeconds;
-        public static float deltaTime => 0.02f;
-        public static int frameCount => 1;
+        public static float time { get; internal set; }
+        public static float deltaTime { get; internal set; } = 0.02f;
+        public static int frameCount { get; internal set; } = 1;
     }
 }

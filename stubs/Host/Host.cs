@@ -1,0 +1,174 @@
+// Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
+// the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
+// the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
+// beside this program) and object registries, a world, its generator, its zones around the spawn point, the local
+// player and the console; then a console command and a frame for each line.
+// Usage: dotnet run --project stubs/Host -- <game folder> [world seed]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Bretaheim;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class Host
+{
+    private static GameObject plugin;
+
+    public static int Main(string[] args)
+    {
+        if (args.Length < 1 || args.Length > 2)
+        {
+            System.Console.Error.WriteLine("usage: Host <game folder> [world seed]");
+            return 1;
+        }
+
+        Start(args[0], args.Length > 1 ? args[1] : null);
+        for (string line; (line = System.Console.ReadLine()) != null;)
+        {
+            string output = Run(line);
+            if (output.Length > 0)
+            {
+                System.Console.WriteLine(output);
+            }
+        }
+
+        Stop();
+        return 0;
+    }
+
+    /// <summary>Starts the plug-in as the loader does, then the game up to its console, in a world of this seed (or a new one).</summary>
+    public static void Start(string gameFolder, string seed = null)
+    {
+        // The loader: its folders, and the plug-in's object (kept across scenes) with Plugin added, which wakes it.
+        Paths.BepInExRootPath = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        plugin = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(plugin);
+        plugin.AddComponent<Plugin>();
+
+        // The game's content: its prefabs in the registries of network objects and of items.
+        var prefabs = Prefabs();
+        Make<ZNet>();
+        Make<ZNetScene>(s => s.m_prefabs = prefabs);
+        Make<ObjectDB>(db => db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList());
+
+        // The world: its generator, its locations, time and the game (which spawns the player once the start is loaded).
+        var world = new World("World", seed ?? World.GenerateSeed());
+        WorldGenerator.Initialize(world);
+        var temple = Prefab("StartTemple", prefabs[0].transform.parent);
+        Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation
+        {
+            m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
+        }));
+        Make<EnvMan>();
+        Make<MessageHud>();
+        Make<Game>();
+        for (int frame = 0; frame < 100 && Player.m_localPlayer == null; frame++)
+        {
+            PlayerLoop.RunFrame();
+        }
+
+        Make<Console>();
+        Terminal.InitTerminal();
+    }
+
+    /// <summary>Runs a console line, then a frame; gives what the console printed.</summary>
+    public static string Run(string line)
+    {
+        var buffer = Console.instance.m_chatBuffer;
+        int from = buffer.Count;
+        if (line.Trim().Length > 0)
+        {
+            Console.instance.TryRunCommand(line);
+        }
+
+        PlayerLoop.RunFrame();
+        return string.Join("\n", buffer.Skip(from));
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+        {
+            PlayerLoop.RunFrame();
+        }
+    }
+
+    /// <summary>Leaves the world (its scene is unloaded) and destroys the plug-in's object.</summary>
+    public static void Stop()
+    {
+        SceneManager.LoadScene("start");
+        UnityEngine.Object.Destroy(plugin);
+    }
+
+    /// <summary>An object of the game's scene with this component, its fields set before it wakes.</summary>
+    private static T Make<T>(Action<T> set = null) where T : MonoBehaviour
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        var c = go.AddComponent<T>();
+        set?.Invoke(c);
+        go.SetActive(true);
+        return c;
+    }
+
+    /// <summary>The game's prefabs, from prefabs.txt (`kind name` a line), and the player's, under an inactive holder.</summary>
+    private static List<GameObject> Prefabs()
+    {
+        var holder = new GameObject("_Prefabs");
+        holder.SetActive(false);
+        var player = Prefab("Player", holder.transform, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
+            typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
+        player.GetComponent<VisEquipment>().m_isPlayer = true;
+        var list = new List<GameObject> { player };
+        foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "prefabs.txt")))
+        {
+            string[] w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length != 2 || w[0].StartsWith("#"))
+            {
+                continue;
+            }
+
+            string name = w[1], token = name.ToLowerInvariant();
+            GameObject go;
+            switch (w[0])
+            {
+                case "item":
+                    go = Prefab(name, holder.transform, typeof(ZNetView), typeof(ItemDrop));
+                    go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token;
+                    break;
+                case "creature":
+                    go = Prefab(name, holder.transform, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
+                        typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
+                    go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    break;
+                case "piece":
+                    go = Prefab(name, holder.transform, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+                    go.GetComponent<Piece>().m_name = "$piece_" + token;
+                    break;
+                default:
+                    go = Prefab(name, holder.transform, typeof(ZNetView));
+                    break;
+            }
+
+            list.Add(go);
+        }
+
+        return list;
+    }
+
+    private static GameObject Prefab(string name, Transform holder, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(holder, false);
+        foreach (var t in components)
+        {
+            go.AddComponent(t);
+        }
+
+        return go;
+    }
+}
