@@ -8,6 +8,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
+[Collection("Game")]
 public class PluginTests : IClassFixture<GameDataFolder>
 {
     private readonly string dir;
