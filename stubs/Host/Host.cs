@@ -49,8 +49,12 @@ public static class Host
         UnityEngine.Object.DontDestroyOnLoad(plugin);
         plugin.AddComponent<Plugin>();
 
-        // The game's content: its prefabs in the registries of network objects and of items.
-        var prefabs = Prefabs();
+        // The game's content (prefabs under an inactive holder, so they never wake): its prefabs in the registries of
+        // network objects and of items, and the location that new characters start at.
+        var holder = new GameObject("_Prefabs");
+        holder.SetActive(false);
+        var prefabs = Prefabs(holder.transform);
+        var temple = Prefab("StartTemple", holder.transform);
         Make<ZNet>();
         Make<ZNetScene>(s => s.m_prefabs = prefabs);
         Make<ObjectDB>(db => db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList());
@@ -58,7 +62,6 @@ public static class Host
         // The world: its generator, its locations, time and the game (which spawns the player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
         WorldGenerator.Initialize(world);
-        var temple = Prefab("StartTemple", prefabs[0].transform.parent);
         Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation
         {
             m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
@@ -71,8 +74,10 @@ public static class Host
             PlayerLoop.RunFrame();
         }
 
+        // The console, its commands registered, the cheats off as in a game just started.
         Make<Console>();
         Terminal.InitTerminal();
+        Terminal.m_cheat = false;
     }
 
     /// <summary>Runs a console line, then a frame; gives what the console printed.</summary>
@@ -89,6 +94,7 @@ public static class Host
         return string.Join("\n", buffer.Skip(from));
     }
 
+    /// <summary>Runs n frames (a coroutine's WaitForSeconds(1) takes 50).</summary>
     public static void Frames(int n)
     {
         for (int i = 0; i < n; i++)
@@ -115,12 +121,10 @@ public static class Host
         return c;
     }
 
-    /// <summary>The game's prefabs, from prefabs.txt (`kind name` a line), and the player's, under an inactive holder.</summary>
-    private static List<GameObject> Prefabs()
+    /// <summary>The player's prefab and the game's prefabs listed in prefabs.txt (`kind name` a line).</summary>
+    private static List<GameObject> Prefabs(Transform holder)
     {
-        var holder = new GameObject("_Prefabs");
-        holder.SetActive(false);
-        var player = Prefab("Player", holder.transform, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
+        var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
         var list = new List<GameObject> { player };
@@ -137,20 +141,20 @@ public static class Host
             switch (w[0])
             {
                 case "item":
-                    go = Prefab(name, holder.transform, typeof(ZNetView), typeof(ItemDrop));
+                    go = Prefab(name, holder, typeof(ZNetView), typeof(ItemDrop));
                     go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token;
                     break;
                 case "creature":
-                    go = Prefab(name, holder.transform, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
+                    go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
                     go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
                     break;
                 case "piece":
-                    go = Prefab(name, holder.transform, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+                    go = Prefab(name, holder, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
                     go.GetComponent<Piece>().m_name = "$piece_" + token;
                     break;
                 default:
-                    go = Prefab(name, holder.transform, typeof(ZNetView));
+                    go = Prefab(name, holder, typeof(ZNetView));
                     break;
             }
 
