@@ -1,7 +1,8 @@
 // Stand-in for the game's world (World, WorldGenerator, ZoneSystem, Heightmap and its builder, clutter,
 // spawners, weather, water, minimap, Game, camera, player profile and controls): the fields the plug-in
 // reads and sets and the methods it calls or patches, with simple bodies. Ground height comes from the
-// world generator's biome height, as in the game.
+// world generator's biome height, as in the game; the zone system places the locations and makes the zones
+// around the player, and the game spawns a new player at the start location once its zone is there.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -491,7 +491,6 @@ namespace UnityEngine
         }
     }
 
-    // Time without a frame loop: wall-clock seconds since start, one frame.
     /// <summary>The frame clock: moved on by each frame of the PlayerLoop.</summary>
     public static class Time
     {
