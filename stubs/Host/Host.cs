@@ -53,11 +53,16 @@ public static class Host
         // network objects and of items, and the location that new characters start at.
         var holder = new GameObject("_Prefabs");
         holder.SetActive(false);
-        var prefabs = Prefabs(holder.transform);
+        var effects = new List<StatusEffect>();
+        var prefabs = Prefabs(holder.transform, effects);
         var temple = Prefab("StartTemple", holder.transform);
         Make<ZNet>();
         Make<ZNetScene>(s => s.m_prefabs = prefabs);
-        Make<ObjectDB>(db => db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList());
+        Make<ObjectDB>(db =>
+        {
+            db.m_items = prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList();
+            db.m_StatusEffects = effects;
+        });
 
         // The world: its generator, its locations, time and the game (which spawns the player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
@@ -121,8 +126,11 @@ public static class Host
         return c;
     }
 
-    /// <summary>The player's prefab and the game's prefabs listed in prefabs.txt (`kind name` a line).</summary>
-    private static List<GameObject> Prefabs(Transform holder)
+    /// <summary>
+    /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
+    /// components the kind gives, then any more the prefab has); `status` lines are the game's status effects.
+    /// </summary>
+    private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
@@ -131,8 +139,17 @@ public static class Host
         foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "prefabs.txt")))
         {
             string[] w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (w.Length != 2 || w[0].StartsWith("#"))
+            if (w.Length < 2 || w[0].StartsWith("#"))
             {
+                continue;
+            }
+
+            if (w[0] == "status")
+            {
+                var effect = ScriptableObject.CreateInstance<StatusEffect>();
+                effect.name = w[1];
+                effect.m_name = "$se_" + w[1].ToLowerInvariant();
+                effects.Add(effect);
                 continue;
             }
 
@@ -156,6 +173,12 @@ public static class Host
                 default:
                     go = Prefab(name, holder, typeof(ZNetView));
                     break;
+            }
+
+            foreach (string more in w.Skip(2))
+            {
+                go.AddComponent(typeof(Player).Assembly.GetType(more) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + more)
+                    ?? throw new ArgumentException($"prefabs.txt: no component {more} for {w[1]}"));
             }
 
             list.Add(go);
