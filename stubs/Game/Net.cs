@@ -144,11 +144,12 @@ public class ZNetPeer
     public ZDOID m_characterID;
 }
 
-/// <summary>This game's one peer, which is also the server.</summary>
+/// <summary>This game's one peer, which is also the server; a dedicated one (no local player) when the host says so.</summary>
 public class ZNet : MonoBehaviour
 {
     internal const long SessionID = 1;
     public static ZNet instance;
+    public static bool m_isDedicated;
     private readonly ZNetPeer self = new ZNetPeer { m_uid = SessionID };
     private double netTime;
     private long worldUid;
@@ -158,7 +159,7 @@ public class ZNet : MonoBehaviour
     private void Update() => netTime += Time.deltaTime;
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
+    public bool IsDedicated() => m_isDedicated;
     public double GetTimeSeconds() => netTime;
     public void SetNetTime(double time) => netTime = time;
     public long GetWorldUID() => worldUid;

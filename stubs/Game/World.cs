@@ -252,15 +252,21 @@ public class ZoneSystem : MonoBehaviour
         }
     }
 
-    /// <summary>Keeps the zones around the local player (or the reference point) made.</summary>
+    /// <summary>Keeps the zones around the local player (or the reference point) made; a dedicated server has no player here.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() =>
-        CreateLocalZones(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetReferencePosition());
-
-    /// <summary>Makes the zones of the active area around the point with their locations, the first time they are needed.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CreateLocalZones(Vector3 refPoint)
+    private void Update()
     {
+        if (Player.m_localPlayer != null || !ZNet.instance.IsDedicated())
+        {
+            CreateLocalZones(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetReferencePosition());
+        }
+    }
+
+    /// <summary>Makes the zones of the active area around the point with their locations, the first time they are needed; true if it made any.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CreateLocalZones(Vector3 refPoint)
+    {
+        bool made = false;
         var centre = GetZone(refPoint);
         for (int dy = -m_activeArea; dy <= m_activeArea; dy++)
         {
@@ -269,11 +275,14 @@ public class ZoneSystem : MonoBehaviour
                 var zone = new Vector2s(centre.x + dx, centre.y + dy);
                 if (generated.Add(zone))
                 {
+                    made = true;
                     var clear = new List<ClearArea>();
                     PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
                 }
             }
         }
+
+        return made;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -632,10 +641,10 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
 
-    /// <summary>Until the local player is there: finds the spawn point and, once its area is loaded, spawns the player.</summary>
+    /// <summary>Until the local player is there (none on a dedicated server): finds the spawn point and, once its area is loaded, spawns the player.</summary>
     private void Update()
     {
-        if (Player.m_localPlayer == null && FindSpawnPoint(out var point, out _, Time.deltaTime))
+        if (Player.m_localPlayer == null && !ZNet.instance.IsDedicated() && FindSpawnPoint(out var point, out _, Time.deltaTime))
         {
             SpawnPlayer(point, true);
         }

@@ -350,6 +350,8 @@ namespace GameData
             new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
             o.Ptrs(15686, "What wilt thou have?,Look around!");
+            // The eight planets of the night sky: start column and row, and a track with every column in it.
+            for (int i = 0; i < 8; i++) { o.B(14160 + i, 2 * i); o.B(14168 + i, 3 + 2 * i); for (int c = 0; c < 22; c++) o.B(14176 + 22 * i + c, 1); }
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
             // Every trade's greetings, farewells and thanks, and the armoury's offers, point at the shop lines.

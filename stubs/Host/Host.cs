@@ -2,8 +2,9 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program) and object registries, a world, its generator, its zones around the spawn point, the local
-// player and the console; then a console command and a frame for each line.
-// Usage: dotnet run --project stubs/Host -- <game folder> [world seed]
+// player and the console; then a console command and a frame for each line. With --server it is the game's dedicated
+// server instead (no local player, no console): it runs frames until the game quits or an hour of game time is over.
+// Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,14 +20,21 @@ public static class Host
 
     public static int Main(string[] args)
     {
+        bool server = args.Contains("--server");
+        args = args.Where(a => a != "--server").ToArray();
         if (args.Length < 1 || args.Length > 2)
         {
-            System.Console.Error.WriteLine("usage: Host <game folder> [world seed]");
+            System.Console.Error.WriteLine("usage: Host <game folder> [world seed] [--server]");
             return 1;
         }
 
-        Start(args[0], args.Length > 1 ? args[1] : null);
-        for (string line; (line = System.Console.ReadLine()) != null;)
+        Start(args[0], args.Length > 1 ? args[1] : null, server);
+        if (server)
+        {
+            Serve(50 * 3600);
+        }
+
+        for (string line; !server && (line = System.Console.ReadLine()) != null;)
         {
             string output = Run(line);
             if (output.Length > 0)
@@ -39,9 +47,13 @@ public static class Host
         return 0;
     }
 
-    /// <summary>Starts the plug-in as the loader does, then the game up to its console, in a world of this seed (or a new one).</summary>
-    public static void Start(string gameFolder, string seed = null)
+    /// <summary>
+    /// Starts the plug-in as the loader does, then the game up to its console, in a world of this seed (or a new one);
+    /// as a dedicated server (no local player) when asked.
+    /// </summary>
+    public static void Start(string gameFolder, string seed = null, bool server = false)
     {
+        ZNet.m_isDedicated = server;
         // The loader: its folders, and the plug-in's object (kept across scenes) with Plugin added, which wakes it.
         Paths.BepInExRootPath = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx");
         Directory.CreateDirectory(Paths.ConfigPath);
@@ -74,7 +86,7 @@ public static class Host
         Make<EnvMan>();
         Make<MessageHud>();
         Make<Game>();
-        for (int frame = 0; frame < 100 && Player.m_localPlayer == null; frame++)
+        for (int frame = 0; frame < 100 && Player.m_localPlayer == null && !server; frame++)
         {
             PlayerLoop.RunFrame();
         }
@@ -106,6 +118,21 @@ public static class Host
         {
             PlayerLoop.RunFrame();
         }
+    }
+
+    /// <summary>Runs frames until the game quits (Application.Quit) or the limit; true if it quit.</summary>
+    public static bool Serve(int maxFrames)
+    {
+        bool quit = false;
+        Action stop = () => quit = true;
+        Application.quitting += stop;
+        for (int i = 0; i < maxFrames && !quit; i++)
+        {
+            PlayerLoop.RunFrame();
+        }
+
+        Application.quitting -= stop;
+        return quit;
     }
 
     /// <summary>Leaves the world (its scene is unloaded) and destroys the plug-in's object.</summary>
