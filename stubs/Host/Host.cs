@@ -2,7 +2,7 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program) and object registries, a world, its generator, its zones around the spawn point, the local
-// player and the console; then a console command and a frame for each line.
+// player, its chat and the console; then a console command and a frame for each line.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed]
 using System;
 using System.Collections.Generic;
@@ -73,6 +73,7 @@ public static class Host
         }));
         Make<EnvMan>();
         Make<MessageHud>();
+        Make<Chat>();
         Make<Game>();
         for (int frame = 0; frame < 100 && Player.m_localPlayer == null; frame++)
         {

@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Linq;
+using Bretaheim;
+using Bretaheim.WorldGen;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The host started once in a game folder whose settings point at the made-up data, in a world of this seed.</summary>
+public abstract class HostedWorld : IDisposable
+{
+    private readonly GameDataFolder data = new GameDataFolder();
+    private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
+
+    protected HostedWorld(string seed)
+    {
+        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"),
+            $"[General]\nUltimaVDirectory = {data.Dir}\n");
+        Host.Start(game, seed);
+        Host.Run("devcommands");
+    }
+
+    public void Dispose()
+    {
+        Host.Stop();
+        Directory.Delete(game, true);
+        data.Dispose();
+    }
+}
+
+public sealed class BritanniaWorld : HostedWorld
+{
+    public BritanniaWorld() : base(null) { }
+}
+
+public sealed class MeadowsWorld : HostedWorld
+{
+    public MeadowsWorld() : base("Meadows") { }
+}
+
+/// <summary>The console's ways about Britannia: the Underworld, the dungeons, encounters and vessels.</summary>
+[Collection("Game")]
+public class TravelConsoleTests : IClassFixture<BritanniaWorld>
+{
+    private static Player Me => Player.m_localPlayer;
+
+    /// <summary>To a tile of the surface with the plug-in's own command, facing this way; the zones around load.</summary>
+    private static void GoTo(int tx, int ty, Vector3 facing)
+    {
+        Assert.StartsWith("to ", Host.Run($"u5 under surface {tx} {ty}"));
+        Me.transform.rotation = Quaternion.LookRotation(facing);
+        Host.Frames(50);
+    }
+
+    [Fact]
+    public void UnderSaysWhereYouAreAndTakesYouToTheUnderworld()
+    {
+        GoTo(128, 160, Vector3.forward);
+        Assert.StartsWith("tile (128,160) Britannia, world (16.00, ", Host.Run("u5 under"));
+        Assert.StartsWith("to (", Host.Run("u5 under 10 10"));
+        Assert.Equal((10, 10, -1), Britannia.Tile(Me.transform.position));
+        Assert.StartsWith("tile (10,10) Underworld", Host.Run("u5 under"));
+    }
+
+    [Fact]
+    public void DungeonTakesYouToItsEntranceWhoseDoorTheWordOfPowerOpens()
+    {
+        Assert.Equal("to Deepmaw: say VETHRA near its door to open it", Host.Run("u5 dungeon Deepmaw"));
+        Host.Frames(50);
+        var entrance = DungeonEntrance.Get(0);
+        Assert.InRange(Vector3.Distance(entrance.transform.position, Me.transform.position), 0f, Dungeons.YellRange);
+        bool open = entrance.Open;
+        Chat.instance.SendText(Talker.Type.Shout, "SKOLL");
+        Assert.Equal(open, entrance.Open);
+        Chat.instance.SendText(Talker.Type.Shout, "VETHRA");
+        Assert.NotEqual(open, entrance.Open);
+        // The slab in the arch (its last piece) shows while the way in is sealed.
+        Host.Frames(50);
+        Assert.Equal(open, entrance.transform.Cast<Transform>().Last().gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void EncounterBringsBeastsToAWildPlaceAndOneOfATypeBeforeYou()
+    {
+        GoTo(128, 160, Vector3.forward);
+        int wild = Character.GetAllCharacters().Count(c => c.GetComponent<WildEncounter>() != null);
+        Assert.Matches(@"^\d+ (Giant Rat|Bat|Spider|Jackal) \(\w+\) on tile 0[56], \d+ m from Stranger$", Host.Run("u5 encounter"));
+        Assert.True(Character.GetAllCharacters().Count(c => c.GetComponent<WildEncounter>() != null) > wild);
+
+        Assert.Equal("Giant Rat (Boar)", Host.Run("u5 encounter 20"));
+        Assert.Contains(Character.GetAllCharacters(), c => c.m_name == "Giant Rat" &&
+            Vector3.Distance(c.transform.position, Me.transform.position + Me.transform.forward * 6f) < 2f);
+    }
+
+    [Fact]
+    public void VesselBringsShipsAHorseAndPiratesOnTheSeaAhead()
+    {
+        // On the east coast, facing the sea.
+        GoTo(217, 128, Vector3.right);
+        int ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Length;
+        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
+        Assert.StartsWith("a skiff at (", Host.Run("u5 vessel skiff"));
+        Assert.Matches(@"^a pirate ship with \d+ pirates$", Host.Run("u5 vessel pirates"));
+        Assert.Equal(ships + 3, UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Length);
+        Assert.Matches(@"^a horse (beside thee|outside, \d+ m away)$", Host.Run("u5 vessel horse"));
+    }
+
+    [Fact]
+    public void TheCommandsRefuseWithoutDevcommandsAndADungeonNameUnknown()
+    {
+        Host.Run("devcommands");
+        try
+        {
+            Assert.Equal("u5 under needs devcommands", Host.Run("u5 under 10 10"));
+            Assert.Equal("u5 dungeon needs devcommands", Host.Run("u5 dungeon Deepmaw"));
+            Assert.Equal("u5 encounter needs devcommands", Host.Run("u5 encounter"));
+            Assert.Equal("u5 vessel needs devcommands", Host.Run("u5 vessel frigate"));
+        }
+        finally
+        {
+            Host.Run("devcommands");
+        }
+
+        var at = Me.transform.position;
+        Assert.StartsWith("u5 dungeon <Deceit|", Host.Run("u5 dungeon Nowhere"));
+        Assert.Equal(at, Me.transform.position);
+    }
+}
+
+/// <summary>A world with another seed stays the game's own: the console's ways about Britannia refuse.</summary>
+[Collection("Game")]
+public class TravelConsoleOutsideBritanniaTests : IClassFixture<MeadowsWorld>
+{
+    [Fact]
+    public void TheCommandsWorkOnlyInBritannia()
+    {
+        Assert.Equal("u5 under: only in a Britannia world", Host.Run("u5 under"));
+        Assert.StartsWith("u5 dungeon <Deceit|", Host.Run("u5 dungeon Deepmaw"));
+        Assert.Equal("u5 encounter: only in Britannia", Host.Run("u5 encounter"));
+        Assert.Equal("u5 vessel: only in Britannia", Host.Run("u5 vessel frigate"));
+    }
+}
