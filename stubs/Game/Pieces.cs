@@ -209,6 +209,7 @@ public class Chair : MonoBehaviour
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public float m_maxFuel = 10f;
+    public float m_startFuel = 3f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public bool m_disableCoverCheck;
@@ -216,6 +217,16 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_checkTerrainOffset = 0.2f;
     public GameObject m_enabledObject;
     public GameObject m_smokeSpawner;
+
+    /// <summary>A fire just placed starts with its start fuel (the owner sets it once on its object).</summary>
+    private void Awake()
+    {
+        var zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo != null && zdo.IsOwner() && zdo.GetFloat(ZDOVars.s_fuel, -1f) == -1f)
+        {
+            zdo.Set(ZDOVars.s_fuel, m_startFuel);
+        }
+    }
 
     public bool IsBurning() => m_infiniteFuel || (GetComponent<ZNetView>()?.GetZDO()?.GetFloat("fuel") ?? 0f) > 0f;
 

@@ -168,8 +168,15 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1) => visible = true;
 
+    /// <summary>While shown, the player's grid follows the player's inventory.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update()
+    {
+        if (visible && Player.m_localPlayer != null)
+        {
+            m_playerGrid?.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, null);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoCrafting(Player player) { }

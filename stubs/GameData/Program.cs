@@ -25,8 +25,8 @@ namespace GameData
         // and ladders of settlements and dungeon rooms, their furniture and locked door, and the giant rat that waits
         // in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
-            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F,
-            Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Door = 0xB8, Locked = 0xB9, LadderUp = 0xC8,
+            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F, TuneWall = 0x54,
+            Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Harpsichord = 0xAE, Door = 0xB8, Locked = 0xB9, LadderUp = 0xC8,
             LadderDown = 0xC9, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
@@ -36,6 +36,7 @@ namespace GameData
             [Town] = "towne", [Castle] = "castle", [Dungeon] = "dungeon entrance", [Cave] = "cave floor", [Floor] = "floor",
             [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
             [Void] = "darkness", [Table] = "table", [Chair] = "chair", [BedHead] = "bed", [BedFoot] = "bed", [Locked] = "locked door",
+            [Harpsichord] = "harpsichord",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
@@ -83,11 +84,12 @@ namespace GameData
 
         // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
         // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
-        // its north end with a door of its own, and a table with two chairs in the room below.
+        // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose melody opens its east wall.
         static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
         {
             (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),
             (2, 0, 28, 21, BedHead), (2, 0, 28, 22, BedFoot), (2, 0, 23, 26, Table), (2, 0, 22, 26, Chair), (2, 0, 24, 26, Chair),
+            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall),
         }.Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).ToArray();
 
         // Location (its group), floor, position and text.
@@ -349,6 +351,10 @@ namespace GameData
             o.B(20096, 21);
             new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
+            // The harpsichord's keys 1-9 (a major scale from middle C, eight times the pitch) and the melody it listens for.
+            int[] hz = { 262, 294, 330, 349, 392, 440, 494, 523, 587 };
+            for (int k = 1; k <= 9; k++) o.W(0x2746 + 2 * k, 8 * hz[k - 1]);
+            for (int i = 0; i < 13; i++) o.B(0x275A + i, "5313586421353"[i] - '0');
             o.Ptrs(15686, "What wilt thou have?,Look around!");
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");

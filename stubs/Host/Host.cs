@@ -73,6 +73,17 @@ public static class Host
         }));
         Make<EnvMan>();
         Make<MessageHud>();
+        Make<TextInput>();
+        Make<InventoryGui>(gui =>
+        {
+            // The inventory menu: the player's part, its grid and the grid's root, which holds the slots.
+            gui.m_player = (RectTransform)new GameObject("Player", typeof(RectTransform)).transform;
+            gui.m_player.SetParent(gui.transform, false);
+            gui.m_playerGrid = new GameObject("PlayerGrid", typeof(RectTransform), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+            gui.m_playerGrid.transform.SetParent(gui.m_player, false);
+            gui.m_playerGrid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
+            gui.m_playerGrid.m_gridRoot.SetParent(gui.m_playerGrid.transform, false);
+        });
         Make<Game>();
         for (int frame = 0; frame < 100 && Player.m_localPlayer == null; frame++)
         {
@@ -128,7 +139,7 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, then any more the prefab has); `status` lines are the game's status effects.
+    /// components the kind gives, then any more the prefab has, each with one field it sets where given); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -177,8 +188,17 @@ public static class Host
 
             foreach (string more in w.Skip(2))
             {
-                go.AddComponent(typeof(Player).Assembly.GetType(more) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + more)
-                    ?? throw new ArgumentException($"prefabs.txt: no component {more} for {w[1]}"));
+                // Component, or Component.field=value for a field the prefab sets (EffectArea.m_type=Heat)
+                string[] part = more.Split('.', '=');
+                var type = typeof(Player).Assembly.GetType(part[0]) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + part[0])
+                    ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
+                var component = go.AddComponent(type);
+                if (part.Length == 3)
+                {
+                    var field = type.GetField(part[1]);
+                    field.SetValue(component, field.FieldType.IsEnum ? Enum.Parse(field.FieldType, part[2])
+                        : Convert.ChangeType(part[2], field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                }
             }
 
             list.Add(go);

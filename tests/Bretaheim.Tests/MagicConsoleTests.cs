@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using Bretaheim;
+using Bretaheim.WorldGen;
+using Jotunn.Managers;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The console's magic, panel and instrument commands, run in one world the host made on the made-up data.</summary>
+[Collection("Game")]
+public class MagicConsoleTests : IClassFixture<MagicConsoleTests.World>
+{
+    /// <summary>The host started once for these tests, in a new Britannia world, with devcommands on.</summary>
+    public class World : IDisposable
+    {
+        private readonly string data = Directory.CreateTempSubdirectory("u5data").FullName;
+        private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
+
+        public World()
+        {
+            GameData.Program.Write(data);
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), $"[General]\nUltimaVDirectory = {data}\n");
+            Host.Start(game);
+            Host.Run("devcommands");
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            Directory.Delete(game, true);
+            Directory.Delete(data, true);
+        }
+    }
+
+    private static Player Me => Player.m_localPlayer;
+
+    /// <summary>The last messages shown on the screen.</summary>
+    private static string[] Said() => MessageHud.instance.m_messages.TakeLast(3).ToArray();
+
+    /// <summary>The player stands 2 m from this, facing it, after the zones around have loaded.</summary>
+    private static void StandBy(Vector3 at)
+    {
+        Me.TeleportTo(at + Vector3.back * 2f, Quaternion.identity, true);
+        Host.Frames(5);
+    }
+
+    [Fact]
+    public void ThePouchListsGivesAndReadies()
+    {
+        int ash = PouchPanel.Of(Me).Reagents[0];
+        Assert.StartsWith("5 given: reagents " + (ash + 5), Host.Run("u5 pouch give reagent 0 5"));
+        Assert.StartsWith("reagents: Sulphur Ash " + (ash + 5) + ", Ginseng", Host.Run("u5 pouch"));
+        Assert.Equal("readied An Nox", Host.Run("u5 pouch ready 3"));
+        Assert.Equal(3, PouchPanel.Of(Me).Readied);
+    }
+
+    /// <summary>A fire pit placed 2 m ahead of the player, as building one places it.</summary>
+    private static GameObject Fire() =>
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
+
+    [Fact]
+    public void AtABurningFireTheMixPanelMixesFromThePouchAndTheReadiedSpellIsCast()
+    {
+        var fire = Fire();
+        try
+        {
+            Host.Run("u5 pouch give reagent 0 3");
+            Host.Run("u5 pouch give reagent 3 3");
+            int mixed = PouchPanel.Of(Me).Spells[0];
+            Assert.Equal("", Host.Run("u5 key mix"));
+            Assert.True(MixPanel.IsOpen);
+            Assert.Equal("", Host.Run("u5 mix 0 2"));
+            Assert.Equal(mixed + 2, PouchPanel.Of(Me).Spells[0]);
+            Host.Run("u5 pouch ready 0");
+            Assert.Equal("", Host.Run("u5 key cast"));
+            Assert.Equal(mixed + 1, PouchPanel.Of(Me).Spells[0]);
+            Assert.Contains(Said(), m => m.StartsWith("In Lor!"));
+            Host.Run("u5 key close");
+            Assert.False(MixPanel.IsOpen);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(fire);
+        }
+    }
+
+    [Fact]
+    public void AMixBeyondTheReagentsHeldAndACastOfASpellNoneOfWhichIsMixedSpendNothing()
+    {
+        var fire = Fire();
+        try
+        {
+            Host.Run("u5 key mix");
+            string pouch = PouchPanel.Of(Me).ToString();
+            Host.Run("u5 mix 0 99");
+            Assert.Equal(pouch, PouchPanel.Of(Me).ToString());
+            Host.Run("u5 key close");
+
+            Host.Run("u5 pouch ready 8");
+            pouch = PouchPanel.Of(Me).ToString();
+            int mana = Bretaheim.Data.Avatar.Load(Me.m_customData).Mana;
+            Host.Run("u5 key cast");
+            Assert.Contains(Said(), m => m.StartsWith("Rel Hur!"));
+            Assert.Equal(pouch, PouchPanel.Of(Me).ToString());
+            Assert.Equal(mana, Bretaheim.Data.Avatar.Load(Me.m_customData).Mana);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(fire);
+        }
+    }
+
+    /// <summary>The harpsichord in Harrowgate's inn, the player standing at it.</summary>
+    private static Harpsichord AtTheHarpsichord()
+    {
+        var town = Plugin.U5.Location(2);
+        StandBy(Britannia.TileCentre(town.X, town.Y));
+        var harpsichord = UnityEngine.Object.FindObjectsByType<Harpsichord>(FindObjectsSortMode.None).Single();
+        StandBy(harpsichord.transform.position);
+        return harpsichord;
+    }
+
+    [Fact]
+    public void PressAnswersTheTalkPanelOfATownspersonTalkedTo()
+    {
+        var fen = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.Location == 13);
+        StandBy(fen.transform.position);
+        Assert.True(fen.Interact(Me, false, false));
+        Assert.True(TalkPanel.IsOpen);
+        Assert.Equal("", Host.Run("u5 press job"));
+        Assert.Contains(GUIManager.CustomGUIFront.GetComponentsInChildren<Text>(true), t => t.text.Contains("I tend the herbs of the wood."));
+        Host.Run("u5 press bye");
+        Host.Frames(100);
+        Assert.False(TalkPanel.IsOpen);
+    }
+
+    [Fact]
+    public void TypeAnswersTheHarpsichordsTextBoxAndItsMelodyMovesTheInnsTuneWall()
+    {
+        var harpsichord = AtTheHarpsichord();
+        bool open = TuneWall.All.First().Open;
+        Assert.True(harpsichord.Interact(Me, false, false));
+        Assert.True(TextInput.IsVisible());
+        Assert.Equal("", Host.Run("u5 type 5313586421353"));
+        Assert.False(TextInput.IsVisible());
+        Host.Frames(250);
+        Assert.All(TuneWall.All, w => Assert.Equal(!open, w.Open));
+    }
+
+    [Fact]
+    public void PlayAtTheHarpsichordPlaysTheMelodyThatMovesTheInnsTuneWall()
+    {
+        AtTheHarpsichord();
+        bool open = TuneWall.All.First().Open;
+        Assert.Equal("", Host.Run("u5 play 5313 5864 21353"));
+        Host.Frames(250);
+        Assert.All(TuneWall.All, w => Assert.Equal(!open, w.Open));
+    }
+
+    [Fact]
+    public void TheCommandsRefuseWithoutAFireAPanelATextBoxOrAHarpsichord()
+    {
+        StandBy(Britannia.TileCentre(128, 128));
+        Assert.Equal("u5 key mix: no fire near", Host.Run("u5 key mix"));
+        Assert.False(MixPanel.IsOpen);
+        Assert.Equal("u5 press: next is not offered", Host.Run("u5 press next job"));
+        Assert.Equal("u5 type: no text box open", Host.Run("u5 type hello"));
+        Assert.Equal("u5 play: no harpsichord here", Host.Run("u5 play 123"));
+        Assert.Equal("u5 key cast|mix|close; u5 mix <spell 0-47> [count] with the mixing panel open", Host.Run("u5 mix 0 1"));
+        Host.Run("devcommands");
+        Assert.Equal("u5 pouch give needs devcommands", Host.Run("u5 pouch give reagent 0 5"));
+        Host.Run("devcommands");
+    }
+
+    [Fact]
+    public void ScrollMovesTheOpenInventorysWindowToTheRow()
+    {
+        var gui = InventoryGui.instance;
+        gui.Show(null);
+        try
+        {
+            Assert.Equal("", Host.Run("u5 scroll 5"));
+            Assert.Equal(5 * gui.m_playerGrid.m_elementSpace, gui.m_playerGrid.m_gridRoot.anchoredPosition.y);
+            Assert.Contains(gui.m_player.GetComponentsInChildren<Text>(), t => t.text.StartsWith("rows 6"));
+        }
+        finally
+        {
+            gui.Hide();
+        }
+    }
+}
