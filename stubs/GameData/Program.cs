@@ -84,7 +84,8 @@ namespace GameData
 
         // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
         // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
-        // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose melody opens its east wall.
+        // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose
+        // melody opens the tune wall in the inn's east wall.
         static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
         {
             (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),

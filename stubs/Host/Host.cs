@@ -139,7 +139,8 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, then any more the prefab has, each with one field it sets where given); `status` lines are the game's status effects.
+    /// components the kind gives, then any more the prefab has, each with one field it sets where given); `status` lines
+    /// are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
