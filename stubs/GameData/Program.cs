@@ -40,7 +40,8 @@ namespace GameData
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
-        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles, 25-32 keeps, 33-40 dungeons.
+        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles, 25-32 keeps, 33-40 dungeons (40 in
+        // the underworld).
         static readonly (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ)[] Places =
         {
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
@@ -49,6 +50,8 @@ namespace GameData
             (17, null, 128, 104, Castle, -1, 1),
             (25, "STONEWATCH", 84, 96, Keep, 0, 0),
             (33, "DEEPMAW", 166, 112, Dungeon, 0, 0),
+            (35, null, 72, 168, Dungeon, 0, 0),
+            (40, null, 128, 128, Dungeon, 0, 0),
         };
 
         // Location, slot, type, dialog (129 and up keep a shop, 255 guards), schedule as stored (AI, X, Y, Z of three
@@ -134,7 +137,7 @@ namespace GameData
             void F(string name, byte[] data) => File.WriteAllBytes(Path.Combine(folder, name), data);
             byte[] world = new byte[65536], under = new byte[65536], chunkMap = new byte[256], mapStart = new byte[32];
             for (int i = 0; i < 65536; i++) { world[i] = Terrain(i % 256, i / 256); under[i] = Underground(i % 256, i / 256); }
-            foreach (var p in Places) world[p.Y * 256 + p.X] = p.Tile;
+            foreach (var p in Places) (p.N == 40 ? under : world)[p.Y * 256 + p.X] = p.Tile;
             F("BRIT.DAT", Blocks(world, chunkMap));
             F("UNDER.DAT", Blocks(under, null));
             string[] kinds = { "TOWNE", "DWELLING", "CASTLE", "KEEP" };
@@ -147,7 +150,7 @@ namespace GameData
             F("DATA.OVL", Overlay(mapStart, chunkMap, out var shoppe));
             F("SHOPPE.DAT", shoppe);
             F("DUNGEON.DAT", Dungeons());
-            F("DUNGEON.CBT", Combat(16, Wall, Floor, LowWall, Rat));
+            F("DUNGEON.CBT", Combat(32, Wall, Floor, LowWall, Rat));
             F("BRIT.CBT", Combat(8, Forest, Grass, Scrub, 0));
             F("LOOK2.DAT", Look());
             F("SIGNS.DAT", SignFile());
@@ -374,13 +377,14 @@ namespace GameData
             return o.Data;
         }
 
-        // Eight dungeons of eight 8x8 levels, a cell's kind in its high nibble. Only the first is dug: pillars on
-        // the even cells, a ladder up at (1, 1) of its first level, from each level a ladder down to the next,
-        // two rooms, a chest, a door, a fountain and a trap.
+        // Eight dungeons of eight 8x8 levels, a cell's kind in its high nibble. Only the first and the third are dug:
+        // pillars on the even cells, a ladder up at (1, 1) of its first level, from each level a ladder down to the
+        // next, two rooms, a chest, a door, a fountain and a trap; the third has a secret door too.
         static byte[] Dungeons()
         {
             var d = Enumerable.Repeat((byte)0xB0, 4096).ToArray();
             int Link(int level) => 1 + 2 * ((level + 1) % 4);
+            for (int n = 0; n < 3; n += 2)
             for (int level = 0; level < 8; level++)
                 for (int y = 0; y < 8; y++)
                     for (int x = 0; x < 8; x++)
@@ -392,9 +396,10 @@ namespace GameData
                         if (x == 1 && y == 3) c = 0xE0;
                         if (x == 7 && y == 7) c = 0x50;
                         if (x == 3 && y == 7) c = 0x60;
+                        if (n == 2 && x == 5 && y == 7) c = 0xD0;
                         if (level == 0 ? x == 1 && y == 1 : x == Link(level - 1) && y == 5) c = 0x10;
                         if (level < 7 && x == Link(level) && y == 5) c = 0x20;
-                        d[(level * 8 + y) * 8 + x] = (byte)c;
+                        d[n * 512 + (level * 8 + y) * 8 + x] = (byte)c;
                     }
             return d;
         }

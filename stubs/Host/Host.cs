@@ -77,14 +77,15 @@ public static class Host
             db.m_StatusEffects = effects;
         });
 
-        // The world: its generator, its locations, time and the game (which spawns the player once the start is loaded).
+        // The world: its generator, its locations, time and its weather (one environment), and the game (which spawns the
+        // player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
         WorldGenerator.Initialize(world);
         Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation
         {
             m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
         }));
-        Make<EnvMan>();
+        Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         Make<MessageHud>();
         Make<Chat>();
         Make<TextInput>();
