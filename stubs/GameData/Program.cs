@@ -144,7 +144,7 @@ namespace GameData
             F("DATA.OVL", Overlay(mapStart, chunkMap, out var shoppe));
             F("SHOPPE.DAT", shoppe);
             F("DUNGEON.DAT", Dungeons());
-            F("DUNGEON.CBT", Combat(16, Wall, Floor, LowWall, Rat));
+            F("DUNGEON.CBT", Combat(112, Wall, Floor, LowWall, Rat)); // seven sets of sixteen rooms
             F("BRIT.CBT", Combat(8, Forest, Grass, Scrub, 0));
             F("LOOK2.DAT", Look());
             F("SIGNS.DAT", SignFile());
@@ -365,7 +365,7 @@ namespace GameData
 
         // Eight dungeons of eight 8x8 levels, a cell's kind in its high nibble. Only the first is dug: pillars on
         // the even cells, a ladder up at (1, 1) of its first level, from each level a ladder down to the next,
-        // two rooms, a chest, a door, a fountain and a trap.
+        // two rooms, a chest, a door, a fountain and a trap. The last (Doom) holds only room 15, Doom's mirror, on its last level.
         static byte[] Dungeons()
         {
             var d = Enumerable.Repeat((byte)0xB0, 4096).ToArray();
@@ -385,6 +385,7 @@ namespace GameData
                         if (level < 7 && x == Link(level) && y == 5) c = 0x20;
                         d[(level * 8 + y) * 8 + x] = (byte)c;
                     }
+            d[((7 * 8 + 7) * 8 + 3) * 8 + 7] = 0xFF;
             return d;
         }
 

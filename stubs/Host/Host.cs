@@ -72,6 +72,7 @@ public static class Host
             m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
         }));
         Make<EnvMan>();
+        ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
         Make<MessageHud>();
         Make<Game>();
         for (int frame = 0; frame < 100 && Player.m_localPlayer == null; frame++)
@@ -160,6 +161,12 @@ public static class Host
                 case "item":
                     go = Prefab(name, holder, typeof(ZNetView), typeof(ItemDrop));
                     go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token;
+                    if (int.TryParse(w[^1], out int stack))
+                    {
+                        go.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = stack;
+                        w = w[..^1];
+                    }
+
                     break;
                 case "creature":
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
