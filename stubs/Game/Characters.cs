@@ -254,6 +254,8 @@ public class Player : Humanoid
     private IDoodadController doodad;
     private Transform attachPoint;
 
+    public float m_baseHP = 25f;
+
     public static List<Player> GetAllPlayers() => s_players;
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange) =>
@@ -270,6 +272,15 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+    }
+
+    /// <summary>The local player's maximum health is set anew each frame, as the game does from its base health and food.</summary>
+    private void Update()
+    {
+        if (this == m_localPlayer)
+        {
+            SetMaxHealth(m_baseHP, true);
+        }
     }
 
     protected override void OnDestroy()
