@@ -536,6 +536,18 @@ public class Projectile : MonoBehaviour
         this.velocity = velocity;
         this.hitData = hitData;
     }
+
+    /// <summary>Where it hits: what it spawns on a hit is made there, and the projectile is gone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        if (m_spawnOnHit != null)
+        {
+            Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
+        }
+
+        Destroy(gameObject);
+    }
 }
 
 public class CircleProjector : MonoBehaviour

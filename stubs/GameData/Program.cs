@@ -46,6 +46,7 @@ namespace GameData
         {
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
             (2, "HARROWGATE", 128, 120, Town, 0, 1),
+            (4, null, 100, 110, Town, 0, 0),
             (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
             (17, null, 128, 104, Castle, -1, 1),
             (25, "STONEWATCH", 84, 96, Keep, 0, 0),
@@ -88,12 +89,12 @@ namespace GameData
         // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
         // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
         // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose
-        // melody opens the tune wall in the inn's east wall.
+        // melody opens the tune wall in the inn's east wall. Location 4's north-east house is a jail cell, locked.
         static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
         {
             (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),
             (2, 0, 28, 21, BedHead), (2, 0, 28, 22, BedFoot), (2, 0, 23, 26, Table), (2, 0, 22, 26, Chair), (2, 0, 24, 26, Chair),
-            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall),
+            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (4, 0, 20, 7, Locked),
         }.Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).ToArray();
 
         // Location (its group), floor, position and text.
