@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using Bretaheim;
+using Bretaheim.DevTools;
+using Bretaheim.WorldGen;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The Development settings of the plug-in's .cfg, each run from the host on the made-up data.</summary>
+[Collection("Game")]
+public class DevToolsTests : IClassFixture<GameDataFolder>
+{
+    private readonly string dir;
+    public DevToolsTests(GameDataFolder folder) => dir = folder.Dir;
+
+    /// <summary>
+    /// Starts the host (as the game's dedicated server when asked) with these Development settings, runs the check
+    /// on its game folder, stops; gives what was logged while the check ran.
+    /// </summary>
+    private string Play(string development, bool server, Action<string> run)
+    {
+        string game = Directory.CreateTempSubdirectory("game").FullName;
+        ConsoleTests.Settings(game, $"UltimaVDirectory = {dir}\n[Development]\n{development}");
+        var console = System.Console.Out;
+        var log = new StringWriter();
+        try
+        {
+            Host.Start(game, null, server);
+            System.Console.SetOut(log);
+            run(game);
+        }
+        finally
+        {
+            System.Console.SetOut(console);
+            Host.Stop();
+            Directory.Delete(game, true);
+        }
+
+        return log.ToString();
+    }
+
+    [Fact]
+    public void DumpPieceGeometryWritesEveryPieceOfThePrefabRegistry()
+    {
+        Play("DumpPieceGeometry = *", false, game =>
+        {
+            var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(game, "BepInEx", "u5_piece_geometry.json")));
+            var pieces = ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<Piece>() != null).Select(p => p.name);
+            Assert.Equal(pieces, json.RootElement.EnumerateObject().Select(p => p.Name));
+            Assert.Equal("[]", json.RootElement.GetProperty("wood_door").GetProperty("snap").GetRawText());
+        });
+    }
+
+    [Fact]
+    public void LogHitchesInstallsTheProfilerWhichLogsASlowFrame()
+    {
+        string log = Play("LogHitches = true", false, game =>
+        {
+            var prepare = Harmony.GetPatchInfo(AccessTools.Method(typeof(Settlements), "Prepare"));
+            Assert.Contains(prepare.Prefixes, p => p.PatchMethod.DeclaringType == typeof(LoadProfiler));
+            Assert.Contains(prepare.Postfixes, p => p.PatchMethod.DeclaringType == typeof(LoadProfiler));
+            Host.Frames(1);
+            Thread.Sleep(200);
+            Host.Frames(1);
+        });
+        Assert.Matches(@"^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms$", log.TrimEnd().Split('\n').Last().TrimEnd('\r'));
+    }
+
+    [Fact]
+    public void SelfTestOnTheDedicatedServerRunsTheCheckTheVariableNamesThenTheServerQuits()
+    {
+        Environment.SetEnvironmentVariable("U5_SELFTEST", "clock");
+        try
+        {
+            string log = Play("SelfTest = true", true, game =>
+            {
+                Assert.True(Player.m_localPlayer == null);
+                Assert.True(Host.Serve(50 * 60));
+            });
+            Assert.Contains("[Info   : Bretaheim] clock self-test moons: 1:", log);
+            Assert.EndsWith("townsfolk self-test done\n[Info   : Bretaheim] townsfolk self-test: shutting the server down\n",
+                log.Replace("\r\n", "\n"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("U5_SELFTEST", null);
+        }
+    }
+}
