@@ -150,6 +150,98 @@ namespace GameData
             F("SIGNS.DAT", SignFile());
             F("INIT.GAM", Init());
             F("TILES.16", Lzw(TileImages()));
+            // The scenes' files: the cut-scene maps and the View, their messages (at the addresses they are loaded
+            // at, less 45598), the karma texts, the fonts, the story's and the ending's texts and pictures.
+            F("MISCMAPS.DAT", MiscMaps());
+            F("MISCMSG.DAT", Placed(900, Captive.Select(m => (m.At - 45598, m.Text)).ToArray()));
+            F("ENDMSG.DAT", Placed(800, Ending.Select(m => (m.At - 45598, m.Text)).ToArray()));
+            F("KARMA.DAT", Placed(128, Karma.Select((t, i) => (32 * i, t)).ToArray()));
+            F("IBM.CH", Glyphs());
+            F("RUNES.CH", Glyphs());
+            F("PROPORT.PCS", Lzw(Proportional()));
+            F("TEXT.16", Lzw(Pictures(6)));
+            for (int i = 1; i <= 6; i++) F($"STORY{i}.16", Lzw(Pictures(4)));
+            F("STORY.DAT", Placed(300, Tale.Select((t, i) => (100 * i, t)).ToArray()));
+            F("END.DAT", Placed(200, Tale.Take(2).Select((t, i) => (100 * i, t)).ToArray()));
+            F("END1.16", Lzw(Pictures(2)));
+            F("END2.16", Lzw(Pictures(2)));
+            F("ENDSC.16", Lzw(Pictures(1)));
+        }
+
+        // Blackthorn's questions and threats, and Lord British's words at the end, by address.
+        static readonly (int At, string Text)[] Captive =
+        {
+            (45598, "\"Speak the mantra of "), (45643, "\"Again: the mantra of "), (45680, "\"Last time. The mantra of "),
+            (45770, "\"Then thy friend pays.\""), (45839, "The blade swings down."), (45899, "A swift end is granted."),
+            (46014, "\"Cruel!\" cries the party."), (46151, "Blackthorn laughs."), (46205, "\"The sand runs out for "),
+            (46266, "\"The truth at last.\""), (46330, "\"Alone? Then begone.\""), (46410, "\"Wait,\" says a voice."),
+        };
+        static readonly (int At, string Text)[] Ending =
+        {
+            (45598, "\"Well met, "), (45631, "\"Hast thou the box?\""), (45671, "\"Art thou sure?\""), (45769, "The box opens."),
+            (45809, "\"The dark is ended.\""), (45894, "\"The shadows fade.\""), (45957, "\"The land is free.\""),
+            (46055, "\"Thanks to thee.\""), (46127, "\"Now we go home.\""), (46185, "\"Follow me.\""), (46323, "\"Then sit and wait.\""),
+        };
+        static readonly string[] Karma = { "Thou hast strayed far.", "Thou must do better.", "Thou walkest the path.", "Thou art a shining example." };
+        static readonly string[] Tale = { "A storm gathers over the island.", "The hermit lights a candle and waits.", "At dawn the road lies open." };
+
+        // NUL-ended texts at their offsets in a file of this size.
+        static byte[] Placed(int size, params (int At, string Text)[] texts)
+        {
+            var d = new byte[size];
+            foreach (var (at, text) in texts) Encoding.ASCII.GetBytes(text).CopyTo(d, at);
+            return d;
+        }
+
+        // Walled rooms of 11x11 in rows of 16 (the cell, a shrine, the codex, the gazebo), then the View: four scenes
+        // of 4x19 tiles in rows of 32, and from its byte 512 the script: each scene loaded, the avatar (76) or Iolo
+        // (80) placed, a step and a wait.
+        static byte[] MiscMaps()
+        {
+            var d = new byte[704 + 2000];
+            for (int m = 0; m < 4; m++)
+                for (int y = 0; y < 11; y++)
+                    for (int x = 0; x < 11; x++) d[176 * m + 16 * y + x] = x % 10 == 0 || y % 10 == 0 ? Wall : Floor;
+            for (int s = 0; s < 4; s++)
+                for (int r = 0; r < 4; r++)
+                    for (int c = 0; c < 19; c++) d[704 + 128 * s + 32 * r + c] = c % 18 == 0 ? Wall : Floor;
+            var script = new List<byte>();
+            for (int s = 0; s < 4; s++) script.AddRange(new byte[] { 6, (byte)s, 0, 0, (byte)(s % 2 == 0 ? 76 : 80), 9, 2, 2, 0, 1, 3, 10 });
+            script.Add(9);
+            script.CopyTo(d, 704 + 512);
+            return d;
+        }
+
+        // 128 glyphs of 8x8, a box for every printing character.
+        static byte[] Glyphs()
+        {
+            var d = new byte[128 * 8];
+            for (int c = 33; c < 127; c++) new byte[] { 0, 0x7C, 0x44, 0x44, 0x44, 0x44, 0x7C, 0 }.CopyTo(d, 8 * c);
+            return d;
+        }
+
+        // 96 glyphs (character - 32), every one pointing at the same 5x7 block; their widths are in the overlay.
+        static byte[] Proportional()
+        {
+            var d = new List<byte> { 96, 0 };
+            for (int g = 0; g < 96; g++) d.AddRange(new byte[] { 194, 0 });
+            d.AddRange(new byte[] { 5, 0, 7, 0 });
+            d.AddRange(Enumerable.Repeat((byte)0xF8, 7));
+            return d.ToArray();
+        }
+
+        // A count, a pixel and a mask offset for each image (no mask), then 16x8 images of colour k + 1, a row of
+        // eight bytes.
+        static byte[] Pictures(int count)
+        {
+            var d = new List<byte> { (byte)count, 0 };
+            for (int k = 0, at = 2 + 4 * count; k < count; k++, at += 68) d.AddRange(new byte[] { (byte)at, (byte)(at >> 8), 0, 0 });
+            for (int k = 0; k < count; k++)
+            {
+                d.AddRange(new byte[] { 16, 0, 8, 0 });
+                d.AddRange(Enumerable.Repeat((byte)(0x11 * (k + 1)), 64));
+            }
+            return d.ToArray();
         }
 
         static (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ) Place(int n) => Places.FirstOrDefault(p => p.N == n);
@@ -350,6 +442,14 @@ namespace GameData
             new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
             o.Ptrs(15686, "What wilt thou have?,Look around!");
+            // The proportional font's widths and space; the View's captions; the story's 21 screens and the ending's
+            // six: the right margins and the texts (a hundred bytes apart); the View's steps north, east, south, west.
+            for (int g = 0; g < 96; g++) o.B(0x50CA + g, 6);
+            o.B(0x5154, 4);
+            o.Ptrs(20828, "The bedroom,The tower,The storm,The hut");
+            for (int n = 0; n < 21; n++) { o.W(0x2FC2 + 4 * n, 312); o.W(0x2FC4 + 4 * n, 312); o.W(0x3016 + 2 * n, 100 * (n % 3)); }
+            for (int i = 0; i < 6; i++) { o.W(0x3DB2 + 4 * i, 312); o.W(0x3DB4 + 4 * i, 312); o.W(0x3DCA + 2 * i, 100 * (i % 2)); }
+            for (int i = 0; i < 4; i++) { o.B(9430 + 2 * i, new[] { 0, 1, 0, -1 }[i]); o.B(9438 + 2 * i, new[] { -1, 0, 1, 0 }[i]); }
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
             // Every trade's greetings, farewells and thanks, and the armoury's offers, point at the shop lines.
