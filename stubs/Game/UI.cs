@@ -1,7 +1,7 @@
 // Stand-in for the game's screens and input (Terminal and its console commands, Hud, Menu, InventoryGui and its
 // grid, StoreGui, SkillsDialog, DamageText, MessageHud, Chat, TextInput, EnemyHud, Localization, ZInput, Utils,
 // AudioMan): console commands are registered and run by name with their output kept in lines; messages,
-// texts and requests are kept in fields; no keys are ever pressed.
+// texts and requests are kept in fields; a key is down only in the frame after the host presses it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -305,7 +305,12 @@ public static class ZInput
 {
     public static Vector3 pointerPosition => Vector3.zero;
     public static bool IsGamepadActive() => false;
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
+    private static readonly Dictionary<KeyCode, int> pressed = new Dictionary<KeyCode, int>();
+
+    /// <summary>The key goes down in the next frame (the host's keyboard).</summary>
+    public static void Press(KeyCode key) => pressed[key] = Time.frameCount + 1;
+
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => pressed.TryGetValue(key, out int frame) && frame == Time.frameCount;
     public static bool GetButtonDown(string name) => false;
     public static bool GetMouseButtonDown(int button) => false;
     public static float GetMouseScrollWheel() => 0f;

@@ -121,10 +121,14 @@ public static class Host
         }
     }
 
-    /// <summary>Leaves the world (its scene is unloaded) and destroys the plug-in's object.</summary>
+    /// <summary>
+    /// Leaves the world (its scene is unloaded), runs five seconds of frames in which the plug-in's object, kept across
+    /// scenes as in the game, sees the world gone (its routines end), then destroys it.
+    /// </summary>
     public static void Stop()
     {
         SceneManager.LoadScene("start");
+        Frames(250);
         UnityEngine.Object.Destroy(plugin);
     }
 

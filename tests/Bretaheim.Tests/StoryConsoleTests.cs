@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
@@ -19,7 +18,9 @@ public class StoryGame : IDisposable
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), $"[General]\nUltimaVDirectory = {Data}\n");
         Host.Start(game);
         Host.Run("devcommands");
+        // the new character's introduction, skipped as a player would
         Host.Frames(30);
+        ZInput.Press(KeyCode.Escape);
         StoryConsoleTests.Idle();
     }
 
@@ -36,7 +37,11 @@ public class StoryGame : IDisposable
 public class StoryConsoleTests : IClassFixture<StoryGame>
 {
     private readonly StoryGame game;
-    public StoryConsoleTests(StoryGame game) => this.game = game;
+    public StoryConsoleTests(StoryGame game)
+    {
+        this.game = game;
+        Idle();
+    }
 
     private static Player Me => Player.m_localPlayer;
 
@@ -47,7 +52,7 @@ public class StoryConsoleTests : IClassFixture<StoryGame>
     }
 
     /// <summary>The line run every ten frames until the scene offers what it presses or types.</summary>
-    private static string When(string line)
+    private static void When(string line)
     {
         string said = Host.Run(line);
         for (int f = 0; f < 600 && (said.Contains("is not offered") || said.Contains("no text box open")); f++)
@@ -56,16 +61,23 @@ public class StoryConsoleTests : IClassFixture<StoryGame>
             said = Host.Run(line);
         }
         Assert.Equal("", said);
-        return said;
     }
 
     [Fact]
     public void IntroPlaysTheViewOnAStageAboveAndThenTheStoryScreens()
     {
         var home = Me.transform.position;
-        Assert.Equal("", Host.Run("u5 intro fast"));
+        Assert.Equal("", Host.Run("u5 intro"));
         Host.Frames(100);
         Assert.True(Intro.Showing);
+        Assert.InRange(Me.transform.position.y, 1500f, 4000f);
+        ZInput.Press(KeyCode.Escape);
+        Host.Frames(2);
+        Assert.False(Intro.Showing);
+        Assert.InRange(Vector3.Distance(Me.transform.position, home), 0f, 0.5f);
+
+        Assert.Equal("", Host.Run("u5 intro fast"));
+        Host.Frames(100);
         Assert.InRange(Me.transform.position.y, 1500f, 4000f);
         Idle();
         Assert.InRange(Vector3.Distance(Me.transform.position, home), 0f, 0.5f);
@@ -84,19 +96,19 @@ public class StoryConsoleTests : IClassFixture<StoryGame>
         foreach (string line in new[] { "u5 press next", "u5 press next", "u5 type aum", "u5 press next", "u5 press next" }) When(line);
         Idle();
         Assert.Contains("Shrines ruined: Honesty", Host.Run("u5 quest"));
-        Assert.Equal("karma 45", Host.Run("u5 karma"));
+        Assert.Equal("karma 55 (45 and the Ankh's 10)", Host.Run("u5 karma"));
         Shrines.Restore(0);
     }
 
     [Fact]
     public void LordBritishRaisesThePlayerOnAStageAndOnTheScreen()
     {
-        Host.Run("u5 karma 80");
         Assert.Equal("", Host.Run("u5 resurrect"));
         Host.Frames(1500);
         Assert.True(ResurrectionStage.Playing);
         Assert.InRange(Me.transform.position.y - Respawn.Point().Value.y, 2900f, 3100f);
-        Assert.Contains("\"Thou art a shining example.\"", MessageHud.instance.m_messages);
+        Assert.Contains("Space or E: go on", MessageHud.instance.m_messages);
+        ZInput.Press(KeyCode.Space);
         Idle();
         Assert.InRange(Vector3.Distance(Me.transform.position, Respawn.Point().Value), 0f, 0.5f);
 

@@ -19,6 +19,10 @@ public abstract class HostedWorld : IDisposable
             $"[General]\nUltimaVDirectory = {data.Dir}\n");
         Host.Start(game, seed);
         Host.Run("devcommands");
+        // A new character's introduction starts half a second in: skipped, as a player would.
+        Host.Frames(30);
+        ZInput.Press(KeyCode.Escape);
+        Host.Frames(2);
     }
 
     public void Dispose()
