@@ -119,6 +119,9 @@ public class Character : MonoBehaviour
         CheckDeath();
     }
 
+    /// <summary>As in the game, death is checked every frame, not only when hit.</summary>
+    protected virtual void Update() => CheckDeath();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckDeath()
     {
@@ -275,8 +278,9 @@ public class Player : Humanoid
     }
 
     /// <summary>The local player's maximum health is set anew each frame, as the game does from its base health and food.</summary>
-    private void Update()
+    protected override void Update()
     {
+        base.Update();
         if (this == m_localPlayer)
         {
             SetMaxHealth(m_baseHP, true);
