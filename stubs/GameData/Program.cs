@@ -463,7 +463,10 @@ namespace GameData
             for (int n = 0; n < 21; n++) { o.W(0x2FC2 + 4 * n, 312); o.W(0x2FC4 + 4 * n, 312); o.W(0x3016 + 2 * n, 100 * (n % 3)); }
             for (int i = 0; i < 6; i++) { o.W(0x3DB2 + 4 * i, 312); o.W(0x3DB4 + 4 * i, 312); o.W(0x3DCA + 2 * i, 100 * (i % 2)); }
             for (int i = 0; i < 4; i++) { o.B(9430 + 2 * i, new[] { 0, 1, 0, -1 }[i]); o.B(9438 + 2 * i, new[] { -1, 0, 1, 0 }[i]); }
-            // The eight planets of the night sky: start column and row, and a track with every column in it.
+            // The shrine of the first virtue (the others stand nowhere), and the eight planets of the night sky: start
+            // column and row, and a track with every column in it.
+            o.B(8046, 146);
+            o.B(8054, 150);
             for (int i = 0; i < 8; i++) { o.B(14160 + i, 2 * i); o.B(14168 + i, 3 + 2 * i); for (int c = 0; c < 22; c++) o.B(14176 + 22 * i + c, 1); }
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
