@@ -483,8 +483,8 @@ namespace GameData
 
         // Eight dungeons of eight 8x8 levels, a cell's kind in its high nibble. Only the first and the third are dug:
         // pillars on the even cells, a ladder up at (1, 1) of its first level, from each level a ladder down to the
-        // next, two rooms, a chest, a door, a fountain and a trap; the third has a secret door too. The last (Doom)
-        // holds only room 15, Doom's mirror, on its last level.
+        // next, two rooms, a chest, a door, a fountain and a trap; the third has a secret door between two pillars
+        // too. The last (Doom) holds only room 15, Doom's mirror, on its last level.
         static byte[] Dungeons()
         {
             var d = Enumerable.Repeat((byte)0xB0, 4096).ToArray();
@@ -501,7 +501,7 @@ namespace GameData
                         if (x == 1 && y == 3) c = 0xE0;
                         if (x == 7 && y == 7) c = 0x50;
                         if (x == 3 && y == 7) c = 0x60;
-                        if (n == 2 && x == 5 && y == 7) c = 0xD0;
+                        if (n == 2 && x == 2 && y == 1) c = 0xD0;
                         if (level == 0 ? x == 1 && y == 1 : x == Link(level - 1) && y == 5) c = 0x10;
                         if (level < 7 && x == Link(level) && y == 5) c = 0x20;
                         d[n * 512 + (level * 8 + y) * 8 + x] = (byte)c;
