@@ -3,7 +3,7 @@
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program) and object registries, a world, its generator, its zones around the spawn point, the local
 // player, its chat and the console; then a console command and a frame for each line. With --server it is the game's
-// dedicated server instead (no local player, no console): it runs frames until the game quits or an hour of game
+// dedicated server instead (no local player, no input read): it runs frames until the game quits or an hour of game
 // time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
