@@ -77,8 +77,8 @@ public static class Host
             db.m_StatusEffects = effects;
         });
 
-        // The world: its generator, its locations, time and its weather (one environment), and the game (which spawns the
-        // player once the start is loaded).
+        // The world: its generator, its locations, time, its weather (one environment) and the game (which spawns
+        // the player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
         WorldGenerator.Initialize(world);
         Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation

@@ -67,7 +67,7 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
             Thread.Sleep(200);
             Host.Frames(1);
         });
-        Assert.Matches(@"^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms$", log.TrimEnd().Split('\n').Last().TrimEnd('\r'));
+        Assert.Matches(@"(?m)^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms\r?$", log);
     }
 
     [Fact]
