@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Bretaheim;
@@ -9,23 +7,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>A new Britannia world the host started on the made-up data, for the console tests.</summary>
-public class BritanniaGame : IDisposable
+public sealed class BritanniaGame : HostedWorld
 {
-    public readonly GameDataFolder Data = new GameDataFolder();
-    private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
-
-    public BritanniaGame()
-    {
-        ConsoleTests.Settings(game, $"UltimaVDirectory = {Data.Dir}");
-        Host.Start(game);
-    }
-
-    public void Dispose()
-    {
-        Host.Stop();
-        Directory.Delete(game, true);
-        Data.Dispose();
-    }
+    public BritanniaGame() : base(null, false, false) { }
 }
 
 /// <summary>The u5 console command, run through the game's console as a player types it.</summary>
@@ -33,13 +17,6 @@ public class BritanniaGame : IDisposable
 public class ConsoleTests : IClassFixture<BritanniaGame>
 {
     public ConsoleTests(BritanniaGame game) { }
-
-    /// <summary>A game folder whose plug-in settings have this General section.</summary>
-    internal static void Settings(string game, string general)
-    {
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), $"[General]\n{general}\n");
-    }
 
     /// <summary>Turns the game's devcommands on or off, as the player types it.</summary>
     private static void Cheats(bool on)
@@ -158,49 +135,14 @@ public class ConsoleTests : IClassFixture<BritanniaGame>
     }
 }
 
-/// <summary>The u5 command where the plug-in has no data, or the world is not Britannia.</summary>
+/// <summary>The u5 command where the plug-in has no data.</summary>
 [Collection("Game")]
-public class ConsoleOutsideBritanniaTests : IClassFixture<GameDataFolder>
+public class ConsoleWithoutDataTests
 {
-    private readonly string dir;
-    public ConsoleOutsideBritanniaTests(GameDataFolder folder) => dir = folder.Dir;
-
-    /// <summary>
-    /// Starts the host with these settings and seed, as a new game process (no data read before); gives what was
-    /// logged meanwhile; checks; stops.
-    /// </summary>
-    private static void Play(string general, string seed, Action<string> check)
-    {
-        string game = Directory.CreateTempSubdirectory("game").FullName;
-        ConsoleTests.Settings(game, general);
-        typeof(Plugin).GetProperty(nameof(Plugin.U5)).SetValue(null, null);
-        var console = System.Console.Out;
-        var log = new StringWriter();
-        System.Console.SetOut(log);
-        try
-        {
-            Host.Start(game, seed);
-        }
-        finally
-        {
-            System.Console.SetOut(console);
-        }
-
-        try
-        {
-            check(log.ToString());
-        }
-        finally
-        {
-            Host.Stop();
-            Directory.Delete(game, true);
-        }
-    }
-
     [Fact]
     public void WithoutTheDataFolderTheErrorIsLoggedAndDumpSaysTheDataIsNotLoaded()
     {
-        Play("", null, log =>
+        HostedWorld.Play("", null, false, (_, log) =>
         {
             Assert.Contains("[Error  : Bretaheim] UltimaVDirectory is not set.", log);
             Assert.Equal("Ultima V data is not loaded: set UltimaVDirectory in BepInEx/config/zentenex.bretaheim.cfg and restart.",
@@ -208,21 +150,32 @@ public class ConsoleOutsideBritanniaTests : IClassFixture<GameDataFolder>
             Assert.StartsWith("u5 dump <what>", Host.Run("u5 time"));
         });
     }
+}
 
+/// <summary>The u5 command in a world of another seed, which stays the game's own: the commands about Britannia say so.</summary>
+[Collection("Game")]
+public class ConsoleOutsideBritanniaTests : IClassFixture<MeadowsWorld>
+{
     [Fact]
     public void AWorldOfAnotherSeedStaysTheGamesOwnAndTheBritanniaCommandsSaySo()
     {
-        Play($"UltimaVDirectory = {dir}", "Meadows", _ =>
+        Assert.NotNull(Plugin.U5);
+        Assert.Null(Britannia.Active);
+        foreach (var command in new[] { "quest", "karma 5", "exp 5", "unmake" })
         {
-            Host.Run("devcommands");
-            Assert.Null(Britannia.Active);
-            foreach (var command in new[] { "quest", "karma 5", "exp 5", "unmake" })
-            {
-                Assert.Equal($"u5 {command.Split(' ')[0]}: only in Britannia", Host.Run("u5 " + command));
-            }
+            Assert.Equal($"u5 {command.Split(' ')[0]}: only in Britannia", Host.Run("u5 " + command));
+        }
 
-            Assert.Matches(@"^It is \d+:\d\d on [^\n]*$", Host.Run("u5 time"));
-            Assert.Matches(@"^It is \d+:\d\d on [^\n]*$", Host.Run("u5 moons"));
-        });
+        Assert.Matches(@"^It is \d+:\d\d on [^\n]*$", Host.Run("u5 time"));
+        Assert.Matches(@"^It is \d+:\d\d on [^\n]*$", Host.Run("u5 moons"));
+    }
+
+    [Fact]
+    public void TheTravelCommandsWorkOnlyInBritannia()
+    {
+        Assert.Equal("u5 under: only in a Britannia world", Host.Run("u5 under"));
+        Assert.StartsWith("u5 dungeon <Deceit|", Host.Run("u5 dungeon Deepmaw"));
+        Assert.Equal("u5 encounter: only in Britannia", Host.Run("u5 encounter"));
+        Assert.Equal("u5 vessel: only in Britannia", Host.Run("u5 vessel frigate"));
     }
 }

@@ -21,27 +21,8 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
     /// Starts the host (as the game's dedicated server when asked) with these Development settings, runs the check
     /// on its game folder, stops; gives what was logged while the check ran.
     /// </summary>
-    private string Play(string development, bool server, Action<string> run)
-    {
-        string game = Directory.CreateTempSubdirectory("game").FullName;
-        ConsoleTests.Settings(game, $"UltimaVDirectory = {dir}\n[Development]\n{development}");
-        var console = System.Console.Out;
-        var log = new StringWriter();
-        try
-        {
-            Host.Start(game, null, server);
-            System.Console.SetOut(log);
-            run(game);
-        }
-        finally
-        {
-            System.Console.SetOut(console);
-            Host.Stop();
-            Directory.Delete(game, true);
-        }
-
-        return log.ToString();
-    }
+    private string Play(string development, bool server, Action<string> run) =>
+        HostedWorld.Play($"UltimaVDirectory = {dir}\n[Development]\n{development}", null, server, (game, _) => run(game));
 
     [Fact]
     public void DumpPieceGeometryWritesEveryPieceOfThePrefabRegistry()

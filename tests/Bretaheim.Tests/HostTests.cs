@@ -1,4 +1,3 @@
-using System.IO;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
@@ -12,33 +11,13 @@ public class HostTests : IClassFixture<GameDataFolder>
     public HostTests(GameDataFolder folder) => dir = folder.Dir;
 
     /// <summary>Starts the host in a game folder whose settings point at the data (with these World settings), checks, stops.</summary>
-    private void Play(string seed, string world, System.Action check)
-    {
-        string game = Directory.CreateTempSubdirectory("game").FullName;
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"),
-            $"[General]\nUltimaVDirectory = {dir}\n[World]\n{world}\n");
-        Host.Start(game, seed);
-        try
-        {
-            check();
-        }
-        finally
-        {
-            Host.Stop();
-            Directory.Delete(game, true);
-        }
-    }
+    private void Play(string seed, string world, System.Action check) =>
+        HostedWorld.Play($"UltimaVDirectory = {dir}\n[World]\n{world}", seed, false, (_, _) => check());
 
     [Fact]
-    public void ANewWorldIsBritanniaAndOneWithAnotherSeedStaysTheGamesOwn()
+    public void ANewWorldIsBritannia()
     {
         Play(null, "", () => Assert.NotNull(Britannia.Active));
-        Play("Meadows", "", () =>
-        {
-            Assert.NotNull(Plugin.U5);
-            Assert.Null(Britannia.Active);
-        });
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Bretaheim;
 using Bretaheim.WorldGen;
@@ -13,26 +11,9 @@ using Xunit;
 public class MagicConsoleTests : IClassFixture<MagicConsoleTests.World>
 {
     /// <summary>The host started once for these tests, in a new Britannia world, with devcommands on.</summary>
-    public class World : IDisposable
+    public sealed class World : HostedWorld
     {
-        private readonly string data = Directory.CreateTempSubdirectory("u5data").FullName;
-        private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
-
-        public World()
-        {
-            GameData.Program.Write(data);
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), $"[General]\nUltimaVDirectory = {data}\n");
-            Host.Start(game);
-            Host.Run("devcommands");
-        }
-
-        public void Dispose()
-        {
-            Host.Stop();
-            Directory.Delete(game, true);
-            Directory.Delete(data, true);
-        }
+        public World() : base(null, true, false) { }
     }
 
     private static Player Me => Player.m_localPlayer;

@@ -1,43 +1,15 @@
-using System;
 using System.IO;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The host started once on the made-up data, devcommands on, the new character's introduction seen out.</summary>
-public class StoryGame : IDisposable
-{
-    public readonly string Data = Directory.CreateTempSubdirectory("u5story").FullName;
-    private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
-
-    public StoryGame()
-    {
-        GameData.Program.Write(Data);
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), $"[General]\nUltimaVDirectory = {Data}\n");
-        Host.Start(game);
-        Host.Run("devcommands");
-        // the new character's introduction, skipped as a player would
-        Host.Frames(30);
-        ZInput.Press(KeyCode.Escape);
-        StoryConsoleTests.Idle();
-    }
-
-    public void Dispose()
-    {
-        Host.Stop();
-        Directory.Delete(game, true);
-        Directory.Delete(Data, true);
-    }
-}
-
 /// <summary>u5 intro, u5 blackthorn, u5 resurrect and u5 endgame played through from the console.</summary>
 [Collection("Game")]
-public class StoryConsoleTests : IClassFixture<StoryGame>
+public class StoryConsoleTests : IClassFixture<BritanniaWorld>
 {
-    private readonly StoryGame game;
-    public StoryConsoleTests(StoryGame game)
+    private readonly BritanniaWorld game;
+    public StoryConsoleTests(BritanniaWorld game)
     {
         this.game = game;
         Idle();
@@ -46,7 +18,7 @@ public class StoryConsoleTests : IClassFixture<StoryGame>
     private static Player Me => Player.m_localPlayer;
 
     /// <summary>Frames until no scene plays.</summary>
-    internal static void Idle()
+    private static void Idle()
     {
         for (int f = 0; f < 6000 && (Intro.Showing || ScenePlayer.Playing || ResurrectionStage.Playing); f++) Host.Frames(1);
     }
@@ -147,9 +119,9 @@ public class StoryConsoleTests : IClassFixture<StoryGame>
 
         foreach (var (file, line) in new[] { ("MISCMSG.DAT", "u5 blackthorn"), ("KARMA.DAT", "u5 resurrect"), ("ENDMSG.DAT", "u5 endgame") })
         {
-            File.Move(Path.Combine(game.Data, file), Path.Combine(game.Data, file + ".gone"));
+            File.Move(Path.Combine(game.Data.Dir, file), Path.Combine(game.Data.Dir, file + ".gone"));
             Assert.StartsWith(line + ": cannot play", Host.Run(line));
-            File.Move(Path.Combine(game.Data, file + ".gone"), Path.Combine(game.Data, file));
+            File.Move(Path.Combine(game.Data.Dir, file + ".gone"), Path.Combine(game.Data.Dir, file));
         }
 
         Assert.Equal("", Host.Run("u5 blackthorn"));

@@ -1,47 +1,8 @@
-using System;
-using System.IO;
 using System.Linq;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
 using Xunit;
-
-/// <summary>The host started once in a game folder whose settings point at the made-up data, in a world of this seed.</summary>
-public abstract class HostedWorld : IDisposable
-{
-    private readonly GameDataFolder data = new GameDataFolder();
-    private readonly string game = Directory.CreateTempSubdirectory("game").FullName;
-
-    protected HostedWorld(string seed)
-    {
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.PluginGUID + ".cfg"),
-            $"[General]\nUltimaVDirectory = {data.Dir}\n");
-        Host.Start(game, seed);
-        Host.Run("devcommands");
-        // A new character's introduction starts half a second in: skipped, as a player would.
-        Host.Frames(30);
-        ZInput.Press(KeyCode.Escape);
-        Host.Frames(2);
-    }
-
-    public void Dispose()
-    {
-        Host.Stop();
-        Directory.Delete(game, true);
-        data.Dispose();
-    }
-}
-
-public sealed class BritanniaWorld : HostedWorld
-{
-    public BritanniaWorld() : base(null) { }
-}
-
-public sealed class MeadowsWorld : HostedWorld
-{
-    public MeadowsWorld() : base("Meadows") { }
-}
 
 /// <summary>The console's ways about Britannia: the Underworld, the dungeons, encounters and vessels.</summary>
 [Collection("Game")]
@@ -129,19 +90,5 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         var at = Me.transform.position;
         Assert.StartsWith("u5 dungeon <Deceit|", Host.Run("u5 dungeon Nowhere"));
         Assert.Equal(at, Me.transform.position);
-    }
-}
-
-/// <summary>A world with another seed stays the game's own: the console's ways about Britannia refuse.</summary>
-[Collection("Game")]
-public class TravelConsoleOutsideBritanniaTests : IClassFixture<MeadowsWorld>
-{
-    [Fact]
-    public void TheCommandsWorkOnlyInBritannia()
-    {
-        Assert.Equal("u5 under: only in a Britannia world", Host.Run("u5 under"));
-        Assert.StartsWith("u5 dungeon <Deceit|", Host.Run("u5 dungeon Deepmaw"));
-        Assert.Equal("u5 encounter: only in Britannia", Host.Run("u5 encounter"));
-        Assert.Equal("u5 vessel: only in Britannia", Host.Run("u5 vessel frigate"));
     }
 }

@@ -1,15 +1,6 @@
-using System;
 using System.IO;
 using Bretaheim.Data;
 using Xunit;
-
-/// <summary>A made-up game-data folder, written once for the tests that read it.</summary>
-public class GameDataFolder : IDisposable
-{
-    public readonly string Dir = Directory.CreateTempSubdirectory("u5data").FullName;
-    public GameDataFolder() => GameData.Program.Write(Dir);
-    public void Dispose() => Directory.Delete(Dir, true);
-}
 
 public class U5DataTests : IClassFixture<GameDataFolder>
 {
