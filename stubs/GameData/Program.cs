@@ -110,7 +110,7 @@ namespace GameData
             "Quilted Coat,Leather Jerkin,Ring Mail,Scale Mail,Chain Mail,Plate Mail,Mirror Plate,Ash Staff,Dagger,Sling," +
             "Club,Mace,Short Axe,Short Sword,Spear,Hand Axe,Long Sword,Halberd,Short Bow,Arrows,Crossbow,Quarrels,Long Bow," +
             "Maul,War Axe,Flail,Glaive,Great Sword,Throwing Knife,Whip,Pike,Rune Blade,Iron Ring,Silver Ring,Gold Ring," +
-            "Bone Amulet,Jade Amulet,Silver Chain,Ruby Pendant,Spyglass";
+            "Bone Amulet,Jade Amulet,Silver Chain,Ruby Pendant,Ankh";
         const string Spells = "In Lor,Grav Por,An Zu,An Nox,Mani,An Ylem,An Sanct,An Xen Corp,Rel Hur,In Wis,Kal Xen," +
             "In Xen Mani,Vas Lor,Vas Flam,In Flam Grav,In Nox Grav,In Zu Grav,In Por,An Grav,In Sanct,In Sanct Grav,Uus Por," +
             "Des Por,Wis Quas,In Bet Xen,An Ex Por,In Ex Por,Vas Mani,In Zu,Rel Tym,In Vas Por Ylem,Quas An Wis,In An," +
@@ -119,8 +119,8 @@ namespace GameData
 
         // The 48 creature types: townsfolk, then the monsters (the giant rat is type 20); the plurals add an s.
         const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Guard,Hermit,Urchin,Steward," +
-            "Beggar,Minstrel,Ranger,Kraken,Sea Serpent,Eel,Shark,Giant Rat,Bat,Spider,Snake,Jackal,Slime,Bandit,Gremlin,Wisp," +
-            "Harpy,Goblin,Ghoul,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Golem,Ogre,Wyvern,Troll,Ettin,Daemon,Revenant,Hydra," +
+            "Beggar,Blackthorn,Lord British,Kraken,Sea Serpent,Eel,Shark,Giant Rat,Bat,Spider,Snake,Jackal,Slime,Bandit,Gremlin,Wisp," +
+            "Harpy,Goblin,Llama,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Daemon,Ogre,Wyvern,Troll,Ettin,Gargoyle,Revenant,Hydra," +
             "Dragon,Shadow Lord";
 
         // Fixed strings of the overlay: the hours, shop and armoury lines, and the talk prompts.
