@@ -1,5 +1,7 @@
 // Stand-in for Unity's physics (UnityEngine: layers, colliders, Rigidbody, Physics queries): the shapes and
-// bodies the plug-in sets. There is no simulation; a body keeps the position and velocity it is given.
+// bodies the plug-in sets. A body keeps its own position: taken from its transform at each physics step (run by
+// the PlayerLoop), then moved by its velocity unless kinematic or frozen, and written to the transform (and when set).
+// There are no forces, gravity or collisions.
 // Overlap queries find colliders by the distance to their centre; rays and sweeps hit nothing.
 using System;
 using System.Linq;
@@ -80,7 +82,21 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        private Vector3 pos;
+        private bool own;
+
+        /// <summary>The body's own position (its transform's until it is set or stepped).</summary>
+        public Vector3 position
+        {
+            get => own ? pos : transform.position;
+            set
+            {
+                pos = value;
+                own = true;
+                transform.position = value;
+            }
+        }
+
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
@@ -95,10 +111,29 @@ namespace UnityEngine
                 linearVelocity += force;
             }
         }
+
+        /// <summary>The physics step: the body takes its transform's position, then moves by its velocity.</summary>
+        internal void Step(float dt)
+        {
+            position = transform.position;
+            if (!isKinematic && constraints != RigidbodyConstraints.FreezeAll && linearVelocity != Vector3.zero)
+            {
+                position += linearVelocity * dt;
+            }
+        }
     }
 
     public static class Physics
     {
+        /// <summary>Steps every active body (see Rigidbody.Step).</summary>
+        internal static void Simulate(float dt)
+        {
+            foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+            {
+                body.Step(dt);
+            }
+        }
+
         private static Collider[] Near(Vector3 position, float radius, int layerMask) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)
                 .Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && Vector3.Distance(c.Centre, position) <= radius)

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
@@ -69,6 +71,16 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         Assert.Matches(@"^a pirate ship with \d+ pirates$", Host.Run("u5 vessel pirates"));
         Assert.Equal(ships + 3, UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Length);
         Assert.Matches(@"^a horse (beside thee|outside, \d+ m away)$", Host.Run("u5 vessel horse"));
+    }
+
+    [Fact]
+    public void CrossingTheWorldsEdgeWrapsThePlayerOnceByTheWorldsWidth()
+    {
+        // Tile x 266 is 10 past the east edge: one wrap (256 tiles of 32 m) back brings the player to tile x 10.
+        string to = Host.Run("u5 under surface 266 128");
+        float x = float.Parse(Regex.Match(to, @"^to \((-?[\d.]+),").Groups[1].Value, CultureInfo.InvariantCulture);
+        Host.Frames(50);
+        Assert.Equal(x - 8192f, Me.transform.position.x);
     }
 
     [Fact]
