@@ -1,6 +1,7 @@
 // Stand-in for the game's creatures (Character, Humanoid, Player, their AI, status effects, skills, hits,
 // equipment looks): health, names, factions, inventories and effects as plain fields; the methods the
-// plug-in calls or patches with simple bodies (a hit takes health, death removes the creature).
+// plug-in calls or patches with simple bodies (a hit takes health, death removes the creature, a character's body
+// walks along its move direction at its walk, run or jog speed).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,7 +55,7 @@ public class Character : MonoBehaviour
     protected float m_slippage;
     private float health = -1f, maxHealth = -1f;
     private int level = 1;
-    private bool tamed, dead, flying;
+    private bool tamed, dead, flying, walk, run;
     private readonly SEMan seman;
     private Vector3 moveDir, lookDir;
 
@@ -100,8 +101,8 @@ public class Character : MonoBehaviour
     public virtual bool IsAttached() => false;
     public void SetMoveDir(Vector3 dir) => moveDir = dir;
     public void SetLookDir(Vector3 dir) => lookDir = dir;
-    public void SetWalk(bool walk) { }
-    public void SetRun(bool run) { }
+    public void SetWalk(bool walk) => this.walk = walk;
+    public void SetRun(bool run) => this.run = run;
     public void Stagger(Vector3 forceDirection) { }
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -117,6 +118,17 @@ public class Character : MonoBehaviour
         m_lastHit = hit;
         SetHealth(GetHealth() - hit.GetTotalDamage());
         CheckDeath();
+    }
+
+    /// <summary>Each physics step a character not attached sets its body's velocity along its move direction at its speed.</summary>
+    protected virtual void FixedUpdate()
+    {
+        var body = GetComponent<Rigidbody>();
+        if (body != null && !IsAttached())
+        {
+            var v = moveDir * (run ? m_runSpeed : walk ? m_walkSpeed : m_speed);
+            body.linearVelocity = new Vector3(v.x, body.linearVelocity.y, v.z);
+        }
     }
 
     /// <summary>As in the game, death is checked every frame, not only when hit.</summary>

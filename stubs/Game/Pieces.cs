@@ -2,7 +2,8 @@
 // IDestructible, IDoodadController; Piece, PieceTable, WearNTear, Door, Container, Bed, Chair, Fireplace,
 // CraftingStation, CookingStation, Fermenter, Smelter, ItemStand, Sign, Pickable, Plant, Destructible, rocks
 // and trees, Trader, Ship, Turret, Projectile, portals, drops): fields the plug-in reads and sets, and the
-// methods it calls or patches, with simple bodies (doors open and close, damage takes health).
+// methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship runs its
+// CustomFixedUpdate at each physics step).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -440,6 +441,9 @@ public class Ship : MonoBehaviour, IDoodadController
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize;
+
+    /// <summary>The game runs each ship's CustomFixedUpdate at every physics step.</summary>
+    private void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime) => ApplyEdgeForce(fixedDeltaTime);

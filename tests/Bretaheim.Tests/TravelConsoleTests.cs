@@ -84,6 +84,18 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void APirateShipSailsTowardThePlayer()
+    {
+        GoTo(217, 128, Vector3.right);
+        var before = UnityEngine.Object.FindObjectsByType<PirateShip>(FindObjectsSortMode.None);
+        Assert.Matches(@"^a pirate ship with \d+ pirates$", Host.Run("u5 vessel pirates"));
+        var ship = UnityEngine.Object.FindObjectsByType<PirateShip>(FindObjectsSortMode.None).Except(before).Single();
+        float far = Vector3.Distance(ship.transform.position, Me.transform.position);
+        Host.Frames(250);
+        Assert.True(Vector3.Distance(ship.transform.position, Me.transform.position) < far - 10f);
+    }
+
+    [Fact]
     public void TheCommandsRefuseWithoutDevcommandsAndADungeonNameUnknown()
     {
         Host.Run("devcommands");
