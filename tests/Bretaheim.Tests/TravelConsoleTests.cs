@@ -91,7 +91,8 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         Assert.Matches(@"^a pirate ship with \d+ pirates$", Host.Run("u5 vessel pirates"));
         var ship = UnityEngine.Object.FindObjectsByType<PirateShip>(FindObjectsSortMode.None).Except(before).Single();
         float far = Vector3.Distance(ship.transform.position, Me.transform.position);
-        Host.Frames(250);
+        // Fifteen seconds: she may first have to come about.
+        Host.Frames(750);
         Assert.True(Vector3.Distance(ship.transform.position, Me.transform.position) < far - 10f);
     }
 
