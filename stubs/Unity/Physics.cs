@@ -4,6 +4,7 @@
 // There are no forces, gravity or collisions.
 // Overlap queries find colliders by the distance to their centre; rays and sweeps hit nothing.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -82,8 +83,12 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        /// <summary>Every body made (the physics step drops the destroyed).</summary>
+        internal static readonly List<Rigidbody> All = new List<Rigidbody>();
         private Vector3 pos;
         private bool own;
+
+        public Rigidbody() => All.Add(this);
 
         /// <summary>The body's own position (its transform's until it is set or stepped).</summary>
         public Vector3 position
@@ -128,7 +133,8 @@ namespace UnityEngine
         /// <summary>Steps every active body (see Rigidbody.Step).</summary>
         internal static void Simulate(float dt)
         {
-            foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
+            Rigidbody.All.RemoveAll(b => b.destroyed);
+            foreach (var body in Rigidbody.All.Where(b => b.gameObject.activeInHierarchy).ToList())
             {
                 body.Step(dt);
             }
