@@ -2,7 +2,8 @@
 // spawners, weather, water, minimap, Game, camera, player profile and controls): the fields the plug-in
 // reads and sets and the methods it calls or patches, with simple bodies. Ground height comes from the
 // world generator's biome height, as in the game; the zone system places the locations and makes the zones
-// around the player, and the game spawns a new player at the start location once its zone is there.
+// around the player, and the game spawns a new player at the start location once its zone is there; the camera looks
+// from the local player's eyes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -696,8 +697,16 @@ public class GameCamera : MonoBehaviour
         }
     }
 
+    /// <summary>The camera looks from the local player's eyes the way the player faces; a shake dies down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void LateUpdate() => shake = Mathf.Max(0f, shake - Time.deltaTime);
+    private void LateUpdate()
+    {
+        shake = Mathf.Max(0f, shake - Time.deltaTime);
+        if (Player.m_localPlayer != null)
+        {
+            transform.SetPositionAndRotation(Player.m_localPlayer.GetEyePoint(), Player.m_localPlayer.transform.rotation);
+        }
+    }
 }
 
 public class PlayerProfile

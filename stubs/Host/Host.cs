@@ -1,10 +1,11 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program) and object registries, a world, its generator, its zones around the spawn point, the local
-// player, its chat and the console; then a console command and a frame for each line. With --server it is the game's
-// dedicated server instead (no local player, no input read): it runs frames until the game quits or an hour of game
-// time is over.
+// beside this program; creatures on the character layer, pieces on the piece layer with a box collider of the bounds
+// the plug-in's piece_geometry.json records) and object registries, a world, its generator, its zones around the spawn
+// point, the local player and the camera, its chat and the console; then a console command and a frame for each line.
+// With --server it is the game's dedicated server instead (no local player or camera, no input read): it runs frames
+// until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -12,6 +13,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using Bretaheim;
+using Bretaheim.WorldGen.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -101,6 +103,11 @@ public static class Host
             gui.m_playerGrid.m_gridRoot.SetParent(gui.m_playerGrid.transform, false);
         });
         Make<Game>();
+        if (!server)
+        {
+            Make<GameCamera>();
+        }
+
         for (int frame = 0; frame < 100 && Player.m_localPlayer == null && !server; frame++)
         {
             PlayerLoop.RunFrame();
@@ -182,6 +189,8 @@ public static class Host
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
+        // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
+        var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
         foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "prefabs.txt")))
         {
@@ -218,10 +227,19 @@ public static class Host
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
                     go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    go.layer = LayerMask.NameToLayer("character");
                     break;
                 case "piece":
                     go = Prefab(name, holder, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
                     go.GetComponent<Piece>().m_name = "$piece_" + token;
+                    go.layer = LayerMask.NameToLayer("piece");
+                    if (geometry.TryGet(name, out var box))
+                    {
+                        var collider = go.AddComponent<BoxCollider>();
+                        collider.center = new Vector3(box.MinX + box.MaxX, box.MinY + box.MaxY, box.MinZ + box.MaxZ) / 2;
+                        collider.size = new Vector3(box.SizeX, box.SizeY, box.SizeZ);
+                    }
+
                     break;
                 default:
                     go = Prefab(name, holder, typeof(ZNetView));

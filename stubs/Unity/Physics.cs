@@ -2,7 +2,10 @@
 // bodies the plug-in sets. A body keeps its own position: taken from its transform at each physics step (run by
 // the PlayerLoop), then moved by its velocity unless kinematic or frozen, and written to the transform (and when set).
 // There are no forces, gravity or collisions.
-// Overlap queries find colliders by the distance to their centre; rays and sweeps hit nothing.
+// Overlap queries find colliders by the distance to their centre. Rays and sphere sweeps (Raycast, RaycastAll,
+// SphereCastAll) meet the enabled colliders on the layers asked, nearest first: boxes, spheres and capsules by the
+// distance to their surface (a ray starting inside one misses it, a sweep overlapping one at the start meets it at
+// 0), mesh colliders by their front-facing triangles (a sweep by its centre line). Linecast hits nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,6 +54,40 @@ namespace UnityEngine
         /// <summary>The world box around the collider (its centre, a metre each way).</summary>
         public Bounds bounds => new Bounds(Centre, Vector3.one);
         internal virtual Vector3 Centre => transform.position;
+
+        /// <summary>The largest of the transform's scales (a sphere's or a capsule's radius grows with it).</summary>
+        internal float Scale
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            }
+        }
+
+        /// <summary>How far a point is from the collider's surface, below 0 inside (no shape: never near).</summary>
+        internal virtual float Distance(Vector3 p) => float.PositiveInfinity;
+
+        /// <summary>
+        /// How far along dir (of length 1) a sphere of this radius (0: a ray) from origin first meets the collider
+        /// within max, stepping by the distance to its surface; null if it doesn't.
+        /// </summary>
+        internal virtual float? Cast(Vector3 origin, Vector3 dir, float radius, float max)
+        {
+            float t = 0f;
+            for (int i = 0; i < 100 && t <= max; i++)
+            {
+                float d = Distance(origin + dir * t) - radius;
+                if (d < 0.001f)
+                {
+                    return i == 0 && d < 0f && radius == 0f ? null : t;
+                }
+
+                t += d;
+            }
+
+            return null;
+        }
     }
 
     public class BoxCollider : Collider
@@ -58,6 +95,15 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Vector3 Centre => transform.TransformPoint(center);
+
+        internal override float Distance(Vector3 p)
+        {
+            var q = Quaternion.Inverse(transform.rotation) * (p - Centre);
+            var half = Vector3.Scale(size, transform.lossyScale) / 2;
+            var e = new Vector3(Math.Abs(q.x) - Math.Abs(half.x), Math.Abs(q.y) - Math.Abs(half.y), Math.Abs(q.z) - Math.Abs(half.z));
+            var outside = new Vector3(Math.Max(e.x, 0f), Math.Max(e.y, 0f), Math.Max(e.z, 0f));
+            return outside.magnitude + Math.Min(Math.Max(e.x, Math.Max(e.y, e.z)), 0f);
+        }
     }
 
     public class SphereCollider : Collider
@@ -65,6 +111,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         internal override Vector3 Centre => transform.TransformPoint(center);
+        internal override float Distance(Vector3 p) => Vector3.Distance(p, Centre) - radius * Scale;
     }
 
     public class CapsuleCollider : Collider
@@ -74,11 +121,53 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
         internal override Vector3 Centre => transform.TransformPoint(center);
+
+        /// <summary>The distance to the segment between the centres of its two ends, less the radius.</summary>
+        internal override float Distance(Vector3 p)
+        {
+            var axis = (direction == 0 ? Vector3.right : direction == 1 ? Vector3.up : Vector3.forward) * Math.Max(height / 2 - radius, 0f);
+            Vector3 a = transform.TransformPoint(center + axis), ab = transform.TransformPoint(center - axis) - a;
+            float k = ab.sqrMagnitude > 0f ? Math.Clamp(Vector3.Dot(p - a, ab) / ab.sqrMagnitude, 0f, 1f) : 0f;
+            return Vector3.Distance(p, a + ab * k) - radius * Scale;
+        }
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
+
+        /// <summary>The nearest triangle whose front the line from origin meets within max (the radius left out).</summary>
+        internal override float? Cast(Vector3 origin, Vector3 dir, float radius, float max)
+        {
+            if (sharedMesh == null)
+            {
+                return null;
+            }
+
+            // In the mesh's own space the line is a to a + e, and a point's share of it is its share of max.
+            Vector3 a = transform.InverseTransformPoint(origin), e = transform.InverseTransformPoint(origin + dir * max) - a;
+            var v = sharedMesh.vertices;
+            var tris = sharedMesh.triangles;
+            float best = float.PositiveInfinity;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 v0 = v[tris[i]], e1 = v[tris[i + 1]] - v0, e2 = v[tris[i + 2]] - v0, h = Vector3.Cross(e, e2);
+                float det = Vector3.Dot(e1, h);
+                if (det <= 0f)
+                {
+                    continue; // parallel, or met from behind
+                }
+
+                Vector3 s = a - v0, q = Vector3.Cross(s, e1);
+                float u = Vector3.Dot(s, h) / det, w = Vector3.Dot(e, q) / det, t = Vector3.Dot(e2, q) / det;
+                if (u >= 0f && w >= 0f && u + w <= 1f && t >= 0f && t <= 1f)
+                {
+                    best = Math.Min(best, t);
+                }
+            }
+
+            return best <= 1f ? best * max : null;
+        }
     }
 
     public class Rigidbody : Component
@@ -161,19 +250,43 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Near((start + end) / 2, radius + Vector3.Distance(start, end) / 2, layerMask).Any(c => !c.isTrigger);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        /// <summary>
+        /// The enabled colliders on the layers asked (triggers too unless ignored) that a sphere of this radius (0: a
+        /// ray) from origin along direction meets within maxDistance, nearest first.
+        /// </summary>
+        private static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var dir = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                if (dir != Vector3.zero && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0
+                    && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
+                    && c.Cast(origin, dir, radius, maxDistance) is float d)
+                {
+                    hits.Add(new RaycastHit { point = origin + dir * d, distance = d, collider = c });
+                }
+            }
+
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask = -1,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
-            return false;
+            hitInfo = Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).FirstOrDefault();
+            return hitInfo.collider != null;
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = -1) => new RaycastHit[0];
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = -1) =>
+            Cast(origin, 0f, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction) => new RaycastHit[0];
+            QueryTriggerInteraction queryTriggerInteraction) => Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Bretaheim;
 using Bretaheim.DevTools;
@@ -51,24 +52,38 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         Assert.Matches(@"(?m)^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms\r?$", log);
     }
 
-    [Fact]
-    public void SelfTestOnTheDedicatedServerRunsTheCheckTheVariableNamesThenTheServerQuits()
+    /// <summary>Runs the self-test the variable names on the dedicated server until the server quits; gives what was logged.</summary>
+    private string SelfTest(string check)
     {
-        Environment.SetEnvironmentVariable("U5_SELFTEST", "clock");
+        Environment.SetEnvironmentVariable("U5_SELFTEST", check);
         try
         {
-            string log = Play("SelfTest = true", true, game =>
+            return Play("SelfTest = true", true, game =>
             {
                 Assert.True(Player.m_localPlayer == null);
                 Assert.True(Host.Serve(50 * 60));
             });
-            Assert.Contains("[Info   : Bretaheim] clock self-test moons: 1:", log);
-            Assert.EndsWith("townsfolk self-test done\n[Info   : Bretaheim] townsfolk self-test: shutting the server down\n",
-                log.Replace("\r\n", "\n"));
         }
         finally
         {
             Environment.SetEnvironmentVariable("U5_SELFTEST", null);
         }
+    }
+
+    [Fact]
+    public void SelfTestOnTheDedicatedServerRunsTheCheckTheVariableNamesThenTheServerQuits()
+    {
+        string log = SelfTest("clock");
+        Assert.Contains("[Info   : Bretaheim] clock self-test moons: 1:", log);
+        Assert.EndsWith("townsfolk self-test done\n[Info   : Bretaheim] townsfolk self-test: shutting the server down\n",
+            log.Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public void TheDungeonSelfTestFindsEachLevelsFloorAtTheLevelsHeight()
+    {
+        string log = SelfTest("dungeon");
+        Assert.Equal(8, Regex.Matches(log, @"dungeon self-test: level \d: built; floor at \(\d+,\d+\) (\d+)\.00 \(level y \1\)").Count);
+        Assert.DoesNotContain("FAIL", log);
     }
 }

@@ -8,14 +8,8 @@ using Xunit;
 
 /// <summary>The console's magic, panel and instrument commands, run in one world the host made on the made-up data.</summary>
 [Collection("Game")]
-public class MagicConsoleTests : IClassFixture<MagicConsoleTests.World>
+public class MagicConsoleTests : IClassFixture<BritanniaWorld>
 {
-    /// <summary>The host started once for these tests, in a new Britannia world, with devcommands on.</summary>
-    public sealed class World : HostedWorld
-    {
-        public World() : base(null, true, false) { }
-    }
-
     private static Player Me => Player.m_localPlayer;
 
     /// <summary>The last messages shown on the screen.</summary>
@@ -102,6 +96,29 @@ public class MagicConsoleTests : IClassFixture<MagicConsoleTests.World>
         var harpsichord = UnityEngine.Object.FindObjectsByType<Harpsichord>(FindObjectsSortMode.None).Single();
         StandBy(harpsichord.transform.position);
         return harpsichord;
+    }
+
+    [Fact]
+    public void UnlockCastAtTheLockedDoorOfHarrowgateUnlocksIt()
+    {
+        var town = Plugin.U5.Location(2);
+        StandBy(Britannia.TileCentre(town.X, town.Y));
+        var door = UnityEngine.Object.FindObjectsByType<Door>(FindObjectsSortMode.None)
+            .Where(d => d.GetComponent<U5Fixed>() != null && d.GetComponent<ZNetView>().GetZDO().GetString("u5_lock", "") == "key")
+            .OrderBy(d => Vector3.Distance(d.transform.position, Me.transform.position)).First();
+        Me.TeleportTo(door.transform.position + door.transform.forward * 2f, Quaternion.LookRotation(-door.transform.forward), true);
+        Host.Frames(5);
+        // An Avatar made (as after Hildir's questions) of the second level, for An Sanct's circle.
+        var avatar = AvatarStats.Mine;
+        avatar.Made = true;
+        avatar.Intelligence = avatar.Mana = 15;
+        avatar.Level = 2;
+        avatar.Save(Me.m_customData);
+        Host.Run("u5 pouch give spell 6 1");
+        Host.Run("u5 pouch ready 6");
+        Host.Run("u5 key cast");
+        Assert.Contains(Said(), m => m.StartsWith("An Sanct!"));
+        Assert.Equal("", door.GetComponent<ZNetView>().GetZDO().GetString("u5_lock", ""));
     }
 
     [Fact]
