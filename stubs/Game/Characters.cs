@@ -1,6 +1,8 @@
-// Stand-in for the game's creatures (Character, Humanoid, Player, their AI, status effects, skills, hits,
-// equipment looks): health, names, factions, inventories and effects as plain fields; the methods the
-// plug-in calls or patches with simple bodies (a hit takes health, death removes the creature).
+// Stand-in for the game's creatures (Character, Humanoid, Player, their AI, taming and saddles, status effects,
+// skills, hits, equipment looks): health, names, factions, inventories and effects as plain fields; the methods
+// the plug-in calls or patches with simple bodies (a hit takes health, death removes the creature, an attached
+// player is kept at the attach point, what the player controls gets their controls and is told when they let
+// go, a creature that starts tamed is tame, a saddle seats its rider, whose controls steer the mount).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -310,17 +312,51 @@ public class Player : Humanoid
     public bool IsTeleporting() => teleporting;
     public bool IsRiding() => doodad is Sadle;
     public bool IsAttachedToShip() => attachPoint != null && attachPoint.GetComponentInParent<Ship>() != null;
-    public Ship GetControlledShip() => doodad as Ship;
+    public Ship GetControlledShip() => doodad?.GetControlledComponent() as Ship;
     public IDoodadController GetDoodadController() => doodad;
     public void StartDoodadControl(IDoodadController shipControl) => doodad = shipControl;
-    public void StopDoodadControl() => doodad = null;
     public override bool IsAttached() => attachPoint != null;
+
+    /// <summary>Lets go of what the player controls, which is told so (and detaches them).</summary>
+    public void StopDoodadControl()
+    {
+        if (doodad != null)
+        {
+            doodad.OnUseStop(this);
+            doodad = null;
+        }
+    }
+
+    /// <summary>
+    /// The player's controls for a step, as the game's controller gives them from the input (forward is where the
+    /// player faces): to what the player controls, else the player walks that way.
+    /// </summary>
+    public void SetControls(Vector3 movedir, bool run, bool autoRun)
+    {
+        if (doodad != null)
+        {
+            doodad.ApplyControlls(movedir, transform.forward, run, autoRun, false);
+        }
+        else
+        {
+            SetMoveDir(transform.rotation * movedir);
+        }
+    }
 
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
         string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
         this.attachPoint = attachPoint;
         inBed = isBed;
+    }
+
+    /// <summary>While attached, the player is kept at the attach point, turned as it is.</summary>
+    private void LateUpdate()
+    {
+        if (attachPoint != null)
+        {
+            transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
+        }
     }
 
     public void AttachStop()
@@ -446,6 +482,26 @@ public class Tameable : MonoBehaviour
     public Sadle m_saddle;
     public bool m_startsTamed;
     public List<string> m_randomStartingName = new List<string>();
+
+    /// <summary>A creature that starts tamed is tame; its saddle (the prefab's own) shows when its ZDO says it has one.</summary>
+    private void Awake()
+    {
+        if (m_startsTamed)
+        {
+            GetComponent<Character>()?.SetTamed(true);
+        }
+
+        if (m_saddle == null)
+        {
+            m_saddle = GetComponentInChildren<Sadle>(true);
+        }
+
+        var nview = GetComponent<ZNetView>();
+        nview?.Register<bool>("SetSaddle", RPC_SetSaddle);
+        RPC_SetSaddle(0L, nview?.GetZDO()?.GetBool(ZDOVars.s_haveSaddleHash) ?? false);
+    }
+
+    private void RPC_SetSaddle(long sender, bool enabled) => m_saddle?.gameObject.SetActive(enabled);
 }
 
 public class Ragdoll : MonoBehaviour
@@ -491,10 +547,64 @@ public class Talker : MonoBehaviour
     public enum Type { Whisper, Normal, Shout, Ping }
 }
 
-public class Sadle : MonoBehaviour, IDoodadController
+/// <summary>A mount's saddle: using it seats the player, whose controls then steer the mount.</summary>
+public class Sadle : MonoBehaviour, Interactable, IDoodadController
 {
+    /// <summary>The way the rider asks the mount to go (in the world), from their controls.</summary>
+    private Vector3 m_controlDir;
+    private bool m_run;
+
+    private Character Mount => GetComponentInParent<Character>();
+
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player p) || p.IsAttached() || Mount == null)
+        {
+            return false;
+        }
+
+        p.AttachStart(transform, Mount.gameObject, false, false, false, "attach_lox", Vector3.right);
+        p.StartDoodadControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    /// <summary>The rider gets off; the mount stops.</summary>
+    public void OnUseStop(Player player)
+    {
+        player.AttachStop();
+        m_controlDir = Vector3.zero;
+        Mount?.SetMoveDir(Vector3.zero);
+    }
+
+    /// <summary>Forward is where the rider looks, flat; straight ahead when running on by itself.</summary>
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        var forward = Vector3.ProjectOnPlane(lookDir, Vector3.up);
+        m_controlDir = forward.sqrMagnitude < 0.01f ? Vector3.zero : Quaternion.LookRotation(forward) * (autoRun ? Vector3.forward : moveDir);
+        m_run = run;
+    }
+
+    public Component GetControlledComponent() => Mount;
+
+    /// <summary>Each physics step the mount goes as its rider asks.</summary>
+    private void FixedUpdate() => UpdateRiding(Time.deltaTime);
+
+    /// <summary>While the local player rides it, the mount walks (or runs) the way asked; false when not ridden.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool UpdateRiding(float dt) => true;
+    private bool UpdateRiding(float dt)
+    {
+        var rider = Player.m_localPlayer;
+        if (rider == null || rider.GetDoodadController() as Sadle != this)
+        {
+            return false;
+        }
+
+        Mount.SetMoveDir(m_controlDir);
+        Mount.SetRun(m_run);
+        return true;
+    }
 }
 
 public class Skills : MonoBehaviour

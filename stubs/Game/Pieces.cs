@@ -1,8 +1,9 @@
 // Stand-in for the game's placed things and their interfaces (Interactable, Hoverable, TextReceiver,
 // IDestructible, IDoodadController; Piece, PieceTable, WearNTear, Door, Container, Bed, Chair, Fireplace,
 // CraftingStation, CookingStation, Fermenter, Smelter, ItemStand, Sign, Pickable, Plant, Destructible, rocks
-// and trees, Trader, Ship, Turret, Projectile, portals, drops): fields the plug-in reads and sets, and the
-// methods it calls or patches, with simple bodies (doors open and close, damage takes health).
+// and trees, Trader, Ship and its helm, Turret, Projectile, portals, drops): fields the plug-in reads and sets,
+// and the methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship
+// floats at the water's surface and knows who is aboard, its helm seats the player who uses it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,8 +35,12 @@ public interface IDestructible
     DestructibleType GetDestructibleType();
 }
 
+/// <summary>What a player controls while attached to it (a ship's helm, a saddle): it is given the player's controls and told when they let go.</summary>
 public interface IDoodadController
 {
+    void OnUseStop(Player player);
+    void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
+    Component GetControlledComponent();
 }
 
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
@@ -425,13 +430,14 @@ public class Trader : MonoBehaviour
     public void OnSold() { }
 }
 
-public class Ship : MonoBehaviour, IDoodadController
+public class Ship : MonoBehaviour
 {
     private static readonly List<Ship> ships = new List<Ship>();
-    private readonly List<Player> players = new List<Player>();
+    private readonly List<Player> m_players = new List<Player>();
+    private WaterVolume m_previousCenter;
 
     public static Ship GetLocalShip() => ships.FirstOrDefault(s => Player.m_localPlayer != null && s.IsPlayerInBoat(Player.m_localPlayer));
-    public bool IsPlayerInBoat(Player player) => players.Contains(player);
+    public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => ships.Add(this);
@@ -441,26 +447,66 @@ public class Ship : MonoBehaviour, IDoodadController
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize;
 
+    /// <summary>
+    /// Each physics step: the hull rises or sinks toward the water's surface under it, the players at its helm or
+    /// standing on its deck (over its hull's box, up to 2 m above it) are aboard, and the world's edge pushes it back.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CustomFixedUpdate(float fixedDeltaTime) => ApplyEdgeForce(fixedDeltaTime);
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        var body = GetComponent<Rigidbody>();
+        float surface = Floating.GetWaterLevel(transform.position, ref m_previousCenter);
+        if (body != null && !body.isKinematic && surface > -10000f)
+        {
+            var v = body.linearVelocity;
+            body.linearVelocity = new Vector3(v.x, surface - transform.position.y, v.z);
+        }
+
+        m_players.Clear();
+        m_players.AddRange(Player.GetAllPlayers().Where(p => p.GetControlledShip() == this || GetComponentsInChildren<BoxCollider>().Any(b => OnTop(b, p.transform.position))));
+        ApplyEdgeForce(fixedDeltaTime);
+    }
+
+    private static bool OnTop(BoxCollider box, Vector3 point)
+    {
+        var p = box.transform.InverseTransformPoint(point) - box.center;
+        return Mathf.Abs(p.x) <= box.size.x / 2 && Mathf.Abs(p.z) <= box.size.z / 2 && p.y >= -box.size.y / 2 && p.y <= box.size.y / 2 + 2f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyEdgeForce(float dt) { }
 }
 
-public class ShipControlls : MonoBehaviour, Hoverable, Interactable
+/// <summary>A ship's helm: using it attaches the player there and gives them the ship's control.</summary>
+public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadController
 {
     public Ship m_ship;
+    public Transform m_attachPoint;
+
+    /// <summary>The prefab's own ship and the helm's place (this object).</summary>
+    private void Awake()
+    {
+        if (m_ship == null)
+        {
+            m_ship = GetComponentInParent<Ship>();
+        }
+
+        if (m_attachPoint == null)
+        {
+            m_attachPoint = transform;
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat || !(character is Player p) || m_ship == null)
+        if (repeat || !(character is Player p) || m_ship == null || p.IsAttached())
         {
             return false;
         }
 
-        p.StartDoodadControl(m_ship);
+        p.AttachStart(m_attachPoint, m_ship.gameObject, false, false, true, "attach_ship", Vector3.up);
+        p.StartDoodadControl(this);
         return true;
     }
 
@@ -470,6 +516,13 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => Localization.instance.Localize("$piece_ship_sail");
 
     public string GetHoverName() => "$piece_ship";
+
+    public void OnUseStop(Player player) => player.AttachStop();
+
+    /// <summary>The sail and rudder are not stood in for: the ship goes where the forces on it take it.</summary>
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }
+
+    public Component GetControlledComponent() => m_ship;
 }
 
 public class Turret : MonoBehaviour, Hoverable, Interactable

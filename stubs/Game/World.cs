@@ -2,7 +2,8 @@
 // spawners, weather, water, minimap, Game, camera, player profile and controls): the fields the plug-in
 // reads and sets and the methods it calls or patches, with simple bodies. Ground height comes from the
 // world generator's biome height, as in the game; the zone system places the locations and makes the zones
-// around the player, and the game spawns a new player at the start location once its zone is there.
+// around the player, each with its water volume at sea level, and the game spawns a new player at the start
+// location once its zone is there.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -276,6 +277,7 @@ public class ZoneSystem : MonoBehaviour
                 if (generated.Add(zone))
                 {
                     made = true;
+                    SpawnZone(zone);
                     var clear = new List<ClearArea>();
                     PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
                 }
@@ -283,6 +285,17 @@ public class ZoneSystem : MonoBehaviour
         }
 
         return made;
+    }
+
+    /// <summary>The zone's own object at its centre, with its water volume at sea level as a child.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SpawnZone(Vector2s zone)
+    {
+        var root = new GameObject("_Zone").transform;
+        root.position = GetZonePos(zone);
+        var water = new GameObject("Water", typeof(WaterVolume)).transform;
+        water.SetParent(root);
+        water.position = root.position + Vector3.up * m_waterLevel;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

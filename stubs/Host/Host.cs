@@ -8,6 +8,7 @@
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -174,8 +175,8 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, then any more the prefab has, each with one field it sets where given); `status` lines
-    /// are the game's status effects.
+    /// components the kind gives, then any more the prefab has, on it or on a child, each with one field or property it
+    /// sets where given); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -230,16 +231,29 @@ public static class Host
 
             foreach (string more in w.Skip(2))
             {
-                // Component, or Component.field=value for a field the prefab sets (EffectArea.m_type=Heat)
-                string[] part = more.Split('.', '=');
+                // Component or child/Component (on a child object of that name), with .member=value for a field or
+                // property it sets (EffectArea.m_type=Heat, BoxCollider.size=4,2,10)
+                string[] set = more.Split('='), path = set[0].Split('/'), part = path[^1].Split('.');
                 var type = typeof(Player).Assembly.GetType(part[0]) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + part[0])
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
-                var component = go.AddComponent(type);
-                if (part.Length == 3)
+                var on = path.Length == 1 ? go : go.transform.Find(path[0])?.gameObject ?? Prefab(path[0], go.transform);
+                var component = on.AddComponent(type);
+                if (set.Length == 2)
                 {
                     var field = type.GetField(part[1]);
-                    field.SetValue(component, field.FieldType.IsEnum ? Enum.Parse(field.FieldType, part[2])
-                        : Convert.ChangeType(part[2], field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                    var property = type.GetProperty(part[1]);
+                    var kind = field?.FieldType ?? property.PropertyType;
+                    float[] xyz = kind == typeof(Vector3) ? set[1].Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray() : null;
+                    object value = kind.IsEnum ? Enum.Parse(kind, set[1]) : xyz != null ? new Vector3(xyz[0], xyz[1], xyz[2])
+                        : Convert.ChangeType(set[1], kind, CultureInfo.InvariantCulture);
+                    if (field != null)
+                    {
+                        field.SetValue(component, value);
+                    }
+                    else
+                    {
+                        property.SetValue(component, value);
+                    }
                 }
             }
 

@@ -114,7 +114,7 @@ public class PluginTests : IClassFixture<GameDataFolder>
         WorldGenerator: DeepNorthWaveFade GetAshlandsOceanGradient GetBiome GetBiomeHeight GetForestFactor Initialize IsAshlands IsDeepnorth Pregenerate
         ZNetScene: Awake
         ZNetView: Awake
-        ZoneSystem: GenerateLocationsTimeSliced PlaceLocations Update";
+        ZoneSystem: GenerateLocationsTimeSliced PlaceLocations SpawnZone Update";
 
     [Fact]
     public void AwakeReadsTheDataAndPatchesEveryMethodItsInstallsName()

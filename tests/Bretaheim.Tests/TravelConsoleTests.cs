@@ -72,6 +72,30 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void TheMagicCarpetCarriesItsRiderAndLetsThemOff()
+    {
+        GoTo(128, 160, Vector3.forward);
+        string prefab = UltimaItems.Map.Special("Magic Carpet").Prefab;
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+        Me.UseItem(null, Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab), false);
+        var carpet = Object.FindObjectsByType<MagicCarpet>(FindObjectsSortMode.None).Single();
+        var seat = carpet.transform.Find("seat");
+        var laid = carpet.transform.position;
+
+        Me.SetControls(Vector3.forward, false, false);
+        Host.Frames(50);
+        Assert.InRange(Vector3.Distance(laid, carpet.transform.position), 6f, 8f);
+        Assert.Equal(seat.position, Me.transform.position);
+
+        Assert.True(carpet.Interact(Me, false, false));
+        Assert.False(Me.IsAttached());
+        var off = Me.transform.position;
+        Host.Frames(10);
+        Assert.Equal(off, Me.transform.position);
+        Assert.Contains("Board", carpet.GetHoverText());
+    }
+
+    [Fact]
     public void TheCommandsRefuseWithoutDevcommandsAndADungeonNameUnknown()
     {
         Host.Run("devcommands");
