@@ -2,8 +2,9 @@
 // IDestructible, IDoodadController; Piece, PieceTable, WearNTear, Door, Container, Bed, Chair, Fireplace,
 // CraftingStation, CookingStation, Fermenter, Smelter, ItemStand, Sign, Pickable, Plant, Destructible, rocks
 // and trees, Trader, Ship and its helm, Turret, Projectile, portals, drops): fields the plug-in reads and sets,
-// and the methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship
-// floats at the water's surface and knows who is aboard, its helm seats the player who uses it).
+// and the methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship runs
+// its CustomFixedUpdate at each physics step, floating at the water's surface and knowing who is aboard, and its
+// helm seats the player who uses it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -447,9 +448,13 @@ public class Ship : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize;
 
+    /// <summary>The game runs each ship's CustomFixedUpdate at every physics step.</summary>
+    private void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
+
     /// <summary>
-    /// Each physics step: the hull rises or sinks toward the water's surface under it, the players at its helm or
-    /// standing on its deck (over its hull's box, up to 2 m above it) are aboard, and the world's edge pushes it back.
+    /// Each physics step: the hull rises or sinks toward the water's surface under it and the water slows it (by half
+    /// its speed a second), the players at its helm or standing on its deck (over its hull's box, up to 2 m above it)
+    /// are aboard, and the world's edge pushes it back.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
@@ -458,12 +463,13 @@ public class Ship : MonoBehaviour
         float surface = Floating.GetWaterLevel(transform.position, ref m_previousCenter);
         if (body != null && !body.isKinematic && surface > -10000f)
         {
-            var v = body.linearVelocity;
+            var v = body.linearVelocity * (1f - 0.5f * fixedDeltaTime);
             body.linearVelocity = new Vector3(v.x, surface - transform.position.y, v.z);
         }
 
         m_players.Clear();
-        m_players.AddRange(Player.GetAllPlayers().Where(p => p.GetControlledShip() == this || GetComponentsInChildren<BoxCollider>().Any(b => OnTop(b, p.transform.position))));
+        m_players.AddRange(Player.GetAllPlayers().Where(p =>
+            p.GetControlledShip() == this || GetComponentsInChildren<BoxCollider>().Any(b => OnTop(b, p.transform.position))));
         ApplyEdgeForce(fixedDeltaTime);
     }
 

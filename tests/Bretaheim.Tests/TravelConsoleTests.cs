@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Bretaheim;
 using Bretaheim.WorldGen;
 using UnityEngine;
@@ -72,13 +74,69 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void CrossingTheWorldsEdgeWrapsThePlayerOnceByTheWorldsWidth()
+    {
+        // Tile x 266 is 10 past the east edge: one wrap (256 tiles of 32 m) back brings the player to tile x 10.
+        string to = Host.Run("u5 under surface 266 128");
+        float x = float.Parse(Regex.Match(to, @"^to \((-?[\d.]+),").Groups[1].Value, CultureInfo.InvariantCulture);
+        Host.Frames(50);
+        Assert.Equal(x - 8192f, Me.transform.position.x);
+    }
+
+    [Fact]
+    public void APirateShipSailsTowardThePlayer()
+    {
+        GoTo(217, 128, Vector3.right);
+        var before = UnityEngine.Object.FindObjectsByType<PirateShip>(FindObjectsSortMode.None);
+        Assert.Matches(@"^a pirate ship with \d+ pirates$", Host.Run("u5 vessel pirates"));
+        var ship = UnityEngine.Object.FindObjectsByType<PirateShip>(FindObjectsSortMode.None).Except(before).Single();
+        float far = Vector3.Distance(ship.transform.position, Me.transform.position);
+        Host.Frames(250);
+        Assert.True(Vector3.Distance(ship.transform.position, Me.transform.position) < far - 10f);
+    }
+
+    [Fact]
+    public void AFrigateLowersASkiffWhichIsBoardedAtItsHelmAndAWhirlpoolTakesItDownWithItsPlayer()
+    {
+        // On the west coast, facing the sea, away from the ships the other tests bring.
+        GoTo(49, 128, Vector3.left);
+        var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
+        var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
+        int skiffs = Vessels.Skiffs(frigate);
+        Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, true));
+        Assert.Equal(skiffs - 1, Vessels.Skiffs(frigate));
+        var skiff = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Except(new[] { frigate }).Single();
+
+        Assert.True(skiff.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
+        try
+        {
+            Host.Frames(1);
+            Assert.Same(skiff, Ship.GetLocalShip());
+            Assert.StartsWith("a whirlpool at (", Host.Run("u5 under whirlpool"));
+            // Drawn in, the skiff sinks in the funnel and is carried down (the pool wanders: up to 90 s).
+            for (int i = 0; i < 90 && !Britannia.InUnderworld(Me.transform.position); i++)
+            {
+                Host.Frames(50);
+            }
+
+            Assert.True(Britannia.InUnderworld(skiff.transform.position));
+            Assert.Same(skiff, Ship.GetLocalShip());
+        }
+        finally
+        {
+            Me.StopDoodadControl();
+        }
+    }
+
+    [Fact]
     public void TheMagicCarpetCarriesItsRiderAndLetsThemOff()
     {
         GoTo(128, 160, Vector3.forward);
         string prefab = UltimaItems.Map.Special("Magic Carpet").Prefab;
         Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
         Me.UseItem(null, Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab), false);
-        var carpet = Object.FindObjectsByType<MagicCarpet>(FindObjectsSortMode.None).Single();
+        var carpet = UnityEngine.Object.FindObjectsByType<MagicCarpet>(FindObjectsSortMode.None).Single();
         var seat = carpet.transform.Find("seat");
         var laid = carpet.transform.position;
 
