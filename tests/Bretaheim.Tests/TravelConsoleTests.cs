@@ -98,8 +98,8 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     [Fact]
     public void AFrigateLowersASkiffWhichIsBoardedAtItsHelmAndAWhirlpoolTakesItDownWithItsPlayer()
     {
-        // On the west coast, facing the sea, away from the ships the other tests bring.
-        GoTo(49, 128, Vector3.left);
+        // On the east coast, facing the sea, away from the ships the other tests bring.
+        GoTo(217, 144, Vector3.right);
         var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
         Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
         var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
