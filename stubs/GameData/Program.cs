@@ -47,6 +47,7 @@ namespace GameData
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
             (2, "HARROWGATE", 128, 120, Town, 0, 1),
             (4, null, 100, 110, Town, 0, 0),
+            (6, "GULLHAVEN", 170, 200, Town, 0, 0),
             (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
             (17, null, 128, 104, Castle, -1, 1),
             (25, "STONEWATCH", 84, 96, Keep, 0, 0),
@@ -55,8 +56,9 @@ namespace GameData
             (40, null, 128, 128, Dungeon, 0, 0),
         };
 
-        // Location, slot, type, dialog (129 and up keep a shop, 255 guards), schedule as stored (AI, X, Y, Z of three
-        // places, then four switch hours), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // Location, slot, type, dialog (129 and up keep a shop of trade dialog - 129, 255 guards), schedule as stored (AI,
+        // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the shipwright's,
+        // the guild and the healer's stand at their counters, place 1, until 20), and the talk: name, look, greeting, job, bye, then keywords and answers.
         // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
         static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
         {
@@ -70,6 +72,11 @@ namespace GameData
                 "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
                 "reco|Births, deaths and the price of grain.|ladd|My rooms are up the ladder."),
             (2, 5, 0x6C, 136, new byte[] { 0, 0, 0, 27, 22, 27, 27, 25, 27, 0, 0, 0, 1, 7, 12, 13 }, null),
+            (6, 1, 0x54, 130, new byte[] { 0, 0, 0, 4, 6, 4, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 2, 0x54, 131, new byte[] { 0, 0, 0, 27, 24, 27, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 3, 0x54, 132, new byte[] { 0, 0, 0, 27, 24, 27, 27, 24, 27, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 4, 0x54, 134, new byte[] { 0, 0, 0, 4, 6, 4, 27, 24, 27, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 5, 0x54, 135, new byte[] { 0, 0, 0, 9, 9, 9, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
             (1, 1, 0x54, 3, new byte[] { 0, 2, 0, 6, 15, 24, 6, 26, 24, 0, 0, 0, 21, 6, 18, 20 },
                 "Garrick|a weathered fisherman|Hail, stranger.|I fish the eastern shoals.|Good winds to thee.|" +
                 "shoa|The fish run thick at dawn.|fish|Trout and pike, mostly."),
@@ -130,6 +137,41 @@ namespace GameData
             (32792, "Welcome to #!\n"), (32822, "$ says: \""),
             (0x93C2, "My name is "), (0x93D0, "Watch thy language!"), (0x9408, "Thine interest?"), (0x941A, "Bye."),
             (0x9420, "I cannot help thee with that."), (0x9440, "Thou dost say: "), (0x94C4, "You see "), (0x94CE, "I am called "),
+            // The shops: shut, the armoury buying, the stables, the healer's, the inn, the tavern and the shipwright's.
+            (37270, "Come back to "), (37316, "when it opens."), (32050, "\"No arrows bought here.\""), (32118, "Done!"),
+            (32140, "I have no use for that.\""), (32544, "Thou hast nothing I want.\""),
+            (31304, "The stables are full tonight."), (31338, "A deal?\""), (31358, "\"Thou hast not the gold"),
+            (31390, "to feed a horse!\""), (36978, "No horses indoors! Dismount first."), (37672, "Thou hast not the gold!"),
+            (19914, "Wilt thou take it?\""), (19939, "Thou art thrown into the street!"), (19975, "Ow! Ouch!"),
+            (19987, "\"Sleep well, "), (20012, "milady"), (20019, "sir"), (20023, ",\" says $."), (20036, "Zzzzz..."),
+            (20049, "Morning comes!"),
+            (39618, "sir"), (39622, "milady"), (39630, "That will be "), (39644, " gold for the "), (39660, "lot, "),
+            (39670, "\"Then begone!\" snaps "), (39702, "Enjoy it!\""), (39714, "\"Enough for now, "),
+            (39746, " with a frown. \"Another?\""), (39798, "\"Our wines, "), (39820, "a) Red Tide....3"),
+            (39838, "b) Gull Gold...4"), (39856, "c) Sea Mist....5"), (39874, "d) Old Kelp....6"), (39892, "e) Dark Reef...8"),
+            (39910, "f) Storm Rum..10"), (39930, "Thy choice?"), (39944, "\"Thou hast taste,"),
+            (40704, "What news dost thou seek, "), (40762, "\"I know nothing of that.\""), (40796, "Dost thou agree?"),
+            (40824, "\"Sorry, "), (40858, "\"Anything else for thee?\""), (40898, "\"Thief!\" he cries"), (40916, "sir"),
+            (40920, "?\""),
+        };
+
+        // The shops: trade (as the plug-in numbers them), location, name and keeper; each trade has one.
+        static readonly (int Trade, int Loc, string Name, string Keeper)[] Shops =
+        {
+            (0, 2, "The Iron Anvil", "Orrin"), (4, 1, "Fen Herbs", "Sabeth"), (7, 2, "The Sleeping Hound", "Bram"),
+            (1, 6, "The Salted Eel", "Wenna"), (2, 6, "Gullhaven Stables", "Tarn"), (3, 6, "Gullhaven Yard", "Cobb"),
+            (5, 6, "The Lamplighters", "Ysolde"), (6, 6, "The Mending House", "Ailie"),
+        };
+
+        // SHOPPE.DAT's texts at the offsets the shops read them from: a rumour's price, the tavern without wine and
+        // only for paying guests, the horse, the ships.
+        static readonly (int At, string Text)[] Shoppe =
+        {
+            (4942, "Folk say much, for % gold."), (5139, "Then water it is."), (5226, ", but I talk only to paying guests.\""),
+            (5699, "A fine horse for % gold."), (6206, "A frigate for % gold, with skiffs aboard."), (6284, "A skiff for % gold."),
+            (6379, "Frigate or skiff?"), (6459, "Thy skiff is put aboard."), (6495, "One skiff is all the dock holds."),
+            (6542, "Thou hast not the gold!"), (6571, "She waits at the docks."), (6618, "Anything else, "),
+            (6642, "The dock is full."), (6736, "Wilt thou buy?\""),
         };
 
         public static void Write(string folder)
@@ -255,7 +297,7 @@ namespace GameData
 
         static bool Near(int x, int y, int cx, int cy, int r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
 
-        // One island in the middle of the sea, with hills, a forest and a swamp.
+        // One island in the middle of the sea, with hills, a forest and a swamp by Gullhaven.
         static byte Terrain(int x, int y)
         {
             double dx = x - 128, dy = y - 128, a = Math.Atan2(dy, dx), r = Math.Sqrt(dx * dx + dy * dy);
@@ -266,7 +308,7 @@ namespace GameData
             if (Near(x, y, 160, 100, 6)) return Peaks;
             if (Near(x, y, 160, 100, 14)) return Hills;
             if (Near(x, y, 96, 150, 20)) return Forest;
-            if (Near(x, y, 150, 170, 8)) return Swamp;
+            if (Near(x, y, 160, 196, 6)) return Swamp;
             return (x * 7 + y * 3) % 17 == 0 ? Scrub : Grass;
         }
 
@@ -432,21 +474,47 @@ namespace GameData
             for (int i = 0; i < 32; i++) o.B(0x1e1a + i, mapStart[i]);
             for (int i = 0; i < 256; i++) o.B(0x3876 + i, chunkMap[i]);
             for (int d = 0; d < 28; d++) { o.B(0x1eda + 2 * d, '0' + d * 8 / 28); o.B(0x1edb + 2 * d, '0' + d * 16 / 28 % 8); }
-            // An armoury (trade 0) and an inn (trade 7) at Harrowgate and a reagent shop (trade 4) at Eastmarch; the
-            // inn's rate, and its bed at (28, 21).
-            o.B(0x23ca, 2);
-            o.B(0x23ca + 16 * 4, 1);
-            o.B(0x23ca + 16 * 7, 2);
-            o.W(0x21ca, o.Str("The Iron Anvil"));
-            o.W(0x22ca, o.Str("Orrin"));
-            o.W(0x21ca + 32 * 4, o.Str("Fen Herbs"));
-            o.W(0x22ca + 32 * 4, o.Str("Sabeth"));
-            o.W(0x21ca + 32 * 7, o.Str("The Sleeping Hound"));
-            o.W(0x22ca + 32 * 7, o.Str("Bram"));
+            // Each shop is the first of its trade's towns: its name and keeper. The armoury's stock; the reagents' costs
+            // and amounts; the inn's rate and its bed at (28, 21); the guild's gems and torches; the horse; the healing
+            // and the cure; the frigate, the skiff and the dock at (173, 207) on the world map.
+            foreach (var (trade, loc, name, keeper) in Shops)
+            {
+                o.B(0x23ca + 16 * trade, loc);
+                o.W(0x21ca + 32 * trade, o.Str(name));
+                o.W(0x22ca + 32 * trade, o.Str(keeper));
+            }
+            new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
+            for (int r = 0; r < 8; r++) { o.B(14898 + r, 2 + r % 4); o.B(14938 + r, 5); }
             o.B(19838, 10);
             o.B(20090, 28);
             o.B(20096, 21);
-            new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
+            o.W(15340, 12);
+            o.W(15342, 4);
+            o.W(15408, 200);
+            o.B(15750, 20);
+            o.B(15758, 10);
+            o.W(19814, 800);
+            o.W(19822, 150);
+            o.B(19830, 173);
+            o.B(19834, 207);
+            // The tavern (style 0): the letters of its meal, wine, rations and gossip, the meal's and the rations'
+            // prices, six wines, and 26 words to ask about, at 2 gold, two of them naming someone to ask in the dunes.
+            o.B(19486, 'M');
+            o.B(19492, 'W');
+            o.B(19498, 'R');
+            o.B(19504, 'G');
+            o.W(19510, 4);
+            o.W(19540, 3);
+            for (int w = 0; w < 6; w++) o.W(19528 + 2 * w, new[] { 3, 4, 5, 6, 8, 10 }[w]);
+            o.Ptrs(19572, "gull,tide,reef,mist,kelp,eel,storm,wreck,lamp,bell,rope,salt,net,oar,sail,mast,crab,shell,fog,wave," +
+                "pearl,gale,cove,dune,isle,moon");
+            o.Ptrs(19624, "old Wenna's son,the lamplighter");
+            o.Ptrs(19702, "the dunes");
+            for (int r = 0; r < 26; r++) o.W(19728 + 2 * r, 2);
+            o.Ptrs(15662, "What wouldst thou sell?,Show me thy goods.,What hast thou?,Let me see.");
+            o.Ptrs(15678, "Anything more?,What else?,More to sell?,Another?");
+            // The long names of the items are their names.
+            Array.Copy(o.Data, 16 + 0x17f6, o.Data, 16 + 6134, 96);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
             // The land's wild encounters: giant rats, bats, spiders and jackals (monster tiles), a quarter each.
             for (int k = 0; k < 4; k++) { o.B(0x2bc0 + k, new[] { Rat, 148, 152, 160 }[k]); o.B(0x2bdc + k, 64); }
@@ -470,14 +538,20 @@ namespace GameData
             for (int i = 0; i < 8; i++) { o.B(14160 + i, 2 * i); o.B(14168 + i, 3 + 2 * i); for (int c = 0; c < 22; c++) o.B(14176 + 22 * i + c, 1); }
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
-            // Every trade's greetings, farewells and thanks, and the armoury's offers, point at the shop lines.
-            string[] lines = { "Good @! Welcome to #.\"", "Another time, then.\"", "Thank thee kindly!\"", "This & costs but % gold." };
-            var shop = new List<byte>();
+            // Every trade's greetings, farewells and thanks, the armoury's offers, the inn's room, the tavern's menu and
+            // its call for more, and the rumours' answers point at the shop lines at the start of SHOPPE.DAT.
+            string[] lines = { "Good @! Welcome to #.\"", "Another time, then.\"", "Thank thee kindly!\"", "This & costs but % gold.",
+                "A room for the night is % gold.", "Mutton stew, Wine, Rations and Gossip here.", "Mutton, Wine, Rations or Gossip?",
+                "Ask & in *." };
+            shoppe = Placed(6800, Shoppe);
             var off = new int[lines.Length];
-            for (int i = 0; i < lines.Length; i++) { off[i] = shop.Count; shop.AddRange(Encoding.ASCII.GetBytes(lines[i])); shop.Add(0); }
+            for (int i = 0, at = 0; i < lines.Length; at += lines[i++].Length + 1) { off[i] = at; Encoding.ASCII.GetBytes(lines[i]).CopyTo(shoppe, at); }
             for (int k = 0; k < 32; k++) { o.W(15146 + 2 * k, off[0]); o.W(15210 + 2 * k, off[1]); o.W(15274 + 2 * k, off[2]); }
             for (int k = 0; k < 8; k++) o.W(15550 + 2 * k, off[3]);
-            shoppe = shop.ToArray();
+            o.W(20078, off[4]);
+            o.W(19798, off[5]);
+            o.W(19806, off[6]);
+            for (int k = 0; k < 4; k++) o.W(19780 + 2 * k, off[7]);
             return o.Data;
         }
 

@@ -119,6 +119,22 @@ public class MagicConsoleTests : IClassFixture<MagicConsoleTests.World>
     }
 
     [Fact]
+    public void PressCureAtTheHealersTakesThePoisonForItsPrice()
+    {
+        var town = Plugin.U5.Location(6);
+        StandBy(Britannia.TileCentre(town.X, town.Y));
+        var healer = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == "Healer");
+        StandBy(healer.transform.position);
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 30);
+        int coins = Me.GetInventory().CountItems("$item_coins");
+        Assert.NotNull(Me.GetSEMan().AddStatusEffect(SEMan.s_statusEffectPoison));
+        Assert.True(healer.Interact(Me, false, false));
+        Assert.Equal("", Host.Run("u5 press Cure_(10_gp) bye"));
+        Assert.False(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
+        Assert.Equal(coins - 10, Me.GetInventory().CountItems("$item_coins"));
+    }
+
+    [Fact]
     public void TypeAnswersTheHarpsichordsTextBoxAndItsMelodyMovesTheInnsTuneWall()
     {
         var harpsichord = AtTheHarpsichord();
