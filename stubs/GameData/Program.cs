@@ -21,13 +21,15 @@ namespace GameData
             return 0;
         }
 
-        // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors
-        // and ladders of settlements and dungeon rooms, their furniture and locked door, and the giant rat that waits
-        // in those rooms.
+        // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors, ladders
+        // and stairs of settlements and dungeon rooms, their furniture, locked door, secret wall and grate, and the giant
+        // rat that waits in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
-            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F, TuneWall = 0x54,
-            Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Harpsichord = 0xAE, Door = 0xB8, Locked = 0xB9, LadderUp = 0xC8,
-            LadderDown = 0xC9, Void = 0xFF, Rat = 144;
+            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44, LowWall = 0x4D,
+            Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, Table = 0x80, Chair = 0x82, Grate = 0x87, BedHead = 0x88,
+            BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96, Mirror = 0x9D, Well = 0xA1, Grave = 0xA6,
+            Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9, Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9,
+            Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -36,7 +38,9 @@ namespace GameData
             [Town] = "towne", [Castle] = "castle", [Dungeon] = "dungeon entrance", [Cave] = "cave floor", [Floor] = "floor",
             [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
             [Void] = "darkness", [Table] = "table", [Chair] = "chair", [BedHead] = "bed", [BedFoot] = "bed", [Locked] = "locked door",
-            [Harpsichord] = "harpsichord",
+            [Harpsichord] = "harpsichord", [Sphere] = "crystal sphere", [Secret] = "wall", [Telescope] = "telescope",
+            [Grate] = "grate", [Trunk] = "trunk", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
+            [Well] = "well", [Grave] = "grave", [Brazier] = "brazier", [Stairs] = "stairs", [Fountain] = "fountain", [Clock] = "clock",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
@@ -46,7 +50,7 @@ namespace GameData
         {
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
             (2, "HARROWGATE", 128, 120, Town, 0, 1),
-            (4, null, 100, 110, Town, 0, 0),
+            (4, "THORNWICK", 100, 110, Town, -1, 0),
             (6, "GULLHAVEN", 170, 200, Town, 0, 0),
             (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
             (17, null, 128, 104, Castle, -1, 1),
@@ -57,8 +61,9 @@ namespace GameData
         };
 
         // Location, slot, type, dialog (129 and up keep a shop of trade dialog - 129, 255 guards), schedule as stored (AI,
-        // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the shipwright's,
-        // the guild and the healer's stand at their counters, place 1, until 20), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the
+        // shipwright's, the guild and the healer's stand at their counters, place 1, until 20; Thornwick's prisoner
+        // keeps to the jail's cell), and the talk: name, look, greeting, job, bye, then keywords and answers.
         // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
         static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
         {
@@ -66,7 +71,7 @@ namespace GameData
                 "Mira|a cheerful baker dusted with flour|Good day, \u0081!|I bake the bread of Harrowgate.|Fare thee well.|" +
                 "brea|Fresh from the oven! \u0091|flou|It comes from the mill by the river.|" +
                 "\u0090\u0091Wilt thou buy a loaf?|Another time, then.|yes|Thou shalt not regret it!|no|As thou wilt.|\u0090\u009f"),
-            (2, 2, 0x64, 255, new byte[] { 2, 2, 2, 15, 15, 16, 28, 20, 3, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (2, 2, 0x70, 255, new byte[] { 2, 2, 2, 15, 15, 16, 28, 20, 3, 0, 0, 0, 0, 8, 16, 20 }, null),
             (2, 3, 0x60, 129, new byte[] { 0, 0, 0, 8, 6, 26, 8, 24, 26, 0, 0, 0, 22, 8, 18, 20 }, null),
             (2, 4, 0x5C, 2, new byte[] { 0, 1, 0, 8, 8, 26, 8, 15, 22, 1, 0, 0, 20, 9, 16, 18 },
                 "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
@@ -84,11 +89,16 @@ namespace GameData
             (13, 1, 0x68, 1, new byte[] { 0, 1, 1, 6, 8, 8, 6, 16, 16, 0, 0, 0, 21, 6, 12, 18 },
                 "Fen|an old hermit in a patched cloak|Welcome to my hut, \u0081.|I tend the herbs of the wood.|Go gently.|" +
                 "herb|The wood gives what we need.|wood|Keep to the paths after dark."),
-            (17, 1, 0x70, 1, new byte[] { 0, 0, 1, 8, 6, 15, 8, 8, 20, 1, 1, 0, 22, 8, 17, 20 },
+            (17, 1, 0x64, 1, new byte[] { 0, 0, 1, 8, 6, 15, 8, 8, 20, 1, 1, 0, 22, 8, 17, 20 },
                 "Aldwin|a stern steward in a blue tabard|Welcome to the castle, \u0081.|I keep the keys of this hall.|" +
                 "The guards will see thee out.|keys|None pass the gate without leave.|hall|The throne room is above."),
-            (17, 2, 0x64, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
-            (25, 1, 0x64, 1, new byte[] { 0, 1, 0, 6, 15, 24, 6, 16, 6, 0, 0, 0, 22, 6, 18, 20 },
+            (17, 2, 0x70, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (17, 3, 0x50, 0, new byte[] { 0, 0, 0, 24, 25, 24, 24, 24, 24, 0, 0, 0, 21, 7, 17, 19 }, null),
+            (4, 1, 0x6C, 4, new byte[] { 0, 0, 0, 24, 25, 26, 4, 4, 4, 0, 0, 0, 21, 7, 17, 19 },
+                "Pell|a thin man in rags, rattling the bars|Let me out, \u0081!|I stole a goose. Only one!|Leave me, then.|" +
+                "goos|It was a very small goose.|out|The jailer has the key."),
+            (4, 13, 0x70, 255, new byte[] { 0, 0, 0, 22, 23, 22, 8, 9, 8, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (25, 1, 0x70, 1, new byte[] { 0, 1, 0, 6, 15, 24, 6, 16, 6, 0, 0, 0, 22, 6, 18, 20 },
                 "Rusk|a scarred captain of the watch|Halt! State thy business.|I command this keep.|Move along.|" +
                 "keep|Stonewatch has never fallen.|watc|We watch the western pass."),
         };
@@ -96,13 +106,29 @@ namespace GameData
         // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
         // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
         // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose
-        // melody opens the tune wall in the inn's east wall. Location 4's north-east house is a jail cell, locked.
-        static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
+        // melody opens the tune wall in the inn's east wall. Its north-west house holds a crystal sphere, a mirror and
+        // a clock; a well, a fountain, a telescope and a grave stand in the grass round the crossroads. The castle's
+        // north-west house has stairs up, its north-east house a dresser, a trunk, a pot, a fireplace and a brazier.
+        // Thornwick's north-east house is its jail: a cell at (24..26, 3..5) behind a locked door at (25, 6) and a
+        // secret wall at (25, 2), a hall below it with the jailer's chair, and at (25, 9) a grate down to a cellar with a
+        // ladder back up.
+        static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = Room(4, 0, 23, 2, 27, 6).Concat(Room(4, -1, 22, 7, 28, 11))
+            .Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).Concat(new (int, int, int, int, byte)[]
         {
             (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),
             (2, 0, 28, 21, BedHead), (2, 0, 28, 22, BedFoot), (2, 0, 23, 26, Table), (2, 0, 22, 26, Chair), (2, 0, 24, 26, Chair),
-            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (4, 0, 20, 7, Locked),
-        }.Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).ToArray();
+            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (2, 0, 8, 4, Sphere), (2, 0, 3, 3, Mirror), (2, 0, 10, 10, Clock),
+            (2, 0, 13, 13, Well), (2, 0, 18, 13, Fountain), (2, 0, 13, 18, Telescope), (2, 0, 18, 18, Grave),
+            (17, 0, 9, 9, Stairs), (17, 0, 22, 3, Dresser), (17, 0, 23, 3, Trunk), (17, 0, 24, 3, Pot), (17, 0, 28, 5, Hearth),
+            (17, 0, 28, 10, Brazier), (4, 0, 25, 2, Secret), (4, 0, 25, 6, Locked), (4, 0, 25, 9, Grate), (4, -1, 25, 9, LadderUp),
+            (4, 0, 22, 8, Chair),
+        }).ToArray();
+
+        // A walled room from (x0, y0) to (x1, y1) on a floor of a location, its inside floored.
+        static IEnumerable<(int, int, int, int, byte)> Room(int loc, int z, int x0, int y0, int x1, int y1) =>
+            from y in Enumerable.Range(y0, y1 - y0 + 1)
+            from x in Enumerable.Range(x0, x1 - x0 + 1)
+            select (loc, z, x, y, x == x0 || x == x1 || y == y0 || y == y1 ? Wall : Floor);
 
         // Location (its group), floor, position and text.
         static readonly (int Loc, int Z, int X, int Y, string Text)[] Signs =
@@ -125,7 +151,7 @@ namespace GameData
             "In Mani Corp,Kal Xen Corp,In Vas Grav Corp,In Flam Hur,Vas Rel Por,An Tym";
 
         // The 48 creature types: townsfolk, then the monsters (the giant rat is type 20); the plurals add an s.
-        const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Guard,Hermit,Urchin,Steward," +
+        const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Steward,Hermit,Urchin,Guard," +
             "Beggar,Blackthorn,Lord British,Kraken,Sea Serpent,Eel,Shark,Giant Rat,Bat,Spider,Snake,Jackal,Slime,Bandit,Gremlin,Wisp," +
             "Harpy,Goblin,Llama,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Daemon,Ogre,Wyvern,Troll,Ettin,Gargoyle,Revenant,Hydra," +
             "Dragon,Shadow Lord";
