@@ -241,7 +241,16 @@ namespace GameData
             F("END1.16", Lzw(Pictures(2)));
             F("END2.16", Lzw(Pictures(2)));
             F("ENDSC.16", Lzw(Pictures(1)));
+            // The gypsy's questions: the opening, the one question every pair of cards asks (at 0x100) and the
+            // closing (at 0x322); her pictures: the opening, the frame, the eight cards and the closing.
+            F("QUESTION.DAT", Placed(0x400, (0, Opening), (0x100, Question), (0x322, Closing)));
+            F("CREATE.16", Lzw(Pictures(11)));
         }
+
+        const string Opening = "The gypsy shuffles a worn deck and lays two cards before thee.\nChoose, and the cards shall tell " +
+            "who thou art.";
+        const string Question = "Of these two, which dost thou hold the higher, A or B?";
+        const string Closing = "The cards are read.\nGo now, and walk thy path.";
 
         // Blackthorn's questions and threats, and Lord British's words at the end, by address.
         static readonly (int At, string Text)[] Captive =
@@ -554,6 +563,17 @@ namespace GameData
             for (int g = 0; g < 96; g++) o.B(0x50CA + g, 6);
             o.B(0x5154, 4);
             o.Ptrs(20828, "The bedroom,The tower,The storm,The hut");
+            // Each of the gypsy's eight cards adds a point of strength and two of intelligence and dexterity between
+            // them; every pair of cards asks the one question; the cards lie at the middle of their frames.
+            for (int c = 0; c < 8; c++)
+            {
+                o.B(0x5164 + c, new[] { 2, 1, 0, 1, 0, 1, 2, 1 }[c]);
+                o.B(0x516C + c, new[] { 0, 1, 2, 1, 2, 1, 0, 1 }[c]);
+                o.B(0x5174 + c, 1);
+                o.B(20988 + c, 56);
+                o.B(20996 + c, 40);
+            }
+            for (int k = 0; k < 64; k++) o.W(0x517C + 2 * k, 0x100);
             for (int n = 0; n < 21; n++) { o.W(0x2FC2 + 4 * n, 312); o.W(0x2FC4 + 4 * n, 312); o.W(0x3016 + 2 * n, 100 * (n % 3)); }
             for (int i = 0; i < 6; i++) { o.W(0x3DB2 + 4 * i, 312); o.W(0x3DB4 + 4 * i, 312); o.W(0x3DCA + 2 * i, 100 * (i % 2)); }
             for (int i = 0; i < 4; i++) { o.B(9430 + 2 * i, new[] { 0, 1, 0, -1 }[i]); o.B(9438 + 2 * i, new[] { -1, 0, 1, 0 }[i]); }

@@ -123,6 +123,25 @@ public class ConsoleTests : IClassFixture<BritanniaGame>
     }
 
     [Fact]
+    public void HildirsSevenQuestionsAnsweredMakeTheAvatar()
+    {
+        if (AvatarStats.Mine.Made)
+        {
+            Cheats(true);
+            Host.Run("u5 unmake");
+        }
+
+        Host.Frames(55);
+        var hildir = UnityEngine.Object.FindObjectsByType<IolosHut.Gypsy>(FindObjectsSortMode.None).Single();
+        Assert.True(hildir.Interact(Player.m_localPlayer, false, false));
+        Assert.Equal("", Host.Run("u5 press next a b a b a b a next"));
+        var avatar = AvatarStats.Mine;
+        Assert.True(avatar.Made);
+        // Every card adds a point of strength and two of intelligence and dexterity between them.
+        Assert.Equal((22, 44), (avatar.Strength, avatar.Intelligence + avatar.Dexterity));
+    }
+
+    [Fact]
     public void TheSettingFormsNeedDevcommands()
     {
         var me = Made();

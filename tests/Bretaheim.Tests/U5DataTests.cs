@@ -54,4 +54,17 @@ public class U5DataTests : IClassFixture<GameDataFolder>
         Assert.Equal((152, 136, true, -1), g.Moonstone(7));
         Assert.Equal(13, g.Location);
     }
+
+    [Fact]
+    public void TheGypsysFilesGiveHerPicturesAndTheQuestionOfAPairOfCards()
+    {
+        var ovl = U5Data.Load(dir).Ovl;
+        Assert.True(VirtueCasting.Available(dir));
+        var art = new VirtueCasting.Art(dir, ovl);
+        Assert.Equal(11, art.Create.Images.Length);
+        var casting = new VirtueCasting(ovl, null, new System.Random(1));
+        casting.Next();
+        art.Question(casting, out string question);
+        Assert.Equal("Of these two, which dost thou hold the higher, A or B?", question);
+    }
 }
