@@ -63,7 +63,7 @@ namespace GameData
         // Location, slot, type, dialog (129 and up keep a shop of trade dialog - 129, 255 guards), schedule as stored (AI,
         // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the
         // shipwright's, the guild and the healer's stand at their counters, place 1, until 20; Thornwick's prisoner
-        // keeps to the jail's cell), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // keeps to the jail's cell; a type below 64 is a thing, Harrowgate's chest), and the talk: name, look, greeting, job, bye, then keywords and answers.
         // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
         static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
         {
@@ -77,6 +77,7 @@ namespace GameData
                 "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
                 "reco|Births, deaths and the price of grain.|ladd|My rooms are up the ladder."),
             (2, 5, 0x6C, 136, new byte[] { 0, 0, 0, 27, 22, 27, 27, 25, 27, 0, 0, 0, 1, 7, 12, 13 }, null),
+            (2, 6, 0x01, 0, new byte[] { 0, 0, 0, 6, 6, 6, 10, 10, 10, 0, 0, 0, 0, 8, 16, 20 }, null),
             (6, 1, 0x54, 130, new byte[] { 0, 0, 0, 4, 6, 4, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
             (6, 2, 0x54, 131, new byte[] { 0, 0, 0, 27, 24, 27, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
             (6, 3, 0x54, 132, new byte[] { 0, 0, 0, 27, 24, 27, 27, 24, 27, 0, 0, 0, 20, 0, 20, 20 }, null),
@@ -551,6 +552,26 @@ namespace GameData
             // The long names of the items are their names.
             Array.Copy(o.Data, 16 + 0x17f6, o.Data, 16 + 6134, 96);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
+            // Loot: the chests' eight fixed slots (food, gold, potions, keys, torches, scrolls, gems, an item: kind, least
+            // quality and most), their 48 random ones (the item of the slot's number, the Ankh left out) and the dungeon
+            // chests' seven; things hidden in Harrowgate (gold in a bed, a potion on a table, keys on the floor) and
+            // gems in the grass by Hollin's hut.
+            new byte[] { 15, 2, 3, 7, 13, 4, 8, 5 }.CopyTo(o.Data, 16 + 0x4124);
+            new byte[] { 1, 1, 2, 3, 4, 5, 8, 10 }.CopyTo(o.Data, 16 + 0x412C);
+            new byte[] { 5, 1, 8, 2, 3, 8, 3, 20 }.CopyTo(o.Data, 16 + 0x4134);
+            for (int k = 0; k < 48; k++) { o.B(0x413C + k, k > 0 && k < 47 ? 5 : 0); o.B(0x416C + k, 10 + k / 2); }
+            new byte[] { 1, 2, 2, 4, 1, 6, 8 }.CopyTo(o.Data, 16 + 0x41BC);
+            new byte[] { 40, 0, 3, 2, 5, 0, 0 }.CopyTo(o.Data, 16 + 0x41C4);
+            new byte[] { 2, 8, 13, 7, 15, 3, 4 }.CopyTo(o.Data, 16 + 0x41CC);
+            var hidden = new (int Tile, int Value, int Loc, int X, int Y)[] { (2, 25, 2, 28, 3), (3, 1, 2, 26, 6), (7, 2, 2, 8, 8), (8, 2, 0, 112, 134) };
+            for (int h = 0; h < hidden.Length; h++)
+            {
+                o.B(0x3E78 + h, hidden[h].Tile);
+                o.B(0x3EEA + h, hidden[h].Value);
+                o.B(0x3F5C + h, hidden[h].Loc);
+                o.B(0x4040 + h, hidden[h].X);
+                o.B(0x40B2 + h, hidden[h].Y);
+            }
             // The land's wild encounters: giant rats, bats, spiders and jackals (monster tiles), a quarter each.
             for (int k = 0; k < 4; k++) { o.B(0x2bc0 + k, new[] { Rat, 148, 152, 160 }[k]); o.B(0x2bdc + k, 64); }
             // The harpsichord's keys 1-9 (a major scale from middle C, eight times the pitch) and the melody it listens for.
