@@ -25,11 +25,11 @@ namespace GameData
         // and stairs of settlements and dungeon rooms, their furniture, locked door, secret wall and grate, and the giant
         // rat that waits in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
-            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44, LowWall = 0x4D,
-            Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, Table = 0x80, Chair = 0x82, Grate = 0x87, BedHead = 0x88,
+            Hut = 16, Codex = 17, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44, LowWall = 0x4D,
+            Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80, Chair = 0x82, Grate = 0x87, BedHead = 0x88,
             BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96, Mirror = 0x9D, Well = 0xA1, Grave = 0xA6,
-            Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9, Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9,
-            Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
+            Moongate = 0xA4, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9, Stairs = 0xC7, LadderUp = 0xC8,
+            LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -41,11 +41,12 @@ namespace GameData
             [Harpsichord] = "harpsichord", [Sphere] = "crystal sphere", [Secret] = "wall", [Telescope] = "telescope",
             [Grate] = "grate", [Trunk] = "trunk", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
             [Well] = "well", [Grave] = "grave", [Brazier] = "brazier", [Stairs] = "stairs", [Fountain] = "fountain", [Clock] = "clock",
+            [Codex] = "shrine", [River] = "river", [Bridge] = "bridge", [Moongate] = "moongate", [Falls] = "waterfall",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
-        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles, 25-32 keeps, 33-40 dungeons (40 in
-        // the underworld).
+        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles (18 Blackthorn's palace), 25-32 keeps,
+        // 33-40 dungeons; 25 and 40 are in the underworld.
         static readonly (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ)[] Places =
         {
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
@@ -54,7 +55,8 @@ namespace GameData
             (6, "GULLHAVEN", 170, 200, Town, 0, 0),
             (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
             (17, null, 128, 104, Castle, -1, 1),
-            (25, "STONEWATCH", 84, 96, Keep, 0, 0),
+            (18, null, 128, 160, Castle, -1, 0),
+            (25, "STONEWATCH", 49, 58, Keep, 0, 0),
             (33, "DEEPMAW", 166, 112, Dungeon, 0, 0),
             (35, null, 72, 168, Dungeon, 0, 0),
             (40, null, 128, 128, Dungeon, 0, 0),
@@ -94,6 +96,11 @@ namespace GameData
                 "Aldwin|a stern steward in a blue tabard|Welcome to the castle, \u0081.|I keep the keys of this hall.|" +
                 "The guards will see thee out.|keys|None pass the gate without leave.|hall|The throne room is above."),
             (17, 2, 0x70, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (18, 1, 0x78, 2, new byte[] { 0, 0, 0, 8, 8, 8, 8, 8, 8, 0, 0, 0, 21, 7, 17, 19 },
+                "Blackthorn|a cold lord in black, unsmiling|So, \u0081. Thou art bold.|I keep the law of this land.|" +
+                "Guards, see this one out.|law|My law is the only law.|shad|Do not speak of them here."),
+            (18, 2, 0x70, 255, new byte[] { 2, 2, 2, 15, 16, 15, 20, 20, 20, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (18, 3, 0x70, 255, new byte[] { 2, 2, 2, 16, 15, 16, 12, 12, 12, 0, 0, 0, 0, 8, 16, 20 }, null),
             (17, 3, 0x50, 0, new byte[] { 0, 0, 0, 24, 25, 24, 24, 24, 24, 0, 0, 0, 21, 7, 17, 19 }, null),
             (4, 1, 0x6C, 4, new byte[] { 0, 0, 0, 24, 25, 26, 4, 4, 4, 0, 0, 0, 21, 7, 17, 19 },
                 "Pell|a thin man in rags, rattling the bars|Let me out, \u0081!|I stole a goose. Only one!|Leave me, then.|" +
@@ -207,7 +214,7 @@ namespace GameData
             void F(string name, byte[] data) => File.WriteAllBytes(Path.Combine(folder, name), data);
             byte[] world = new byte[65536], under = new byte[65536], chunkMap = new byte[256], mapStart = new byte[32];
             for (int i = 0; i < 65536; i++) { world[i] = Terrain(i % 256, i / 256); under[i] = Underground(i % 256, i / 256); }
-            foreach (var p in Places) (p.N == 40 ? under : world)[p.Y * 256 + p.X] = p.Tile;
+            foreach (var p in Places) (p.N is 25 or 40 ? under : world)[p.Y * 256 + p.X] = p.Tile;
             F("BRIT.DAT", Blocks(world, chunkMap));
             F("UNDER.DAT", Blocks(under, null));
             string[] kinds = { "TOWNE", "DWELLING", "CASTLE", "KEEP" };
@@ -333,14 +340,19 @@ namespace GameData
 
         static bool Near(int x, int y, int cx, int cy, int r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
 
-        // One island in the middle of the sea, with hills, a forest and a swamp by Gullhaven.
+        // One island in the middle of the sea, with hills, a forest, a swamp by Gullhaven, a river running west to the sea
+        // along row 137 with a bridge and a waterfall, and moongates where the moonstones lie buried; and an isle with
+        // the Codex far to the south-east.
         static byte Terrain(int x, int y)
         {
             double dx = x - 128, dy = y - 128, a = Math.Atan2(dy, dx), r = Math.Sqrt(dx * dx + dy * dy);
             double shore = 84 + 10 * Math.Sin(3 * a) + 5 * Math.Cos(7 * a);
+            if (Near(x, y, 233, 233, 2)) return x == 233 && y == 233 ? Codex : Grass;
             if (r > shore + 6) return Deep;
             if (r > shore + 2) return Water;
             if (r > shore) return Shallows;
+            if (y == 137 && x <= 62) return x == 50 ? Bridge : x == 54 ? Falls : River;
+            if (y == 136 && x >= 96 && x <= 144 && x % 8 == 0) return Moongate;
             if (Near(x, y, 160, 100, 6)) return Peaks;
             if (Near(x, y, 160, 100, 14)) return Hills;
             if (Near(x, y, 96, 150, 20)) return Forest;
@@ -348,9 +360,11 @@ namespace GameData
             return (x * 7 + y * 3) % 17 == 0 ? Scrub : Grass;
         }
 
-        // Rock with winding caves and underground lakes.
+        // Rock with winding caves and underground lakes, a patch of darkness in a cave and Stonewatch's cave.
         static byte Underground(int x, int y)
         {
+            if (Near(x, y, 58, 56, 2)) return Void;
+            if (Near(x, y, 49, 58, 4)) return Cave;
             double v = Math.Sin(x * 0.11) + Math.Cos(y * 0.13) + 0.5 * Math.Sin((x + y) * 0.07);
             return v > 1.6 ? Water : v > 0.4 ? Cave : Peaks;
         }
@@ -572,6 +586,8 @@ namespace GameData
                 o.B(0x4040 + h, hidden[h].X);
                 o.B(0x40B2 + h, hidden[h].Y);
             }
+            // The Shadowlords' flames, where their shards are cast: in the castle, in Eastmarch and in Gullhaven.
+            for (int f = 0; f < 3; f++) { o.B(18570 + f, new[] { 17, 1, 6 }[f]); o.B(18562 + f, 15); o.B(18566 + f, 8); }
             // The land's wild encounters: giant rats, bats, spiders and jackals (monster tiles), a quarter each.
             for (int k = 0; k < 4; k++) { o.B(0x2bc0 + k, new[] { Rat, 148, 152, 160 }[k]); o.B(0x2bdc + k, 64); }
             // The harpsichord's keys 1-9 (a major scale from middle C, eight times the pitch) and the melody it listens for.

@@ -84,7 +84,8 @@ public class DumpTests : IClassFixture<GameDataFolder>
     }
 
     [Fact]
-    public void Find() => Assert.Equal(new[] { " 18 at (84, 96)", " 20 at (100, 110)", " 20 at (128, 120)", " 20 at (170, 140)", " 20 at (170, 200)" }, Lines("find 20 0x12"));
+    public void Find() => Assert.Equal(new[] { " 21 at (128, 104)", " 20 at (100, 110)", " 20 at (128, 120)", " 20 at (170, 140)", " 21 at (128, 160)",
+        " 20 at (170, 200)" }, Lines("find 20 0x15"));
 
     [Fact]
     public void Tiles() => Assert.Equal(new[] { "0x044 floor", "0x045 nothing special" }, Lines("tiles 68 2"));
