@@ -1,7 +1,8 @@
 // Stands for the player's own copy of the game's data files, which can't be had here. Writes a small
 // made-up game-data folder: every file the plug-in's loader needs, in the layouts that the parsers in
 // src/Data read (addresses copied from there as plain numbers), holding a few places, townsfolk who talk,
-// signs, one dungeon, shops and a starting game.
+// signs, one dungeon, a shop of every trade, the furniture and loot the plug-in acts on, the gypsy's questions,
+// the land's features, the texts of the plug-in's messages and a starting game.
 // Usage: dotnet run --project stubs/GameData -- <folder>
 using System;
 using System.Collections.Generic;
@@ -21,15 +22,15 @@ namespace GameData
             return 0;
         }
 
-        // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors, ladders
-        // and stairs of settlements and dungeon rooms, their furniture, locked door, secret wall and grate, and the giant
-        // rat that waits in those rooms.
+        // The tiles used: water and land, the marks of places on the world map, the river, its bridge and waterfall, then
+        // floors, walls, doors, ladders and stairs of settlements and dungeon rooms, their furniture, locked door, secret
+        // wall and grate, and the giant rat that waits in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
-            Hut = 16, Codex = 17, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44, LowWall = 0x4D,
-            Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80, Chair = 0x82, Grate = 0x87, BedHead = 0x88,
-            BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96, Mirror = 0x9D, Well = 0xA1, Grave = 0xA6,
-            Moongate = 0xA4, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9, Stairs = 0xC7, LadderUp = 0xC8,
-            LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
+            Hut = 16, Codex = 17, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44,
+            LowWall = 0x4D, Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80,
+            Chair = 0x82, Grate = 0x87, BedHead = 0x88, BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96,
+            Mirror = 0x9D, Well = 0xA1, Moongate = 0xA4, Grave = 0xA6, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9,
+            Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -57,6 +58,7 @@ namespace GameData
             (17, null, 128, 104, Castle, -1, 1),
             (18, null, 128, 160, Castle, -1, 0),
             (25, "STONEWATCH", 49, 58, Keep, 0, 0),
+            (30, "EMBERHOLD", 150, 160, Keep, 0, 0),
             (33, "DEEPMAW", 166, 112, Dungeon, 0, 0),
             (35, null, 72, 168, Dungeon, 0, 0),
             (40, null, 128, 128, Dungeon, 0, 0),
@@ -65,7 +67,8 @@ namespace GameData
         // Location, slot, type, dialog (129 and up keep a shop of trade dialog - 129, 255 guards), schedule as stored (AI,
         // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the
         // shipwright's, the guild and the healer's stand at their counters, place 1, until 20; Thornwick's prisoner
-        // keeps to the jail's cell; a type below 64 is a thing, Harrowgate's chest), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // keeps to the jail's cell; a type below 64 is a thing, Harrowgate's chest), and the talk: name, look, greeting,
+        // job, bye, then keywords and answers.
         // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
         static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
         {
@@ -164,7 +167,8 @@ namespace GameData
             "Harpy,Goblin,Llama,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Daemon,Ogre,Wyvern,Troll,Ettin,Gargoyle,Revenant,Hydra," +
             "Dragon,Shadow Lord";
 
-        // Fixed strings of the overlay: the hours, shop and armoury lines, and the talk prompts.
+        // Fixed strings of the overlay, at the addresses the plug-in reads them from: the hours, the shops' words and the
+        // talk's prompts, then every other message, by job.
         static readonly (int At, string Text)[] Fixed =
         {
             (30758, "morning"), (30766, "afternoon"), (30776, "evening"), (30812, " says $."),
@@ -187,6 +191,101 @@ namespace GameData
             (40704, "What news dost thou seek, "), (40762, "\"I know nothing of that.\""), (40796, "Dost thou agree?"),
             (40824, "\"Sorry, "), (40858, "\"Anything else for thee?\""), (40898, "\"Thief!\" he cries"), (40916, "sir"),
             (40920, "?\""),
+            // The Shadowlords: their airs, a cry, a theft, a plea, a shard held up, cast into its flame and their
+            // doom
+            (10168, "An air of "), (10180, " hangs about him."), (10122, "\"Begone!\""),
+            (38108, "Something is missing from thy pack!"), (37238, "\"Do not hurt me!\""),
+            (18324, "Thou dost hold up the "), (18380, "lies shard"), (18393, "hate one"), (18403, "fear shard"),
+            (18416, "Nothing!"), (18430, "Thou dost cast it into the "), (18466, "flame"), (18474, "fire"),
+            (18481, "blaze"), (18491, "The doom of "), (18520, "the liar"), (18529, "the hate"), (18538, "the fear"),
+            (18548, " is done!"), (17432, "No answer."), (17445, "A shadow rises!"),
+            // Crime: the guard's challenge, the struck, the jail's morning, the refusal
+            (10210, "\"Halt, thou art wanted! "), (10238, "Wilt thou come quietly?\"\n"),
+            (10267, "A blow, and all goes dark..."), (10309, "Thou dost wake in jail."),
+            (10334, "\"Then defend thyself!\""),
+            // The underworld: the way out of a dungeon, the whirlpool, the falls and the earthquake
+            (27756, "Down!"), (27764, "Up!"), (27780, "Exit to"), (27790, "the deep"), (27804, "the land"),
+            (27862, "With what?"), (27396, "A whirlpool drags thee down!"), (14773, "The falls!"),
+            (14787, "Thou art swept below!"), (11037, "The earth shakes!"),
+            // Shrines: a word of power uttered and without effect, the mantra asked, the altar restored, gifts, the
+            // quest denied
+            (17623, "The word is spoken."), (17652, "No effect."), (38286, "Speak the mantra:"),
+            (17538, "The shrine is whole again."), (38314, "Shazam"), (38328, " Stronger!"), (38342, " Quicker!"),
+            (38356, " Thou art wiser."), (38378, " Thou dost read on."), (11118, "Seeker, pass. "),
+            (11134, "Thou art not on a quest. "), (11169, "Go back.\""), (10959, "Only ruins remain."),
+            // Dungeons: a room entered, wind, fire, the fields, a pit, the landing, a fountain and its waters, a door
+            (11352, "Thou dost enter a room!"), (11719, "A gust!"), (11731, "Thou art buffeted!"), (11711, "Fire!"),
+            (11603, "Sleep field!"), (11617, "Poison!"), (11432, "Zap!"), (11439, "A shock!"), (11626, "A pit!"),
+            (11637, "Falling!"), (11649, "Thou dost land hard."), (30488, "A fountain."), (30502, "Cured!"),
+            (30510, "Healed!"), (30520, "Foul water!"), (30532, "Stale!"), (35070, "The door is shut fast."),
+            (18660, "Only on foot!"),
+            // Sleep and camp: sleeping, an ambush, holing up
+            (16852, "Zzzz..."), (16864, "Ambushed!"), (41666, "Thou dost hole up "), (41734, "and make camp."),
+            (41772, "Rest how many hours?"),
+            // Spells, scrolls and potions
+            (17818, "Poof!"), (17825, "Disarmed"), (17836, "It opens."), (17862, "Charmed!"), (17906, "Absorbed!"),
+            (17937, "None!"), (17944, "No effect."), (17956, "Absorbed!"), (17967, "Not here!"), (17978, "None mixed!"),
+            (17991, "No mana!"), (18006, "Success!"), (18016, "Failed!"), (18026, "Reading"), (18035, "Light!"),
+            (18043, "Winds!"), (18057, "A shield!"), (18070, "Hush!"), (18085, "The land!"), (18103, "A daemon!"),
+            (18130, "Rise!"), (18168, "Time stops!"), (18182, "Glug!"), (18190, "Healed!"), (18199, "Cured!"),
+            (18214, "Poisoned!"), (18225, "Slept!"), (18233, "Fizz!"), (18240, "Unseen!"), (18252, "No change."),
+            (38194, "Oops!"), (38204, "Not dead!"),
+            // Mixing
+            (36722, "How many?"), (36734, "Not enough!"), (36760, "No reagents!"), (36780, "For which spell?"),
+            (36848, "Mixing..."), (36860, "Done!"), (36868, "Nothing to mix."),
+            // Moonstones and the moongates
+            (18280, "The stone "), (18291, "buried."), (18300, "will not go in here."), (17895, "Phase?"),
+            // The items used: the carpet, the skull key, the badge, the crown, the amulet, the sceptre, the sextant,
+            // the spyglass, the watch, the gem, the ring, the password
+            (18581, "Thou dost take it off."), (18623, "Carpet!"), (18632, "Aboard!"), (18642, "Leave the ship!"),
+            (18675, "Not here!"), (18686, "A skull key!"), (18708, "Amulet!"), (18717, "Thou dost wear"),
+            (18736, "Crown!"), (18744, "Thou dost don"), (18768, "Sceptre!"), (18778, "Thou dost wield"),
+            (18799, "A field is gone!"), (18817, "No effect."), (18829, "Spyglass!"), (18840, "Looking up:"),
+            (18852, "No stars!"), (18863, "Not here!"), (18940, "Sextant!"), (18950, "Only outdoors!"),
+            (18966, "Only at night!"), (18982, "Position:"), (18992, "A watch!\nIt reads "), (19023, " pm"),
+            (19029, " am"), (19035, "Badge!"), (19043, "Thou dost wear it."), (19067, "Failed!"),
+            (19076, "the lost king's."), (19098, "wave"), (41560, "A view gem!"), (41574, "No gems!"),
+            (42018, "The ring vanishes!"), (37116, "What is the password?"), (37178, "Pass, friend."),
+            // Doors and searching: the jimmy, a locked door, a hidden door, what is found where
+            (35536, "No keys!"), (35546, "Key broke!"), (35558, "Unlocked!"), (35798, "Locked!"), (35452, "No keys."),
+            (35400, "A hidden door!"), (35152, "In the stump "), (35238, "In the barrel "), (35274, "Under the bed "),
+            (35292, "In the dresser "), (35310, "In the trunk "), (35326, "In the hearth "), (35346, "In the brazier "),
+            (35384, "thou dost find "), (34508, "nothing of note."),
+            // Chests and their traps
+            (35676, "Thou dost find"), (35710, "A trap!"), (35720, "Empty."), (0x5581, "Acid!"), (0x5588, "Poison!"),
+            (0x5591, "Bomb!"), (0x5598, "Gas!"),
+            // Furnishings: the well, a wish, the fountain, the sun and the sky, the clock, visions, the mirror
+            (29196, "A well."), (29222, "Yes?"), (29228, "Thy wish:"), (29240, "Nothing."), (29250, "horse"),
+            (29260, "mare"), (29268, "steed"), (29280, "pony"), (29286, "foal"), (29294, "colt"), (29316, "Poof!"),
+            (29324, "No effect."), (29340, "A fountain"), (29408, "Refreshing!"), (29424, "the sun!"),
+            (29434, "The night sky."), (29450, " pm"), (29456, " am"), (29946, "A grim vision!"),
+            (29962, "A strange vision!"), (29980, "Thou dost see"), (9970, "It shatters!"),
+            // Other words: starving, karma, a ballista, a level gained, the Avatar absorbed
+            (21704, "Thou art starving!"), (10008, "Thou dost feel shame."), (17138, "The ballista fires!"),
+            (30544, "A new level!"), (30570, "\""), (30580, ", "), (30628, "thou art now level "), (30648, " and "),
+            (30656, "stronger"), (30666, "quicker"), (30676, "wiser"), (36610, " is drawn into the mirror!"),
+            // Talk: what to say, the name asked, how it went, no room, not enough gold
+            (37968, "Say something!"), (37992, "\"Thy name?"), (38012, "\n"), (38028, "\"If thou say so.\""),
+            (38048, "\"A pleasure!\""), (38064, "\"As thou wilt.\""), (37700, "!"), (37704, "\"We have no room.\""),
+            (37746, "\n"),
+            // Blackthorn's palace and the endings
+            (28604, "Thou art subdued!\n"), (28640, "Dragged below...\n"), (28708, "Chained!\n"),
+            (28748, "Footsteps...\n"), (28762, "\"So, "), (28788, ". Thou hast honour.\"\n"),
+            (28836, "\"Guard, take this "), (28864, "woman"), (28872, "man"), (28878, " away!\"\n"), (28526, ".\"\n"),
+            (28538, "Well?\n"), (28566, " is no more.\n"), (28588, " dies.\n"), (33946, "Thou dost live!"),
+            (33966, "!\"\n"), (33972, "Yes\n"), (33978, "No\n"), (33996, "He says:\n"), (34010, "\"I see.\"\n"),
+            (28898, "Thou art dead.\n"), (28936, "But wait...\n"), (28962, "A voice calls.\n"),
+            (29010, "Who art thou?\n"), (29042, "What hast thou done?\n"), (29086, "Judged...\n"),
+            (29132, "Thou art raised!\n"), (29162, "Go back.\n"),
+            // The story's gate, and the ending's certificate
+            (0x2F31, "A gate of light opens."), (0x2F48, "Thou dost step through."), (0x82C6, "-"), (0x831E, "th"),
+            (0x8322, "twent"), (0x8328, "ieth"), (0x832E, "y-"), (0x8332, "Be it known that on "), (0x8348, "the "),
+            (0x834E, " day of\n"), (0x8358, "the "), (0x835E, " month"), (0x8366, "\nof the year "),
+            (0x8374, " hundred "), (0x837E, ",\n"), (0x8382, " the Avatar\n"), (0x8390, "freed the land\n"),
+            (0x83A0, "of the shadows\n"), (0x83B2, "and brought home\n"), (0x83CA, "its king.\n"), (0x83DE, "\n"),
+            (0x83EE, "PEACE@RETURNS\n"), (0x8404, "TO@THE@ISLE\n"), (0x8414, "It took thee "), (0x8438, " year"),
+            (0x843E, "s"), (0x8440, ", "), (0x8444, " month"), (0x844C, "s"), (0x844E, ", "), (0x8452, " day"),
+            (0x8458, "s"), (0x845A, "\n"), (0x845C, "since the storm."),
         };
 
         // The shops: trade (as the plug-in numbers them), location, name and keeper; each trade has one.
@@ -234,9 +333,11 @@ namespace GameData
             F("INIT.GAM", Init());
             F("TILES.16", Lzw(TileImages()));
             // The scenes' files: the cut-scene maps and the View, their messages (at the addresses they are loaded
-            // at, less 45598), the karma texts, the fonts, the story's and the ending's texts and pictures.
+            // at, less 45598; the shrines' 939 bytes further on), the karma texts, the fonts, the story's and the
+            // ending's texts and pictures.
             F("MISCMAPS.DAT", MiscMaps());
-            F("MISCMSG.DAT", Placed(900, Captive.Select(m => (m.At - 45598, m.Text)).ToArray()));
+            F("MISCMSG.DAT", Placed(2900, Captive.Select(m => (m.At - 45598, m.Text))
+                .Concat(Shrine.Select(m => (939 + m.At - 45598, m.Text))).ToArray()));
             F("ENDMSG.DAT", Placed(800, Ending.Select(m => (m.At - 45598, m.Text)).ToArray()));
             F("KARMA.DAT", Placed(128, Karma.Select((t, i) => (32 * i, t)).ToArray()));
             F("IBM.CH", Glyphs());
@@ -273,6 +374,18 @@ namespace GameData
             (45598, "\"Well met, "), (45631, "\"Hast thou the box?\""), (45671, "\"Art thou sure?\""), (45769, "The box opens."),
             (45809, "\"The dark is ended.\""), (45894, "\"The shadows fade.\""), (45957, "\"The land is free.\""),
             (46055, "\"Thanks to thee.\""), (46127, "\"Now we go home.\""), (46185, "\"Follow me.\""), (46323, "\"Then sit and wait.\""),
+        };
+        // At a shrine: kneeling, meditating, the quest given and done, an offering; the Codex, its pages and the last
+        // page of each of its four volumes; the quest and the Codex's words, which every shrine shares.
+        static readonly (int At, string Text)[] Shrine =
+        {
+            (47308, "Thou dost kneel before the altar.\n"), (46475, "A stillness falls on thee.\n"), (46518, "Upon which virtue?"),
+            (46558, "Thy mind wanders."), (46591, "The altar flame leaps up.\n"), (46636, "\"Go, and "), (46697, "\nThen come back."),
+            (46738, "What wilt thou offer?"), (46777, "Thou hast not so much."), (46807, "Thy quest is done."),
+            (46851, "The pages turn "), (46899, "by themselves.\n"), (46940, "Nothing more."), (46963, "A wind shuts the book."),
+            (47005, "TRUTH@LIGHTS@THE@WAY"), (47087, "LOVE@GUIDES@THE@HAND"), (47146, "COURAGE@HOLDS@THE@LINE"),
+            (47262, "ONE@PATH@FOR@ALL"), (47353, "The Codex lies open."), (47420, "seek the standing stone"),
+            (47460, "Walk in the light."),
         };
         static readonly string[] Karma = { "Thou hast strayed far.", "Thou must do better.", "Thou walkest the path.", "Thou art a shining example." };
         static readonly string[] Tale = { "A storm gathers over the island.", "The hermit lights a candle and waits.", "At dawn the road lies open." };
@@ -577,7 +690,10 @@ namespace GameData
             new byte[] { 1, 2, 2, 4, 1, 6, 8 }.CopyTo(o.Data, 16 + 0x41BC);
             new byte[] { 40, 0, 3, 2, 5, 0, 0 }.CopyTo(o.Data, 16 + 0x41C4);
             new byte[] { 2, 8, 13, 7, 15, 3, 4 }.CopyTo(o.Data, 16 + 0x41CC);
-            var hidden = new (int Tile, int Value, int Loc, int X, int Y)[] { (2, 25, 2, 28, 3), (3, 1, 2, 26, 6), (7, 2, 2, 8, 8), (8, 2, 0, 112, 134) };
+            var hidden = new (int Tile, int Value, int Loc, int X, int Y)[]
+            {
+                (2, 25, 2, 28, 3), (3, 1, 2, 26, 6), (7, 2, 2, 8, 8), (8, 2, 0, 112, 134),
+            };
             for (int h = 0; h < hidden.Length; h++)
             {
                 o.B(0x3E78 + h, hidden[h].Tile);
@@ -586,8 +702,27 @@ namespace GameData
                 o.B(0x4040 + h, hidden[h].X);
                 o.B(0x40B2 + h, hidden[h].Y);
             }
-            // The Shadowlords' flames, where their shards are cast: in the castle, in Eastmarch and in Gullhaven.
-            for (int f = 0; f < 3; f++) { o.B(18570 + f, new[] { 17, 1, 6 }[f]); o.B(18562 + f, 15); o.B(18566 + f, 8); }
+            // The Shadowlords' airs; their three flames, where their shards are cast, round the crossroads of Emberhold,
+            // where they are called.
+            o.Ptrs(10204, "lies,hate,fear");
+            for (int f = 0; f < 3; f++) { o.B(18570 + f, 30); o.B(18562 + f, 13 + 5 * (f % 2)); o.B(18566 + f, 13 + 5 * (f / 2)); }
+            // The shrines: the stem of each virtue a plea must hold, the stats its gift raises (strength, dexterity,
+            // intelligence), the quest and the Codex's words in MISCMSG.DAT.
+            o.Ptrs(0x4b3e, "hones,compa,valo,justi,sacri,honor,spiri,humil");
+            for (int v = 0; v < 8; v++)
+            {
+                o.B(0x4b7e + v, v is 2 or 4 or 5 or 6 ? 1 : 0);
+                o.B(0x4b86 + v, v is 1 or 3 or 4 or 6 ? 1 : 0);
+                o.B(0x4b8e + v, v is 0 or 3 or 5 or 6 ? 1 : 0);
+                o.W(0x4b5e + 2 * v, 47420 - 45598);
+                o.W(0x4b6e + 2 * v, 47460 - 45598);
+            }
+            // The eight traps of a chest, each the number of its warning; the ending's numbers in words, one table read as
+            // the numbers, the tens (from 18) and the ordinals (from 27).
+            new byte[] { 0, 1, 2, 3, 0, 1, 2, 3 }.CopyTo(o.Data, 16 + 0x559E);
+            o.Ptrs(0x3E0A, ",one,two,three,four,five,six,seven,eight,nine,ten,eleven,twelve,thirteen,fourteen,fifteen,sixteen," +
+                "seventeen,eighteen,nineteen,twenty,thirty,forty,fifty,sixty,seventy,eighty,ninety,first,second,third,fourth,fifth," +
+                "sixth,seventh,eighth,ninth,tenth,eleventh,twelfth");
             // The land's wild encounters: giant rats, bats, spiders and jackals (monster tiles), a quarter each.
             for (int k = 0; k < 4; k++) { o.B(0x2bc0 + k, new[] { Rat, 148, 152, 160 }[k]); o.B(0x2bdc + k, 64); }
             // The harpsichord's keys 1-9 (a major scale from middle C, eight times the pitch) and the melody it listens for.
@@ -628,7 +763,11 @@ namespace GameData
                 "Ask & in *." };
             shoppe = Placed(6800, Shoppe);
             var off = new int[lines.Length];
-            for (int i = 0, at = 0; i < lines.Length; at += lines[i++].Length + 1) { off[i] = at; Encoding.ASCII.GetBytes(lines[i]).CopyTo(shoppe, at); }
+            for (int i = 0, at = 0; i < lines.Length; at += lines[i++].Length + 1)
+            {
+                off[i] = at;
+                Encoding.ASCII.GetBytes(lines[i]).CopyTo(shoppe, at);
+            }
             for (int k = 0; k < 32; k++) { o.W(15146 + 2 * k, off[0]); o.W(15210 + 2 * k, off[1]); o.W(15274 + 2 * k, off[2]); }
             for (int k = 0; k < 8; k++) o.W(15550 + 2 * k, off[3]);
             o.W(20078, off[4]);
