@@ -51,24 +51,37 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         Assert.Matches(@"(?m)^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms\r?$", log);
     }
 
-    [Fact]
-    public void SelfTestOnTheDedicatedServerRunsTheCheckTheVariableNamesThenTheServerQuits()
+    /// <summary>The self-test that U5_SELFTEST names, run on the dedicated server until it quits; gives what was logged.</summary>
+    private string SelfTest(string check)
     {
-        Environment.SetEnvironmentVariable("U5_SELFTEST", "clock");
+        Environment.SetEnvironmentVariable("U5_SELFTEST", check);
         try
         {
-            string log = Play("SelfTest = true", true, game =>
+            return Play("SelfTest = true", true, game =>
             {
                 Assert.True(Player.m_localPlayer == null);
-                Assert.True(Host.Serve(50 * 60));
+                Assert.True(Host.Serve(50 * 600));
             });
-            Assert.Contains("[Info   : Bretaheim] clock self-test moons: 1:", log);
-            Assert.EndsWith("townsfolk self-test done\n[Info   : Bretaheim] townsfolk self-test: shutting the server down\n",
-                log.Replace("\r\n", "\n"));
         }
         finally
         {
             Environment.SetEnvironmentVariable("U5_SELFTEST", null);
         }
+    }
+
+    [Fact]
+    public void SelfTestOnTheDedicatedServerRunsTheCheckTheVariableNamesThenTheServerQuits()
+    {
+        string log = SelfTest("clock");
+        Assert.Contains("[Info   : Bretaheim] clock self-test moons: 1:", log);
+        Assert.EndsWith("townsfolk self-test done\n[Info   : Bretaheim] townsfolk self-test: shutting the server down\n",
+            log.Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public void TheUnderworldSelfTestFindsTheFarLakesWaterAtTheUnderworldsLevel()
+    {
+        // Past 10.5 km the game lowers the sea; the zone's water volume there is at the Underworld's level.
+        Assert.Matches(@"underworld self-test: water surface at [^\n]*: 30\.0, ground -?[\d.]+\r?\n", SelfTest("under"));
     }
 }

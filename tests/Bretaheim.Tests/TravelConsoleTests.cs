@@ -130,6 +130,50 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void AHorseBoughtAtTheStablesIsTameIsRiddenAndStopsAtTheSwamp()
+    {
+        // At Gullhaven's stables, facing west, where the swamp lies.
+        GoTo(170, 200, Vector3.left);
+        var ostler = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == "Ostler");
+        Me.TeleportTo(ostler.transform.position + Vector3.left * 2f, Quaternion.LookRotation(Vector3.left), true);
+        Host.Frames(5);
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
+        var horses = Character.GetAllCharacters().ToList();
+        Assert.True(ostler.Interact(Me, false, false));
+        Assert.Equal("", Host.Run("u5 press Horse_(400_gp) Yes Bye"));
+        var horse = Character.GetAllCharacters().Except(horses).Single(c => c.name.StartsWith(Horses.PrefabName));
+        var bought = horse.transform.position;
+        Assert.True(horse.IsTamed());
+
+        Host.Frames(1);
+        Assert.True(horse.GetComponent<Tameable>().m_saddle.Interact(Me, false, false));
+        try
+        {
+            Assert.True(Me.IsRiding());
+            Me.SetControls(Vector3.forward, true, false);
+            Vector3 was;
+            int seconds = 0;
+            do
+            {
+                was = horse.transform.position;
+                Host.Frames(50);
+            }
+            while (horse.transform.position != was && ++seconds < 30);
+
+            // Ridden over 100 m west, it stands before the swamp (tile 4) and goes no further.
+            var at = horse.transform.position;
+            Assert.True(bought.x - at.x > 100f);
+            Assert.NotEqual(4, Britannia.Active.TileAt(at.x, at.z));
+            Assert.Equal(4, Britannia.Active.TileAt(at.x - 2.5f, at.z));
+            Assert.Equal(horse.GetComponent<Tameable>().m_saddle.transform.position, Me.transform.position);
+        }
+        finally
+        {
+            Me.StopDoodadControl();
+        }
+    }
+
+    [Fact]
     public void TheMagicCarpetCarriesItsRiderAndLetsThemOff()
     {
         GoTo(128, 160, Vector3.forward);
