@@ -594,7 +594,8 @@ public class Sadle : MonoBehaviour, Interactable, IDoodadController
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
         var forward = Vector3.ProjectOnPlane(lookDir, Vector3.up);
-        m_controlDir = forward.sqrMagnitude < 0.01f ? Vector3.zero : Quaternion.LookRotation(forward) * (autoRun ? Vector3.forward : moveDir);
+        m_controlDir = forward.sqrMagnitude < 0.01f ? Vector3.zero
+            : Quaternion.LookRotation(forward) * (autoRun ? Vector3.forward : moveDir);
         m_run = run;
     }
 

@@ -242,10 +242,7 @@ public static class Host
                 {
                     var field = type.GetField(part[1]);
                     var property = type.GetProperty(part[1]);
-                    var kind = field?.FieldType ?? property.PropertyType;
-                    float[] xyz = kind == typeof(Vector3) ? set[1].Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray() : null;
-                    object value = kind.IsEnum ? Enum.Parse(kind, set[1]) : xyz != null ? new Vector3(xyz[0], xyz[1], xyz[2])
-                        : Convert.ChangeType(set[1], kind, CultureInfo.InvariantCulture);
+                    object value = Value(set[1], field?.FieldType ?? property.PropertyType);
                     if (field != null)
                     {
                         field.SetValue(component, value);
@@ -261,6 +258,23 @@ public static class Host
         }
 
         return list;
+    }
+
+    /// <summary>A setting of prefabs.txt as a value of this type: an enum's name, x,y,z for a vector, else the value itself.</summary>
+    private static object Value(string text, Type type)
+    {
+        if (type.IsEnum)
+        {
+            return Enum.Parse(type, text);
+        }
+
+        if (type == typeof(Vector3))
+        {
+            float[] v = text.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
+
+        return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 
     private static GameObject Prefab(string name, Transform holder, params Type[] components)
