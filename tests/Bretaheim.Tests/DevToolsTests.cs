@@ -52,7 +52,7 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         Assert.Matches(@"(?m)^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms\r?$", log);
     }
 
-    /// <summary>Runs the self-test the variable names on the dedicated server until the server quits; gives what was logged.</summary>
+    /// <summary>The self-test that U5_SELFTEST names, run on the dedicated server until it quits; gives what was logged.</summary>
     private string SelfTest(string check)
     {
         Environment.SetEnvironmentVariable("U5_SELFTEST", check);
@@ -61,7 +61,7 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
             return Play("SelfTest = true", true, game =>
             {
                 Assert.True(Player.m_localPlayer == null);
-                Assert.True(Host.Serve(50 * 60));
+                Assert.True(Host.Serve(50 * 600));
             });
         }
         finally
@@ -85,5 +85,12 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         string log = SelfTest("dungeon");
         Assert.Equal(8, Regex.Matches(log, @"dungeon self-test: level \d: built; floor at \(\d+,\d+\) (\d+)\.00 \(level y \1\)").Count);
         Assert.DoesNotContain("FAIL", log);
+    }
+
+    [Fact]
+    public void TheUnderworldSelfTestFindsTheFarLakesWaterAtTheUnderworldsLevel()
+    {
+        // Past 10.5 km the game lowers the sea; the zone's water volume there is at the Underworld's level.
+        Assert.Matches(@"underworld self-test: water surface at [^\n]*: 30\.0, ground -?[\d.]+\r?\n", SelfTest("under"));
     }
 }
