@@ -181,16 +181,37 @@ public class Humanoid : Character
     public ItemDrop m_unarmedWeapon;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     private ItemDrop.ItemData rightItem;
-    private bool attacking;
+    private float attackEnd;
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => rightItem ?? m_unarmedWeapon?.m_itemData;
-    public bool InAttack() => attacking;
+    public bool InAttack() => Time.time < attackEnd;
 
+    /// <summary>
+    /// Swings the weapon in hand (a second's swing, none while one lasts): it strikes the target (the AI's) or else the
+    /// nearest other character before the attacker, if within the weapon's reach, with the weapon's damages.
+    /// </summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        attacking = GetCurrentWeapon() != null;
-        return attacking;
+        var weapon = GetCurrentWeapon();
+        if (weapon == null || InAttack())
+        {
+            return false;
+        }
+
+        attackEnd = Time.time + 1f;
+        float reach = weapon.m_shared.m_attack.m_attackRange + GetRadius();
+        var struck = target ?? GetAllCharacters().Where(c => c != this && Vector3.Dot(c.transform.position - transform.position, transform.forward) > 0f)
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        if (struck != null && Vector3.Distance(struck.transform.position, transform.position) <= reach + struck.GetRadius())
+        {
+            var hit = new HitData { m_damage = weapon.m_shared.m_damages, m_point = struck.GetCenterPoint(), m_skill = weapon.m_shared.m_skillType,
+                m_dir = (struck.transform.position - transform.position).normalized };
+            hit.SetAttacker(this);
+            struck.Damage(hit);
+        }
+
+        return true;
     }
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -263,7 +284,8 @@ public class Player : Humanoid
     private string playerName = "Stranger";
     private long playerId;
     private float stamina = 100f;
-    private bool sleeping, teleporting, inBed;
+    private bool m_sleeping, teleporting;
+    private double m_wakeupTime;
     private Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
     private int m_modelIndex;
     private IDoodadController doodad;
@@ -316,8 +338,8 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) => uniques.TryGetValue(key, out value);
     public float GetMaxStamina() => 100f;
     public void AddStamina(float v) => stamina = Mathf.Min(GetMaxStamina(), stamina + v);
-    public bool IsSleeping() => sleeping;
-    public bool InBed() => inBed;
+    public bool IsSleeping() => m_sleeping;
+    public bool InBed() => m_nview.GetZDO()?.GetBool(ZDOVars.s_inBed) ?? false;
     public bool InInterior() => transform.position.y > 3000f;
     public bool IsTeleporting() => teleporting;
     public bool IsRiding() => doodad is Sadle;
@@ -332,13 +354,13 @@ public class Player : Humanoid
         string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
         this.attachPoint = attachPoint;
-        inBed = isBed;
+        m_nview.GetZDO()?.Set(ZDOVars.s_inBed, isBed);
     }
 
     public void AttachStop()
     {
         attachPoint = null;
-        inBed = false;
+        m_nview.GetZDO()?.Set(ZDOVars.s_inBed, false);
     }
 
     /// <summary>Moves the player at once (the game moves a distant teleport after loading the area).</summary>
@@ -363,8 +385,17 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMaxHealth(float health, bool flashBar) => base.SetMaxHealth(health);
 
+    /// <summary>Falls asleep or wakes (the time noted).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetSleeping(bool sleep) => sleeping = sleep;
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping && !sleep)
+        {
+            m_wakeupTime = ZNet.instance.GetTimeSeconds();
+        }
+
+        m_sleeping = sleep;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie) => teleporting = false;

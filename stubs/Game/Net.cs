@@ -168,8 +168,9 @@ public class ZNet : MonoBehaviour
     public void SetReferencePosition(Vector3 pos) => self.m_refPos = pos;
     public Vector3 GetReferencePosition() => self.m_refPos;
 
+    /// <summary>The players' characters.</summary>
     public List<ZDO> GetAllCharacterZDOS() =>
-        Character.GetAllCharacters().Select(c => c.GetComponent<ZNetView>()?.GetZDO()).Where(z => z != null).ToList();
+        Player.GetAllPlayers().Select(c => c.GetComponent<ZNetView>()?.GetZDO()).Where(z => z != null).ToList();
 }
 
 /// <summary>Calls to a named handler on a peer: handlers take the sender's id, then the call's values.</summary>

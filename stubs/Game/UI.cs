@@ -182,29 +182,88 @@ public class InventoryGui : MonoBehaviour
     private void DoCrafting(Player player) { }
 }
 
+/// <summary>The trader's window: its items listed, one selected; buying takes the price in coins, selling pays an item's value.</summary>
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
     public Button m_buyButton;
     public Button m_sellButton;
-    private Trader trader;
+    public ItemDrop m_coinPrefab;
+    private Trader m_trader;
+    private Trader.TradeItem m_selectedItem;
+    private readonly List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
     private void Awake() => instance = this;
 
-    public static bool IsVisible() => instance != null && instance.trader != null;
-    public void Hide() => trader = null;
+    public static bool IsVisible() => instance != null && instance.m_trader != null;
+
+    public void Hide()
+    {
+        m_trader = null;
+        m_selectedItem = null;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Show(Trader trader) => this.trader = trader;
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        FillList();
+    }
+
+    /// <summary>Lists the trader's items; the selection stays if it is still listed, else the first is selected.</summary>
+    private void FillList()
+    {
+        m_itemList.Clear();
+        m_itemList.AddRange(m_trader.m_items);
+        if (!m_itemList.Contains(m_selectedItem))
+        {
+            m_selectedItem = m_itemList.FirstOrDefault();
+        }
+    }
+
+    public void SelectItem(int index, bool center) => m_selectedItem = index >= 0 && index < m_itemList.Count ? m_itemList[index] : null;
+
+    /// <summary>Buys the selected item if the player can pay for it and has room: the coins go, the item comes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BuySelectedItem()
+    {
+        var player = Player.m_localPlayer;
+        var item = m_selectedItem;
+        if (item == null || player == null || !CanAfford(item) || !player.GetInventory().CanAddItem(item.m_prefab.gameObject, item.m_stack))
+        {
+            return;
+        }
+
+        player.GetInventory().AddItem(item.m_prefab.gameObject, item.m_stack);
+        player.GetInventory().RemoveItem(m_coinPrefab.m_itemData.m_shared.m_name, item.m_price);
+        m_trader.OnBought(item);
+        FillList();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BuySelectedItem() { }
+    public bool CanAfford(Trader.TradeItem item) => Player.m_localPlayer != null &&
+        Player.m_localPlayer.GetInventory().CountItems(m_coinPrefab.m_itemData.m_shared.m_name) >= item.m_price;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanAfford(Trader.TradeItem item) => true;
+    /// <summary>The sell button: the sellable item goes for its value in coins.</summary>
+    private void OnSellItem()
+    {
+        var item = GetSellableItem();
+        if (item == null)
+        {
+            return;
+        }
 
+        var inventory = Player.m_localPlayer.GetInventory();
+        inventory.RemoveItem(item);
+        inventory.AddItem(m_coinPrefab.gameObject, item.m_shared.m_value * item.m_stack);
+        m_trader.OnSold();
+        FillList();
+    }
+
+    /// <summary>The first item the player carries, not worn, that has a value.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private ItemDrop.ItemData GetSellableItem() => null;
+    private ItemDrop.ItemData GetSellableItem() =>
+        Player.m_localPlayer?.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_value > 0 && !i.m_equipped);
 }
 
 public class SkillsDialog : MonoBehaviour

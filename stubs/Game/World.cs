@@ -495,6 +495,8 @@ public class EnvMan : MonoBehaviour
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
+    private bool m_skipTime;
+    private double m_skipToTime, m_timeSkipSpeed = 1.0;
     private string m_forceEnv = "";
     private float debugWindAngle = -1f, debugWindIntensity;
     private Vector3 windDir;
@@ -508,7 +510,7 @@ public class EnvMan : MonoBehaviour
     public static bool IsAfternoon() => DayFraction > 0.5f && DayFraction <= 0.75f;
     public int GetDay() => (int)(ZNet.instance.GetTimeSeconds() / m_dayLengthSec);
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
-    public bool IsTimeSkipping() => false;
+    public bool IsTimeSkipping() => m_skipTime;
     public void SetForceEnvironment(string env) => m_forceEnv = env;
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
 
@@ -519,6 +521,32 @@ public class EnvMan : MonoBehaviour
     }
 
     public void ResetDebugWind() => debugWindAngle = -1f;
+
+    /// <summary>Skips time to the next morning (sunrise, a quarter into the day), in twelve seconds.</summary>
+    public void SkipToMorning()
+    {
+        double now = ZNet.instance.GetTimeSeconds();
+        double morning = Math.Floor(now / m_dayLengthSec) * m_dayLengthSec + m_dayLengthSec * 0.25;
+        if (morning <= now)
+        {
+            morning += m_dayLengthSec;
+        }
+
+        m_skipTime = true;
+        m_skipToTime = morning;
+        m_timeSkipSpeed = (morning - now) / 12.0;
+    }
+
+    /// <summary>While time skips, it runs m_timeSkipSpeed seconds a second until m_skipToTime.</summary>
+    private void Update()
+    {
+        if (m_skipTime)
+        {
+            double time = ZNet.instance.GetTimeSeconds() + Time.deltaTime * m_timeSkipSpeed;
+            m_skipTime = time < m_skipToTime;
+            ZNet.instance.SetNetTime(Math.Min(time, m_skipToTime));
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetEnvironmentOverride() => m_forceEnv;
@@ -636,11 +664,18 @@ public class Game : MonoBehaviour
     public float m_respawnLoadDuration = 8f;
     private bool m_respawnAfterDeath;
     private float m_respawnWait;
+    private bool m_sleeping;
+    private double m_lastSleepTime;
 
     private void Awake() => instance = this;
 
+    /// <summary>The calls that put the players to sleep and wake them.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start() { }
+    public void Start()
+    {
+        ZRoutedRpc.instance.Register("SleepStart", _ => Player.m_localPlayer?.SetSleeping(true));
+        ZRoutedRpc.instance.Register("SleepStop", _ => Player.m_localPlayer?.SetSleeping(false));
+    }
 
     /// <summary>Until the local player is there (none on a dedicated server): finds the spawn point and, once its area is loaded, spawns the player.</summary>
     private void Update()
@@ -676,8 +711,42 @@ public class Game : MonoBehaviour
         return ZNetScene.instance.IsAreaReady(point);
     }
 
+    /// <summary>
+    /// On the server: once every player lies in bed in the afternoon or at night (ten seconds after the last sleep), time
+    /// skips to the morning and everybody sleeps; when the skip ends, everybody wakes.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateSleeping() { }
+    private void UpdateSleeping()
+    {
+        if (!ZNet.instance.IsServer() || EnvMan.instance == null)
+        {
+            return;
+        }
+
+        if (m_sleeping)
+        {
+            if (!EnvMan.instance.IsTimeSkipping())
+            {
+                m_sleeping = false;
+                m_lastSleepTime = ZNet.instance.GetTimeSeconds();
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
+            }
+        }
+        else if (!EnvMan.instance.IsTimeSkipping() && (EnvMan.IsAfternoon() || EnvMan.IsNight()) && EverybodyIsTryingToSleep()
+                 && ZNet.instance.GetTimeSeconds() - m_lastSleepTime > 10.0)
+        {
+            EnvMan.instance.SkipToMorning();
+            m_sleeping = true;
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStart");
+        }
+    }
+
+    /// <summary>Whether there are players and all of them lie in bed.</summary>
+    private bool EverybodyIsTryingToSleep()
+    {
+        var players = ZNet.instance.GetAllCharacterZDOS();
+        return players.Count > 0 && players.All(z => z.GetBool(ZDOVars.s_inBed));
+    }
 }
 
 public class GameCamera : MonoBehaviour

@@ -9,6 +9,7 @@
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -16,6 +17,7 @@ using Bretaheim;
 using Bretaheim.WorldGen.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 public static class Host
 {
@@ -89,6 +91,11 @@ public static class Host
         }));
         Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
+        Make<Minimap>();
+        Make<ClutterSystem>(c => c.m_clutter.Add(new ClutterSystem.Clutter
+        {
+            m_name = "Water lilies", m_prefab = Prefab("waterlilies", holder.transform),
+        }));
         Make<MessageHud>();
         Make<Chat>();
         Make<TextInput>();
@@ -101,6 +108,18 @@ public static class Host
             gui.m_playerGrid.transform.SetParent(gui.m_player, false);
             gui.m_playerGrid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
             gui.m_playerGrid.m_gridRoot.SetParent(gui.m_playerGrid.transform, false);
+        });
+        Make<StoreGui>(store =>
+        {
+            // The trader's window: its coin, its buy button (labelled) and its sell button.
+            store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+            store.m_buyButton = new GameObject("BuyButton", typeof(RectTransform), typeof(Button)).GetComponent<Button>();
+            store.m_buyButton.transform.SetParent(store.transform, false);
+            var label = new GameObject("Text", typeof(RectTransform), typeof(TMPro.TMP_Text));
+            label.transform.SetParent(store.m_buyButton.transform, false);
+            label.GetComponent<TMPro.TMP_Text>().text = "Buy";
+            store.m_sellButton = new GameObject("SellButton", typeof(RectTransform), typeof(Button)).GetComponent<Button>();
+            store.m_sellButton.transform.SetParent(store.transform, false);
         });
         Make<Game>();
         if (!server)
@@ -181,8 +200,9 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, then any more the prefab has, each with one field it sets where given); `status` lines
-    /// are the game's status effects.
+    /// components the kind gives, an item's type and a weapon's damages, a piece's box as piece_geometry.json measures it,
+    /// then any more components the prefab has, each with a field or property it sets where given; a piece then takes its
+    /// shape); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -215,13 +235,24 @@ public static class Host
             {
                 case "item":
                     go = Prefab(name, holder, typeof(ZNetView), typeof(ItemDrop));
-                    go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token;
+                    var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                    shared.m_name = "$item_" + token;
                     if (int.TryParse(w[^1], out int stack))
                     {
-                        go.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = stack;
+                        shared.m_maxStackSize = stack;
                         w = w[..^1];
                     }
 
+                    // its type, then a weapon's damages (blunt=12)
+                    shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
+                    object damages = shared.m_damages;
+                    foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
+                    {
+                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, float.Parse(d[1], CultureInfo.InvariantCulture));
+                    }
+
+                    shared.m_damages = (HitData.DamageTypes)damages;
+                    w = w[..2];
                     break;
                 case "creature":
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
@@ -248,17 +279,36 @@ public static class Host
 
             foreach (string more in w.Skip(2))
             {
-                // Component, or Component.field=value for a field the prefab sets (EffectArea.m_type=Heat)
-                string[] part = more.Split('.', '=');
+                // Component, or Component.member=value for a field or property the prefab sets (EffectArea.m_type=Heat,
+                // BoxCollider.size=2,2,0.2)
+                int eq = more.IndexOf('=');
+                string[] part = (eq < 0 ? more : more[..eq]).Split('.');
                 var type = typeof(Player).Assembly.GetType(part[0]) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + part[0])
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
-                var component = go.AddComponent(type);
-                if (part.Length == 3)
+                var component = go.GetComponent(type) ?? go.AddComponent(type);
+                if (eq >= 0)
                 {
+                    string value = more[(eq + 1)..];
                     var field = type.GetField(part[1]);
-                    field.SetValue(component, field.FieldType.IsEnum ? Enum.Parse(field.FieldType, part[2])
-                        : Convert.ChangeType(part[2], field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                    var property = field == null ? type.GetProperty(part[1]) : null;
+                    var valueType = field?.FieldType ?? property.PropertyType;
+                    object v = valueType.IsEnum ? Enum.Parse(valueType, value)
+                        : valueType == typeof(Vector3) ? Vector(value.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray())
+                        : Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
+                    if (field != null)
+                    {
+                        field.SetValue(component, v);
+                    }
+                    else
+                    {
+                        property.SetValue(component, v);
+                    }
                 }
+            }
+
+            if (w[0] == "piece")
+            {
+                Shape(go);
             }
 
             list.Add(go);
@@ -266,6 +316,36 @@ public static class Host
 
         return list;
     }
+
+    /// <summary>
+    /// A building piece (a wall, floor, roof, beam or pole) snaps at the corners of its box, any side thinner than half a
+    /// metre taken at its middle: children tagged "snappoint".
+    /// </summary>
+    private static void Shape(GameObject piece)
+    {
+        var box = piece.GetComponent<BoxCollider>();
+        var category = piece.GetComponent<Piece>().m_category;
+        if (box == null || category != Piece.PieceCategory.BuildingWorkbench && category != Piece.PieceCategory.BuildingStonecutter)
+        {
+            return;
+        }
+
+        static float Side(float size, int corner) => size < 0.5f ? 0f : corner == 0 ? -size / 2 : size / 2;
+        var corners = new List<Vector3>();
+        for (int i = 0; i < 8; i++)
+        {
+            var corner = box.center + new Vector3(Side(box.size.x, i & 1), Side(box.size.y, i & 2), Side(box.size.z, i & 4));
+            if (!corners.Contains(corner))
+            {
+                corners.Add(corner);
+                var snap = new GameObject("_snappoint") { tag = "snappoint" };
+                snap.transform.SetParent(piece.transform, false);
+                snap.transform.localPosition = corner;
+            }
+        }
+    }
+
+    private static Vector3 Vector(float[] xyz) => new Vector3(xyz[0], xyz[1], xyz[2]);
 
     private static GameObject Prefab(string name, Transform holder, params Type[] components)
     {

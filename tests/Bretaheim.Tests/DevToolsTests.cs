@@ -33,7 +33,9 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
             var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(game, "BepInEx", "u5_piece_geometry.json")));
             var pieces = ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<Piece>() != null).Select(p => p.name);
             Assert.Equal(pieces, json.RootElement.EnumerateObject().Select(p => p.Name));
-            Assert.Equal("[]", json.RootElement.GetProperty("wood_door").GetProperty("snap").GetRawText());
+            var wall = json.RootElement.GetProperty("woodwall");
+            Assert.Equal("[[-1, 0, 0], [1, 0, 0], [-1, 2, 0], [1, 2, 0]] [-1, 0, -0.1] [1, 2, 0.1]",
+                string.Join(" ", new[] { "snap", "min", "max" }.Select(p => wall.GetProperty(p).GetRawText())));
         });
     }
 

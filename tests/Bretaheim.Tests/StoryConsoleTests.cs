@@ -43,8 +43,9 @@ public class StoryConsoleTests : IClassFixture<BritanniaWorld>
         Host.Frames(100);
         Assert.True(Intro.Showing);
         Assert.InRange(Me.transform.position.y, 1500f, 4000f);
+        // Skipped, the stage comes down within a few frames (the step it was at finishes first).
         ZInput.Press(KeyCode.Escape);
-        Host.Frames(2);
+        Host.Frames(5);
         Assert.False(Intro.Showing);
         Assert.InRange(Vector3.Distance(Me.transform.position, home), 0f, 0.5f);
 
