@@ -1,7 +1,8 @@
 // Stand-in for the game's screens and input (Terminal and its console commands, Hud, Menu, InventoryGui and its
 // grid, StoreGui, SkillsDialog, DamageText, MessageHud, Chat, TextInput, EnemyHud, Localization, ZInput, Utils,
 // AudioMan): console commands are registered and run by name with their output kept in lines; messages,
-// texts and requests are kept in fields; a key is down only in the frame after the host presses it.
+// texts and requests are kept in fields; a key is down only in the frame after the host presses it. The store lists
+// its trader's items and buys the one selected for its price in coins; its sell button sells an item for its value.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,8 @@
 // Stands for the player's own copy of the game's data files, which can't be had here. Writes a small
 // made-up game-data folder: every file the plug-in's loader needs, in the layouts that the parsers in
 // src/Data read (addresses copied from there as plain numbers), holding a few places, townsfolk who talk,
-// signs, one dungeon, shops and a starting game.
+// signs, one dungeon, a shop of every trade, the furniture and loot the plug-in acts on, the gypsy's questions,
+// the land's features, the texts of the plug-in's messages and a starting game.
 // Usage: dotnet run --project stubs/GameData -- <folder>
 using System;
 using System.Collections.Generic;
@@ -21,13 +22,15 @@ namespace GameData
             return 0;
         }
 
-        // The tiles used: water and land, the marks of places on the world map, then floors, walls, doors
-        // and ladders of settlements and dungeon rooms, their furniture and locked door, and the giant rat that waits
-        // in those rooms.
+        // The tiles used: water and land, the marks of places on the world map, the river, its bridge and waterfall, then
+        // floors, walls, doors, ladders and stairs of settlements and dungeon rooms, their furniture, locked door, secret
+        // wall and grate, and the giant rat that waits in those rooms.
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
-            Hut = 16, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Cave = 0x30, Floor = 0x44, LowWall = 0x4D, Wall = 0x4F, TuneWall = 0x54,
-            Table = 0x80, Chair = 0x82, BedHead = 0x88, BedFoot = 0x89, Harpsichord = 0xAE, Door = 0xB8, Locked = 0xB9, LadderUp = 0xC8,
-            LadderDown = 0xC9, Void = 0xFF, Rat = 144;
+            Hut = 16, Codex = 17, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44,
+            LowWall = 0x4D, Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80,
+            Chair = 0x82, Grate = 0x87, BedHead = 0x88, BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96,
+            Mirror = 0x9D, Well = 0xA1, Moongate = 0xA4, Grave = 0xA6, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9,
+            Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -36,27 +39,36 @@ namespace GameData
             [Town] = "towne", [Castle] = "castle", [Dungeon] = "dungeon entrance", [Cave] = "cave floor", [Floor] = "floor",
             [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
             [Void] = "darkness", [Table] = "table", [Chair] = "chair", [BedHead] = "bed", [BedFoot] = "bed", [Locked] = "locked door",
-            [Harpsichord] = "harpsichord",
+            [Harpsichord] = "harpsichord", [Sphere] = "crystal sphere", [Secret] = "wall", [Telescope] = "telescope",
+            [Grate] = "grate", [Trunk] = "trunk", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
+            [Well] = "well", [Grave] = "grave", [Brazier] = "brazier", [Stairs] = "stairs", [Fountain] = "fountain", [Clock] = "clock",
+            [Codex] = "shrine", [River] = "river", [Bridge] = "bridge", [Moongate] = "moongate", [Falls] = "waterfall",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
-        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles, 25-32 keeps, 33-40 dungeons (40 in
-        // the underworld).
+        // lowest and highest floor. 1-8 are townes, 9-16 dwellings, 17-24 castles (18 Blackthorn's palace), 25-32 keeps,
+        // 33-40 dungeons; 25 and 40 are in the underworld.
         static readonly (int N, string Name, int X, int Y, byte Tile, int MinZ, int MaxZ)[] Places =
         {
             (1, "EASTMARCH", 170, 140, Town, 0, 0),
             (2, "HARROWGATE", 128, 120, Town, 0, 1),
-            (4, null, 100, 110, Town, 0, 0),
+            (4, "THORNWICK", 100, 110, Town, -1, 0),
+            (6, "GULLHAVEN", 170, 200, Town, 0, 0),
             (13, "HOLLIN'S HUT", 110, 132, Hut, 0, 0),
             (17, null, 128, 104, Castle, -1, 1),
-            (25, "STONEWATCH", 84, 96, Keep, 0, 0),
+            (18, null, 128, 160, Castle, -1, 0),
+            (25, "STONEWATCH", 49, 58, Keep, 0, 0),
+            (30, "EMBERHOLD", 150, 160, Keep, 0, 0),
             (33, "DEEPMAW", 166, 112, Dungeon, 0, 0),
             (35, null, 72, 168, Dungeon, 0, 0),
             (40, null, 128, 128, Dungeon, 0, 0),
         };
 
-        // Location, slot, type, dialog (129 and up keep a shop, 255 guards), schedule as stored (AI, X, Y, Z of three
-        // places, then four switch hours), and the talk: name, look, greeting, job, bye, then keywords and answers.
+        // Location, slot, type, dialog (129 and up keep a shop of trade dialog - 129, 255 guards), schedule as stored (AI,
+        // X, Y, Z of three places, then four switch hours: Gullhaven's keepers of the tavern, the stables, the
+        // shipwright's, the guild and the healer's stand at their counters, place 1, until 20; Thornwick's prisoner
+        // keeps to the jail's cell; a type below 64 is a thing, Harrowgate's chest), and the talk: name, look, greeting,
+        // job, bye, then keywords and answers.
         // \u0081 is the Avatar's name, \u0091 asks the question at label 1, \u0090 starts a label, \u0090\u009f ends them.
         static readonly (int Loc, int Slot, byte Type, byte Dialog, byte[] Plan, string Talk)[] Folk =
         {
@@ -64,12 +76,18 @@ namespace GameData
                 "Mira|a cheerful baker dusted with flour|Good day, \u0081!|I bake the bread of Harrowgate.|Fare thee well.|" +
                 "brea|Fresh from the oven! \u0091|flou|It comes from the mill by the river.|" +
                 "\u0090\u0091Wilt thou buy a loaf?|Another time, then.|yes|Thou shalt not regret it!|no|As thou wilt.|\u0090\u009f"),
-            (2, 2, 0x64, 255, new byte[] { 2, 2, 2, 15, 15, 16, 28, 20, 3, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (2, 2, 0x70, 255, new byte[] { 2, 2, 2, 15, 15, 16, 28, 20, 3, 0, 0, 0, 0, 8, 16, 20 }, null),
             (2, 3, 0x60, 129, new byte[] { 0, 0, 0, 8, 6, 26, 8, 24, 26, 0, 0, 0, 22, 8, 18, 20 }, null),
             (2, 4, 0x5C, 2, new byte[] { 0, 1, 0, 8, 8, 26, 8, 15, 22, 1, 0, 0, 20, 9, 16, 18 },
                 "Hesper|a scholar with ink-stained fingers|Ah, a visitor.|I keep the town's records.|Mind the ladder.|" +
                 "reco|Births, deaths and the price of grain.|ladd|My rooms are up the ladder."),
             (2, 5, 0x6C, 136, new byte[] { 0, 0, 0, 27, 22, 27, 27, 25, 27, 0, 0, 0, 1, 7, 12, 13 }, null),
+            (2, 6, 0x01, 0, new byte[] { 0, 0, 0, 6, 6, 6, 10, 10, 10, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (6, 1, 0x54, 130, new byte[] { 0, 0, 0, 4, 6, 4, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 2, 0x54, 131, new byte[] { 0, 0, 0, 27, 24, 27, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 3, 0x54, 132, new byte[] { 0, 0, 0, 27, 24, 27, 27, 24, 27, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 4, 0x54, 134, new byte[] { 0, 0, 0, 4, 6, 4, 27, 24, 27, 0, 0, 0, 20, 0, 20, 20 }, null),
+            (6, 5, 0x54, 135, new byte[] { 0, 0, 0, 9, 9, 9, 9, 5, 9, 0, 0, 0, 20, 0, 20, 20 }, null),
             (1, 1, 0x54, 3, new byte[] { 0, 2, 0, 6, 15, 24, 6, 26, 24, 0, 0, 0, 21, 6, 18, 20 },
                 "Garrick|a weathered fisherman|Hail, stranger.|I fish the eastern shoals.|Good winds to thee.|" +
                 "shoa|The fish run thick at dawn.|fish|Trout and pike, mostly."),
@@ -77,11 +95,21 @@ namespace GameData
             (13, 1, 0x68, 1, new byte[] { 0, 1, 1, 6, 8, 8, 6, 16, 16, 0, 0, 0, 21, 6, 12, 18 },
                 "Fen|an old hermit in a patched cloak|Welcome to my hut, \u0081.|I tend the herbs of the wood.|Go gently.|" +
                 "herb|The wood gives what we need.|wood|Keep to the paths after dark."),
-            (17, 1, 0x70, 1, new byte[] { 0, 0, 1, 8, 6, 15, 8, 8, 20, 1, 1, 0, 22, 8, 17, 20 },
+            (17, 1, 0x64, 1, new byte[] { 0, 0, 1, 8, 6, 15, 8, 8, 20, 1, 1, 0, 22, 8, 17, 20 },
                 "Aldwin|a stern steward in a blue tabard|Welcome to the castle, \u0081.|I keep the keys of this hall.|" +
                 "The guards will see thee out.|keys|None pass the gate without leave.|hall|The throne room is above."),
-            (17, 2, 0x64, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
-            (25, 1, 0x64, 1, new byte[] { 0, 1, 0, 6, 15, 24, 6, 16, 6, 0, 0, 0, 22, 6, 18, 20 },
+            (17, 2, 0x70, 255, new byte[] { 1, 1, 1, 15, 15, 15, 28, 28, 28, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (18, 1, 0x78, 2, new byte[] { 0, 0, 0, 8, 8, 8, 8, 8, 8, 0, 0, 0, 21, 7, 17, 19 },
+                "Blackthorn|a cold lord in black, unsmiling|So, \u0081. Thou art bold.|I keep the law of this land.|" +
+                "Guards, see this one out.|law|My law is the only law.|shad|Do not speak of them here."),
+            (18, 2, 0x70, 255, new byte[] { 2, 2, 2, 15, 16, 15, 20, 20, 20, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (18, 3, 0x70, 255, new byte[] { 2, 2, 2, 16, 15, 16, 12, 12, 12, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (17, 3, 0x50, 0, new byte[] { 0, 0, 0, 24, 25, 24, 24, 24, 24, 0, 0, 0, 21, 7, 17, 19 }, null),
+            (4, 1, 0x6C, 4, new byte[] { 0, 0, 0, 24, 25, 26, 4, 4, 4, 0, 0, 0, 21, 7, 17, 19 },
+                "Pell|a thin man in rags, rattling the bars|Let me out, \u0081!|I stole a goose. Only one!|Leave me, then.|" +
+                "goos|It was a very small goose.|out|The jailer has the key."),
+            (4, 13, 0x70, 255, new byte[] { 0, 0, 0, 22, 23, 22, 8, 9, 8, 0, 0, 0, 0, 8, 16, 20 }, null),
+            (25, 1, 0x70, 1, new byte[] { 0, 1, 0, 6, 15, 24, 6, 16, 6, 0, 0, 0, 22, 6, 18, 20 },
                 "Rusk|a scarred captain of the watch|Halt! State thy business.|I command this keep.|Move along.|" +
                 "keep|Stonewatch has never fallen.|watc|We watch the western pass."),
         };
@@ -89,13 +117,29 @@ namespace GameData
         // Tiles set by hand over the plain maps: location, floor, position, tile. Harrowgate's north-east house has
         // a locked door, a table with a chair and a bed; its south-east house is the inn: a bedroom walled off at
         // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose
-        // melody opens the tune wall in the inn's east wall. Location 4's north-east house is a jail cell, locked.
-        static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = new (int, int, int, int, byte)[]
+        // melody opens the tune wall in the inn's east wall. Its north-west house holds a crystal sphere, a mirror and
+        // a clock; a well, a fountain, a telescope and a grave stand in the grass round the crossroads. The castle's
+        // north-west house has stairs up, its north-east house a dresser, a trunk, a pot, a fireplace and a brazier.
+        // Thornwick's north-east house is its jail: a cell at (24..26, 3..5) behind a locked door at (25, 6) and a
+        // secret wall at (25, 2), a hall below it with the jailer's chair, and at (25, 9) a grate down to a cellar with a
+        // ladder back up.
+        static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = Room(4, 0, 23, 2, 27, 6).Concat(Room(4, -1, 22, 7, 28, 11))
+            .Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).Concat(new (int, int, int, int, byte)[]
         {
             (2, 0, 20, 7, Locked), (2, 0, 26, 6, Table), (2, 0, 25, 6, Chair), (2, 0, 28, 3, BedHead), (2, 0, 28, 4, BedFoot),
             (2, 0, 28, 21, BedHead), (2, 0, 28, 22, BedFoot), (2, 0, 23, 26, Table), (2, 0, 22, 26, Chair), (2, 0, 24, 26, Chair),
-            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (4, 0, 20, 7, Locked),
-        }.Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).ToArray();
+            (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (2, 0, 8, 4, Sphere), (2, 0, 3, 3, Mirror), (2, 0, 10, 10, Clock),
+            (2, 0, 13, 13, Well), (2, 0, 18, 13, Fountain), (2, 0, 13, 18, Telescope), (2, 0, 18, 18, Grave),
+            (17, 0, 9, 9, Stairs), (17, 0, 22, 3, Dresser), (17, 0, 23, 3, Trunk), (17, 0, 24, 3, Pot), (17, 0, 28, 5, Hearth),
+            (17, 0, 28, 10, Brazier), (4, 0, 25, 2, Secret), (4, 0, 25, 6, Locked), (4, 0, 25, 9, Grate), (4, -1, 25, 9, LadderUp),
+            (4, 0, 22, 8, Chair),
+        }).ToArray();
+
+        // A walled room from (x0, y0) to (x1, y1) on a floor of a location, its inside floored.
+        static IEnumerable<(int, int, int, int, byte)> Room(int loc, int z, int x0, int y0, int x1, int y1) =>
+            from y in Enumerable.Range(y0, y1 - y0 + 1)
+            from x in Enumerable.Range(x0, x1 - x0 + 1)
+            select (loc, z, x, y, x == x0 || x == x1 || y == y0 || y == y1 ? Wall : Floor);
 
         // Location (its group), floor, position and text.
         static readonly (int Loc, int Z, int X, int Y, string Text)[] Signs =
@@ -118,18 +162,149 @@ namespace GameData
             "In Mani Corp,Kal Xen Corp,In Vas Grav Corp,In Flam Hur,Vas Rel Por,An Tym";
 
         // The 48 creature types: townsfolk, then the monsters (the giant rat is type 20); the plurals add an s.
-        const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Guard,Hermit,Urchin,Steward," +
+        const string Creatures = "Wizard,Pirate,Fighter,Shepherd,Jester,Fisher,Baker,Scholar,Smith,Steward,Hermit,Urchin,Guard," +
             "Beggar,Blackthorn,Lord British,Kraken,Sea Serpent,Eel,Shark,Giant Rat,Bat,Spider,Snake,Jackal,Slime,Bandit,Gremlin,Wisp," +
             "Harpy,Goblin,Llama,Orc,Skeleton,Zombie,Wraith,Mimic,Basilisk,Daemon,Ogre,Wyvern,Troll,Ettin,Gargoyle,Revenant,Hydra," +
             "Dragon,Shadow Lord";
 
-        // Fixed strings of the overlay: the hours, shop and armoury lines, and the talk prompts.
+        // Fixed strings of the overlay, at the addresses the plug-in reads them from: the hours, the shops' words and the
+        // talk's prompts, then every other message, by job.
         static readonly (int At, string Text)[] Fixed =
         {
             (30758, "morning"), (30766, "afternoon"), (30776, "evening"), (30812, " says $."),
             (32792, "Welcome to #!\n"), (32822, "$ says: \""),
             (0x93C2, "My name is "), (0x93D0, "Watch thy language!"), (0x9408, "Thine interest?"), (0x941A, "Bye."),
             (0x9420, "I cannot help thee with that."), (0x9440, "Thou dost say: "), (0x94C4, "You see "), (0x94CE, "I am called "),
+            // The shops: shut, the armoury buying, the stables, the healer's, the inn, the tavern and the shipwright's.
+            (37270, "Come back to "), (37316, "when it opens."), (32050, "\"No arrows bought here.\""), (32118, "Done!"),
+            (32140, "I have no use for that.\""), (32544, "Thou hast nothing I want.\""),
+            (31304, "The stables are full tonight."), (31338, "A deal?\""), (31358, "\"Thou hast not the gold"),
+            (31390, "to feed a horse!\""), (36978, "No horses indoors! Dismount first."), (37672, "Thou hast not the gold!"),
+            (19914, "Wilt thou take it?\""), (19939, "Thou art thrown into the street!"), (19975, "Ow! Ouch!"),
+            (19987, "\"Sleep well, "), (20012, "milady"), (20019, "sir"), (20023, ",\" says $."), (20036, "Zzzzz..."),
+            (20049, "Morning comes!"),
+            (39618, "sir"), (39622, "milady"), (39630, "That will be "), (39644, " gold for the "), (39660, "lot, "),
+            (39670, "\"Then begone!\" snaps "), (39702, "Enjoy it!\""), (39714, "\"Enough for now, "),
+            (39746, " with a frown. \"Another?\""), (39798, "\"Our wines, "), (39820, "a) Red Tide....3"),
+            (39838, "b) Gull Gold...4"), (39856, "c) Sea Mist....5"), (39874, "d) Old Kelp....6"), (39892, "e) Dark Reef...8"),
+            (39910, "f) Storm Rum..10"), (39930, "Thy choice?"), (39944, "\"Thou hast taste,"),
+            (40704, "What news dost thou seek, "), (40762, "\"I know nothing of that.\""), (40796, "Dost thou agree?"),
+            (40824, "\"Sorry, "), (40858, "\"Anything else for thee?\""), (40898, "\"Thief!\" he cries"), (40916, "sir"),
+            (40920, "?\""),
+            // The Shadowlords: their airs, a cry, a theft, a plea, a shard held up, cast into its flame and their
+            // doom
+            (10168, "An air of "), (10180, " hangs about him."), (10122, "\"Begone!\""),
+            (38108, "Something is missing from thy pack!"), (37238, "\"Do not hurt me!\""),
+            (18324, "Thou dost hold up the "), (18380, "lies shard"), (18393, "hate one"), (18403, "fear shard"),
+            (18416, "Nothing!"), (18430, "Thou dost cast it into the "), (18466, "flame"), (18474, "fire"),
+            (18481, "blaze"), (18491, "The doom of "), (18520, "the liar"), (18529, "the hate"), (18538, "the fear"),
+            (18548, " is done!"), (17432, "No answer."), (17445, "A shadow rises!"),
+            // Crime: the guard's challenge, the struck, the jail's morning, the refusal
+            (10210, "\"Halt, thou art wanted! "), (10238, "Wilt thou come quietly?\"\n"),
+            (10267, "A blow, and all goes dark..."), (10309, "Thou dost wake in jail."),
+            (10334, "\"Then defend thyself!\""),
+            // The underworld: the way out of a dungeon, the whirlpool, the falls and the earthquake
+            (27756, "Down!"), (27764, "Up!"), (27780, "Exit to"), (27790, "the deep"), (27804, "the land"),
+            (27862, "With what?"), (27396, "A whirlpool drags thee down!"), (14773, "The falls!"),
+            (14787, "Thou art swept below!"), (11037, "The earth shakes!"),
+            // Shrines: a word of power uttered and without effect, the mantra asked, the altar restored, gifts, the
+            // quest denied
+            (17623, "The word is spoken."), (17652, "No effect."), (38286, "Speak the mantra:"),
+            (17538, "The shrine is whole again."), (38314, "Shazam"), (38328, " Stronger!"), (38342, " Quicker!"),
+            (38356, " Thou art wiser."), (38378, " Thou dost read on."), (11118, "Seeker, pass. "),
+            (11134, "Thou art not on a quest. "), (11169, "Go back.\""), (10959, "Only ruins remain."),
+            // Dungeons: a room entered, wind, fire, the fields, a pit, the landing, a fountain and its waters, a door
+            (11352, "Thou dost enter a room!"), (11719, "A gust!"), (11731, "Thou art buffeted!"), (11711, "Fire!"),
+            (11603, "Sleep field!"), (11617, "Poison!"), (11432, "Zap!"), (11439, "A shock!"), (11626, "A pit!"),
+            (11637, "Falling!"), (11649, "Thou dost land hard."), (30488, "A fountain."), (30502, "Cured!"),
+            (30510, "Healed!"), (30520, "Foul water!"), (30532, "Stale!"), (35070, "The door is shut fast."),
+            (18660, "Only on foot!"),
+            // Sleep and camp: sleeping, an ambush, holing up
+            (16852, "Zzzz..."), (16864, "Ambushed!"), (41666, "Thou dost hole up "), (41734, "and make camp."),
+            (41772, "Rest how many hours?"),
+            // Spells, scrolls and potions
+            (17818, "Poof!"), (17825, "Disarmed"), (17836, "It opens."), (17862, "Charmed!"), (17906, "Absorbed!"),
+            (17937, "None!"), (17944, "No effect."), (17956, "Absorbed!"), (17967, "Not here!"), (17978, "None mixed!"),
+            (17991, "No mana!"), (18006, "Success!"), (18016, "Failed!"), (18026, "Reading"), (18035, "Light!"),
+            (18043, "Winds!"), (18057, "A shield!"), (18070, "Hush!"), (18085, "The land!"), (18103, "A daemon!"),
+            (18130, "Rise!"), (18168, "Time stops!"), (18182, "Glug!"), (18190, "Healed!"), (18199, "Cured!"),
+            (18214, "Poisoned!"), (18225, "Slept!"), (18233, "Fizz!"), (18240, "Unseen!"), (18252, "No change."),
+            (38194, "Oops!"), (38204, "Not dead!"),
+            // Mixing
+            (36722, "How many?"), (36734, "Not enough!"), (36760, "No reagents!"), (36780, "For which spell?"),
+            (36848, "Mixing..."), (36860, "Done!"), (36868, "Nothing to mix."),
+            // Moonstones and the moongates
+            (18280, "The stone "), (18291, "buried."), (18300, "will not go in here."), (17895, "Phase?"),
+            // The items used: the carpet, the skull key, the badge, the crown, the amulet, the sceptre, the sextant,
+            // the spyglass, the watch, the gem, the ring, the password
+            (18581, "Thou dost take it off."), (18623, "Carpet!"), (18632, "Aboard!"), (18642, "Leave the ship!"),
+            (18675, "Not here!"), (18686, "A skull key!"), (18708, "Amulet!"), (18717, "Thou dost wear"),
+            (18736, "Crown!"), (18744, "Thou dost don"), (18768, "Sceptre!"), (18778, "Thou dost wield"),
+            (18799, "A field is gone!"), (18817, "No effect."), (18829, "Spyglass!"), (18840, "Looking up:"),
+            (18852, "No stars!"), (18863, "Not here!"), (18940, "Sextant!"), (18950, "Only outdoors!"),
+            (18966, "Only at night!"), (18982, "Position:"), (18992, "A watch!\nIt reads "), (19023, " pm"),
+            (19029, " am"), (19035, "Badge!"), (19043, "Thou dost wear it."), (19067, "Failed!"),
+            (19076, "the lost king's."), (19098, "wave"), (41560, "A view gem!"), (41574, "No gems!"),
+            (42018, "The ring vanishes!"), (37116, "What is the password?"), (37178, "Pass, friend."),
+            // Doors and searching: the jimmy, a locked door, a hidden door, what is found where
+            (35536, "No keys!"), (35546, "Key broke!"), (35558, "Unlocked!"), (35798, "Locked!"), (35452, "No keys."),
+            (35400, "A hidden door!"), (35152, "In the stump "), (35238, "In the barrel "), (35274, "Under the bed "),
+            (35292, "In the dresser "), (35310, "In the trunk "), (35326, "In the hearth "), (35346, "In the brazier "),
+            (35384, "thou dost find "), (34508, "nothing of note."),
+            // Chests and their traps
+            (35676, "Thou dost find"), (35710, "A trap!"), (35720, "Empty."), (0x5581, "Acid!"), (0x5588, "Poison!"),
+            (0x5591, "Bomb!"), (0x5598, "Gas!"),
+            // Furnishings: the well, a wish, the fountain, the sun and the sky, the clock, visions, the mirror
+            (29196, "A well."), (29222, "Yes?"), (29228, "Thy wish:"), (29240, "Nothing."), (29250, "horse"),
+            (29260, "mare"), (29268, "steed"), (29280, "pony"), (29286, "foal"), (29294, "colt"), (29316, "Poof!"),
+            (29324, "No effect."), (29340, "A fountain"), (29408, "Refreshing!"), (29424, "the sun!"),
+            (29434, "The night sky."), (29450, " pm"), (29456, " am"), (29946, "A grim vision!"),
+            (29962, "A strange vision!"), (29980, "Thou dost see"), (9970, "It shatters!"),
+            // Other words: starving, karma, a ballista, a level gained, the Avatar absorbed
+            (21704, "Thou art starving!"), (10008, "Thou dost feel shame."), (17138, "The ballista fires!"),
+            (30544, "A new level!"), (30570, "\""), (30580, ", "), (30628, "thou art now level "), (30648, " and "),
+            (30656, "stronger"), (30666, "quicker"), (30676, "wiser"), (36610, " is drawn into the mirror!"),
+            // Talk: what to say, the name asked, how it went, no room, not enough gold
+            (37968, "Say something!"), (37992, "\"Thy name?"), (38012, "\n"), (38028, "\"If thou say so.\""),
+            (38048, "\"A pleasure!\""), (38064, "\"As thou wilt.\""), (37700, "!"), (37704, "\"We have no room.\""),
+            (37746, "\n"),
+            // Blackthorn's palace and the endings
+            (28604, "Thou art subdued!\n"), (28640, "Dragged below...\n"), (28708, "Chained!\n"),
+            (28748, "Footsteps...\n"), (28762, "\"So, "), (28788, ". Thou hast honour.\"\n"),
+            (28836, "\"Guard, take this "), (28864, "woman"), (28872, "man"), (28878, " away!\"\n"), (28526, ".\"\n"),
+            (28538, "Well?\n"), (28566, " is no more.\n"), (28588, " dies.\n"), (33946, "Thou dost live!"),
+            (33966, "!\"\n"), (33972, "Yes\n"), (33978, "No\n"), (33996, "He says:\n"), (34010, "\"I see.\"\n"),
+            (28898, "Thou art dead.\n"), (28936, "But wait...\n"), (28962, "A voice calls.\n"),
+            (29010, "Who art thou?\n"), (29042, "What hast thou done?\n"), (29086, "Judged...\n"),
+            (29132, "Thou art raised!\n"), (29162, "Go back.\n"),
+            // The story's gate, and the ending's certificate
+            (0x2F31, "A gate of light opens."), (0x2F48, "Thou dost step through."), (0x82C6, "-"), (0x831E, "th"),
+            (0x8322, "twent"), (0x8328, "ieth"), (0x832E, "y-"), (0x8332, "Be it known that on "), (0x8348, "the "),
+            (0x834E, " day of\n"), (0x8358, "the "), (0x835E, " month"), (0x8366, "\nof the year "),
+            (0x8374, " hundred "), (0x837E, ",\n"), (0x8382, " the Avatar\n"), (0x8390, "freed the land\n"),
+            (0x83A0, "of the shadows\n"), (0x83B2, "and brought home\n"), (0x83CA, "its king.\n"), (0x83DE, "\n"),
+            (0x83EE, "PEACE@RETURNS\n"), (0x8404, "TO@THE@ISLE\n"), (0x8414, "It took thee "), (0x8438, " year"),
+            (0x843E, "s"), (0x8440, ", "), (0x8444, " month"), (0x844C, "s"), (0x844E, ", "), (0x8452, " day"),
+            (0x8458, "s"), (0x845A, "\n"), (0x845C, "since the storm."),
+        };
+
+        // The shops: trade (as the plug-in numbers them), location, name and keeper; each trade has one.
+        static readonly (int Trade, int Loc, string Name, string Keeper)[] Shops =
+        {
+            (0, 2, "The Iron Anvil", "Orrin"), (4, 1, "Fen Herbs", "Sabeth"), (7, 2, "The Sleeping Hound", "Bram"),
+            (1, 6, "The Salted Eel", "Wenna"), (2, 6, "Gullhaven Stables", "Tarn"), (3, 6, "Gullhaven Yard", "Cobb"),
+            (5, 6, "The Lamplighters", "Ysolde"), (6, 6, "The Mending House", "Ailie"),
+        };
+
+        // SHOPPE.DAT's texts at the offsets the shops read them from: a rumour's price, the tavern without wine and
+        // only for paying guests, the horse, the ships.
+        static readonly (int At, string Text)[] Shoppe =
+        {
+            (4942, "Folk say much, for % gold."), (5139, "Then water it is."), (5226, ", but I talk only to paying guests.\""),
+            (5699, "A fine horse for % gold."), (6206, "A frigate for % gold, with skiffs aboard."), (6284, "A skiff for % gold."),
+            (6379, "Frigate or skiff?"), (6459, "Thy skiff is put aboard."), (6495, "One skiff is all the dock holds."),
+            (6542, "Thou hast not the gold!"), (6571, "She waits at the docks."), (6618, "Anything else, "),
+            (6642, "The dock is full."), (6736, "Wilt thou buy?\""),
         };
 
         public static void Write(string folder)
@@ -138,7 +313,7 @@ namespace GameData
             void F(string name, byte[] data) => File.WriteAllBytes(Path.Combine(folder, name), data);
             byte[] world = new byte[65536], under = new byte[65536], chunkMap = new byte[256], mapStart = new byte[32];
             for (int i = 0; i < 65536; i++) { world[i] = Terrain(i % 256, i / 256); under[i] = Underground(i % 256, i / 256); }
-            foreach (var p in Places) (p.N == 40 ? under : world)[p.Y * 256 + p.X] = p.Tile;
+            foreach (var p in Places) (p.N is 25 or 40 ? under : world)[p.Y * 256 + p.X] = p.Tile;
             F("BRIT.DAT", Blocks(world, chunkMap));
             F("UNDER.DAT", Blocks(under, null));
             string[] kinds = { "TOWNE", "DWELLING", "CASTLE", "KEEP" };
@@ -158,9 +333,11 @@ namespace GameData
             F("INIT.GAM", Init());
             F("TILES.16", Lzw(TileImages()));
             // The scenes' files: the cut-scene maps and the View, their messages (at the addresses they are loaded
-            // at, less 45598), the karma texts, the fonts, the story's and the ending's texts and pictures.
+            // at, less 45598; the shrines' 939 bytes further on), the karma texts, the fonts, the story's and the
+            // ending's texts and pictures.
             F("MISCMAPS.DAT", MiscMaps());
-            F("MISCMSG.DAT", Placed(900, Captive.Select(m => (m.At - 45598, m.Text)).ToArray()));
+            F("MISCMSG.DAT", Placed(2900, Captive.Select(m => (m.At - 45598, m.Text))
+                .Concat(Shrine.Select(m => (939 + m.At - 45598, m.Text))).ToArray()));
             F("ENDMSG.DAT", Placed(800, Ending.Select(m => (m.At - 45598, m.Text)).ToArray()));
             F("KARMA.DAT", Placed(128, Karma.Select((t, i) => (32 * i, t)).ToArray()));
             F("IBM.CH", Glyphs());
@@ -173,7 +350,16 @@ namespace GameData
             F("END1.16", Lzw(Pictures(2)));
             F("END2.16", Lzw(Pictures(2)));
             F("ENDSC.16", Lzw(Pictures(1)));
+            // The gypsy's questions: the opening, the one question every pair of cards asks (at 0x100) and the
+            // closing (at 0x322); her pictures: the opening, the frame, the eight cards and the closing.
+            F("QUESTION.DAT", Placed(0x400, (0, Opening), (0x100, Question), (0x322, Closing)));
+            F("CREATE.16", Lzw(Pictures(11)));
         }
+
+        const string Opening = "The gypsy shuffles a worn deck and lays two cards before thee.\nChoose, and the cards shall tell " +
+            "who thou art.";
+        const string Question = "Of these two, which dost thou hold the higher, A or B?";
+        const string Closing = "The cards are read.\nGo now, and walk thy path.";
 
         // Blackthorn's questions and threats, and Lord British's words at the end, by address.
         static readonly (int At, string Text)[] Captive =
@@ -188,6 +374,18 @@ namespace GameData
             (45598, "\"Well met, "), (45631, "\"Hast thou the box?\""), (45671, "\"Art thou sure?\""), (45769, "The box opens."),
             (45809, "\"The dark is ended.\""), (45894, "\"The shadows fade.\""), (45957, "\"The land is free.\""),
             (46055, "\"Thanks to thee.\""), (46127, "\"Now we go home.\""), (46185, "\"Follow me.\""), (46323, "\"Then sit and wait.\""),
+        };
+        // At a shrine: kneeling, meditating, the quest given and done, an offering; the Codex, its pages and the last
+        // page of each of its four volumes; the quest and the Codex's words, which every shrine shares.
+        static readonly (int At, string Text)[] Shrine =
+        {
+            (47308, "Thou dost kneel before the altar.\n"), (46475, "A stillness falls on thee.\n"), (46518, "Upon which virtue?"),
+            (46558, "Thy mind wanders."), (46591, "The altar flame leaps up.\n"), (46636, "\"Go, and "), (46697, "\nThen come back."),
+            (46738, "What wilt thou offer?"), (46777, "Thou hast not so much."), (46807, "Thy quest is done."),
+            (46851, "The pages turn "), (46899, "by themselves.\n"), (46940, "Nothing more."), (46963, "A wind shuts the book."),
+            (47005, "TRUTH@LIGHTS@THE@WAY"), (47087, "LOVE@GUIDES@THE@HAND"), (47146, "COURAGE@HOLDS@THE@LINE"),
+            (47262, "ONE@PATH@FOR@ALL"), (47353, "The Codex lies open."), (47420, "seek the standing stone"),
+            (47460, "Walk in the light."),
         };
         static readonly string[] Karma = { "Thou hast strayed far.", "Thou must do better.", "Thou walkest the path.", "Thou art a shining example." };
         static readonly string[] Tale = { "A storm gathers over the island.", "The hermit lights a candle and waits.", "At dawn the road lies open." };
@@ -255,24 +453,31 @@ namespace GameData
 
         static bool Near(int x, int y, int cx, int cy, int r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
 
-        // One island in the middle of the sea, with hills, a forest and a swamp.
+        // One island in the middle of the sea, with hills, a forest, a swamp by Gullhaven, a river running west to the sea
+        // along row 137 with a bridge and a waterfall, and moongates where the moonstones lie buried; and an isle with
+        // the Codex far to the south-east.
         static byte Terrain(int x, int y)
         {
             double dx = x - 128, dy = y - 128, a = Math.Atan2(dy, dx), r = Math.Sqrt(dx * dx + dy * dy);
             double shore = 84 + 10 * Math.Sin(3 * a) + 5 * Math.Cos(7 * a);
+            if (Near(x, y, 233, 233, 2)) return x == 233 && y == 233 ? Codex : Grass;
             if (r > shore + 6) return Deep;
             if (r > shore + 2) return Water;
             if (r > shore) return Shallows;
+            if (y == 137 && x <= 62) return x == 50 ? Bridge : x == 54 ? Falls : River;
+            if (y == 136 && x >= 96 && x <= 144 && x % 8 == 0) return Moongate;
             if (Near(x, y, 160, 100, 6)) return Peaks;
             if (Near(x, y, 160, 100, 14)) return Hills;
             if (Near(x, y, 96, 150, 20)) return Forest;
-            if (Near(x, y, 150, 170, 8)) return Swamp;
+            if (Near(x, y, 160, 196, 6)) return Swamp;
             return (x * 7 + y * 3) % 17 == 0 ? Scrub : Grass;
         }
 
-        // Rock with winding caves and underground lakes.
+        // Rock with winding caves and underground lakes, a patch of darkness in a cave and Stonewatch's cave.
         static byte Underground(int x, int y)
         {
+            if (Near(x, y, 58, 56, 2)) return Void;
+            if (Near(x, y, 49, 58, 4)) return Cave;
             double v = Math.Sin(x * 0.11) + Math.Cos(y * 0.13) + 0.5 * Math.Sin((x + y) * 0.07);
             return v > 1.6 ? Water : v > 0.4 ? Cave : Peaks;
         }
@@ -434,22 +639,92 @@ namespace GameData
             for (int i = 0; i < 32; i++) o.B(0x1e1a + i, mapStart[i]);
             for (int i = 0; i < 256; i++) o.B(0x3876 + i, chunkMap[i]);
             for (int d = 0; d < 28; d++) { o.B(0x1eda + 2 * d, '0' + d * 8 / 28); o.B(0x1edb + 2 * d, '0' + d * 16 / 28 % 8); }
-            // An armoury (trade 0) and an inn (trade 7) at Harrowgate and a reagent shop (trade 4) at Eastmarch; the
-            // inn's rate, and its bed at (28, 21).
-            o.B(0x23ca, 2);
-            o.B(0x23ca + 16 * 4, 1);
-            o.B(0x23ca + 16 * 7, 2);
-            o.W(0x21ca, o.Str("The Iron Anvil"));
-            o.W(0x22ca, o.Str("Orrin"));
-            o.W(0x21ca + 32 * 4, o.Str("Fen Herbs"));
-            o.W(0x22ca + 32 * 4, o.Str("Sabeth"));
-            o.W(0x21ca + 32 * 7, o.Str("The Sleeping Hound"));
-            o.W(0x22ca + 32 * 7, o.Str("Bram"));
+            // Each shop is the first of its trade's towns: its name and keeper. The armoury's stock; the reagents' costs
+            // and amounts; the inn's rate and its bed at (28, 21); the guild's gems and torches; the horse; the healing
+            // and the cure; the frigate, the skiff and the dock at (173, 207) on the world map.
+            foreach (var (trade, loc, name, keeper) in Shops)
+            {
+                o.B(0x23ca + 16 * trade, loc);
+                o.W(0x21ca + 32 * trade, o.Str(name));
+                o.W(0x22ca + 32 * trade, o.Str(keeper));
+            }
+            new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
+            for (int r = 0; r < 8; r++) { o.B(14898 + r, 2 + r % 4); o.B(14938 + r, 5); }
             o.B(19838, 10);
             o.B(20090, 28);
             o.B(20096, 21);
-            new byte[] { 1, 5, 9, 16, 21, 26, 27, 0 }.CopyTo(o.Data, 16 + 0x3ae2);
+            o.W(15340, 12);
+            o.W(15342, 4);
+            o.W(15408, 200);
+            o.B(15750, 20);
+            o.B(15758, 10);
+            o.W(19814, 800);
+            o.W(19822, 150);
+            o.B(19830, 173);
+            o.B(19834, 207);
+            // The tavern (style 0): the letters of its meal, wine, rations and gossip, the meal's and the rations'
+            // prices, six wines, and 26 words to ask about, at 2 gold, two of them naming someone to ask in the dunes.
+            o.B(19486, 'M');
+            o.B(19492, 'W');
+            o.B(19498, 'R');
+            o.B(19504, 'G');
+            o.W(19510, 4);
+            o.W(19540, 3);
+            for (int w = 0; w < 6; w++) o.W(19528 + 2 * w, new[] { 3, 4, 5, 6, 8, 10 }[w]);
+            o.Ptrs(19572, "gull,tide,reef,mist,kelp,eel,storm,wreck,lamp,bell,rope,salt,net,oar,sail,mast,crab,shell,fog,wave," +
+                "pearl,gale,cove,dune,isle,moon");
+            o.Ptrs(19624, "old Wenna's son,the lamplighter");
+            o.Ptrs(19702, "the dunes");
+            for (int r = 0; r < 26; r++) o.W(19728 + 2 * r, 2);
+            o.Ptrs(15662, "What wouldst thou sell?,Show me thy goods.,What hast thou?,Let me see.");
+            o.Ptrs(15678, "Anything more?,What else?,More to sell?,Another?");
+            // The long names of the items are their names.
+            Array.Copy(o.Data, 16 + 0x17f6, o.Data, 16 + 6134, 96);
             for (int r = 0; r < 8; r++) { o.B(0x3a32 + r, r < 7 ? 3 + r : 0); o.B(0x3a5a + r, 10 + 2 * r); }
+            // Loot: the chests' eight fixed slots (food, gold, potions, keys, torches, scrolls, gems, an item: kind, least
+            // quality and most), their 48 random ones (the item of the slot's number, the Ankh left out) and the dungeon
+            // chests' seven; things hidden in Harrowgate (gold in a bed, a potion on a table, keys on the floor) and
+            // gems in the grass by Hollin's hut.
+            new byte[] { 15, 2, 3, 7, 13, 4, 8, 5 }.CopyTo(o.Data, 16 + 0x4124);
+            new byte[] { 1, 1, 2, 3, 4, 5, 8, 10 }.CopyTo(o.Data, 16 + 0x412C);
+            new byte[] { 5, 1, 8, 2, 3, 8, 3, 20 }.CopyTo(o.Data, 16 + 0x4134);
+            for (int k = 0; k < 48; k++) { o.B(0x413C + k, k > 0 && k < 47 ? 5 : 0); o.B(0x416C + k, 10 + k / 2); }
+            new byte[] { 1, 2, 2, 4, 1, 6, 8 }.CopyTo(o.Data, 16 + 0x41BC);
+            new byte[] { 40, 0, 3, 2, 5, 0, 0 }.CopyTo(o.Data, 16 + 0x41C4);
+            new byte[] { 2, 8, 13, 7, 15, 3, 4 }.CopyTo(o.Data, 16 + 0x41CC);
+            var hidden = new (int Tile, int Value, int Loc, int X, int Y)[]
+            {
+                (2, 25, 2, 28, 3), (3, 1, 2, 26, 6), (7, 2, 2, 8, 8), (8, 2, 0, 112, 134),
+            };
+            for (int h = 0; h < hidden.Length; h++)
+            {
+                o.B(0x3E78 + h, hidden[h].Tile);
+                o.B(0x3EEA + h, hidden[h].Value);
+                o.B(0x3F5C + h, hidden[h].Loc);
+                o.B(0x4040 + h, hidden[h].X);
+                o.B(0x40B2 + h, hidden[h].Y);
+            }
+            // The Shadowlords' airs; their three flames, where their shards are cast, round the crossroads of Emberhold,
+            // where they are called.
+            o.Ptrs(10204, "lies,hate,fear");
+            for (int f = 0; f < 3; f++) { o.B(18570 + f, 30); o.B(18562 + f, 13 + 5 * (f % 2)); o.B(18566 + f, 13 + 5 * (f / 2)); }
+            // The shrines: the stem of each virtue a plea must hold, the stats its gift raises (strength, dexterity,
+            // intelligence), the quest and the Codex's words in MISCMSG.DAT.
+            o.Ptrs(0x4b3e, "hones,compa,valo,justi,sacri,honor,spiri,humil");
+            for (int v = 0; v < 8; v++)
+            {
+                o.B(0x4b7e + v, v is 2 or 4 or 5 or 6 ? 1 : 0);
+                o.B(0x4b86 + v, v is 1 or 3 or 4 or 6 ? 1 : 0);
+                o.B(0x4b8e + v, v is 0 or 3 or 5 or 6 ? 1 : 0);
+                o.W(0x4b5e + 2 * v, 47420 - 45598);
+                o.W(0x4b6e + 2 * v, 47460 - 45598);
+            }
+            // The eight traps of a chest, each the number of its warning; the ending's numbers in words, one table read as
+            // the numbers, the tens (from 18) and the ordinals (from 27).
+            new byte[] { 0, 1, 2, 3, 0, 1, 2, 3 }.CopyTo(o.Data, 16 + 0x559E);
+            o.Ptrs(0x3E0A, ",one,two,three,four,five,six,seven,eight,nine,ten,eleven,twelve,thirteen,fourteen,fifteen,sixteen," +
+                "seventeen,eighteen,nineteen,twenty,thirty,forty,fifty,sixty,seventy,eighty,ninety,first,second,third,fourth,fifth," +
+                "sixth,seventh,eighth,ninth,tenth,eleventh,twelfth");
             // The land's wild encounters: giant rats, bats, spiders and jackals (monster tiles), a quarter each.
             for (int k = 0; k < 4; k++) { o.B(0x2bc0 + k, new[] { Rat, 148, 152, 160 }[k]); o.B(0x2bdc + k, 64); }
             // The harpsichord's keys 1-9 (a major scale from middle C, eight times the pitch) and the melody it listens for.
@@ -462,6 +737,17 @@ namespace GameData
             for (int g = 0; g < 96; g++) o.B(0x50CA + g, 6);
             o.B(0x5154, 4);
             o.Ptrs(20828, "The bedroom,The tower,The storm,The hut");
+            // Each of the gypsy's eight cards adds a point of strength and two of intelligence and dexterity between
+            // them; every pair of cards asks the one question; the cards lie at the middle of their frames.
+            for (int c = 0; c < 8; c++)
+            {
+                o.B(0x5164 + c, new[] { 2, 1, 0, 1, 0, 1, 2, 1 }[c]);
+                o.B(0x516C + c, new[] { 0, 1, 2, 1, 2, 1, 0, 1 }[c]);
+                o.B(0x5174 + c, 1);
+                o.B(20988 + c, 56);
+                o.B(20996 + c, 40);
+            }
+            for (int k = 0; k < 64; k++) o.W(0x517C + 2 * k, 0x100);
             for (int n = 0; n < 21; n++) { o.W(0x2FC2 + 4 * n, 312); o.W(0x2FC4 + 4 * n, 312); o.W(0x3016 + 2 * n, 100 * (n % 3)); }
             for (int i = 0; i < 6; i++) { o.W(0x3DB2 + 4 * i, 312); o.W(0x3DB4 + 4 * i, 312); o.W(0x3DCA + 2 * i, 100 * (i % 2)); }
             for (int i = 0; i < 4; i++) { o.B(9430 + 2 * i, new[] { 0, 1, 0, -1 }[i]); o.B(9438 + 2 * i, new[] { -1, 0, 1, 0 }[i]); }
@@ -472,14 +758,24 @@ namespace GameData
             for (int i = 0; i < 8; i++) { o.B(14160 + i, 2 * i); o.B(14168 + i, 3 + 2 * i); for (int c = 0; c < 22; c++) o.B(14176 + 22 * i + c, 1); }
             foreach (var (at, text) in Fixed) o.Put(at, text);
             if (o.Pool > 0x13ae) throw new InvalidOperationException("the overlay's strings overrun their area");
-            // Every trade's greetings, farewells and thanks, and the armoury's offers, point at the shop lines.
-            string[] lines = { "Good @! Welcome to #.\"", "Another time, then.\"", "Thank thee kindly!\"", "This & costs but % gold." };
-            var shop = new List<byte>();
+            // Every trade's greetings, farewells and thanks, the armoury's offers, the inn's room, the tavern's menu and
+            // its call for more, and the rumours' answers point at the shop lines at the start of SHOPPE.DAT.
+            string[] lines = { "Good @! Welcome to #.\"", "Another time, then.\"", "Thank thee kindly!\"", "This & costs but % gold.",
+                "A room for the night is % gold.", "Mutton stew, Wine, Rations and Gossip here.", "Mutton, Wine, Rations or Gossip?",
+                "Ask & in *." };
+            shoppe = Placed(6800, Shoppe);
             var off = new int[lines.Length];
-            for (int i = 0; i < lines.Length; i++) { off[i] = shop.Count; shop.AddRange(Encoding.ASCII.GetBytes(lines[i])); shop.Add(0); }
+            for (int i = 0, at = 0; i < lines.Length; at += lines[i++].Length + 1)
+            {
+                off[i] = at;
+                Encoding.ASCII.GetBytes(lines[i]).CopyTo(shoppe, at);
+            }
             for (int k = 0; k < 32; k++) { o.W(15146 + 2 * k, off[0]); o.W(15210 + 2 * k, off[1]); o.W(15274 + 2 * k, off[2]); }
             for (int k = 0; k < 8; k++) o.W(15550 + 2 * k, off[3]);
-            shoppe = shop.ToArray();
+            o.W(20078, off[4]);
+            o.W(19798, off[5]);
+            o.W(19806, off[6]);
+            for (int k = 0; k < 4; k++) o.W(19780 + 2 * k, off[7]);
             return o.Data;
         }
 

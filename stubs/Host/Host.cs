@@ -1,11 +1,12 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; creatures on the character layer, pieces on the piece layer with a box collider of the bounds
-// the plug-in's piece_geometry.json records) and object registries, a world, its generator, its zones around the spawn
-// point, the local player and the camera, its chat and the console; then a console command and a frame for each line.
-// With --server it is the game's dedicated server instead (no local player or camera, no input read): it runs frames
-// until the game quits or an hour of game time is over.
+// beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
+// the piece layer with a box collider of the bounds the plug-in's piece_geometry.json records or of their own, building
+// pieces with their snap points) and object registries, a world, its generator, its zones around the spawn point, the
+// map, the clutter, the store, the local player and the camera, its chat and the console; then a console command and
+// a frame for each line. With --server it is the game's dedicated server instead (no local player or camera, no input
+// read): it runs frames until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -91,6 +92,7 @@ public static class Host
         }));
         Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
+        // The map and the ground's clutter (among it the water lilies).
         Make<Minimap>();
         Make<ClutterSystem>(c => c.m_clutter.Add(new ClutterSystem.Clutter
         {
@@ -201,8 +203,8 @@ public static class Host
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
     /// components the kind gives, an item's type and a weapon's damages, a piece's box as piece_geometry.json measures it,
-    /// then any more components the prefab has, each with a field or property it sets where given; a piece then takes its
-    /// shape); `status` lines are the game's status effects.
+    /// then any more components the prefab has, on it or on a child, each with a field or property it sets where given (one
+    /// component of a type on each object); a piece then takes its shape); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -248,7 +250,7 @@ public static class Host
                     object damages = shared.m_damages;
                     foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
                     {
-                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, float.Parse(d[1], CultureInfo.InvariantCulture));
+                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
                     }
 
                     shared.m_damages = (HitData.DamageTypes)damages;
@@ -279,29 +281,25 @@ public static class Host
 
             foreach (string more in w.Skip(2))
             {
-                // Component, or Component.member=value for a field or property the prefab sets (EffectArea.m_type=Heat,
-                // BoxCollider.size=2,2,0.2)
-                int eq = more.IndexOf('=');
-                string[] part = (eq < 0 ? more : more[..eq]).Split('.');
+                // Component or child/Component (on a child object of that name), with .member=value for a field or
+                // property it sets (EffectArea.m_type=Heat, BoxCollider.size=4,2,10)
+                string[] set = more.Split('='), path = set[0].Split('/'), part = path[^1].Split('.');
                 var type = typeof(Player).Assembly.GetType(part[0]) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + part[0])
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
-                var component = go.GetComponent(type) ?? go.AddComponent(type);
-                if (eq >= 0)
+                var on = path.Length == 1 ? go : go.transform.Find(path[0])?.gameObject ?? Prefab(path[0], go.transform);
+                var component = on.GetComponent(type) ?? on.AddComponent(type);
+                if (set.Length == 2)
                 {
-                    string value = more[(eq + 1)..];
                     var field = type.GetField(part[1]);
-                    var property = field == null ? type.GetProperty(part[1]) : null;
-                    var valueType = field?.FieldType ?? property.PropertyType;
-                    object v = valueType.IsEnum ? Enum.Parse(valueType, value)
-                        : valueType == typeof(Vector3) ? Vector(value.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray())
-                        : Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
+                    var property = type.GetProperty(part[1]);
+                    object value = Value(set[1], field?.FieldType ?? property.PropertyType);
                     if (field != null)
                     {
-                        field.SetValue(component, v);
+                        field.SetValue(component, value);
                     }
                     else
                     {
-                        property.SetValue(component, v);
+                        property.SetValue(component, value);
                     }
                 }
             }
@@ -345,7 +343,22 @@ public static class Host
         }
     }
 
-    private static Vector3 Vector(float[] xyz) => new Vector3(xyz[0], xyz[1], xyz[2]);
+    /// <summary>A setting of prefabs.txt as a value of this type: an enum's name, x,y,z for a vector, else the value itself.</summary>
+    private static object Value(string text, Type type)
+    {
+        if (type.IsEnum)
+        {
+            return Enum.Parse(type, text);
+        }
+
+        if (type == typeof(Vector3))
+        {
+            float[] v = text.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
+
+        return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+    }
 
     private static GameObject Prefab(string name, Transform holder, params Type[] components)
     {

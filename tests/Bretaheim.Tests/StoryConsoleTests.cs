@@ -43,7 +43,7 @@ public class StoryConsoleTests : IClassFixture<BritanniaWorld>
         Host.Frames(100);
         Assert.True(Intro.Showing);
         Assert.InRange(Me.transform.position.y, 1500f, 4000f);
-        // Skipped, the stage comes down within a few frames (the step it was at finishes first).
+        // The press is read on the next frame the stage ticks; the stage then closes.
         ZInput.Press(KeyCode.Escape);
         Host.Frames(5);
         Assert.False(Intro.Showing);

@@ -97,6 +97,108 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void AFrigateLowersASkiffWhichIsBoardedAtItsHelmAndAWhirlpoolTakesItDownWithItsPlayer()
+    {
+        // On the east coast, facing the sea, away from the ships the other tests bring.
+        GoTo(217, 144, Vector3.right);
+        var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
+        var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
+        int skiffs = Vessels.Skiffs(frigate);
+        Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, true));
+        Assert.Equal(skiffs - 1, Vessels.Skiffs(frigate));
+        var skiff = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Except(new[] { frigate }).Single();
+
+        Assert.True(skiff.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
+        try
+        {
+            Host.Frames(1);
+            Assert.Same(skiff, Ship.GetLocalShip());
+            Assert.StartsWith("a whirlpool at (", Host.Run("u5 under whirlpool"));
+            // Drawn in, the skiff sinks in the funnel and is carried down (the pool wanders: up to 90 s).
+            for (int i = 0; i < 90 && !Britannia.InUnderworld(Me.transform.position); i++)
+            {
+                Host.Frames(50);
+            }
+
+            Assert.True(Britannia.InUnderworld(skiff.transform.position));
+            Assert.Same(skiff, Ship.GetLocalShip());
+        }
+        finally
+        {
+            Me.StopDoodadControl();
+        }
+    }
+
+    [Fact]
+    public void AHorseBoughtAtTheStablesIsTameIsRiddenAndStopsAtTheSwamp()
+    {
+        // At Gullhaven's stables, facing west, where the swamp lies.
+        GoTo(170, 200, Vector3.left);
+        var ostler = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == "Ostler");
+        Me.TeleportTo(ostler.transform.position + Vector3.left * 2f, Quaternion.LookRotation(Vector3.left), true);
+        Host.Frames(5);
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
+        var horses = Character.GetAllCharacters().ToList();
+        Assert.True(ostler.Interact(Me, false, false));
+        Assert.Equal("", Host.Run("u5 press Horse_(400_gp) Yes Bye"));
+        var horse = Character.GetAllCharacters().Except(horses).Single(c => c.name.StartsWith(Horses.PrefabName));
+        var bought = horse.transform.position;
+        Assert.True(horse.IsTamed());
+
+        Host.Frames(1);
+        Assert.True(horse.GetComponent<Tameable>().m_saddle.Interact(Me, false, false));
+        try
+        {
+            Assert.True(Me.IsRiding());
+            Me.SetControls(Vector3.forward, true, false);
+            Vector3 was;
+            int seconds = 0;
+            do
+            {
+                was = horse.transform.position;
+                Host.Frames(50);
+            }
+            while (horse.transform.position != was && ++seconds < 30);
+
+            // Ridden over 100 m west, it stands before the swamp (tile 4) and goes no further.
+            var at = horse.transform.position;
+            Assert.True(bought.x - at.x > 100f);
+            Assert.NotEqual(4, Britannia.Active.TileAt(at.x, at.z));
+            Assert.Equal(4, Britannia.Active.TileAt(at.x - 2.5f, at.z));
+            Assert.Equal(horse.GetComponent<Tameable>().m_saddle.transform.position, Me.transform.position);
+        }
+        finally
+        {
+            Me.StopDoodadControl();
+        }
+    }
+
+    [Fact]
+    public void TheMagicCarpetCarriesItsRiderAndLetsThemOff()
+    {
+        GoTo(128, 160, Vector3.forward);
+        string prefab = UltimaItems.Map.Special("Magic Carpet").Prefab;
+        Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1);
+        Me.UseItem(null, Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab), false);
+        var carpet = UnityEngine.Object.FindObjectsByType<MagicCarpet>(FindObjectsSortMode.None).Single();
+        var seat = carpet.transform.Find("seat");
+        var laid = carpet.transform.position;
+
+        Me.SetControls(Vector3.forward, false, false);
+        Host.Frames(50);
+        Assert.InRange(Vector3.Distance(laid, carpet.transform.position), 6f, 8f);
+        Assert.Equal(seat.position, Me.transform.position);
+
+        Assert.True(carpet.Interact(Me, false, false));
+        Assert.False(Me.IsAttached());
+        var off = Me.transform.position;
+        Host.Frames(10);
+        Assert.Equal(off, Me.transform.position);
+        Assert.Contains("Board", carpet.GetHoverText());
+    }
+
+    [Fact]
     public void TheCommandsRefuseWithoutDevcommandsAndADungeonNameUnknown()
     {
         Host.Run("devcommands");
