@@ -204,7 +204,7 @@ public class Humanoid : Character
         }
 
         attackEnd = Time.time + 1f;
-        float reach = weapon.m_shared.m_attack.m_attackRange + GetRadius();
+        float reach = Mathf.Max(weapon.m_shared.m_aiAttackRange, weapon.m_shared.m_attack.m_attackRange) + GetRadius();
         var struck = target ?? GetAllCharacters().Where(c => c != this && Vector3.Dot(c.transform.position - transform.position, transform.forward) > 0f)
             .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
         if (struck != null && Vector3.Distance(struck.transform.position, transform.position) <= reach + struck.GetRadius())

@@ -194,7 +194,13 @@ public class StoreGui : MonoBehaviour
     private Trader.TradeItem m_selectedItem;
     private readonly List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
-    private void Awake() => instance = this;
+    /// <summary>The buttons buy and sell when clicked, as the game's scene has them.</summary>
+    private void Awake()
+    {
+        instance = this;
+        m_buyButton?.onClick.AddListener(BuySelectedItem);
+        m_sellButton?.onClick.AddListener(OnSellItem);
+    }
 
     public static bool IsVisible() => instance != null && instance.m_trader != null;
 

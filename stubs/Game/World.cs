@@ -732,7 +732,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSleeping()
     {
-        if (!ZNet.instance.IsServer() || EnvMan.instance == null)
+        if (!ZNet.instance.IsServer())
         {
             return;
         }

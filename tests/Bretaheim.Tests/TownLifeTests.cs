@@ -49,10 +49,10 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         StoreGui.instance.SelectItem(jerkin, false);
         Pack.RemoveItem("$item_coins", Coins);
         Pack.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), wares[jerkin].m_price - 1);
-        StoreGui.instance.BuySelectedItem();
+        StoreGui.instance.m_buyButton.onClick.Invoke();
         Assert.Equal((wares[jerkin].m_price - 1, 1), (Coins, Count("U5_LeatherJerkin")));
         Pack.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 1);
-        StoreGui.instance.BuySelectedItem();
+        StoreGui.instance.m_buyButton.onClick.Invoke();
         Assert.Equal((0, 2, 2), (Coins, Count("U5_LeatherJerkin"), Count("U5_LeatherJerkin_Legs")));
         StoreGui.instance.Hide();
 
@@ -62,7 +62,7 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         var offers = armourer.SellTrader().m_items;
         int helm = offers.FindIndex(o => o.m_prefab.name == "U5_IronHelm");
         StoreGui.instance.SelectItem(helm, false);
-        StoreGui.instance.BuySelectedItem();
+        StoreGui.instance.m_buyButton.onClick.Invoke();
         Assert.Equal((offers[helm].m_price, 0), (Coins, Count("U5_IronHelm")));
         Assert.True(offers[helm].m_price > 0);
         StoreGui.instance.Hide();
