@@ -1,11 +1,12 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; creatures on the character layer, pieces on the piece layer with a box collider of the bounds
-// the plug-in's piece_geometry.json records) and object registries, a world, its generator, its zones around the spawn
-// point, the local player and the camera, its chat and the console; then a console command and a frame for each line.
-// With --server it is the game's dedicated server instead (no local player or camera, no input read): it runs frames
-// until the game quits or an hour of game time is over.
+// beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
+// the piece layer with a box collider of the bounds the plug-in's piece_geometry.json records or of their own, building
+// pieces with their snap points) and object registries, a world, its generator, its zones around the spawn point, the
+// map, the clutter, the store, the local player and the camera, its chat and the console; then a console command and
+// a frame for each line. With --server it is the game's dedicated server instead (no local player or camera, no input
+// read): it runs frames until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ using Bretaheim;
 using Bretaheim.WorldGen.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 public static class Host
 {
@@ -90,6 +92,12 @@ public static class Host
         }));
         Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
+        // The map and the ground's clutter (among it the water lilies).
+        Make<Minimap>();
+        Make<ClutterSystem>(c => c.m_clutter.Add(new ClutterSystem.Clutter
+        {
+            m_name = "Water lilies", m_prefab = Prefab("waterlilies", holder.transform),
+        }));
         Make<MessageHud>();
         Make<Chat>();
         Make<TextInput>();
@@ -102,6 +110,18 @@ public static class Host
             gui.m_playerGrid.transform.SetParent(gui.m_player, false);
             gui.m_playerGrid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
             gui.m_playerGrid.m_gridRoot.SetParent(gui.m_playerGrid.transform, false);
+        });
+        Make<StoreGui>(store =>
+        {
+            // The trader's window: its coin, its buy button (labelled) and its sell button.
+            store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+            store.m_buyButton = new GameObject("BuyButton", typeof(RectTransform), typeof(Button)).GetComponent<Button>();
+            store.m_buyButton.transform.SetParent(store.transform, false);
+            var label = new GameObject("Text", typeof(RectTransform), typeof(TMPro.TMP_Text));
+            label.transform.SetParent(store.m_buyButton.transform, false);
+            label.GetComponent<TMPro.TMP_Text>().text = "Buy";
+            store.m_sellButton = new GameObject("SellButton", typeof(RectTransform), typeof(Button)).GetComponent<Button>();
+            store.m_sellButton.transform.SetParent(store.transform, false);
         });
         Make<Game>();
         if (!server)
@@ -182,8 +202,9 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, then any more the prefab has, on it or on a child, each with one field or property it
-    /// sets where given); `status` lines are the game's status effects.
+    /// components the kind gives, an item's type and a weapon's damages, a piece's box as piece_geometry.json measures it,
+    /// then any more components the prefab has, on it or on a child, each with a field or property it sets where given (one
+    /// component of a type on each object); a piece then takes its shape); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -216,13 +237,24 @@ public static class Host
             {
                 case "item":
                     go = Prefab(name, holder, typeof(ZNetView), typeof(ItemDrop));
-                    go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + token;
+                    var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                    shared.m_name = "$item_" + token;
                     if (int.TryParse(w[^1], out int stack))
                     {
-                        go.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = stack;
+                        shared.m_maxStackSize = stack;
                         w = w[..^1];
                     }
 
+                    // its type, then a weapon's damages (blunt=12)
+                    shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
+                    object damages = shared.m_damages;
+                    foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
+                    {
+                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                    }
+
+                    shared.m_damages = (HitData.DamageTypes)damages;
+                    w = w[..2];
                     break;
                 case "creature":
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
@@ -255,7 +287,7 @@ public static class Host
                 var type = typeof(Player).Assembly.GetType(part[0]) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + part[0])
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
                 var on = path.Length == 1 ? go : go.transform.Find(path[0])?.gameObject ?? Prefab(path[0], go.transform);
-                var component = on.AddComponent(type);
+                var component = on.GetComponent(type) ?? on.AddComponent(type);
                 if (set.Length == 2)
                 {
                     var field = type.GetField(part[1]);
@@ -272,10 +304,43 @@ public static class Host
                 }
             }
 
+            if (w[0] == "piece")
+            {
+                Shape(go);
+            }
+
             list.Add(go);
         }
 
         return list;
+    }
+
+    /// <summary>
+    /// A building piece (a wall, floor, roof, beam or pole) snaps at the corners of its box, any side thinner than half a
+    /// metre taken at its middle: children tagged "snappoint".
+    /// </summary>
+    private static void Shape(GameObject piece)
+    {
+        var box = piece.GetComponent<BoxCollider>();
+        var category = piece.GetComponent<Piece>().m_category;
+        if (box == null || category != Piece.PieceCategory.BuildingWorkbench && category != Piece.PieceCategory.BuildingStonecutter)
+        {
+            return;
+        }
+
+        static float Side(float size, int corner) => size < 0.5f ? 0f : corner == 0 ? -size / 2 : size / 2;
+        var corners = new List<Vector3>();
+        for (int i = 0; i < 8; i++)
+        {
+            var corner = box.center + new Vector3(Side(box.size.x, i & 1), Side(box.size.y, i & 2), Side(box.size.z, i & 4));
+            if (!corners.Contains(corner))
+            {
+                corners.Add(corner);
+                var snap = new GameObject("_snappoint") { tag = "snappoint" };
+                snap.transform.SetParent(piece.transform, false);
+                snap.transform.localPosition = corner;
+            }
+        }
     }
 
     /// <summary>A setting of prefabs.txt as a value of this type: an enum's name, x,y,z for a vector, else the value itself.</summary>
