@@ -9,6 +9,7 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -17,6 +18,7 @@ public class ItemDrop : MonoBehaviour
             TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket,
         }
 
+        [Serializable]
         public class SharedData
         {
             public Attack m_attack = new Attack();

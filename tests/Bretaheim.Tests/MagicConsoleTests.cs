@@ -32,6 +32,15 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
         Assert.Equal(3, PouchPanel.Of(Me).Readied);
     }
 
+    [Fact]
+    public void EachPotionIsAnItemOfItsOwnColour()
+    {
+        var potions = ObjectDB.instance.m_items.Where(p => p.name.StartsWith("U5_") && p.name.EndsWith("Potion"))
+            .Select(p => (p.name, p.GetComponent<ItemDrop>().m_itemData.m_shared.m_name)).ToList();
+        Assert.Equal(8, potions.Count);
+        Assert.All(potions, p => Assert.Equal(p.name[3..^6] + " Potion", p.m_name));
+    }
+
     /// <summary>A fire pit placed 2 m ahead of the player, as building one places it.</summary>
     private static GameObject Fire() =>
         UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
