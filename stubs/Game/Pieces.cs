@@ -89,14 +89,18 @@ public class WearNTear : MonoBehaviour, IDestructible
         health -= damage;
         if (health <= 0f)
         {
-            Remove();
+            Destroy(hit: null, blockDrop: false);
         }
 
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Remove()
+    public void Remove() => Destroy(hit: null, blockDrop: false);
+
+    /// <summary>Destroys the piece as damage does: its destroyed effect, m_onDestroyed, then the object is gone (the stand-in drops nothing, so blockDrop changes nothing).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Destroy(HitData hit, bool blockDrop)
     {
         m_destroyedEffect.Create(transform.position, transform.rotation);
         m_onDestroyed?.Invoke();
