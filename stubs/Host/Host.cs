@@ -160,13 +160,14 @@ public static class Host
 
     /// <summary>
     /// Leaves the world (its scene is unloaded), runs five seconds of frames in which the plug-in's object, kept across
-    /// scenes as in the game, sees the world gone (its routines end), then destroys it.
+    /// scenes as in the game, sees the world gone (its routines end), then destroys it (at the end of one more frame).
     /// </summary>
     public static void Stop()
     {
         SceneManager.LoadScene("start");
         Frames(250);
         UnityEngine.Object.Destroy(plugin);
+        Frames(1);
     }
 
     /// <summary>An object of the game's scene with this component, its fields set before it wakes.</summary>

@@ -34,7 +34,7 @@ public class PluginTests : IClassFixture<GameDataFolder>
         }
         finally
         {
-            UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.DestroyImmediate(go);
             System.Console.SetOut(console);
             Directory.Delete(Paths.BepInExRootPath, true);
         }
