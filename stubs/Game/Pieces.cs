@@ -537,7 +537,8 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadCont
 
 public class Turret : MonoBehaviour, Hoverable, Interactable
 {
-    public class AmmoType
+    /// <summary>An ammo the turret takes and how it shows loaded (a value, as in the game: a missing one reads as empty).</summary>
+    public struct AmmoType
     {
         public ItemDrop m_ammo;
         public GameObject m_visual;
