@@ -30,7 +30,8 @@ namespace GameData
             LowWall = 0x4D, Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80,
             Chair = 0x82, Grate = 0x87, BedHead = 0x88, BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96,
             Mirror = 0x9D, Well = 0xA1, Moongate = 0xA4, Grave = 0xA6, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9,
-            Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Clock = 0xFA, Void = 0xFF, Rat = 144;
+            Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Ballista = 0xDA, Shackles = 0xDB, Clock = 0xFA,
+            Void = 0xFF, Rat = 144;
 
         static readonly Dictionary<int, string> TileNames = new()
         {
@@ -43,6 +44,7 @@ namespace GameData
             [Grate] = "grate", [Trunk] = "trunk", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
             [Well] = "well", [Grave] = "grave", [Brazier] = "brazier", [Stairs] = "stairs", [Fountain] = "fountain", [Clock] = "clock",
             [Codex] = "shrine", [River] = "river", [Bridge] = "bridge", [Moongate] = "moongate", [Falls] = "waterfall",
+            [Ballista] = "ballista", [Shackles] = "shackles",
         };
 
         // Number, name as the overlay spells it (null: none, and the loader names it), world position, world tile,
@@ -119,7 +121,8 @@ namespace GameData
         // its north end with a door of its own, and a table with two chairs and a harpsichord in the room below, whose
         // melody opens the tune wall in the inn's east wall. Its north-west house holds a crystal sphere, a mirror and
         // a clock; a well, a fountain, a telescope and a grave stand in the grass round the crossroads. The castle's
-        // north-west house has stairs up, its north-east house a dresser, a trunk, a pot, a fireplace and a brazier.
+        // north-west house has stairs up, its north-east house a dresser, a trunk, a pot, a fireplace, a brazier and
+        // shackles on its north wall; a ballista stands in the south street by the gate, facing out.
         // Thornwick's north-east house is its jail: a cell at (24..26, 3..5) behind a locked door at (25, 6) and a
         // secret wall at (25, 2), a hall below it with the jailer's chair, and at (25, 9) a grate down to a cellar with a
         // ladder back up.
@@ -131,7 +134,7 @@ namespace GameData
             (2, 0, 27, 28, Harpsichord), (2, 0, 29, 27, TuneWall), (2, 0, 8, 4, Sphere), (2, 0, 3, 3, Mirror), (2, 0, 10, 10, Clock),
             (2, 0, 13, 13, Well), (2, 0, 18, 13, Fountain), (2, 0, 13, 18, Telescope), (2, 0, 18, 18, Grave),
             (17, 0, 9, 9, Stairs), (17, 0, 22, 3, Dresser), (17, 0, 23, 3, Trunk), (17, 0, 24, 3, Pot), (17, 0, 28, 5, Hearth),
-            (17, 0, 28, 10, Brazier), (4, 0, 25, 2, Secret), (4, 0, 25, 6, Locked), (4, 0, 25, 9, Grate), (4, -1, 25, 9, LadderUp),
+            (17, 0, 28, 10, Brazier), (17, 0, 26, 3, Shackles), (17, 0, 15, 29, Ballista), (4, 0, 25, 2, Secret), (4, 0, 25, 6, Locked), (4, 0, 25, 9, Grate), (4, -1, 25, 9, LadderUp),
             (4, 0, 22, 8, Chair),
         }).ToArray();
 

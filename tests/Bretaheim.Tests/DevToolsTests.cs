@@ -52,8 +52,11 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         Assert.Matches(@"(?m)^\[Info   : Bretaheim\] hitch [2-9]\d\d ms: .*; other ≈ [1-9]\d\d ms\r?$", log);
     }
 
-    /// <summary>The self-test that U5_SELFTEST names, run on the dedicated server until it quits; gives what was logged.</summary>
-    private string SelfTest(string check)
+    /// <summary>
+    /// The self-test that U5_SELFTEST names, run on the dedicated server until it quits (or for this many seconds of
+    /// game time); gives what was logged.
+    /// </summary>
+    private string SelfTest(string check, int seconds = 0)
     {
         Environment.SetEnvironmentVariable("U5_SELFTEST", check);
         try
@@ -61,7 +64,14 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
             return Play("SelfTest = true", true, game =>
             {
                 Assert.True(Player.m_localPlayer == null);
-                Assert.True(Host.Serve(50 * 600));
+                if (seconds > 0)
+                {
+                    Host.Frames(50 * seconds);
+                }
+                else
+                {
+                    Assert.True(Host.Serve(50 * 600));
+                }
             });
         }
         finally
@@ -92,5 +102,14 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
     {
         // Past 10.5 km the game lowers the sea; the zone's water volume there is at the Underworld's level.
         Assert.Matches(@"underworld self-test: water surface at [^\n]*: 30\.0, ground -?[\d.]+\r?\n", SelfTest("under"));
+    }
+
+    [Fact]
+    public void TheCrimeSelfTestFindsTheCastlesShacklesAndBallistaWhichAGuardMans()
+    {
+        string log = SelfTest("crime", 70);
+        Assert.Contains("townsfolk self-test shackles: 1 hanging chains at the castle", log);
+        Assert.Contains("townsfolk self-test ballista: 1 ballistas at the castle", log);
+        Assert.Contains("townsfolk self-test ballista: crew after the fight 1", log);
     }
 }
