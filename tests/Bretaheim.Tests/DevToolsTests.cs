@@ -105,6 +105,10 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
     }
 
     [Fact]
+    public void TheStorySelfTestSeesBlackthornGoIntoExileOnceLordBritishIsFreed() =>
+        Assert.Matches(@"story self-test freed on [\d-]+: Blackthorn gone into exile\r?\n", SelfTest("story"));
+
+    [Fact]
     public void TheCrimeSelfTestFindsTheCastlesShacklesAndBallistaWhichAGuardMans()
     {
         string log = SelfTest("crime", 70);
