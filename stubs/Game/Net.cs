@@ -1,5 +1,5 @@
 // Stand-in for the game's networking (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOVars, ZDOMan, ZRoutedRpc, ZPackage,
-// ZNetScene): one peer that is also the server. ZDOs are real key-value stores kept by ZDOMan; remote calls
+// ZNetScene): one peer that is also the server, whose characters are its players'. ZDOs are real key-value stores kept by ZDOMan; remote calls
 // run the handlers registered here; ZNetScene is the prefab registry and the list of network objects.
 using System;
 using System.Collections.Generic;
@@ -168,8 +168,9 @@ public class ZNet : MonoBehaviour
     public void SetReferencePosition(Vector3 pos) => self.m_refPos = pos;
     public Vector3 GetReferencePosition() => self.m_refPos;
 
+    /// <summary>The players' characters.</summary>
     public List<ZDO> GetAllCharacterZDOS() =>
-        Character.GetAllCharacters().Select(c => c.GetComponent<ZNetView>()?.GetZDO()).Where(z => z != null).ToList();
+        Player.GetAllPlayers().Select(c => c.GetComponent<ZNetView>()?.GetZDO()).Where(z => z != null).ToList();
 }
 
 /// <summary>Calls to a named handler on a peer: handlers take the sender's id, then the call's values.</summary>
