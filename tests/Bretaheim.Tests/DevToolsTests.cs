@@ -107,6 +107,14 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
     }
 
     [Fact]
+    public void TheTransportSelfTestSinksTheFrigateAndGoesOnToTheHorse()
+    {
+        string log = SelfTest("transport");
+        Assert.Contains("transport self-test sunk: gone;", log);
+        Assert.Contains("transport self-test horse: Horse tamed True", log);
+    }
+
+    [Fact]
     public void TheStorySelfTestSeesBlackthornGoIntoExileOnceLordBritishIsFreed() =>
         Assert.Matches(@"story self-test freed on [\d-]+: Blackthorn gone into exile\r?\n", SelfTest("story"));
 
