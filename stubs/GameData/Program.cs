@@ -28,7 +28,7 @@ namespace GameData
         const byte Deep = 1, Water = 2, Shallows = 3, Swamp = 4, Grass = 5, Scrub = 6, Forest = 10, Hills = 11, Peaks = 13,
             Hut = 16, Codex = 17, Keep = 18, Town = 20, Castle = 21, Dungeon = 22, Sphere = 0x29, Cave = 0x30, Floor = 0x44,
             LowWall = 0x4D, Wall = 0x4F, Secret = 0x53, TuneWall = 0x54, Telescope = 0x59, River = 0x60, Bridge = 0x6B, Table = 0x80,
-            Chair = 0x82, Grate = 0x87, BedHead = 0x88, BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Dresser = 0x96,
+            Chair = 0x82, Grate = 0x87, BedHead = 0x88, BedFoot = 0x89, Trunk = 0x8A, Pot = 0x8B, Hearth = 0x8C, Workbench = 0x92, Dresser = 0x96,
             Mirror = 0x9D, Well = 0xA1, Moongate = 0xA4, Grave = 0xA6, Harpsichord = 0xAE, Brazier = 0xB2, Door = 0xB8, Locked = 0xB9,
             Stairs = 0xC7, LadderUp = 0xC8, LadderDown = 0xC9, Falls = 0xD4, Fountain = 0xD8, Ballista = 0xDA, Shackles = 0xDB, Clock = 0xFA,
             Void = 0xFF, Rat = 144;
@@ -41,7 +41,7 @@ namespace GameData
             [LowWall] = "low wall", [Wall] = "wall", [Door] = "door", [LadderUp] = "ladder up", [LadderDown] = "ladder down",
             [Void] = "darkness", [Table] = "table", [Chair] = "chair", [BedHead] = "bed", [BedFoot] = "bed", [Locked] = "locked door",
             [Harpsichord] = "harpsichord", [Sphere] = "crystal sphere", [Secret] = "wall", [Telescope] = "telescope",
-            [Grate] = "grate", [Trunk] = "trunk", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
+            [Grate] = "grate", [Trunk] = "trunk", [Workbench] = "workbench", [Pot] = "pot", [Hearth] = "fireplace", [Dresser] = "dresser", [Mirror] = "mirror",
             [Well] = "well", [Grave] = "grave", [Brazier] = "brazier", [Stairs] = "stairs", [Fountain] = "fountain", [Clock] = "clock",
             [Codex] = "shrine", [River] = "river", [Bridge] = "bridge", [Moongate] = "moongate", [Falls] = "waterfall",
             [Ballista] = "ballista", [Shackles] = "shackles",
@@ -125,7 +125,7 @@ namespace GameData
         // shackles on its north wall; a ballista stands in the south street by the gate, facing out.
         // Thornwick's north-east house is its jail: a cell at (24..26, 3..5) behind a locked door at (25, 6) and a
         // secret wall at (25, 2), a hall below it with the jailer's chair, and at (25, 9) a grate down to a cellar with a
-        // ladder back up.
+        // ladder back up. Hollin's hut has a trunk and a workbench in its north-west house.
         static readonly (int Loc, int Z, int X, int Y, byte Tile)[] Cells = Room(4, 0, 23, 2, 27, 6).Concat(Room(4, -1, 22, 7, 28, 11))
             .Concat(Enumerable.Range(21, 8).Select(x => (2, 0, x, 23, x == 27 ? Door : Wall))).Concat(new (int, int, int, int, byte)[]
         {
@@ -135,7 +135,7 @@ namespace GameData
             (2, 0, 13, 13, Well), (2, 0, 18, 13, Fountain), (2, 0, 13, 18, Telescope), (2, 0, 18, 18, Grave),
             (17, 0, 9, 9, Stairs), (17, 0, 22, 3, Dresser), (17, 0, 23, 3, Trunk), (17, 0, 24, 3, Pot), (17, 0, 28, 5, Hearth),
             (17, 0, 28, 10, Brazier), (17, 0, 26, 3, Shackles), (17, 0, 15, 29, Ballista), (4, 0, 25, 2, Secret), (4, 0, 25, 6, Locked), (4, 0, 25, 9, Grate), (4, -1, 25, 9, LadderUp),
-            (4, 0, 22, 8, Chair),
+            (4, 0, 22, 8, Chair), (13, 0, 9, 10, Trunk), (13, 0, 10, 10, Workbench),
         }).ToArray();
 
         // A walled room from (x0, y0) to (x1, y1) on a floor of a location, its inside floored.

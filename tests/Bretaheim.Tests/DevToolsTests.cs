@@ -107,6 +107,14 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
     }
 
     [Fact]
+    public void TheHutSelfTestFindsTheHutsTrunkAndWorkbench()
+    {
+        string log = SelfTest("hut");
+        Assert.Contains("hut self-test chests: piece_chest_wood(Clone) [", log);
+        Assert.Contains("hut self-test crafting stations: 1 (piece_workbench(Clone))", log);
+    }
+
+    [Fact]
     public void TheTransportSelfTestSinksTheFrigateAndGoesOnToTheHorse()
     {
         string log = SelfTest("transport");
