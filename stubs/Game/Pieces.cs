@@ -89,14 +89,18 @@ public class WearNTear : MonoBehaviour, IDestructible
         health -= damage;
         if (health <= 0f)
         {
-            Remove();
+            Destroy(hit: null, blockDrop: false);
         }
 
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Remove()
+    public void Remove() => Destroy(hit: null, blockDrop: false);
+
+    /// <summary>Destroys the piece as damage does: its destroyed effect, m_onDestroyed, then the object is gone (the stand-in drops nothing, so blockDrop changes nothing).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Destroy(HitData hit, bool blockDrop)
     {
         m_destroyedEffect.Create(transform.position, transform.rotation);
         m_onDestroyed?.Invoke();
@@ -533,7 +537,8 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadCont
 
 public class Turret : MonoBehaviour, Hoverable, Interactable
 {
-    public class AmmoType
+    /// <summary>An ammo the turret takes and how it shows loaded (a value, as in the game: a missing one reads as empty).</summary>
+    public struct AmmoType
     {
         public ItemDrop m_ammo;
         public GameObject m_visual;
