@@ -1,8 +1,8 @@
 // Stand-in for the game's creatures (Character, Humanoid, Player, their AI, taming and saddles, status effects,
 // skills, hits, equipment looks): health, names, factions, inventories and effects as plain fields; the methods
-// the plug-in calls or patches with simple bodies (a hit takes health, death removes the creature, a character's
-// body walks along its move direction at its walk, run or jog speed, an attached player is kept at the attach
-// point, what the player controls gets their controls and is told when they let go, a creature that starts tamed
+// the plug-in calls or patches with simple bodies (a hit takes health; death, checked each frame, removes the
+// creature; a character's body walks along its move direction at its walk, run or jog speed, an attached player
+// is kept at the attach point, what the player controls gets their controls and is told when they let go, a creature that starts tamed
 // is tame, a saddle seats its rider, whose controls steer the mount, a swing of the weapon in hand strikes the
 // character before the attacker within its reach with the weapon's damages, a player lies in bed (in its ZDO),
 // sleeps and wakes).
@@ -116,12 +116,12 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
+    /// <summary>A hit takes health; death follows at the character's next check (its Update).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
     {
         m_lastHit = hit;
         SetHealth(GetHealth() - hit.GetTotalDamage());
-        CheckDeath();
     }
 
     /// <summary>Each physics step a character not attached sets its body's velocity along its move direction at its speed.</summary>

@@ -2,7 +2,7 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
-// the piece layer with a box collider of the bounds the plug-in's piece_geometry.json records or of their own, building
+// the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their own, building
 // pieces with their snap points) and object registries, a world, its generator, its zones around the spawn point, the
 // map, the clutter, the store, the local player and the camera, its chat and the console; then a console command and
 // a frame for each line. With --server it is the game's dedicated server instead (no local player or camera, no input
@@ -272,6 +272,9 @@ public static class Host
                         var collider = go.AddComponent<BoxCollider>();
                         collider.center = new Vector3(box.MinX + box.MaxX, box.MinY + box.MaxY, box.MinZ + box.MaxZ) / 2;
                         collider.size = new Vector3(box.SizeX, box.SizeY, box.SizeZ);
+                        // and its look: a mesh of the same bounds, drawn
+                        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(collider.center, collider.size) };
+                        go.AddComponent<MeshRenderer>();
                     }
 
                     break;

@@ -127,11 +127,13 @@ public class DevToolsTests : IClassFixture<GameDataFolder>
         Assert.Matches(@"story self-test freed on [\d-]+: Blackthorn gone into exile\r?\n", SelfTest("story"));
 
     [Fact]
-    public void TheCrimeSelfTestFindsTheCastlesShacklesAndBallistaWhichAGuardMans()
+    public void TheCrimeSelfTestFindsTheCastlesShacklesAndBallistaWhichAGuardMansThenTheRogueLivesOnToTheJailsLadders()
     {
-        string log = SelfTest("crime", 70);
+        string log = SelfTest("crime");
         Assert.Contains("townsfolk self-test shackles: 1 hanging chains at the castle", log);
         Assert.Contains("townsfolk self-test ballista: 1 ballistas at the castle", log);
         Assert.Contains("townsfolk self-test ballista: crew after the fight 1", log);
+        Assert.Contains("townsfolk self-test rogue upstairs: a blow landed", log);
+        Assert.Contains("townsfolk self-test jail: 4 baked ladders in Yew, 4 climbable", log);
     }
 }
