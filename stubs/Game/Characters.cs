@@ -2,10 +2,10 @@
 // skills, hits, equipment looks): health, names, factions, inventories and effects as plain fields; the methods
 // the plug-in calls or patches with simple bodies (a hit takes health; death, checked each frame, removes the
 // creature; a character's body walks along its move direction at its walk, run or jog speed, an attached player
-// is kept at the attach point, what the player controls gets their controls and is told when they let go, a creature that starts tamed
-// is tame, a saddle seats its rider, whose controls steer the mount, a swing of the weapon in hand strikes the
-// character before the attacker within its reach with the weapon's damages, a player lies in bed (in its ZDO),
-// sleeps and wakes).
+// is kept at the attach point, what the player controls gets their controls and is told when they let go, a
+// creature that starts tamed is tame, a saddle seats its rider, whose controls steer the mount, a swing of the
+// weapon in hand strikes the character before the attacker within its reach with the weapon's damages, a player
+// lies in bed (in its ZDO), sleeps and wakes).
 using System;
 using System.Collections.Generic;
 using System.Linq;
