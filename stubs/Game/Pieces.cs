@@ -472,8 +472,8 @@ public class Ship : MonoBehaviour
         }
 
         m_players.Clear();
-        m_players.AddRange(Player.GetAllPlayers().Where(p =>
-            p.GetControlledShip() == this || GetComponentsInChildren<BoxCollider>().Any(b => OnTop(b, p.transform.position))));
+        var hull = GetComponentsInChildren<BoxCollider>();
+        m_players.AddRange(Player.GetAllPlayers().Where(p => p.GetControlledShip() == this || hull.Any(b => OnTop(b, p.transform.position))));
         ApplyEdgeForce(fixedDeltaTime);
     }
 
