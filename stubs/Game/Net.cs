@@ -1,6 +1,7 @@
 // Stand-in for the game's networking (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOVars, ZDOMan, ZRoutedRpc, ZPackage,
-// ZNetScene): one peer that is also the server, whose characters are its players'. ZDOs are real key-value stores kept by ZDOMan; remote calls
-// run the handlers registered here; ZNetScene is the prefab registry and the list of network objects.
+// ZNetScene): one peer that is also the server, whose characters are its players'. ZDOs are real key-value stores
+// kept by ZDOMan; remote calls run the handlers registered here; ZNetScene is the prefab registry and the list of
+// network objects.
 using System;
 using System.Collections.Generic;
 using System.IO;
