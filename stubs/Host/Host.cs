@@ -5,8 +5,8 @@
 // the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their
 // own, building pieces with their snap points) and object registries, a world, its generator, its zones around the
 // spawn point, the map, the clutter, the store, the local player and the camera, its chat and the console; then a
-// console command and a frame for each line. With --server it is the game's dedicated server instead (no local player or camera, no input
-// read): it runs frames until the game quits or an hour of game time is over.
+// console command and a frame for each line. With --server it is the game's dedicated server instead (no local
+// player or camera, no input read): it runs frames until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
