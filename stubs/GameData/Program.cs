@@ -456,9 +456,9 @@ namespace GameData
 
         static bool Near(int x, int y, int cx, int cy, int r) => (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r;
 
-        // One island in the middle of the sea, with hills, a forest, a swamp by Gullhaven, a river running west to the sea
-        // along row 137 with a bridge and a waterfall, and moongates where the moonstones lie buried; and an isle with
-        // the Codex far to the south-east.
+        // One island in the middle of the sea, with hills, a forest, a swamp and a harbour by Gullhaven, a river running
+        // west to the sea along row 137 with a bridge and a waterfall, and moongates where the moonstones lie buried; and
+        // an isle with the Codex far to the south-east.
         static byte Terrain(int x, int y)
         {
             double dx = x - 128, dy = y - 128, a = Math.Atan2(dy, dx), r = Math.Sqrt(dx * dx + dy * dy);
@@ -467,6 +467,7 @@ namespace GameData
             if (r > shore + 6) return Deep;
             if (r > shore + 2) return Water;
             if (r > shore) return Shallows;
+            if (Near(x, y, 172, 203, 2)) return Water;
             if (y == 137 && x <= 62) return x == 50 ? Bridge : x == 54 ? Falls : River;
             if (y == 136 && x >= 96 && x <= 144 && x % 8 == 0) return Moongate;
             if (Near(x, y, 160, 100, 6)) return Peaks;
@@ -476,9 +477,11 @@ namespace GameData
             return (x * 7 + y * 3) % 17 == 0 ? Scrub : Grass;
         }
 
-        // Rock with winding caves and underground lakes, a patch of darkness in a cave and Stonewatch's cave.
+        // Rock with winding caves and underground lakes (two where the whirlpool and the falls come down), a patch of
+        // darkness in a cave and Stonewatch's cave.
         static byte Underground(int x, int y)
         {
+            if (Near(x, y, 34, 18, 2) || Near(x, y, 54, 138, 2)) return Water;
             if (Near(x, y, 58, 56, 2)) return Void;
             if (Near(x, y, 49, 58, 4)) return Cave;
             double v = Math.Sin(x * 0.11) + Math.Cos(y * 0.13) + 0.5 * Math.Sin((x + y) * 0.07);
@@ -638,13 +641,16 @@ namespace GameData
                     .Select(v => (byte)v).ToArray().CopyTo(o.Data, 16 + 0x13bd + 8 * i);
                 o.W(0x153c + 2 * i, i == 26 || i == 27 ? 2 : i == 22 || i == 23 ? 4 : i == 31 || i >= 33 && i <= 35 || i == 44 ? 32 : 0);
             }
+            // The spells' missiles and fields strike as items 48-54: Grav Por, Vas Flam, Xen Corp, then the poison, sleep,
+            // fire and energy fields.
+            new byte[] { 8, 16, 30, 6, 6, 10, 10 }.CopyTo(o.Data, 16 + 0x15fc + 48);
             foreach (var p in Places) { o.B(0x1e8a + p.N - 1, p.X); o.B(0x1eb2 + p.N - 1, p.Y); }
             for (int i = 0; i < 32; i++) o.B(0x1e1a + i, mapStart[i]);
             for (int i = 0; i < 256; i++) o.B(0x3876 + i, chunkMap[i]);
             for (int d = 0; d < 28; d++) { o.B(0x1eda + 2 * d, '0' + d * 8 / 28); o.B(0x1edb + 2 * d, '0' + d * 16 / 28 % 8); }
             // Each shop is the first of its trade's towns: its name and keeper. The armoury's stock; the reagents' costs
             // and amounts; the inn's rate and its bed at (28, 21); the guild's gems and torches; the horse; the healing
-            // and the cure; the frigate, the skiff and the dock at (173, 207) on the world map.
+            // and the cure; the frigate, the skiff and the dock at (172, 202) on the world map.
             foreach (var (trade, loc, name, keeper) in Shops)
             {
                 o.B(0x23ca + 16 * trade, loc);
@@ -663,8 +669,8 @@ namespace GameData
             o.B(15758, 10);
             o.W(19814, 800);
             o.W(19822, 150);
-            o.B(19830, 173);
-            o.B(19834, 207);
+            o.B(19830, 172);
+            o.B(19834, 202);
             // The tavern (style 0): the letters of its meal, wine, rations and gossip, the meal's and the rations'
             // prices, six wines, and 26 words to ask about, at 2 gold, two of them naming someone to ask in the dunes.
             o.B(19486, 'M');

@@ -131,6 +131,33 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void GravPorCastAtAGiantRatWoundsIt()
+    {
+        StandBy(Britannia.TileCentre(140, 150));
+        var others = Character.GetAllCharacters().ToList();
+        Assert.Equal("Giant Rat (Boar)", Host.Run("u5 encounter 20"));
+        var rat = Character.GetAllCharacters().Except(others).Single(c => c.m_name == "Giant Rat");
+        var avatar = AvatarStats.Mine;
+        avatar.Made = true;
+        avatar.Intelligence = avatar.Mana = 15;
+        avatar.Save(Me.m_customData);
+        Host.Run("u5 pouch give spell 1 10");
+        Host.Run("u5 pouch ready 1");
+        // The armour of the rat may take a whole roll: cast again until it bleeds.
+        for (int cast = 0; cast < 10 && rat.GetHealth() == rat.GetMaxHealth(); cast++)
+        {
+            Me.transform.rotation = Quaternion.LookRotation(rat.GetCenterPoint() - Me.GetEyePoint());
+            Host.Frames(1);
+            Host.Run("u5 key cast");
+            Assert.Contains(Said(), m => m.StartsWith("Grav Por!"));
+        }
+
+        Assert.InRange(rat.GetHealth(), 1f, rat.GetMaxHealth() - 1f);
+        Me.transform.rotation = Quaternion.identity;
+        UnityEngine.Object.Destroy(rat.gameObject);
+    }
+
+    [Fact]
     public void PressAnswersTheTalkPanelOfATownspersonTalkedTo()
     {
         var fen = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.Location == 13);

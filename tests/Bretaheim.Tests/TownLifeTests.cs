@@ -15,18 +15,18 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
     private static int Count(string prefab) => Pack.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
     /// <summary>
-    /// In Harrowgate at this hour of a day no Shadowlord is there (his presence sways its folk or robs), beside this
-    /// townsperson, talking.
+    /// In Harrowgate (or this town) at this hour of a day no Shadowlord is there (his presence sways its folk or robs),
+    /// beside this townsperson, talking.
     /// </summary>
-    private static TownNpc Talk(string who, int hour)
+    private static TownNpc Talk(string who, int hour, int location = 2)
     {
-        var town = Plugin.U5.Location(2);
+        var town = Plugin.U5.Location(location);
         Host.Run($"u5 under surface {town.X} {town.Y}");
         do
         {
             ZNet.instance.SetNetTime(Calendar.Seconds + Calendar.SecondsUntil(hour));
         }
-        while (Shadowlords.In(2) >= 0);
+        while (Shadowlords.In(location) >= 0);
 
         Host.Frames(50);
         var npc = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == who);
@@ -66,6 +66,32 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         Assert.Equal((offers[helm].m_price, 0), (Coins, Count("U5_IronHelm")));
         Assert.True(offers[helm].m_price > 0);
         StoreGui.instance.Hide();
+    }
+
+    [Fact]
+    public void RationsBoughtAtGullhavensTavernAreEatenAtTheNextMealtime()
+    {
+        var barkeep = Talk("Barkeep", 10, 6);
+        var barley = ObjectDB.instance.GetItemPrefab("Barley");
+        string name = barley.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        int had = Pack.CountItems(name);
+        Pack.RemoveItem(name, had);
+        Press("Rations");
+        var wares = barkeep.ShopTrader().m_items;
+        int food = wares.FindIndex(w => w.m_prefab.name == UltimaItems.Map.Special("Food").Prefab);
+        StoreGui.instance.SelectItem(food, false);
+        Pack.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), wares[food].m_price);
+        StoreGui.instance.m_buyButton.onClick.Invoke();
+        StoreGui.instance.Hide();
+        int rations = Pack.CountItems(name);
+        float health = Me.GetHealth();
+
+        // Only the rations bought are in the pack: at noon one is eaten, and no starving takes health.
+        ZNet.instance.SetNetTime(Calendar.Seconds + Calendar.SecondsUntil(12));
+        Host.Frames(150);
+        Assert.Equal(rations - 1, Pack.CountItems(name));
+        Assert.True(Me.GetHealth() >= health);
+        Pack.AddItem(barley, had);
     }
 
     [Fact]

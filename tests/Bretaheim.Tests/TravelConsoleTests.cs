@@ -123,6 +123,13 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
 
             Assert.True(Britannia.InUnderworld(skiff.transform.position));
             Assert.Same(skiff, Ship.GetLocalShip());
+            // Thrown up out of the pool, it comes down afloat on the lake at the whirlpool's landing, tile (34,18).
+            Host.Frames(250);
+            var landed = skiff.transform.position;
+            float sea = ZoneSystem.instance.m_waterLevel;
+            Assert.Equal((34, 18, -1), Britannia.Tile(landed));
+            Assert.InRange(landed.y, sea - 1f, sea + 1f);
+            Assert.True(ZoneSystem.instance.GetGroundHeight(landed) < sea - 1f);
         }
         finally
         {
