@@ -193,29 +193,66 @@ public class Humanoid : Character
 
     /// <summary>
     /// Swings the weapon in hand (a second's swing, none while one lasts): it strikes the target (the AI's) or else the
-    /// nearest other character before the attacker, if within the weapon's reach, with the weapon's damages.
+    /// nearest other character before the attacker, if within the weapon's reach, and the nearest piece, tree, rock or
+    /// other destructible in that reach before it, with the weapon's damages. An attack with a projectile fires it
+    /// instead, at the target or along the facing; a secondary attack throws the weapon itself (a spear), which
+    /// leaves the hand.
     /// </summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         var weapon = GetCurrentWeapon();
-        if (weapon == null || InAttack())
+        if (weapon == null || InAttack() || secondaryAttack && !weapon.HaveSecondaryAttack())
         {
             return false;
         }
 
         attackEnd = Time.time + 1f;
-        float reach = Mathf.Max(weapon.m_shared.m_aiAttackRange, weapon.m_shared.m_attack.m_attackRange) + GetRadius();
+        var attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        if (attack.m_attackProjectile != null)
+        {
+            Fire(weapon, attack, target, secondaryAttack);
+            return true;
+        }
+
+        float reach = Mathf.Max(weapon.m_shared.m_aiAttackRange, attack.m_attackRange) + GetRadius();
         var struck = target ?? GetAllCharacters().Where(c => c != this && Vector3.Dot(c.transform.position - transform.position, transform.forward) > 0f)
             .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
         if (struck != null && Vector3.Distance(struck.transform.position, transform.position) <= reach + struck.GetRadius())
         {
-            var hit = new HitData { m_damage = weapon.m_shared.m_damages, m_point = struck.GetCenterPoint(), m_skill = weapon.m_shared.m_skillType,
-                m_dir = (struck.transform.position - transform.position).normalized };
-            hit.SetAttacker(this);
-            struck.Damage(hit);
+            struck.Damage(Hit(weapon, struck.GetCenterPoint(), (struck.transform.position - transform.position).normalized));
         }
 
+        var swept = Physics.SphereCastAll(GetCenterPoint(), 0.2f, transform.forward, reach, -1, QueryTriggerInteraction.Ignore)
+            .FirstOrDefault(h => h.collider.GetComponentInParent<Character>() == null && h.collider.GetComponentInParent<IDestructible>() != null);
+        swept.collider?.GetComponentInParent<IDestructible>().Damage(Hit(weapon, swept.point, transform.forward));
         return true;
+    }
+
+    /// <summary>A hit of the weapon's damages by this attacker.</summary>
+    private HitData Hit(ItemDrop.ItemData weapon, Vector3 point, Vector3 dir)
+    {
+        var hit = new HitData { m_damage = weapon.m_shared.m_damages, m_point = point, m_skill = weapon.m_shared.m_skillType, m_dir = dir };
+        hit.SetAttacker(this);
+        return hit;
+    }
+
+    /// <summary>Fires the attack's projectile from the eyes with the weapon's hit; a thrown weapon goes with it, out of the inventory.</summary>
+    private void Fire(ItemDrop.ItemData weapon, Attack attack, Character target, bool thrown)
+    {
+        var from = GetEyePoint() + transform.forward * 0.5f;
+        var dir = target != null ? (target.GetCenterPoint() - from).normalized : transform.forward;
+        var shot = Instantiate(attack.m_attackProjectile, from, Quaternion.LookRotation(dir)).GetComponent<Projectile>();
+        var item = thrown ? weapon.Clone() : null;
+        if (thrown)
+        {
+            item.m_stack = 1;
+            UnequipItem(weapon);
+            m_inventory.RemoveOneItem(weapon);
+        }
+
+        var hit = Hit(weapon, from, dir);
+        hit.m_ranged = true;
+        shot?.Setup(this, dir * attack.m_projectileVel, 10f, hit, item, null);
     }
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -784,6 +821,7 @@ public class HitData
     public Character GetAttacker() => attacker;
     public void SetAttacker(Character character) => attacker = character;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
+    public HitData Clone() => (HitData)MemberwiseClone();
 }
 
 namespace SoftReferenceableAssets

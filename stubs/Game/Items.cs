@@ -91,12 +91,14 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-/// <summary>How a weapon attacks: its animation, reach and projectile.</summary>
+/// <summary>How a weapon attacks: its animation, reach and projectile, and the speed it is fired at.</summary>
+[Serializable]
 public class Attack
 {
     public string m_attackAnimation = "";
     public float m_attackRange = 1.5f;
     public GameObject m_attackProjectile;
+    public float m_projectileVel = 20f;
 }
 
 public class Inventory
@@ -295,8 +297,10 @@ public class Recipe : ScriptableObject
 }
 
 /// <summary>Effects played at a spot: a copy of each enabled prefab.</summary>
+[Serializable]
 public class EffectList
 {
+    [Serializable]
     public class EffectData
     {
         public GameObject m_prefab;

@@ -384,30 +384,38 @@ public class Destructible : MonoBehaviour, IDestructible
     public DestructibleType GetDestructibleType() => m_destructibleType;
 }
 
-public class MineRock : MonoBehaviour
+public class MineRock : MonoBehaviour, IDestructible
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 }
 
-public class MineRock5 : MonoBehaviour
+public class MineRock5 : MonoBehaviour, IDestructible
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 }
 
-public class TreeBase : MonoBehaviour
+public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 }
 
-public class TreeLog : MonoBehaviour
+public class TreeLog : MonoBehaviour, IDestructible
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { }
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 }
 
 public class Trader : MonoBehaviour
@@ -552,20 +560,55 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
     public float m_horizontalAngle = 25f;
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
+    private ZNetView m_nview;
+    private Character m_target;
+    private GameObject m_lastProjectile;
     private float cooldown;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register<ZDOID>("RPC_SetTarget", RPC_SetTarget);
+    }
+
+    /// <summary>Each frame it takes its target and its cooldown runs down.</summary>
+    private void Update()
+    {
+        UpdateTarget(Time.deltaTime);
+        cooldown = Mathf.Max(0f, cooldown - Time.deltaTime);
+    }
 
     public bool IsCoolingDown() => cooldown > 0f;
 
-    /// <summary>Fires the default ammo's projectile along the turret's facing.</summary>
+    /// <summary>
+    /// Fires the default ammo's attack projectile from its eye, at its target or else along its facing (the turret is
+    /// taken as turned to it): a turret's hit, of the ammo's damages.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootProjectile()
     {
-        var shot = m_defaultAmmo != null ? Instantiate(m_defaultAmmo.gameObject, transform.position + transform.forward, transform.rotation) : null;
+        var ammo = m_defaultAmmo?.m_itemData;
+        var attack = ammo?.m_shared.m_attack;
+        if (attack?.m_attackProjectile == null)
+        {
+            return;
+        }
+
+        var from = m_eye != null ? m_eye.transform.position : transform.position + Vector3.up * 1.5f;
+        var dir = m_target != null ? (m_target.GetCenterPoint() - from).normalized : transform.forward;
+        m_lastProjectile = Instantiate(attack.m_attackProjectile, from, Quaternion.LookRotation(dir));
+        var hit = new HitData { m_damage = ammo.m_shared.m_damages, m_hitType = HitData.HitType.Turret, m_ranged = true };
+        m_lastProjectile.GetComponent<Projectile>()?.Setup(null, dir * attack.m_projectileVel, 0f, hit, null, ammo);
         cooldown = 2f;
     }
 
+    /// <summary>Where the game's turret seeks its own target (the plug-in's ballista aims here, through its patch); not stood in for.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateTarget(float dt) => cooldown = Mathf.Max(0f, cooldown - dt);
+    private void UpdateTarget(float dt) { }
+
+    /// <summary>The target every peer takes (none for ZDOID.None).</summary>
+    private void RPC_SetTarget(long sender, ZDOID character) =>
+        m_target = ZNetScene.instance?.FindInstance(character)?.GetComponent<Character>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt) => false;
@@ -579,6 +622,10 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => "$piece_turret";
 }
 
+/// <summary>
+/// A shot in flight: each frame it moves by its velocity (pulled down by its gravity) and hits the first collider or
+/// character in its way, until its time is up.
+/// </summary>
 public class Projectile : MonoBehaviour
 {
     public float m_aoe;
@@ -589,28 +636,97 @@ public class Projectile : MonoBehaviour
     public GameObject m_spawnOnHit;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public EffectList m_hitEffects = new EffectList();
-    private Character owner;
+    private Character m_owner;
     private Vector3 velocity;
     private HitData hitData;
 
+    /// <summary>Sets it flying: its owner, velocity and hit, and the item thrown (which lands where it hits).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        this.owner = owner;
+        m_owner = owner;
         this.velocity = velocity;
         this.hitData = hitData;
+        m_spawnItem = item;
     }
 
-    /// <summary>Where it hits: what it spawns on a hit is made there, and the projectile is gone.</summary>
+    private void Update()
+    {
+        float dt = Time.deltaTime;
+        m_ttl -= dt;
+        if (hitData == null || m_ttl <= 0f)
+        {
+            ZNetScene.instance?.Destroy(gameObject);
+            return;
+        }
+
+        velocity += Vector3.down * m_gravity * dt;
+        Vector3 from = transform.position, dir = velocity.normalized;
+        float step = velocity.magnitude * dt;
+        var wall = Physics.RaycastAll(from, dir, step, -1).FirstOrDefault(h => !h.collider.isTrigger && h.collider.GetComponentInParent<Character>() == null);
+        float near = wall.collider != null ? wall.distance : step;
+        Collider struck = wall.collider;
+        foreach (var c in Character.GetAllCharacters())
+        {
+            // its body: upright, a metre either side of its centre, as wide as its radius
+            var centre = c.GetCenterPoint();
+            float along = Mathf.Clamp(Vector3.Dot(centre - from, dir), 0f, step);
+            var off = from + dir * along - centre;
+            if (c != m_owner && !c.IsDead() && along < near && Mathf.Abs(off.y) <= 1f && new Vector3(off.x, 0f, off.z).magnitude <= c.GetRadius())
+            {
+                near = along;
+                struck = c.GetComponent<Collider>();
+            }
+        }
+
+        transform.position = from + dir * near;
+        if (struck != null)
+        {
+            OnHit(struck, transform.position, false, -dir);
+        }
+    }
+
+    /// <summary>
+    /// Where it hits: what it struck takes its damage (a character, or a piece, tree or rock), and with m_aoe every other
+    /// character within that radius, credited to its owner; its effects and what it spawns are made there, the item it
+    /// carries lands there, and the projectile is gone.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
+        var character = collider?.GetComponentInParent<Character>();
+        hitData.m_point = hitPoint;
+        hitData.m_dir = -normal;
+        hitData.SetAttacker(m_owner);
+        if (character != null)
+        {
+            character.Damage(hitData.Clone());
+        }
+        else
+        {
+            collider?.GetComponentInParent<IDestructible>()?.Damage(hitData.Clone());
+        }
+
+        foreach (var c in Character.GetAllCharacters().ToList())
+        {
+            if (m_aoe > 0f && c != character && c != m_owner && Vector3.Distance(c.GetCenterPoint(), hitPoint) <= m_aoe)
+            {
+                c.Damage(hitData.Clone());
+            }
+        }
+
+        m_hitEffects.Create(hitPoint, Quaternion.identity);
         if (m_spawnOnHit != null)
         {
             Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
         }
 
-        Destroy(gameObject);
+        if (m_respawnItemOnHit && m_spawnItem != null)
+        {
+            ItemDrop.DropItem(m_spawnItem, m_spawnItem.m_stack, hitPoint, transform.rotation);
+        }
+
+        ZNetScene.instance?.Destroy(gameObject);
     }
 }
 

@@ -215,6 +215,8 @@ public static class Host
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
+        // settings that name another prefab (a death effect, a thrown weapon's projectile), made once all are
+        var later = new List<Action>();
         foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "prefabs.txt")))
         {
             string[] w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -246,12 +248,26 @@ public static class Host
                         w = w[..^1];
                     }
 
-                    // its type, then a weapon's damages (blunt=12)
+                    // its type, then a weapon's damages (blunt=12), its skill (skill=Spears) and the projectile it is
+                    // thrown as, its secondary attack (throw=spear_projectile)
                     shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
                     object damages = shared.m_damages;
                     foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
                     {
-                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        if (d[0] == "skill")
+                        {
+                            shared.m_skillType = Enum.Parse<Skills.SkillType>(d[1]);
+                        }
+                        else if (d[0] == "throw")
+                        {
+                            var attack = shared.m_secondaryAttack;
+                            attack.m_attackAnimation = "throw";
+                            later.Add(() => attack.m_attackProjectile = list.Find(p => p.name == d[1]));
+                        }
+                        else
+                        {
+                            typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        }
                     }
 
                     shared.m_damages = (HitData.DamageTypes)damages;
@@ -292,9 +308,17 @@ public static class Host
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
                 var on = path.Length == 1 ? go : go.transform.Find(path[0])?.gameObject ?? Prefab(path[0], go.transform);
                 var component = on.GetComponent(type) ?? on.AddComponent(type);
-                if (set.Length == 2)
+                var field = set.Length == 2 ? type.GetField(part[1]) : null;
+                if (field?.FieldType == typeof(EffectList))
                 {
-                    var field = type.GetField(part[1]);
+                    // effects named, each a prefab (Humanoid.m_deathEffects=Troll_ragdoll)
+                    later.Add(() => field.SetValue(component, new EffectList
+                    {
+                        m_effectPrefabs = set[1].Split(',').Select(n => new EffectList.EffectData { m_prefab = list.Find(p => p.name == n) }).ToArray(),
+                    }));
+                }
+                else if (set.Length == 2)
+                {
                     var property = type.GetProperty(part[1]);
                     object value = Value(set[1], field?.FieldType ?? property.PropertyType);
                     if (field != null)
@@ -316,6 +340,7 @@ public static class Host
             list.Add(go);
         }
 
+        later.ForEach(set => set());
         return list;
     }
 

@@ -131,6 +131,25 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void DissolveCastInAFightTakesAwayTheRockLookedAt()
+    {
+        StandBy(Britannia.TileCentre(128, 128));
+        var rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Rock_4"), Me.transform.position + Me.transform.forward * 5f, Quaternion.identity);
+        // An Ylem is cast only in a fight: an orc behind the player.
+        var orc = UltimaCreatures.Spawn(32, Me.transform.position - Me.transform.forward * 3f);
+        var avatar = AvatarStats.Mine;
+        avatar.Made = true;
+        avatar.Mana = Mathf.Max(avatar.Mana, 5);
+        avatar.Save(Me.m_customData);
+        Host.Run("u5 pouch give spell 5 1");
+        Host.Run("u5 pouch ready 5");
+        Host.Run("u5 key cast");
+        ZNetScene.instance.Destroy(orc.gameObject);
+        Assert.Contains(Said(), m => m.StartsWith("An Ylem!"));
+        Assert.True(rock == null);
+    }
+
+    [Fact]
     public void PressAnswersTheTalkPanelOfATownspersonTalkedTo()
     {
         var fen = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.Location == 13);

@@ -4,7 +4,10 @@ using Bretaheim.WorldGen;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the gem.</summary>
+/// <summary>
+/// The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the castle's
+/// ballista, Thornwick's secret wall, the gem.
+/// </summary>
 [Collection("Game")]
 public class TownLifeTests : IClassFixture<BritanniaWorld>
 {
@@ -111,6 +114,43 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         var ring = Pack.AddItem("U5_IronRing", 1, 1, 0, 0L, "", false, false);
         Me.UseItem(Pack, ring, true);
         Assert.True(ring.m_equipped);
+    }
+
+    [Fact]
+    public void TheCastlesBallistaFiredByThePlayerKillsAnOrcWithItsExplosiveBoltAndThePlayerHasTheExperience()
+    {
+        var castle = Plugin.U5.Location(17);
+        Host.Run($"u5 under surface {castle.X} {castle.Y}");
+        Host.Frames(50);
+        var ballista = Object.FindObjectsByType<TownBallista>(FindObjectsSortMode.None).Single();
+        Me.TeleportTo(ballista.transform.position - ballista.transform.forward * 2f, ballista.transform.rotation, false);
+        var at = ballista.transform.position + ballista.transform.forward * 20f;
+        var orc = UltimaCreatures.Spawn(32, at + Vector3.up * (ZoneSystem.instance.GetGroundHeight(at) + 0.2f - at.y));
+        int experience = AvatarStats.Mine.Experience + Bretaheim.Data.Avatar.ExperienceFor(UltimaCreatures.Of(orc));
+        // Wounded: the made-up orc has 1000 health, the bolt does 400. A guard comes to man the ballista and aims it.
+        orc.SetHealth(300f);
+        Host.Frames(60);
+        Assert.Same(orc, HarmonyLib.Traverse.Create(ballista.GetComponent<Turret>()).Field("m_target").GetValue<Character>());
+        Assert.True(ballista.GetComponent<Turret>().Interact(Me, false, false));
+        Host.Frames(100);
+        Crime.Clear(Me);
+        Assert.True(orc == null);
+        Assert.Equal(experience, AvatarStats.Mine.Experience);
+    }
+
+    [Fact]
+    public void StrikingThornwicksSecretWallRevealsIt()
+    {
+        var town = Plugin.U5.Location(4);
+        Host.Run($"u5 under surface {town.X} {town.Y}");
+        Host.Frames(50);
+        var wall = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+            .First(w => w.GetComponent<ZNetView>().GetZDO().GetInt(TownDoors.SecretKey) != 0);
+        Me.TeleportTo(wall.transform.position + wall.transform.forward * 1.5f, Quaternion.LookRotation(-wall.transform.forward), false);
+        Host.Frames(2);
+        Assert.True(Me.StartAttack(null, false));
+        Host.Frames(2);
+        Assert.True(wall == null);
     }
 
     [Fact]
