@@ -4,7 +4,8 @@
 // creature; a character's body walks along its move direction at its walk, run or jog speed, an attached player
 // is kept at the attach point, what the player controls gets their controls and is told when they let go, a
 // creature that starts tamed is tame, a saddle seats its rider, whose controls steer the mount, a swing of the
-// weapon in hand strikes the character before the attacker within its reach with the weapon's damages, a player
+// weapon in hand strikes the character before the attacker within its reach with the weapon's damages, and the
+// piece, tree or rock there; an attack with a projectile fires it, a secondary one throws the weapon; a player
 // lies in bed (in its ZDO), sleeps and wakes).
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,8 @@
 // and trees, Trader, Ship and its helm, Turret, Projectile, portals, drops): fields the plug-in reads and sets,
 // and the methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship runs
 // its CustomFixedUpdate at each physics step, floating at the water's surface and knowing who is aboard, and its
-// helm seats the player who uses it).
+// helm seats the player who uses it; a turret takes the target sent to it and fires its ammo's projectile, which
+// flies by its velocity and hits what is in its way, and with m_aoe every character near, for its owner).
 using System;
 using System.Collections.Generic;
 using System.Linq;

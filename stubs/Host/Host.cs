@@ -1,12 +1,13 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
-// the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their
-// own, building pieces with their snap points) and object registries, a world, its generator, its zones around the
-// spawn point, the map, the clutter, the store, the local player and the camera, its chat and the console; then a
-// console command and a frame for each line. With --server it is the game's dedicated server instead (no local
-// player or camera, no input read): it runs frames until the game quits or an hour of game time is over.
+// beside this program; items of their type, weapons with their damages, skill and thrown projectile, creatures on the
+// character layer, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
+// piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
+// its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
+// its chat and the console; then a console command and a frame for each line. With --server it is the game's
+// dedicated server instead (no local player or camera, no input read): it runs frames until the game quits or an hour
+// of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -203,9 +204,10 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, an item's type and a weapon's damages, a piece's box as piece_geometry.json measures it,
-    /// then any more components the prefab has, on it or on a child, each with a field or property it sets where given (one
-    /// component of a type on each object); a piece then takes its shape); `status` lines are the game's status effects.
+    /// components the kind gives, an item's type and a weapon's damages, skill and thrown projectile, a piece's box as
+    /// piece_geometry.json measures it, then any more components the prefab has, on it or on a child, each with a field or
+    /// property it sets where given (effects as the prefabs named; one component of a type on each object); a piece then
+    /// takes its shape); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
