@@ -1,12 +1,13 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
-// the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their
-// own, building pieces with their snap points) and object registries, a world, its generator, its zones around the
-// spawn point, the map, the clutter, the store, the local player and the camera, its chat and the console; then a
-// console command and a frame for each line. With --server it is the game's dedicated server instead (no local
-// player or camera, no input read): it runs frames until the game quits or an hour of game time is over.
+// beside this program; items of their type, weapons with their damages, skill and thrown projectile, creatures on the
+// character layer, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
+// piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
+// its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
+// its chat and the console; then a console command and a frame for each line. With --server it is the game's
+// dedicated server instead (no local player or camera, no input read): it runs frames until the game quits or an hour
+// of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -203,9 +204,10 @@ public static class Host
 
     /// <summary>
     /// The player's prefab and the game's prefabs listed in prefabs.txt (`kind name [Component ...]` a line: the
-    /// components the kind gives, an item's type and a weapon's damages, a piece's box as piece_geometry.json measures it,
-    /// then any more components the prefab has, on it or on a child, each with a field or property it sets where given (one
-    /// component of a type on each object); a piece then takes its shape); `status` lines are the game's status effects.
+    /// components the kind gives, an item's type and a weapon's damages, skill and thrown projectile, a piece's box as
+    /// piece_geometry.json measures it, then any more components the prefab has, on it or on a child, each with a field or
+    /// property it sets where given (effects as the prefabs named; one component of a type on each object); a piece then
+    /// takes its shape); `status` lines are the game's status effects.
     /// </summary>
     private static List<GameObject> Prefabs(Transform holder, List<StatusEffect> effects)
     {
@@ -215,6 +217,8 @@ public static class Host
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
+        // settings that name another prefab (a death effect, a thrown weapon's projectile), made once all are
+        var later = new List<Action>();
         foreach (var line in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "prefabs.txt")))
         {
             string[] w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
@@ -246,12 +250,26 @@ public static class Host
                         w = w[..^1];
                     }
 
-                    // its type, then a weapon's damages (blunt=12)
+                    // its type, then a weapon's damages (blunt=12), its skill (skill=Spears) and the projectile it is
+                    // thrown as, its secondary attack (throw=spear_projectile)
                     shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
                     object damages = shared.m_damages;
                     foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
                     {
-                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        if (d[0] == "skill")
+                        {
+                            shared.m_skillType = Enum.Parse<Skills.SkillType>(d[1]);
+                        }
+                        else if (d[0] == "throw")
+                        {
+                            var attack = shared.m_secondaryAttack;
+                            attack.m_attackAnimation = "throw";
+                            later.Add(() => attack.m_attackProjectile = list.Find(p => p.name == d[1]));
+                        }
+                        else
+                        {
+                            typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        }
                     }
 
                     shared.m_damages = (HitData.DamageTypes)damages;
@@ -292,9 +310,17 @@ public static class Host
                     ?? throw new ArgumentException($"prefabs.txt: no component {part[0]} for {w[1]}");
                 var on = path.Length == 1 ? go : go.transform.Find(path[0])?.gameObject ?? Prefab(path[0], go.transform);
                 var component = on.GetComponent(type) ?? on.AddComponent(type);
-                if (set.Length == 2)
+                var field = set.Length == 2 ? type.GetField(part[1]) : null;
+                if (field?.FieldType == typeof(EffectList))
                 {
-                    var field = type.GetField(part[1]);
+                    // effects named, each a prefab (Humanoid.m_deathEffects=Troll_ragdoll)
+                    later.Add(() => field.SetValue(component, new EffectList
+                    {
+                        m_effectPrefabs = set[1].Split(',').Select(n => new EffectList.EffectData { m_prefab = list.Find(p => p.name == n) }).ToArray(),
+                    }));
+                }
+                else if (set.Length == 2)
+                {
                     var property = type.GetProperty(part[1]);
                     object value = Value(set[1], field?.FieldType ?? property.PropertyType);
                     if (field != null)
@@ -316,6 +342,7 @@ public static class Host
             list.Add(go);
         }
 
+        later.ForEach(set => set());
         return list;
     }
 
