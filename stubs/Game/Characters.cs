@@ -5,7 +5,8 @@
 // is kept at the attach point, what the player controls gets their controls and is told when they let go, a
 // creature that starts tamed is tame, a saddle seats its rider, whose controls steer the mount, a swing of the
 // weapon in hand strikes the character before the attacker within its reach with the weapon's damages, a player
-// lies in bed (in its ZDO), sleeps and wakes).
+// lies in bed (in its ZDO), sleeps and wakes, and eats food only if CanEat lets them; each frame the item in hand
+// wears by its drain, a torch burns down, and the local player finds what they look at).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -191,6 +192,16 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon() => rightItem ?? m_unarmedWeapon?.m_itemData;
     public bool InAttack() => Time.time < attackEnd;
 
+    /// <summary>Each frame, after the death check, the item in hand wears if it is one that does (a torch burns).</summary>
+    protected override void Update()
+    {
+        base.Update();
+        if (rightItem != null && rightItem.m_shared.m_useDurability)
+        {
+            DrainEquipedItemDurability(rightItem, Time.deltaTime);
+        }
+    }
+
     /// <summary>
     /// Swings the weapon in hand (a second's swing, none while one lasts): it strikes the target (the AI's) or else the
     /// nearest other character before the attacker, if within the weapon's reach, with the weapon's damages.
@@ -238,11 +249,17 @@ public class Humanoid : Character
         }
     }
 
+    /// <summary>A consumable is eaten (a player eats food only if they can), an equipable item put on or off.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
+            if (item.m_shared.m_food > 0f && this is Player player && !player.CanEat(item, true))
+            {
+                return;
+            }
+
             (inventory ?? m_inventory).RemoveOneItem(item);
         }
         else if (item.IsEquipable())
@@ -273,8 +290,17 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropInvalidItems() { }
 
+    /// <summary>The item wears by its drain; worn out, it breaks and is put away.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt) => item.m_durability = Mathf.Max(0f, item.m_durability - dt);
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
+    {
+        item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt * Game.m_durabilityRate);
+        if (item.m_durability <= 0f)
+        {
+            Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize("$msg_broke", item.m_shared.m_name), 0, item.GetIcon());
+            UnequipItem(item);
+        }
+    }
 }
 
 public class Player : Humanoid
@@ -296,6 +322,9 @@ public class Player : Humanoid
     private Transform attachPoint;
 
     public float m_baseHP = 25f;
+    public float m_maxInteractDistance = 5f;
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -315,13 +344,17 @@ public class Player : Humanoid
         s_players.Add(this);
     }
 
-    /// <summary>The local player's maximum health is set anew each frame, as the game does from its base health and food.</summary>
+    /// <summary>
+    /// Each frame the local player's maximum health is set anew, as the game does from its base health and food, and what
+    /// they look at is found.
+    /// </summary>
     protected override void Update()
     {
         base.Update();
         if (this == m_localPlayer)
         {
             SetMaxHealth(m_baseHP, true);
+            FindHoverObject(out m_hovering, out m_hoveringCreature);
         }
     }
 
@@ -335,6 +368,7 @@ public class Player : Humanoid
         }
     }
 
+    public GameObject GetHoverObject() => m_hovering;
     public string GetPlayerName() => playerName;
     public long GetPlayerID() => playerId;
     public int GetPlayerModel() => m_modelIndex;
@@ -454,11 +488,30 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EdgeOfWorldKill(float dt) { }
 
+    /// <summary>
+    /// What the player looks at: the first solid thing, not the player, that a ray from the camera along its look meets
+    /// within ten metres, the hover if within reach of the eyes, and the creature it is.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
         hoverCreature = null;
+        var eye = GameCamera.instance?.transform;
+        if (eye == null)
+        {
+            return;
+        }
+
+        foreach (var hit in Physics.RaycastAll(eye.position, eye.forward, 10f))
+        {
+            if (!hit.collider.isTrigger && hit.collider.GetComponentInParent<Player>() != this)
+            {
+                hoverCreature = hit.collider.GetComponentInParent<Character>();
+                hover = Vector3.Distance(GetEyePoint(), hit.point) < m_maxInteractDistance ? hit.collider.gameObject : null;
+                return;
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -3,6 +3,7 @@
 // AudioMan): console commands are registered and run by name with their output kept in lines; messages,
 // texts and requests are kept in fields; a key is down only in the frame after the host presses it. The store lists
 // its trader's items and buys the one selected for its price in coins; its sell button sells an item for its value.
+// The console's say says the rest of its line aloud in the chat; the menu, in the host's scene, runs each frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,10 +41,16 @@ public class Terminal : MonoBehaviour
     private static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public List<string> m_chatBuffer = new List<string>();
 
-    /// <summary>Registers the game's own commands (here: devcommands, which switches the cheats on and off).</summary>
+    /// <summary>
+    /// Registers the game's own commands (here: devcommands, which switches the cheats on and off, and say, which says
+    /// the rest of the line aloud in the chat).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal() =>
+    public static void InitTerminal()
+    {
         new ConsoleCommand("devcommands", "toggle cheats", args => args.Context.AddString("Dev commands: " + (m_cheat = !m_cheat)));
+        new ConsoleCommand("say", "chat message", args => Chat.instance?.SendText(Talker.Type.Normal, string.Join(" ", args.Args.Skip(1))));
+    }
 
     public void AddString(string text) => m_chatBuffer.Add(text);
 
@@ -318,6 +325,7 @@ public class Chat : MonoBehaviour
 {
     public static Chat instance;
     private readonly Dictionary<GameObject, string> npcTexts = new Dictionary<GameObject, string>();
+    private readonly List<string> lines = new List<string>();
 
     private void Awake() => instance = this;
 
@@ -328,8 +336,9 @@ public class Chat : MonoBehaviour
 
     public void ClearNpcText(GameObject talker) => npcTexts.Remove(talker);
 
+    /// <summary>Says the text aloud: the chat shows it as the local player's line.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SendText(Talker.Type type, string text) { }
+    public void SendText(Talker.Type type, string text) => lines.Add(Player.m_localPlayer?.GetPlayerName() + ": " + text);
 }
 
 public class TextInput : MonoBehaviour

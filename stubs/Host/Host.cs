@@ -4,7 +4,7 @@
 // beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
 // the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their
 // own, building pieces with their snap points) and object registries, a world, its generator, its zones around the
-// spawn point, the map, the clutter, the store, the local player and the camera, its chat and the console; then a
+// spawn point, the map, the clutter, the store, the local player and the camera, its menu, chat and console; then a
 // console command and a frame for each line. With --server it is the game's dedicated server instead (no local
 // player or camera, no input read): it runs frames until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
@@ -99,6 +99,7 @@ public static class Host
             m_name = "Water lilies", m_prefab = Prefab("waterlilies", holder.transform),
         }));
         Make<MessageHud>();
+        Make<Menu>();
         Make<Chat>();
         Make<TextInput>();
         Make<InventoryGui>(gui =>
@@ -212,6 +213,8 @@ public static class Host
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
+        // A character's body stands on its feet, its middle a metre up.
+        player.GetComponent<CapsuleCollider>().center = Vector3.up;
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
@@ -246,12 +249,19 @@ public static class Host
                         w = w[..^1];
                     }
 
-                    // its type, then a weapon's damages (blunt=12)
+                    // its type, then a weapon's damages (blunt=12) or a food's worth (food=20)
                     shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
                     object damages = shared.m_damages;
                     foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
                     {
-                        typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        if (d[0] == "food")
+                        {
+                            shared.m_food = (float)Value(d[1], typeof(float));
+                        }
+                        else
+                        {
+                            typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
+                        }
                     }
 
                     shared.m_damages = (HitData.DamageTypes)damages;
@@ -261,6 +271,7 @@ public static class Host
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
                     go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    go.GetComponent<CapsuleCollider>().center = Vector3.up;
                     go.layer = LayerMask.NameToLayer("character");
                     break;
                 case "piece":

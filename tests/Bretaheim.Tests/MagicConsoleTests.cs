@@ -64,6 +64,11 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
             Assert.Contains(Said(), m => m.StartsWith("In Lor!"));
             Host.Run("u5 key close");
             Assert.False(MixPanel.IsOpen);
+            // Escape closes it too.
+            Host.Run("u5 key mix");
+            ZInput.Press(KeyCode.Escape);
+            Host.Frames(2);
+            Assert.False(MixPanel.IsOpen);
         }
         finally
         {

@@ -4,7 +4,10 @@ using Bretaheim.WorldGen;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the gem.</summary>
+/// <summary>
+/// The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, a talk through a
+/// cell door, a torch and food, the gem.
+/// </summary>
 [Collection("Game")]
 public class TownLifeTests : IClassFixture<BritanniaWorld>
 {
@@ -14,21 +17,24 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
 
     private static int Count(string prefab) => Pack.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-    /// <summary>
-    /// In Harrowgate at this hour of a day no Shadowlord is there (his presence sways its folk or robs), beside this
-    /// townsperson, talking.
-    /// </summary>
-    private static TownNpc Talk(string who, int hour)
+    /// <summary>In this town at this hour of a day no Shadowlord is there (his presence sways its folk or robs).</summary>
+    private static void Visit(int location, int hour)
     {
-        var town = Plugin.U5.Location(2);
+        var town = Plugin.U5.Location(location);
         Host.Run($"u5 under surface {town.X} {town.Y}");
         do
         {
             ZNet.instance.SetNetTime(Calendar.Seconds + Calendar.SecondsUntil(hour));
         }
-        while (Shadowlords.In(2) >= 0);
+        while (Shadowlords.In(location) >= 0);
 
         Host.Frames(50);
+    }
+
+    /// <summary>In Harrowgate at this hour, beside this townsperson, talking.</summary>
+    private static TownNpc Talk(string who, int hour)
+    {
+        Visit(2, hour);
         var npc = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == who);
         Me.TeleportTo(npc.transform.position + Vector3.back * 2f, Quaternion.identity, false);
         Host.Frames(2);
@@ -111,6 +117,44 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         var ring = Pack.AddItem("U5_IronRing", 1, 1, 0, 0L, "", false, false);
         Me.UseItem(Pack, ring, true);
         Assert.True(ring.m_equipped);
+    }
+
+    [Fact]
+    public void ThornwicksPrisonerIsTalkedToThroughHisLockedCellDoor()
+    {
+        Visit(4, 10);
+        var pell = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).Single(n => n.IsPrisoner);
+        var door = Object.FindObjectsByType<Door>(FindObjectsSortMode.None)
+            .Where(d => d.GetComponent<ZNetView>().GetZDO().GetString("u5_lock", "") != "")
+            .OrderBy(d => Vector3.Distance(d.transform.position, pell.transform.position)).First();
+        // Outside the cell, a metre and a half before its door, looking through it at him.
+        var outside = door.transform.forward * Mathf.Sign(Vector3.Dot(door.transform.position - pell.transform.position, door.transform.forward));
+        Me.TeleportTo(door.transform.position + outside * 1.5f, Quaternion.LookRotation(-outside), false);
+        Host.Frames(2);
+        Assert.Equal(pell.gameObject, Me.GetHoverObject());
+        Assert.True(Me.GetHoverObject().GetComponent<Interactable>().Interact(Me, false, false) && TalkPanel.IsOpen);
+        Press("Bye");
+    }
+
+    [Fact]
+    public void AWornTorchBurnsDownToTheNextOfItsStackAndCookedMeatIsRefused()
+    {
+        var hand = Me.GetCurrentWeapon();
+        Pack.AddItem("U5_Torch", 2, 1, 0, 0L, "", false, false);
+        var torch = Pack.GetAllItems().First(i => i.m_dropPrefab.name == "U5_Torch");
+        int torches = torch.m_stack;
+        Me.UseItem(Pack, torch, true);
+        torch.m_durability = 0.01f;
+        Host.Frames(1);
+        Assert.Equal((torches - 1, torch.GetMaxDurability(), true), (torch.m_stack, torch.m_durability, torch.m_equipped));
+        Me.UnequipItem(torch);
+        Pack.RemoveItem(torch, 1);
+        Me.EquipItem(hand);
+
+        var meat = Pack.AddItem("CookedMeat", 1, 1, 0, 0L, "", false, false);
+        Me.UseItem(Pack, meat, true);
+        Assert.StartsWith("Such food is not eaten in Britannia", MessageHud.instance.m_messages.Last());
+        Assert.True(Pack.RemoveItem(meat));
     }
 
     [Fact]

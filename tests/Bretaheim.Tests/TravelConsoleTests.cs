@@ -38,9 +38,9 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         var entrance = DungeonEntrance.Get(0);
         Assert.InRange(Vector3.Distance(entrance.transform.position, Me.transform.position), 0f, Dungeons.YellRange);
         bool open = entrance.Open;
-        Chat.instance.SendText(Talker.Type.Shout, "SKOLL");
+        Host.Run("say SKOLL");
         Assert.Equal(open, entrance.Open);
-        Chat.instance.SendText(Talker.Type.Shout, "VETHRA");
+        Host.Run("say VETHRA");
         Assert.NotEqual(open, entrance.Open);
         // The slab in the arch (its last piece) shows while the way in is sealed.
         Host.Frames(50);
