@@ -1,13 +1,13 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; items of their type, weapons with their damages, skill and thrown projectile, creatures on the
-// character layer, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
-// piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
-// its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
-// its chat and the console; then a console command and a frame for each line. With --server it is the game's
-// dedicated server instead (no local player or camera, no input read): it runs frames until the game quits or an hour
-// of game time is over.
+// beside this program; items of their type, weapons with their damages, skill and thrown projectile, foods with their
+// worth, creatures on the character layer, pieces on the piece layer with a box collider and a look of the bounds the
+// plug-in's piece_geometry.json records or of their own, building pieces with their snap points) and object
+// registries, a world, its generator, its zones around the spawn point, the map, the clutter, the store, the local
+// player and the camera, its menu, chat and console; then a console command and a frame for each line. With --server
+// it is the game's dedicated server instead (no local player or camera, no input read): it runs frames until the game
+// quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -100,6 +100,7 @@ public static class Host
             m_name = "Water lilies", m_prefab = Prefab("waterlilies", holder.transform),
         }));
         Make<MessageHud>();
+        Make<Menu>();
         Make<Chat>();
         Make<TextInput>();
         Make<InventoryGui>(gui =>
@@ -214,6 +215,8 @@ public static class Host
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
+        // A character's body stands on its feet, its middle a metre up.
+        player.GetComponent<CapsuleCollider>().center = Vector3.up;
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
@@ -251,7 +254,7 @@ public static class Host
                     }
 
                     // its type, then a weapon's damages (blunt=12), its skill (skill=Spears) and the projectile it is
-                    // thrown as, its secondary attack (throw=spear_projectile)
+                    // thrown as, its secondary attack (throw=spear_projectile), or a food's worth (food=20)
                     shared.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(w[2]);
                     object damages = shared.m_damages;
                     foreach (string[] d in w.Skip(3).Select(d => d.Split('=')))
@@ -266,6 +269,10 @@ public static class Host
                             attack.m_attackAnimation = "throw";
                             later.Add(() => attack.m_attackProjectile = list.Find(p => p.name == d[1]));
                         }
+                        else if (d[0] == "food")
+                        {
+                            shared.m_food = (float)Value(d[1], typeof(float));
+                        }
                         else
                         {
                             typeof(HitData.DamageTypes).GetField("m_" + d[0]).SetValue(damages, Value(d[1], typeof(float)));
@@ -279,6 +286,7 @@ public static class Host
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
                     go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    go.GetComponent<CapsuleCollider>().center = Vector3.up;
                     go.layer = LayerMask.NameToLayer("character");
                     break;
                 case "piece":
