@@ -116,27 +116,49 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
-    /// <summary>A hit takes health; death follows at the character's next check (its Update).</summary>
+    /// <summary>
+    /// A hit on a player is first lessened by the body armour; its poison gives the Poison status, which takes it over
+    /// time; the rest takes health at once; death follows at the character's next check (its Update).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
     {
         m_lastHit = hit;
-        SetHealth(GetHealth() - hit.GetTotalDamage());
+        if (this is Player player)
+        {
+            hit.m_damage.ApplyArmor(player.GetBodyArmor());
+        }
+
+        float poison = hit.m_damage.m_poison;
+        SetHealth(GetHealth() - (hit.GetTotalDamage() - poison));
+        if (poison > 0f && seman.AddStatusEffect(SEMan.s_statusEffectPoison) is SE_Poison se)
+        {
+            se.AddDamage(poison);
+        }
     }
 
-    /// <summary>Each physics step a character not attached sets its body's velocity along its move direction at its speed.</summary>
+    /// <summary>
+    /// Each physics step a character not attached sets its body's velocity along its move direction at its speed, as its
+    /// status effects change it.
+    /// </summary>
     protected virtual void FixedUpdate()
     {
         var body = GetComponent<Rigidbody>();
         if (body != null && !IsAttached())
         {
-            var v = moveDir * (run ? m_runSpeed : walk ? m_walkSpeed : m_speed);
+            float speed = run ? m_runSpeed : walk ? m_walkSpeed : m_speed;
+            seman.ApplyStatusEffectSpeedMods(ref speed);
+            var v = moveDir * speed;
             body.linearVelocity = new Vector3(v.x, body.linearVelocity.y, v.z);
         }
     }
 
-    /// <summary>As in the game, death is checked every frame, not only when hit.</summary>
-    protected virtual void Update() => CheckDeath();
+    /// <summary>As in the game, the status effects are updated and death is checked every frame, not only when hit.</summary>
+    protected virtual void Update()
+    {
+        seman.Update(Time.deltaTime);
+        CheckDeath();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckDeath()
@@ -480,45 +502,184 @@ public class Player : Humanoid
 
 public class BaseAI : MonoBehaviour
 {
+    /// <summary>What stands between eyes and target: the world's solid layers.</summary>
+    private static readonly int SightMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+
+    /// <summary>How far a character is heard (the noise it makes, plainly).</summary>
+    private const float Noise = 10f;
+
+    public float m_viewRange = 50f;
+    public float m_hearRange = 9999f;
     protected Character m_targetCreature;
-    private bool huntPlayer;
+    protected Character m_character;
+    protected bool m_huntPlayer;
+    private bool alerted, moving;
 
-    private bool alerted;
+    /// <summary>
+    /// Enemies are of other factions; a tame creature is on the players' side.
+    /// </summary>
+    public static bool IsEnemy(Character a, Character b) => a != b && Side(a) != Side(b);
 
-    public static bool IsEnemy(Character a, Character b) => a.GetFaction() != b.GetFaction();
+    private static Character.Faction Side(Character c) => c.IsTamed() ? Character.Faction.Players : c.GetFaction();
+
     public bool IsAlerted() => alerted;
+    protected void SetAlerted(bool alert) => alerted = alert;
     public Character GetTargetCreature() => m_targetCreature;
-    public void SetHuntPlayer(bool hunt) => huntPlayer = hunt;
-    public void StopMoving() => GetComponent<Character>()?.SetMoveDir(Vector3.zero);
+    public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
+
+    public void StopMoving()
+    {
+        moving = false;
+        GetComponent<Character>()?.SetMoveDir(Vector3.zero);
+    }
+
+    protected virtual void Awake() => m_character = GetComponent<Character>();
+
+    /// <summary>Each physics step the creature thinks (its UpdateAI).</summary>
+    private void FixedUpdate()
+    {
+        if (m_character != null && !m_character.IsDead())
+        {
+            UpdateAI(Time.deltaTime);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < 30f;
+    protected virtual bool UpdateAI(float dt) => true;
 
+    /// <summary>Seen: within its view range (any range for a player it hunts), nothing solid between eyes and target.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) < 10f;
+    public bool CanSeeTarget(Character target)
+    {
+        if (target == null)
+        {
+            return false;
+        }
 
+        Vector3 eye = m_character != null ? m_character.GetEyePoint() : transform.position, to = target.GetCenterPoint() - eye;
+        return (to.magnitude < m_viewRange || m_huntPlayer && target.IsPlayer())
+            && !Physics.RaycastAll(eye, to, to.magnitude, SightMask).Any(h => h.collider.GetComponentInParent<Character>() == null);
+    }
+
+    /// <summary>Heard: within the noise it makes and the creature's hearing range.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void Flee(float dt, Vector3 from) => GetComponent<Character>()?.SetMoveDir((transform.position - from).normalized);
+    public bool CanHearTarget(Character target) =>
+        target != null && Vector3.Distance(target.transform.position, transform.position) < Mathf.Min(Noise, m_hearRange);
+
+    /// <summary>Walks towards the point, facing it.</summary>
+    protected void MoveTowards(Vector3 point)
+    {
+        moving = true;
+        m_character.SetMoveDir(LookAt(point));
+    }
+
+    /// <summary>Turns to face the point (level); gives that way.</summary>
+    protected Vector3 LookAt(Vector3 point)
+    {
+        var dir = Vector3.ProjectOnPlane(point - transform.position, Vector3.up).normalized;
+        m_character.SetLookDir(dir);
+        if (dir.sqrMagnitude > 0f)
+        {
+            transform.rotation = Quaternion.LookRotation(dir);
+        }
+
+        return dir;
+    }
+
+    /// <summary>Walks away from the point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void Flee(float dt, Vector3 from) => MoveTowards(transform.position * 2f - from);
+
+    /// <summary>Stops, once, when it has nothing more to walk to.</summary>
+    protected void Idle()
+    {
+        if (moving)
+        {
+            StopMoving();
+        }
+    }
 }
 
 public class MonsterAI : BaseAI
 {
-    public float m_viewRange = 50f;
-    public float m_hearRange = 9999f;
+    /// <summary>How often a creature with no target looks about for one (seconds).</summary>
+    private const float LookAbout = 1f;
+
     public float m_alertRange = 9999f;
     public float m_randomMoveRange = 32f;
     public float m_fleeIfLowHealth;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
+    private float lookAt;
 
+    /// <summary>
+    /// The creature's thinking each physics step: it takes a target (UpdateTarget) and is alerted while it has one; low on
+    /// health it flees from it; else it walks to it and, within its weapon's reach, swings.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected bool UpdateAI(float dt) => true;
+    protected override bool UpdateAI(float dt)
+    {
+        var humanoid = m_character as Humanoid;
+        UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
+        SetAlerted(m_targetCreature != null);
+        if (m_targetCreature == null)
+        {
+            Idle();
+            return true;
+        }
 
+        var target = m_targetCreature.transform.position;
+        if (m_fleeIfLowHealth > 0f && m_character.GetHealth() < m_character.GetMaxHealth() * m_fleeIfLowHealth)
+        {
+            Flee(dt, target);
+            return true;
+        }
+
+        var weapon = humanoid?.GetCurrentWeapon();
+        float reach = (weapon?.m_shared.m_aiAttackRange ?? 0f) + m_character.GetRadius() + m_targetCreature.GetRadius();
+        if (Vector3.Distance(transform.position, target) > reach)
+        {
+            MoveTowards(target);
+            return true;
+        }
+
+        StopMoving();
+        LookAt(target);
+        humanoid?.StartAttack(m_targetCreature, false);
+        return true;
+    }
+
+    /// <summary>
+    /// Keeps the target while it lives and is seen or heard; else, now and then, takes the nearest enemy seen or heard
+    /// (a creature that hunts: the nearest player) that the AI does not skip.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
-        canHearTarget = CanHearTarget(m_targetCreature);
-        canSeeTarget = CanSeeTarget(m_targetCreature);
+        var target = m_targetCreature;
+        if (target != null && (target.IsDead() || !IsEnemy(m_character, target)))
+        {
+            target = null;
+        }
+
+        canHearTarget = CanHearTarget(target);
+        canSeeTarget = CanSeeTarget(target);
+        if (!canHearTarget && !canSeeTarget)
+        {
+            target = null;
+            if (Time.time >= lookAt)
+            {
+                lookAt = Time.time + LookAbout;
+                target = Character.GetAllCharacters()
+                    .Where(c => !c.IsDead() && !c.m_aiSkipTarget && (!m_huntPlayer || c.IsPlayer()) && IsEnemy(m_character, c))
+                    .OrderBy(c => Vector3.Distance(c.transform.position, transform.position))
+                    .FirstOrDefault(c => CanHearTarget(c) || CanSeeTarget(c));
+                canHearTarget = CanHearTarget(target);
+                canSeeTarget = CanSeeTarget(target);
+            }
+        }
+
+        m_targetCreature = target;
     }
 }
 
@@ -695,17 +856,42 @@ public class SEMan
 
     public bool HaveStatusEffect(int nameHash) => effects.Any(e => e.NameHash() == nameHash);
 
+    /// <summary>Each frame every effect runs its time; those whose time is up are removed.</summary>
+    public void Update(float dt)
+    {
+        foreach (var e in effects.ToList())
+        {
+            e.UpdateStatusEffect(dt);
+            if (e.IsDone())
+            {
+                RemoveStatusEffect(e.NameHash());
+            }
+        }
+    }
+
+    /// <summary>The speed changed by every stats effect's modifier (-1 stops, 0.5 is half as fast again).</summary>
+    public void ApplyStatusEffectSpeedMods(ref float speed)
+    {
+        float factor = 1f + effects.OfType<SE_Stats>().Sum(e => e.m_speedModifier);
+        speed *= Mathf.Max(0f, factor);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = 0) =>
         ObjectDB.instance?.GetStatusEffect(nameHash) is StatusEffect se ? AddStatusEffect(se, resetTime, itemLevel, skillLevel, worldLevel) : null;
 
-    /// <summary>A copy of the effect, set up on this creature (the one already there if it has it).</summary>
+    /// <summary>A copy of the effect, set up on this creature (the one already there if it has it, its time restarted if asked).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = 0)
     {
         var had = effects.FirstOrDefault(e => e.NameHash() == statusEffect.NameHash());
         if (had != null)
         {
+            if (resetTime)
+            {
+                had.ResetTime();
+            }
+
             return had;
         }
 
@@ -741,8 +927,16 @@ public class StatusEffect : ScriptableObject
     public EffectList m_startEffects = new EffectList();
     public EffectList m_stopEffects = new EffectList();
     public Character m_character;
+    protected float m_time;
 
     public int NameHash() => name.GetStableHashCode();
+    public void ResetTime() => m_time = 0f;
+
+    /// <summary>Its time runs on.</summary>
+    public virtual void UpdateStatusEffect(float dt) => m_time += dt;
+
+    /// <summary>Up once its time to live (if it has one) is over.</summary>
+    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 
     public virtual void Setup(Character character)
     {
@@ -758,6 +952,33 @@ public class SE_Stats : StatusEffect
     public float m_speedModifier;
 }
 
+/// <summary>Poison: the damage it was given is taken from the character a part at a time, until none is left.</summary>
+public class SE_Poison : StatusEffect
+{
+    public float m_damageInterval = 1f;
+    public float m_damagePerHit = 1f;
+    private float damageLeft, timer;
+
+    /// <summary>More poison: more damage to take.</summary>
+    public void AddDamage(float damage) => damageLeft += damage;
+
+    /// <summary>Every interval a part of the damage left is taken from the character's health.</summary>
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        timer += dt;
+        if (timer >= m_damageInterval && damageLeft > 0f)
+        {
+            timer = 0f;
+            float hit = Mathf.Min(m_damagePerHit, damageLeft);
+            damageLeft -= hit;
+            m_character.SetHealth(m_character.GetHealth() - hit);
+        }
+    }
+
+    public override bool IsDone() => damageLeft <= 0f;
+}
+
 public class HitData
 {
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret }
@@ -767,6 +988,31 @@ public class HitData
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+
+        /// <summary>
+        /// Armour lessens a hit: its damages but poison lose the armour's worth between them, each in proportion, yet at
+        /// least a quarter of them stays.
+        /// </summary>
+        public void ApplyArmor(float ac)
+        {
+            float total = GetTotalDamage() - m_poison;
+            if (ac <= 0f || total <= 0f)
+            {
+                return;
+            }
+
+            float f = Mathf.Max(total - ac, total / 4f) / total;
+            m_damage *= f;
+            m_blunt *= f;
+            m_slash *= f;
+            m_pierce *= f;
+            m_chop *= f;
+            m_pickaxe *= f;
+            m_fire *= f;
+            m_frost *= f;
+            m_lightning *= f;
+            m_spirit *= f;
+        }
     }
 
     public DamageTypes m_damage;

@@ -212,6 +212,7 @@ public static class Host
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
+        player.GetComponent<Player>().m_faction = Character.Faction.Players;
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
@@ -225,7 +226,7 @@ public static class Host
 
             if (w[0] == "status")
             {
-                var effect = ScriptableObject.CreateInstance<StatusEffect>();
+                var effect = (StatusEffect)ScriptableObject.CreateInstance(w.Length > 2 ? typeof(Player).Assembly.GetType(w[2]) : typeof(StatusEffect));
                 effect.name = w[1];
                 effect.m_name = "$se_" + w[1].ToLowerInvariant();
                 effects.Add(effect);
@@ -260,7 +261,12 @@ public static class Host
                 case "creature":
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
-                    go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    var creature = go.GetComponent<Humanoid>();
+                    creature.m_name = "$enemy_" + token;
+                    // its own attack (teeth, claws or fists): a weapon of 10 blunt damage that it strikes with
+                    creature.m_unarmedWeapon = Prefab(name + "_attack", holder, typeof(ItemDrop)).GetComponent<ItemDrop>();
+                    creature.m_unarmedWeapon.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                    creature.m_unarmedWeapon.m_itemData.m_shared.m_damages.m_blunt = 10f;
                     go.layer = LayerMask.NameToLayer("character");
                     break;
                 case "piece":

@@ -153,11 +153,59 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
         StandBy(healer.transform.position);
         Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 30);
         int coins = Me.GetInventory().CountItems("$item_coins");
-        Assert.NotNull(Me.GetSEMan().AddStatusEffect(SEMan.s_statusEffectPoison));
+        // A trap's poison, which takes health as time goes by.
+        Dungeons.Hurt(Me, 0, poison: true);
+        float health = Me.GetHealth();
+        Host.Frames(100);
+        Assert.True(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
+        Assert.True(Me.GetHealth() < health);
         Assert.True(healer.Interact(Me, false, false));
         Assert.Equal("", Host.Run("u5 press Cure_(10_gp) bye"));
         Assert.False(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison));
         Assert.Equal(coins - 10, Me.GetInventory().CountItems("$item_coins"));
+    }
+
+    [Fact]
+    public void ProtectionEndsAfterItsTime()
+    {
+        int defence = AvatarStats.Defence(Me);
+        SpellStatus.Give(Me, SpellStatus.Protection, 1f);
+        Assert.Equal(defence + 3, AvatarStats.Defence(Me));
+        Host.Frames(60);
+        Assert.False(SpellStatus.Has(Me, SpellStatus.Protection));
+        Assert.Equal(defence, AvatarStats.Defence(Me));
+    }
+
+    [Fact]
+    public void ABeastComesAtThePlayerAndStrikesTillSleepHoldsItAndFearSendsItOff()
+    {
+        StandBy(Britannia.TileCentre(110, 185));
+        Host.Run("u5 encounter 20");
+        var rat = Character.GetAllCharacters().Last(c => c.m_name == "Giant Rat");
+        try
+        {
+            float health = Me.GetHealth();
+            Host.Frames(250);
+            Assert.Same(Me, rat.GetBaseAI().GetTargetCreature());
+            Assert.True(rat.GetBaseAI().IsAlerted());
+            Assert.True(Me.GetHealth() < health);
+
+            SpellStatus.Bewitch(rat, SpellStatus.Creature.Sleep, 30f);
+            Host.Frames(2);
+            (Vector3 at, health) = (rat.transform.position, Me.GetHealth());
+            Host.Frames(150);
+            Assert.Equal((at, health), (rat.transform.position, Me.GetHealth()));
+
+            SpellStatus.Bewitch(rat, SpellStatus.Creature.Sleep, 0f);
+            SpellStatus.Bewitch(rat, SpellStatus.Creature.Fear, 30f);
+            Host.Frames(100);
+            Assert.True(Vector3.Distance(rat.transform.position, Me.transform.position) > Vector3.Distance(at, Me.transform.position) + 3f);
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(rat.gameObject);
+            Me.Heal(Me.GetMaxHealth());
+        }
     }
 
     [Fact]

@@ -48,6 +48,22 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void ArmourWornLessensATrapsHurt()
+    {
+        var worn = Me.GetInventory().GetEquippedItems().Where(i => i.m_shared.m_armor > 0f).ToList();
+        Assert.NotEmpty(worn);
+        worn.ForEach(i => Me.UnequipItem(i));
+        Me.Heal(Me.GetMaxHealth());
+        Dungeons.Hurt(Me, 8);
+        float bare = Me.GetMaxHealth() - Me.GetHealth();
+        worn.ForEach(i => Me.EquipItem(i));
+        Me.Heal(Me.GetMaxHealth());
+        Dungeons.Hurt(Me, 8);
+        Assert.InRange(Me.GetMaxHealth() - Me.GetHealth(), 1f, bare - 1f);
+        Me.Heal(Me.GetMaxHealth());
+    }
+
+    [Fact]
     public void EncounterBringsBeastsToAWildPlaceAndOneOfATypeBeforeYou()
     {
         GoTo(128, 160, Vector3.forward);
