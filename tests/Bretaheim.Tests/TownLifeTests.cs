@@ -4,7 +4,10 @@ using Bretaheim.WorldGen;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the gem.</summary>
+/// <summary>
+/// The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the castle's
+/// ballista, Thornwick's secret wall, the gem.
+/// </summary>
 [Collection("Game")]
 public class TownLifeTests : IClassFixture<BritanniaWorld>
 {
@@ -15,18 +18,18 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
     private static int Count(string prefab) => Pack.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
     /// <summary>
-    /// In Harrowgate at this hour of a day no Shadowlord is there (his presence sways its folk or robs), beside this
-    /// townsperson, talking.
+    /// In Harrowgate (or this town) at this hour of a day no Shadowlord is there (his presence sways its folk or robs),
+    /// beside this townsperson, talking.
     /// </summary>
-    private static TownNpc Talk(string who, int hour)
+    private static TownNpc Talk(string who, int hour, int location = 2)
     {
-        var town = Plugin.U5.Location(2);
+        var town = Plugin.U5.Location(location);
         Host.Run($"u5 under surface {town.X} {town.Y}");
         do
         {
             ZNet.instance.SetNetTime(Calendar.Seconds + Calendar.SecondsUntil(hour));
         }
-        while (Shadowlords.In(2) >= 0);
+        while (Shadowlords.In(location) >= 0);
 
         Host.Frames(50);
         var npc = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == who);
@@ -66,6 +69,32 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         Assert.Equal((offers[helm].m_price, 0), (Coins, Count("U5_IronHelm")));
         Assert.True(offers[helm].m_price > 0);
         StoreGui.instance.Hide();
+    }
+
+    [Fact]
+    public void RationsBoughtAtGullhavensTavernAreEatenAtTheNextMealtime()
+    {
+        var barkeep = Talk("Barkeep", 10, 6);
+        var barley = ObjectDB.instance.GetItemPrefab("Barley");
+        string name = barley.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        int had = Pack.CountItems(name);
+        Pack.RemoveItem(name, had);
+        Press("Rations");
+        var wares = barkeep.ShopTrader().m_items;
+        int food = wares.FindIndex(w => w.m_prefab.name == UltimaItems.Map.Special("Food").Prefab);
+        StoreGui.instance.SelectItem(food, false);
+        Pack.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), wares[food].m_price);
+        StoreGui.instance.m_buyButton.onClick.Invoke();
+        StoreGui.instance.Hide();
+        int rations = Pack.CountItems(name);
+        float health = Me.GetHealth();
+
+        // Only the rations bought are in the pack: at noon one is eaten, and no starving takes health.
+        ZNet.instance.SetNetTime(Calendar.Seconds + Calendar.SecondsUntil(12));
+        Host.Frames(150);
+        Assert.Equal(rations - 1, Pack.CountItems(name));
+        Assert.True(Me.GetHealth() >= health);
+        Pack.AddItem(barley, had);
     }
 
     [Fact]
@@ -111,6 +140,43 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         var ring = Pack.AddItem("U5_IronRing", 1, 1, 0, 0L, "", false, false);
         Me.UseItem(Pack, ring, true);
         Assert.True(ring.m_equipped);
+    }
+
+    [Fact]
+    public void TheCastlesBallistaFiredByThePlayerKillsAnOrcWithItsExplosiveBoltAndThePlayerHasTheExperience()
+    {
+        var castle = Plugin.U5.Location(17);
+        Host.Run($"u5 under surface {castle.X} {castle.Y}");
+        Host.Frames(50);
+        var ballista = Object.FindObjectsByType<TownBallista>(FindObjectsSortMode.None).Single();
+        Me.TeleportTo(ballista.transform.position - ballista.transform.forward * 2f, ballista.transform.rotation, false);
+        var at = ballista.transform.position + ballista.transform.forward * 20f;
+        var orc = UltimaCreatures.Spawn(32, at + Vector3.up * (ZoneSystem.instance.GetGroundHeight(at) + 0.2f - at.y));
+        int experience = AvatarStats.Mine.Experience + Bretaheim.Data.Avatar.ExperienceFor(UltimaCreatures.Of(orc));
+        // Wounded: the made-up orc has 1000 health, the bolt does 400. A guard comes to man the ballista and aims it.
+        orc.SetHealth(300f);
+        Host.Frames(60);
+        Assert.Same(orc, HarmonyLib.Traverse.Create(ballista.GetComponent<Turret>()).Field("m_target").GetValue<Character>());
+        Assert.True(ballista.GetComponent<Turret>().Interact(Me, false, false));
+        Host.Frames(100);
+        Crime.Clear(Me);
+        Assert.True(orc == null);
+        Assert.Equal(experience, AvatarStats.Mine.Experience);
+    }
+
+    [Fact]
+    public void StrikingThornwicksSecretWallRevealsIt()
+    {
+        var town = Plugin.U5.Location(4);
+        Host.Run($"u5 under surface {town.X} {town.Y}");
+        Host.Frames(50);
+        var wall = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+            .First(w => w.GetComponent<ZNetView>().GetZDO().GetInt(TownDoors.SecretKey) != 0);
+        Me.TeleportTo(wall.transform.position + wall.transform.forward * 1.5f, Quaternion.LookRotation(-wall.transform.forward), false);
+        Host.Frames(2);
+        Assert.True(Me.StartAttack(null, false));
+        Host.Frames(2);
+        Assert.True(wall == null);
     }
 
     [Fact]
