@@ -1,7 +1,14 @@
 // Stand-in for the game's creatures (Character, Humanoid, Player, their AI, taming and saddles, status effects,
 // skills, hits, equipment looks): health, names, factions, inventories and effects as plain fields; the methods
-// the plug-in calls or patches with simple bodies (a hit takes health; death, checked each frame, removes the
-// creature; a character's body walks along its move direction at its walk, run or jog speed, an attached player
+// the plug-in calls or patches with simple bodies (a hit takes health, one on a player first lessened by the body
+// armour: its damages but poison lose the armour's worth between them, a quarter at least kept; its poison gives
+// the Poison status, which takes a point a second until that much is taken; status effects run out after their
+// time, each frame; death, checked each frame, removes the creature; a character's body walks along its move
+// direction at its walk, run or jog speed, as its status effects' speed modifiers change it; a creature's AI, each
+// physics step, takes the nearest enemy (of another faction, a tame one on the players' side) it sees (within its
+// view range, 20 m unless set, or at any range a player it hunts, nothing solid between) or hears (within 10 m),
+// is alerted while it has one, walks to it and swings within its weapon's reach, and flees it when low on
+// health; a creature's weapon is its own attack unless it holds one; an attached player
 // is kept at the attach point, what the player controls gets their controls and is told when they let go, a
 // creature that starts tamed is tame, a saddle seats its rider, whose controls steer the mount, a swing of the
 // weapon in hand strikes the character before the attacker within its reach with the weapon's damages, and the
@@ -546,7 +553,7 @@ public class BaseAI : MonoBehaviour
     /// <summary>How far a character is heard (the noise it makes, plainly).</summary>
     private const float Noise = 10f;
 
-    public float m_viewRange = 50f;
+    public float m_viewRange = 20f;
     public float m_hearRange = 9999f;
     protected Character m_targetCreature;
     protected Character m_character;

@@ -2,7 +2,8 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program; items of their type, weapons with their damages, skill and thrown projectile, creatures on the
-// character layer, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
+// character layer with an attack of their own (10 blunt), the player of the players' faction, status effects of their
+// class, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
 // piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
 // its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
 // its chat and the console; then a console command and a frame for each line. With --server it is the game's
