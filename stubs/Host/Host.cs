@@ -2,12 +2,13 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program; items of their type, weapons with their damages, skill and thrown projectile, foods with their
-// worth, creatures on the character layer, pieces on the piece layer with a box collider and a look of the bounds the
-// plug-in's piece_geometry.json records or of their own, building pieces with their snap points) and object
-// registries, a world, its generator, its zones around the spawn point, the map, the clutter, the store, the local
-// player and the camera, its menu, chat and console; then a console command and a frame for each line. With --server
-// it is the game's dedicated server instead (no local player or camera, no input read): it runs frames until the game
-// quits or an hour of game time is over.
+// worth, creatures on the character layer with an attack of their own (10 blunt), the player of the players' faction,
+// status effects of their class, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
+// piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
+// its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
+// its menu, chat and console; then a console command and a frame for each line. With --server it is the game's
+// dedicated server instead (no local player or camera, no input read): it runs frames until the game quits or an hour
+// of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -217,6 +218,7 @@ public static class Host
         player.GetComponent<VisEquipment>().m_isPlayer = true;
         // A character's body stands on its feet, its middle a metre up.
         player.GetComponent<CapsuleCollider>().center = Vector3.up;
+        player.GetComponent<Player>().m_faction = Character.Faction.Players;
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };
@@ -232,7 +234,7 @@ public static class Host
 
             if (w[0] == "status")
             {
-                var effect = ScriptableObject.CreateInstance<StatusEffect>();
+                var effect = (StatusEffect)ScriptableObject.CreateInstance(w.Length > 2 ? typeof(Player).Assembly.GetType(w[2]) : typeof(StatusEffect));
                 effect.name = w[1];
                 effect.m_name = "$se_" + w[1].ToLowerInvariant();
                 effects.Add(effect);
@@ -285,8 +287,13 @@ public static class Host
                 case "creature":
                     go = Prefab(name, holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Humanoid),
                         typeof(MonsterAI), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation), typeof(CharacterDrop));
-                    go.GetComponent<Humanoid>().m_name = "$enemy_" + token;
+                    var creature = go.GetComponent<Humanoid>();
+                    creature.m_name = "$enemy_" + token;
                     go.GetComponent<CapsuleCollider>().center = Vector3.up;
+                    // its own attack (teeth, claws or fists): a weapon of 10 blunt damage that it strikes with
+                    creature.m_unarmedWeapon = Prefab(name + "_attack", holder, typeof(ItemDrop)).GetComponent<ItemDrop>();
+                    creature.m_unarmedWeapon.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                    creature.m_unarmedWeapon.m_itemData.m_shared.m_damages.m_blunt = 10f;
                     go.layer = LayerMask.NameToLayer("character");
                     break;
                 case "piece":
