@@ -3,8 +3,9 @@
 // CraftingStation, CookingStation, Fermenter, Smelter, ItemStand, Sign, Pickable, Plant, Destructible, rocks
 // and trees, Trader, Ship and its helm, Turret, Projectile, portals, drops): fields the plug-in reads and sets,
 // and the methods it calls or patches, with simple bodies (doors open and close, damage takes health, a ship runs
-// its CustomFixedUpdate at each physics step, floating at the water's surface and knowing who is aboard, and its
-// helm seats the player who uses it).
+// its CustomFixedUpdate at each physics step, floating at the water's surface, knowing who is aboard, driven by its
+// sail's force in the wind and turned by its rudder, and its helm seats the player who uses it, whose controls set
+// the sail and the rudder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -441,6 +442,9 @@ public class Ship : MonoBehaviour
     private readonly List<Player> m_players = new List<Player>();
     private WaterVolume m_previousCenter;
 
+    /// <summary>How much sail is set (0, a half or full) and the rudder (-1 hard to port to 1 hard to starboard).</summary>
+    internal float sail, rudder;
+
     public static Ship GetLocalShip() => ships.FirstOrDefault(s => Player.m_localPlayer != null && s.IsPlayerInBoat(Player.m_localPlayer));
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
 
@@ -449,16 +453,23 @@ public class Ship : MonoBehaviour
 
     private void OnDestroy() => ships.Remove(this);
 
+    /// <summary>What this much sail (0 to 1) draws in EnvMan's wind: all of it with the wind astern, half abeam, none into it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize;
+    public Vector3 GetSailForce(float sailSize, float dt)
+    {
+        var env = EnvMan.instance;
+        float astern = env == null ? 0f : (1f + Vector3.Dot(env.GetWindDir(), transform.forward)) / 2f;
+        return transform.forward * (sailSize * astern * (env?.GetWindIntensity() ?? 0f) * 10f);
+    }
 
     /// <summary>The game runs each ship's CustomFixedUpdate at every physics step.</summary>
     private void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
 
     /// <summary>
-    /// Each physics step: the hull rises or sinks toward the water's surface under it and the water slows it (by half
-    /// its speed a second), the players at its helm or standing on its deck (over its hull's box, up to 2 m above it)
-    /// are aboard, and the world's edge pushes it back.
+    /// Each physics step: the hull rises or sinks toward the water's surface under it, the water slows it (by half its
+    /// speed a second), the sail's force drives it and the rudder turns it by its speed ahead (9° a second at 1 m/s hard
+    /// over), the players at its helm or standing on its deck (over its hull's box, up to 2 m above it) are aboard, and
+    /// the world's edge pushes it back.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
@@ -467,8 +478,12 @@ public class Ship : MonoBehaviour
         float surface = Floating.GetWaterLevel(transform.position, ref m_previousCenter);
         if (body != null && !body.isKinematic && surface > -10000f)
         {
-            var v = body.linearVelocity * (1f - 0.5f * fixedDeltaTime);
+            var v = body.linearVelocity * (1f - 0.5f * fixedDeltaTime) + GetSailForce(sail, fixedDeltaTime) * fixedDeltaTime;
             body.linearVelocity = new Vector3(v.x, surface - transform.position.y, v.z);
+            if (rudder != 0f)
+            {
+                body.MoveRotation(Quaternion.Euler(0f, rudder * Vector3.Dot(v, transform.forward) * 9f * fixedDeltaTime, 0f) * body.rotation);
+            }
         }
 
         m_players.Clear();
@@ -529,8 +544,12 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadCont
 
     public void OnUseStop(Player player) => player.AttachStop();
 
-    /// <summary>The sail and rudder are not stood in for: the ship goes where the forces on it take it.</summary>
-    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }
+    /// <summary>Forward raises the ship's sail a half, back lowers it a half; sideways sets its rudder.</summary>
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        m_ship.sail = Mathf.Clamp01(m_ship.sail + Math.Sign(moveDir.z) * 0.5f);
+        m_ship.rudder = Mathf.Clamp(moveDir.x, -1f, 1f);
+    }
 
     public Component GetControlledComponent() => m_ship;
 }

@@ -2,7 +2,9 @@
 // spawners, weather, water, minimap, Game, camera, player profile and controls): the fields the plug-in
 // reads and sets and the methods it calls or patches, with simple bodies. Ground height comes from the
 // world generator's biome height, as in the game; the zone system places the locations and makes the zones
-// around the player, each with its water volume at sea level, and the game spawns a new player at the start
+// around the player, each with its water volume at sea level, its heightmap (a mesh collider of the ground, a
+// vertex every 2 m, on the terrain layer) and its vegetation (a few tries of each kind, where the biome and the
+// forest factor ask for it), and the game spawns a new player at the start
 // location once its zone is there; the camera looks from the local player's eyes. Once every player lies in bed in
 // the afternoon or at night, the game has them sleep while time skips to the morning (EnvMan runs the clock fast to the
 // time it is told).
@@ -138,6 +140,15 @@ public class ZoneSystem : MonoBehaviour
         }
     }
 
+    /// <summary>A kind of vegetation: its prefab, in which biomes, how many tries a zone, and between which forest factors.</summary>
+    public class ZoneVegetation
+    {
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public int m_max = 1;
+        public float m_forestTresholdMin, m_forestTresholdMax = 1f;
+    }
+
     public class ZoneLocation
     {
         public string m_prefabName = "";
@@ -158,6 +169,7 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = 30f;
     public int m_activeArea = 2;
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     private readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly HashSet<Vector2s> generated = new HashSet<Vector2s>();
     private readonly HashSet<string> globalKeys = new HashSet<string>();
@@ -280,8 +292,6 @@ public class ZoneSystem : MonoBehaviour
                 {
                     made = true;
                     SpawnZone(zone);
-                    var clear = new List<ClearArea>();
-                    PlaceLocations(zone, GetZonePos(zone), transform, null, clear, SpawnMode.Full, new List<GameObject>());
                 }
             }
         }
@@ -289,7 +299,10 @@ public class ZoneSystem : MonoBehaviour
         return made;
     }
 
-    /// <summary>The zone's own object at its centre, with its water volume at sea level as a child.</summary>
+    /// <summary>
+    /// The zone's own object at its centre, with its water volume at sea level and its heightmap as children; then its
+    /// locations and its vegetation.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SpawnZone(Vector2s zone)
     {
@@ -298,6 +311,41 @@ public class ZoneSystem : MonoBehaviour
         var water = new GameObject("Water", typeof(WaterVolume)).transform;
         water.SetParent(root);
         water.position = root.position + Vector3.up * m_waterLevel;
+        var ground = new GameObject("Terrain", typeof(MeshCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(root, false);
+        var hmap = ground.AddComponent<Heightmap>();
+        hmap.Generate();
+        var clear = new List<ClearArea>();
+        var spawned = new List<GameObject>();
+        PlaceLocations(zone, root.position, transform, hmap, clear, SpawnMode.Full, spawned);
+        PlaceVegetation(zone, root.position, transform, hmap, clear, SpawnMode.Full, spawned);
+    }
+
+    /// <summary>
+    /// Of each kind of vegetation, its tries at spots of the zone (the same spots each time): one grows where the
+    /// heightmap's biome is the kind's, above the water, outside the clear areas, and the forest factor is within the
+    /// kind's thresholds.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas,
+        SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        var rng = new System.Random(zoneID.GetHashCode());
+        foreach (var kind in m_vegetation)
+        {
+            for (int i = 0; i < kind.m_max; i++)
+            {
+                var p = zoneCenterPos + new Vector3((float)rng.NextDouble() - 0.5f, 0f, (float)rng.NextDouble() - 0.5f) * c_ZoneSize;
+                var rot = Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f);
+                p.y = GetGroundHeight(p);
+                float forest = WorldGenerator.GetForestFactor(p);
+                if ((hmap.GetBiome(p) & kind.m_biome) != 0 && p.y > m_waterLevel && forest >= kind.m_forestTresholdMin
+                    && forest < kind.m_forestTresholdMax && !clearAreas.Any(c => Utils.LengthXZ(c.m_center - p) < c.m_radius))
+                {
+                    spawnedObjects.Add(Instantiate(kind.m_prefab, p, rot));
+                }
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,7 +370,7 @@ public class Heightmap : MonoBehaviour
     public static Color m_paintMaskPaved = new Color(0f, 0f, 1f, 1f);
     private Mesh m_renderMesh;
     private int m_width = 32;
-    private float m_scale = 1f;
+    private float m_scale = 2f;
     private bool m_isDistantLod;
 
     public bool IsDistantLod => m_isDistantLod;
@@ -342,6 +390,30 @@ public class Heightmap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) =>
         WorldGenerator.instance?.GetBiome(point.x, point.z, oceanLevel, waterAlwaysOcean) ?? Biome.None;
+
+    /// <summary>The ground's collision mesh: a vertex every m_scale metres at the world generator's height, given to the collider.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal void Generate()
+    {
+        int n = m_width + 1;
+        var verts = new Vector3[n * n];
+        var tris = new List<int>();
+        for (int z = 0; z < n; z++)
+        {
+            for (int x = 0; x < n; x++)
+            {
+                var p = transform.position + new Vector3((x - m_width / 2f) * m_scale, 0f, (z - m_width / 2f) * m_scale);
+                verts[z * n + x] = new Vector3(p.x, WorldGenerator.instance?.GetHeight(p.x, p.z) ?? 0f, p.z) - transform.position;
+                if (x < m_width && z < m_width)
+                {
+                    int i = z * n + x;
+                    tris.AddRange(new[] { i, i + n, i + 1, i + 1, i + n, i + n + 1 });
+                }
+            }
+        }
+
+        GetComponent<MeshCollider>().sharedMesh = new Mesh { name = "heightmap", vertices = verts, triangles = tris.ToArray() };
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RebuildRenderMesh()
@@ -536,6 +608,12 @@ public class EnvMan : MonoBehaviour
 
     public void ResetDebugWind() => debugWindAngle = -1f;
 
+    /// <summary>Where the wind blows (flat, of length 1).</summary>
+    public Vector3 GetWindDir() => windDir;
+
+    /// <summary>How hard it blows, 0 to 1.</summary>
+    public float GetWindIntensity() => windIntensity;
+
     /// <summary>Skips time to the next morning (sunrise, a quarter into the day), in twelve seconds.</summary>
     public void SkipToMorning()
     {
@@ -551,7 +629,7 @@ public class EnvMan : MonoBehaviour
         m_timeSkipSpeed = (morning - now) / 12.0;
     }
 
-    /// <summary>While time skips, it runs m_timeSkipSpeed seconds a second until m_skipToTime.</summary>
+    /// <summary>While time skips, it runs m_timeSkipSpeed seconds a second until m_skipToTime; the wind changes.</summary>
     private void Update()
     {
         if (m_skipTime)
@@ -560,6 +638,8 @@ public class EnvMan : MonoBehaviour
             m_skipTime = time < m_skipToTime;
             ZNet.instance.SetNetTime(Math.Min(time, m_skipToTime));
         }
+
+        UpdateWind((long)ZNet.instance.GetTimeSeconds(), Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,12 +1,13 @@
 // Stands for the loader (BepInEx) and the game's executable, which can't be had here: plays their part in starting
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
-// beside this program; items of their type, weapons with their damages, creatures on the character layer, pieces on
-// the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json records or of their
-// own, building pieces with their snap points) and object registries, a world, its generator, its zones around the
-// spawn point, the map, the clutter, the store, the local player and the camera, its chat and the console; then a
-// console command and a frame for each line. With --server it is the game's dedicated server instead (no local
-// player or camera, no input read): it runs frames until the game quits or an hour of game time is over.
+// beside this program; items of their type, weapons with their damages, creatures and the player on the character
+// layer, pieces on the piece layer with a box collider and a look of the bounds the plug-in's piece_geometry.json
+// records or of their own, building pieces with their snap points) and object registries, a world, its generator,
+// its zones around the spawn point and their vegetation (each biome's trees), the map, the clutter, the store, the
+// local player and the camera, its chat and the console; then a console command and a frame for each line. With
+// --server it is the game's dedicated server instead (no local player or camera, no input read): it runs frames
+// until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -86,10 +87,25 @@ public static class Host
         // the player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
         WorldGenerator.Initialize(world);
-        Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation
+        Make<ZoneSystem>(z =>
         {
-            m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
-        }));
+            z.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
+            });
+            // Its vegetation: each biome's trees, five tries a zone of each, where the forest factor says wooded.
+            foreach (var (biome, trees) in new[]
+            {
+                (Heightmap.Biome.Meadows, new[] { "Beech1", "Oak1", "Birch1" }), (Heightmap.Biome.BlackForest, new[] { "Pinetree_01", "FirTree" }),
+                (Heightmap.Biome.Swamp, new[] { "SwampTree1" }),
+            })
+            {
+                z.m_vegetation.AddRange(trees.Select(t => new ZoneSystem.ZoneVegetation
+                {
+                    m_prefab = prefabs.First(p => p.name == t), m_biome = biome, m_max = 5, m_forestTresholdMax = 1f,
+                }));
+            }
+        });
         Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
         // The map and the ground's clutter (among it the water lilies).
@@ -212,6 +228,7 @@ public static class Host
         var player = Prefab("Player", holder, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player),
             typeof(PlayerController), typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncTransform), typeof(ZSyncAnimation));
         player.GetComponent<VisEquipment>().m_isPlayer = true;
+        player.layer = LayerMask.NameToLayer("character");
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };

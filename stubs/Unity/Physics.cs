@@ -5,10 +5,12 @@
 // Overlap queries find colliders by the distance to their centre. Rays and sphere sweeps (Raycast, RaycastAll,
 // SphereCastAll) meet the enabled colliders on the layers asked, nearest first: boxes, spheres and capsules by the
 // distance to their surface (a ray starting inside one misses it, a sweep overlapping one at the start meets it at
-// 0), mesh colliders by their front-facing triangles (a sweep by its centre line). Linecast hits nothing.
+// 0), mesh colliders by their front-facing triangles (a sweep by its centre line), those of the cells of a grid over the
+// mesh's box that the line crosses. Linecast meets what a ray between its two points meets.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -134,9 +136,24 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
+        /// <summary>Each mesh's vertices, triangles and box, its triangles listed by the cells of a grid over the box's x-z plane.</summary>
+        private sealed class Cells
+        {
+            internal Vector3[] Vertices;
+            internal int[] Triangles;
+            internal Bounds Box;
+            internal List<int>[] Of = new List<int>[G * G];
+        }
+
+        private const int G = 16;
+        private static readonly ConditionalWeakTable<Mesh, Cells> cells = new ConditionalWeakTable<Mesh, Cells>();
+
         public Mesh sharedMesh { get; set; }
 
-        /// <summary>The nearest triangle whose front the line from origin meets within max (the radius left out).</summary>
+        /// <summary>
+        /// The nearest triangle whose front the line from origin meets within max (the radius left out): of the triangles
+        /// in the cells the line crosses inside the mesh's box.
+        /// </summary>
         internal override float? Cast(Vector3 origin, Vector3 dir, float radius, float max)
         {
             if (sharedMesh == null)
@@ -146,27 +163,108 @@ namespace UnityEngine
 
             // In the mesh's own space the line is a to a + e, and a point's share of it is its share of max.
             Vector3 a = transform.InverseTransformPoint(origin), e = transform.InverseTransformPoint(origin + dir * max) - a;
-            var v = sharedMesh.vertices;
-            var tris = sharedMesh.triangles;
-            float best = float.PositiveInfinity;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
+            if (!Crosses(sharedMesh.bounds, a, e, out float lo, out float hi))
             {
-                Vector3 v0 = v[tris[i]], e1 = v[tris[i + 1]] - v0, e2 = v[tris[i + 2]] - v0, h = Vector3.Cross(e, e2);
-                float det = Vector3.Dot(e1, h);
-                if (det <= 0f)
-                {
-                    continue; // parallel, or met from behind
-                }
+                return null;
+            }
 
-                Vector3 s = a - v0, q = Vector3.Cross(s, e1);
-                float u = Vector3.Dot(s, h) / det, w = Vector3.Dot(e, q) / det, t = Vector3.Dot(e2, q) / det;
-                if (u >= 0f && w >= 0f && u + w <= 1f && t >= 0f && t <= 1f)
+            var c = Grid(sharedMesh);
+
+            // Along the line inside the box a cell at a time, the cells under each piece of it.
+            Vector3 min = c.Box.min, cell = Cell(c.Box);
+            int pieces = 1 + (int)Math.Min(4 * G, Math.Max(Math.Abs(e.x) / cell.x, Math.Abs(e.z) / cell.z) * (hi - lo));
+            var seen = new HashSet<int>();
+            float best = float.PositiveInfinity;
+            for (int k = 0; k < pieces; k++)
+            {
+                Vector3 p = a + e * (lo + (hi - lo) * k / pieces), q = a + e * (lo + (hi - lo) * (k + 1) / pieces);
+                for (int x = Col(Math.Min(p.x, q.x), min.x, cell.x); x <= Col(Math.Max(p.x, q.x), min.x, cell.x); x++)
                 {
-                    best = Math.Min(best, t);
+                    for (int z = Col(Math.Min(p.z, q.z), min.z, cell.z); z <= Col(Math.Max(p.z, q.z), min.z, cell.z); z++)
+                    {
+                        foreach (int i in c.Of[x * G + z] ?? new List<int>())
+                        {
+                            if (seen.Add(i))
+                            {
+                                best = Math.Min(best, Hit(c.Vertices, c.Triangles, i, a, e));
+                            }
+                        }
+                    }
                 }
             }
 
             return best <= 1f ? best * max : null;
+        }
+
+        /// <summary>Where along a to a + e (0 to 1) the front of the triangle at i is met; infinity if it isn't.</summary>
+        private static float Hit(Vector3[] v, int[] tris, int i, Vector3 a, Vector3 e)
+        {
+            Vector3 v0 = v[tris[i]], e1 = v[tris[i + 1]] - v0, e2 = v[tris[i + 2]] - v0, h = Vector3.Cross(e, e2);
+            float det = Vector3.Dot(e1, h);
+            if (det <= 0f)
+            {
+                return float.PositiveInfinity; // parallel, or met from behind
+            }
+
+            Vector3 s = a - v0, q = Vector3.Cross(s, e1);
+            float u = Vector3.Dot(s, h) / det, w = Vector3.Dot(e, q) / det, t = Vector3.Dot(e2, q) / det;
+            return u >= 0f && w >= 0f && u + w <= 1f && t >= 0f && t <= 1f ? t : float.PositiveInfinity;
+        }
+
+        /// <summary>The mesh's cells, made at its first cast and again when its vertices are replaced.</summary>
+        private static Cells Grid(Mesh mesh)
+        {
+            if (cells.TryGetValue(mesh, out var c) && c.Vertices == mesh.vertices)
+            {
+                return c;
+            }
+
+            c = new Cells { Vertices = mesh.vertices, Triangles = mesh.triangles, Box = mesh.bounds };
+            Vector3 min = c.Box.min, cell = Cell(c.Box);
+            for (int i = 0; i + 2 < c.Triangles.Length; i += 3)
+            {
+                Vector3 p = c.Vertices[c.Triangles[i]], q = c.Vertices[c.Triangles[i + 1]], r = c.Vertices[c.Triangles[i + 2]];
+                for (int x = Col(Math.Min(p.x, Math.Min(q.x, r.x)), min.x, cell.x); x <= Col(Math.Max(p.x, Math.Max(q.x, r.x)), min.x, cell.x); x++)
+                {
+                    for (int z = Col(Math.Min(p.z, Math.Min(q.z, r.z)), min.z, cell.z); z <= Col(Math.Max(p.z, Math.Max(q.z, r.z)), min.z, cell.z); z++)
+                    {
+                        (c.Of[x * G + z] ??= new List<int>()).Add(i);
+                    }
+                }
+            }
+
+            cells.AddOrUpdate(mesh, c);
+            return c;
+        }
+
+        private static Vector3 Cell(Bounds box) => new Vector3(Math.Max(box.size.x / G, 1e-3f), 0f, Math.Max(box.size.z / G, 1e-3f));
+
+        private static int Col(float v, float min, float cell) => Math.Clamp((int)Math.Floor((v - min) / cell), 0, G - 1);
+
+        /// <summary>Whether the line from a to a + e passes through the box (a little widened), and where it is inside (lo to hi).</summary>
+        private static bool Crosses(Bounds box, Vector3 a, Vector3 e, out float lo, out float hi)
+        {
+            lo = 0f;
+            hi = 1f;
+            Vector3 min = box.min - Vector3.one * 0.01f, max = box.max + Vector3.one * 0.01f;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(e[i]) < 1e-9f)
+                {
+                    if (a[i] < min[i] || a[i] > max[i])
+                    {
+                        return false;
+                    }
+
+                    continue;
+                }
+
+                float t0 = (min[i] - a[i]) / e[i], t1 = (max[i] - a[i]) / e[i];
+                lo = Math.Max(lo, Math.Min(t0, t1));
+                hi = Math.Min(hi, Math.Max(t0, t1));
+            }
+
+            return lo <= hi;
         }
     }
 
@@ -288,7 +386,7 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction) => Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Raycast(start, end - start, Vector3.Distance(start, end), layerMask);
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
     }
 }

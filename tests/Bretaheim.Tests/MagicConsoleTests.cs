@@ -131,6 +131,34 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void ASpellAimedAtACreatureBehindAHillMissesIt()
+    {
+        // In the mountains, a place with level ground 5 m ahead and a crest 4 m over the way to a place as high 30 m north.
+        float Ground(Vector3 p) => ZoneSystem.instance.GetGroundHeight(p);
+        var (here, beyond) = (from tx in Enumerable.Range(150, 20) from ty in Enumerable.Range(90, 20)
+            let a = Britannia.TileCentre(tx, ty) let b = a + Vector3.forward * 30f
+            where Mathf.Abs(Ground(a) - Ground(b)) < 2f && Ground(a + Vector3.forward * 15f) > (Ground(a) + Ground(b)) / 2 + 4f
+                && new[] { 1f, 2f, 3f, 4f, 5f }.All(d => Ground(a + Vector3.forward * d) < Ground(a) + 0.5f)
+            select (a, b)).First();
+        Me.TeleportTo(here + Vector3.up * (Ground(here) - here.y), Quaternion.identity, true);
+        Host.Frames(50);
+        var rat = UltimaCreatures.Spawn(20, beyond + Vector3.up * (Ground(beyond) - beyond.y));
+        try
+        {
+            Host.Frames(1);
+            Assert.Null(SpellEffects.Aimed(Me, SpellEffects.AimRange));
+            // Before the crest, in the middle of the view, it is aimed at.
+            var view = GameCamera.instance.transform;
+            rat.transform.position += view.position + view.forward * 5f - rat.GetCenterPoint();
+            Assert.Same(rat, SpellEffects.Aimed(Me, SpellEffects.AimRange));
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(rat.gameObject);
+        }
+    }
+
+    [Fact]
     public void PressAnswersTheTalkPanelOfATownspersonTalkedTo()
     {
         var fen = UnityEngine.Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.Location == 13);

@@ -67,7 +67,7 @@ public class PluginTests : IClassFixture<GameDataFolder>
         Fireplace: GetHoverText Interact UseItem
         Game: FindSpawnPoint ShowIntro SpawnPlayer Start UpdateSleeping
         GameCamera: LateUpdate
-        Heightmap: GetBiome RebuildRenderMesh
+        Heightmap: Generate GetBiome RebuildRenderMesh
         HeightmapBuilder: BuildThread RequestTerrainSync
         Hud: UpdateEitr UpdateHealth
         Humanoid: DrainEquipedItemDurability DropInvalidItems DropItem UseItem
@@ -114,7 +114,7 @@ public class PluginTests : IClassFixture<GameDataFolder>
         WorldGenerator: DeepNorthWaveFade GetAshlandsOceanGradient GetBiome GetBiomeHeight GetForestFactor Initialize IsAshlands IsDeepnorth Pregenerate
         ZNetScene: Awake
         ZNetView: Awake
-        ZoneSystem: GenerateLocationsTimeSliced PlaceLocations SpawnZone Update";
+        ZoneSystem: GenerateLocationsTimeSliced PlaceLocations PlaceVegetation SpawnZone Update";
 
     [Fact]
     public void AwakeReadsTheDataAndPatchesEveryMethodItsInstallsName()

@@ -114,6 +114,28 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void AGuardDoesNotSeeThroughAWall()
+    {
+        var town = Plugin.U5.Location(2);
+        Host.Run($"u5 under surface {town.X} {town.Y}");
+        Host.Frames(50);
+        var guard = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == "Guard");
+        var eye = guard.GetComponent<Humanoid>().GetEyePoint();
+        Me.TeleportTo(guard.transform.position + guard.transform.forward * 4f, Quaternion.identity, false);
+        var inSight = typeof(TownNpc).GetMethod("InSight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.True((bool)inSight.Invoke(guard, new object[] { Me }));
+        var wall = Object.Instantiate(ZNetScene.instance.GetPrefab("stone_wall_1x1"), (eye + Me.GetCenterPoint()) / 2, Quaternion.identity);
+        try
+        {
+            Assert.False((bool)inSight.Invoke(guard, new object[] { Me }));
+        }
+        finally
+        {
+            Object.DestroyImmediate(wall);
+        }
+    }
+
+    [Fact]
     public void TheGemOpensTheMapAndIsSpent()
     {
         Pack.AddItem("U5_Gem", 1, 1, 0, 0L, "", false, false);

@@ -131,6 +131,60 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void ASteeredFrigateSailsAndTwiceAsFarWithTheHmsCapesPlansAboard()
+    {
+        GoTo(217, 112, Vector3.right);
+        var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
+        var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
+        frigate.transform.rotation = Quaternion.LookRotation(EnvMan.instance.GetWindDir());
+        Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
+        var plans = ObjectDB.instance.GetItemPrefab(UltimaItems.Map.Special("HMS Cape Plans").Prefab);
+        try
+        {
+            // Full sail before the wind for five seconds, then lowered until she lies still.
+            float Sail()
+            {
+                var from = frigate.transform.position;
+                Me.SetControls(Vector3.forward, false, false);
+                Me.SetControls(Vector3.forward, false, false);
+                Host.Frames(250);
+                Me.SetControls(Vector3.back, false, false);
+                Me.SetControls(Vector3.back, false, false);
+                float run = Utils.LengthXZ(frigate.transform.position - from);
+                Host.Frames(750);
+                return run;
+            }
+
+            float plain = Sail();
+            Assert.True(plain > 10f);
+            Me.GetInventory().AddItem(plans, 1);
+            Assert.InRange(Sail() / plain, 1.95f, 2.05f);
+        }
+        finally
+        {
+            Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == plans));
+            Me.StopDoodadControl();
+        }
+    }
+
+    [Fact]
+    public void AForestTileHasTreesAndAGrassTileNone()
+    {
+        // The trees within a tile's width of its middle.
+        var trees = new[] { "Beech1", "Oak1", "Birch1", "Pinetree_01", "FirTree", "SwampTree1" };
+        int Around(int tx, int ty)
+        {
+            GoTo(tx, ty, Vector3.forward);
+            return UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Count(v =>
+                trees.Contains(Utils.GetPrefabName(v.gameObject)) && Utils.LengthXZ(v.transform.position - Me.transform.position) < 32f);
+        }
+
+        Assert.True(Around(96, 150) > 0);
+        Assert.Equal(0, Around(110, 118));
+    }
+
+    [Fact]
     public void AHorseBoughtAtTheStablesIsTameIsRiddenAndStopsAtTheSwamp()
     {
         // At Gullhaven's stables, facing west, where the swamp lies.
