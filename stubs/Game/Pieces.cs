@@ -467,7 +467,7 @@ public class Ship : MonoBehaviour
 
     /// <summary>
     /// Each physics step: the hull rises or sinks toward the water's surface under it, the water slows it (by half its
-    /// speed a second), the sail's force drives it and the rudder turns it by its speed ahead (9° a second at 1 m/s hard
+    /// speed a second), the sail's force drives it and the rudder turns it by its speed ahead (3° a second at 1 m/s hard
     /// over), the players at its helm or standing on its deck (over its hull's box, up to 2 m above it) are aboard, and
     /// the world's edge pushes it back.
     /// </summary>
@@ -482,7 +482,7 @@ public class Ship : MonoBehaviour
             body.linearVelocity = new Vector3(v.x, surface - transform.position.y, v.z);
             if (rudder != 0f)
             {
-                body.MoveRotation(Quaternion.Euler(0f, rudder * Vector3.Dot(v, transform.forward) * 9f * fixedDeltaTime, 0f) * body.rotation);
+                body.MoveRotation(Quaternion.Euler(0f, rudder * Vector3.Dot(v, transform.forward) * 3f * fixedDeltaTime, 0f) * body.rotation);
             }
         }
 

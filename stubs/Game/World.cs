@@ -4,10 +4,10 @@
 // world generator's biome height, as in the game; the zone system places the locations and makes the zones
 // around the player, each with its water volume at sea level, its heightmap (a mesh collider of the ground, a
 // vertex every 2 m, on the terrain layer) and its vegetation (a few tries of each kind, where the biome and the
-// forest factor ask for it), and the game spawns a new player at the start
-// location once its zone is there; the camera looks from the local player's eyes. Once every player lies in bed in
-// the afternoon or at night, the game has them sleep while time skips to the morning (EnvMan runs the clock fast to the
-// time it is told).
+// forest factor ask for it), and the game spawns a new player at the start location once its zone is there; the
+// camera looks from the local player's eyes. Once every player lies in bed in the afternoon or at night, the game has
+// them sleep while time skips to the morning (EnvMan runs the clock fast to the time it is told). EnvMan's wind
+// changes each frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;

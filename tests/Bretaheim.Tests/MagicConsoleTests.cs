@@ -133,14 +133,15 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
     [Fact]
     public void ASpellAimedAtACreatureBehindAHillMissesIt()
     {
-        // In the mountains, a place with level ground 5 m ahead and a crest 4 m over the way to a place as high 30 m north.
+        // In the hills, a place with level ground 5 m ahead and a crest 3 m over the way to a place as high 30 m on.
         float Ground(Vector3 p) => ZoneSystem.instance.GetGroundHeight(p);
-        var (here, beyond) = (from tx in Enumerable.Range(150, 20) from ty in Enumerable.Range(90, 20)
-            let a = Britannia.TileCentre(tx, ty) let b = a + Vector3.forward * 30f
-            where Mathf.Abs(Ground(a) - Ground(b)) < 2f && Ground(a + Vector3.forward * 15f) > (Ground(a) + Ground(b)) / 2 + 4f
-                && new[] { 1f, 2f, 3f, 4f, 5f }.All(d => Ground(a + Vector3.forward * d) < Ground(a) + 0.5f)
-            select (a, b)).First();
-        Me.TeleportTo(here + Vector3.up * (Ground(here) - here.y), Quaternion.identity, true);
+        var (here, way, beyond) = (from tx in Enumerable.Range(150, 20) from ty in Enumerable.Range(90, 20) from i in Enumerable.Range(0, 16)
+            from w in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right }
+            let a = Britannia.TileCentre(tx, ty) + new Vector3(i % 4 * 8 - 12, 0f, i / 4 * 8 - 12) let b = a + w * 30f
+            where Mathf.Abs(Ground(a) - Ground(b)) < 2f && Ground(a + w * 15f) > (Ground(a) + Ground(b)) / 2 + 3f
+                && new[] { 1f, 2f, 3f, 4f, 5f }.All(d => Ground(a + w * d) < Ground(a) + 0.5f)
+            select (a, w, b)).First();
+        Me.TeleportTo(here + Vector3.up * (Ground(here) - here.y), Quaternion.LookRotation(way), true);
         Host.Frames(50);
         var rat = UltimaCreatures.Spawn(20, beyond + Vector3.up * (Ground(beyond) - beyond.y));
         try

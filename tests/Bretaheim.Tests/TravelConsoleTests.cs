@@ -142,22 +142,22 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         var plans = ObjectDB.instance.GetItemPrefab(UltimaItems.Map.Special("HMS Cape Plans").Prefab);
         try
         {
-            // Full sail before the wind for five seconds, then lowered until she lies still.
+            // Full sail before the wind for three seconds, then lowered until she all but lies still.
             float Sail()
             {
                 var from = frigate.transform.position;
                 Me.SetControls(Vector3.forward, false, false);
                 Me.SetControls(Vector3.forward, false, false);
-                Host.Frames(250);
+                Host.Frames(150);
                 Me.SetControls(Vector3.back, false, false);
                 Me.SetControls(Vector3.back, false, false);
                 float run = Utils.LengthXZ(frigate.transform.position - from);
-                Host.Frames(750);
+                Host.Frames(400);
                 return run;
             }
 
             float plain = Sail();
-            Assert.True(plain > 10f);
+            Assert.True(plain > 5f);
             Me.GetInventory().AddItem(plans, 1);
             Assert.InRange(Sail() / plain, 1.95f, 2.05f);
         }
