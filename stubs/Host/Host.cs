@@ -93,7 +93,7 @@ public static class Host
             {
                 m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
             });
-            // Its vegetation: each biome's trees, five tries a zone of each, where the forest factor says wooded.
+            // Its vegetation: each biome's trees, three tries a zone of each, where the forest factor says wooded.
             foreach (var (biome, trees) in new[]
             {
                 (Heightmap.Biome.Meadows, new[] { "Beech1", "Oak1", "Birch1" }), (Heightmap.Biome.BlackForest, new[] { "Pinetree_01", "FirTree" }),
@@ -102,7 +102,7 @@ public static class Host
             {
                 z.m_vegetation.AddRange(trees.Select(t => new ZoneSystem.ZoneVegetation
                 {
-                    m_prefab = prefabs.First(p => p.name == t), m_biome = biome, m_max = 5, m_forestTresholdMax = 1f,
+                    m_prefab = prefabs.First(p => p.name == t), m_biome = biome, m_max = 3, m_forestTresholdMax = 1f,
                 }));
             }
         });
