@@ -2,13 +2,13 @@
 // the plug-in and runs the game's console on standard input. The loader's part: its folders under the game folder,
 // the plug-in's settings file, the plug-in's object with Plugin added. The game's part: its prefabs (prefabs.txt,
 // beside this program; items of their type, weapons with their damages, skill and thrown projectile, foods with their
-// worth, creatures on the character layer with an attack of their own (10 blunt), the player of the players' faction,
-// status effects of their class, pieces on the piece layer with a box collider and a look of the bounds the plug-in's
-// piece_geometry.json records or of their own, building pieces with their snap points) and object registries, a world,
-// its generator, its zones around the spawn point, the map, the clutter, the store, the local player and the camera,
-// its menu, chat and console; then a console command and a frame for each line. With --server it is the game's
-// dedicated server instead (no local player or camera, no input read): it runs frames until the game quits or an hour
-// of game time is over.
+// worth, creatures and the player on the character layer, creatures with an attack of their own (10 blunt), the player
+// of the players' faction, status effects of their class, pieces on the piece layer with a box collider and a look of
+// the bounds the plug-in's piece_geometry.json records or of their own, building pieces with their snap points) and
+// object registries, a world, its generator, its zones around the spawn point and their vegetation (each biome's
+// trees), the map, the clutter, the store, the local player and the camera, its menu, chat and console; then a
+// console command and a frame for each line. With --server it is the game's dedicated server instead (no local player
+// or camera, no input read): it runs frames until the game quits or an hour of game time is over.
 // Usage: dotnet run --project stubs/Host -- <game folder> [world seed] [--server]
 using System;
 using System.Collections.Generic;
@@ -88,10 +88,25 @@ public static class Host
         // the player once the start is loaded).
         var world = new World("World", seed ?? World.GenerateSeed());
         WorldGenerator.Initialize(world);
-        Make<ZoneSystem>(z => z.m_locations.Add(new ZoneSystem.ZoneLocation
+        Make<ZoneSystem>(z =>
         {
-            m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
-        }));
+            z.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = temple.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject> { Asset = temple },
+            });
+            // Its vegetation: each biome's trees, three tries a zone of each, where the forest factor says wooded.
+            foreach (var (biome, trees) in new[]
+            {
+                (Heightmap.Biome.Meadows, new[] { "Beech1", "Oak1", "Birch1" }), (Heightmap.Biome.BlackForest, new[] { "Pinetree_01", "FirTree" }),
+                (Heightmap.Biome.Swamp, new[] { "SwampTree1" }),
+            })
+            {
+                z.m_vegetation.AddRange(trees.Select(t => new ZoneSystem.ZoneVegetation
+                {
+                    m_prefab = prefabs.First(p => p.name == t), m_biome = biome, m_max = 3, m_forestTresholdMax = 1f,
+                }));
+            }
+        });
         Make<EnvMan>(e => e.m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true }));
         ZNet.instance.SetNetTime(EnvMan.instance.m_dayLengthSec); // a new world opens on the game's day 1, at midnight
         // The map and the ground's clutter (among it the water lilies).
@@ -219,6 +234,7 @@ public static class Host
         // A character's body stands on its feet, its middle a metre up.
         player.GetComponent<CapsuleCollider>().center = Vector3.up;
         player.GetComponent<Player>().m_faction = Character.Faction.Players;
+        player.layer = LayerMask.NameToLayer("character");
         // A piece's collider: a box of its bounds as the plug-in's piece geometry records them.
         var geometry = PieceGeometry.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mappings", "piece_geometry.json")));
         var list = new List<GameObject> { player };

@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The player's own doings in a Britannia world the host made: the armoury, the inn's bed, a fight, the castle's
-/// ballista, Thornwick's secret wall, a talk through a cell door, a torch and food, the gem.
+/// ballista, Thornwick's secret wall, a talk through a cell door, a guard's sight, a torch and food, the gem.
 /// </summary>
 [Collection("Game")]
 public class TownLifeTests : IClassFixture<BritanniaWorld>
@@ -218,6 +218,28 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         Me.UseItem(Pack, meat, true);
         Assert.StartsWith("Such food is not eaten in Britannia", MessageHud.instance.m_messages.Last());
         Assert.True(Pack.RemoveItem(meat));
+    }
+
+    [Fact]
+    public void AGuardDoesNotSeeThroughAWall()
+    {
+        var town = Plugin.U5.Location(2);
+        Host.Run($"u5 under surface {town.X} {town.Y}");
+        Host.Frames(50);
+        var guard = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None).First(n => n.GetHoverName() == "Guard");
+        var eye = guard.GetComponent<Humanoid>().GetEyePoint();
+        Me.TeleportTo(guard.transform.position + guard.transform.forward * 4f, Quaternion.identity, false);
+        var inSight = typeof(TownNpc).GetMethod("InSight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.True((bool)inSight.Invoke(guard, new object[] { Me }));
+        var wall = Object.Instantiate(ZNetScene.instance.GetPrefab("stone_wall_1x1"), (eye + Me.GetCenterPoint()) / 2, Quaternion.identity);
+        try
+        {
+            Assert.False((bool)inSight.Invoke(guard, new object[] { Me }));
+        }
+        finally
+        {
+            Object.DestroyImmediate(wall);
+        }
     }
 
     [Fact]
