@@ -160,7 +160,9 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
         Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
         var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
-        frigate.transform.rotation = Quaternion.LookRotation(EnvMan.instance.GetWindDir());
+        // A steady wind (the wind spell's way), and the frigate before it.
+        EnvMan.instance.SetDebugWind(0f, 0.5f);
+        frigate.transform.rotation = Quaternion.identity;
         Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
         var plans = ObjectDB.instance.GetItemPrefab(UltimaItems.Map.Special("HMS Cape Plans").Prefab);
         try
@@ -188,6 +190,7 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         {
             Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == plans));
             Me.StopDoodadControl();
+            EnvMan.instance.ResetDebugWind();
         }
     }
 
