@@ -325,7 +325,6 @@ public class Chat : MonoBehaviour
 {
     public static Chat instance;
     private readonly Dictionary<GameObject, string> npcTexts = new Dictionary<GameObject, string>();
-    private readonly List<string> lines = new List<string>();
 
     private void Awake() => instance = this;
 
@@ -336,9 +335,9 @@ public class Chat : MonoBehaviour
 
     public void ClearNpcText(GameObject talker) => npcTexts.Remove(talker);
 
-    /// <summary>Says the text aloud: the chat shows it as the local player's line.</summary>
+    /// <summary>Says the text aloud, where the game's chat sends it (the chat's window is not stood in for).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SendText(Talker.Type type, string text) => lines.Add(Player.m_localPlayer?.GetPlayerName() + ": " + text);
+    public void SendText(Talker.Type type, string text) { }
 }
 
 public class TextInput : MonoBehaviour
