@@ -14,7 +14,8 @@
 // weapon in hand strikes the character before the attacker within its reach with the weapon's damages, and the
 // piece, tree or rock there; an attack with a projectile fires it, a secondary one throws the weapon; a player
 // lies in bed (in its ZDO), sleeps and wakes, and eats food only if CanEat lets them; each frame the item in hand
-// wears by its drain, a torch burns down, and the local player finds what they look at).
+// wears by its drain, a torch burns down, and the local player finds what they look at
+// and uses it at the Use button).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -412,8 +413,8 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// Each frame the local player's maximum health is set anew, as the game does from its base health and food, and what
-    /// they look at is found.
+    /// Each frame the local player's maximum health is set anew, as the game does from its base health and food, what
+    /// they look at is found, and the Use button uses it.
     /// </summary>
     protected override void Update()
     {
@@ -422,6 +423,10 @@ public class Player : Humanoid
         {
             SetMaxHealth(m_baseHP, true);
             FindHoverObject(out m_hovering, out m_hoveringCreature);
+            if (m_hovering != null && ZInput.GetButtonDown("Use"))
+            {
+                m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, false);
+            }
         }
     }
 

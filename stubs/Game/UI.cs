@@ -1,8 +1,9 @@
 // Stand-in for the game's screens and input (Terminal and its console commands, Hud, Menu, InventoryGui and its
 // grid, StoreGui, SkillsDialog, DamageText, MessageHud, Chat, TextInput, EnemyHud, Localization, ZInput, Utils,
 // AudioMan): console commands are registered and run by name with their output kept in lines; messages,
-// texts and requests are kept in fields; a key is down only in the frame after the host presses it. The store lists
-// its trader's items and buys the one selected for its price in coins; its sell button sells an item for its value.
+// texts and requests are kept in fields; a key is down only in the frame after the host presses it, a button (Map
+// is M, Use is E) when its key is. The store lists its trader's items and buys the one selected for its price in
+// coins; its sell button sells an item for its value.
 // The console's say says the rest of its line aloud in the chat; the menu, in the host's scene, runs each frame.
 using System;
 using System.Collections.Generic;
@@ -374,9 +375,11 @@ public class Localization
     public string Localize(string text, params string[] words) => words.Length == 0 ? text : text + " " + string.Join(" ", words);
 }
 
-/// <summary>Keys and buttons (none are held here).</summary>
+/// <summary>Keys and buttons (none are held here); the game's buttons are its keys (Map is M, Use is E).</summary>
 public static class ZInput
 {
+    private static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode> { ["Map"] = KeyCode.M, ["Use"] = KeyCode.E };
+
     public static Vector3 pointerPosition => Vector3.zero;
     public static bool IsGamepadActive() => false;
     private static readonly Dictionary<KeyCode, int> pressed = new Dictionary<KeyCode, int>();
@@ -385,7 +388,7 @@ public static class ZInput
     public static void Press(KeyCode key) => pressed[key] = Time.frameCount + 1;
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => pressed.TryGetValue(key, out int frame) && frame == Time.frameCount;
-    public static bool GetButtonDown(string name) => false;
+    public static bool GetButtonDown(string name) => buttons.TryGetValue(name, out var key) && GetKeyDown(key);
     public static bool GetMouseButtonDown(int button) => false;
     public static float GetMouseScrollWheel() => 0f;
 }

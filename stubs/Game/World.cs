@@ -7,7 +7,7 @@
 // forest factor ask for it), and the game spawns a new player at the start location once its zone is there; the
 // camera looks from the local player's eyes. Once every player lies in bed in the afternoon or at night, the game has
 // them sleep while time skips to the morning (EnvMan runs the clock fast to the time it is told). EnvMan's wind
-// changes each frame.
+// changes each frame. The Map button opens the large map and closes it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -735,8 +735,15 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
 
+    /// <summary>The Map button opens the large map, or closes it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update()
+    {
+        if (ZInput.GetButtonDown("Map"))
+        {
+            SetMapMode(mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryLoadMinimapTextureData(int worldSeed) => System.IO.File.Exists(m_cachedMinimapMetaPath);

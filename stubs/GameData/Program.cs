@@ -631,8 +631,9 @@ namespace GameData
                 o.B(0x1664 + i, i == 17 || i == 26 || i == 28 || i == 30 ? 5 : i == 36 ? 3 : i >= 15 && i < 40 ? 1 : 0);
                 o.W(0x3a82 + 2 * i, i == 47 ? 0 : 10 * (i + 2));
                 // Where each spell may be cast (1 combat, 2 dungeon, 4 town, 8 overworld); An Sanct anywhere, so also at
-                // the towns' locked doors.
-                o.B(0x1c90 + i, i == 6 ? 15 : new[] { 15, 1, 10, 14 }[i % 4]);
+                // the towns' locked doors; those that act on the enemies about the caster (An Xen Corp, In Vas Por Ylem,
+                // Quas An Wis) also in a fight.
+                o.B(0x1c90 + i, i == 6 ? 15 : new[] { 15, 1, 10, 14 }[i % 4] | (i == 7 || i == 30 || i == 31 ? 1 : 0));
                 o.B(0x1cc0 + i, 0x80 >> i % 8 | 0x80 >> (i / 8 + 3) % 8);
                 // Creatures: dexterity, skill, armour, damage, hit points, group size and treasure grow with the type;
                 // the flags mark thieves (2), the poisonous (4) and the undead (32).

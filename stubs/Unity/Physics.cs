@@ -2,6 +2,7 @@
 // bodies the plug-in sets. A body keeps its own position: taken from its transform at each physics step (run by
 // the PlayerLoop), then moved by its velocity unless kinematic or frozen, and written to the transform (and when set).
 // There are no forces, gravity or collisions.
+// Queries go through the colliders kept as they are made (and dropped once destroyed), those on active objects.
 // Overlap queries find colliders by the distance to their centre. Rays and sphere sweeps (Raycast, RaycastAll,
 // SphereCastAll) meet the enabled colliders on the layers asked, nearest first: boxes, spheres and capsules by the
 // distance to their surface (a ray starting inside one misses it, a sweep overlapping one at the start meets it at
@@ -50,6 +51,14 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        /// <summary>Every collider made (dropped once destroyed, as the live objects are): what the queries go through.</summary>
+        internal static readonly List<Collider> All = new List<Collider>();
+
+        public Collider() => All.Add(this);
+
+        /// <summary>The colliders in the scene: not destroyed, on an active object.</summary>
+        internal static IEnumerable<Collider> InScene => All.Where(c => !c.destroyed && c.gameObject.activeInHierarchy);
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
@@ -328,12 +337,12 @@ namespace UnityEngine
         }
 
         private static Collider[] Near(Vector3 position, float radius, int layerMask) =>
-            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)
+            Collider.InScene
                 .Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && Vector3.Distance(c.Centre, position) <= radius)
                 .ToArray();
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) =>
-            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled && new Bounds(center, halfExtents * 2).Contains(c.Centre)).ToArray();
+            Collider.InScene.Where(c => c.enabled && new Bounds(center, halfExtents * 2).Contains(c.Centre)).ToArray();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) => Near(position, radius, layerMask);
 
@@ -357,7 +366,7 @@ namespace UnityEngine
         {
             var dir = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            foreach (var c in Collider.InScene)
             {
                 if (dir != Vector3.zero && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0
                     && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)

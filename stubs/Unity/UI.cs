@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, E = 101, H = 104, Z = 122, KeypadEnter = 271 }
+    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, E = 101, H = 104, M = 109, Z = 122, KeypadEnter = 271 }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum VerticalWrapMode { Truncate, Overflow }

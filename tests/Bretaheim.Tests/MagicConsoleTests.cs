@@ -77,6 +77,22 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
     }
 
     [Fact]
+    public void TheMapKeyOpensTheMixPanelAtAFireAndElsewhereIsRefusedWithTheGemsWords()
+    {
+        var fire = Fire();
+        ZInput.Press(KeyCode.M);
+        Host.Frames(2);
+        Assert.True(MixPanel.IsOpen);
+        Host.Run("u5 key close");
+        UnityEngine.Object.Destroy(fire);
+        Host.Frames(1);
+        ZInput.Press(KeyCode.M);
+        Host.Frames(2);
+        Assert.False(Minimap.IsOpen());
+        Assert.Contains("Thou canst view a map only through a gem (right-click one).", Said());
+    }
+
+    [Fact]
     public void AMixBeyondTheReagentsHeldAndACastOfASpellNoneOfWhichIsMixedSpendNothing()
     {
         var fire = Fire();
@@ -135,17 +151,24 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
         Assert.Equal("", door.GetComponent<ZNetView>().GetZDO().GetString("u5_lock", ""));
     }
 
-    [Fact]
-    public void GravPorCastAtAGiantRatWoundsIt()
+    /// <summary>A giant rat met beside the player, made a mage of this level with the mana for its spells.</summary>
+    private static Character GiantRatMet(int level)
     {
         StandBy(Britannia.TileCentre(140, 150));
         var others = Character.GetAllCharacters().ToList();
         Assert.Equal("Giant Rat (Boar)", Host.Run("u5 encounter 20"));
-        var rat = Character.GetAllCharacters().Except(others).Single(c => c.m_name == "Giant Rat");
         var avatar = AvatarStats.Mine;
         avatar.Made = true;
+        avatar.Level = level;
         avatar.Intelligence = avatar.Mana = 15;
         avatar.Save(Me.m_customData);
+        return Character.GetAllCharacters().Except(others).Single(c => c.m_name == "Giant Rat");
+    }
+
+    [Fact]
+    public void GravPorCastAtAGiantRatWoundsIt()
+    {
+        var rat = GiantRatMet(1);
         Host.Run("u5 pouch give spell 1 10");
         Host.Run("u5 pouch ready 1");
         // The armour of the rat may take a whole roll: cast again until it bleeds.
@@ -159,6 +182,20 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
 
         Assert.InRange(rat.GetHealth(), 1f, rat.GetMaxHealth() - 1f);
         Me.transform.rotation = Quaternion.identity;
+        UnityEngine.Object.Destroy(rat.gameObject);
+    }
+
+    [Fact]
+    public void QuasAnWisCastBesideAGiantRatConfusesIt()
+    {
+        var rat = GiantRatMet(6);
+        Host.Run("u5 pouch give spell 31 1");
+        Host.Run("u5 pouch ready 31");
+        Host.Run("u5 key cast");
+        Assert.Contains(Said(), m => m.StartsWith("Quas An Wis!"));
+        Assert.True(SpellStatus.Under(rat, SpellStatus.Creature.Confuse));
+        AvatarStats.Mine.Level = 1;
+        AvatarStats.Mine.Save(Me.m_customData);
         UnityEngine.Object.Destroy(rat.gameObject);
     }
 

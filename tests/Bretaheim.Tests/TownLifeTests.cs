@@ -160,7 +160,9 @@ public class TownLifeTests : IClassFixture<BritanniaWorld>
         orc.SetHealth(300f);
         Host.Frames(60);
         Assert.Same(orc, HarmonyLib.Traverse.Create(ballista.GetComponent<Turret>()).Field("m_target").GetValue<Character>());
-        Assert.True(ballista.GetComponent<Turret>().Interact(Me, false, false));
+        // The player, looking at it, presses the Use key.
+        Assert.Equal(ballista.gameObject, Me.GetHoverObject());
+        ZInput.Press(KeyCode.E);
         Host.Frames(100);
         Crime.Clear(Me);
         Assert.True(orc == null);
