@@ -112,18 +112,25 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         Assert.True(Vector3.Distance(ship.transform.position, Me.transform.position) < far - 10f);
     }
 
+    /// <summary>A new frigate the plug-in's command brings to this tile of the coast, the player facing the sea.</summary>
+    private static Ship FrigateBroughtTo(int tx, int ty)
+    {
+        GoTo(tx, ty, Vector3.right);
+        var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
+        return UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
+    }
+
     [Fact]
     public void AFrigateLowersASkiffWhichIsBoardedAtItsHelmAndAWhirlpoolTakesItDownWithItsPlayer()
     {
-        // On the east coast, facing the sea, away from the ships the other tests bring.
-        GoTo(217, 144, Vector3.right);
+        // On the east coast, away from the ships the other tests bring.
+        var frigate = FrigateBroughtTo(217, 144);
         var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
-        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
-        var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
         int skiffs = Vessels.Skiffs(frigate);
         Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, true));
         Assert.Equal(skiffs - 1, Vessels.Skiffs(frigate));
-        var skiff = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Except(new[] { frigate }).Single();
+        var skiff = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
 
         Assert.True(skiff.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
         try
@@ -156,10 +163,7 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
     [Fact]
     public void ASteeredFrigateSailsAndTwiceAsFarWithTheHmsCapesPlansAboard()
     {
-        GoTo(217, 112, Vector3.right);
-        var ships = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
-        Assert.StartsWith("a frigate at (", Host.Run("u5 vessel frigate"));
-        var frigate = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
+        var frigate = FrigateBroughtTo(217, 112);
         // A steady wind (the wind spell's way), and the frigate before it.
         EnvMan.instance.SetDebugWind(0f, 0.5f);
         frigate.transform.rotation = Quaternion.identity;
