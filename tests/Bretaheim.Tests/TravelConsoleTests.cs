@@ -169,6 +169,10 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         frigate.transform.rotation = Quaternion.identity;
         Assert.True(frigate.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
         var plans = ObjectDB.instance.GetItemPrefab(UltimaItems.Map.Special("HMS Cape Plans").Prefab);
+        // No encounter comes while she sails: a whirlpool would draw her on.
+        var encounters = UnityEngine.Object.FindObjectsByType<UltimaSpawner>(FindObjectsSortMode.None).Single();
+        encounters.enabled = false;
+        Whirlpool.All.ToList().ForEach(w => w.Vanish());
         try
         {
             // Full sail before the wind for three seconds, then lowered until she all but lies still.
@@ -195,6 +199,7 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
             Me.GetInventory().RemoveItem(Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == plans));
             Me.StopDoodadControl();
             EnvMan.instance.ResetDebugWind();
+            encounters.enabled = true;
         }
     }
 
