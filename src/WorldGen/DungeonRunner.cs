@@ -277,11 +277,15 @@ public class DungeonRunner : MonoBehaviour
                     Plugin.Log.LogInfo($"{Dungeons.Name(d)} level {level} room {state & 15}: trigger {trigger.Index} at ({trigger.X},{trigger.Y}) → {trigger.Tile:x2}");
                 }
             if (build.Plan.ClassAt(tu, tv) == DTile.Lava && tick) Fire(player);
+            bool onField = false;
             foreach (var f in build.Plan.Features)
-                if (f.Kind == DFeatureKind.Field && f.U == Mod(tu, 88) && f.V == Mod(tv, 88) && (entered || tick))
-                    Field(player, e, level, cell, f.Value, hallway: false);
-            // A room cell counts as safe ground, so the electric field pushback returns here.
-            lastSafe = player.transform.position;
+                if (f.Kind == DFeatureKind.Field && f.U == Mod(tu, 88) && f.V == Mod(tv, 88))
+                {
+                    onField = true;
+                    if (entered || tick) Field(player, e, level, cell, f.Value, hallway: false);
+                }
+            // A room cell off any field counts as safe ground, so the electric field pushback returns here.
+            if (!onField) lastSafe = player.transform.position;
             return;
         }
         if (t == 0x80)
