@@ -471,7 +471,7 @@ namespace Bretaheim.WorldGen
                     // The caption for a frame is shown before the event is framed and acted. A
                     // Scene event is excluded here because the Scene case below shows its cue
                     // itself, after the new set is built behind the fade.
-                    if (Cues.TryGetValue(ev.At, out int cue) && ev.Kind != ViewEventKind.Scene)
+                    if (Cues.TryGetValue(ev.At, out int cue) && ev.Kind != ViewEventKind.Scene && cue != shown)
                         yield return Say(cue);
 
                     Frame(ev);
