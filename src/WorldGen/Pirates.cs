@@ -116,7 +116,7 @@ namespace Bretaheim.WorldGen
             zdo.Set("u5_vessel_owner", player);
             zdo.Set("u5_vessel_owner_name", name);
             var wear = GetComponent<WearNTear>();
-            if (wear != null) zdo.Set(ZDOVars.s_health, wear.m_health * 99f / 99f); // keep what she had
+            if (wear != null) zdo.Set(ZDOVars.s_health, zdo.GetFloat(ZDOVars.s_health, wear.m_health)); // keep what she had
             MessageHud.instance?.MessageAll(MessageHud.MessageType.Center, "The pirate ship is captured!");
             Plugin.Log.LogInfo($"Pirates: {name} captured a pirate ship at {transform.position}");
             GetComponent<VesselState>()?.Refresh();
