@@ -142,12 +142,12 @@ namespace Bretaheim.WorldGen
             }
             // The asked amount is capped at the stack, so the stack can never go below zero here.
             amount = Mathf.Min(amount, item.m_stack);
-            // The whole amount is taken off the stack even when the pouch settles fewer, so any
-            // excess is neither added nor left on the item.
+            // Only the amount the pouch settles is taken off the stack; any excess is left on the
+            // item, and the add then reports failure so the item stays where it was.
             int settled = pouch.Add(def, amount);
             Save(me, pouch);
-            item.m_stack -= amount;
-            taken = true;
+            item.m_stack -= settled;
+            taken = settled >= amount;
             if (settled < amount)
             {
                 me.Message(MessageHud.MessageType.TopLeft, String.Format("Thy pouch holds no more {0} ({1}).", def.Name, 99));

@@ -30,6 +30,17 @@ public class MagicConsoleTests : IClassFixture<BritanniaWorld>
         Assert.StartsWith("reagents: Sulphur Ash " + (ash + 5) + ", Ginseng", Host.Run("u5 pouch"));
         Assert.Equal("readied An Nox", Host.Run("u5 pouch ready 3"));
         Assert.Equal(3, PouchPanel.Of(Me).Readied);
+
+        // A stack beyond the room left fills the pouch; the rest stays on the item, which the inventory doesn't take.
+        var pouch = PouchPanel.Of(Me);
+        pouch.Reagents[0] = 90;
+        PouchPanel.Save(Me, pouch);
+        var prefab = ObjectDB.instance.GetItemPrefab(UltimaItems.Map.Reagent(0).Prefab);
+        var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = 20;
+        Assert.False(Me.GetInventory().AddItem(item));
+        Assert.Equal((99, 11), (PouchPanel.Of(Me).Reagents[0], item.m_stack));
     }
 
     [Fact]
