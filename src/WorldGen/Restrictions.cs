@@ -213,7 +213,7 @@ public static class Restrictions
 
    /// <summary>A barrel ferments nothing in Britannia: using one searches it
    /// instead.</summary>
-   private static bool Brew_Prefix(Fermenter __instance, Humanoid user, bool hold, ref bool __result)
+   private static bool Brew_Prefix(MonoBehaviour __instance, Humanoid user, bool hold, ref bool __result)
    {
       if (!Active) return true;
       // Only a press, not a hold, starts the search, and only for the local player, so it fires
