@@ -575,7 +575,7 @@ namespace Bretaheim.WorldGen
                     // otherwise after Buy or first.
                     if (shops.Offers(shop, TavernOffer.Meal))
                         choices.Insert(0, ($"{shops.OfferName(shop, TavernOffer.Meal, hour)} ({shops.MealPrice(shop)} gp)", Meal));
-                    if (shops.Offers(shop, TavernOffer.Drink)) choices.Insert(1, (shops.OfferName(shop, TavernOffer.Drink, hour), Drink));
+                    if (shops.Offers(shop, TavernOffer.Drink)) choices.Insert(Math.Min(1, choices.Count), (shops.OfferName(shop, TavernOffer.Drink, hour), Drink));
                     // Rumours are offered only once something has been bought this visit.
                     if (bought && shops.Offers(shop, TavernOffer.Rumour)) choices.Add((shops.OfferName(shop, TavernOffer.Rumour, hour), Rumour));
                     break;
