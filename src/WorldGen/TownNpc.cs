@@ -415,6 +415,7 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
             {
                 zdo.Set("u5_npc_dead", 0);
                 Heal();
+                if (walker != null) home.Crowd.Leave(walker);
                 walker = null;
             }
             return;
