@@ -378,7 +378,7 @@ namespace Bretaheim.WorldGen
             // Blunt damage of 1/99 to 30/99 of the current health, so about 1% to 30%, and never
             // enough to break the ship in one hit. For example, 600 health and a roll of 15 gives
             // about 90.9.
-            hit.m_damage.m_blunt = wnt.m_health * random.Next(1, 31) / 99f;
+            hit.m_damage.m_blunt = wnt.GetHealthPercentage() * wnt.m_health * random.Next(1, 31) / 99f;
             wnt.Damage(hit);
         }
 

@@ -133,6 +133,9 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
         var skiff = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(ships).Single();
 
         Assert.True(skiff.GetComponentInChildren<ShipControlls>().Interact(Me, false, false));
+        // Worn to a hundredth of her health: the fall takes a share of what she has left, so she comes through.
+        var wear = skiff.GetComponent<WearNTear>();
+        wear.ApplyDamage(wear.m_health * 0.99f);
         try
         {
             Host.Frames(1);
@@ -148,6 +151,7 @@ public class TravelConsoleTests : IClassFixture<BritanniaWorld>
             Assert.Same(skiff, Ship.GetLocalShip());
             // Thrown up out of the pool, it comes down afloat on the lake at the whirlpool's landing, tile (34,18).
             Host.Frames(250);
+            Assert.True(skiff != null);
             var landed = skiff.transform.position;
             float sea = ZoneSystem.instance.m_waterLevel;
             Assert.Equal((34, 18, -1), Britannia.Tile(landed));
