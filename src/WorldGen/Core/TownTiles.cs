@@ -16,7 +16,7 @@ public class TownTiles {
     public TileRule this[int tile] { get { return rules[tile & 255]; } }
 
     // Where a player respawns: (location, z, x, y), when the file names one.
-    public (int Settlement, int Kind, int Cx, int Cy)? Respawn;
+    public (int Settlement, int Z, int Cx, int Cy)? Respawn;
 
     // Wall sets by name: a prefab per building part.
     public readonly Dictionary<string, TownStyle> Styles = new Dictionary<string, TownStyle>();
