@@ -142,8 +142,8 @@ public class TownTiles {
         if (doc.TryGetValue("respawn", out var rv)) {
             var d = Obj(rv);
             // Every respawn field must be present; a missing one fails the double cast.
-            double u(string k) => (double)Get(d, k);
-            t.Respawn = ((int)u("location"), (int)u("z"), (int)u("x"), (int)u("y"));
+            double num(string k) => (double)Get(d, k);
+            t.Respawn = ((int)num("location"), (int)num("z"), (int)num("x"), (int)num("y"));
         }
         if (doc.TryGetValue("help_from", out var hs))
             foreach (var kv in Obj(hs)) if (!kv.Key.StartsWith("_"))
