@@ -40,10 +40,10 @@ public class TownTiles {
     public readonly Dictionary<int, string> DrawbridgeHinge = new Dictionary<int, string>();
     // Help distance, by key.
     public readonly Dictionary<int, int> HelpFrom = new Dictionary<int, int>();
-    // A chair by (grid, cell, tile): its prefab and seat height.
-    public readonly Dictionary<(int grid, int cell, int tile), (string prefab, float seat)> ChairAt = new Dictionary<(int, int, int), (string, float)>();
+    // A chair by (grid, x, zy), where zy is z * 32 + y: its prefab and seat height.
+    public readonly Dictionary<(int grid, int x, int zy), (string prefab, float seat)> ChairAt = new Dictionary<(int, int, int), (string, float)>();
     // Where townsfolk stand, by (grid, npc, tile).
-    public readonly Dictionary<(int grid, int cell, int tile), (int side, int lord, int lady)> NpcPlaces = new Dictionary<(int, int, int), (int, int, int)>();
+    public readonly Dictionary<(int grid, int npc, int tile), (int side, int lord, int lady)> NpcPlaces = new Dictionary<(int, int, int), (int, int, int)>();
     // Per grid: which tile another tile reads as.
     public readonly Dictionary<int, Dictionary<byte, byte>> TileAs = new Dictionary<int, Dictionary<byte, byte>>();
     // [grid:x:y:z] => a cell's tile.
