@@ -41,10 +41,10 @@ namespace Bretaheim.WorldGen.Core
         {
             // Only y moves; 0xFF wraps it at 256, so a step from y 255 lands on 1 and from 254 on
             // 0.
-            int level = (y + 2) & 0xFF;
+            int newY = (y + 2) & 0xFF;
             // Once under, the flag stays set; it turns on only when the wrapped x is 54 and the
             // new y is 138, so a step from (54,136) goes under.
-            return ((byte)(x & 0xFF), level, under || ((byte)(x & 0xFF) == FallsX && level == FallsY));
+            return ((byte)(x & 0xFF), newY, under || ((byte)(x & 0xFF) == FallsX && newY == FallsY));
         }
 
         /// <summary>
