@@ -109,7 +109,7 @@ namespace Bretaheim.WorldGen.Core
             float from = west - 2f, to = east + 2f;
             // Example: a span of 10 m gives ceil(10 / 4) = 3 segments of about 3.33 m each.
             int segments = System.Math.Max(1, (int)System.Math.Ceiling((to - from) / Segment));
-            float step2 = (to - from) / segments;
+            float segmentLength = (to - from) / segments;
             float across = 0f;
             float yaw = eastWest ? 0f : 90f;
 
@@ -127,21 +127,21 @@ namespace Bretaheim.WorldGen.Core
 
             for (int i = 0; i < segments; i++)
             {
-                float s = from + (i + 0.5f) * step2;
+                float s = from + (i + 0.5f) * segmentLength;
                 // The deck: one floor piece per segment.
                 Piece("wood_floor", s, across, deck - 0.097f, yaw,
-                    step2 / 2f, 1f, Width / 2f);
+                    segmentLength / 2f, 1f, Width / 2f);
                 // The rails: posts on either side, with a beam between them.
                 foreach (float side in new[] { -1.9f, 1.9f })
                 {
-                    Piece("wood_pole2", s - step2 / 2f, side, deck + 0.55f, 0f,
+                    Piece("wood_pole2", s - segmentLength / 2f, side, deck + 0.55f, 0f,
                         0.5f, 0.55f, 0.5f);
                     // The last segment adds the closing posts at the far end.
                     if (i == segments - 1)
-                        Piece("wood_pole2", s + step2 / 2f, side, deck + 0.55f, 0f,
+                        Piece("wood_pole2", s + segmentLength / 2f, side, deck + 0.55f, 0f,
                             0.5f, 0.55f, 0.5f);
                     Piece("wood_beam", s, side, deck + 1.05f, yaw,
-                        step2 / 2f, 0.4f, 0.4f);
+                        segmentLength / 2f, 0.4f, 0.4f);
                 }
                 // Where the water is deep, every other segment gets two legs standing in it.
                 float water = -Here(s);
@@ -165,13 +165,13 @@ namespace Bretaheim.WorldGen.Core
                 // Example: a rise of 1 at 18 degrees gives a run of about 3.08 and a slope length
                 // of about 3.24.
                 float length = rise / (float)System.Math.Tan(System.Math.PI * RampSlope / 180d);
-                float long2 = (float)System.Math.Sqrt(length * length + rise * rise);
+                float slopeLength = (float)System.Math.Sqrt(length * length + rise * rise);
                 float tilt = (float)(System.Math.Atan2(rise, length) * 180d / System.Math.PI);
                 float ramp = eastWest ? (direction > 0 ? 90f : 270f)
                                       : (direction > 0 ? 0f : 180f);
                 Piece("wood_floor", end + direction * length / 2f,
                     across, deck - rise / 2f - 0.097f, ramp,
-                    Width / 2f, 1f, long2 / 2f, tilt);
+                    Width / 2f, 1f, slopeLength / 2f, tilt);
             }
             return result;
         }
