@@ -258,16 +258,16 @@ namespace Bretaheim.WorldGen.Core
             var plan = new DungeonLevelPlan(dungeon, level, style);
             // Only this level's 64 bytes are copied, so neighbour lookups wrap within the level
             // and never read another one.
-            var mine = new byte[64];
-            Buffer.BlockCopy(cells, level * 64, mine, 0, 64);
-            plan.Set(mine);
+            var levelCells = new byte[64];
+            Buffer.BlockCopy(cells, level * 64, levelCells, 0, 64);
+            plan.Set(levelCells);
 
             byte wall = DungeonInfo.WallTile(style), floor = DungeonInfo.FloorTile(style);
 
             for (int cell = 0; cell < 64; cell++)
             {
                 int cx = cell % DungeonLevelPlan.Cells, cy = cell / DungeonLevelPlan.Cells;
-                byte c = mine[cell];
+                byte c = levelCells[cell];
                 int hi = c & 0xF0;
 
                 byte[] t;
@@ -329,10 +329,10 @@ namespace Bretaheim.WorldGen.Core
             // Indices 0, 10, 110 and 120 are the four corner tiles of the 11 by 11 grid.
             t[0] = t[10] = t[110] = t[120] = 0xFF; // the corners are not part of the cell
 
-            int own0 = own & 0xF0;
+            int ownHi = own & 0xF0;
             // Only high nibbles 0x10 to 0x70 can put a tile in the middle, index 60, which is (5,
             // 5).
-            if (own0 > 0 && own0 < 0x80 && CentreTiles[own0 >> 4] != 0) t[60] = CentreTiles[own0 >> 4];
+            if (ownHi > 0 && ownHi < 0x80 && CentreTiles[ownHi >> 4] != 0) t[60] = CentreTiles[ownHi >> 4];
 
             for (int d = 0; d < 4; d++)
             {
@@ -342,13 +342,13 @@ namespace Bretaheim.WorldGen.Core
                 if (n < 0xA0) Opening(t, d, 2, 7, floor);
                 // A wall neighbour seals the outer edge; any other neighbour opens at least tiles
                 // 3 to 7 on that side.
-                if (IsWall(n)) WallSide(t, d, own0, wall); else Opening(t, d, 3, 5, floor);
+                if (IsWall(n)) WallSide(t, d, ownHi, wall); else Opening(t, d, 3, 5, floor);
             }
 
             // A door cell puts its door across the middle, facing the wall beside it.
             doorLine = -1;
             // A door cell takes the north wall first and the west one only if north is not a wall.
-            if (own0 == 0xE0)
+            if (ownHi == 0xE0)
             {
                 if (IsWall(neighbourHi(0))) doorLine = 0; else if (IsWall(neighbourHi(3))) doorLine = 3;
                 // The indices are written as x * 11 + 5, so the line runs down column 5 on the
@@ -497,21 +497,21 @@ namespace Bretaheim.WorldGen.Core
             for (int y = 0; y < 11; y++)
                 for (int x = 0; x < 11; x++)
                 {
-                    byte T = room[y * 11 + x];
+                    byte tile = room[y * 11 + x];
                     int u = cu + x, v = cv + y;
-                    var cls = DungeonTiles.Class(T);
-                    if (T == 0xC8)
-                    { plan.Features.Add(new DFeature { Kind = DFeatureKind.LadderUp, U = u, V = v, Cell = i, Value = T }); plan.HoleAbove(u, v); }
-                    else if (T == 0xC9 || T == 0x86)
-                    { plan.Features.Add(new DFeature { Kind = DFeatureKind.LadderDown, U = u, V = v, Cell = i, Value = T }); plan.HoleBelow(u, v); }
+                    var cls = DungeonTiles.Class(tile);
+                    if (tile == 0xC8)
+                    { plan.Features.Add(new DFeature { Kind = DFeatureKind.LadderUp, U = u, V = v, Cell = i, Value = tile }); plan.HoleAbove(u, v); }
+                    else if (tile == 0xC9 || tile == 0x86)
+                    { plan.Features.Add(new DFeature { Kind = DFeatureKind.LadderDown, U = u, V = v, Cell = i, Value = tile }); plan.HoleBelow(u, v); }
                     else if (cls == DTile.Door)
                     {
                         // A door is turned 90 degrees when both tiles beside it east and west are
                         // open; a tile off the cell counts as closed.
                         bool across = Open(room, x - 1, y) && Open(room, x + 1, y);
-                        plan.Features.Add(new DFeature { Kind = DFeatureKind.Door, U = u, V = v, Cell = i, Value = T, Yaw = across ? 90 : 0, Lock = DungeonTiles.Lock(T) });
+                        plan.Features.Add(new DFeature { Kind = DFeatureKind.Door, U = u, V = v, Cell = i, Value = tile, Yaw = across ? 90 : 0, Lock = DungeonTiles.Lock(tile) });
                     }
-                    else if (cls != DTile.Solid) Props(plan, ctx, i, T, u, v);
+                    else if (cls != DTile.Solid) Props(plan, ctx, i, tile, u, v);
                 }
         }
 
