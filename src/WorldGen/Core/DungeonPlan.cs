@@ -241,8 +241,8 @@ namespace Bretaheim.WorldGen.Core
         public byte[] InitialCells(int dungeon)
         {
             // All eight levels side by side, 64 bytes each, level l starting at l * 64.
-            var c = new byte[8 * 64];
-            for (int l = 0; l < 8; l++)
+            var c = new byte[DungeonInfo.Levels * 64];
+            for (int l = 0; l < DungeonInfo.Levels; l++)
                 for (int y = 0; y < DungeonLevelPlan.Cells; y++)
                     for (int x = 0; x < DungeonLevelPlan.Cells; x++) c[(l * 64) + (y * DungeonLevelPlan.Cells) + x] = data.Dungeons.Cell(dungeon, l, x, y).Raw;
             return c;
@@ -384,7 +384,7 @@ namespace Bretaheim.WorldGen.Core
         {
             // Fills the outermost row or column, 0 or 10, with solid, outside the cell's own wall
             // ring.
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < DungeonLevelPlan.CellTiles; i++)
             {
                 switch (dir)
                 {
@@ -494,10 +494,10 @@ namespace Bretaheim.WorldGen.Core
                 if ((cmap.MonsterTiles[s] & 0xFC) == 0xE8)
                     plan.Features.Add(new DFeature { Kind = DFeatureKind.Field, U = cu + cmap.MonsterX[s], V = cv + cmap.MonsterY[s], Cell = i, Value = cmap.MonsterTiles[s] });
 
-            for (int y = 0; y < 11; y++)
-                for (int x = 0; x < 11; x++)
+            for (int y = 0; y < DungeonLevelPlan.CellTiles; y++)
+                for (int x = 0; x < DungeonLevelPlan.CellTiles; x++)
                 {
-                    byte tile = room[y * 11 + x];
+                    byte tile = room[y * DungeonLevelPlan.CellTiles + x];
                     int u = cu + x, v = cv + y;
                     var cls = DungeonTiles.Class(tile);
                     if (tile == 0xC8)
@@ -565,7 +565,7 @@ namespace Bretaheim.WorldGen.Core
 
         private static bool Open(byte[] t, int x, int y)
         {
-            return x >= 0 && y >= 0 && x < DungeonLevelPlan.CellTiles && y < DungeonLevelPlan.CellTiles && DungeonTiles.Open(DungeonTiles.Class(t[y * 11 + x]));
+            return x >= 0 && y >= 0 && x < DungeonLevelPlan.CellTiles && y < DungeonLevelPlan.CellTiles && DungeonTiles.Open(DungeonTiles.Class(t[y * DungeonLevelPlan.CellTiles + x]));
         }
 
         public string Describe(int dungeon, int level, byte[] cells = null)
