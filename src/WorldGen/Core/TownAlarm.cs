@@ -31,8 +31,8 @@ namespace Bretaheim.WorldGen.Core
             for (int i = 0; i < 3; i++)
             {
                 // Schedule positions are flattened into a cell as y*32+x on the 32-wide grid.
-                var loc = s.Y[i] * 32 + s.X[i];
-                if (plan.Seats.TryGetValue((s.Z[i], loc), out var seat) && seat.Bed) return (s.Z[i], loc);
+                var cell = s.Y[i] * 32 + s.X[i];
+                if (plan.Seats.TryGetValue((s.Z[i], cell), out var seat) && seat.Bed) return (s.Z[i], cell);
             }
             return (s.Z[0], s.Y[0] * 32 + s.X[0]);
         }

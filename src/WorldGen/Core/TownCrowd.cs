@@ -37,8 +37,8 @@ namespace Bretaheim.WorldGen.Core
         // Out the door, or put to bed: either way the seat and the standing place are free again.
         public void Leave(object who)
         {
-            if (!of.TryGetValue(who, out var cell)) return;
-            at.Remove(cell);
+            if (!of.TryGetValue(who, out var spot)) return;
+            at.Remove(spot);
             of.Remove(who);
         }
 
@@ -54,10 +54,10 @@ namespace Bretaheim.WorldGen.Core
             while (q.Count > 0)
             {
                 var p = q.Dequeue();
-                var px = p % N; var pz = p / N;
-                foreach (var (dx, dz) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
+                var px = p % N; var py = p / N;
+                foreach (var (dx, dy) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
                 {
-                    int x = px + dx, y = pz + dz, next = y * N + x;
+                    int x = px + dx, y = py + dy, next = y * N + x;
                     if (x < 0 || y < 0 || x >= N || y >= N || !seen.Add(next)) continue;
                     // Reach is measured as the larger of the x and y offsets, so the search area
                     // is a square around the wanted cell.

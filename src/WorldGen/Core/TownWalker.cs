@@ -155,7 +155,7 @@ public class TownWalker {
             HeadingZ = (float)Math.Cos(seat.Yaw * Math.PI / 180);
             return;
         }
-        plan.Squeeze.TryGetValue(Floor, out var free);
+        plan.Squeeze.TryGetValue(Floor, out var squeeze);
         var dirs = new[] { (1, 0), (-1, 0), (0, -1), (0, 1) };
         int best = -1, bestRun = 0;
         for (int d = 0; d < 4; d++) {
@@ -163,7 +163,7 @@ public class TownWalker {
             if (x < 0 || y < 0 || x >= N || y >= N) continue;
             // An open neighbour from Squeeze wins outright; otherwise the direction with the
             // longest walkable run, up to 6 cells, is chosen.
-            if (free != null && free[y * N + x]) { best = d; break; }
+            if (squeeze != null && squeeze[y * N + x]) { best = d; break; }
             int run = 0;
             while (run < 6 && x >= 0 && y >= 0 && x < N && y < N
                    && TownPath.Walkable(plan, Floor, y * N + x)) { run++; x += dirs[d].Item1; y += dirs[d].Item2; }
