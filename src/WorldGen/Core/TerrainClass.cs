@@ -36,13 +36,13 @@ namespace Bretaheim.WorldGen.Core
             var t = new TerrainTable();
             // Only an underworld parse looks at the "underworld" section; its per-class entries
             // are overlaid key by key onto the class.
-            var halves = underworld && Json.Get(doc, "underworld") is Dictionary<string, object> u ? u : null;
+            var overrides = underworld && Json.Get(doc, "underworld") is Dictionary<string, object> u ? u : null;
             foreach (var kv in Json.Obj(doc["classes"]))
             {
                 var o = Json.Obj(kv.Value);
                 // The overlay copies the class first so the shared parsed document is not changed
                 // between parses.
-                if (halves != null && Json.Get(halves, kv.Key) is Dictionary<string, object> half) { o = new Dictionary<string, object>(o); foreach (var h in half) o[h.Key] = h.Value; }
+                if (overrides != null && Json.Get(overrides, kv.Key) is Dictionary<string, object> classOverrides) { o = new Dictionary<string, object>(o); foreach (var h in classOverrides) o[h.Key] = h.Value; }
                 var b = Json.Str(o, "biome");
                 var w = Json.Str(o, "water");
                 var c = new TerrainClass
