@@ -26,7 +26,7 @@ public static class Docks
         // Shifts the vessel from the drawn map by how far the site was moved from its map spot, so
         // it keeps its place beside the town.
         float dx = cx + (siteX - mx), dz = cz + (siteZ - mz);
-        for (float radius = 0; radius <= Search; radius += 4f)
+        for (float radius = 0; radius <= Search; radius += Step)
         {
             // Radius 0 tries the spot itself; each ring takes a point about every 4 units, at
             // least 8: 8 points at radius 4, 251 at radius 160.
