@@ -31,11 +31,11 @@ public sealed class Moons
     private static int Glyph(byte b) => (b - 0x30) & 7;
 
     /// <param name="day">1..28, the day of the Ultima month.</param>
-    public int Trammel(int day) => Glyph(table[(Math.Max(1, Math.Min(28, day)) - 1) * 2]);
+    public int Trammel(int day) => Glyph(table[(Math.Max(1, Math.Min(UltimaDate.DaysPerMonth, day)) - 1) * 2]);
     /// <summary>
     /// Days outside 1..28 are clamped to the nearest end, not wrapped.
     /// </summary>
-    public int Felucca(int day) => Glyph(table[(Math.Max(1, Math.Min(28, day)) - 1) * 2 + 1]);
+    public int Felucca(int day) => Glyph(table[(Math.Max(1, Math.Min(UltimaDate.DaysPerMonth, day)) - 1) * 2 + 1]);
 
     /// <summary>
     /// Gates stand from 20:00 to just before 5:00, across midnight.
@@ -45,7 +45,7 @@ public sealed class Moons
     public int Destination(UltimaDate now)
     {
         // The first ten minutes after midnight lead to the Shrine, ahead of either moon.
-        if (now.Hour == 0 && now.Minute < 10) return -1;
+        if (now.Hour == 0 && now.Minute < 10) return Spirituality;
         // From noon on Felucca's phase picks the gate, before noon Trammel's; with gates up only
         // at night, that is evening and the hours after midnight.
         if (now.Hour >= 12) return Felucca(now.Day);
