@@ -54,7 +54,7 @@ public sealed class ShadowlordRoutes
     public int TownOf(int shadowlord, long day)
     {
         int town = On(day)[shadowlord];
-        return town is >= 1 and <= 8 ? town : 0;
+        return town is >= 1 and <= Towns ? town : 0;
     }
 
     /// <summary>Which keeper stands in a town that night, -1 if none of them.</summary>
