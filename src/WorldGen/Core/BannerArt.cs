@@ -29,7 +29,7 @@ namespace Bretaheim.WorldGen.Core
             if (frame < 0) frame = ground == 15 ? 0 : 15;
             var pixels = new byte[Width * Height * 4];
             // Centres the 32-pixel icon: (40 - 32) / 2 = 4 pixels on each side.
-            int left = (Width - 16 * Scale) / 2;
+            int left = (Width - TileSet.Size * Scale) / 2;
             for (int y = 0; y < Height; y++)
                 for (int x = 0; x < Width; x++)
                 {
@@ -40,8 +40,8 @@ namespace Bretaheim.WorldGen.Core
                     int sx = (x - left) / Scale, sy = (y - IconTop) / Scale;
                     // The icon covers rows 22 to 53 and is drawn over the border wherever the two
                     // overlap.
-                    if (x >= left && y >= IconTop && sx < 16 && sy < 16)
-                        colour = art[sy * 16 + sx];
+                    if (x >= left && y >= IconTop && sx < TileSet.Size && sy < TileSet.Size)
+                        colour = art[sy * TileSet.Size + sx];
                     else if (edge) colour = frame;
                     // Palette entries are 0xRRGGBB, split into the R, G and B bytes, with A always
                     // 255.
@@ -79,8 +79,8 @@ namespace Bretaheim.WorldGen.Core
 
         public static IEnumerable<(int x, int y, bool eastWest)> Bridges(BritanniaShape shape)
         {
-            for (int y = 0; y < 256; y++)
-                for (int x = 0; x < 256; x++)
+            for (int y = 0; y < WorldMap.Size; y++)
+                for (int x = 0; x < WorldMap.Size; x++)
                 {
                     byte tile = shape.Map[x, y];
                     if (tile == 29 || tile == 106) yield return (x, y, true);

@@ -18,7 +18,7 @@ public sealed class Cliffs
     public const double Fade = 1.5;
     public const double Face = 0.2;
 
-    private const int T = 256;
+    private const int T = WorldMap.Size;
 
     public readonly System.Collections.Generic.List<(double U, double V, double DU, double DV)> Falls = new();
 

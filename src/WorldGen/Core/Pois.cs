@@ -41,8 +41,8 @@ namespace Bretaheim.WorldGen.Core
 
             // Scans the whole 256 by 256 surface, so every tile 164 becomes its own moongate
             // entry.
-            for (int y = 0; y < 256; y++)
-                for (int x = 0; x < 256; x++)
+            for (int y = 0; y < WorldMap.Size; y++)
+                for (int x = 0; x < WorldMap.Size; x++)
                 {
                     byte t = d.Britannia[x, y];
                     if (t == 17)
