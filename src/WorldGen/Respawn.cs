@@ -179,7 +179,7 @@ public static class Respawn
       if (settlement == null) return null;
       // The tile index is row times 32 plus column, so cell (5, 2) is index 69. The stage is
       // raised 0.3 above the ground.
-      var (x, ground, z) = settlement.Plan.TilePos(where.Value.Z, where.Value.Cy * 32 + where.Value.Cx);
+      var (x, ground, z) = settlement.Plan.TilePos(where.Value.Z, where.Value.Cy * SettlementPlan.Size + where.Value.Cx);
       return settlement.Origin + new Vector3(x, ground + 0.3f, z);
    }
 

@@ -665,7 +665,7 @@ namespace Bretaheim.WorldGen.Core
                     if (Real(z, x + Dx[k], y + Dy[k]) && Rule(z, (y + Dy[k]) * N + x + Dx[k]).Kind == TileKind.Table) { yaw = k * 90f; break; }
                 string chair = Pick(r, z, c) ?? "piece_chair";
                 float? at = null;
-                if (tiles.ChairAt.TryGetValue((grid, x, z * 32 + y), out var given)) { chair = given.prefab ?? chair; at = given.seat; }
+                if (tiles.ChairAt.TryGetValue((grid, x, z * N + y), out var given)) { chair = given.prefab ?? chair; at = given.seat; }
                 float px = plan.LocalX(x), pz = plan.LocalZ(y), py = plan.LevelY(z);
                 ctx.Stand(chair, px, py, pz, yaw);
                 plan.Seats[(z, c)] = new Seat { X = px, Y = py + (at ?? ctx.Height(chair, 1f) * 0.45f), Z = pz, Yaw = yaw };

@@ -31,10 +31,10 @@ namespace Bretaheim.WorldGen.Core
             for (int i = 0; i < 3; i++)
             {
                 // Schedule positions are flattened into a cell as y*32+x on the 32-wide grid.
-                var cell = s.Y[i] * 32 + s.X[i];
+                var cell = s.Y[i] * SettlementPlan.Size + s.X[i];
                 if (plan.Seats.TryGetValue((s.Z[i], cell), out var seat) && seat.Bed) return (s.Z[i], cell);
             }
-            return (s.Z[0], s.Y[0] * 32 + s.X[0]);
+            return (s.Z[0], s.Y[0] * SettlementPlan.Size + s.X[0]);
         }
 
         // Reinforcements march when the fight is bigger than the village house has answered and it shows
@@ -54,7 +54,7 @@ namespace Bretaheim.WorldGen.Core
             // which keeps the answer stable.
             for (int cell = 0; cell < 1024; cell++)
             {
-                var cx = cell % 32; var cz = cell / 32;
+                var cx = cell % SettlementPlan.Size; var cz = cell / SettlementPlan.Size;
                 if (!TownPath.Walkable(plan, 0, cell)) continue;
                 // Keeps only cells whose distance to the nearest map border is 0 or 1.
                 if (Math.Min(Math.Min(cx, cz), Math.Min(31 - cx, 31 - cz)) > 1) continue;

@@ -12,7 +12,7 @@ namespace Bretaheim.WorldGen.Core
     // Keyed by whatever the caller hands back.
     public class TownCrowd
     {
-        const int N = 32;
+        const int N = SettlementPlan.Size;
 
         readonly Dictionary<(int, int), object> at = new Dictionary<(int, int), object>();
         readonly Dictionary<object, (int, int)> of = new Dictionary<object, (int, int)>();

@@ -8,7 +8,7 @@ namespace Bretaheim.WorldGen.Core
     // walls of the physical map; this one says yes or no from the plan alone.
     public static class TownPath
     {
-        const int N = 32;
+        const int N = SettlementPlan.Size;
 
         // The fewest steps from one cell to another, every stride passable, or null when no way joins
         // the two ends, even through the squeeze cells.

@@ -135,7 +135,7 @@ public class TownTiles {
                     // The chair key folds the cell into z * 32 + y, and x is dropped; "5:3:2" in
                     // grid 1 keys (1, 5, 2*32+3 = 67). A second chair differing only in x replaces
                     // the first.
-                    t.ChairAt[(int.Parse(kv.Key), int.Parse(cell[0]), int.Parse(cell[2]) * 32 + int.Parse(cell[1]))]
+                    t.ChairAt[(int.Parse(kv.Key), int.Parse(cell[0]), int.Parse(cell[2]) * SettlementPlan.Size + int.Parse(cell[1]))]
                         = (Str(at, "prefab"), Get(at, "seat") is double seat ? (float)seat : 0.1f);
                 }
             }

@@ -13,7 +13,7 @@ public class TownWalker {
     public const float Hurry = 4f;       // the fastest pace
     // a long walk's pace covers the path in this many seconds, kept between Speed and Hurry
     public const float TripTime = 50f;
-    const int N = 32;                    // cells per grid side
+    const int N = SettlementPlan.Size;                    // cells per grid side
     private readonly SettlementPlan plan;
     private readonly NpcSchedule schedule;
     private readonly TownCrowd crowd;
