@@ -564,8 +564,8 @@ public static class Dungeons
         {
             return;
         }
-        var (stood, height) = Stand(plan, u, v, besides: true); // arrives beside the opening, not on it
-        Move(player, World(d, to, stood, height, up: 0.2f));
+        var (standU, standV) = Stand(plan, u, v, besides: true); // arrives beside the opening, not on it
+        Move(player, World(d, to, standU, standV, up: 0.2f));
     }
 
     public static void Move(Player player, Vector3 to)
