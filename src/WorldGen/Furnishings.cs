@@ -65,9 +65,9 @@ public static class Furnishings
         grave.transform.SetParent(holder.transform, false);
         grave.layer = LayerMask.NameToLayer("item");
         grave.AddComponent<ZNetView>().m_persistent = true;
-        var plotCllider = grave.AddComponent<BoxCollider>();
-        plotCllider.size = new Vector3(1.6f, 0.4f, 1.6f);
-        plotCllider.center = new Vector3(0f, 0.2f, 0f);
+        var plotCollider = grave.AddComponent<BoxCollider>();
+        plotCollider.size = new Vector3(1.6f, 0.4f, 1.6f);
+        plotCollider.center = new Vector3(0f, 0.2f, 0f);
         grave.AddComponent<GravePlot>();
         PrefabManager.Instance.AddPrefab(new CustomPrefab(grave, false));
     }
