@@ -21,7 +21,7 @@ public static partial class Looks
         }
         // There are four fixed stains in local x and z, with size in local units and spin in
         // degrees. Every bloody piece gets the same pattern.
-        foreach ((float X, float Y, float Size, float Spin) in new[] {
+        foreach ((float X, float Z, float Size, float Spin) in new[] {
             (-0.35f, 0.05f, 0.75f, 20f), (0.35f, -0.22f, 0.45f, 140f), (0.80f, 0.30f, 0.30f, 260f), (-0.95f, -0.30f, 0.25f, 75f) })
         {
             GameObject spot = GameObject.CreatePrimitive(PrimitiveType.Quad);
@@ -32,7 +32,7 @@ public static partial class Looks
             spot.transform.SetParent(go.transform, false);
             // The stains sit at a fixed local height of 0.82. This assumes a surface near that
             // height.
-            spot.transform.localPosition = new Vector3(X, 0.82f, Y);
+            spot.transform.localPosition = new Vector3(X, 0.82f, Z);
             // Tilting 90° about x lays the quad flat facing up, and the spin then turns it about
             // the vertical.
             spot.transform.localRotation = Quaternion.Euler(90f, Spin, 0f);
