@@ -74,13 +74,13 @@ namespace Bretaheim.WorldGen {
 
     // the inn's bed: the plan's seat that is a bed at the inn's tile
     public static Vector3? InnBedAt(Settlements.Built town, ShopInfo inn) {
-      var (chunk, room) = Plugin.U5.Shops.InnBed(inn);
+      var (x, y) = Plugin.U5.Shops.InnBed(inn);
       // Tiles are numbered by row: row times 32 plus column, the same layout the tile message in
       // MayRest decodes.
-      int tile = room * 32 + chunk;
-      foreach (var cup in town.Plan.Seats)
-        if (cup.Key.Item2 == tile && cup.Value.Bed)
-          return town.Origin + new Vector3(cup.Value.X, cup.Value.Y, cup.Value.Z);
+      int tile = y * 32 + x;
+      foreach (var seat in town.Plan.Seats)
+        if (seat.Key.Item2 == tile && seat.Value.Bed)
+          return town.Origin + new Vector3(seat.Value.X, seat.Value.Y, seat.Value.Z);
       return null;
     }
   }
