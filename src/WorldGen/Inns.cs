@@ -61,7 +61,7 @@ namespace Bretaheim.WorldGen {
       int cell = built.Plan.CellAt(delta.x, delta.z);
       foreach (var room in built.Plan.InnRooms)   // every level's; the bed's own storey only
         if (cell >= 0 && room.Value[cell] && Mathf.Abs(delta.y - built.Plan.LevelY(room.Key)) < 2f) return true;
-      why = $"the bed at {delta} (tile {cell % 32},{cell / 32}) is not one of {built.Location.Name}'s inn's (rooms on storeys {string.Join(",", built.Plan.InnRooms.Keys)})";
+      why = $"the bed at {delta} (tile {cell % SettlementPlan.Size},{cell / SettlementPlan.Size}) is not one of {built.Location.Name}'s inn's (rooms on storeys {string.Join(",", built.Plan.InnRooms.Keys)})";
       return false;
     }
 
@@ -77,7 +77,7 @@ namespace Bretaheim.WorldGen {
       var (x, y) = Plugin.U5.Shops.InnBed(inn);
       // Tiles are numbered by row: row times 32 plus column, the same layout the tile message in
       // MayRest decodes.
-      int tile = y * 32 + x;
+      int tile = y * SettlementPlan.Size + x;
       foreach (var seat in town.Plan.Seats)
         if (seat.Key.Item2 == tile && seat.Value.Bed)
           return town.Origin + new Vector3(seat.Value.X, seat.Value.Y, seat.Value.Z);
