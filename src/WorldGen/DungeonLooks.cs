@@ -15,9 +15,9 @@ public static class DungeonLooks
     {
         // Searches inactive children too, and takes the first renderer that has a material; null
         // when the prefab is not loaded or has none.
-        var mesh = Structures.Template(prefab)?.GetComponentsInChildren<MeshRenderer>(true)
+        var renderer = Structures.Template(prefab)?.GetComponentsInChildren<MeshRenderer>(true)
             .FirstOrDefault(x => x.sharedMaterial != null);
-        if (mesh == null)
+        if (renderer == null)
         {
             return null;
         }
@@ -26,13 +26,13 @@ public static class DungeonLooks
         // here.
         if (tint == null)
         {
-            return mesh.sharedMaterial;
+            return renderer.sharedMaterial;
         }
 
         // A tint gets its own copy, so the game's pieces keep their colour.
-        var m = new Material(mesh.sharedMaterial)
+        var m = new Material(renderer.sharedMaterial)
         {
-            name = mesh.sharedMaterial.name + " (dungeon)",
+            name = renderer.sharedMaterial.name + " (dungeon)",
         };
 
         // Shaders without a main colour keep the copy untinted.
