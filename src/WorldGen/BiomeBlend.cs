@@ -69,7 +69,7 @@ namespace Bretaheim.WorldGen
 
             // Blurring rows and then columns gives the same 5 × 5 box as blurring both at once, at
             // 10 samples per point instead of 25.
-            var beints = Box(Box(raw, g, 1, 0), g, 0, 1);
+            var blurred = Box(Box(raw, g, 1, 0), g, 0, 1);
 
             int n = ___m_width + 1;
             colours.Clear();
@@ -84,8 +84,8 @@ namespace Bretaheim.WorldGen
                     int j = Mathf.Min((int)fz, g - 2);
                     float tx = fx - i, tz = fz - j;
 
-                    var a = Color.Lerp(beints[j * g + i], beints[j * g + i + 1], tx);
-                    var b = Color.Lerp(beints[(j + 1) * g + i], beints[(j + 1) * g + i + 1], tx);
+                    var a = Color.Lerp(blurred[j * g + i], blurred[j * g + i + 1], tx);
+                    var b = Color.Lerp(blurred[(j + 1) * g + i], blurred[(j + 1) * g + i + 1], tx);
                     colours.Add(Color.Lerp(a, b, tz));
                 }
 
