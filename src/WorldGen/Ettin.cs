@@ -62,7 +62,7 @@ public static class Ettin
             return null;
         }
 
-        Transform kid = body.transform;
+        Transform bodyRoot = body.transform;
         GameObject obj = Object.Instantiate(ItemStand.GetAttachGameObject(attach), bone);
         obj.name = "u5_second_head";
         // a clone of the attach still carries its colliders and rigidbodies,
@@ -73,15 +73,15 @@ public static class Ettin
             Object.Destroy(r);
 
         // The offset is turned and scaled by the body, then added to the bone's world position.
-        obj.transform.position = bone.position + kid.TransformVector(HeadOffset);
-        obj.transform.rotation = kid.rotation * Quaternion.Euler(-HeadLookUp, HeadTurn, 0f);
+        obj.transform.position = bone.position + bodyRoot.TransformVector(HeadOffset);
+        obj.transform.rotation = bodyRoot.rotation * Quaternion.Euler(-HeadLookUp, HeadTurn, 0f);
         Vector3 p = bone.lossyScale;
         // Dividing by the bone's world scale gives the head a world size of 1.2 whatever the bone
         // is scaled to.
         obj.transform.localScale = new Vector3(HeadScale / p.x, HeadScale / p.y, HeadScale / p.z);
 
         EttinHead part = obj.AddComponent<EttinHead>();
-        part.Body = kid;
+        part.Body = bodyRoot;
         part.RestPitch = HeadLookUp;
         part.RestYaw = HeadTurn;
 
