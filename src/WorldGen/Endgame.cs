@@ -111,9 +111,9 @@ public static class Endgame
             var z = ZNetScene.instance;
             foreach (var bt in Character.GetAllCharacters())
             {
-                var town = TownsfolkPatches.NpcOf(bt);
-                if (town == null || town.Location != BlackthornCapture.Palace ||
-                    town.CreatureType != 14 || !town.IsOwned) continue;
+                var npc = TownsfolkPatches.NpcOf(bt);
+                if (npc == null || npc.Location != BlackthornCapture.Palace ||
+                    npc.CreatureType != 14 || !npc.IsOwned) continue;
                 Plugin.Log.LogInfo("Endgame: Blackthorn has gone into exile");
                 z.Destroy(bt.gameObject);
             }
