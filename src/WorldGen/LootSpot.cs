@@ -140,8 +140,8 @@ namespace Bretaheim.WorldGen
             {
                 // A hidden spot over a grave or furniture is searched in place, and otherwise it
                 // is taken like an open spot.
-                int grave = Searching.FurnitureAt(transform.position);
-                if (grave != 0) Searching.Search(transform.position, 0.1f, grave, player);
+                int furniture = Searching.FurnitureAt(transform.position);
+                if (furniture != 0) Searching.Search(transform.position, 0.1f, furniture, player);
                 else Treasure.Take(this, player, null);
             }
             else Treasure.Take(this, player, null);
