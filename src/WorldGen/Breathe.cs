@@ -9,12 +9,12 @@ namespace Bretaheim.WorldGen;
 public class Breathe : MonoBehaviour
 {
     private Light light;
-    private float phase, base_;
+    private float phase, baseIntensity;
 
     private void Awake()
     {
         light = GetComponent<Light>();
-        base_ = light != null ? light.intensity : 1f;
+        baseIntensity = light != null ? light.intensity : 1f;
         // A phase of 0–6 radians is close to one full cycle, so neighbouring lights do not pulse
         // in step.
         phase = Random.value * 6f;
@@ -23,6 +23,6 @@ public class Breathe : MonoBehaviour
     private void Update()
     {
         if (light != null)
-            light.intensity = base_ * (0.65f + 0.35f * Mathf.Sin(Time.time * 1.3f + phase));
+            light.intensity = baseIntensity * (0.65f + 0.35f * Mathf.Sin(Time.time * 1.3f + phase));
     }
 }
