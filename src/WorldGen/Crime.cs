@@ -97,21 +97,21 @@ namespace Bretaheim.WorldGen
         {
             var me = Player.m_localPlayer;
             if (me == null) return;
-            var d = Plugin.U5.Ovl;
+            var ovl = Plugin.U5.Ovl;
             if (!quietly)
             {
                 // Refusing swaps the wanted mark for the hostile one, so the watch stops
                 // challenging and the guards attack instead.
                 Set(me, WantedKey, 0);
                 Set(me, HostileKey, guard.Location);
-                TalkPanel.Tell(d.CStr(SDefend));
+                TalkPanel.Tell(ovl.CStr(SDefend));
                 Plugin.Log.LogInfo($"{guard.Home?.Location.Name}: {me.GetPlayerName()} will not come quietly");
                 return;
             }
             // The marks are cleared before the jail runs, so the watch does not challenge him
             // again while he is moved.
             Clear(me);
-            TalkPanel.Tell(d.CStr(SStruck));
+            TalkPanel.Tell(ovl.CStr(SStruck));
             Plugin.Instance.StartCoroutine(Jail(me));
         }
 
