@@ -351,12 +351,12 @@ public class DungeonRunner : MonoBehaviour
     /// A fall pit: the pit cell is cleared and the cell below marked, then the player drops to the same spot on the
     /// level below and is hurt. From the last level the fall leads to the Underworld exit.
     /// </summary>
-    private void Fall(Player player, DungeonEntrance e, int d, int level, int cell, byte c)
+    private void Fall(Player player, DungeonEntrance e, int d, int level, int cell, byte state)
     {
         player.Message(MessageHud.MessageType.Center, Ovl.CStr(11626).Trim() + "\n" + Ovl.CStr(11637).Trim());
         // The pit cell keeps its high bits and clears its low three, so this pit does not fire
         // again.
-        var falling = new List<(int, byte)> { (level * 64 + cell, (byte)(c & 0xF8)) };
+        var falling = new List<(int, byte)> { (level * 64 + cell, (byte)(state & 0xF8)) };
         // From level 7 there is no level below, so the fall leaves the dungeon instead.
         if (level == 7)
         {
