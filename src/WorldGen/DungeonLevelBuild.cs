@@ -150,37 +150,37 @@ public class DungeonLevelBuild
 			// floor and ceiling: runs of equal material along the row
 			int run = -1;
 			Sub runMat = Sub.Stone;
-			int arun = -1;
+			int ceilingRun = -1;
 			// This loop runs one step past Hi, where openFloor is forced false, so a run that
 			// reaches the last column is still emitted.
 			for (int x = Lo; x <= Hi; x++)
 			{
 				bool openFloor = x < Hi && Open(x, v);
-				bool fl = openFloor && !Plan.FloorHole(x, v);
-				Sub mat = fl ? FloorOf(Plan.ClassAt(x, v)) : Sub.Stone;
+				bool hasFloor = openFloor && !Plan.FloorHole(x, v);
+				Sub mat = hasFloor ? FloorOf(Plan.ClassAt(x, v)) : Sub.Stone;
 				// Adjacent open tiles with the same floor material merge into one quad. With
 				// Earth, Earth, Water the result is two quads, not three.
-				if (run >= 0 && (!fl || mat != runMat))
+				if (run >= 0 && (!hasFloor || mat != runMat))
 				{
 					Flat(m, runMat, X(run), X(x), Z(v + 1), Z(v), 0, Vector3.up);
 					run = -1;
 				}
-				if (fl && run < 0)
+				if (hasFloor && run < 0)
 				{
 					run = x;
 					runMat = mat;
 				}
 
 				bool ceilHere = openFloor && !Plan.CeilingHole(x, v);
-				if (arun >= 0 && !ceilHere)
+				if (ceilingRun >= 0 && !ceilHere)
 				{
 					// The ceiling sits at H - 2 = 6 units, the same height as the wall tops.
-					Flat(m, Sub.Ceiling, X(arun), X(x), Z(v + 1), Z(v), H - 2, Vector3.down);
-					arun = -1;
+					Flat(m, Sub.Ceiling, X(ceilingRun), X(x), Z(v + 1), Z(v), H - 2, Vector3.down);
+					ceilingRun = -1;
 				}
-				if (ceilHere && arun < 0)
+				if (ceilHere && ceilingRun < 0)
 				{
-					arun = x;
+					ceilingRun = x;
 				}
 			}
 
