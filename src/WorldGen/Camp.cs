@@ -91,20 +91,20 @@ namespace Bretaheim.WorldGen
             var inTown = Settlements.All.Any(b => Mathf.Max(Mathf.Abs(at.x - b.Origin.x), Mathf.Abs(at.z - b.Origin.z)) < b.Site.Half + b.Site.Blend);
             var campAt = at + forward * LeanToAhead;
             var fireAt = at + forward * FireAhead;
-            var ground = ZoneSystem.instance.GetGroundHeight(campAt);
-            var ground2 = ZoneSystem.instance.GetGroundHeight(fireAt);
+            var campGround = ZoneSystem.instance.GetGroundHeight(campAt);
+            var fireGround = ZoneSystem.instance.GetGroundHeight(fireAt);
             // The ground under the two spots may differ by 2 m at most, so the camp is not pitched
             // across a steep slope.
-            if (inTown || ((Character)me).IsSwimming() || ((Character)me).IsAttached() || ground < Britannia.SeaLevel + Off || ground2 < Britannia.SeaLevel + Off || Mathf.Abs(ground - ground2) > 2f)
+            if (inTown || ((Character)me).IsSwimming() || ((Character)me).IsAttached() || campGround < Britannia.SeaLevel + Off || fireGround < Britannia.SeaLevel + Off || Mathf.Abs(campGround - fireGround) > 2f)
             {
                 me.Message(MessageHud.MessageType.Center, "Not here!");
-                Plugin.Log.LogInfo($"Camp refused at {at}: town {inTown}, swimming {me.IsSwimming()}, attached {me.IsAttached()}, ground {ground:0.0}/{ground2:0.0} (sea {Britannia.SeaLevel:0.0})");
+                Plugin.Log.LogInfo($"Camp refused at {at}: town {inTown}, swimming {me.IsSwimming()}, attached {me.IsAttached()}, ground {campGround:0.0}/{fireGround:0.0} (sea {Britannia.SeaLevel:0.0})");
                 return;
             }
             // The old camp comes down only once the new spot has passed every check.
             Strike(me);
-            campAt.y = ground;
-            fireAt.y = ground2;
+            campAt.y = campGround;
+            fireAt.y = fireGround;
             // The lean-to faces the camper.
             var rot = Quaternion.LookRotation(-forward);
             // It is raised 1.05 m, which the attach point's -0.8 m offset in Create allows for.
