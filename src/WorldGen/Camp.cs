@@ -95,7 +95,7 @@ namespace Bretaheim.WorldGen
             var fireGround = ZoneSystem.instance.GetGroundHeight(fireAt);
             // The ground under the two spots may differ by 2 m at most, so the camp is not pitched
             // across a steep slope.
-            if (inTown || ((Character)me).IsSwimming() || ((Character)me).IsAttached() || campGround < Britannia.SeaLevel + Off || fireGround < Britannia.SeaLevel + Off || Mathf.Abs(campGround - fireGround) > 2f)
+            if (inTown || me.IsSwimming() || me.IsAttached() || campGround < Britannia.SeaLevel + Off || fireGround < Britannia.SeaLevel + Off || Mathf.Abs(campGround - fireGround) > 2f)
             {
                 me.Message(MessageHud.MessageType.Center, "Not here!");
                 Plugin.Log.LogInfo($"Camp refused at {at}: town {inTown}, swimming {me.IsSwimming()}, attached {me.IsAttached()}, ground {campGround:0.0}/{fireGround:0.0} (sea {Britannia.SeaLevel:0.0})");

@@ -44,7 +44,7 @@ namespace Bretaheim.WorldGen
         {
             // With no item map or no entry at slot 47 nobody counts as wearing it.
             string ankh = UltimaItems.Map?.Inventory(47)?.Prefab;
-            return ankh != null && ((Humanoid)p).GetInventory().GetEquippedItems()
+            return ankh != null && p.GetInventory().GetEquippedItems()
                 .Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == ankh);
         }
 
