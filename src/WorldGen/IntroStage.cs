@@ -73,17 +73,17 @@ namespace Bretaheim.WorldGen
         /// and lists the names the scene has.
         public static string Toggle(string part)
         {
-            var grad = current?.Root;
-            if (grad == null) return "no scene playing";
+            var root = current?.Root;
+            if (root == null) return "no scene playing";
             int n = 0;
-            foreach (Transform t in grad.transform)
+            foreach (Transform t in root.transform)
             {
                 if (t.name.IndexOf(part, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 t.gameObject.SetActive(!t.gameObject.activeSelf);
                 n++;
             }
             return $"{n} toggled: " + string.Join(", ",
-                grad.transform.Cast<Transform>().Select(t => t.name).Distinct().Take(40));
+                root.transform.Cast<Transform>().Select(t => t.name).Distinct().Take(40));
         }
 
         /// The whole introduction, once, for one character.
@@ -1108,22 +1108,22 @@ namespace Bretaheim.WorldGen
             {
                 var env = EnvMan.instance;
                 // The storm scene gets a slightly greyer dark; the others get a deep blue night.
-                var warm = n == 2 ? new Color(0.02f, 0.02f, 0.03f) : new Color(0.01f, 0.015f, 0.035f);
+                var nightColour = n == 2 ? new Color(0.02f, 0.02f, 0.03f) : new Color(0.01f, 0.015f, 0.035f);
                 var mood = n == 2 ? "U5_Storm"
                          : n == 0 ? "U5_Bedroom"
                                   : "U5_Night";
                 if (env != null)
                 {
                     if (n == 2)
-                        Stage.Environment(env, mood, new Color(0.2f, 0.21f, 0.25f), warm, 0.03f, "ThunderStorm");
+                        Stage.Environment(env, mood, new Color(0.2f, 0.21f, 0.25f), nightColour, 0.03f, "ThunderStorm");
                     else if (n == 0)
                         Stage.Environment(env, mood, new Color(0.2f, 0.21f, 0.3f), Color.black, 0.02f, null);
                     else
-                        Stage.Environment(env, mood, new Color(0.22f, 0.25f, 0.36f), warm, 0.02f, "Clear");
+                        Stage.Environment(env, mood, new Color(0.22f, 0.25f, 0.36f), nightColour, 0.02f, "Clear");
                 }
                 // Stage.Darkness is set for each scene with its own colour and mood, over the 60
                 // set at the start of Run.
-                Stage.Darkness(true, warm, 70f, mood);
+                Stage.Darkness(true, nightColour, 70f, mood);
 
                 // The moon: high and dim.
                 var moonGo = new GameObject("u5_intro_moon");
@@ -1271,14 +1271,14 @@ namespace Bretaheim.WorldGen
                     // the door at (8, 8), with Shamino in slot 1 beside her. Whatever the View had
                     // in slot 1 is overwritten without being destroyed.
                     var lady = slots[ev.Slot] = Make(who, Cell(8, 8));
-                    var th = slots[1] = Make("shamino", Cell(9, 9));
+                    var shamino = slots[1] = Make("shamino", Cell(9, 9));
                     // If Shamino could not be made, she walks at the default speed.
-                    if (th != null) lady.Speed = th.Speed = 1.6f;
+                    if (shamino != null) lady.Speed = shamino.Speed = 1.6f;
 
                     foreach (int y in new[] { 7, 6, 5 }) lady.Path.Enqueue(Cell(8, y));
                     // Shamino follows one cell behind her, 0.9 m to her right, so they do not walk
                     // through each other.
-                    foreach (int y in new[] { 8, 7, 6 }) th?.Path.Enqueue(Cell(8, y) + Vector3.right * 0.9f);
+                    foreach (int y in new[] { 8, 7, 6 }) shamino?.Path.Enqueue(Cell(8, y) + Vector3.right * 0.9f);
                     // Only her path is waited on. Shamino may still be walking when she knocks.
                     while (lady.Path.Count > 0 && Here && !Skipped) { Tick(); yield return null; }
 
@@ -1293,7 +1293,7 @@ namespace Bretaheim.WorldGen
                     foreach (var f in front) if (f != null) f.SetActive(false);
                     // Both of them speed up to walking pace for the two steps in. Her final path
                     // ends at (8, 3), inside.
-                    lady.Speed = th == null ? 2.4f : th.Speed = 2.4f;
+                    lady.Speed = shamino == null ? 2.4f : shamino.Speed = 2.4f;
                     foreach (int y in new[] { 4, 3 }) lady.Path.Enqueue(Cell(8, y));
                     yield break;
                 }
@@ -2634,13 +2634,13 @@ namespace Bretaheim.WorldGen
                 var arrow = new GameObject("u5_intro_arrow");
                 arrow.transform.SetParent(root.transform, false);
 
-                var bone = Unlit(new Color(0.02f, 0.02f, 0.03f));
+                var black = Unlit(new Color(0.02f, 0.02f, 0.03f));
                 foreach (var (name, at, size, roll) in new[] {
                         ("shaft",    Vector3.zero, new Vector3(0.04f, 0.04f, 0.85f), 0f),
                         ("head",     new Vector3(0, 0, 0.47f), new Vector3(0.1f, 0.03f, 0.1f), 45f),
                         ("fletching",new Vector3(0, 0, -0.36f), new Vector3(0.14f, 0.01f, 0.16f), 0f) })
                 {
-                    var part = Block(name, Vector3.zero, size, bone);
+                    var part = Block(name, Vector3.zero, size, black);
                     part.transform.SetParent(arrow.transform, false);
                     part.transform.localPosition = at;
                     part.transform.localRotation = Quaternion.Euler(0, roll, 0);
