@@ -166,7 +166,7 @@ public static class Dungeons
         d = level = -1;
         u = v = 0;
         // Accepts heights from 4940 (4 below the last floor) up to 5008 (8 above the first).
-        if (p.y < LevelY(7) - 2f - 2f || p.y > BaseY + 8f)
+        if (p.y < LevelY(7) - 4f || p.y > BaseY + 8f)
         {
             return false; // above or below the cave's levels
         }

@@ -1940,7 +1940,7 @@ namespace Bretaheim.WorldGen
                 {
                     Plugin.Instance.StartCoroutine(PlaysLute(Cell(10, 2) + Vector3.up * 1.2f));
                     if (hearthAt.HasValue)
-                        Flicker(Stage.Glow(hearthAt.Value + Vector3.up * 1f, new Color(1f, 0.55f, 0.25f), 2f, 9f, root.transform), 2f);
+                        Flicker(Stage.Glow(hearthAt.Value + Vector3.up, new Color(1f, 0.55f, 0.25f), 2f, 9f, root.transform), 2f);
                     Flicker(Stage.Glow(Cell(8, 3) + Vector3.up * 1.6f, new Color(1f, 0.6f, 0.3f), 1.4f, 9f, root.transform), 1.4f);
                     Flicker(Stage.Glow(Cell(5, 3) + Vector3.up * 1.4f, new Color(1f, 0.55f, 0.25f), 0.9f, 6f, root.transform), 0.9f);
                     Flicker(Stage.Glow(Cell(12, 3) + Vector3.up * 1.4f, new Color(1f, 0.55f, 0.25f), 0.9f, 6f, root.transform), 0.9f);
@@ -2146,7 +2146,7 @@ namespace Bretaheim.WorldGen
                 float s0 = Now;
                 while (ankh != null && Now < s0 + 1f)
                 {
-                    float k = (Now - s0) / 1f;
+                    float k = Now - s0;
                     var to = av?.Go != null
                         ? Hand(av.Go, true)?.position ?? av.Pos + Vector3.up * 1.2f
                         : start + Vector3.up * 0.5f;
@@ -2175,7 +2175,7 @@ namespace Bretaheim.WorldGen
                 yield return Wait(1.5f);
 
                 // Her held amulet is the one laid down. A new one is made if she has none in hand.
-                groundAmulet = heldAmulet != null ? heldAmulet : Amulet(av.Pos + Vector3.up * 1f, root.transform);
+                groundAmulet = heldAmulet != null ? heldAmulet : Amulet(av.Pos + Vector3.up, root.transform);
                 heldAmulet = null;
                 amuletHeld = false;
                 groundAmulet.transform.SetParent(root.transform, true);
