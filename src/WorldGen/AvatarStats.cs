@@ -297,8 +297,8 @@ public static class AvatarStats
             ("Experience", avatar.Experience.ToString(),
                 need > 0 ? Mathf.Clamp01(avatar.Experience / (float)need) : 1f,
                 avatar.Level >= 8 ? "" : $"Level {avatar.Level + 1} at {need}"),
-            ("Karma", karma.ToString(), karma / 99f,
-                KarmaDeeds.WearsAnkh(player) ? $"Thy virtue (the Ankh: +{10})" : "Thy virtue")
+            ("Karma", karma.ToString(), karma / (float)Karma.Max,
+                KarmaDeeds.WearsAnkh(player) ? $"Thy virtue (the Ankh: +{Karma.AnkhBonus})" : "Thy virtue")
         };
         // The dialog may hold fewer rows than the avatar needs; new rows are stacked below by
         // m_spacing.

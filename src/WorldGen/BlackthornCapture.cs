@@ -82,7 +82,7 @@ public static class BlackthornCapture
         scene.OnBetray = v =>
         {
             Shrines.Desecrate(v);
-            KarmaDeeds.Change(me, -5, "the mantra of " + scene.VirtueName(v) + " given to Blackthorn");
+            KarmaDeeds.Change(me, Karma.GiveUpMantra, "the mantra of " + scene.VirtueName(v) + " given to Blackthorn");
             Plugin.Log.LogInfo($"Blackthorn: {me.GetPlayerName()} gave up the mantra of {scene.VirtueName(v)}");
         };
         // the companion's death is dealt on the companion's own client

@@ -28,12 +28,12 @@ namespace Bretaheim.WorldGen
         private static bool Active => Britannia.Active != null;
 
         /// <summary>The local soul's Ankh-adjusted karma.</summary>
-        public static int Mine => Player.m_localPlayer != null ? Of(Player.m_localPlayer) : 50;
+        public static int Mine => Player.m_localPlayer != null ? Of(Player.m_localPlayer) : Karma.Start;
 
         /// <summary>Anyone's, with what they wear.</summary>
         public static int Of(Player p)
         {
-            if (p == null) return 50;
+            if (p == null) return Karma.Start;
             // 50 is the value given to a missing player; the Ankh changes only what is shown,
             // never what is stored.
             return Karma.WithAnkh(Karma.Get(p.m_customData), WearsAnkh(p));
@@ -134,12 +134,12 @@ namespace Bretaheim.WorldGen
             // ZDOID.None, so only the first counts.
             if (!struck.Add(npc.GetComponent<ZNetView>()?.GetZDO()?.m_uid ?? ZDOID.None)) return;
 
-            Change(p, -5, $"thou hast attacked {npc.GetHoverName()}");
+            Change(p, Karma.AttackTownsperson, $"thou hast attacked {npc.GetHoverName()}");
             // Asleep doubles the cost: -5 for the attack and -5 for murder, -10 in all.
             if (npc.IsAsleep)
             {
                 p.Message(MessageHud.MessageType.Center, Plugin.U5.Ovl.CStr(10008).Trim());
-                Change(p, -5, "murder");
+                Change(p, Karma.Murder, "murder");
             }
         }
 
@@ -150,7 +150,7 @@ namespace Bretaheim.WorldGen
             // Only settlements that Karma.IsSettlement accepts cost karma; other grounds are free.
             if (home == null || !Karma.IsSettlement(home.Location.Number)) return;
 
-            Change(p, -2, $"a chest of {home.Location.Name}");
+            Change(p, Karma.OpenTownChest, $"a chest of {home.Location.Name}");
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Bretaheim.WorldGen
             // The garden (13) and land outside every settlement cost nothing.
             if (home == null || home.Location.Number == OwnGarden) return;
 
-            Change(p, -1, $"crops of {home.Location.Name}");
+            Change(p, Karma.PickCrops, $"crops of {home.Location.Name}");
         }
 
         /// <summary>Townsfolk struck today.</summary>
