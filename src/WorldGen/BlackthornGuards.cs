@@ -26,7 +26,7 @@ namespace Bretaheim.WorldGen
             checkAt = Time.time + 0.5f;
 
             var me = Player.m_localPlayer;
-            var palace = Settlements.Get(18);
+            var palace = Settlements.Get(BlackthornCapture.Palace);
             if (me == null || me.IsDead() || palace == null || Britannia.Active == null) return;
 
             // the palace's own ground, together with the blend it wears into its surroundings
@@ -48,7 +48,7 @@ namespace Bretaheim.WorldGen
             foreach (var c in Character.GetAllCharacters())
             {
                 var g = TownsfolkPatches.NpcOf(c);
-                if (g == null || !g.IsGuard || g.IsDead || g.Location != 18 || Vector3.Distance(c.transform.position, p) > Reach) continue;
+                if (g == null || !g.IsGuard || g.IsDead || g.Location != BlackthornCapture.Palace || Vector3.Distance(c.transform.position, p) > Reach) continue;
 
                 // anchored first: everything that runs before an exception here would otherwise retry every half second until one of it came out
                 askedAt = Time.time;
@@ -61,7 +61,7 @@ namespace Bretaheim.WorldGen
         {
             var ovl = Plugin.U5.Ovl;
             // Bit 8 of the worn effects is taken as the badge.
-            var badge = (WornEffects.Bits(me) & 8) != 0;
+            var badge = (WornEffects.Bits(me) & WornEffects.Badge) != 0;
             Plugin.Log.LogInfo($"Blackthorn's guard challenges {me.GetPlayerName()} (badge {badge})");
 
             if (!badge)

@@ -196,7 +196,7 @@ namespace Bretaheim.WorldGen
                     if (Vector3.Distance(ch.transform.position, p.transform.position) > Crime.Reach) continue;
                     // Town 18 may capture the player instead, and when that capture begins, no
                     // arrest panel opens.
-                    if (wanted == 18 && BlackthornCapture.Begin(p)) return;
+                    if (wanted == BlackthornCapture.Palace && BlackthornCapture.Begin(p)) return;
                     TalkPanel.OpenArrest(g);
                     return;
                 }
