@@ -37,7 +37,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
         if (!Valid) return;
         // The ZDO stores the dungeon plus one, so an unset value of 0 reads as -1 and the entrance
         // stays unregistered and unbuilt.
-        D = Zdo.GetInt("u5_dng", 0) - 1;
+        D = Zdo.GetInt(Dungeons.DungeonKey, 0) - 1;
         if (D < 0) return;
         all.Add(this);
         Build();
@@ -88,12 +88,12 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
     }
 
     // an entrance below is always open
-    public bool Open => Valid && (Below || Zdo.GetBool("u5_dng_open", false));
+    public bool Open => Valid && (Below || Zdo.GetBool(Dungeons.OpenKey, false));
 
     // below there is no door at all: entering from here leaves the vault
-    public bool Below => Valid && Zdo.GetBool("u5_dng_below", false);
+    public bool Below => Valid && Zdo.GetBool(Underworld.BelowKey, false);
 
-    public void SetOpen(bool open) => Write(z => z.Set("u5_dng_open", open), false);
+    public void SetOpen(bool open) => Write(z => z.Set(Dungeons.OpenKey, open), false);
 
     // where you stand to look at the arch
     public Vector3 Front => transform.position + transform.forward * 3.5f + Vector3.up * .6f;
@@ -107,7 +107,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
     //   u5_dng_used   n x { level, cell, index }  one-shot triggers
     //   u5_dng_doors  n x { level, u, v }         open doors
     //   u5_dng_rev    bumped on every geometry change
-    public int Revision => Valid ? Zdo.GetInt("u5_dng_rev", 0) : 0;
+    public int Revision => Valid ? Zdo.GetInt(Dungeons.RevKey, 0) : 0;
 
     // the local copy is kept while the revision is
     public byte[] Cells
@@ -119,7 +119,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
             int r = Revision;
             if (cells == null || r != cellsRev)
             {
-                cells = Valid ? Zdo.GetByteArray("u5_dng_cells", null) : null;
+                cells = Valid ? Zdo.GetByteArray(Dungeons.CellsKey, null) : null;
                 // With nothing stored yet, the planner's first layout stands in until the first
                 // SetCell writes a real array.
                 if (cells == null) cells = Dungeons.Planner.InitialCells(D);
@@ -140,7 +140,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
         change(Zdo);
         // The revision counts up from the stored value. For example, a stored 4 becomes 5 after
         // this write.
-        if (geometry) Zdo.Set("u5_dng_rev", Zdo.GetInt("u5_dng_rev", 0) + 1);
+        if (geometry) Zdo.Set(Dungeons.RevKey, Zdo.GetInt(Dungeons.RevKey, 0) + 1);
     }
 
     public bool IsOwner => Valid && nview.IsOwner();
@@ -153,39 +153,39 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
         // An unchanged cell writes nothing, so the revision is not bumped for a no-op.
         if (c[level * 64 + cell] == value) return;
         c[level * 64 + cell] = value;
-        Write(z => z.Set("u5_dng_cells", c), true);
+        Write(z => z.Set(Dungeons.CellsKey, c), true);
     }
 
     public void SetCells(IEnumerable<(int, byte)> changes)
     {
         byte[] c = (byte[])Cells.Clone();
         foreach (var (index, value) in changes) c[index] = value;
-        Write(z => z.Set("u5_dng_cells", c), true);
+        Write(z => z.Set(Dungeons.CellsKey, c), true);
     }
 
     public byte RoomState(int room)
     {
-        byte[] b = Valid ? Zdo.GetByteArray("u5_dng_rooms", null) : null;
+        byte[] b = Valid ? Zdo.GetByteArray(Dungeons.RoomsKey, null) : null;
         // A stored array of any length but 16 reads as state 0 for every room.
         return b != null && b.Length == 16 ? b[room] : (byte)0;
     }
 
     public void SetRoomState(int room, byte state)
     {
-        byte[] b = Valid ? Zdo.GetByteArray("u5_dng_rooms", null) : null;
+        byte[] b = Valid ? Zdo.GetByteArray(Dungeons.RoomsKey, null) : null;
         // The array may be shared with the ZDO, so it is cloned even when it was freshly made.
         if (b == null) b = new byte[16];
         b = (byte[])b.Clone();
         b[room] = state;
         // no geometry: bumping rev would re-lay every generated level just
         // to notice a Solved flag, and the controller only reads the field
-        Write(z => z.Set("u5_dng_rooms", b), false);
+        Write(z => z.Set(Dungeons.RoomsKey, b), false);
     }
 
     public Dictionary<(int, int, int, int), byte> Changes()
     {
         var c = new Dictionary<(int, int, int, int), byte>();
-        byte[] b = Valid ? Zdo.GetByteArray("u5_dng_tiles", null) : null;
+        byte[] b = Valid ? Zdo.GetByteArray(Dungeons.TilesKey, null) : null;
         if (b != null)
             for (int i = 0; i + 4 < b.Length; i += 5)
                 c[(b[i], b[i + 1], b[i + 2], b[i + 3])] = b[i + 4];
@@ -195,7 +195,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
     public HashSet<(int, int, int)> UsedTriggers()
     {
         var used = new HashSet<(int, int, int)>();
-        byte[] b = Valid ? Zdo.GetByteArray("u5_dng_used", null) : null;
+        byte[] b = Valid ? Zdo.GetByteArray(Dungeons.UsedKey, null) : null;
         if (b != null)
             for (int i = 0; i + 2 < b.Length; i += 3) used.Add((b[i], b[i + 1], b[i + 2]));
         return used;
@@ -244,8 +244,8 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
             { (byte)kv.Key.Item1, (byte)kv.Key.Item2, (byte)kv.Key.Item3, (byte)kv.Key.Item4, kv.Value }).ToArray();
         Write(z =>
         {
-            z.Set("u5_dng_used", u);
-            z.Set("u5_dng_tiles", c);
+            z.Set(Dungeons.UsedKey, u);
+            z.Set(Dungeons.TilesKey, c);
         }, true);
     }
 
@@ -253,7 +253,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
     public HashSet<(int level, int u, int v)> OpenDoors()
     {
         var open = new HashSet<(int, int, int)>();
-        byte[] b = Valid ? Zdo.GetByteArray("u5_dng_doors", null) : null;
+        byte[] b = Valid ? Zdo.GetByteArray(Dungeons.DoorsKey, null) : null;
         if (b != null)
             for (int i = 0; i + 2 < b.Length; i += 3) open.Add((b[i], b[i + 1], b[i + 2]));
         return open;
@@ -265,7 +265,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
         // Adding an open door that is already open, or closing one that is shut, writes nothing.
         if (open ? !have.Add((level, u, v)) : !have.Remove((level, u, v))) return;
         byte[] b = have.SelectMany(x => new byte[] { (byte)x.Item1, (byte)x.Item2, (byte)x.Item3 }).ToArray();
-        Write(z => z.Set("u5_dng_doors", b), false);   // a door is not geometry
+        Write(z => z.Set(Dungeons.DoorsKey, b), false);   // a door is not geometry
     }
 
     // ---- treasure ------------------------------------------------------
@@ -276,8 +276,8 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
     {
         // The flag is set before any chest is spawned, so a second call from this peer returns
         // even if spawning fails partway.
-        if (!Valid || Zdo.GetBool("u5_dng_init", false)) return;
-        Write(z => z.Set("u5_dng_init", true), false);
+        if (!Valid || Zdo.GetBool(Dungeons.InitKey, false)) return;
+        Write(z => z.Set(Dungeons.InitKey, true), false);
         System.Random rnd = new System.Random();
         int n = 0;
         // Levels 0 to 7 each get their chests. Each chest's loot table and facing draw on the same

@@ -81,7 +81,7 @@ public class DungeonRunner : MonoBehaviour
         // carrying it means this level's wanderer is still around and no second one appears.
         int tag = d * 8 + level + 1; // +1 so 0 still means "not wandering"
         foreach (var c in Character.GetAllCharacters())
-            if (!c.IsDead() && c.GetComponent<ZNetView>()?.GetZDO()?.GetInt("u5_dng_wander", 0) == tag) return;
+            if (!c.IsDead() && c.GetComponent<ZNetView>()?.GetZDO()?.GetInt(Dungeons.WanderTag, 0) == tag) return;
         if (!instance.built.TryGetValue((d, level), out var b)) return;
         byte[] wanderers = DungeonInfo.Wanderers(Ovl);
         int type = wanderers[random.Next(wanderers.Length)];
@@ -95,7 +95,7 @@ public class DungeonRunner : MonoBehaviour
         if (free.Count == 0) return; // nowhere free that isn't next to the player
         var (x, y) = CellCentre(free[random.Next(free.Count)]);
         var monster = UltimaCreatures.Spawn(type, Dungeons.World(d, level, x, y, 0.5f));
-        monster?.GetComponent<ZNetView>()?.GetZDO()?.Set("u5_dng_wander", tag);
+        monster?.GetComponent<ZNetView>()?.GetZDO()?.Set(Dungeons.WanderTag, tag);
     }
 
     private void Update()
@@ -265,7 +265,7 @@ public class DungeonRunner : MonoBehaviour
         {
             if (entered)
             {
-                player.Message(MessageHud.MessageType.TopLeft, Ovl.CStr(11352).Trim());
+                player.Message(MessageHud.MessageType.TopLeft, Ovl.CStr(Dungeons.SEnteringRoom).Trim());
                 // Only closed rooms fill, and only when the room is unfilled, so re-entering a
                 // filled or cleared room spawns nothing.
                 if (t == 0xF0 && e.RoomState(state & 15) == RoomUnfilled) FillRoom(e, d, level, cell, state & 15);
@@ -403,7 +403,7 @@ public class DungeonRunner : MonoBehaviour
             var monster = UltimaCreatures.Spawn(m.Type, Dungeons.World(d, level, ox + m.X, oy + m.Y, 0.3f));
             if (monster == null) continue;
             // The tag is offset by 1 so that the default 0 still means "no room".
-            monster.GetComponent<ZNetView>()?.GetZDO()?.Set("u5_dng_room", d * 16 + room + 1);
+            monster.GetComponent<ZNetView>()?.GetZDO()?.Set(Dungeons.RoomTag, d * 16 + room + 1);
             spawned++;
         }
         foreach (var o in objects)
@@ -449,7 +449,7 @@ public class DungeonRunner : MonoBehaviour
                 // monsters may not be listed yet.
                 if (roomSpawned.TryGetValue(tag - 1, out var t) && Time.time - t < 5f) continue; // just filled
                 if (!Character.GetAllCharacters().Any(c => !c.IsDead()
-                        && c.GetComponent<ZNetView>()?.GetZDO()?.GetInt("u5_dng_room", 0) == tag))
+                        && c.GetComponent<ZNetView>()?.GetZDO()?.GetInt(Dungeons.RoomTag, 0) == tag))
                 {
                     if (DungeonInfo.Persistent(Ovl, d, room)) e.SetRoomState(room, RoomCleared);
                     else

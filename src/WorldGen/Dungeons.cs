@@ -396,7 +396,7 @@ public static class Dungeons
             zdo.Set(DungeonKey, d + 1);
             if (below)
             {
-                zdo.Set("u5_dng_below", true);
+                zdo.Set(Underworld.BelowKey, true);
             }
             else
             {
