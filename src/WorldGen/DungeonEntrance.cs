@@ -282,7 +282,7 @@ public class DungeonEntrance : MonoBehaviour, Hoverable, Interactable
         int n = 0;
         // Levels 0 to 7 each get their chests. Each chest's loot table and facing draw on the same
         // unseeded random source.
-        for (int lvl = 0; lvl < 8; lvl++)
+        for (int lvl = 0; lvl < DungeonInfo.Levels; lvl++)
         {
             foreach (DFeature f in Dungeons.Planner.Level(D, lvl, Cells).Features)
             {

@@ -137,7 +137,7 @@ public class DungeonLevelBuild
 		// The margin lets the loops step up to 11 tiles past each edge of the 88-tile plan, so
 		// cells that Plan.ClassAt reports outside 0..87 still get a shell.
 		const int Lo = -Margin;
-		const int Hi = 88 + Margin;
+		const int Hi = DungeonLevelPlan.Tiles + Margin;
 		const float H = 8f;
 		MeshParts m = new();
 
@@ -399,7 +399,7 @@ public class DungeonLevelBuild
 					DungeonDoor door = dr.AddComponent<DungeonDoor>();
 					// The stored cell coordinates are wrapped into 0..87 so they match the keys
 					// used by OpenDoors in Refresh.
-					door.Init(D, Level, DungeonLevelPlan.Mod(f.U, 88), DungeonLevelPlan.Mod(f.V, 88), f.Lock, shutYaw);
+					door.Init(D, Level, DungeonLevelPlan.Mod(f.U, DungeonLevelPlan.Tiles), DungeonLevelPlan.Mod(f.V, DungeonLevelPlan.Tiles), f.Lock, shutYaw);
 					doors.Add(door);
 					n++;
 					break;

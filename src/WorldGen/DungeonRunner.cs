@@ -91,7 +91,7 @@ public class DungeonRunner : MonoBehaviour
         // player's cell is below 2 are excluded, so the wanderer never spawns on or beside the
         // player.
         var free = Enumerable.Range(0, 64).Where(i => (b.Plan.CellByIndex(i) & 0xF0) == 0
-                                                      && !(Math.Abs(i % 8 - here % 8) + Math.Abs(i / 8 - here / 8) < 2)).ToList();
+                                                      && !(Math.Abs(i % DungeonLevelPlan.Cells - here % DungeonLevelPlan.Cells) + Math.Abs(i / DungeonLevelPlan.Cells - here / DungeonLevelPlan.Cells) < 2)).ToList();
         if (free.Count == 0) return; // nowhere free that isn't next to the player
         var (x, y) = CellCentre(free[random.Next(free.Count)]);
         var monster = UltimaCreatures.Spawn(type, Dungeons.World(d, level, x, y, 0.5f));
@@ -396,7 +396,7 @@ public class DungeonRunner : MonoBehaviour
         var objects = new List<RoomObject>();
         DungeonInfo.RoomContents(Ovl, Dungeons.Planner.Room(d, room), level, random, monsters, objects);
         // Each cell spans 11 units, so cell 10 has its origin at (22, 11).
-        int ox = cell % 8 * 11, oy = cell / 8 * 11;
+        int ox = cell % DungeonLevelPlan.Cells * DungeonLevelPlan.CellTiles, oy = cell / DungeonLevelPlan.Cells * DungeonLevelPlan.CellTiles;
         int spawned = 0;
         foreach (var m in monsters)
         {

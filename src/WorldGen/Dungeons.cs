@@ -80,7 +80,7 @@ public static class Dungeons
     public static Vector2? Centre(int d)
     {
         // Only dungeons 0 to 7 exist.
-        if (Britannia.Active == null || d < 0 || d >= 8)
+        if (Britannia.Active == null || d < 0 || d >= DungeonInfo.Count)
         {
             return null;
         }
@@ -118,12 +118,12 @@ public static class Dungeons
 
         // A failed search also counts, so a map without the room warns only once.
         doomMirrorFound = true; // once either way, never re-searched
-        for (var level = 0; level < 8; level++)
+        for (var level = 0; level < DungeonInfo.Levels; level++)
         {
             for (var i = 0; i < 64; i++)
             {
                 // i runs over an 8 by 8 grid of cells: column i % 8, row i / 8.
-                var c = Plugin.U5.Dungeons.Cell(7, level, i % 8, i / 8);
+                var c = Plugin.U5.Dungeons.Cell(7, level, i % DungeonLevelPlan.Cells, i / DungeonLevelPlan.Cells);
                 // The high nibble holds the cell's kind; only kinds 0xF0 and 0xA0 count as rooms
                 // here.
                 int t = c.Raw & 0xF0;
@@ -132,7 +132,7 @@ public static class Dungeons
                     // Cells are 11 apart; +5 and +1 put the point inside the cell, e.g. cell 9 is
                     // at (16, 12).
                     doomMirror = World(7, level,
-                        (i % 8) * 11 + 5, (i / 8) * 11 + 1);
+                        (i % DungeonLevelPlan.Cells) * DungeonLevelPlan.CellTiles + 5, (i / DungeonLevelPlan.Cells) * DungeonLevelPlan.CellTiles + 1);
                     Plugin.Log.LogInfo($"Doom's mirror: level {level}, cell {i}, at {doomMirror}");
                     return doomMirror;
                 }
@@ -174,7 +174,7 @@ public static class Dungeons
         // nothing else in the game comes near the cave's height, so the offset alone decides
         const float reach = 114f;
         // The first dungeon whose square of 114 around its centre holds the point wins.
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < DungeonInfo.Count; i++)
         {
             var c = Centre(i);
             if (c == null || Mathf.Abs(p.x - c.Value.x) > reach || Mathf.Abs(p.z - c.Value.y) > reach)
@@ -326,7 +326,7 @@ public static class Dungeons
             return;
         }
 
-        for (var d = 0; d < 8; d++)
+        for (var d = 0; d < DungeonInfo.Count; d++)
         {
             var centre = Centre(d);
             if (centre == null)
