@@ -348,7 +348,7 @@ public static class Dungeons
 
         // The entrance sits 30 above the shape's height, matching the ground raised by the same 30
         // in Exit.
-        var at = new Vector3(c.x, 30f + shape.Height(c.x, c.y), c.y);
+        var at = new Vector3(c.x, Britannia.SeaLevel + shape.Height(c.x, c.y), c.y);
         // Every zone calls this for every dungeon; only the zone that holds the site places the
         // entrance.
         if (ZoneSystem.GetZone(at) != zoneID)
@@ -517,7 +517,7 @@ public static class Dungeons
         {
             // with no entrance at hand, the ground above the dungeon's centre
             var p = Centre(d) ?? Vector2.zero;
-            at = new Vector3(p.x, 30f + Britannia.ShapeAt(p.x, p.y).Height(p.x, p.y) + 0.5f, p.y);
+            at = new Vector3(p.x, Britannia.SeaLevel + Britannia.ShapeAt(p.x, p.y).Height(p.x, p.y) + 0.5f, p.y);
             to = player.transform.rotation;
         }
         player.TeleportTo(at, to, false);
