@@ -363,7 +363,7 @@ namespace Bretaheim.WorldGen
             private GameObject root;
             private GameObject slab;
             private SettlementPlan plan;
-            private readonly Actor[] slots = new Actor[16];
+            private readonly Actor[] slots = new Actor[TheView.Slots];
             private readonly Dictionary<int, List<GameObject>> byCell = new();
             private readonly Dictionary<int, (Vector3 at, Quaternion turn, bool bed)> seats = new();
             private readonly List<GameObject> front = new();
@@ -506,7 +506,7 @@ namespace Bretaheim.WorldGen
                             // Waits use their own, slower tempo than moves and effects: one View
                             // frame is 0.055 s, times 1.3. For example, 20 frames hold for 20 ×
                             // 0.055 × 1.3 = 1.43 s, while Frames(20) gives 2.42 s.
-                            yield return Wait(ev.Frames * 0.055f * WaitTempo);
+                            yield return Wait(ev.Frames * TheView.Tick * WaitTempo);
                             break;
 
                         case ViewEventKind.Place:
@@ -584,7 +584,7 @@ namespace Bretaheim.WorldGen
             /// One View frame at the picture's tempo: n × 0.055 s × 2.2. For example, 10 frames
             /// last 1.21 s.
             /// </summary>
-            private static float Frames(int n) => n * 0.055f * Tempo;
+            private static float Frames(int n) => n * TheView.Tick * Tempo;
 
             /// <summary>
             /// The per-frame heartbeat. Every waiting loop in the director calls it once per frame,
@@ -791,14 +791,14 @@ namespace Bretaheim.WorldGen
             /// 6, row 14. Cell(0, 0) is map cell (6, 14). Height is always the floor, Origin.y.
             /// </summary>
             private Vector3 Cell(int c, int r) =>
-                Origin + new Vector3(plan.LocalX(6 + c), 0,
-                                     plan.LocalZ(14 + r));
+                Origin + new Vector3(plan.LocalX(TheView.StageX + c), 0,
+                                     plan.LocalZ(TheView.StageY + r));
 
             /// <summary>
             /// The same window as a flat index into the 32 × 32 map. For example, MapCell(15, 1) =
             /// 15 × 32 + 21 = 501. This is the form that byCell and seats are keyed by.
             /// </summary>
-            private int MapCell(int c, int r) => (14 + r) * 32 + 6 + c;
+            private int MapCell(int c, int r) => (TheView.StageY + r) * TheView.StageSize + TheView.StageX + c;
 
             // ---------------------------------------------------------------
             //  The scenes
@@ -961,7 +961,7 @@ namespace Bretaheim.WorldGen
 
             private GameObject Ground(byte[] raw)
             {
-                const int size = 32;
+                const int size = TheView.StageSize;
                 var verts = new List<Vector3>();
                 var uvs = new List<Vector2>();
                 var water = new List<int>();
@@ -977,7 +977,7 @@ namespace Bretaheim.WorldGen
                 {
                     int cell = i * size + k;
                     // Map cells holding 255 get no floor at all.
-                    if (raw[cell] == 255) continue;
+                    if (raw[cell] == TheView.Nothing) continue;
 
                     var paint = plan.GroundPaint[cell];
                     bool wet = plan.Water[cell];
@@ -1222,8 +1222,8 @@ namespace Bretaheim.WorldGen
                         // The door's sound plays only when its shown state changes. A door that is
                         // shown becomes a closed door, and one that is hidden becomes an open
                         // doorway.
-                        if (go.activeSelf != (tile == 184)) DoorSound(go.transform.position, tile != 184);
-                        go.SetActive(tile == 184);
+                        if (go.activeSelf != (tile == TheView.Door)) DoorSound(go.transform.position, tile != TheView.Door);
+                        go.SetActive(tile == TheView.Door);
                     }
             }
 
