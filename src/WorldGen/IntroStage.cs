@@ -858,7 +858,7 @@ namespace Bretaheim.WorldGen
                 float wantsHeight = 0;
 
                 // The tower's pile of stones stands as a single standing stone.
-                if (prefab == "stone_pile" && scene == 1) { prefab = "RockFinger"; wantsHeight = Tempo; }
+                if (prefab == "stone_pile" && scene == 1) { prefab = "RockFinger"; wantsHeight = 2.2f; }
 
                 // Trees in the back rows are swapped for bushes and small trees.
                 int z = plan.CellAt(p.X, p.Z) / 32;
