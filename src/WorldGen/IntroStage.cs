@@ -772,7 +772,7 @@ namespace Bretaheim.WorldGen
                 var text = pages[i];
                 // A page stays up for its words at four per second, but never under four seconds.
                 // For example, 30 words stay up 7.5 s and 10 words stay up 4 s.
-                readFor = Mathf.Max(4f, Story.Words(text) / ReadRate);
+                readFor = Mathf.Max(MinRead, Story.Words(text) / ReadRate);
                 // During the tale each page gets a shot of its own. Paragraph × 3 + page, taken
                 // mod 3 in TaleShot, cycles through the fire, the table and the wide view.
                 if (tale) TaleShot(shown * 3 + i);
