@@ -160,7 +160,7 @@ public static class RiverBanks
         {
             for (int col = firstCol; col <= lastCol; col++)
             {
-                string prefab = dressing.Pick(shape, col, row, out float x, out float z, out float tilt, out float turn);
+                string prefab = dressing.Pick(shape, col, row, out float x, out float z, out float height, out float turn);
                 if (prefab == null || x < left || x >= right || z < near || z >= far)
                 {
                     continue;
@@ -184,8 +184,8 @@ public static class RiverBanks
                     ZNetView.StartGhostInit();
                 }
 
-                // Objects start 30 m up, with tilt added to that height.
-                var o = UnityEngine.Object.Instantiate(prefabObject, new Vector3(x, 30f + tilt, z),
+                // Objects stand at sea level plus the land's height there.
+                var o = UnityEngine.Object.Instantiate(prefabObject, new Vector3(x, 30f + height, z),
                                                        Quaternion.Euler(0, turn, 0));
 
                 if (mode == ZoneSystem.SpawnMode.Ghost)
