@@ -51,12 +51,12 @@ namespace Bretaheim.WorldGen
             nview = GetComponent<ZNetView>();
 
             // loads the explosive bolt, shown with the stock bolt's visual
-            var standardBolt = ZNetScene.instance?.GetPrefab("u5_explosive_bolt")?.GetComponent<ItemDrop>();
-            if (standardBolt != null)
+            var explosiveBolt = ZNetScene.instance?.GetPrefab("u5_explosive_bolt")?.GetComponent<ItemDrop>();
+            if (explosiveBolt != null)
             {
-                turret.m_defaultAmmo = standardBolt;
+                turret.m_defaultAmmo = explosiveBolt;
                 var existing = turret.m_allowedAmmo.FirstOrDefault(a => a.m_ammo != null && a.m_ammo.name == "TurretBolt");
-                if (existing.m_visual != null) turret.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = standardBolt, m_visual = existing.m_visual });
+                if (existing.m_visual != null) turret.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = explosiveBolt, m_visual = existing.m_visual });
             }
             // With no ammo capacity the turret cannot be loaded; it fires only through
             // PlayerFires.
