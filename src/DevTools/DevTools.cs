@@ -153,7 +153,7 @@ namespace Bretaheim.DevTools
                     // The game object is kept apart from the PirateShip component. That way, after
                     // capture, the log can check whether the component was removed while the ship
                     // itself remained.
-                    var skiff = pirate != null ? pirate.gameObject : null;
+                    var pirateShip = pirate != null ? pirate.gameObject : null;
                     Log($"pirates: {took ?? "none"}, water ready there {Vessels.WaterReady(sea)}");
                     for (int i = 0; i < 3; i++) yield return generate(sea);
                     if (pirate == null) Log("pirates: NO PIRATE SHIP");
@@ -180,7 +180,7 @@ namespace Bretaheim.DevTools
                         pirate.Capture(1, "self-test");
                         yield return new WaitForSeconds(1f);
 
-                        Log($"pirates captured: {Ship(skiff)}, still a pirate ship {skiff != null && skiff.GetComponent<PirateShip>() != null}");
+                        Log($"pirates captured: {Ship(pirateShip)}, still a pirate ship {pirateShip != null && pirateShip.GetComponent<PirateShip>() != null}");
                     }
                 }
             }
