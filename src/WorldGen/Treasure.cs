@@ -398,9 +398,9 @@ namespace Bretaheim.WorldGen
             {
                 // Tiles are numbered row by row, 32 to a row. For example, x 5 and y 3 give tile
                 // 101.
-                var (sx, sh, sy) = b.Plan.TilePos(z, y * 32 + x);
+                var (sx, sy, sz) = b.Plan.TilePos(z, y * 32 + x);
                 // Lifted 0.05 above the tile so the spot isn't sunk into the floor.
-                return b.Origin + new Vector3(sx, sh + 0.05f, sy);
+                return b.Origin + new Vector3(sx, sy + 0.05f, sz);
             }
 
             int location = b.Location.Number;
@@ -445,11 +445,11 @@ namespace Bretaheim.WorldGen
                 var at = World(hobj.Z, hobj.X, hobj.Y);
                 if (ZoneSystem.GetZone(at) != zone) continue;
 
-                var (sx, sh, sy) = b.Plan.TilePos(hobj.Z, hobj.Y * 32 + hobj.X);
-                bool bed = InBed(b.Plan, sx, sh, sy);
+                var (sx, sy, sz) = b.Plan.TilePos(hobj.Z, hobj.Y * 32 + hobj.X);
+                bool bed = InBed(b.Plan, sx, sy, sz);
                 // A bed takes precedence, so a spot is counted as in a bed or under cover, never
                 // both.
-                bool cover = !bed && Covered(b.Plan, sx, sh, sy);
+                bool cover = !bed && Covered(b.Plan, sx, sy, sz);
                 SpawnSpot(at, hobj.Loot, true, hobj.Index, false, mode, spawned, cover, bed);
                 placed++;
                 if (cover) inShelves++;
