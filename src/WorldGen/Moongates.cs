@@ -182,9 +182,9 @@ namespace Bretaheim.WorldGen
     public class MoongateKeeper : MonoBehaviour
     {
         /// <summary>
-        /// ArriveSouth is used as the vertical tolerance for standing in a gate, not as an offset.
+        /// StandHeight is the vertical tolerance for standing in a gate.
         /// </summary>
-        const float Near = 300f, Reach = 1.4f, RiseSeconds = 4f, Sunk = 6f, ArriveSouth = 3f;
+        const float Near = 300f, Reach = 1.4f, RiseSeconds = 4f, Sunk = 6f, StandHeight = 3f;
 
         class Gate { public int Stone; public Vector3 At; public GameObject Body; public float Height; }
 
@@ -220,7 +220,7 @@ namespace Bretaheim.WorldGen
                     g.Body.transform.position = g.At + Vector3.down * Sunk * (1f - g.Height);
                 }
                 Vector3 d = me.transform.position - g.At;
-                if (Mathf.Abs(d.y) < ArriveSouth && new Vector2(d.x, d.z).magnitude < Reach) under = g;
+                if (Mathf.Abs(d.y) < StandHeight && new Vector2(d.x, d.z).magnitude < Reach) under = g;
             }
             // Leaving every gate re-arms the step, so a player who stays in a gate after arriving
             // or failing is not sent again until they step out.
