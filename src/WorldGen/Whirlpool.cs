@@ -35,10 +35,7 @@ public class Whirlpool : MonoBehaviour
 
     /// <summary>It spends its strength when none of its waters bears a man of the living.</summary>
     private const float Range = 250f;
-    /// <summary>
-    /// Doubles as the whirlpool's fixed height (30 m, sea level) and as seconds with no player in
-    /// range before it is destroyed.
-    /// </summary>
+    /// <summary>Seconds with no player in range before it is destroyed.</summary>
     private const float After = 30f;
 
     /// <summary>
@@ -136,7 +133,7 @@ public class Whirlpool : MonoBehaviour
         var prefab = ZNetScene.instance?.GetPrefab(PrefabName);
         if (prefab == null) return null;
 
-        at.y = After; // The sea itself: geometric water at sea level.
+        at.y = Britannia.SeaLevel; // The sea itself: geometric water at sea level.
         var go = Object.Instantiate(prefab, at, Quaternion.identity);
         Plugin.Log.LogInfo($"A whirlpool at {at}");
         return go;
@@ -191,7 +188,7 @@ public class Whirlpool : MonoBehaviour
         // Lerps across the whole turn, reaching the target just as the next turn begins.
         var t = Mathf.Clamp01((Time.time - moveStart) / TurnEvery);
         var p = Vector3.Lerp(from, to, t);
-        p.y = After;
+        p.y = Britannia.SeaLevel;
         transform.position = p;
     }
 
@@ -247,7 +244,7 @@ public class Whirlpool : MonoBehaviour
             // Radius cycles through 3, 5.5 and 8 m, with the three spokes 120 degrees apart and
             // staggered in radius.
             var r = 3f + 2.5f * ((spin / 50f + i * 1f) % 3f);
-            SpellStatus.LocalFx("vfx_WaterImpact_Karve", new Vector3(o.x + Mathf.Cos(a) * r, After, o.z + Mathf.Sin(a) * r), 2f);
+            SpellStatus.LocalFx("vfx_WaterImpact_Karve", new Vector3(o.x + Mathf.Cos(a) * r, Britannia.SeaLevel, o.z + Mathf.Sin(a) * r), 2f);
         }
         if (UnityEngine.Random.value < 0.1f)
             SpellStatus.LocalFx("vfx_serpent_watersurface", o, 4f);
