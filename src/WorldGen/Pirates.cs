@@ -35,8 +35,8 @@ namespace Bretaheim.WorldGen
             {
                 // Crew stand in two files, alternating port and starboard, moving 2.5 units
                 // aft-to-fore every second man from 5 units astern.
-                var mouth = new Vector3((i % 2 == 0 ? -1f : 1f) * 1.2f, 1.6f, -5f + (i / 2) * 2.5f);
-                Character who = UltimaCreatures.Spawn(CrewType, ship.transform.TransformPoint(mouth), true,
+                var deckSpot = new Vector3((i % 2 == 0 ? -1f : 1f) * 1.2f, 1.6f, -5f + (i / 2) * 2.5f);
+                Character who = UltimaCreatures.Spawn(CrewType, ship.transform.TransformPoint(deckSpot), true,
                     CrewBodies[random.Next(CrewBodies.Length)]);
                 if (who == null) continue;
                 who.GetComponent<ZNetView>().GetZDO().Set(CrewOfKey, id);
