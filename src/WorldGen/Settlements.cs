@@ -117,7 +117,7 @@ public static class Settlements {
 			.OrderBy(p => p.Location).ToList();
 		// The centres start at the locations' tiles and are moved apart where the towns
 		// would otherwise crowd one another.
-		List<(float CentreX, float CentreZ, float Half)> wanted2 = chosen.Select(p => {
+		List<(float CentreX, float CentreZ, float Half)> desired = chosen.Select(p => {
 			Data.Location loc = Plugin.U5.Location(p.Location);
 			shape.TileCentre(loc.X, loc.Y, out float x, out float z);
 			// Every town is spaced by a default plan's half-size, since the real plan depends on
@@ -126,13 +126,13 @@ public static class Settlements {
 		}).ToList();
 		// The moved list matches the chosen list index for index. The loop below relies on this to
 		// pair each location with its new centre.
-		Core.SiteLayout.Separate(wanted2, SiteGap, out var moved);
+		Core.SiteLayout.Separate(desired, SiteGap, out var moved);
 		for (int i = 0; i < chosen.Count; i++) {
 			Core.Poi p = chosen[i];
 			Data.Location loc = Plugin.U5.Location(p.Location);
 			(float cx, float cz) = moved[i];
-			if (cx != wanted2[i].CentreX || cz != wanted2[i].CentreZ)
-				Plugin.Log.LogInfo($"{loc.Name} moved ({cx - wanted2[i].CentreX:0}, {cz - wanted2[i].CentreZ:0}) m to make room");
+			if (cx != desired[i].CentreX || cz != desired[i].CentreZ)
+				Plugin.Log.LogInfo($"{loc.Name} moved ({cx - desired[i].CentreX:0}, {cz - desired[i].CentreZ:0}) m to make room");
 			Core.SettlementPlan plan = planner.Plan(loc, p.Kind, shape.Biome(cx, cz));
 			Core.SettlementSite site = new Core.SettlementSite {
 				Location = loc.Number, CentreX = cx, CentreZ = cz,
