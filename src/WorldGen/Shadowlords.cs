@@ -264,10 +264,10 @@ namespace Bretaheim.WorldGen
         /// </summary>
         public static Vector3 SpawnPoint(Settlements.Built b)
         {
-            int my = Ovl.U8(SpawnY + b.Location.Number);
+            int row = Ovl.U8(SpawnY + b.Location.Number);
             // The row comes from the overlay and the column is fixed at 15. A row of 2 gives tile
             // index 79 on floor 0.
-            var (px, py, pz) = b.Plan.TilePos(0, my * 32 + 15);
+            var (px, py, pz) = b.Plan.TilePos(0, row * 32 + 15);
             // The spawn is lifted 0.3 m so the body does not start inside the floor.
             return b.Origin + new Vector3(px, py + 0.3f, pz);
         }
