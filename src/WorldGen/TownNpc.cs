@@ -194,7 +194,7 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
     public void RunTo(int z, int cell)
     {
         // A prisoner ignores targets outside its allowed cells.
-        if (IsPrisoner && !(home.Plan.Cells.TryGetValue(z, out var save) && save[cell])) return;
+        if (IsPrisoner && !(home.Plan.Cells.TryGetValue(z, out var cells) && cells[cell])) return;
         walker?.Chase(z, cell);
     }
 
