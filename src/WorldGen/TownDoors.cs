@@ -205,7 +205,7 @@ namespace Bretaheim.WorldGen
         {
             // Only town pieces within 4 units of the hit belong to the reveal, so equal group
             // numbers elsewhere are not touched.
-            var brokenBySomeone = new List<WearNTear>();
+            var falseWalls = new List<WearNTear>();
             var hidden          = new List<WearNTear>();
             foreach (var wnt in UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
             {
@@ -215,10 +215,10 @@ namespace Bretaheim.WorldGen
                 if (zdo == null) continue;
                 // A piece with the group as its secret value is wall; else, with it as its hidden
                 // value, it is door.
-                if (zdo.GetInt(SecretKey, 0) == group) brokenBySomeone.Add(wnt);
+                if (zdo.GetInt(SecretKey, 0) == group) falseWalls.Add(wnt);
                 else if (zdo.GetInt(HiddenKey, 0) == group) hidden.Add(wnt);
             }
-            foreach (var wnt in brokenBySomeone)
+            foreach (var wnt in falseWalls)
             {
                 var nview = wnt.GetComponent<ZNetView>();
                 wnt.m_destroyedEffect?.Create(wnt.transform.position, wnt.transform.rotation);
@@ -236,9 +236,9 @@ namespace Bretaheim.WorldGen
                 nview.GetZDO().Set(HiddenKey, 0);
                 c.GetComponent<HiddenDoor>()?.Check();
             }
-            Plugin.Log.LogInfo($"a hidden door: {brokenBySomeone.Count} bricks taken away, {hidden.Count} door shown");
+            Plugin.Log.LogInfo($"a hidden door: {falseWalls.Count} bricks taken away, {hidden.Count} door shown");
             // Returns the number of wall pieces removed, 0 if none were near.
-            return brokenBySomeone.Count;
+            return falseWalls.Count;
         }
 
         private static readonly System.Random random = new System.Random();
