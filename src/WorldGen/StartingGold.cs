@@ -29,14 +29,14 @@ public static class StartingGold {
 		int gold = start?.Gold > 0 ? start.Gold : Amount;
 		inv.AddItem(coins, gold);
 		int food = start?.Food ?? 0;
-		var food_p = ObjectDB.instance.GetItemPrefab("Barley");
-		var food_item = food_p?.GetComponent<ItemDrop>();
-		if (food_item != null) {
+		var barley = ObjectDB.instance.GetItemPrefab("Barley");
+		var barleyDrop = barley?.GetComponent<ItemDrop>();
+		if (barleyDrop != null) {
 			// Rations in stacks no larger than the item allows
-			int left = food, stack = Mathf.Max(1, food_item.m_itemData.m_shared.m_maxStackSize);
+			int left = food, stack = Mathf.Max(1, barleyDrop.m_itemData.m_shared.m_maxStackSize);
 			// For 120 rations and a stack of 50: 50, 50, then 20. Zero or fewer rations add
 			// nothing.
-			while (left > 0) { inv.AddItem(food_p, Mathf.Min(stack, left)); left -= stack; }
+			while (left > 0) { inv.AddItem(barley, Mathf.Min(stack, left)); left -= stack; }
 		}
 		// The Avatar's arms and goods, once per world.
 		if (start != null) Kit(__instance, start);
