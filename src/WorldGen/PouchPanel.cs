@@ -30,16 +30,16 @@ namespace Bretaheim.WorldGen
         // --- the pouch intercepts the inventory ---
         public static void Install(Harmony harmony)
         {
-            var adds = typeof(Inventory);
+            var inventory = typeof(Inventory);
             var item = typeof(ItemDrop.ItemData);
             // Both single-item overloads share one prefix; the positioned overload takes its own
             // amount and the skip flag, so it needs a separate one.
-            Prefix(harmony, AccessTools.Method(adds, "AddItem", new[] { item }), nameof(AddItem_Prefix));
-            Prefix(harmony, AccessTools.Method(adds, "AddItem", new[] { item, typeof(Vector2i) }), nameof(AddItem_Prefix));
-            Prefix(harmony, AccessTools.Method(adds, "AddItem", new[] { item, typeof(int), typeof(int), typeof(int), typeof(bool) }), nameof(AddItemAt_Prefix));
+            Prefix(harmony, AccessTools.Method(inventory, "AddItem", new[] { item }), nameof(AddItem_Prefix));
+            Prefix(harmony, AccessTools.Method(inventory, "AddItem", new[] { item, typeof(Vector2i) }), nameof(AddItem_Prefix));
+            Prefix(harmony, AccessTools.Method(inventory, "AddItem", new[] { item, typeof(int), typeof(int), typeof(int), typeof(bool) }), nameof(AddItemAt_Prefix));
             // Without this, the game could judge a pouch item as not fitting a full inventory even
             // though it would go to the pouch.
-            Prefix(harmony, AccessTools.Method(adds, "CanAddItem", new[] { item, typeof(int) }), nameof(CanAddItem_Prefix));
+            Prefix(harmony, AccessTools.Method(inventory, "CanAddItem", new[] { item, typeof(int) }), nameof(CanAddItem_Prefix));
 
             // show the pouch panel along with the inventory
             var update = AccessTools.Method(typeof(InventoryGui), "Update");
