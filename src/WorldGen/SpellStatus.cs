@@ -215,8 +215,8 @@ namespace Bretaheim.WorldGen
                 return false;
             }
             bool turned = Until(zdo, Creature.Charm) > now || vanishes > now;
-            float eager = Until(zdo, Creature.Confuse);
-            if (!turned && eager > now)
+            float confusedUntil = Until(zdo, Creature.Confuse);
+            if (!turned && confusedUntil > now)
             {
                 // one choice for every eight seconds
                 int moment = (int)(now / 8);
