@@ -49,11 +49,11 @@ public class Portcullis : MonoBehaviour
         transform.position = down + Vector3.up * lift;
         // The rigidbody is moved too, so physics does not pull the piece back to its old position.
         if (body != null) body.position = transform.position;
-        bool up = lift < Lift - 0.01f;
-        if (up != shown) // drawn unless fully raised; the 1cm slack is for rounding
+        bool visible = lift < Lift - 0.01f;
+        if (visible != shown) // drawn unless fully raised; the 1cm slack is for rounding
         {
-            shown = up;
-            foreach (Renderer r in renderers) if (r != null) r.enabled = up;
+            shown = visible;
+            foreach (Renderer r in renderers) if (r != null) r.enabled = visible;
         }
         // Colliders are on only while the lift is under a meter. A raised gate lets things pass.
         bool clear = lift < 1f;
