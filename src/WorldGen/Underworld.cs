@@ -136,36 +136,36 @@ namespace Bretaheim.WorldGen
                       ?? env.m_environments.FirstOrDefault();
             if (source == null) return null;
 
-            var e2 = source.Clone();
-            e2.m_name = EnvName;
-            e2.m_default = false;
-            e2.m_alwaysDark = true;
+            var created = source.Clone();
+            created.m_name = EnvName;
+            created.m_default = false;
+            created.m_alwaysDark = true;
             // None of the cold, wet or snow effects apply underground, whichever environment was
             // cloned.
-            e2.m_isWet = e2.m_isFreezing = e2.m_isFreezingAtNight = e2.m_isCold = e2.m_isColdAtNight = false;
-            e2.m_snowBuildup = 0;
+            created.m_isWet = created.m_isFreezing = created.m_isFreezingAtNight = created.m_isCold = created.m_isColdAtNight = false;
+            created.m_snowBuildup = 0;
 
             var torch = new Color(0.16f, 0.15f, 0.18f);       // the only light that matters down here is the player's
-            e2.m_ambColorDay = e2.m_ambColorNight = torch;
+            created.m_ambColorDay = created.m_ambColorNight = torch;
             var fog = new Color(0.04f, 0.04f, 0.05f);
-            e2.m_fogColorDay = e2.m_fogColorNight = e2.m_fogColorMorning = e2.m_fogColorEvening = fog;
-            e2.m_fogColorSunDay = e2.m_fogColorSunNight = e2.m_fogColorSunMorning = e2.m_fogColorSunEvening = fog;
-            e2.m_fogDensityDay = e2.m_fogDensityNight = e2.m_fogDensityMorning = e2.m_fogDensityEvening = 0.012f;
+            created.m_fogColorDay = created.m_fogColorNight = created.m_fogColorMorning = created.m_fogColorEvening = fog;
+            created.m_fogColorSunDay = created.m_fogColorSunNight = created.m_fogColorSunMorning = created.m_fogColorSunEvening = fog;
+            created.m_fogDensityDay = created.m_fogDensityNight = created.m_fogDensityMorning = created.m_fogDensityEvening = 0.012f;
             var sun = new Color(0.25f, 0.22f, 0.3f);          // moonlight, faint and cold
-            e2.m_sunColorDay = e2.m_sunColorNight = e2.m_sunColorMorning = e2.m_sunColorEvening = sun;
-            e2.m_lightIntensityDay = e2.m_lightIntensityNight = 0.15f;
-            e2.m_windMin = 0; e2.m_windMax = 0.2f;
+            created.m_sunColorDay = created.m_sunColorNight = created.m_sunColorMorning = created.m_sunColorEvening = sun;
+            created.m_lightIntensityDay = created.m_lightIntensityNight = 0.15f;
+            created.m_windMin = 0; created.m_windMax = 0.2f;
 
-            e2.m_psystems = Array.Empty<GameObject>();
-            e2.m_auroraColors ??= new Gradient();
-            e2.m_envObject = null;                               // no sky prefab of its own
-            e2.m_rainCloudAlpha = 0f;
-            e2.m_cloudOpacityDay = e2.m_cloudOpacityNight = e2.m_cloudOpacityMorning = e2.m_cloudOpacityEvening = 0f;
-            e2.m_auroraIntensityDay = e2.m_auroraIntensityNight = e2.m_auroraIntensityMorning = e2.m_auroraIntensityEvening = 0f;
+            created.m_psystems = Array.Empty<GameObject>();
+            created.m_auroraColors ??= new Gradient();
+            created.m_envObject = null;                               // no sky prefab of its own
+            created.m_rainCloudAlpha = 0f;
+            created.m_cloudOpacityDay = created.m_cloudOpacityNight = created.m_cloudOpacityMorning = created.m_cloudOpacityEvening = 0f;
+            created.m_auroraIntensityDay = created.m_auroraIntensityNight = created.m_auroraIntensityMorning = created.m_auroraIntensityEvening = 0f;
 
-            env.AppendEnvironment(e2);
+            env.AppendEnvironment(created);
             Plugin.Log.LogInfo($"Underworld: environment {EnvName} made from {source.m_name}");
-            return e2;
+            return created;
         }
 
         /// <summary>
