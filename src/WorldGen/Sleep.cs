@@ -77,8 +77,8 @@ namespace Bretaheim.WorldGen
             if (ZNet.instance == null || !ZNet.instance.IsServer() || Britannia.Active == null || EnvMan.instance == null)
                 return true;
 
-            Traverse asleep = Traverse.Create(__instance);
-            bool anySleeping = asleep.Field("m_sleeping").GetValue<bool>();
+            Traverse game = Traverse.Create(__instance);
+            bool anySleeping = game.Field("m_sleeping").GetValue<bool>();
             // If vanilla sleep or a time skip is already running, vanilla is left to handle it.
             if (anySleeping || EnvMan.instance.IsTimeSkipping())
                 return true;
@@ -91,14 +91,14 @@ namespace Bretaheim.WorldGen
                 return true;
             // This is the same ten-second gap after the last sleep that the day-nap check uses, so
             // a sleep cannot start again at once.
-            if (ZNet.instance.GetTimeSeconds() - asleep.Field("m_lastSleepTime").GetValue<double>() < 10.0)
+            if (ZNet.instance.GetTimeSeconds() - game.Field("m_lastSleepTime").GetValue<double>() < 10.0)
                 return true;
 
             // The camp sleeps for the shortest choice, so 8, 6 and 9 hours make 6.
             int hours = System.Linq.Enumerable.Min(all, z => z.GetInt(HoursKey, 0));
 
             Pass(EnvMan.instance, hours);
-            asleep.Field("m_sleeping").SetValue(true);
+            game.Field("m_sleeping").SetValue(true);
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "SleepStart");
             Plugin.Log.LogInfo("The camp sleeps " + hours + " hour" + (hours == 1 ? "" : "s"));
             return false;
@@ -125,18 +125,18 @@ namespace Bretaheim.WorldGen
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || Britannia.Active == null || EnvMan.instance == null)
                 return;
-            Traverse asleep = Traverse.Create(__instance);
-            bool anySleeping = asleep.Field("m_sleeping").GetValue<bool>();
+            Traverse game = Traverse.Create(__instance);
+            bool anySleeping = game.Field("m_sleeping").GetValue<bool>();
             EnvMan env = EnvMan.instance;
             // The day nap runs only in the morning, when vanilla would refuse to sleep, and only
             // once everyone is trying to sleep.
             if (!anySleeping && !env.IsTimeSkipping()
                 && !EnvMan.IsAfternoon() && !EnvMan.IsNight()
-                && asleep.Method("EverybodyIsTryingToSleep").GetValue<bool>()
-                && ZNet.instance.GetTimeSeconds() - asleep.Field("m_lastSleepTime").GetValue<double>() >= 10.0)
+                && game.Method("EverybodyIsTryingToSleep").GetValue<bool>()
+                && ZNet.instance.GetTimeSeconds() - game.Field("m_lastSleepTime").GetValue<double>() >= 10.0)
             {
                 Pass(env, DayHours);
-                asleep.Field("m_sleeping").SetValue(true);
+                game.Field("m_sleeping").SetValue(true);
                 ZRoutedRpc.instance.InvokeRoutedRPC(0L, "SleepStart");
                 anySleeping = true;
                 Plugin.Log.LogInfo("Everyone sleeps by day: eight hours pass");
