@@ -98,10 +98,10 @@ public static class TownsfolkSpawner
         {
             // Slot 0, people who do not exist, negative types and type 3 are never spawned.
             if (npc.Slot == 0 || !npc.Exists || npc.CreatureType < 0 || npc.CreatureType == 3) continue;
-            var sched = npc.Schedule; int pl = sched.PlaceAt(hour);
+            var sched = npc.Schedule; int place = sched.PlaceAt(hour);
             // The cell index is row-major on a 32-wide grid. For example, X 5 and Y 3 give cell 3
             // * 32 + 5 = 101.
-            int floor = sched.Z[pl]; int cell = sched.Y[pl] * 32 + sched.X[pl];
+            int floor = sched.Z[place]; int cell = sched.Y[place] * 32 + sched.X[place];
             var (px, py, pz) = b.Plan.TilePos(floor, cell);
             if (npc.CreatureType > 15)
             {
@@ -118,7 +118,7 @@ public static class TownsfolkSpawner
                     // degrees.
                     res = CreatureTalker.Spawn(b, npc, b.Origin + new Vector3(tx, ty + 0.1f, tz), npc.Slot * 47 % 360);
                 }
-                else res = ResidentMonster.Spawn(b, npc, sched.Ai[pl], b.Origin + new Vector3(px, py + 0.1f, pz));
+                else res = ResidentMonster.Spawn(b, npc, sched.Ai[place], b.Origin + new Vector3(px, py + 0.1f, pz));
                 if (mode == ZoneSystem.SpawnMode.Ghost)
                 {
                     if (res != null) spawnedObjects.Add(res);
@@ -127,7 +127,7 @@ public static class TownsfolkSpawner
                 // The creature spawners may return null; such residents are neither collected nor
                 // logged.
                 if (res != null)
-                    Plugin.Log.LogInfo($"{b.Location.Name}: {(npc.HasConversation ? Townsfolk.Label(Plugin.U5, b.Location, npc) + " " : "")}({Plugin.U5.Ovl.CreatureName(npc.CreatureType)}, AI {sched.Ai[pl]}) at its place");
+                    Plugin.Log.LogInfo($"{b.Location.Name}: {(npc.HasConversation ? Townsfolk.Label(Plugin.U5, b.Location, npc) + " " : "")}({Plugin.U5.Ovl.CreatureName(npc.CreatureType)}, AI {sched.Ai[place]}) at its place");
                 continue;
             }
             if (mode == ZoneSystem.SpawnMode.Ghost) ZNetView.StartGhostInit();
@@ -160,10 +160,10 @@ public static class TownsfolkSpawner
     {
         var prefab = ZNetScene.instance.GetPrefab(PrefabName);
         from ??= b;
-        var real = GuardOf(from.Location);
+        var guard = GuardOf(from.Location);
         var related = Plugin.U5.NpcsOf(b.Location).FirstOrDefault(n => n.Slot > 0 && n.Exists);
         // Nothing is spawned unless both a guard record and a resident of this town exist.
-        if (prefab == null || real is null || related is null) return;
+        if (prefab == null || guard is null || related is null) return;
         var (ox, oy, oz) = b.Plan.TilePos(0, edgeCell);
         for (int i = 0; i < count; i++)
         {
@@ -174,12 +174,12 @@ public static class TownsfolkSpawner
             // SlotKey must name a record in this town. A guard from another town takes the slot of
             // this town's first existing resident. FromKey and FromSlotKey keep the guard's real
             // origin.
-            zdo.Set(SlotKey, from == b ? real.Slot : related.Slot);
+            zdo.Set(SlotKey, from == b ? guard.Slot : related.Slot);
             zdo.Set(FloorKey, 0);
             zdo.Set(TempKey, true);
             zdo.Set(FromKey, from.Location.Number);
-            zdo.Set(FromSlotKey, real.Slot);
-            Dress(zdo, from.Location, real);
+            zdo.Set(FromSlotKey, guard.Slot);
+            Dress(zdo, from.Location, guard);
             var person = go.GetComponent<TownNpc>();
             person.Init();
             // Duty is set after Init, so it is not left at whatever Init assigns.
@@ -191,18 +191,18 @@ public static class TownsfolkSpawner
     public static TownNpc SpawnCrew(Settlements.Built b, Vector3 at, float yaw, TownBallista ballista)
     {
         var prefab = ZNetScene.instance.GetPrefab(PrefabName);
-        var real = GuardOf(b.Location);
-        if (prefab == null || real is null) return null;
+        var guard = GuardOf(b.Location);
+        if (prefab == null || guard is null) return null;
         var go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.Euler(0, yaw, 0));
         var zdo = go.GetComponent<ZNetView>().GetZDO();
         zdo.Set(LocKey, b.Location.Number);
-        zdo.Set(SlotKey, real.Slot);
+        zdo.Set(SlotKey, guard.Slot);
         // The floor is the height above the town origin divided by the storey height, rounded and
         // clamped at 0. For example, 7.2 above with a storey of 3 gives floor 2.
         zdo.Set(FloorKey, Mathf.Max(0, Mathf.RoundToInt((at.y - b.Origin.y) / b.Plan.Storey)));
         zdo.Set(TempKey, true);
-        zdo.Set(FromKey, b.Location.Number); zdo.Set(FromSlotKey, real.Slot);
-        Dress(zdo, b.Location, real);
+        zdo.Set(FromKey, b.Location.Number); zdo.Set(FromSlotKey, guard.Slot);
+        Dress(zdo, b.Location, guard);
         var person = go.GetComponent<TownNpc>();
         person.Init();
         // A crew member without a ballista is put on arrest duty instead.
