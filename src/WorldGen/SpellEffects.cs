@@ -5,7 +5,7 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using BrMagic = Bretaheim.Data.Magic;
-using BrMob = Bretaheim.Data.Ultima;
+using BrUltima = Bretaheim.Data.Ultima;
 using BrPotion = Bretaheim.Data.Potion;
 
 namespace Bretaheim.WorldGen
@@ -278,7 +278,7 @@ namespace Bretaheim.WorldGen
             int damage = UnityEngine.Mathf.RoundToInt(hit.m_damage.m_damage/TouchRange);
             // The undead flag goes to the damage rule, so undead targets can come out differently
             // from living ones at the same armour.
-            hit.m_damage.m_damage = BrMob.Damage(damage, armour, monster?.Undead==true, true, random)*TouchRange;
+            hit.m_damage.m_damage = BrUltima.Damage(damage, armour, monster?.Undead==true, true, random)*TouchRange;
         }
 
         /// <summary>What a spell effect does to one target, through the game's own damage path so
@@ -581,7 +581,7 @@ namespace Bretaheim.WorldGen
             var view = View(me);
             var target = Aimed(me, AimRange, enemiesOnly:true);
             var aim = target!=null ? (target.GetCenterPoint()-me.GetCenterPoint()).normalized : view.forward;
-            int rolled = BrMob.WeaponRoll(Ovl.ItemAttack(BrMagic.MissileWeapon(spell)), random);
+            int rolled = BrUltima.WeaponRoll(Ovl.ItemAttack(BrMagic.MissileWeapon(spell)), random);
             var arrow = ZNetScene.instance?.GetPrefab(prefab)
                      ?? ZNetScene.instance?.GetPrefab("DvergerStaffFire_fireball_projectile");
 
