@@ -954,16 +954,16 @@ namespace Bretaheim.DevTools
             Plugin.Log.LogInfo($"townsfolk self-test jail: {ladders.Count} baked ladders in Yew, {ladders.Count(l => l.GetComponent<ClimbPoint>() != null)} climbable, {ladders.Sum(l => l.GetComponentsInChildren<Collider>().Length)} colliders, layer {(ladders.Count > 0 ? LayerMask.LayerToName(ladders[0].GetComponentInChildren<Collider>().gameObject.layer) : "-")}");
 
             // What lies on the two torture tables, measured from the table top.
-            foreach (Vector3 nine in new[] { yewat(0, 21, 8), yewat(0, 29, 8) })
+            foreach (Vector3 tableAt in new[] { yewat(0, 21, 8), yewat(0, 29, 8) })
             {
                 foreach (ItemStand st in UnityEngine.Object.FindObjectsByType<ItemStand>(FindObjectsSortMode.None)
-                    .Where(t => Vector3.Distance(t.transform.position, nine) < 2f))
+                    .Where(t => Vector3.Distance(t.transform.position, tableAt) < 2f))
                 {
                     List<Renderer> shownParts = st.m_attachOther.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToList();
                     Bounds lies = shownParts.Count > 0 ? shownParts.Select(r => r.bounds).Aggregate((a, c) => { a.Encapsulate(c); return a; }) : default;
                     // 0.817 m is subtracted as the table's top height above its base. For example,
                     // an item with min.y 0.9 m above the base lies at 0.08 m.
-                    Plugin.Log.LogInfo($"townsfolk self-test torture: ({nine.x - yew.Origin.x:0}) {Name(st.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_item))} lies {lies.min.y - nine.y - 0.817f:0.00}..{lies.max.y - nine.y - 0.817f:0.00} m above the table top, {lies.size.x:0.00} x {lies.size.z:0.00} m; stand disc shown {st.GetComponentsInChildren<Renderer>().Any(r => r.enabled && !r.transform.IsChildOf(st.m_attachOther))}");
+                    Plugin.Log.LogInfo($"townsfolk self-test torture: ({tableAt.x - yew.Origin.x:0}) {Name(st.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_item))} lies {lies.min.y - tableAt.y - 0.817f:0.00}..{lies.max.y - tableAt.y - 0.817f:0.00} m above the table top, {lies.size.x:0.00} x {lies.size.z:0.00} m; stand disc shown {st.GetComponentsInChildren<Renderer>().Any(r => r.enabled && !r.transform.IsChildOf(st.m_attachOther))}");
                 }
             }
             Vector3 table = yewat(0, 21, 8);
