@@ -43,13 +43,13 @@ namespace Bretaheim.DevTools
             GameObject bodyPrefab = ZNetScene.instance.GetPrefab("Player");
             Player body = Object.Instantiate(bodyPrefab, spawn, Quaternion.identity).GetComponent<Player>();
             ((Behaviour)body).enabled = false; // nobody is driving him
-            ZDO lo = ((Component)body).GetComponent<ZNetView>().GetZDO();
+            ZDO standIn = ((Component)body).GetComponent<ZNetView>().GetZDO();
             // Stage 1 is the hut raised but U5 not yet made; stage 2 at the second step is U5
             // made.
-            lo.Set("u5_made", 1);
+            standIn.Set("u5_made", 1);
             // The ZDO is registered in IolosHut.StandIns and must be removed before the body is
             // destroyed, as done at the end.
-            IolosHut.StandIns.Add(lo);
+            IolosHut.StandIns.Add(standIn);
             // Six one-second waits give the hut time to react to the new avatar before Hildir and
             // the lock are counted.
             for (int i = 0; i < 6; i++) yield return new WaitForSeconds(1f);
@@ -97,7 +97,7 @@ namespace Bretaheim.DevTools
             Log($"recipes offered: {offered.Count}");
 
             // The second step: U5 made.
-            lo.Set("u5_made", 2);
+            standIn.Set("u5_made", 2);
             // Four seconds let the change to stage 2 take effect before Hildir and the lock are
             // counted again.
             for (int i = 0; i < 4; i++) yield return new WaitForSeconds(1f);
@@ -111,7 +111,7 @@ namespace Bretaheim.DevTools
             }
 
             // This must come before the destroy so the hut no longer tracks a ZDO that is gone.
-            IolosHut.StandIns.Remove(lo);
+            IolosHut.StandIns.Remove(standIn);
             ZNetScene.instance.Destroy(((Component)body).gameObject);
 
             // The intro screens and the gypsy files.
