@@ -64,18 +64,18 @@ namespace Bretaheim.DevTools
             // nibble is its number. If no cell qualifies, FirstOrDefault gives 0, and cell 0 is
             // tested anyway.
             int spot = Enumerable.Range(0, 512).FirstOrDefault(i => (cells[i] & 0xF0) == 0xF0 && !DungeonInfo.Persistent(Plugin.U5.Ovl, d, cells[i] & 0xF));
-            int level2 = spot / 64, cell = spot % 64, room = cells[spot] & 0xF;
+            int roomLevel = spot / 64, cell = spot % 64, room = cells[spot] & 0xF;
             // The tag packs dungeon and room into one value: dungeon 3, room 5 gives 3*16+5+1 =
             // 54.
             int tag = d * 16 + room + 1;
-            DungeonRunner.EnsureBuilt(d, level2);
-            DungeonRunner.FillRoomNow(d, level2, cell);
+            DungeonRunner.EnsureBuilt(d, roomLevel);
+            DungeonRunner.FillRoomNow(d, roomLevel, cell);
             // It keeps the level built over eight seconds, so the room's monsters have time to
             // spawn and come to rest.
-            for (int i = 0; i < 8; i++) { DungeonRunner.EnsureBuilt(d, level2); yield return new WaitForSeconds(1.0f); }
+            for (int i = 0; i < 8; i++) { DungeonRunner.EnsureBuilt(d, roomLevel); yield return new WaitForSeconds(1.0f); }
             var fighters = Character.GetAllCharacters().Where(ch => UnderworldSelfTest.Tagged(ch, tag)).ToList();
-            float floorY = Dungeons.LevelY(level2);
-            Log($"room {room} (level {level2}, cell {cell}): {fighters.Count} monsters: " +
+            float floorY = Dungeons.LevelY(roomLevel);
+            Log($"room {room} (level {roomLevel}, cell {cell}): {fighters.Count} monsters: " +
                 string.Join(", ", fighters.Select(m => $"{m.m_name} y {m.transform.position.y - floorY:0.0}")) +
                 (fighters.All(m => Mathf.Abs(m.transform.position.y - floorY) < 3) ? " - all on the floor" : " - FAIL some fell"));
             // and the objects on this level's floor
@@ -96,12 +96,12 @@ namespace Bretaheim.DevTools
                     // Only triggers that set a nonzero tile inside the 11-wide room are tried; X1
                     // is at most 10.
                     var ts = DungeonInfo.Triggers(Dungeons.Planner.Room(d, cells[i] & 0xF)).Where(t => t.Tile != 0 && t.X1 < 11).ToList();
-                    if (ts.Count > 0) { int was1 = e.Revision; e.FireTrigger(i / 64, i % 64, ts[0]);
+                    if (ts.Count > 0) { int revisionBefore = e.Revision; e.FireTrigger(i / 64, i % 64, ts[0]);
                         var plan = DungeonRunner.EnsureBuilt(d, i / 64);
                         // Each cell is an 11x11 tile block in an 8x8 grid; cell 10 begins at tile
                         // (22,11).
                         int baseX = i % 64 % 8 * 11, baseY = i % 64 / 8 * 11;
-                        Log($"trigger {ts[0].Index} of room {cells[i] & 0xF} (level {i / 64}): revision {was1} → {e.Revision}, tile ({ts[0].X1},{ts[0].Y1}) now {plan.TileAt(baseX + ts[0].X1, baseY + ts[0].Y1):x2} (wanted {ts[0].Tile:x2})");
+                        Log($"trigger {ts[0].Index} of room {cells[i] & 0xF} (level {i / 64}): revision {revisionBefore} → {e.Revision}, tile ({ts[0].X1},{ts[0].Y1}) now {plan.TileAt(baseX + ts[0].X1, baseY + ts[0].Y1):x2} (wanted {ts[0].Tile:x2})");
                         // The room is reset after the first trigger fired, so the dungeon is left
                         // as it was.
                         e.ResetRoom(i / 64, i % 64);
