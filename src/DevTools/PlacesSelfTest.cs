@@ -52,8 +52,8 @@ namespace Bretaheim.DevTools
                     // Samples seven points, s from 1 to 7, leaving out the foot and the top; with
                     // Turn at 90, the fourth sample sits 45 degrees round the flight and 2 local
                     // units up.
-                    float idx = stair.Turn * s / 8f;
-                    Vector3 at = t.TransformPoint(Quaternion.Euler(0f, idx, 0f)
+                    float angle = stair.Turn * s / 8f;
+                    Vector3 at = t.TransformPoint(Quaternion.Euler(0f, angle, 0f)
                         * new Vector3(0f, 0f, 0.6f) + Vector3.up * (4f * s / 8f + 0.9f / sy));
                     checks++;
                     // Ordered by distance because RaycastAll returns hits in no set order; only
@@ -90,10 +90,10 @@ namespace Bretaheim.DevTools
                 // Turn and 1.6 out, starting 0.5 m above the nominal floor.
                 Vector3 top = t.TransformPoint(Quaternion.Euler(0f, yaw, 0f) * new Vector3(0f, 4f + 0.5f / sy, 1.6f));
                 Vector3 bottom = t.TransformPoint(new Vector3(0f, 0.5f / sy, 1.6f));
-                Vector3 o2 = t.position - o;
+                Vector3 offset = t.position - o;
                 // Tiles are read as a 32-wide grid, so the cell index splits into column cell % 32
                 // and row cell / 32.
-                int cell = town.Plan.CellAt(o2.x, o2.z);
+                int cell = town.Plan.CellAt(offset.x, offset.z);
                 string Floor(Vector3 at)
                 {
                     if (!Physics.Raycast(at, Vector3.down, out var h, 1.5f)) return "nothing";
@@ -103,7 +103,7 @@ namespace Bretaheim.DevTools
                 }
 
                 Log($"stairs {Utils.GetPrefabName(stair.gameObject)} at tile ({cell % 32},{cell / 32})"
-                    + $" y {o2.y:0.0} yaw {t.eulerAngles.y:0} scale {sy:0.00}:"
+                    + $" y {offset.y:0.0} yaw {t.eulerAngles.y:0} scale {sy:0.00}:"
                     + $" ramp under {underRamp}/{checks} steps (worst {drift:0.00} m off"
                     + $"{(overhead.Count > 0 ? "; else " + string.Join(", ", overhead) : "")}),"
                     + $" stairwell {(stairwell.Count == 0 ? "open" : "blocked by " + string.Join(", ", stairwell))},"
@@ -153,11 +153,11 @@ namespace Bretaheim.DevTools
                 // generation are not in the scene until later frames.
                 yield return generate(b.Item1);
                 yield return new WaitForSeconds(2f);
-                var pieces = b.Item2.First(p => p.Prefab == "wood_floor" && !p.Turned);
+                var deck = b.Item2.First(p => p.Prefab == "wood_floor" && !p.Turned);
                 // 30 is the height offset used throughout for reported heights; 0.097 lifts the
                 // deck to the top of the first unturned wood_floor, and First throws if a bridge
                 // has none.
-                float floor = 30f + pieces.Y + 0.097f;
+                float floor = 30f + deck.Y + 0.097f;
                 var found = UnityEngine.Object.FindObjectsByType<ZNetView>(UnityEngine.FindObjectsSortMode.None)
                     .Where(v => Vector3.Distance(v.transform.position, b.Item1) < 50f
                         && v.GetZDO() != null && v.GetZDO().GetBool("u5_fixed")).ToList();
