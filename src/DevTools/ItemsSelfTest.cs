@@ -99,8 +99,8 @@ namespace Bretaheim.DevTools
                 while (cd.GetString("u5_lock").Length > 0 && tries < 30) { TownDoors.TryUnlock(cellDoor, body, cd.GetString("u5_lock")); tries++; }
                 // Keys broken equal 30 minus the keys still held; 30 tries with 12 left would log
                 // 18 broken.
-                int ringed = body.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == keyItem.name).Sum(i => i.m_stack);
-                Log($"jimmy: cell door lock \"{before}\" now \"{cd.GetString("u5_lock")}\" after {tries} tries, {30 - ringed} keys broke (dexterity {AvatarStats.Mine.Dexterity}: {Data.ItemUse.JimmyChance(AvatarStats.Mine.Dexterity):P0} a try)");
+                int keysLeft = body.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == keyItem.name).Sum(i => i.m_stack);
+                Log($"jimmy: cell door lock \"{before}\" now \"{cd.GetString("u5_lock")}\" after {tries} tries, {30 - keysLeft} keys broke (dexterity {AvatarStats.Mine.Dexterity}: {Data.ItemUse.JimmyChance(AvatarStats.Mine.Dexterity):P0} a try)");
                 cd.Set("u5_lock", before); // close it again, so a rerun tries the real door
             }
 
