@@ -48,7 +48,7 @@ namespace Bretaheim.WorldGen
         }
 
         /// <summary>The key a ship's crew wears: its net id.</summary>
-        public static long ShipId(ZDO zdo) => zdo == null ? 0L : zdo.m_uid.ID ^ (long)zdo.m_uid.UserID << 20;
+        public static long ShipId(ZDO zdo) => zdo == null ? 0L : zdo.m_uid.ID ^ zdo.m_uid.UserID << 20;
 
         /// <summary>The pirates that belong to a ship, alive and in reach.</summary>
         public static List<Character> Crew(ZDO ship, Vector3 at, float range)
