@@ -253,11 +253,10 @@ namespace Bretaheim.WorldGen
                 return;
             }
 
-            Dictionary<string, string> d = data;
             int k = ShrineRules.ReadCodex(quests, ref done, out bool all);
             // The updated done count is saved before the text is built, so the Codex progress
             // sticks even if the dialog is closed early.
-            d["u5_shrine_done"] = done.ToString();
+            data["u5_shrine_done"] = done.ToString();
             string body = D.Msg(47353) + "\n\n\"" + D.Ovl(11118) + D.Msg(46851) + D.Msg(46899)
                 + (k < 0 ? D.Msg(46940) : "\"" + D.CodexWords(k) + "\"");
 

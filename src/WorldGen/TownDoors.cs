@@ -228,13 +228,12 @@ namespace Bretaheim.WorldGen
             }
             foreach (var wnt in hidden)
             {
-                Component c = wnt;
-                var nview = c.GetComponent<ZNetView>();
+                var nview = wnt.GetComponent<ZNetView>();
                 nview.ClaimOwnership();
                 // Clearing the marker shows the door to other clients too, through their own
                 // periodic checks.
                 nview.GetZDO().Set(HiddenKey, 0);
-                c.GetComponent<HiddenDoor>()?.Check();
+                wnt.GetComponent<HiddenDoor>()?.Check();
             }
             Plugin.Log.LogInfo($"a hidden door: {falseWalls.Count} bricks taken away, {hidden.Count} door shown");
             // Returns the number of wall pieces removed, 0 if none were near.
