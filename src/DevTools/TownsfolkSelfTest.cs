@@ -933,7 +933,7 @@ namespace Bretaheim.DevTools
                 Plugin.Log.LogInfo($"townsfolk self-test jail: grate at {g.transform.position - yew.Origin} ({g.Verb}) to {g.Target - yew.Origin}");
             }
             Vector3 grate = yewat(0, 25, 9);
-            var down = Physics.RaycastAll(grate + Vector3.up * 1f, Vector3.down, 8f, prisonMask)
+            var down = Physics.RaycastAll(grate + Vector3.up, Vector3.down, 8f, prisonMask)
                 .OrderBy(h => h.distance).Select(h => $"{h.collider.transform.root.name} {h.point.y - yew.Origin.y:0.0}").ToList();
             Plugin.Log.LogInfo($"townsfolk self-test jail: down through the grate (25,9): {string.Join(", ", down)}; ladders back up {UnityEngine.Object.FindObjectsByType<ClimbPoint>(FindObjectsSortMode.None).Count(g => Flat(g.transform.position, grate) < 2.5f && g.Verb == "Climb up")} pieces");
 

@@ -572,7 +572,7 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
             opened.RemoveAt(i);
         }
         if (dir == Vector3.zero) return;
-        int count = Physics.OverlapSphereNonAlloc(transform.position + dir * 1f, 1.2f, nearby,
+        int count = Physics.OverlapSphereNonAlloc(transform.position + dir, 1.2f, nearby,
             LayerMask.GetMask("piece", "piece_nonsolid", "Default", "static_solid"));
         for (int i = 0; i < count; i++)
         {

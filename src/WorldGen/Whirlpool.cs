@@ -243,7 +243,7 @@ public class Whirlpool : MonoBehaviour
             var a = (spin + i * 120f) * Mathf.Deg2Rad;
             // Radius cycles through 3, 5.5 and 8 m, with the three spokes 120 degrees apart and
             // staggered in radius.
-            var r = 3f + 2.5f * ((spin / 50f + i * 1f) % 3f);
+            var r = 3f + 2.5f * ((spin / 50f + i) % 3f);
             SpellStatus.LocalFx("vfx_WaterImpact_Karve", new Vector3(o.x + Mathf.Cos(a) * r, Britannia.SeaLevel, o.z + Mathf.Sin(a) * r), 2f);
         }
         if (UnityEngine.Random.value < 0.1f)
