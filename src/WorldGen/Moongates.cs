@@ -47,7 +47,7 @@ namespace Bretaheim.WorldGen
             else land.TileCentre(s.X, s.Y, out x, out z);
             // The provisional height is 30 above the land shape, never below 30; the ground probe,
             // when it answers, overrides it.
-            var p = new Vector3(x, 30f + Mathf.Max(land.Height(x, z), 0f), z);
+            var p = new Vector3(x, Britannia.SeaLevel + Mathf.Max(land.Height(x, z), 0f), z);
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out float g))
                 p.y = g;
             return p;
@@ -134,7 +134,7 @@ namespace Bretaheim.WorldGen
             int tx = ((int)Math.Floor(u) % 256 + 256) % 256, ty = ((int)Math.Floor(v) % 256 + 256) % 256;
             bool town = System.Linq.Enumerable.Any(land.Sites, s => Mathf.Max(
                 Mathf.Abs(at.x - s.CentreX), Mathf.Abs(at.z - s.CentreZ)) <= s.Half + s.Blend);
-            float floorY = 30f + land.Height(at.x, at.z);
+            float floorY = Britannia.SeaLevel + land.Height(at.x, at.z);
             if (!MoonstoneSite.CanBuryOn(land.TileAt(at.x, at.z)) || town
                 || p.InWater() || at.y < floorY - 6f || land.OutsideTiles(u, v) > 0) return refuse;
             var site = MoonstoneSite.At(tx, ty, z, at.x, at.z);

@@ -144,7 +144,7 @@ public static class Settlements {
 
 			// The 30 m lift matches the one added to shape.Height in TrySpawnPoint. Site.Base is
 			// measured before that lift.
-			Built built = new Built { Location = loc, Plan = plan, Site = site, Origin = new Vector3(cx, 30f + site.Base, cz) };
+			Built built = new Built { Location = loc, Plan = plan, Site = site, Origin = new Vector3(cx, Britannia.SeaLevel + site.Base, cz) };
 			All.Add(built);
 			foreach (Core.Placement t in plan.Pieces) {
 				Vector2s zone = ZoneSystem.GetZone(built.Origin + new Vector3(t.X, 0f, t.Z));
@@ -240,7 +240,7 @@ public static class Settlements {
 			.Where(p => shape.Height(p.x, p.z) > 1f).OrderBy(p => shape.PathDistance(p.x, p.z))
 			.DefaultIfEmpty(new Vector3(site.Site.CentreX, 0f, site.Site.CentreZ - gap)).First();
 		pos = new Vector3(step.x,
-			30f + Mathf.Max(shape.Height(step.x, step.z), 0f) + 0.3f, step.z);
+			Britannia.SeaLevel + Mathf.Max(shape.Height(step.x, step.z), 0f) + 0.3f, step.z);
 		return true;
 	}
 

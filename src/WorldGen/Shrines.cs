@@ -197,7 +197,7 @@ namespace Bretaheim.WorldGen
             // moves south 2 m.
             float x = centre.x + (tx - 5) * Tile, z = centre.z + (5 - ty) * Tile;
             // Ground below zero is lifted to zero before the 30 m offset is added.
-            return new Vector3(x, 30f + Mathf.Max(0f, Britannia.Active.Height(x, z)), z);
+            return new Vector3(x, Britannia.SeaLevel + Mathf.Max(0f, Britannia.Active.Height(x, z)), z);
         }
 
         static GameObject Spawn(string prefabName, Vector3 at, Quaternion rot, Vector3 scale,

@@ -474,7 +474,7 @@ namespace Bretaheim.WorldGen
                 shape.TileCentre(x, y, out float wx, out float wz);
                 // The spot sits 30 units above the terrain, or above height 0 where the terrain
                 // lies lower.
-                return new Vector3(wx, 30f + Mathf.Max(shape.Height(wx, wz), 0f), wz);
+                return new Vector3(wx, Britannia.SeaLevel + Mathf.Max(shape.Height(wx, wz), 0f), wz);
             }
 
             void Place(int x, int y, int z, Loot loot, int index, bool hidden = true)

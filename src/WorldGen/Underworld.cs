@@ -70,7 +70,7 @@ namespace Bretaheim.WorldGen
             var p = Britannia.TileCentre(x, y, under);
             // The 30 m floor keeps a spot above low or missing terrain. Every arrival point in
             // this class goes through this method.
-            p.y = Mathf.Max(p.y, 30f);
+            p.y = Mathf.Max(p.y, Britannia.SeaLevel);
             return p;
         }
 
@@ -97,7 +97,7 @@ namespace Bretaheim.WorldGen
             // The terrain height is added to a 30 m floor, and the result is at least 30 m plus
             // one metre of clearance. The 9 m shift south happens before the height is sampled, so
             // the height belongs to the spot where the player actually stands.
-            spot.y = Mathf.Max(30f, 30f + Britannia.Under.Height(spot.x, spot.z)) + 1f;
+            spot.y = Mathf.Max(Britannia.SeaLevel, Britannia.SeaLevel + Britannia.Under.Height(spot.x, spot.z)) + 1f;
             Plugin.Log.LogInfo($"Exit to the Underworld from {Dungeons.Name(d)}: {spot}");
             Message(Player.m_localPlayer, Ovl.CStr(27780).Trim() + " " + Ovl.CStr(27790).Trim());
             return spot;
@@ -442,7 +442,7 @@ namespace Bretaheim.WorldGen
                         // stand on the entrance itself; the height has the same 30 m floor as
                         // Ground.
                         var p = Ground(loc.X, loc.Y, true) + new Vector3(0, 0, -24f);
-                        p.y = 30f + Mathf.Max(0f, Britannia.Under.Height(p.x, p.z));
+                        p.y = Britannia.SeaLevel + Mathf.Max(0f, Britannia.Under.Height(p.x, p.z));
                         player.TeleportTo(p + Vector3.up * 1.5f, player.transform.rotation, true);
                         print($"to {p}");
                     }
