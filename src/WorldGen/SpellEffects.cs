@@ -813,7 +813,7 @@ namespace Bretaheim.WorldGen
                 var ground = ZoneSystem.instance.GetGroundHeight(p);
                 // With a Britannia shape active, the cut-off is a fixed height of 30.3. Otherwise
                 // it is 0.3 above the water level.
-                if (ground<(shape==null ? ZoneSystem.instance.m_waterLevel+0.3f : 30.3f)) continue; // under water
+                if (ground<(shape==null ? ZoneSystem.instance.m_waterLevel+0.3f : Britannia.SeaLevel+0.3f)) continue; // under water
                 if (LocationAt(p)!=0) continue;
                 p.y = ground+0.3f;
                 spot = p;

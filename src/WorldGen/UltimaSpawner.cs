@@ -89,7 +89,7 @@ namespace Bretaheim.WorldGen
                     // Tiles below 4 and tiles 96 to 111 count as water.
                     bool water = tile < 4 || tile > 95 && tile < 112;
                     float ground = ZoneSystem.instance.GetGroundHeight(to);
-                    float sea = 30f;
+                    float sea = Britannia.SeaLevel;
                     // A land beast needs ground at least 0.3 m above the 30 m sea level.
                     if (!water && ground < sea + 0.3f) continue;
                     // Water beasts are placed 1 m below the surface, and land beasts 0.2 m above

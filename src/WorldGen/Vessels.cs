@@ -258,7 +258,7 @@ public static class Vessels
         if (prefab == null) return null;
 
         // Sets the keel 0.2 m under sea level, or under 30 m when there is no zone system.
-        at.y = (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - 0.2f;
+        at.y = (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : Britannia.SeaLevel) - 0.2f;
         // Its return value is unused; the call only samples the liquid at the spawn point.
         Floating.GetLiquidLevel(at, 1f, LiquidType.All);
 

@@ -123,7 +123,7 @@ namespace Bretaheim.WorldGen
 
             // Scenario heights are lifted by thirty metres, so a scenario height of 0 comes out as
             // 30.
-            __result = 30f + shape.Height(wx, wy);
+            __result = Britannia.SeaLevel + shape.Height(wx, wy);
             return false;
         }
 
