@@ -545,7 +545,7 @@ namespace Bretaheim
                     // The player lands 9 m south of the centre, at the shape's height there plus
                     // 30 m and 1 m more.
                     float x = centre.Value.x, z = centre.Value.y - 9f;
-                    me.TeleportTo(new Vector3(x, 30f + shape.Height(x, z) + 1f, z),
+                    me.TeleportTo(new Vector3(x, Britannia.SeaLevel + shape.Height(x, z) + 1f, z),
                         me.transform.rotation, true);
                     Out($"to {Dungeons.Name(number)}: say {Plugin.U5!.Ovl.WordsOfPower[number]} near its door to open it");
                 }

@@ -246,9 +246,9 @@ namespace Bretaheim.DevTools
                 // load state is logged either way.
                 if (!ZoneSystem.instance.IsZoneLoaded(at)) yield return generate(at);
                 float ground = ZoneSystem.instance.GetGroundHeight(at);
-                Log($"{name} ({x},{y}) at {at}: shape {30f + under.Height(at.x, at.z):0.0}, ground {ground:0.0}, biome {under.Biome(at.x, at.z)}, "
+                Log($"{name} ({x},{y}) at {at}: shape {Britannia.SeaLevel + under.Height(at.x, at.z):0.0}, ground {ground:0.0}, biome {under.Biome(at.x, at.z)}, "
                   + $"zone loaded {ZoneSystem.instance.IsZoneLoaded(at)}, {Utils.LengthXZ(at):0} m from the centre"
-                  + (Mathf.Abs(ground - (30f + under.Height(at.x, at.z))) < 1.5f ? "" : " - FAIL the ground is not the Underworld's"));
+                  + (Mathf.Abs(ground - (Britannia.SeaLevel + under.Height(at.x, at.z))) < 1.5f ? "" : " - FAIL the ground is not the Underworld's"));
             }
 
             // water far past the world's edge takes the Underworld's level, not Valheim's
@@ -260,7 +260,7 @@ namespace Bretaheim.DevTools
                                           .OrderBy(v => (v.transform.position - far.Value).sqrMagnitude).FirstOrDefault();
                 if (w != null)
                 {
-                    var q = new Vector3(far.Value.x, 30f, far.Value.z);
+                    var q = new Vector3(far.Value.x, Britannia.SeaLevel, far.Value.z);
                     // The water surface is sampled at y 30, the Underworld's level. A surface of
                     // 25 or less means it dropped to the normal world's level past the edge.
                     float surface = w.GetWaterSurface(q, 1);
@@ -346,7 +346,7 @@ namespace Bretaheim.DevTools
             var (tx, ty, map) = Britannia.Tile(p);
             Log($"the karve is at {p} tile ({tx},{ty}) {(map == 0 ? "Britannia" : "Underworld")}, y {p.y:0.0}, upright {Vector3.Dot(karve.transform.up, Vector3.up):0.00}, "
               + $"health {karve.GetComponent<WearNTear>()?.GetHealthPercentage():0.00}"
-              + (map != 0 && Mathf.Abs(p.y - 30f) < 3 ? " - floating" : " - FAIL"));
+              + (map != 0 && Mathf.Abs(p.y - Britannia.SeaLevel) < 3 ? " - floating" : " - FAIL"));
             Log("done");
         }
 
@@ -373,7 +373,7 @@ namespace Bretaheim.DevTools
                     // The tile's centre must lie more than 10,600 m out, just past the 10,500 m
                     // edge, so the water tested is beyond the world's edge.
                     if (Mathf.Sqrt(x * x + z * z) > 10600f)
-                        return new Vector3(x, 30f, z);
+                        return new Vector3(x, Britannia.SeaLevel, z);
                 }
             return null;
         }
@@ -401,7 +401,7 @@ namespace Bretaheim.DevTools
                         // Masking with 255 wraps the tile indices into 0 to 255 before they are
                         // turned into a world position. For example, tile 260 becomes tile 4.
                         shape.TileCentre(tx & 255, ty & 255, out float cx, out float cz);
-                        return new Vector3(cx, 30f, cz);
+                        return new Vector3(cx, Britannia.SeaLevel, cz);
                     }
             return null;
         }

@@ -157,17 +157,17 @@ namespace Bretaheim.DevTools
                 // 30 is the height offset used throughout for reported heights; 0.097 lifts the
                 // deck to the top of the first unturned wood_floor, and First throws if a bridge
                 // has none.
-                float floor = 30f + deck.Y + 0.097f;
+                float floor = Britannia.SeaLevel + deck.Y + 0.097f;
                 var found = UnityEngine.Object.FindObjectsByType<ZNetView>(UnityEngine.FindObjectsSortMode.None)
                     .Where(v => Vector3.Distance(v.transform.position, b.Item1) < 50f
                         && v.GetZDO() != null && v.GetZDO().GetBool("u5_fixed")).ToList();
                 var under = Physics.RaycastAll(new Vector3(b.Item1.x, floor + 3f, b.Item1.z), Vector3.down, 10f)
                     .Where(h => !h.collider.isTrigger).OrderBy(h => h.distance).ToList();
-                float bed = ZoneSystem.instance.GetGroundHeight(b.Item1) - 30f;
+                float bed = ZoneSystem.instance.GetGroundHeight(b.Item1) - Britannia.SeaLevel;
                 Report($"bridge at {b.Item1}: {found.Count} of its {b.Item2.Count} pieces found"
                     + $" ({string.Join(", ", found.GroupBy(v => Utils.GetPrefabName(v.gameObject)).Select(g => $"{g.Key} {g.Count()}"))});"
-                    + $" under foot in the middle {(under.Count == 0 ? "nothing" : $"{Utils.GetPrefabName(under[0].collider.transform.root.gameObject)} at {under[0].point.y - 30f:0.00} m (deck {floor - 30f:0.00})")};"
-                    + $" river bed {bed:0.0} m; water {(ZoneSystem.instance.GetSolidHeight(b.Item1) < 30f ? "yes" : "no")}");
+                    + $" under foot in the middle {(under.Count == 0 ? "nothing" : $"{Utils.GetPrefabName(under[0].collider.transform.root.gameObject)} at {under[0].point.y - Britannia.SeaLevel:0.00} m (deck {floor - Britannia.SeaLevel:0.00})")};"
+                    + $" river bed {bed:0.0} m; water {(ZoneSystem.instance.GetSolidHeight(b.Item1) < Britannia.SeaLevel ? "yes" : "no")}");
             }
 
             // Each waterfall, given a second to settle, with the land on both sides of it
@@ -178,7 +178,7 @@ namespace Bretaheim.DevTools
                 // Falls hold tile coordinates offset by half a tile, hence the minus 0.5 before
                 // finding the centre.
                 shape.TileCentre(ax - 0.5, az - 0.5, out float cx, out float cz);
-                var centre = new Vector3(cx, 30f, cz);
+                var centre = new Vector3(cx, Britannia.SeaLevel, cz);
                 yield return generate(centre);
                 yield return new WaitForSeconds(1f);
 
@@ -188,9 +188,9 @@ namespace Bretaheim.DevTools
                     // moves up or down the river, so 0.25 is a quarter tile upstream.
                     float x = cx + (float)((side * dy * 1.4 - dx * along) * shape.TileMetres);
                     float z = cz - (float)((-side * dx * 1.4 - dy * along) * shape.TileMetres);
-                    return $"{ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) - 30f:0.0}";
+                    return $"{ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) - Britannia.SeaLevel:0.0}";
                 }
-                Report($"waterfall ({ax - 0.5},{az - 0.5}) falling ({dx},{dy}): river {ZoneSystem.instance.GetGroundHeight(centre) - 30f:0.0} m;"
+                Report($"waterfall ({ax - 0.5},{az - 0.5}) falling ({dx},{dy}): river {ZoneSystem.instance.GetGroundHeight(centre) - Britannia.SeaLevel:0.0} m;"
                     + $" land beside it a quarter tile upstream / downstream: west-or-north side {Side(-1, .25f)} / {Side(-1, -.25f)},"
                     + $" other side {Side(1, .25f)} / {Side(1, -.25f)}");
             }
