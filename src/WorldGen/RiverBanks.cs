@@ -143,7 +143,7 @@ public static class RiverBanks
             }
         }
 
-        const float pitch = 3f;
+        const float pitch = Bretaheim.WorldGen.Core.Dressing.Cell;
 
         float left = zone.x - half, right = zone.x + half;
         float near = zone.z - half, far = zone.z + half;
@@ -185,7 +185,7 @@ public static class RiverBanks
                 }
 
                 // Objects stand at sea level plus the land's height there.
-                var o = UnityEngine.Object.Instantiate(prefabObject, new Vector3(x, 30f + height, z),
+                var o = UnityEngine.Object.Instantiate(prefabObject, new Vector3(x, Britannia.SeaLevel + height, z),
                                                        Quaternion.Euler(0, turn, 0));
 
                 if (mode == ZoneSystem.SpawnMode.Ghost)
