@@ -113,7 +113,7 @@ namespace Bretaheim.WorldGen
         }
 
         /// <summary>A Shadowlord's air, as a single line.</summary>
-        public static string Air(int i) => (Ovl.CStr(10168) + Ovl.PtrStr(10204, i) + Ovl.CStr(10180)).Replace("\n", " ").Trim();
+        public static string Air(int i) => (Ovl.CStr(SAirOf) + Ovl.PtrStr(10204, i) + Ovl.CStr(SSurround)).Replace("\n", " ").Trim();
 
         public static string Describe() =>
             string.Join("\n", Enumerable.Range(0, 3).Select(i =>
@@ -171,7 +171,7 @@ namespace Bretaheim.WorldGen
         /// </summary>
         public static void Begone(GameObject speaker, Vector3 at)
         {
-            Chat.instance?.SetNpcText(speaker, Vector3.up * 2.1f, 20f, 5f, "", Ovl.CStr(10122).Replace("\n", " ").Trim(), false);
+            Chat.instance?.SetNpcText(speaker, Vector3.up * 2.1f, 20f, 5f, "", Ovl.CStr(SBegone).Replace("\n", " ").Trim(), false);
 
             List<Player> near = new List<Player>();
             Player.GetPlayersInRange(at, Plugin.TileMetres.Value, near);
@@ -184,7 +184,7 @@ namespace Bretaheim.WorldGen
             }
         }
 
-        public static string DontHurtMe => Ovl.CStr(37238).Replace("\n", " ").Trim();
+        public static string DontHurtMe => Ovl.CStr(SDontHurt).Replace("\n", " ").Trim();
 
         /// <summary>
         /// The Shadowlord of Falsehood takes up to 64 coins from the player's purse.
@@ -211,7 +211,7 @@ namespace Bretaheim.WorldGen
             Player me = Player.m_localPlayer;
             if (me == null || In(location) != 0) return;
             Inventory inv = me.GetInventory();
-            me.Message(MessageHud.MessageType.Center, Ovl.CStr(38108).Trim());
+            me.Message(MessageHud.MessageType.Center, Ovl.CStr(SStolen).Trim());
             // Equipped items are never taken. An item matches by its drop prefab name.
             ItemDrop.ItemData ItemData(string prefab) => prefab == null ? null : inv.GetAllItems().FirstOrDefault(i => !i.m_equipped && i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
 
@@ -380,11 +380,11 @@ namespace Bretaheim.WorldGen
             if (location < 30 || location > 32) return null;
             // Only one summoned Shadowlord may stand in a shrine town at a time, whichever one he
             // is.
-            if (Doomed(who) || Loaded.Any(s => s.Summoned && InTown(town, s.transform.position))) return Ovl.CStr(17432).Trim();
+            if (Doomed(who) || Loaded.Any(s => s.Summoned && InTown(town, s.transform.position))) return Ovl.CStr(SYellNoEffect).Trim();
             // He appears two tiles along world +Z from the speaker, whatever way the speaker
             // faces.
             Spawn(who, location, me.transform.position + Vector3.forward * 2f * town.Plan.Tile + Vector3.up * 0.3f, true);
-            return Ovl.CStr(17445).Trim();
+            return Ovl.CStr(SAppears).Trim();
         }
 
         private static bool UseItem_Prefix(Humanoid __instance, Inventory inventory, ItemDrop.ItemData item)
@@ -416,22 +416,22 @@ namespace Bretaheim.WorldGen
         /// </summary>
         public static string UseShard(Player me, int shard, Inventory inv, ItemDrop.ItemData item)
         {
-            string line = (Ovl.CStr(18324) + Ovl.CStr(ShardNames[shard])).Replace("\n", " ").Trim();
+            string line = (Ovl.CStr(SGemShard) + Ovl.CStr(ShardNames[shard])).Replace("\n", " ").Trim();
             UnityEngine.Vector3? site = ShardSite(shard);
             var gap = site.HasValue ? me.transform.position - site.Value : default;
             // The player must be within 2.5 m horizontally and 2 m vertically of the site.
             bool near = site.HasValue && new Vector2(gap.x, gap.z).magnitude <= 2.5f && UnityEngine.Mathf.Abs(gap.y) <= 2f;
             if (!near)
             {
-                line = line + "\n" + Ovl.CStr(18416).Trim();
+                line = line + "\n" + Ovl.CStr(SNoEffect).Trim();
                 me.Message(MessageHud.MessageType.Center, line);
                 return line;
             }
-            line = line + "\n" + (Ovl.CStr(18430) + Ovl.CStr(FlameNames[shard])).Replace("\n", " ").Trim();
+            line = line + "\n" + (Ovl.CStr(SCast) + Ovl.CStr(FlameNames[shard])).Replace("\n", " ").Trim();
             GameCamera.instance?.AddShake(me.transform.position, 30f, 2f, false);
             // The shard is used up only if a matching summoned Shadowlord was destroyed. Otherwise
             // only the shake and the flame line happen.
-            if (CastIntoFlame(shard, me.transform.position)) { inv.RemoveItem(item, 1); line = line + "\n" + (Ovl.CStr(18491) + Ovl.CStr(DoomNames[shard]) + Ovl.CStr(18548)).Replace("\n", " ").Trim(); Plugin.Log.LogInfo($"{me.GetPlayerName()}: the doom of the Shadowlord {Name(shard)} is wrought"); }
+            if (CastIntoFlame(shard, me.transform.position)) { inv.RemoveItem(item, 1); line = line + "\n" + (Ovl.CStr(SDoom) + Ovl.CStr(DoomNames[shard]) + Ovl.CStr(SWrought)).Replace("\n", " ").Trim(); Plugin.Log.LogInfo($"{me.GetPlayerName()}: the doom of the Shadowlord {Name(shard)} is wrought"); }
             me.Message(MessageHud.MessageType.Center, line);
             return line;
         }
