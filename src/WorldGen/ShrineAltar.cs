@@ -96,7 +96,7 @@ namespace Bretaheim.WorldGen
             }
             else
             {
-                Say(D.Msg(47308) + D.Msg(46475), ("Meditate", () => Ask(Step.Virtue, D.Msg(46518))), ("Leave", () => { }));
+                Say(D.Msg(ShrineData.SApproach) + D.Msg(ShrineData.SKneel), ("Meditate", () => Ask(Step.Virtue, D.Msg(ShrineData.SMeditate))), ("Leave", () => { }));
             }
         }
 
@@ -133,7 +133,7 @@ namespace Bretaheim.WorldGen
                     if (text.IndexOf(D.Words[shrine], System.StringComparison.OrdinalIgnoreCase) < 0) me.Message(MessageHud.MessageType.Center, "No effect!");
                     else
                     {
-                        me.Message(MessageHud.MessageType.Center, D.Ovl(17623).Trim());
+                        me.Message(MessageHud.MessageType.Center, D.Ovl(ShrineData.SWordUttered).Trim());
                         Quake();
                         Ask(Step.Virtue, "Upon what virtue dost thou meditate?");
                     }
@@ -141,14 +141,14 @@ namespace Bretaheim.WorldGen
                 case Step.Virtue:
                     if (text.Length == 0) break;
                     virtue = text;
-                    Ask(Step.Mantra, D.Ovl(38286));
+                    Ask(Step.Mantra, D.Ovl(ShrineData.SMantra));
                     break;
                 case Step.Mantra:
                     if (text.Length == 0) break;
                     mantras.Add(text);
                     // Exactly three non-empty mantras are gathered, one box each, before the
                     // meditation is judged.
-                    if (mantras.Count < 3) Ask(Step.Mantra, D.Ovl(38286));
+                    if (mantras.Count < 3) Ask(Step.Mantra, D.Ovl(ShrineData.SMantra));
                     else Meditated(me);
                     break;
                 case Step.Offer:
@@ -171,7 +171,7 @@ namespace Bretaheim.WorldGen
                 {
                     Shrines.Restore(shrine);
                     Quake();
-                    Say(D.Ovl(17538), ("Bye", () => { }));
+                    Say(D.Ovl(ShrineData.SRestored), ("Bye", () => { }));
                     Plugin.Log.LogInfo("Shrines: " + me.GetPlayerName() + " restored the shrine of " + D.Virtues[shrine]);
                 }
                 return;
@@ -179,7 +179,7 @@ namespace Bretaheim.WorldGen
 
             if (!ShrineRules.Focused(D, shrine, virtue, heard))
             {
-                Say(D.Msg(46558), ("Bye", () => { }));
+                Say(D.Msg(ShrineData.SUnfocused), ("Bye", () => { }));
                 return;
             }
 
@@ -196,10 +196,10 @@ namespace Bretaheim.WorldGen
             switch (outcome)
             {
                 case ShrineOutcome.Ordained:
-                    Say(D.Msg(46591) + D.Msg(46636) + D.Quest(shrine) + "\"" + D.Msg(46697), ("Bye", () => { }));
+                    Say(D.Msg(ShrineData.SOrdained) + D.Msg(ShrineData.SQuest) + D.Quest(shrine) + "\"" + D.Msg(ShrineData.SReturn), ("Bye", () => { }));
                     break;
                 case ShrineOutcome.Offering:
-                    Ask(Step.Offer, D.Msg(46738).Trim() + " (0-9)");
+                    Ask(Step.Offer, D.Msg(ShrineData.SOffer).Trim() + " (0-9)");
                     break;
                 case ShrineOutcome.WellDone:
                     int karma = Karma.Get(data);
@@ -210,7 +210,7 @@ namespace Bretaheim.WorldGen
                     // is handed to KarmaDeeds so the change is applied and reported in one place.
                     KarmaDeeds.Change(me, karma - Karma.Get(data), "the shrine");
                     Quake();
-                    Say(D.Msg(46807) + (wealth ? D.Ovl(38328) : "") + (health ? D.Ovl(38342) : "") + (reputation ? D.Ovl(38356) : ""), ("Bye", () => { }));
+                    Say(D.Msg(ShrineData.SWellDone) + (wealth ? D.Ovl(ShrineData.SStrength) : "") + (health ? D.Ovl(ShrineData.SDexterity) : "") + (reputation ? D.Ovl(ShrineData.SIntelligence) : ""), ("Bye", () => { }));
                     break;
             }
         }
@@ -230,15 +230,15 @@ namespace Bretaheim.WorldGen
             int karma = Karma.Get(data);
             if (!ShrineRules.Offer(amount, gold, ref karma))
             {
-                me.Message(MessageHud.MessageType.Center, D.Msg(46777));
+                me.Message(MessageHud.MessageType.Center, D.Msg(ShrineData.SNoGold));
                 // An offering that cannot be paid asks again instead of ending the chain.
-                Ask(Step.Offer, D.Msg(46738).Trim() + " (0-9)");
+                Ask(Step.Offer, D.Msg(ShrineData.SOffer).Trim() + " (0-9)");
                 return;
             }
             // Coins are removed only after ShrineRules.Offer accepts the amount.
             me.GetInventory().RemoveItem("$item_coins", amount * 100);
             KarmaDeeds.Change(me, karma - Karma.Get(data), "an offering of " + (amount * 100) + " gp");
-            Say(D.Ovl(38314) + "!", ("Bye", () => { }));
+            Say(D.Ovl(ShrineData.SAlakazam) + "!", ("Bye", () => { }));
         }
 
         private void ReadCodex(Player me)
@@ -249,7 +249,7 @@ namespace Bretaheim.WorldGen
 
             if (!ShrineRules.MayPass(quests))
             {
-                Say("\"" + D.Ovl(11134) + D.Ovl(11169), ("Bye", () => { }));
+                Say("\"" + D.Ovl(ShrineData.SNotOnQuest) + D.Ovl(ShrineData.SPassageDenied), ("Bye", () => { }));
                 return;
             }
 
@@ -257,8 +257,8 @@ namespace Bretaheim.WorldGen
             // The updated done count is saved before the text is built, so the Codex progress
             // sticks even if the dialog is closed early.
             data["u5_shrine_done"] = done.ToString();
-            string body = D.Msg(47353) + "\n\n\"" + D.Ovl(11118) + D.Msg(46851) + D.Msg(46899)
-                + (k < 0 ? D.Msg(46940) : "\"" + D.CodexWords(k) + "\"");
+            string body = D.Msg(ShrineData.SCodexLies) + "\n\n\"" + D.Ovl(ShrineData.SPassSeeker) + D.Msg(ShrineData.SBookOpen) + D.Msg(ShrineData.SPage)
+                + (k < 0 ? D.Msg(ShrineData.SHowDidYou) : "\"" + D.CodexWords(k) + "\"");
 
             Plugin.Log.LogInfo("Shrines: " + me.GetPlayerName() + " reads the Codex on " + (k < 0 ? "nothing" : D.Virtues[k]) + (all ? " (all eight)" : ""));
 
@@ -279,7 +279,7 @@ namespace Bretaheim.WorldGen
         {
             // Page -1 is the opening page; pages 0 and up come from FinalPages and are passed
             // through Runes.
-            string text = k < 0 ? D.Msg(46963) + D.Ovl(38378) : ShrineData.Runes(D.Msg(ShrineData.FinalPages[k]));
+            string text = k < 0 ? D.Msg(ShrineData.SWind) + D.Ovl(ShrineData.SThouDostRead) : ShrineData.Runes(D.Msg(ShrineData.FinalPages[k]));
             if (k + 1 < ShrineData.FinalPages.Length) Say(text, ("On", () => FinalPage(k + 1)));
             else Say(text, ("Bye", () => { }));
         }
