@@ -101,7 +101,7 @@ namespace Bretaheim.WorldGen
                 p.GetInventory().RemoveItem(skull, 1);
                 Unlock(door);
                 p.Message(MessageHud.MessageType.Center,
-                    ovl.CStr(18686).Trim() + "\n" + ovl.CStr(35558).Trim());
+                    ovl.CStr(Bretaheim.Data.ItemUse.SSkullKey).Trim() + "\n" + ovl.CStr(Bretaheim.Data.ItemUse.SUnlocked).Trim());
                 Plugin.Log.LogInfo($"{p.GetPlayerName()} opens a sealed door with a skull key");
                 return true;
             }
@@ -119,7 +119,7 @@ namespace Bretaheim.WorldGen
             if (Bretaheim.Data.ItemUse.JimmyOpens(dexterity, roll))
             {
                 Unlock(door);
-                p.Message(MessageHud.MessageType.Center, ovl.CStr(35558).Trim());
+                p.Message(MessageHud.MessageType.Center, ovl.CStr(Bretaheim.Data.ItemUse.SUnlocked).Trim());
                 Plugin.Log.LogInfo($"{p.GetPlayerName()} jimmies a lock (dexterity {dexterity}, roll {roll})");
                 return true;
             }
@@ -127,7 +127,7 @@ namespace Bretaheim.WorldGen
             // A failed jimmy breaks the key.
             p.GetInventory().RemoveItem(key, 1);
             door.m_lockedEffects?.Create(door.transform.position, door.transform.rotation);
-            p.Message(MessageHud.MessageType.Center, ovl.CStr(35546).Trim());
+            p.Message(MessageHud.MessageType.Center, ovl.CStr(Bretaheim.Data.ItemUse.SKeyBroke).Trim());
             Plugin.Log.LogInfo($"{p.GetPlayerName()}'s key broke on a lock (dexterity {dexterity}, roll {roll})");
             return false;
         }

@@ -69,10 +69,10 @@ public static class UseItems
             case "Pocket Watch": Watch(p); return false;
             case "Spyglass": Spyglass(p); return false;
             case "Magic Carpet":
-                Tell(p, Say(18623) + "\n" + MagicCarpet.Lay(p, inventory, item));
+                Tell(p, Say(ItemUse.SCarpet) + "\n" + MagicCarpet.Lay(p, inventory, item));
                 return false;
             case "Skull Key":
-                Tell(p, Say(18686) + "\nIt opens a magically sealed door: press E at one.");
+                Tell(p, Say(ItemUse.SSkullKey) + "\nIt opens a magically sealed door: press E at one.");
                 return false;
             case "Key":
                 Tell(p, "Jimmy a locked door: press E at it.");
@@ -92,9 +92,9 @@ public static class UseItems
         bool on = item.m_equipped;
         switch (def.Name)
         {
-            case "Black Badge": Tell(p, Say(19035) + "\n" + Say(on ? 19043 : 18581)); break;
-            case "Crown of Lord British": Tell(p, Say(18736) + "\n" + (on ? Say(18744) + " " + Say(19076) : Say(18581))); break;
-            case "Amulet of Lord British": Tell(p, Say(18708) + "\n" + (on ? Say(18717) + " " + Say(19076) : Say(18581))); break;
+            case "Black Badge": Tell(p, Say(ItemUse.SBadge) + "\n" + Say(on ? ItemUse.SBadgeWorn : ItemUse.SRemoved)); break;
+            case "Crown of Lord British": Tell(p, Say(ItemUse.SCrown) + "\n" + (on ? Say(ItemUse.SDonCrown) + " " + Say(ItemUse.SOfLordBritish) : Say(ItemUse.SRemoved))); break;
+            case "Amulet of Lord British": Tell(p, Say(ItemUse.SAmulet) + "\n" + (on ? Say(ItemUse.SWearingAmulet) + " " + Say(ItemUse.SOfLordBritish) : Say(ItemUse.SRemoved))); break;
             // The sceptre acts only on equipping; taking it off says nothing.
             case "Sceptre of Lord British": if (on) Sceptre(p); break;
         }
@@ -128,7 +128,7 @@ public static class UseItems
         // The gem is spent before the map opens, so one is used up even if the map then fails to
         // change mode.
         inv.RemoveItem(gem, 1);                     // the gem is spent studying it
-        Tell(p, Say(41560));
+        Tell(p, Say(ItemUse.SViewGem));
         InventoryGui.instance?.Hide();
         // The flag lets SetMapMode_Prefix pass this one call; finally clears it even if SetMapMode
         // throws, so the map key stays locked afterwards.
@@ -167,7 +167,7 @@ public static class UseItems
         var (x, y) = Tile(pos);
         // The sextant gets a sky reading only in the open overworld: not in a settlement,
         // underground or in the underworld.
-        Tell(p, Say(18940) + "\n" + ItemUse.Sextant(Ovl, !InSettlement(pos) && !Underground(pos) && !Britannia.InUnderworld(pos), hour, x, y));
+        Tell(p, Say(ItemUse.SSextant) + "\n" + ItemUse.Sextant(Ovl, !InSettlement(pos) && !Underground(pos) && !Britannia.InUnderworld(pos), hour, x, y));
     }
 
     static void Watch(Player p)
@@ -182,13 +182,13 @@ public static class UseItems
         var (hour, _) = Clock();
         // Underground and underworld are checked before the hour, so below ground the night
         // message is never reached.
-        if (Underground(p.transform.position) || Britannia.InUnderworld(p.transform.position)) { Tell(p, Say(18829) + "\n" + Say(18863)); return; }
-        if (!ItemUse.Night(hour)) { Tell(p, Say(18829) + "\n" + Say(18852)); return; }
+        if (Underground(p.transform.position) || Britannia.InUnderworld(p.transform.position)) { Tell(p, Say(ItemUse.SSpyglass) + "\n" + Say(ItemUse.SNotHere)); return; }
+        if (!ItemUse.Night(hour)) { Tell(p, Say(ItemUse.SSpyglass) + "\n" + Say(ItemUse.SNoStars)); return; }
         var (year, month, day) = Date();
         var stars = ItemUse.NightSky(Ovl, year, month, day, ShadowlordTowns());
         Plugin.Log.LogInfo($"Spyglass: the sky of {day}-{month}-{year}: {string.Join("; ", stars)}");
         InventoryGui.instance?.Hide();
-        SkyPanel.Show(stars, Say(18840) + " " + Say(29434));
+        SkyPanel.Show(stars, Say(ItemUse.SLooking) + " " + Say(ItemUse.SNightSky));
     }
 
     /// <summary>Today's date in the game's calendar: year, month, day.</summary>
@@ -216,7 +216,7 @@ public static class UseItems
             removed++;
         }
         // The last line depends only on whether at least one field was removed, not on how many.
-        Tell(p, Say(18768) + "\n" + Say(18778) + " " + Say(19076) + "\n" + Say(removed > 0 ? 18799 : 18817));
+        Tell(p, Say(ItemUse.SSceptre) + "\n" + Say(ItemUse.SWieldingSceptre) + " " + Say(ItemUse.SOfLordBritish) + "\n" + Say(removed > 0 ? ItemUse.SFieldDissolved : ItemUse.SNoEffect));
     }
 }
 
