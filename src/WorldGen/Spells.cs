@@ -138,7 +138,7 @@ namespace Bretaheim.WorldGen
             Pouch pouch = PouchPanel.Of(me);
             if (pouch.Readied < 0)
             {
-                me.Message(MessageHud.MessageType.Center, S(17937) + " (ready a mixed spell in the pouch beside the inventory)");
+                me.Message(MessageHud.MessageType.Center, S(SpellEffects.SNone) + " (ready a mixed spell in the pouch beside the inventory)");
                 return;
             }
             Spell spell = Table[pouch.Readied];
@@ -155,9 +155,9 @@ namespace Bretaheim.WorldGen
                 verdict = CastCheck.Absorbed;
             switch (verdict)
             {
-                case CastCheck.Absorbed: Show(me, said, S(17956)); return;
-                case CastCheck.NotHere: Show(me, said, S(17967)); return;
-                case CastCheck.NoneMixed: Show(me, said, S(17978)); return;
+                case CastCheck.Absorbed: Show(me, said, S(SpellEffects.SAbsorbed)); return;
+                case CastCheck.NotHere: Show(me, said, S(SpellEffects.SNotHere)); return;
+                case CastCheck.NoneMixed: Show(me, said, S(SpellEffects.SNoneMixed)); return;
             }
             // The spell is taken from the pouch before the mana and level checks, so a cast that
             // fails for low mana or low level still uses up one mixed spell. Absorbed, NotHere and
@@ -166,7 +166,7 @@ namespace Bretaheim.WorldGen
             PouchPanel.Save(me, pouch);
             if (verdict == CastCheck.ManaTooLow)
             {
-                Show(me, said, S(17991) + "\n" + S(18016));
+                Show(me, said, S(SpellEffects.SMpTooLow) + "\n" + S(SpellEffects.SFailed));
                 return;
             }
             // Mana is only spent once the mana check has passed. A caster below the spell's level
@@ -175,17 +175,17 @@ namespace Bretaheim.WorldGen
             avatar.Save(me.m_customData);
             if (verdict == CastCheck.LevelTooLow)
             {
-                Show(me, said, S(18016));
+                Show(me, said, S(SpellEffects.SFailed));
                 return;
             }
             int outcome = SpellEffects.Cast(me, spell.Index);
             string answer = SpellEffects.TakeWords();
             // Outcomes 1 and 0 add a line to the spell's own words; any other outcome shows only
             // those words.
-            if (outcome == 1) answer = (answer.Length > 0 ? answer + '\n' : "") + S(18006);
-            else if (outcome == 0) answer = (answer.Length > 0 ? answer + '\n' : "") + S(18016);
+            if (outcome == SpellEffects.Succeeded) answer = (answer.Length > 0 ? answer + '\n' : "") + S(SpellEffects.SSuccess);
+            else if (outcome == SpellEffects.Failed) answer = (answer.Length > 0 ? answer + '\n' : "") + S(SpellEffects.SFailed);
             Show(me, said, answer);
-            Plugin.Log.LogInfo($"{me.GetPlayerName()} casts {spell.Words} ({place}): {(outcome == 1 ? "success" : outcome == 0 ? "failed" : "done")}");
+            Plugin.Log.LogInfo($"{me.GetPlayerName()} casts {spell.Words} ({place}): {(outcome == SpellEffects.Succeeded ? "success" : outcome == SpellEffects.Failed ? "failed" : "done")}");
         }
 
         private static void Show(Player me, string words, string said) =>
