@@ -99,7 +99,7 @@ namespace Bretaheim.WorldGen
             // the height belongs to the spot where the player actually stands.
             spot.y = Mathf.Max(Britannia.SeaLevel, Britannia.SeaLevel + Britannia.Under.Height(spot.x, spot.z)) + 1f;
             Plugin.Log.LogInfo($"Exit to the Underworld from {Dungeons.Name(d)}: {spot}");
-            Message(Player.m_localPlayer, Ovl.CStr(27780).Trim() + " " + Ovl.CStr(27790).Trim());
+            Message(Player.m_localPlayer, Ovl.CStr(Dungeons.SExitTo).Trim() + " " + Ovl.CStr(Dungeons.SUnderworld).Trim());
             return spot;
         }
 
@@ -511,7 +511,7 @@ namespace Bretaheim.WorldGen
                         continue;                           // still sailing; there is more than one pool
                     }
 
-                    Underworld.Message(player, Ovl.CStr(27396).Trim());
+                    Underworld.Message(player, Ovl.CStr(Bretaheim.WorldGen.Core.UnderworldLinks.SWhirlpool).Trim());
                     var centre = w.transform.position;
                     // The pool vanishes before the carry starts, so it cannot catch the same ship
                     // on a later frame.
@@ -536,10 +536,10 @@ namespace Bretaheim.WorldGen
                     fallsAfter = Time.time + FallsAgain;
                     // The tile one row north of the current one is what OverFalls is given.
                     var (nx, ny, under) = Bretaheim.WorldGen.Core.UnderworldLinks.OverFalls(tx, ty - 1, s != 0);
-                    var text = Ovl.CStr(14773).Trim();
+                    var text = Ovl.CStr(Bretaheim.WorldGen.Core.UnderworldLinks.SFalls).Trim();
                     // the less dexterous are the more likely to be hurt going over
                     if (AvatarStats.Mine.Dexterity <= random.Next(1, 31)) Dungeons.Hurt(player, 1, false, false);
-                    if (under && s == 0) text += "\n" + Ovl.CStr(14787).Trim();
+                    if (under && s == 0) text += "\n" + Ovl.CStr(Bretaheim.WorldGen.Core.UnderworldLinks.SFallingInto).Trim();
                     Underworld.Message(player, text);
                     Plugin.Log.LogInfo($"{player.GetPlayerName()} goes over the falls at ({tx},{ty}) to ({nx},{ny}){(under && s == 0 ? " in the Underworld" : "")}");
                     Underworld.Carry(player, inShip ? ship : null, at, Underworld.Ground(nx, ny, under), Underworld.Way.Falls);
@@ -572,7 +572,7 @@ namespace Bretaheim.WorldGen
             nextTurn = Time.time + TurnEvery;
             if (!Britannia.InUnderworld(pos) || !Bretaheim.WorldGen.Core.UnderworldLinks.Earthquake(random)) return;
 
-            Underworld.Message(player, Ovl.CStr(11037).Trim());
+            Underworld.Message(player, Ovl.CStr(Bretaheim.WorldGen.Core.UnderworldLinks.SEarthquake).Trim());
             GameCamera.instance?.AddShake(pos, 50f, 4f, false);
             Dungeons.Hurt(player, Dungeons.Roll8(), false, false);
             Plugin.Log.LogInfo($"Earthquake under {player.GetPlayerName()}");
