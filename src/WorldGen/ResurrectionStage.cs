@@ -209,7 +209,7 @@ public static class ResurrectionStage
                 Chat.instance?.ClearNpcText(lord);
             }
 
-            Say(me, Line(29132));
+            Say(me, Line(ResurrectionScene.SRaised));
             if (lord != null)
             {
                 Stage.Pose(lord, "point");
@@ -218,7 +218,7 @@ public static class ResurrectionStage
             Stage.Effect(Sparkle, at);
 
             yield return new WaitForSeconds(2.5f);
-            Say(me, Line(29162));
+            Say(me, Line(ResurrectionScene.SReturn));
             GameCamera.instance?.AddShake(at, 50f, 1.5f, true);
             yield return new WaitForSeconds(2f);
         }

@@ -88,7 +88,7 @@ public static class Searching
         }
 
         // With nothing found, the same prefix is followed by a no-find line.
-        player.Message(MessageHud.MessageType.Center, Prefix(where) + Plugin.U5.Ovl.CStr(34508).Trim());
+        player.Message(MessageHud.MessageType.Center, Prefix(where) + Plugin.U5.Ovl.CStr(Treasure.SNothingOfNote).Trim());
     }
 
     /// <summary>

@@ -342,7 +342,7 @@ namespace Bretaheim.WorldGen
                     // an item that has gone.
                     if (item.m_stack <= 1) me.UnequipItem(item, false);
                     me.GetInventory().RemoveItem(item, 1);
-                    me.Message(MessageHud.MessageType.Center, Plugin.U5.Ovl.CStr(42018).Trim());
+                    me.Message(MessageHud.MessageType.Center, Plugin.U5.Ovl.CStr(ItemUse.SRingVanished).Trim());
                     Plugin.Log.LogInfo($"{me.GetPlayerName()}'s {item.m_shared.m_name} vanished as a fight began");
                 }
             }
