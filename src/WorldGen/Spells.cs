@@ -83,7 +83,7 @@ namespace Bretaheim.WorldGen
             double hours = (now - asleepAt) / EnvMan.instance.m_dayLengthSec * 24.0;
             // Cleared before the threshold, so a short nap does not count towards the next one.
             asleepAt = -1;
-            if (hours < 6) return;
+            if (hours < Magic.RestHours) return;
             Avatar a = Avatar.Load(__instance.m_customData);
             SetMana(__instance, Magic.MaxMana(a));
         }
@@ -225,7 +225,7 @@ namespace Bretaheim.WorldGen
             foreach (EffectArea area in EffectArea.GetAllAreas())
             {
                 if (area == null || !area.isActiveAndEnabled || (area.m_type & EffectArea.Type.Heat) == 0) continue;
-                if (Vector3.Distance(area.transform.position, at) > 6f) continue;
+                if (Vector3.Distance(area.transform.position, at) > FireRange) continue;
                 Fireplace fire = area.GetComponentInParent<Fireplace>();
                 if (fire != null && fire.IsBurning()) return true;
             }
