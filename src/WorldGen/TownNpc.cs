@@ -719,7 +719,7 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
         Rearm();
 
         var toward = foe.transform.position - transform.position;
-        bool sameLevel = Mathf.Abs(toward.y) < 1.8f;
+        bool sameLevel = Mathf.Abs(toward.y) < SameLevel;
         toward.y = 0f;
         var held = human.GetCurrentWeapon()?.m_shared;
         float reach = Mathf.Max(held?.m_aiAttackRange ?? 2f,
@@ -731,12 +731,12 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
         if (!sameLevel) toward = toward.normalized * Mathf.Max(toward.magnitude, reach + 1f);
         // A throw needs 5 to 20 of flat distance, ThrowEvery (6) seconds since the last throw, and
         // a thrown weapon.
-        bool throwable = toward.magnitude >= 5f && toward.magnitude <= 20f
+        bool throwable = toward.magnitude >= ThrowFrom && toward.magnitude <= ThrowTo
             && Time.time >= throwAt && CanThrow();
         if (seen && throwable)
         {
             // Stand still and throw, then wait before the next throw.
-            throwAt = Time.time + 6f;
+            throwAt = Time.time + ThrowEvery;
             Steer(Vector3.zero);
             human.SetLookDir((foe.GetCenterPoint() - human.GetEyePoint()).normalized);
             human.StartAttack(foe, true);
@@ -794,7 +794,7 @@ public class TownNpc : MonoBehaviour, Hoverable, Interactable, ITalker
         var foe = home.Watch.WantedNear(transform.position);
         if (foe == null) { walker.Halt(); return; }
         var toward = foe.transform.position - transform.position;
-        bool sameLevel = Mathf.Abs(toward.y) < 1.8f;
+        bool sameLevel = Mathf.Abs(toward.y) < SameLevel;
         toward.y = 0f;
         // An arrest closes to within 1.75 on the same level, then holds there facing the target.
         if (toward.magnitude > 1.75f || !sameLevel)
