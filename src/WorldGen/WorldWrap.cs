@@ -51,7 +51,7 @@ namespace Bretaheim.WorldGen
 
             // Prewarming starts one tile out, while the crossing is decided by the trigger and
             // force distances below.
-            var wrap = WrapDelta(Britannia.ShapeAt(pos), pos, 1f, out var beyond);
+            var wrap = WrapDelta(Britannia.ShapeAt(pos), pos, PrewarmTiles, out var beyond);
             if (wrap == Vector3.zero) return;
 
             var dest = pos + wrap;
