@@ -219,7 +219,7 @@ public static class Restrictions
       // Only a press, not a hold, starts the search, and only for the local player, so it fires
       // once per use.
       if (!hold && user is Player me && me == Player.m_localPlayer)
-         Searching.Search(__instance.transform.position, 1.2f, 35238, me);
+         Searching.Search(__instance.transform.position, Searching.TileReach, Searching.SInTheBarrel, me);
       // The interaction reports success, so the game treats the use as handled.
       __result = true;
       return false;

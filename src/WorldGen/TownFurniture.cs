@@ -91,7 +91,7 @@ namespace Bretaheim.WorldGen
             // Only the local player searches, and not while holding the use key; a piece with
             // nothing to search still swallows the interaction.
             if (text != 0 && !__1 && __0 is Player p && p == Player.m_localPlayer)
-                Searching.Search(__instance.transform.position, 1.2f, text, p);
+                Searching.Search(__instance.transform.position, Searching.TileReach, text, p);
             // True tells the game the interaction was handled.
             __result = text != 0;
             return false;
@@ -130,7 +130,7 @@ namespace Bretaheim.WorldGen
                 Vector3 d = fixt.transform.position - at;
                 // Matches within 1.2 units across the ground and 1.5 units up or down; the first
                 // searchable piece found wins.
-                if (new Vector2(d.x, d.z).magnitude < 1.2f && Mathf.Abs(d.y) <= 1.5f)
+                if (new Vector2(d.x, d.z).magnitude < Searching.TileReach && Mathf.Abs(d.y) <= 1.5f)
                 {
                     int text = Where(fixt.gameObject);
                     if (text != 0) return text;
