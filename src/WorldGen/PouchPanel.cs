@@ -137,7 +137,7 @@ namespace Bretaheim.WorldGen
             // stays where it was instead of entering the inventory.
             if (pouch.IsFull(def))      // a full pouch: the item stays where it is
             {
-                me.Message(MessageHud.MessageType.Center, String.Format("Thy pouch holds no more {0} ({1}).", def.Name, 99));
+                me.Message(MessageHud.MessageType.Center, String.Format("Thy pouch holds no more {0} ({1}).", def.Name, Pouch.Most));
                 return true;
             }
             // The asked amount is capped at the stack, so the stack can never go below zero here.
@@ -150,7 +150,7 @@ namespace Bretaheim.WorldGen
             taken = settled >= amount;
             if (settled < amount)
             {
-                me.Message(MessageHud.MessageType.TopLeft, String.Format("Thy pouch holds no more {0} ({1}).", def.Name, 99));
+                me.Message(MessageHud.MessageType.TopLeft, String.Format("Thy pouch holds no more {0} ({1}).", def.Name, Pouch.Most));
             }
             return true;
         }
@@ -282,7 +282,7 @@ namespace Bretaheim.WorldGen
         {
             // Spell indices run from 0 to 47; anything outside is refused before the pouch is
             // loaded or saved.
-            if (me == null || spell < 0 || spell >= 48)
+            if (me == null || spell < 0 || spell >= Bretaheim.Data.Magic.Count)
             {
                 return false;
             }
@@ -396,7 +396,7 @@ namespace Bretaheim.WorldGen
             Label("Reagents", new Vector2(0f, -60f), 18, gui.ValheimOrange, 270f, TextAnchor.MiddleLeft);
             // Eight reagent rows at 24 apart run from y -86 to -254, above the Spells heading at
             // -290.
-            for (int r = 0; r < 8; r++)
+            for (int r = 0; r < Bretaheim.Data.Magic.Reagents; r++)
             {
                 // Row r sits at -86 - 24r: row 0 at -86, row 7 at -254.
                 float y = -86f - r * 24f;
@@ -472,7 +472,7 @@ namespace Bretaheim.WorldGen
                 }
                 // A reagent index outside 0 to 7, or a kind other than reagent or spell, gives -1
                 // and the usage text; spell indices are left to AddSpell.
-                int settled = args[2] == "reagent" && i >= 0 && i < 8 ? pouch.Add(UltimaItems.Map.Reagent(i), n)
+                int settled = args[2] == "reagent" && i >= 0 && i < Bretaheim.Data.Magic.Reagents ? pouch.Add(UltimaItems.Map.Reagent(i), n)
                     : args[2] == "spell" ? pouch.AddSpell(i, n)
                     : -1;
                 if (settled < 0)
@@ -487,7 +487,7 @@ namespace Bretaheim.WorldGen
                 return Ready(me, s) ? "readied " + Spells.Table[s].Words : "u5 pouch ready <0-47>";
             }
             Ovl ovl = Plugin.U5.Ovl;
-            List<string> lines = new List<string> { "reagents: " + String.Join(", ", Enumerable.Range(0, 8).Select(r => String.Format("{0} {1}", ovl.ReagentName(r), pouch.Reagents[r]))) };
+            List<string> lines = new List<string> { "reagents: " + String.Join(", ", Enumerable.Range(0, Bretaheim.Data.Magic.Reagents).Select(r => String.Format("{0} {1}", ovl.ReagentName(r), pouch.Reagents[r]))) };
             lines.Add("spells: " + (pouch.HeldSpells().Any() ? String.Join(", ", pouch.HeldSpells().Select(x => String.Format("{0} {1} {2}", x, Spells.Table[x].Words, pouch.Spells[x]))) : "none"));
             lines.Add("readied: " + (pouch.Readied >= 0 ? String.Format("{0} {1}", pouch.Readied, Spells.Table[pouch.Readied].Words) : "none"));
             return String.Join("\n", lines);
