@@ -54,7 +54,7 @@ namespace Bretaheim.WorldGen
         // deeds already give, so changes made elsewhere are kept.
         public int Karma
         {
-            get => Me != null ? KarmaDeeds.Of(Me) : 50;
+            get => Me != null ? KarmaDeeds.Of(Me) : Bretaheim.Data.Karma.Start;
             set
             {
                 if (Me == null) return;
@@ -100,7 +100,7 @@ namespace Bretaheim.WorldGen
             double daySec = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1800L;
             // Gold is read after the coins were taken, so the remaining purse is passed.
             int due = Bretaheim.Data.Karma.ForCharity(now, last,
-                          Bretaheim.Data.Karma.CharityInterval(daySec / 1440d), Gold);
+                          Bretaheim.Data.Karma.CharityInterval(daySec / Core.UltimaDate.MinutesPerDay), Gold);
             if (due == 0) return;
             // The time is saved only when charity counts, so a refused gift does not restart the
             // interval.
