@@ -115,7 +115,7 @@ namespace Bretaheim.WorldGen
 
             int dexterity = AvatarStats.Mine.Dexterity;
             // The roll is 0 to 29.
-            int roll      = random.Next(30);
+            int roll      = random.Next(Bretaheim.Data.ItemUse.JimmyRoll);
             if (Bretaheim.Data.ItemUse.JimmyOpens(dexterity, roll))
             {
                 Unlock(door);
