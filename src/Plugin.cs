@@ -358,7 +358,7 @@ namespace Bretaheim
                             bool frigate = args[1] == "frigate";
                             // Only a frigate gets skiffs aboard, and a skiff gets 0.
                             Out(Vessels.Spawn(frigate, ahead, me.transform.eulerAngles.y, me.GetPlayerID(),
-                                    me.GetPlayerName(), frigate ? Shops.SkiffsAboard(130) : 0) != null
+                                    me.GetPlayerName(), frigate ? Shops.SkiffsAboard(Shops.BoughtFrigate) : 0) != null
                                 ? $"a {args[1]} at {ahead}"
                                 : "no such vessel");
                             break;

@@ -78,10 +78,10 @@ namespace Bretaheim.DevTools
                 WaterVolume surface = null;
                 Log($"{town.Location.Name} berth: water ready {Vessels.WaterReady(berth)}, ground {ZoneSystem.instance.GetGroundHeight(berth) - ZoneSystem.instance.m_waterLevel:0.0} m, "
                   + $"Britannia {shape.Height(bx, bz):0.0} m, water surface {Floating.GetWaterLevel(berth + Vector3.up * (ZoneSystem.instance.m_waterLevel - 1f), ref surface) - ZoneSystem.instance.m_waterLevel:0.00}");
-                // The frigate is made with the skiff count that Shops.SkiffsAboard gives for 130.
+                // The frigate is made with the skiff count that Shops.SkiffsAboard gives for Shops.BoughtFrigate.
                 // The skiff is placed 12 m east of it and turned 90 degrees so the two hulls do
                 // not overlap.
-                var frigate = Vessels.Spawn(true, berth, 0,  1, "self-test", Shops.SkiffsAboard(130));
+                var frigate = Vessels.Spawn(true, berth, 0,  1, "self-test", Shops.SkiffsAboard(Shops.BoughtFrigate));
                 var skiff   = Vessels.Spawn(false, new Vector3(bx + 12, 0, bz), 90, 1, "self-test");
                 // Four generate steps are treated as about 15 s in the log lines that follow. This
                 // gives the hulls time to settle before they are judged.

@@ -165,7 +165,7 @@ public static class Vessels
         due.Add(new DueVessel
         {
             Location = shop.Location.Number, Frigate = frigate,
-            Skiffs = frigate ? Data.Shops.SkiffsAboard(130) : 0,
+            Skiffs = frigate ? Data.Shops.SkiffsAboard(Data.Shops.BoughtFrigate) : 0,
             X = x, Z = z, Yaw = faced
         });
         SetDue(buyer, due);
