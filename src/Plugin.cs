@@ -526,7 +526,7 @@ namespace Bretaheim
                 // location number reduced by 33, so location 33 gives index 0. An unknown name
                 // gives 0 − 33 = −33, and no argument gives −1.
                 int number = args.Length > 1
-                    ? (int.TryParse(args[1], out int n) ? n : (Plugin.U5?.FindLocation(args[1])?.Number ?? 0) - 33)
+                    ? (int.TryParse(args[1], out int n) ? n : (Plugin.U5?.FindLocation(args[1])?.Number ?? 0) - WorldGen.Core.DungeonInfo.FirstLocation)
                     : -1;
                 // Any index for which Centre returns null, including the two fallbacks above, gets
                 // the "only in Britannia" reply.
@@ -622,7 +622,7 @@ namespace Bretaheim
                     else if (args[0] == "karma")
                     {
                         Out($"karma {KarmaDeeds.Of(me)}" +
-                            (KarmaDeeds.WearsAnkh(me) ? $" ({Karma.Get(me.m_customData)} and the Ankh's {10})" : ""));
+                            (KarmaDeeds.WearsAnkh(me) ? $" ({Karma.Get(me.m_customData)} and the Ankh's {Karma.AnkhBonus})" : ""));
                     }
                     else if (args[0] == "exp")
                     {
