@@ -106,8 +106,8 @@ namespace Bretaheim.WorldGen
             switch (def.Id >= 0 && def.Kind == ItemKind.Equipment ? def.Id : -1)
             {
                 // Trim drops the leading space when the item had no description before.
-                case 42: s.m_description = (s.m_description + " Worn, no monster sees thee. It may vanish as a fight begins.").Trim(); break;
-                case 44: s.m_description = (s.m_description + " Worn, thy wounds slowly heal. It may vanish as a fight begins.").Trim(); break;
+                case ItemUse.Invisibility: s.m_description = (s.m_description + " Worn, no monster sees thee. It may vanish as a fight begins.").Trim(); break;
+                case ItemUse.Regeneration: s.m_description = (s.m_description + " Worn, thy wounds slowly heal. It may vanish as a fight begins.").Trim(); break;
             }
         }
 
@@ -292,7 +292,7 @@ namespace Bretaheim.WorldGen
                 if (me == null || Britannia.Active == null) { Grappling = false; return; }
                 var zdo = me.GetComponent<ZNetView>()?.GetZDO();
                 if (zdo == null) return;
-                int bits = (WornItem(me, 42) != null ? Invisible : 0) |
+                int bits = (WornItem(me, ItemUse.Invisibility) != null ? Invisible : 0) |
                     (Wears(me, CrownPrefab) ? Crown : 0) | (Wears(me, AmuletPrefab) ? Amulet : 0) |
                     (Wears(me, BadgePrefab) ? Badge : 0);
                 // A dead player shares no worn bits, so their effects stop for others too.
@@ -316,7 +316,7 @@ namespace Bretaheim.WorldGen
                 if (Time.time >= turnAt)
                 {
                     turnAt = Time.time + Turn;
-                    if (WornItem(me, 44) != null && ItemUse.Regenerates(random.Next(8)) && me.GetHealth() < me.GetMaxHealth())
+                    if (WornItem(me, ItemUse.Regeneration) != null && ItemUse.Regenerates(random.Next(ItemUse.RegenerationRoll)) && me.GetHealth() < me.GetMaxHealth())
                         me.Heal(10f, true);
                 }
                 // Any alerted creature within 30 m counts as a fight; town NPCs never do.
@@ -334,10 +334,10 @@ namespace Bretaheim.WorldGen
             /// <summary>Each worn ring may vanish as a fight begins.</summary>
             private static void FightBegins(Player me)
             {
-                foreach (var regalia in new[] { 42, 44 })
+                foreach (var regalia in new[] { ItemUse.Invisibility, ItemUse.Regeneration })
                 {
                     var item = WornItem(me, regalia);
-                    if (item == null || !ItemUse.RingVanishes(random.Next(16))) continue;
+                    if (item == null || !ItemUse.RingVanishes(random.Next(ItemUse.VanishRoll))) continue;
                     // Unequip before removing the last item, so the equipped slot never refers to
                     // an item that has gone.
                     if (item.m_stack <= 1) me.UnequipItem(item, false);
