@@ -71,7 +71,7 @@ namespace Bretaheim.WorldGen
             Arrests(mine);
             // The alarm ends only after five seconds in a row with no threat; any threat resets
             // this timer.
-            if (threats.Count == 0) { if (Alarmed) { if (quietSince < 0f) quietSince = Time.time; else if (Time.time - quietSince >= 5f) End(mine); } return; }
+            if (threats.Count == 0) { if (Alarmed) { if (quietSince < 0f) quietSince = Time.time; else if (Time.time - quietSince >= TownAlarm.QuietFor) End(mine); } return; }
             quietSince = -1f;
 
             var guards = mine.Where(f => f.IsGuard && !f.IsDead).ToList();
