@@ -118,9 +118,9 @@ namespace Bretaheim.WorldGen
             byte[] flipped = new byte[rgba.Length];
             // The picture is always 320 by 200 RGBA, matching the texture made in Build; a screen
             // of another size would not fit.
-            const int rowBytes = 320 * 4;
-            for (int y = 0; y < 200; y++)
-                Buffer.BlockCopy(rgba, y * rowBytes, flipped, (200 - 1 - y) * rowBytes, rowBytes);
+            const int rowBytes = Screen.Width * 4;
+            for (int y = 0; y < Screen.Height; y++)
+                Buffer.BlockCopy(rgba, y * rowBytes, flipped, (Screen.Height - 1 - y) * rowBytes, rowBytes);
             texture.LoadRawTextureData(flipped);
             texture.Apply(false);
         }
@@ -216,7 +216,7 @@ namespace Bretaheim.WorldGen
 
             GameObject picObject = new GameObject("picture", typeof(RectTransform));
             picObject.transform.SetParent(frame.transform, false);
-            texture = new Texture2D(320, 200, TextureFormat.RGBA32, false);
+            texture = new Texture2D(Screen.Width, Screen.Height, TextureFormat.RGBA32, false);
             texture.filterMode = FilterMode.Point;
             texture.wrapMode = TextureWrapMode.Clamp;
             image = picObject.AddComponent<RawImage>();
