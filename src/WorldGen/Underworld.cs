@@ -80,7 +80,7 @@ namespace Bretaheim.WorldGen
         public static Vector3? DoomEntrance()
         {
             if (Britannia.Under == null) return null;
-            var from = Plugin.U5.Location(DungeonInfo.Location(7));
+            var from = Plugin.U5.Location(DungeonInfo.Location(UnderworldLinks.Doom));
             return Ground(from.X, from.Y, under: true);
         }
 
@@ -90,7 +90,7 @@ namespace Bretaheim.WorldGen
         /// </summary>
         private static Vector3? ExitBelow(int d)
         {
-            if (Britannia.Under == null || d < 0 || d >= 8) return null;
+            if (Britannia.Under == null || d < 0 || d >= DungeonInfo.Count) return null;
 
             var e = Plugin.U5.Location(DungeonInfo.Location(d));
             var spot = Ground(e.X, e.Y, under: true) + new Vector3(0, 0, -9f);
@@ -181,7 +181,7 @@ namespace Bretaheim.WorldGen
             if (mode != ZoneSystem.SpawnMode.Full && mode != ZoneSystem.SpawnMode.Ghost) return;
 
             // Each surface dungeon gets an entrance at its own tile in the Underworld.
-            for (var d = 0; d < 8; d++)
+            for (var d = 0; d < DungeonInfo.Count; d++)
             {
                 var e = Plugin.U5.Location(DungeonInfo.Location(d));
                 // Dungeons whose location is already in the Underworld get no second entrance
@@ -494,7 +494,7 @@ namespace Bretaheim.WorldGen
 
                     // Pulled but not yet taken: farther than 14 m from the centre, or riding above
                     // 27 m. The ship is taken only inside 14 m and low enough.
-                    if (dist > 14f || ship.transform.position.y > 27f)
+                    if (dist > Whirlpool.Funnel || ship.transform.position.y > 27f)
                     {
                         // not in yet: drawn inward and around, less strongly further out
                         var rb = ship.GetComponent<Rigidbody>();
