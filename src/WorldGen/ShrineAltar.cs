@@ -44,13 +44,13 @@ namespace Bretaheim.WorldGen
         /// Index 8 is the Codex altar, not a virtue; D.Virtues and D.Words are only indexed with
         /// the other shrine numbers.
         /// </summary>
-        private bool IsCodex => Index == 8;
+        private bool IsCodex => Index == Shrines.Codex;
 
         public string GetHoverName()
         {
             int s = Index;
             if (D == null || s < 0) return "Shrine";
-            return s == 8 ? "The Shrine of the Codex" : (Shrines.IsRuined(s) ? "A ruined shrine of " : "The Shrine of ") + D.Virtues[s];
+            return s == Shrines.Codex ? "The Shrine of the Codex" : (Shrines.IsRuined(s) ? "A ruined shrine of " : "The Shrine of ") + D.Virtues[s];
         }
 
         public float GetHoverOffset() => 0f;
@@ -82,7 +82,7 @@ namespace Bretaheim.WorldGen
             virtue = "";
             restoring = false;
 
-            if (i == 8)
+            if (i == Shrines.Codex)
             {
                 ReadCodex(me);
                 return;

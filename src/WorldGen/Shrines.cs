@@ -169,8 +169,8 @@ namespace Bretaheim.WorldGen
                 clearAreas.Add(System.Activator.CreateInstance(clearAreaType, centre, 14f));
                 bool codex = shrine == Codex;
                 int pieces = 0;
-                for (int ty = 0; ty < 11; ty++)
-                    for (int tx = 0; tx < 11; tx++)
+                for (int ty = 0; ty < ShrineData.MapSize; ty++)
+                    for (int tx = 0; tx < ShrineData.MapSize; tx++)
                     {
                         byte tile = d.MapTile(codex, tx, ty);
                         var at = Local(centre, tx, ty);
