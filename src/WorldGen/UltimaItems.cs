@@ -154,8 +154,8 @@ namespace Bretaheim.WorldGen
                     // Spells are grouped six to a circle, and the circle number doubles as the
                     // mana cost: Spell 7 gives 7 / 6 + 1 = 2, the 2nd circle at 2 mana.
                     s.m_description = string.Format("A mixed spell of the {0} circle ({1} mana). Kept in thy pouch (beside the inventory): ready it there, then cast it ({2}).",
-                                                    Ordinal(def.Spell / 6 + 1),
-                                                    def.Spell / 6 + 1,
+                                                    Ordinal(Magic.CircleOf(def.Spell)),
+                                                    Magic.CircleOf(def.Spell),
                                                     Spells.CastKey?.Value);
                     break;
                 case ItemKind.Scroll:
