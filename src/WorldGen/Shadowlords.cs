@@ -65,7 +65,7 @@ namespace Bretaheim.WorldGen
                     SaveGame initial = Plugin.U5.InitialGame;
                     // Each route starts from the Shadowlords' positions in the initial save, taken
                     // for indices 0..2.
-                    routes = new ShadowlordRoutes(Britannia.Seed, Enumerable.Range(0, 3).Select(initial.ShadowlordLocation).ToArray());
+                    routes = new ShadowlordRoutes(Britannia.Seed, Enumerable.Range(0, ShadowlordRoutes.Count).Select(initial.ShadowlordLocation).ToArray());
                     routesSeed = Britannia.Seed;
                 }
                 return routes;
@@ -80,7 +80,7 @@ namespace Bretaheim.WorldGen
         /// <summary>Driven off until the day ends: true while today is the day he was slain.</summary>
         private static bool GoneToday(int i) => WorldKeys.Get(GoneKey + i) == Calendar.WorldDay.ToString();
 
-        private static readonly int[] towns = new int[3];
+        private static readonly int[] towns = new int[ShadowlordRoutes.Count];
         private static float townsAt = -1f;
         private static long townsDay = -1L;
 
@@ -107,7 +107,7 @@ namespace Bretaheim.WorldGen
             // Only locations 1..8 can be haunted. Any other number returns -1 without looking at
             // the routes.
             if (location < 1 || location > 8 || Britannia.Active == null) return -1;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < ShadowlordRoutes.Count; i++)
                 if (TownOf(i) == location) return i;
             return -1;
         }
@@ -116,7 +116,7 @@ namespace Bretaheim.WorldGen
         public static string Air(int i) => (Ovl.CStr(SAirOf) + Ovl.PtrStr(10204, i) + Ovl.CStr(SSurround)).Replace("\n", " ").Trim();
 
         public static string Describe() =>
-            string.Join("\n", Enumerable.Range(0, 3).Select(i =>
+            string.Join("\n", Enumerable.Range(0, ShadowlordRoutes.Count).Select(i =>
             {
                 int t = TownOf(i);
                 string where = Doomed(i) ? "destroyed"
@@ -567,7 +567,7 @@ namespace Bretaheim.WorldGen
                 if (location == Shadowlords.Stonegate)
                 {
                     // On entering Stonegate, the airs of all Shadowlords not yet destroyed.
-                    var early = Enumerable.Range(0, 3).Where(i => !Shadowlords.Doomed(i)).Select(Shadowlords.Air).Reverse().ToList();
+                    var early = Enumerable.Range(0, ShadowlordRoutes.Count).Where(i => !Shadowlords.Doomed(i)).Select(Shadowlords.Air).Reverse().ToList();
                     // The airs are listed in reverse index order, and only when at least one
                     // Shadowlord is not destroyed.
                     if (early.Count > 0) me.Message(MessageHud.MessageType.Center, string.Join("\n", early));

@@ -57,7 +57,7 @@ public static class StoryCommands
     {
         var virtues = Plugin.U5.Ovl.Virtues;
         var ruined = Enumerable.Range(0, 8).Where(Shrines.IsRuined).Select(i => virtues[i]).ToList();
-        var fallen = Enumerable.Range(0, 3).Where(Shadowlords.Doomed).Select(Shadowlords.Name).ToList();
+        var fallen = Enumerable.Range(0, Core.ShadowlordRoutes.Count).Where(Shadowlords.Doomed).Select(Shadowlords.Name).ToList();
         string carried = me == null ? "" : string.Join(", ", new[] { "Shard of Falsehood", "Shard of Hatred", "Shard of Cowardice" }.Where(s =>
         {
             var def = UltimaItems.Map.Special(s);
@@ -67,7 +67,7 @@ public static class StoryCommands
                $"Shadowlords doomed: {(fallen.Count > 0 ? string.Join(", ", fallen) : "none")}\n" +
                (me != null ? $"Shards carried: {(carried.Length > 0 ? carried : "none")}; the Sandalwood Box {(Endgame.HasBox(me) ? "carried" : "not carried")}\n" : "") +
                $"Doom's mirror: {(Endgame.DoomMirror?.Invoke() is { } m ? $"at ({m.x:0}, {m.y:0}, {m.z:0})" : "not built (the Underworld)")}\n" +
-               $"Flames: {string.Join(", ", Enumerable.Range(0, 3).Select(i => Shadowlords.Name(i) + "'s " + (Shadowlords.ShardSite(i) is { } s ? $"at ({s.x:0}, {s.y:0}, {s.z:0})" : "not built")))}\n" +
+               $"Flames: {string.Join(", ", Enumerable.Range(0, Core.ShadowlordRoutes.Count).Select(i => Shadowlords.Name(i) + "'s " + (Shadowlords.ShardSite(i) is { } s ? $"at ({s.x:0}, {s.y:0}, {s.z:0})" : "not built")))}\n" +
                (Endgame.Freed ? $"Lord British was freed on {Endgame.FreedOn}: the quest is won." : "Lord British is a prisoner in the Underworld.");
     }
 }

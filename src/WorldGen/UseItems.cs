@@ -194,7 +194,7 @@ public static class UseItems
     /// <summary>Today's date in the game's calendar: year, month, day.</summary>
     public static System.Func<(int, int, int)> Date = () => { var t = Calendar.Now; return (t.Year, t.Month, t.Day); };
     /// <summary>The towns of the three Shadowlords: 255 for one that is doomed.</summary>
-    public static System.Func<int[]> ShadowlordTowns = () => Enumerable.Range(0, 3).Select(i => Shadowlords.Doomed(i) ? 255 : Shadowlords.TownOf(i)).ToArray();
+    public static System.Func<int[]> ShadowlordTowns = () => Enumerable.Range(0, ShadowlordRoutes.Count).Select(i => Shadowlords.Doomed(i) ? 255 : Shadowlords.TownOf(i)).ToArray();
 
     /// <summary>The sceptre dispels the magic fields within a tile and a half of the lord.</summary>
     static void Sceptre(Player p)
