@@ -267,7 +267,7 @@ namespace Bretaheim.WorldGen
             int row = Ovl.U8(SpawnY + b.Location.Number);
             // The row comes from the overlay and the column is fixed at 15. A row of 2 gives tile
             // index 79 on floor 0.
-            var (px, py, pz) = b.Plan.TilePos(0, row * 32 + 15);
+            var (px, py, pz) = b.Plan.TilePos(0, row * SettlementPlan.Size + 15);
             // The spawn is lifted 0.3 m so the body does not start inside the floor.
             return b.Origin + new Vector3(px, py + 0.3f, pz);
         }
@@ -406,7 +406,7 @@ namespace Bretaheim.WorldGen
             if (b == null) return null;
             // The floor value is read signed, so the site may lie below ground level.
             int x = Ovl.U8(ShardX + shard), y = Ovl.U8(ShardY + shard); int z = Ovl.I8(ShardZ + shard);
-            var (px, py, pz) = b.Plan.TilePos(z, y * 32 + x);
+            var (px, py, pz) = b.Plan.TilePos(z, y * SettlementPlan.Size + x);
             return b.Origin + new Vector3(px, py, pz);
         }
 

@@ -101,7 +101,7 @@ public static class TownsfolkSpawner
             var sched = npc.Schedule; int place = sched.PlaceAt(hour);
             // The cell index is row-major on a 32-wide grid. For example, X 5 and Y 3 give cell 3
             // * 32 + 5 = 101.
-            int floor = sched.Z[place]; int cell = sched.Y[place] * 32 + sched.X[place];
+            int floor = sched.Z[place]; int cell = sched.Y[place] * SettlementPlan.Size + sched.X[place];
             var (px, py, pz) = b.Plan.TilePos(floor, cell);
             if (npc.CreatureType > 15)
             {
@@ -113,7 +113,7 @@ public static class TownsfolkSpawner
                 GameObject res;
                 if (npc.HasConversation)
                 {
-                    var (tx, ty, tz) = b.Plan.TilePos(sched.Z[0], sched.Y[0] * 32 + sched.X[0]);
+                    var (tx, ty, tz) = b.Plan.TilePos(sched.Z[0], sched.Y[0] * SettlementPlan.Size + sched.X[0]);
                     // The facing is fixed per slot. For example, slot 9 gives 9 * 47 % 360 = 63
                     // degrees.
                     res = CreatureTalker.Spawn(b, npc, b.Origin + new Vector3(tx, ty + 0.1f, tz), npc.Slot * 47 % 360);
@@ -254,7 +254,7 @@ public static class TownsfolkSpawner
         // All three scheduled places must lie on marked cells. One unmarked place, or a floor
         // without cells, is enough to rule it out.
         for (int i = 0; i < 3; i++)
-            if (!(plan.Cells.TryGetValue(sched.Z[i], out var flags) && flags[sched.Y[i] * 32 + sched.X[i]])) return false;
+            if (!(plan.Cells.TryGetValue(sched.Z[i], out var flags) && flags[sched.Y[i] * SettlementPlan.Size + sched.X[i]])) return false;
         return true;
     }
 

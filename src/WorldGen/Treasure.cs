@@ -398,7 +398,7 @@ namespace Bretaheim.WorldGen
             {
                 // Tiles are numbered row by row, 32 to a row. For example, x 5 and y 3 give tile
                 // 101.
-                var (sx, sy, sz) = b.Plan.TilePos(z, y * 32 + x);
+                var (sx, sy, sz) = b.Plan.TilePos(z, y * SettlementPlan.Size + x);
                 // Lifted 0.05 above the tile so the spot isn't sunk into the floor.
                 return b.Origin + new Vector3(sx, sy + 0.05f, sz);
             }
@@ -445,7 +445,7 @@ namespace Bretaheim.WorldGen
                 var at = World(hobj.Z, hobj.X, hobj.Y);
                 if (ZoneSystem.GetZone(at) != zone) continue;
 
-                var (sx, sy, sz) = b.Plan.TilePos(hobj.Z, hobj.Y * 32 + hobj.X);
+                var (sx, sy, sz) = b.Plan.TilePos(hobj.Z, hobj.Y * SettlementPlan.Size + hobj.X);
                 bool bed = InBed(b.Plan, sx, sy, sz);
                 // A bed takes precedence, so a spot is counted as in a bed or under cover, never
                 // both.
