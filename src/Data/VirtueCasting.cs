@@ -88,12 +88,12 @@ namespace Bretaheim.Data
             if (First < 0 || k != 'A' && k != 'B') throw new System.ArgumentException("A or B");
             int chosen = k == 'A' ? Left : Right;
             // The card not chosen is rejected for good and never shows again.
-            int bought = chosen == First ? Second : First;
+            int rejectedCard = chosen == First ? Second : First;
             // Each bonus table has one byte per card, indexed by card number 0..7.
             Intelligence += ovl.U8(IntBonus + chosen);
             Dexterity += ovl.U8(DexBonus + chosen);
             Strength += ovl.U8(StrBonus + chosen);
-            rejected[bought] = true;
+            rejected[rejectedCard] = true;
             Asked++;
             // Clears the pair so the next Answer fails until Next is called.
             First = Second = -1;
