@@ -43,9 +43,9 @@ namespace Bretaheim.Data
             this.ovl = ovl;
             this.random = random;
             // With no starting record every stat begins at 15.
-            Intelligence = start?.Int ?? 15;
-            Dexterity = start?.Dex ?? 15;
-            Strength = start?.Str ?? 15;
+            Intelligence = start?.Int ?? Avatar.StartingStat;
+            Dexterity = start?.Dex ?? Avatar.StartingStat;
+            Strength = start?.Str ?? Avatar.StartingStat;
         }
 
         // The low card is always the left one of the pair.
@@ -103,12 +103,12 @@ namespace Bretaheim.Data
         // At most 30 of each, Str never below 20, and Mana from the clamped Int.
         public void Apply(Avatar a)
         {
-            a.Intelligence = System.Math.Min(30, Intelligence);
+            a.Intelligence = System.Math.Min(Avatar.MaxStat, Intelligence);
             // Mana follows the clamped Int, so it is never above 30.
             a.Mana = a.Intelligence;
-            a.Dexterity = System.Math.Min(30, Dexterity);
+            a.Dexterity = System.Math.Min(Avatar.MaxStat, Dexterity);
             // Str is clamped up to 20 before the cap, e.g. 17 becomes 20 and 34 becomes 30.
-            a.Strength = System.Math.Min(30, System.Math.Max(20, Strength));
+            a.Strength = System.Math.Min(Avatar.MaxStat, System.Math.Max(20, Strength));
         }
 
         public static bool Available(string dir) =>
