@@ -91,14 +91,14 @@ namespace Bretaheim.Data
 
         // -------------------- the dgroup tables --------------------
 
-        public string ItemName(int itemId) => PtrStr(0x17f6, itemId);
-        public string CreatureName(int type) => PtrStr(0x1856, type);
+        public string ItemName(int itemId) => PtrStr(Dg.NamePtrs, itemId);
+        public string CreatureName(int type) => PtrStr(Dg.CreatureNamePtrs, type);
         public string CreatureNamePlural(int type) => PtrStr(0x18b6, type);
-        public string SpellName(int spell) => PtrStr(0x19e2, spell);
-        public string ReagentName(int reagent) => PtrStr(0x19d2, reagent);
-        public string PotionName(int potion) => PtrStr(0x19c2, potion);
-        public string ClassName(int cls) => PtrStr(0x1a42, cls);
-        public string ShortItemName(int itemId) => PtrStr(0x1962, itemId);
+        public string SpellName(int spell) => PtrStr(Dg.SpellNamePtrs, spell);
+        public string ReagentName(int reagent) => PtrStr(Dg.ReagentNamePtrs, reagent);
+        public string PotionName(int potion) => PtrStr(Dg.PotionNamePtrs, potion);
+        public string ClassName(int cls) => PtrStr(Dg.ClassNamePtrs, cls);
+        public string ShortItemName(int itemId) => PtrStr(Dg.ShortNamePtrs, itemId);
         /// An inventory slot (item / spell / scroll / potion).
         public string InventoryName(int itemId)
         {
@@ -107,7 +107,7 @@ namespace Bretaheim.Data
             if (itemId < 48) return ItemName(itemId);
             if (itemId < 96) return SpellName(itemId - 48);
             // Scroll names come from their own pointer table, indexed from 0 for slot 96.
-            if (itemId < 104) return "Scroll " + PtrStr(0x1916, itemId - 96);
+            if (itemId < 104) return "Scroll " + PtrStr(Dg.ScrollNamePtrs, itemId - 96);
             if (itemId < 112) return PotionName(itemId - 104) + " Potion";
             return null;
         }
@@ -122,7 +122,7 @@ namespace Bretaheim.Data
                 if (words[i].Length == 0) continue;
                 // Only A..Z pick a syllable; any other first character leaves the word as it is.
                 int letter = char.ToUpperInvariant(words[i][0]) - 'A';
-                string syllable = letter >= 0 && letter < 26 ? PtrStr(0x1bfc, letter) : null;
+                string syllable = letter >= 0 && letter < 26 ? PtrStr(Dg.RuneSyllablePtrs, letter) : null;
                 // The syllable keeps its first letter and lowercases the rest, so a stored
                 // upper-case syllable prints with a capital only.
                 if (syllable != null) words[i] = syllable.Substring(0, 1) + syllable.Substring(1).ToLowerInvariant();
@@ -130,25 +130,25 @@ namespace Bretaheim.Data
             return string.Join(" ", words);
         }
         /// The eight virtues.
-        public string[] Virtues => PtrStrs(0x1f4e, 8);
+        public string[] Virtues => PtrStrs(Dg.VirtueMantraPtrs, 8);
         public string[] Mantras
         {
             // The mantras share the virtue table and follow its eight entries, at indices 8..15.
-            get { var r = new string[8]; for (int i = 0; i < 8; i++) r[i] = PtrStr(0x1f4e, 8 + i); return r; }
+            get { var r = new string[8]; for (int i = 0; i < 8; i++) r[i] = PtrStr(Dg.VirtueMantraPtrs, 8 + i); return r; }
         }
-        public string[] WordsOfPower => PtrStrs(0x4502, 8);
+        public string[] WordsOfPower => PtrStrs(Dg.WordOfPowerPtrs, 8);
 
         /// Per-item stats, indexed by item id.
-        public byte ItemAttack(int itemId) => U8(0x15fc + itemId);
+        public byte ItemAttack(int itemId) => U8(Dg.ItemAttack + itemId);
         /// <summary>
         /// Ids from 47 up read as zero defence without touching the table.
         /// </summary>
-        public byte ItemDefense(int itemId) => itemId >= 47 ? (byte)0 : U8(0x1634 + itemId);
-        public byte ItemRange(int itemId) => U8(0x1664 + itemId);
+        public byte ItemDefense(int itemId) => itemId >= 47 ? (byte)0 : U8(Dg.ItemDefense + itemId);
+        public byte ItemRange(int itemId) => U8(Dg.ItemRange + itemId);
         /// <summary>
         /// Two bytes per item, so item 3's price is the word at 0x3a88.
         /// </summary>
-        public ushort ItemPrice(int itemId) => U16(0x3a82 + 2 * itemId);
+        public ushort ItemPrice(int itemId) => U16(Dg.ItemPrices + 2 * itemId);
 
         /// The towns where each trade sells: up to 16 location numbers per trade,
         /// zero-terminated.
@@ -158,7 +158,7 @@ namespace Bretaheim.Data
             for (int i = 0; i < 16; i++)
             {
                 // Each trade owns a 16-byte row: trade 2 starts at 0x23ca + 32.
-                byte b = U8(0x23ca + 16 * (int)trade + i);
+                byte b = U8(Dg.ShopTowns + 16 * (int)trade + i);
                 if (b == 0) break;
                 r.Add(b);
             }
@@ -175,27 +175,27 @@ namespace Bretaheim.Data
             int town = towns.IndexOf(location);
             var stock = new List<int>();
             if (town < 0) return stock;
-            foreach (byte id in Bytes(0x3ae2 + 8 * town, 8))
+            foreach (byte id in Bytes(Dg.ArmouryStock + 8 * town, 8))
                 if (id > 0 && id < 48) stock.Add(id);
             return stock;
         }
 
         /// The eight monster stat bytes.
-        public byte[] MonsterStats(int type) => Bytes(0x13bd + 8 * type, 8);
+        public byte[] MonsterStats(int type) => Bytes(Dg.MonsterStats + 8 * type, 8);
         /// One word of flags per creature.
-        public ushort MonsterFlags(int type) => U16(0x153c + 2 * type);
+        public ushort MonsterFlags(int type) => U16(Dg.MonsterFlags + 2 * type);
         /// A TLK keyword as the code spells it.
-        public string TlkWord(int code) => PtrStr(0x24e8, code);
+        public string TlkWord(int code) => PtrStr(Dg.TlkWordPtrs, code);
         /// 256 bytes of the Britannia chunk map.
-        public byte[] BritChunkMap => Bytes(0x3876, 256);
+        public byte[] BritChunkMap => Bytes(Dg.BritChunkMap, 256);
         /// The two moon-phase digits for a day, counted from 1.
         public (int Trammel, int Felucca) MoonPhase(int day)
         {
             // Phases are stored as ASCII digits, two per day; day 1 reads 0x1eda and 0x1edb, and
             // subtracting '0' gives the number.
-            return (U8(0x1eda + 2 * (day - 1)) - '0', U8(0x1eda + 2 * (day - 1) + 1) - '0');
+            return (U8(Dg.MoonPhases + 2 * (day - 1)) - '0', U8(Dg.MoonPhases + 2 * (day - 1) + 1) - '0');
         }
         /// NPC movement mask: one bit per tile, 32 bytes per map; bit set = walkable.
-        public bool NpcCanWalk(int map, int tile) => (U8(0x3676 + 32 * map + (tile >> 3)) & (0x80 >> (tile & 7))) != 0;
+        public bool NpcCanWalk(int map, int tile) => (U8(Dg.NpcWalkBitmaps + 32 * map + (tile >> 3)) & (0x80 >> (tile & 7))) != 0;
     }
 }
