@@ -46,7 +46,7 @@ public static class EndStory
         {
             // Several screens may use the same END file, so each file is parsed once and cached by
             // its number.
-            int file = ovl.U8(0x3DF4 + i);
+            int file = ovl.U8(Dg.EndStoryNumber + i);
             if (!pictures.TryGetValue(file, out PictureFile picture))
             {
                 // The table holds the number counted from zero; END1.16 is file 0.
@@ -72,21 +72,21 @@ public static class EndStory
                 }
             }
 
-            screen.Draw(picture[ovl.U8(0x3DEE + i)], ovl.U8(0x3DFA + i), ovl.U8(0x3E00 + i));
+            screen.Draw(picture[ovl.U8(Dg.EndImageIndex + i)], ovl.U8(Dg.EndPicX + i), ovl.U8(Dg.EndPicY + i));
             TextLayout layout = new TextLayout
             {
-                Left0 = ovl.U8(0x3DA6 + i * 2),
-                Left1 = ovl.U8(0x3DA6 + i * 2 + 1),
-                Right0 = ovl.U16(0x3DB2 + i * 4),
-                Right1 = ovl.U16(0x3DB2 + i * 4 + 2),
-                Band1From = ovl.U8(0x3DD6 + i),
-                Band1To = ovl.U8(0x3DDC + i),
-                X = ovl.U8(0x3DE2 + i),
-                Y = ovl.U8(0x3DE8 + i),
+                Left0 = ovl.U8(Dg.EndLeftX + i * 2),
+                Left1 = ovl.U8(Dg.EndLeftX + i * 2 + 1),
+                Right0 = ovl.U16(Dg.EndRightX + i * 4),
+                Right1 = ovl.U16(Dg.EndRightX + i * 4 + 2),
+                Band1From = ovl.U8(Dg.EndPara1Y + i),
+                Band1To = ovl.U8(Dg.EndPara2Y + i),
+                X = ovl.U8(Dg.EndFirstLineX + i),
+                Y = ovl.U8(Dg.EndTextY + i),
                 Space = font.DefaultSpace
             };
             // Each screen's passage starts at its own two-byte offset in END.DAT.
-            byte[] passage = Screen.TextAt(ends, ovl.U16(0x3DCA + i * 2));
+            byte[] passage = Screen.TextAt(ends, ovl.U16(Dg.EndTextOffsets + i * 2));
             screen.Text(passage, font, layout);
             all.Add(new StoryScreen { Picture = screen, Text = Screen.Plain(passage).Trim() });
         }

@@ -162,9 +162,9 @@ namespace Bretaheim.Data
                         panel.Draw(sprites[3], 248, 0);
                     }
                 }
-                int dx = ovl.U8(0x30C4 + n);
-                int dy = ovl.U8(0x30DA + n);
-                panel.Draw(picture[ovl.U8(0x3098 + n)], dx, dy);
+                int dx = ovl.U8(Dg.StoryPicX + n);
+                int dy = ovl.U8(Dg.StoryPicY + n);
+                panel.Draw(picture[ovl.U8(Dg.StoryImageIndex + n)], dx, dy);
                 if (mode > 3)
                 {
                     // Mode 4 draws picture 3, mode 5 picture 5, each one step of two further.
@@ -172,14 +172,14 @@ namespace Bretaheim.Data
                 }
                 var layout = new TextLayout
                 {
-                    Left0 = ovl.U8(0x2F98 + n * 2),
-                    Left1 = ovl.U8(0x2F98 + n * 2 + 1),
-                    Right0 = ovl.U16(0x2FC2 + n * 4),
-                    Right1 = ovl.U16(0x2FC2 + n * 4 + 2),
-                    Band1From = ovl.U8(0x3040 + n),
-                    Band1To = ovl.U8(0x3056 + n),
-                    X = ovl.U8(0x306C + n),
-                    Y = ovl.U8(0x3082 + n),
+                    Left0 = ovl.U8(Dg.StoryLeftX + n * 2),
+                    Left1 = ovl.U8(Dg.StoryLeftX + n * 2 + 1),
+                    Right0 = ovl.U16(Dg.StoryRightX + n * 4),
+                    Right1 = ovl.U16(Dg.StoryRightX + n * 4 + 2),
+                    Band1From = ovl.U8(Dg.StoryPara1Y + n),
+                    Band1To = ovl.U8(Dg.StoryPara2Y + n),
+                    X = ovl.U8(Dg.StoryFirstLineX + n),
+                    Y = ovl.U8(Dg.StoryTextY + n),
                     Space = font.DefaultSpace
                 };
                 var text = new StringBuilder();
@@ -193,14 +193,14 @@ namespace Bretaheim.Data
                     layout.Y = 180;
                     // The horizontal start is reset from the table because drawing the first text
                     // moved it.
-                    layout.X = ovl.U8(0x306C + n);
+                    layout.X = ovl.U8(Dg.StoryFirstLineX + n);
                     byte[] second = Encoding.ASCII.GetBytes(ovl.CStr(0x2F31 + first.Length + 1));
                     panel.Text(second, font, layout);
                     text.Append(Screen.Plain(first)).Append(' ').Append(Screen.Plain(second));
                 }
                 else
                 {
-                    byte[] line = Screen.TextAt(dat, ovl.U16(0x3016 + n * 2));
+                    byte[] line = Screen.TextAt(dat, ovl.U16(Dg.StoryTextOffsets + n * 2));
                     panel.Text(line, font, layout);
                     text.Append(Screen.Plain(line));
                 }
