@@ -93,9 +93,9 @@ namespace Bretaheim.Data
                 var loc = new Location
                 {
                     Number = n, File = file, Slot = i % 8,
-                    Name = ovl.PtrStr(7738, i) is string ovlName ? TitleCase(ovlName)
+                    Name = ovl.PtrStr(Dg.LocationNamePtrs, i) is string ovlName ? TitleCase(ovlName)
                          : MissingNames.TryGetValue(n, out string fallback) ? fallback : $"Location {n}",
-                    X = ovl.U8(7818 + i), Y = ovl.U8(7858 + i),
+                    X = ovl.U8(Dg.LocationX + i), Y = ovl.U8(Dg.LocationY + i),
                 };
                 // A place counts as underworld only when its tile is a place on the underworld map
                 // and not on the Britannia map.
@@ -103,7 +103,7 @@ namespace Bretaheim.Data
 
                 if (file != SettlementFile.Dungeon)
                 {
-                    loc.GroundMap = ovl.U8(7706 + i);
+                    loc.GroundMap = ovl.U8(Dg.MapFileStartTowne + i);
                     int low = loc.GroundMap, high = loc.GroundMap;
                     while (low > 0 && SettlementMaps.HasDown(maps.Map(file, low))) low--;
                     while (high < SettlementMaps.MapsPerFile - 1 && SettlementMaps.HasUp(maps.Map(file, high))) high++;

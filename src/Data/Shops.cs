@@ -157,7 +157,7 @@ public class Shops
     /// <summary>
     /// The map cell of the dock that goes with this shop.
     /// </summary>
-    public (int X, int Y) Dock(ShopInfo s) => (Ovl.U8(19830 + s.Slot), Ovl.U8(19834 + s.Slot));
+    public (int X, int Y) Dock(ShopInfo s) => (Ovl.U8(Dg.DockX + s.Slot), Ovl.U8(Dg.DockY + s.Slot));
 
     /// <summary>
     /// What a purchase comes to, given the bought flags of the dock.
@@ -268,8 +268,8 @@ public class Shops
             Trade = trade,
             Slot = slot,
             Location = loc,
-            Name = Ovl.CStr(Ovl.U16(8650 + table)).Trim(),
-            Keeper = Ovl.CStr(Ovl.U16(8906 + table)).Trim(),
+            Name = Ovl.CStr(Ovl.U16(Dg.ShopNamePtrs + table)).Trim(),
+            Keeper = Ovl.CStr(Ovl.U16(Dg.ShopkeeperNamePtrs + table)).Trim(),
         };
     }
 
@@ -342,8 +342,8 @@ public class Shops
                 // that reagent is not stocked.
                 for (int r = 0; r < 8; r++)
                 {
-                    int cost = Ovl.U8(14898 + s.Slot * 8 + r);
-                    int qty = Ovl.U8(14938 + s.Slot * 8 + r);
+                    int cost = Ovl.U8(Dg.ReagentPrices + s.Slot * 8 + r);
+                    int qty = Ovl.U8(Dg.ReagentStock + s.Slot * 8 + r);
                     if (cost != 0)
                         list.Add(new Ware { Item = ReagentBase + r, Name = Ovl.ReagentName(r), Price = cost, Quantity = System.Math.Max(1, qty) });
                 }

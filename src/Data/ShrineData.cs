@@ -90,8 +90,8 @@ public class ShrineData
             MantraWords[i] = ovl.CStr(ovl.U16(Mantras + 2 * i));
             Stem[i] = ovl.CStr(ovl.U16(Stems + 2 * i));
             Words[i] = ovl.CStr(ovl.U16(WordsOfPower + 2 * i));
-            X[i] = ovl.U8(0x1f6e + i);
-            Y[i] = ovl.U8(0x1f76 + i);
+            X[i] = ovl.U8(Dg.ShrineX + i);
+            Y[i] = ovl.U8(Dg.ShrineY + i);
             Str[i] = ovl.U8(StrFlag + i) != 0;
             Dex[i] = ovl.U8(DexFlag + i) != 0;
             Int[i] = ovl.U8(IntFlag + i) != 0;

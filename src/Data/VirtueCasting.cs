@@ -155,8 +155,8 @@ namespace Bretaheim.Data
                 // Picture 0 is the opening, 1 the frame, 2..9 the cards and 10 the closing; 20988
                 // and 20996 are per-card x and y, and 184 moves the right card into the second
                 // frame.
-                s.Draw(Create[left + 2],  ovl.U8(20988 + left),  ovl.U8(20996 + left));
-                s.Draw(Create[right + 2], ovl.U8(20988 + right) + 184, ovl.U8(20996 + right));
+                s.Draw(Create[left + 2],  ovl.U8(Dg.CreateImageX + left),  ovl.U8(Dg.CreateImageY + left));
+                s.Draw(Create[right + 2], ovl.U8(Dg.CreateImageX + right) + 184, ovl.U8(Dg.CreateImageY + right));
                 byte[] pages = Screen.TextAt(Questions, c.QuestionOffset);
                 s.Text(pages, Font, new TextLayout
                 {
