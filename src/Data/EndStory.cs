@@ -104,17 +104,17 @@ public static class EndStory
     public static IEnumerable<Beat> Finale(string dir, DataOvl ovl, string avatar, int year, int month, int day)
     {
         // Load reads every file here, so a missing one throws on the first MoveNext.
-        List<StoryScreen> scroll = Load(dir, ovl);
+        List<StoryScreen> screens = Load(dir, ovl);
         for (int i = 0; i < Screens; i++)
         {
-            yield return new Beat { Kind = BeatKind.Picture, Picture = scroll[i].Picture, Words = scroll[i].Text };
+            yield return new Beat { Kind = BeatKind.Picture, Picture = screens[i].Picture, Words = screens[i].Text };
         }
 
         List<(string Line, bool Runic)> rows = Certificate.Lines(ovl, avatar, year, month, day);
         Screen screen = Certificate.Render(rows,
             new FixedFont(System.IO.File.ReadAllBytes(U5Data.FindFile(dir, "IBM.CH"))),
             new FixedFont(System.IO.File.ReadAllBytes(U5Data.FindFile(dir, "RUNES.CH"))),
-            scroll[6].Picture);
+            screens[6].Picture);
         // The last beat is Endless, so the certificate stays up.
         yield return new Beat { Kind = BeatKind.Picture, Picture = screen, Words = Certificate.Plain(rows), Endless = true };
     }
