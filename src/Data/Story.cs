@@ -31,7 +31,7 @@ namespace Bretaheim.Data
         /// Vertical offset in pixels of the second picture drawn below the main one when the layout
         /// mode is above 3.
         /// </summary>
-        const int TextBelow = 55;
+        const int LowerPictureDrop = 55;
 
         const int PictureOff = 0x30AE;
         const int LayoutOff = 0x30F0;
@@ -168,7 +168,7 @@ namespace Bretaheim.Data
                 if (mode > 3)
                 {
                     // Mode 4 draws picture 3, mode 5 picture 5, each one step of two further.
-                    panel.Draw(picture[mode * 2 - 5], dx, dy + TextBelow);
+                    panel.Draw(picture[mode * 2 - 5], dx, dy + LowerPictureDrop);
                 }
                 var layout = new TextLayout
                 {
