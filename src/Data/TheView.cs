@@ -139,11 +139,11 @@ namespace Bretaheim.Data
             int loop = 0, left = 0, lx = 0, ly = 0;
 
             // Bytes past the end read as zero.
-            int vo(int k) => p + k < Length ? d[p + k] : 0;
+            int Arg(int k) => p + k < Length ? d[p + k] : 0;
 
             while (p < Length)
             {
-                var op = vo(0);
+                var op = Arg(0);
                 var at = p;
                 ViewEvent e = null;
                 switch (op)
@@ -152,8 +152,8 @@ namespace Bretaheim.Data
                         {
                             // Slot numbers are masked to 0..15 so any byte indexes the slot
                             // arrays.
-                            var n = vo(1) & 15;
-                            Tile[n] = (byte)vo(2); X[n] = vo(3); Y[n] = vo(4);
+                            var n = Arg(1) & 15;
+                            Tile[n] = (byte)Arg(2); X[n] = Arg(3); Y[n] = Arg(4);
                             e = new() { Kind = ViewEventKind.Place, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n] };
                             // Each case advances p by its argument count; the shared p += 1 below
                             // skips the opcode itself.
@@ -162,14 +162,14 @@ namespace Bretaheim.Data
                         break;
                     case 1: // clear a slot
                         {
-                            var n = vo(1) & 15; Tile[n] = 0;
+                            var n = Arg(1) & 15; Tile[n] = 0;
                             e = new() { Kind = ViewEventKind.Remove, Slot = n, X = X[n], Y = Y[n] };
                             p += 1;
                         }
                         break;
                     case 2: case 13: // step one square
                         {
-                            var n = vo(1) & 15; var dir = vo(2) & 3;
+                            var n = Arg(1) & 15; var dir = Arg(2) & 3;
                             e = new() { Kind = ViewEventKind.Move, Slot = n, FromX = X[n], FromY = Y[n], Frames = op == 13 ? 7 : 0 };
                             X[n] += dx[dir]; Y[n] += dy[dir];
                             e.X = X[n]; e.Y = Y[n]; e.Tile = Tile[n];
@@ -177,25 +177,25 @@ namespace Bretaheim.Data
                         }
                         break;
                     case 3: // pause
-                        e = new() { Kind = ViewEventKind.Wait, Frames = vo(1) };
+                        e = new() { Kind = ViewEventKind.Wait, Frames = Arg(1) };
                         p += 1;
                         break;
                     case 4: case 5: // gate tile drawn at a new square / grass back at the last one
                         // Op 5 has no operands and reuses the square from the last op 4; before
                         // any op 4 that is 0,0.
-                        if (op == 4) { lx = vo(1); ly = vo(2); p += 2; }
+                        if (op == 4) { lx = Arg(1); ly = Arg(2); p += 2; }
                         Poke(lx, ly, op == 4 ? GateTile : Grass);
                         e = new() { Kind = op == 4 ? ViewEventKind.GateOpens : ViewEventKind.GateCloses, X = lx, Y = ly, Frames = 17 };
                         break;
                     case 6: // load another scene
                         // Masked to 0..3 so SceneTile stays inside the four 128-byte scene blocks.
-                        LoadScene(vo(1) & 3);
+                        LoadScene(Arg(1) & 3);
                         e = new() { Kind = ViewEventKind.Scene, Scene = Scene };
                         p += 1;
                         break;
                     case 7: case 8:
                         {
-                            var n = vo(1) & 15;
+                            var n = Arg(1) & 15;
                             e = new() { Kind = op == 7 ? ViewEventKind.DissolveIn : ViewEventKind.DissolveOut, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n], Frames = 32 };
                             p += 1;
                         }
@@ -203,14 +203,14 @@ namespace Bretaheim.Data
                     case 9: // end of the script
                         yield break;
                     case 10: // poke the View
-                        Poke(vo(2), vo(3), (byte)vo(1));
-                        e = new() { Kind = ViewEventKind.Ground, X = vo(2), Y = vo(3), Tile = vo(1) };
+                        Poke(Arg(2), Arg(3), (byte)Arg(1));
+                        e = new() { Kind = ViewEventKind.Ground, X = Arg(2), Y = Arg(3), Tile = Arg(1) };
                         p += 3;
                         break;
                     case 11:
                         {
                             // The slot is read from the second operand; the first is skipped.
-                            var n = vo(2) & 15;
+                            var n = Arg(2) & 15;
                             e = new() { Kind = ViewEventKind.Bolt, Slot = n, X = X[n], Y = Y[n], Frames = 8 };
                             p += 2;
                         }
@@ -223,7 +223,7 @@ namespace Bretaheim.Data
                     case 14: // loop start with its count
                         // p is set to the first operand, so the shared p += 1 resumes at the byte
                         // after the count.
-                        loop = p + 1; left = vo(1); p = loop;
+                        loop = p + 1; left = Arg(1); p = loop;
                         break;
                     case 15: // loop end, back to the start if any are left
                         // A count of 0 is decremented to -1 and so repeats about 2^32 times before
