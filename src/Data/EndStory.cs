@@ -244,7 +244,7 @@ public static class Certificate
         int row = 8;
         foreach ((string Line, bool Runic) item in lines)
         {
-            int x = (320 - item.Line.Length * 8) / 2;
+            int x = (Screen.Width - item.Line.Length * FixedFont.Size) / 2;
             (item.Runic ? runes : ibm).Draw(screen, item.Line, x, row, item.Runic ? 4 : 6);
             row += 8;
         }

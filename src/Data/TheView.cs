@@ -196,7 +196,7 @@ namespace Bretaheim.Data
                     case 7: case 8:
                         {
                             var n = Arg(1) & 15;
-                            e = new() { Kind = op == 7 ? ViewEventKind.DissolveIn : ViewEventKind.DissolveOut, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n], Frames = 32 };
+                            e = new() { Kind = op == 7 ? ViewEventKind.DissolveIn : ViewEventKind.DissolveOut, Slot = n, X = X[n], Y = Y[n], Tile = Tile[n], Frames = DissolveFrames };
                             p += 1;
                         }
                         break;
@@ -263,7 +263,7 @@ namespace Bretaheim.Data
                 if (Tile[n] != 0 && 0 <= X[n] && X[n] < Columns && 0 <= Y[n] && Y[n] < Rows)
                     DrawTile(s, tiles, Tile[n] + 256, X[n], 7 + Y[n]);
             if (Scene >= 0)
-                font.Draw(s, Caption[Scene], (320 - Caption[Scene].Length * 8) / 2, 184, 15);
+                font.Draw(s, Caption[Scene], (Screen.Width - Caption[Scene].Length * FixedFont.Size) / 2, 184, 15);
             return s;
         }
 
