@@ -297,7 +297,7 @@ public class EndgameScene
                 default: y--; break;
             }
 
-            if (x >= 0 && x < 11 && y >= 0 && y < 11 && view.Map[y, x] == 68)
+            if (x >= 0 && x < CutScene.Size && y >= 0 && y < CutScene.Size && view.Map[y, x] == 68)
             {
                 view.X[slot] = x;
                 view.Y[slot] = y;

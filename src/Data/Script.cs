@@ -151,10 +151,10 @@ public class CutScene
     static void DrawTile(Screen s, TileSet tiles, int tile, int cx, int cy, int fromRow)
     {
         // Out-of-range tiles are skipped rather than read.
-        if (tile < 0 || tile >= 512) return;
-        for (int row = fromRow; row < 16; row++)
-            for (int col = 0; col < 16; col++)
-                s.Put(MapX + cx * 16 + col, MapY + cy * 16 + row, tiles.Pixel(tile, col, row));
+        if (tile < 0 || tile >= TileSet.Count) return;
+        for (int row = fromRow; row < TileSet.Size; row++)
+            for (int col = 0; col < TileSet.Size; col++)
+                s.Put(MapX + cx * TileSet.Size + col, MapY + cy * TileSet.Size + row, tiles.Pixel(tile, col, row));
     }
 
     // Plays a byte script: 0 ends it, codes 1-9 are commands, 16 and up move a sprite one cell.
