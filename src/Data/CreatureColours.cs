@@ -19,7 +19,7 @@ public static class CreatureColours
     // Index 0 is the world's own black.
 
     public static int[] Histogram(TileSet tiles, int type) =>
-        Enumerable.Range(0, Frames).SelectMany(f => tiles.Pixels(FirstTile + 4 * type + f))
+        Enumerable.Range(0, Frames).SelectMany(f => tiles.Pixels(FirstTile + Frames * type + f))
                   .Aggregate(new int[16], (c, b) => { c[b]++; return c; });
 
     /// <summary>Average colour of the dominant hue;

@@ -56,7 +56,7 @@ public static class Encounters
     // Kind = (monster_tile + 256 - 320) / 4.
     public static int TypeOf(int monsterTile) =>
         monsterTile == PirateShip || monsterTile == Whirlpool ? -1
-      : monsterTile < 64 ? -1 : (monsterTile + 256 - 320) / 4;
+      : monsterTile < 64 ? -1 : (monsterTile + 256 - CreatureColours.FirstTile) / CreatureColours.Frames;
 
     // Uniform on 1..group size.
     public static int Count(CreatureStats stats, Random rnd) => rnd.Next(1, Math.Max(1, stats.GroupSize) + 1);
