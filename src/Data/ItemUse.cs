@@ -154,11 +154,11 @@ namespace Bretaheim.Data
                     // If a planet's track row were all zero, this loop would never end.
                     do { if (--col < 0) col = 21; } while (ovl.U8(PlanetOrbit + i * SkyColumns + col) == 0);
                 }
-                bool dragon = false;
+                bool shadowlord = false;
                 if (shadowlordTowns != null)
-                    foreach (int t in shadowlordTowns) if (t == i + 1) dragon = true;
+                    foreach (int t in shadowlordTowns) if (t == i + 1) shadowlord = true;
                 // Column is stored 1-based, while the track index is 0-based.
-                stars.Add(new Star { Town = i + 1, Row = ovl.U8(PlanetRow + i), Column = col + 1, Shadowlord = dragon });
+                stars.Add(new Star { Town = i + 1, Row = ovl.U8(PlanetRow + i), Column = col + 1, Shadowlord = shadowlord });
             }
             return stars;
         }
