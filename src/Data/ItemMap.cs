@@ -55,7 +55,7 @@ namespace Bretaheim.Data
                 // Each extra base becomes a leggings part with the same id, listed in the parent's
                 // Extra. Every extra gets the same "_Legs" prefab, so a second extra replaces the
                 // first in the prefab lookup, while All and Extra keep both.
-                foreach (string extra in o.TryGetValue("extra", out object extras2) ? Json.Arr(extras2).ConvertAll(v => (string)v) : new List<string>())
+                foreach (string extra in o.TryGetValue("extra", out object extraJson) ? Json.Arr(extraJson).ConvertAll(v => (string)v) : new List<string>())
                 {
                     var part = new ItemDef { Prefab = def.Prefab + "_Legs", Base = extra, Name = u5 + " Leggings",
                                              Kind = ItemKind.ArmourPart, Id = def.Id, PartOf = def.Prefab, Tint = def.Tint };
