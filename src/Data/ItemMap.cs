@@ -205,10 +205,10 @@ namespace Bretaheim.Data
         {
             // The bands are checked in this order: reagents at 256–263 map to reagent ids 0–7,
             // then 512–514, then equipment ids. Spell, scroll and potion codes give null.
-            ItemDef def = item >= 256 && item < 264 ? Reagent(item - 256)
-                        : item == 512 ? Special("Torch")
-                        : item == 513 ? Special("Gem")
-                        : item == 514 ? Special("Food")
+            ItemDef def = item >= Shops.ReagentBase && item < Shops.ReagentBase + Magic.Reagents ? Reagent(item - Shops.ReagentBase)
+                        : item == Shops.Torch ? Special("Torch")
+                        : item == Shops.Gem ? Special("Gem")
+                        : item == Shops.Food ? Special("Food")
                         : equipment.TryGetValue(item, out var d) ? d : null;
             return def == null ? ((string, string[])?)null : (def.Prefab, def.Extra);
         }
