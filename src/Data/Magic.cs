@@ -137,7 +137,7 @@ namespace Bretaheim.Data
         {
             37 => 50,
             13 => 49,
-            1 => Count,
+            1 => 48,
             _ => spell == 16 ? 52 : spell == 15 ? 51 : spell == 20 ? 54 : spell == 14 ? 53 : -1,
         };
 
