@@ -135,10 +135,10 @@ namespace Bretaheim.Data
 
         public static int MissileWeapon(int spell) => spell switch
         {
-            37 => 50,
-            13 => 49,
-            1 => 48,
-            _ => spell == 16 ? 52 : spell == 15 ? 51 : spell == 20 ? 54 : spell == 14 ? 53 : -1,
+            XenCorp => 50,
+            VasFlam => 49,
+            GravPor => 48,
+            _ => spell == InZuGrav ? 52 : spell == InNoxGrav ? 51 : spell == InSanctGrav ? 54 : spell == InFlamGrav ? 53 : -1,
         };
 
         /// <summary>
