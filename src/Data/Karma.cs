@@ -48,7 +48,7 @@ namespace Bretaheim.Data
         /// <summary>Whether the NPC's type is a beggar.</summary>
         public static bool IsBeggar(SettlementNpc npc) => npc != null && (npc.Type & 0xFC) == 108;
 
-        public static int Clamp(int k) => Math.Max(0, Math.Min(99, k));
+        public static int Clamp(int k) => Math.Max(0, Math.Min(Max, k));
 
         /// <summary>The Ankh: +10 then clamp to 99.</summary>
         public static int WithAnkh(int karma, bool ankh) => ankh ? Clamp(karma + AnkhBonus) : Clamp(karma);

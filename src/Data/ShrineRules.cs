@@ -117,7 +117,7 @@ namespace Bretaheim.Data
         {
             // Karma is capped at 99 after each addition, so the humility bonus cannot push it past
             // the cap either.
-            karma = Math.Min(99, karma + WellDoneKarma);
+            karma = Math.Min(Karma.Max, karma + WellDoneKarma);
             bool raiseStr = d.Str[shrine];
             bool raiseDex = d.Dex[shrine];
             bool raiseInt = d.Int[shrine];
@@ -128,7 +128,7 @@ namespace Bretaheim.Data
             // cap.
             if (shrine == 7)
             {
-                karma = Math.Min(99, karma + HumilityKarma);
+                karma = Math.Min(Karma.Max, karma + HumilityKarma);
             }
             return (raiseStr, raiseDex, raiseInt);
         }
@@ -142,7 +142,7 @@ namespace Bretaheim.Data
             {
                 return false;
             }
-            karma = Math.Min(99, karma + hundreds);
+            karma = Math.Min(Karma.Max, karma + hundreds);
             return true;
         }
 

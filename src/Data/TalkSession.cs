@@ -712,7 +712,7 @@ namespace Bretaheim.Data
                     }
                     yield break;
                 case 0x89:
-                    world.Karma = Math.Min(99, world.Karma + 1);
+                    world.Karma = Math.Min(Karma.Max, world.Karma + 1);
                     yield break;
                 case 0x8A:
                     world.Karma = Math.Max(0, world.Karma - 1);
