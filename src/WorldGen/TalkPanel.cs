@@ -719,7 +719,7 @@ namespace Bretaheim.WorldGen
                     () =>
                     {
                         KarmaDeeds.Change(Player.m_localPlayer, -1, "drunk");
-                        Horses.Drunk(25);
+                        Horses.Drunk(Shops.DrunkMoves);
                         Pour();
                     });
                 return;
