@@ -645,18 +645,18 @@ namespace Bretaheim.Data
             argc = 0;
             switch (b)
             {
-                case 0x83:
-                case 0x8F:
+                case TlkOp.Pause:
+                case TlkOp.KeyWait:
                     yield break;
-                case 0x81:
+                case TlkOp.AvatarName:
                     output.Append(needSpace ? " " : "").Append(world.AvatarName);
                     needSpace = false;
                     lastChar = 0;
                     yield break;
-                case 0x82:
+                case TlkOp.End:
                     r.V = 1;
                     yield break;
-                case 0x84:
+                case TlkOp.JoinParty:
                     if (world.Join())
                     {
                         r.V = 1;
@@ -665,13 +665,13 @@ namespace Bretaheim.Data
                     Print(SNoRoom);
                     Print(SNoRoom2);
                     yield break;
-                case 0x85:
-                case 0x86:
-                case 0x8C:
-                case 0xFE:
+                case TlkOp.PayGold:
+                case TlkOp.GiveItem:
+                case TlkOp.IfMetGoto:
+                case TlkOp.KarmaGoto:
                     pendingOp = b;
                     yield break;
-                case 0x87:
+                case TlkOp.Or:
                 {
                     // Runs the next string of the script, then carries on where it was.
                     int saved = pos;
@@ -705,25 +705,25 @@ namespace Bretaheim.Data
                     pos = saved;
                     yield break;
                 }
-                case 0x88:
+                case TlkOp.AskName:
                     foreach (var x in AskAvatarName())
                     {
                         yield return x;
                     }
                     yield break;
-                case 0x89:
+                case TlkOp.KarmaPlus:
                     world.Karma = Math.Min(Karma.Max, world.Karma + 1);
                     yield break;
-                case 0x8A:
+                case TlkOp.KarmaMinus:
                     world.Karma = Math.Max(0, world.Karma - 1);
                     yield break;
-                case 0x8B:
+                case TlkOp.CallGuards:
                     world.Alarm();
                     yield break;
-                case 0x8E:
+                case TlkOp.RuneToggle:
                     runes = !runes;
                     yield break;
-                case 0xFF:
+                case TlkOp.Interest:
                     foreach (var x in InterestLoop(r))
                     {
                         yield return x;

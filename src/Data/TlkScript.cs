@@ -85,7 +85,7 @@ namespace Bretaheim.Data
                     throw new U5FormatException($"TLK npc {npc}: bad label byte 0x{b:x2} at {p + 1}");
                 p += 2;
                 // Number is 1..14 because the byte was checked against FirstLabel and EndLabel.
-                var l = new TlkLabel { Number = b - 0x90, Question = Next() };
+                var l = new TlkLabel { Number = b - TlkOp.LabelMark, Question = Next() };
                 // A label followed straight away by another label has no default answer or
                 // keywords.
                 if (p < raw.Length && raw[p] != TlkOp.LabelMark)
