@@ -85,7 +85,7 @@ public static class FurnishingRules
             if (wish.IndexOf(ovl.CStr(dg).Trim(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 // Locations 22 and 31 are the Paws and EmpathAbbey values.
-                return location is 22 or 31 ? WishResult.Horse : WishResult.NoEffect;
+                return location is Paws or EmpathAbbey ? WishResult.Horse : WishResult.NoEffect;
             }
         }
 

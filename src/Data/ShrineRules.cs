@@ -126,7 +126,7 @@ namespace Bretaheim.Data
             if (raiseInt) a.Intelligence = Math.Min(MaxStat, a.Intelligence + 1);
             // Shrine 7 gets a second karma bonus on top of the well-done one, 6 in all before the
             // cap.
-            if (shrine == 7)
+            if (shrine == ShrineData.Humility)
             {
                 karma = Math.Min(Karma.Max, karma + HumilityKarma);
             }
