@@ -42,8 +42,8 @@ namespace Bretaheim.Data
                     case "items": return Items(d);
                     case "monsters": return Monsters(d);
                     case "colours": return Colours(d);
-                    case "spells": return Lines(Enumerable.Range(0, 48).Select(i => string.Format("{0,2} {1}", i, d.Ovl.SpellName(i))));
-                    case "reagents": return Lines(Enumerable.Range(0, 8).Select(i => string.Format("{0} {1}", i, d.Ovl.ReagentName(i))));
+                    case "spells": return Lines(Enumerable.Range(0, Magic.Count).Select(i => string.Format("{0,2} {1}", i, d.Ovl.SpellName(i))));
+                    case "reagents": return Lines(Enumerable.Range(0, Magic.Reagents).Select(i => string.Format("{0} {1}", i, d.Ovl.ReagentName(i))));
                     case "virtues":
                     {
                         var v = d.Ovl.Virtues; var m = d.Ovl.Mantras;
@@ -54,7 +54,7 @@ namespace Bretaheim.Data
                         var w = d.Ovl.WordsOfPower;
                         // The words of power are listed beside locations 33..40, the eight
                         // dungeons in order.
-                        return Lines(Enumerable.Range(0, 8).Select(i => string.Format("{0} {1,-10} {2}", i, d.Location(33 + i).Name, w[i])));
+                        return Lines(Enumerable.Range(0, 8).Select(i => string.Format("{0} {1,-10} {2}", i, d.Location(WorldGen.Core.DungeonInfo.FirstLocation + i).Name, w[i])));
                     }
                     case "dungeon":
                     {
@@ -93,8 +93,8 @@ namespace Bretaheim.Data
                         var found = new List<string>();
                         // Scans the whole 256x256 map row by row, so matches come out ordered by
                         // y, then x.
-                        for (int y = 0; y < 256; y++)
-                            for (int x = 0; x < 256; x++)
+                        for (int y = 0; y < WorldMap.Size; y++)
+                            for (int x = 0; x < WorldMap.Size; x++)
                                 if (want.Contains(map[x, y]))
                                     found.Add(string.Format("{0,3} at ({1}, {2})", map[x, y], x, y));
                         return Lines(found);
@@ -104,7 +104,7 @@ namespace Bretaheim.Data
                         int from = args.Length > 1 ? int.Parse(args[1]) : 0;
                         int count = args.Length > 2 ? int.Parse(args[2]) : 0x100;
                         // The count is capped so the list never runs past tile 0x1ff.
-                        return Lines(Enumerable.Range(from, Math.Min(count, 0x200 - from)).Select(t =>
+                        return Lines(Enumerable.Range(from, Math.Min(count, TileNames.Count - from)).Select(t =>
                             string.Format("0x{0:x3} {1}", t, d.TileNames[t])));
                     }
                     case "signs":
@@ -126,7 +126,7 @@ namespace Bretaheim.Data
             var loc = d.FindLocation(s) ?? throw new ArgumentException("no location '" + s + "'");
             if (loc.IsSettlement) throw new ArgumentException(loc.Name + " is no dungeon");
             // Dungeons are locations 33..40, so this gives 0..7.
-            return loc.Number - 33;
+            return loc.Number - WorldGen.Core.DungeonInfo.FirstLocation;
         }
 
         private static string Need(string[] a, int i) => i < a.Length ? a[i] : throw new ArgumentException("missing argument");
@@ -156,9 +156,9 @@ namespace Bretaheim.Data
             if (z < l.MinZ || z > l.MaxZ) return string.Format("{0} has floors {1}..{2}", l.Name, l.MinZ, l.MaxZ);
             byte[] m = d.Maps.Floor(l, z);
             var sb = new System.Text.StringBuilder(string.Format("{0} floor {1} ({2}.DAT map {3})\n", l.Name, z, l.File, l.MapIndex(z)));
-            for (int y = 0; y < 32; y++)
+            for (int y = 0; y < SettlementMaps.Size; y++)
             {
-                for (int x = 0; x < 32; x++) sb.Append(m[y * 32 + x].ToString("x2")).Append(' ');
+                for (int x = 0; x < SettlementMaps.Size; x++) sb.Append(m[y * SettlementMaps.Size + x].ToString("x2")).Append(' ');
                 // Drops the trailing space after the last tile of the row.
                 sb.Length--;
                 sb.Append('\n');
@@ -253,11 +253,11 @@ namespace Bretaheim.Data
         /// Dungeon cells: 8 cells per row, 8 rows per level.
         public static string Dungeon(U5Data d, int dungeon, int level)
         {
-            var sb = new System.Text.StringBuilder(string.Format("{0} level {1}\n", d.Location(33 + dungeon).Name, level));
-            for (int y = 0; y < 8; y++)
+            var sb = new System.Text.StringBuilder(string.Format("{0} level {1}\n", d.Location(WorldGen.Core.DungeonInfo.FirstLocation + dungeon).Name, level));
+            for (int y = 0; y < DungeonMaps.Size; y++)
             {
                 // Rows run top to bottom as drawn, eight cells of raw hex each.
-                for (int x = 0; x < 8; x++) sb.Append(d.Dungeons.Cell(dungeon, level, x, y).Raw.ToString("x2")).Append(' ');
+                for (int x = 0; x < DungeonMaps.Size; x++) sb.Append(d.Dungeons.Cell(dungeon, level, x, y).Raw.ToString("x2")).Append(' ');
                 sb.Length--;
                 sb.Append('\n');
             }
@@ -323,7 +323,7 @@ namespace Bretaheim.Data
             // zero.
             for (int i = 0; i < 0x70; i++) if (g.ItemQuantity(i) != 0) sb.Append(string.Format(" {0}x{1}", d.Ovl.InventoryName(i), g.ItemQuantity(i)));
             sb.Append("\nreagents:");
-            for (int i = 0; i < 8; i++) sb.Append(string.Format(" {0}x{1}", d.Ovl.ReagentName(i), g.Reagent(i)));
+            for (int i = 0; i < Magic.Reagents; i++) sb.Append(string.Format(" {0}x{1}", d.Ovl.ReagentName(i), g.Reagent(i)));
             return sb.AppendLine().ToString();
         }
 
